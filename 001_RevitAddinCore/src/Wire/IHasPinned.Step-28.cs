@@ -1,0 +1,24 @@
+using System.Text.Json.Serialization;
+
+namespace RevitAddin.Core.Wire;
+
+/// <summary>
+/// A is 0, so a default flame spread class reads as A.
+/// </summary>
+[JsonConverter(typeof(MaterialFlameSpreadClassJsonConverter))]
+public enum MaterialFlameSpreadClass {
+    A,
+    B,
+    C,
+}
+
+[JsonConverter(typeof(MaterialLayerFunctionJsonConverter))]
+public enum MaterialLayerFunction {
+    Structure,
+    Substrate,
+    Insulation,
+    Membrane,
+    StructuralDeck,
+    Finish1,
+    Finish2,
+}

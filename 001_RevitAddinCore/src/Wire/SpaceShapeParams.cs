@@ -1,0 +1,19 @@
+using System.Collections.Immutable;
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace RevitAddin.Core.Wire;
+
+/// <summary>
+/// Parameters for space shape definition.
+/// </summary>
+public sealed record SpaceShapeParams : WireEntityData
+{
+    /// <summary>
+    /// PARAM_RATIO_WIDTH_HEIGHT. Catalog: Procedural.Space.AspectRatio.
+    /// </summary>
+    [JsonPropertyName("aspect_ratio")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public FloatParam? AspectRatio { get; init; }
+}

@@ -1,0 +1,5 @@
+namespace RevitAddin;
+
+internal sealed partial class RevitNativePreservation
+{
+}
