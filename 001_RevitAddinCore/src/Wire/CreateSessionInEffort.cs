@@ -18,7 +18,6 @@ using TJS = global::System.Text.Json.Serialization;
 /// Reasoning effort hint. Both `low` and `medium` map to a small thinking budget today.
 /// Ignored by the stub backend.
 /// </summary>
-[global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdate]
 [TJS::JsonConverter(typeof(CreateSessionInEffortJsonConverter))]
 public enum CreateSessionInEffort
 {

@@ -56,6 +56,7 @@ public sealed record FamilyBodyBounds : WireEntityData
 /// <summary>
 /// A new member needs its wire string in both converter switches, or writing it throws.
 /// </summary>
+[JsonConverter(typeof(FallProtectionJsonConverter))]
 public enum FallProtection
 {
     [EnumMember(Value = "sphere_limited")]

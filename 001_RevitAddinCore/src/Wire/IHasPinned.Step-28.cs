@@ -11,14 +11,3 @@ public enum MaterialFlameSpreadClass {
     B,
     C,
 }
-
-[JsonConverter(typeof(MaterialLayerFunctionJsonConverter))]
-public enum MaterialLayerFunction {
-    Structure,
-    Substrate,
-    Insulation,
-    Membrane,
-    StructuralDeck,
-    Finish1,
-    Finish2,
-}

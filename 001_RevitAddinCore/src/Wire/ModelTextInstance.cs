@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 namespace RevitAddin.Core.Wire;
 
 /// <summary>Horizontal alignment for model text.</summary>
+[JsonConverter(typeof(ModelTextInstanceHorizontalAlignJsonConverter))]
 public enum ModelTextInstanceHorizontalAlign
 {
     /// <summary>left</summary>

@@ -18,6 +18,7 @@ public sealed record ProjectedCRS
 /// Each member needs a matching arm in both converter switches; one added only here throws on write
 /// and cannot be read.
 /// </summary>
+[JsonConverter(typeof(ProjectedCRSUnitJsonConverter))]
 public enum ProjectedCRSUnit
 {
     M,

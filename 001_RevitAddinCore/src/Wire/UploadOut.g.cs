@@ -27,6 +27,7 @@ public sealed record UploadOut
 
 
 /// <summary>UploadOutTransport (producer → C#).</summary>
+[JsonConverter(typeof(UploadOutTransportJsonConverter))]
 public enum UploadOutTransport
 {
     Inline,

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 namespace RevitAddin.Core.Wire;
 
 /// <summary>WallAssemblyRepresentation (producer → C#).</summary>
+[JsonConverter(typeof(WallAssemblyRepresentationJsonConverter))]
 public enum WallAssemblyRepresentation
 {
     Compound,

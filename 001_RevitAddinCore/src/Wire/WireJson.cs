@@ -74,7 +74,7 @@ internal static class WireJson
         JsonSerializerOptions options,
         string unionName,
         (string[] Keys, Func<JsonElement, JsonSerializerOptions, T> Read)[] members,
-        Func<JsonElement, JsonSerializerOptions, T>? fallback)
+        Func<JsonElement, JsonSerializerOptions, T>? fallback = null)
     {
         (string[] Keys, Func<JsonElement, JsonSerializerOptions, T> Read)? chosen = null;
         foreach (var member in members)
