@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 using RevitAddin.Core.Wire;
-using static RevitAddin.Core.Wire.Json;
+using static RevitAddin.Core.Wire.WireJson;
 
 namespace RevitAddin.Core.Wire {
 /// <summary>

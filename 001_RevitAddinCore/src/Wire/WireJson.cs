@@ -13,7 +13,7 @@ internal static class WireJson
     /// A JSON null deserializes to null, and that null is turned into a JsonException naming the
     /// type.
     /// </summary>
-    internal static T Read<T>(JsonElement element, JsonSerializerOptions options)
+    internal static T Read<T>(JsonElement element, JsonSerializerOptions? options = null)
         => JsonSerializer.Deserialize<T>(element, options)
             ?? throw new JsonException(typeof(T).Name + " cannot be null");
 
