@@ -8,4 +8,6 @@ namespace RevitAddin.Core.Wire;
 [JsonConverter(typeof(IStairFlightJsonConverter))]
 public interface IStairFlight
 {
+    /// <summary>Clear width of the flight.</summary>
+    Length Width { get; }
 }
