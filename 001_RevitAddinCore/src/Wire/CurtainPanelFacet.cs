@@ -10,8 +10,12 @@ namespace RevitAddin.Core.Wire;
 /// </summary>
 public sealed record CurtainPanelFacet : WireEntityData
 {
+    /// <summary>
+    /// A facet whose boundary is missing or has fewer than three points is skipped.
+    /// </summary>
     [JsonPropertyName("boundary")]
-    public required Polygon Boundary { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public Polygon? Boundary { get; init; }
 
     [JsonPropertyName("material")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
