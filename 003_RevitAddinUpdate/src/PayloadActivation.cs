@@ -87,7 +87,7 @@ public static class PayloadActivation
             }
 
             var decision = UpdateDecision.Decide(
-                currentDigest: null, sha, manifest, loaderApiVersion, loader,
+                runningPayloadHash: null, sha, manifest, loaderApiVersion, loader,
                 store.SecurityFloor, flags, null);
             // Any action but Download is a refusal, and the decision's reason is passed on as the
             // refusal.

@@ -471,8 +471,8 @@ public sealed class PayloadUpdater
             }
 
             var decision = UpdateDecision.Decide(
-                runningManifestSha256: null,
-                candidateManifestSha256: servedSha,
+                runningPayloadHash: null,
+                servedPayloadHash: servedSha,
                 manifest,
                 _loaderApiVersion,
                 _loader,

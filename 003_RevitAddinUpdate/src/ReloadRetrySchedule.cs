@@ -52,7 +52,7 @@ public sealed class ReloadRetrySchedule
         }
 
         // Any other answer ends the window and asks for a restart.
-        if (answer is ReloadRaiseAnswer.Rejected or ReloadRaiseAnswer.Pending)
+        if (answer is ReloadRaiseAnswer.Accepted or ReloadRaiseAnswer.Pending)
         {
             return ReloadRetryStep.Wait;
         }

@@ -28,4 +28,10 @@ public enum UpdateAction
 
     /// <summary>An assembly's version is below the one on its root.</summary>
     BlockedAssemblyBelowRoot,
+
+    /// <summary>The manifest would roll back what this install has already moved past.</summary>
+    BlockedRollback,
+
+    /// <summary>The payload's bytes do not verify against its manifest.</summary>
+    BlockedVerification,
 }
