@@ -415,7 +415,7 @@ public sealed class LoaderApp : IExternalApplication
         try
         {
             // Resolve the latest installer link for the user's edition.
-            var resolvedUrl = await _installerUrls.ResolveAsync(manifest: null, _installedEdition).ConfigureAwait(false);
+            var resolvedUrl = await _installerUrls.ResolveAsync(serverClientUpdateUrl: null, _installedEdition).ConfigureAwait(false);
             // A null link leaves the generic notice in place.
             if (resolvedUrl is not null)
             {
@@ -522,7 +522,7 @@ public sealed class LoaderApp : IExternalApplication
                 "[loader] Reload now: {Label} cannot be swapped in this session; it applies when Revit restarts",
                 target.Manifest.PayloadLabel);
             // The notice is redrawn as not swappable, so the update waits for a restart.
-            Show(_notices.Refresh(swapAllowed: false));
+            Show(_notices.Refresh(liveSwapAllowed: false));
             return true;
         }
         bool swapped;
@@ -620,18 +620,18 @@ public sealed class LoaderApp : IExternalApplication
         // The retries are used up. The fallback stops scheduling and records the expected
         // state rather than leaving the user with a notice that does not match the staged
         // update on disk.
-        if (step == ReloadRetryStep.Exhausted)
+        if (step == ReloadRetryStep.RestartRequired)
         {
             _logger?.Warning("[loader] Reload now could not finish; the staged update applies when Revit restarts");
             Show(_notices.DeferReloadUntilRestart());
         }
         // An API-context caller also unsubscribes the idle fallback once the request is over.
-        if (inApiContext && step is ReloadRetryStep.Stop or ReloadRetryStep.Exhausted)
+        if (inApiContext && step is ReloadRetryStep.Stop or ReloadRetryStep.RestartRequired)
         {
             StopRetrying();
         }
         // Only Execute lets the caller run the reload.
-        return step == ReloadRetryStep.Execute;
+        return step == ReloadRetryStep.Ready;
     }
 
     [SuppressMessage(

@@ -198,7 +198,7 @@ public sealed class LoaderRibbon : IRibbonHost
 
     (string Text, string ToolTip) Present(RibbonButton button, ButtonState state, bool stacked) =>
         AddinRibbonPresentation.ForButton(state.Text, state.ToolTip, stacked,
-            devGlyphApproved: _development && button == RibbonButton.Cowork);
+            development: _development && button == RibbonButton.Cowork);
 
     /// <summary>
     /// The addin registers its command for a button. The loader owns the

@@ -1,5 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.UI): what an external application is handed at startup: its id, the
 // host's events, the ribbon and the dockable panes.
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI.Events;
 using AdWindows = global::Autodesk.Windows;
 
