@@ -10,6 +10,9 @@ public static class OperationSignalColors
     /// <summary>The contrast a signal needs against its surface (WCAG 2.1, 1.4.11).</summary>
     public const double MinimumContrast = 3.0;
 
+    // How finely a shade is moved toward black or white.
+    private const int Steps = 256;
+
     public static SignalRgb PauseAnchor { get; } = new(0xF1, 0xA1, 0x0D);
 
     public static SignalRgb StopAnchor { get; } = new(0xE5, 0x48, 0x4D);
@@ -27,7 +30,8 @@ public static class OperationSignalColors
 
     /// <summary>
     /// One colour for both surfaces: the anchor when it reads on both, else the least-moved shade
-    /// (toward black or white) that does; when none does, the shade whose weaker contrast is best.
+    /// (toward black or white) that does; when none does (a dark and a light surface leave almost no
+    /// room), the shade whose weaker contrast is best.
     /// </summary>
     public static SignalRgb ReadableOnEither(SignalRgb anchor, SignalRgb first, SignalRgb second)
     {
@@ -37,9 +41,9 @@ public static class OperationSignalColors
         {
             return anchor;
         }
-        for (var step = 1; step <= 20; step++)
+        for (var step = 1; step <= Steps; step++)
         {
-            var amount = step / 20.0;
+            var amount = step / (double)Steps;
             foreach (var target in new[] { new SignalRgb(0, 0, 0), new SignalRgb(255, 255, 255) })
             {
                 var shade = Mix(anchor, target, amount);
