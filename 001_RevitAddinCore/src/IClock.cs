@@ -1,6 +1,9 @@
 namespace RevitAddin.Core;
 
-/// <summary>Elapsed time since the clock's origin; tests supply their own.</summary>
+/// <summary>
+/// Time elapsed since the clock's origin. Only differences between two readings mean anything;
+/// <see cref="SystemClock"/> reads the monotonic stopwatch.
+/// </summary>
 public interface IClock
 {
     TimeSpan Now { get; }

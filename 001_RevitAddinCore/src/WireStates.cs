@@ -21,14 +21,6 @@ public enum CheckpointReadMode
     Targeted,
 }
 
-/// <summary>Read-slice states.</summary>
-public enum CheckpointReadSliceStatus
-{
-    Pending,
-    Complete,
-    Invalidated,
-}
-
 /// <summary>The recovery decision for a checkpoint.</summary>
 public enum CheckpointRecoveryState
 {
