@@ -76,6 +76,8 @@ public sealed class HostSession
         }
     }
 
+    private static readonly HashSet<string> ResolvedFrom = new(StringComparer.Ordinal);
+
     /// <summary>
     /// Loads an add-in assembly into the host's context, its dependencies from its own folder
     /// (by its .deps.json, else by file name), the host's own assemblies shared.
@@ -83,13 +85,17 @@ public sealed class HostSession
     private static Assembly LoadAddinAssembly(string path)
     {
         var name = AssemblyName.GetAssemblyName(path);
-        var resolver = new AssemblyDependencyResolver(path);
-        var folder = Path.GetDirectoryName(path)!;
-        AssemblyLoadContext.Default.Resolving += (context, wanted) =>
+        // One resolver per add-in assembly, added the first time it is loaded.
+        if (ResolvedFrom.Add(Path.GetFullPath(path)))
         {
-            var candidate = resolver.ResolveAssemblyToPath(wanted) ?? Path.Combine(folder, wanted.Name + ".dll");
-            return File.Exists(candidate) ? context.LoadFromAssemblyPath(candidate) : null;
-        };
+            var resolver = new AssemblyDependencyResolver(path);
+            var folder = Path.GetDirectoryName(path)!;
+            AssemblyLoadContext.Default.Resolving += (context, wanted) =>
+            {
+                var candidate = resolver.ResolveAssemblyToPath(wanted) ?? Path.Combine(folder, wanted.Name + ".dll");
+                return File.Exists(candidate) ? context.LoadFromAssemblyPath(candidate) : null;
+            };
+        }
         return AssemblyLoadContext.Default.Assemblies.FirstOrDefault(loaded => AssemblyName.ReferenceMatchesDefinition(name, loaded.GetName()))
             ?? AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
     }
