@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB): a level, a named horizontal datum at an elevation.
 namespace Autodesk.Revit.DB;
 
-public partial class Level : Element
+public partial class Level : DatumPlane
 {
     protected Level() { }
 

@@ -1,0 +1,6 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB): what a failure preprocessor decides.
+namespace Autodesk.Revit.DB;
+
+public enum FailureProcessingResult
+{
+}
