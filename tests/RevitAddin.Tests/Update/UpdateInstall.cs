@@ -52,13 +52,23 @@ internal sealed class UpdateInstall : IDisposable
         bool unsigned = false,
         string tfm = "net8.0-windows",
         int[]? years = null,
+        string minLoader = "2.0") =>
+        Publish(label, files.ToDictionary(file => file.Key, file => System.Text.Encoding.UTF8.GetBytes(file.Value)), key, unsigned, tfm, years, minLoader);
+
+    public string Publish(
+        string label,
+        IReadOnlyDictionary<string, byte[]> files,
+        ECDsa? key = null,
+        bool unsigned = false,
+        string tfm = "net8.0-windows",
+        int[]? years = null,
         string minLoader = "2.0")
     {
         var source = Path.Combine(Root, "build-" + label.Replace(' ', '-'));
-        foreach (var (path, text) in files)
+        foreach (var (path, bytes) in files)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, path))!);
-            File.WriteAllText(Path.Combine(source, path), text);
+            File.WriteAllBytes(Path.Combine(source, path), bytes);
         }
 
         return PayloadPublisher.Publish(
