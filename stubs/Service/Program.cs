@@ -4,7 +4,7 @@ using RevitAddin.Stubs.Service;
 
 const string PortVariable = "FENNORA_SERVICE_PORT";
 const string FolderVariable = "FENNORA_SERVICE_FOLDER";
-const int DefaultPort = 5077;
+const int DefaultPort = 5080; // where the shipped config.default.json baseUrl points
 
 var options = ParseOptions(args.Skip(args.Length > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) ? 1 : 0).ToArray());
 var command = args.Length > 0 && !args[0].StartsWith("--", StringComparison.Ordinal) ? args[0] : "serve";
