@@ -15,22 +15,22 @@ public readonly record struct AddinUpdateFlags
 
     public AddinUpdateFlags(bool downloads, bool remoteCheck, bool liveSwap = true)
     {
-        Downloads = downloads;
-        RemoteCheck = remoteCheck;
+        _downloads = downloads;
+        _remoteCheck = remoteCheck;
         LiveSwapEnabled = liveSwap;
     }
 
     /// <summary>Payload blobs may be downloaded.</summary>
-    public bool Downloads { get; }
+    private readonly bool _downloads;
 
     /// <summary>The service may be asked for its payload.</summary>
-    public bool RemoteCheck { get; }
+    private readonly bool _remoteCheck;
 
     /// <summary>
     /// Updates run only when the service may be asked and its payload downloaded; with either
     /// off, nothing is fetched or staged and the installed payload runs.
     /// </summary>
-    public bool UpdatesEnabled => Downloads && RemoteCheck;
+    public bool UpdatesEnabled => _downloads && _remoteCheck;
 
     /// <summary>A staged payload may be swapped in during this session.</summary>
     public bool LiveSwapEnabled { get; }
