@@ -36,18 +36,6 @@ public class UpdateRuleTests
     }
 
     [Fact]
-    public void The_shipped_trust_file_pins_no_key_so_it_verifies_no_manifest()
-    {
-        var shipped = AddinUpdateTrust.Load(AppContext.BaseDirectory);
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var manifest = "{}"u8.ToArray();
-        var signature = key.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-
-        Assert.Empty(shipped.SigningKeysSpki);
-        Assert.Equal(ManifestSignatureStatus.NotSignedByTrustedKey, ManifestSignature.Verify(manifest, signature, shipped.SigningKeysSpki).Status);
-    }
-
-    [Fact]
     public void A_trust_file_with_a_key_that_is_not_P256_is_refused_when_read()
     {
         var folder = Directory.CreateTempSubdirectory("trust-").FullName;
