@@ -1,0 +1,148 @@
+// Stand-in for the native point-cloud library (PointStreamCLI): draws the added clouds' points, keeping those inside
+// the clipping region and clipping volume, coloured by the render mode.
+using System.Numerics;
+
+namespace CLI;
+
+public class PointCloudRenderer : RendererBase
+{
+    private static int s_sharedResources;
+    private readonly int _maxPointCount;
+    private readonly List<PointCloud> _clouds = new();
+    private readonly Dictionary<string, bool> _visible = new();
+    private readonly Dictionary<string, System.Windows.Media.Color> _uniform = new();
+    private readonly Dictionary<string, bool> _selected = new();
+
+    public PointCloudRenderer(int maxPointCount)
+    {
+        _maxPointCount = maxPointCount;
+        Interlocked.Increment(ref s_sharedResources);
+    }
+
+    public static int SharedResourceCount => s_sharedResources;
+    public static void destroySharedResources() => s_sharedResources = 0;
+    public static void clearExpiredPointCloudRenderableSharedResources() { }
+
+    public IReadOnlyList<PointCloud> PointClouds => _clouds;
+    public ClippingRegion? ClippingRegion { get; private set; }
+    public TriangleMesh? Mesh { get; private set; }
+    public TimeSpan UpdateInterval { get; private set; }
+    public float OctreeNodePriorityThreshold { get; private set; }
+    public float MaxPointSize { get; private set; }
+    public float RelativePointSize { get; private set; }
+    public float TomographicContrast { get; private set; }
+    public bool UseCloudColorsInTomographicRenderModes { get; set; }
+    public System.Windows.Media.Color TomographicColor { get; set; }
+    public float IntensityBlendFactor { get; set; } = 1f;
+    public bool MeshClippingActive { get; set; }
+    public ColorMap DistanceColorMap { get; private set; }
+    public bool UseSignedDistance { get; private set; }
+    public (float Min, float Max) DistanceColorMapRange { get; private set; }
+    public (float Min, float Max) PassFailDistanceRange { get; private set; }
+    public (float Min, float Max) WarnDistanceRange { get; private set; }
+
+    public void add(PointCloud pointCloud)
+    {
+        _clouds.Add(pointCloud);
+        Dirty = true;
+        if (Loading) RaiseRedraw();
+    }
+
+    public void removeAll() { _clouds.Clear(); Dirty = true; }
+    public void removeByName(string name) { _clouds.RemoveAll(c => c.name() == name); Dirty = true; }
+
+    public void setClippingRegion(ClippingRegion region) { ClippingRegion = region; Dirty = true; }
+    public void resetClippingRegion() { ClippingRegion = null; Dirty = true; }
+    public void setMeshForDistanceColorization(TriangleMesh mesh) { Mesh = mesh; Dirty = true; }
+    public void resetMesh() { Mesh = null; Dirty = true; }
+
+    public void setUpdateInterval(TimeSpan interval) => UpdateInterval = interval;
+    public void setNodeUploadBudget(TimeSpan budget, int nodes) { }
+    public void setOctreeNodePriorityThreshold(float threshold) => OctreeNodePriorityThreshold = threshold;
+    public void setMaxPointSize(float size) => MaxPointSize = size;
+    public void setRelativePointSize(float size) => RelativePointSize = size;
+    public void setTomographicContrast(float contrast) => TomographicContrast = contrast;
+    public void setPointCloudVisible(string name, bool visible) { _visible[name] = visible; Dirty = true; }
+    public void setPointCloudUniformColor(string name, System.Windows.Media.Color color) { _uniform[name] = color; Dirty = true; }
+    public void setPointCloudSelected(string name, bool selected) => _selected[name] = selected;
+    public void setDistanceColorMap(ColorMap map) => DistanceColorMap = map;
+    public void setUseSignedDistance(bool signed) => UseSignedDistance = signed;
+    public void setDistanceColorMapRange(float min, float max) => DistanceColorMapRange = (min, max);
+    public void setPassFailDistanceRange(float min, float max) => PassFailDistanceRange = (min, max);
+    public void setWarnDistanceRange(float min, float max) => WarnDistanceRange = (min, max);
+    public void setOrthographic(float width, float height, float near, float far) => SetOrthographicProjection(width, height, near, far);
+
+    public override bool empty() => _clouds.Count == 0;
+
+    public override BoundingBox boundingBox()
+    {
+        var corners = new List<CLI.Vector3>();
+        foreach (var c in _clouds)
+        {
+            var b = c.boundingBox();
+            corners.Add(c.referencePosition() + b.mMin);
+            corners.Add(c.referencePosition() + b.mMax);
+        }
+        return corners.Count == 0 ? new BoundingBox(default, default) : BoundingBox.Of(corners);
+    }
+
+    /// <summary>The world position of each visible point that passes the clipping region and volume.</summary>
+    protected override void BuildFrame()
+    {
+        foreach (var cloud in _clouds)
+        {
+            string name = cloud.name();
+            if (!cloud.Visible || (_visible.TryGetValue(name, out bool v) && !v)) continue;
+            var model = Matrix4x4.Transpose(cloud.Matrix) * ModelMatrix;
+            for (int i = 0; i < cloud.RelativePoints.Count && Frame.Count < _maxPointCount; i++)
+            {
+                var rel = cloud.RelativePoints[i];
+                var world = System.Numerics.Vector3.Transform(new System.Numerics.Vector3((float)rel.X, (float)rel.Y, (float)rel.Z), model);
+                var wp = new CLI.Vector3(world.X, world.Y, world.Z);
+                if (ClippingRegion != null && !ClippingRegion.contains(wp)) continue;
+                if (!InClippingVolume(wp)) continue;
+                Frame.Add((world, ColorOf(cloud, name, i)));
+            }
+        }
+    }
+
+    private uint ColorOf(PointCloud cloud, string name, int index)
+    {
+        switch (RenderMode)
+        {
+            case RenderMode.Cloud:
+                return Pack(_uniform.TryGetValue(name, out var u) ? u : cloud.UniformColor);
+            case RenderMode.Xray:
+            case RenderMode.TomographicColoring:
+                return UseCloudColorsInTomographicRenderModes ? 0xFF000000u | (uint)cloud.Colors[index] : Pack(TomographicColor);
+            default:
+                return 0xFF000000u | (uint)cloud.Colors[index];
+        }
+    }
+
+    /// <summary>Fits a plane to the drawn points around the given point (least squares); null with fewer than 3.</summary>
+    public Plane? pickPlane(CLI.Vector3 point, uint tolerance, float inlierThreshold)
+    {
+        float radius = Math.Max(inlierThreshold, 1e-3f) * Math.Max(1u, tolerance);
+        var near = Frame.Select(f => new CLI.Vector3(f.Position.X, f.Position.Y, f.Position.Z))
+                        .Where(p => (p - point).Length() <= radius).ToList();
+        if (near.Count < 3) return null;
+        var c = near.Aggregate(default(CLI.Vector3), (a, b) => a + b) * (1.0 / near.Count);
+        double xx = 0, xy = 0, xz = 0, yy = 0, yz = 0, zz = 0;
+        foreach (var p in near)
+        {
+            var d = p - c;
+            xx += d.X * d.X; xy += d.X * d.Y; xz += d.X * d.Z; yy += d.Y * d.Y; yz += d.Y * d.Z; zz += d.Z * d.Z;
+        }
+        // The normal is the direction of least spread: the largest eigenvector of (trace*I - C).
+        double t = xx + yy + zz;
+        var n = new CLI.Vector3(1, 1, 1);
+        for (int k = 0; k < 64; k++)
+        {
+            n = new CLI.Vector3((t - xx) * n.X - xy * n.Y - xz * n.Z,
+                                -xy * n.X + (t - yy) * n.Y - yz * n.Z,
+                                -xz * n.X - yz * n.Y + (t - zz) * n.Z).Normalized();
+        }
+        return new Plane(c, n);
+    }
+}

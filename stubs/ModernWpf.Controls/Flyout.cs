@@ -1,0 +1,7 @@
+// Stand-in for the ModernWpf UI library (ModernWpf.Controls): a flyout with content.
+namespace ModernWpf.Controls;
+
+public class Flyout : ModernWpf.Controls.Primitives.FlyoutBase
+{
+    public object? Content { get; set; }
+}
