@@ -35,7 +35,7 @@ namespace GarriVik
                 return PickResult<ClippingRegion>.Failure(PickFailureReason.NoUIView);
 
             DocumentData docData;
-            if (!BrireVoApp.Instance.m_docData.TryGetValue(doc, out docData))
+            if (!PointStreamApp.Instance.m_docData.TryGetValue(doc, out docData))
                 return PickResult<ClippingRegion>.Failure(PickFailureReason.NoDocumentData);
 
             ViewRenderer viewRenderer;
@@ -64,26 +64,26 @@ namespace GarriVik
                 if (_clipMode == PickMode.Polygon)
                 {
                     var result = PickingOverlayWindow.PickPolygon(h, inactiveColors);
-                    isInverted = result.isInverted;
-                    subRegion = new ProjectedPolygonClippingRegion(result.polygon, viewport, proj);
+                    isInverted = result.Invert;
+                    subRegion = new ProjectedPolygonClippingRegion(result.Points, viewport, proj);
                 }
                 else if (_clipMode == PickMode.Rectangle)
                 {
                     var result = PickingOverlayWindow.PickRectangle(h, inactiveColors);
-                    isInverted = result.isInverted;
-                    subRegion = new ProjectedRectangleClippingRegion(result.origin, result.corner, viewport, proj);
+                    isInverted = result.Invert;
+                    subRegion = new ProjectedRectangleClippingRegion(result.Min, result.Max, viewport, proj);
                 }
                 else if (_clipMode == PickMode.Circle)
                 {
                     var result = PickingOverlayWindow.PickCircle(h, inactiveColors);
-                    isInverted = result.isInverted;
-                    subRegion = new ProjectedCircleClippingRegion(result.center, result.radius, viewport, proj);
+                    isInverted = result.Invert;
+                    subRegion = new ProjectedCircleClippingRegion(result.Center, result.Radius, viewport, proj);
                 }
                 else if (_clipMode == PickMode.SinglePoint)
                 {
                     var result = PickingOverlayWindow.PickSinglePoint(h, inactiveColors);
-                    isInverted = result.isInverted;
-                    subRegion = new ProjectedCircleClippingRegion(result.center, 10f, viewport, proj);
+                    isInverted = result.Invert;
+                    subRegion = new ProjectedCircleClippingRegion(result.Point, 10f, viewport, proj);
                 }
 
                 ClippingRegion pickedClippingRegion = null;

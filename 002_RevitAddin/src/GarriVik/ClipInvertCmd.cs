@@ -6,8 +6,6 @@ using System.Linq;
 using System.Security.RightsManagement;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using ricaun.Revit.UI.Tasks;
-using CLI = PointStreamCLI;
 
 namespace GarriVik
 {

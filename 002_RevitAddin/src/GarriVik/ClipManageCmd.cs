@@ -5,7 +5,6 @@ using System;
 using System.Security.RightsManagement;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using ricaun.Revit.UI.Tasks;
 
 namespace GarriVik
 {

@@ -151,7 +151,7 @@ namespace GarriVik
 
         private void RefreshClippingRegion()
         {
-            BrireVoApp.Instance.m_renderSettingsViewModel.ClippingRegion = _settings.ClippingRegionEffective;
+            PointStreamApp.Instance.m_renderSettingsViewModel.ClippingRegion = _settings.ClippingRegionEffective;
         }
     }
 }

@@ -7,7 +7,6 @@ using CLI;
 using ModernWpf.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static GarriVik.RevitPointCloud;
 
 
 namespace GarriVik;

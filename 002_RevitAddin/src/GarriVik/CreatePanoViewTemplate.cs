@@ -22,7 +22,7 @@ namespace GarriVik
                 var panoramicView = commandData?.Application?.ActiveUIDocument?.ActiveView as View3D;
                 
                 DocumentData docData = null;
-                if (panoramicView != null && !BrireVoApp.Instance.m_docData.TryGetValue(doc, out docData))
+                if (panoramicView != null && !PointStreamApp.Instance.m_docData.TryGetValue(doc, out docData))
                     return Result.Failed;
 
                 if (docData == null || !docData.m_panoramicViews.ContainsKey(panoramicView.Id))

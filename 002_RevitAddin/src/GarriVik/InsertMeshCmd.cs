@@ -24,7 +24,7 @@ namespace GarriVik
 
             // get the document data
             MeshRenderer meshRenderer = new MeshRenderer(fileDialog.FileName, Globals.ScaleMetersToFeet);
-            DocumentData docData = BrireVoApp.Instance.m_docData[uidoc.Document];
+            DocumentData docData = PointStreamApp.Instance.m_docData[uidoc.Document];
             ViewRenderer viewRenderer = docData.m_viewRendererCollection.m_viewRendererDict[uidoc.ActiveView.Id];
 
             viewRenderer.m_renderer = meshRenderer;

@@ -34,9 +34,9 @@ namespace GarriVik
                 var success = (true, string.Empty);
                 if (mainUI.DialogResult ?? false)
                 {
-                    BrireVoApp.Instance.LicensedProduct.RunLicenseCheck(true);
-                    BrireVoApp.Instance.LicensedProduct.LicenseValid = CLI.LicenseCheckResult.Success;
-                    success = BrireVoApp.Instance.InsertPointClouds(commandData.Application, mainUI.Model.Result);
+                    PointStreamApp.Instance.LicensedProduct.RunLicenseCheck(true);
+                    PointStreamApp.Instance.LicensedProduct.LicenseValid = CLI.LicenseCheckResult.Success;
+                    success = PointStreamApp.Instance.InsertPointClouds(commandData.Application, mainUI.Model.Result);
                 }
 
                 // return the result

@@ -28,7 +28,7 @@ namespace GarriVik
                 {
                     return Result.Cancelled;
                 }
-                var success = BrireVoApp.Instance.InsertPointClouds(commandData.Application, new List<InsertResultType>() { insertUrlDialog.InsertResult});
+                var success = PointStreamApp.Instance.InsertPointClouds(commandData.Application, new List<InsertResultType>() { insertUrlDialog.InsertResult});
                 if (success.Item1)
                 {
                     return Result.Succeeded;

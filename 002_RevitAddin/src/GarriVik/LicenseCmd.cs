@@ -16,7 +16,7 @@ namespace GarriVik
             try
             {
                 var dlg = new SettingsWindow();
-                var licensedProduct = BrireVoApp.Instance.LicensedProduct ;
+                var licensedProduct = PointStreamApp.Instance.LicensedProduct ;
                 if (licensedProduct.UpdateAvailable())
                     dlg.OpenUpdateSettingsPage();
                 else

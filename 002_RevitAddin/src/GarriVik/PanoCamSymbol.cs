@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Logging;
 
 using CLI;
-using ConverterCommunicationModels;
 
 namespace GarriVik
 {

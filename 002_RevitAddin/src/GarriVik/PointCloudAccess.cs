@@ -113,7 +113,7 @@ namespace GarriVik
                     {
                         return new PointStreamIterator(m_pointcloud, m_pointcloud.referencePosition(), rFilter, density);
                     } 
-                    else if (PointStreamApp.Instance.LicensedProduct.LicenseValid != LicenseValidity.Invalid)
+                    else if (PointStreamApp.Instance.LicensedProduct.LicenseValid != LicenseCheckResult.license_invalid)
                     {
                         return new PointStreamIterator(m_pointcloud, m_pointcloud.referencePosition(), rFilter, 0);
                     }
@@ -139,7 +139,7 @@ namespace GarriVik
                     {
                         return new PointStreamIterator(m_pointcloud, m_pointcloud.referencePosition(), rFilter, PointStreamAccessMaxLevel);
                     } 
-                    else if (PointStreamApp.Instance.LicensedProduct.LicenseValid != LicenseValidity.Invalid)
+                    else if (PointStreamApp.Instance.LicensedProduct.LicenseValid != LicenseCheckResult.license_invalid)
                     {
                         return new PointStreamIterator(m_pointcloud, m_pointcloud.referencePosition(), rFilter, 0);
                     }

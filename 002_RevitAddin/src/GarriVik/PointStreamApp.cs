@@ -1174,7 +1174,7 @@ namespace GarriVik
             if (!PointStreamEngine.AccessObjects.TryGetValue(pointCloudInstance.Name, out var stream))
                 return;
 
-            if(m_licensedProduct.LicenseValid != LicensedProduct.LicenseCheckResult.Ok)
+            if(m_licensedProduct.LicenseValid != CLI.LicenseCheckResult.valid)
                     return;
 
             if (!m_docData[doc].m_renderSettings.TryGetValue(viewId, out var renderSettings))

@@ -1,4 +1,3 @@
-using ConverterCommunicationModels;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Logging;

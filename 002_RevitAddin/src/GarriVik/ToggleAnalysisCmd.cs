@@ -7,6 +7,7 @@ using UIComponents;
 using System.Collections.Generic;
 using System.Linq;
 using UIComponents.Core;
+using CLI;
 
 namespace GarriVik;
 

@@ -5,7 +5,6 @@ using Autodesk.Revit.UI;
 using CLI;
 using UIComponents;
 using Logging;
-using Utils;
 using System.Dynamic;
 
 namespace GarriVik;

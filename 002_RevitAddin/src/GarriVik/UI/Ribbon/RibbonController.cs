@@ -1,4 +1,3 @@
-using GarriVik.Core;
 using Autodesk.Revit.UI;
 using System.Collections.Generic;
 using System.Linq;
