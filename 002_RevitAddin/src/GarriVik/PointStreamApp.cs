@@ -191,7 +191,7 @@ namespace GarriVik
 
         private void OnDocumentSynced(object sender, DocumentSynchronizedWithCentralEventArgs e)
         {
-            if (e.Status != RevitAPIPostEventStatus.Succeeded)
+            if (e.Status != RevitAPIEventStatus.Succeeded)
                 return;
 
             if (!ValidateDocument(e.Document))
@@ -209,7 +209,7 @@ namespace GarriVik
 
         private void OnDocumentReloaded(object sender, DocumentReloadedLatestEventArgs e)
         {
-            if (e.Status != RevitAPIPostEventStatus.Succeeded)
+            if (e.Status != RevitAPIEventStatus.Succeeded)
                 return;
 
             if (!ValidateDocument(e.Document))
@@ -869,7 +869,7 @@ namespace GarriVik
         {
             try
             {
-                if (e.Status != RevitAPIPostEventStatus.Succeeded)
+                if (e.Status != RevitAPIEventStatus.Succeeded)
                     return;
 
                 if (!(sender is UIApplication uiApp))

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Logging;
+using UIComponents;
 using System.Linq;
 
 namespace GarriVik {

@@ -10,7 +10,6 @@ using CLI;
 using Logging;
 using PostHog;
 using UIComponents;
-using Autodesk.Revit.DB.Analysis;
 using static System.Net.Mime.MediaTypeNames;
 using System.Windows.Media;
 
