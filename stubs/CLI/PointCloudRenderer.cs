@@ -120,6 +120,35 @@ public class PointCloudRenderer : RendererBase
         }
     }
 
+    /// <summary>The drawn point under the given point on screen (within half a pixel), nearest to the eye.</summary>
+    public CLI.Vector3? pickPoint(CLI.Vector3 point) => Pick(point, 0.5f);
+
+    /// <summary>The drawn point within the given number of pixels of the point on screen, nearest to the eye.</summary>
+    public CLI.Vector3? pickClosestPointWithTolerance(CLI.Vector3 point, int tolerancePixels) => Pick(point, tolerancePixels);
+
+    private CLI.Vector3? Pick(CLI.Vector3 point, float tolerance)
+    {
+        var vp = viewProjectionMatrix();
+        var port = viewport();
+        System.Numerics.Vector2? Screen(System.Numerics.Vector3 p)
+        {
+            var c = System.Numerics.Vector4.Transform(new System.Numerics.Vector4(p, 1f), vp);
+            if (c.W <= 0) return null;
+            return new System.Numerics.Vector2(port.X + (c.X / c.W + 1f) * 0.5f * port.Width, port.Y + (1f - c.Y / c.W) * 0.5f * port.Height);
+        }
+        var target = Screen(new System.Numerics.Vector3((float)point.X, (float)point.Y, (float)point.Z));
+        if (target == null) return null;
+        (System.Numerics.Vector3 P, float Depth)? best = null;
+        foreach (var (p, _) in Frame)
+        {
+            var s = Screen(p);
+            if (s == null || System.Numerics.Vector2.Distance(s.Value, target.Value) > tolerance) continue;
+            float depth = System.Numerics.Vector4.Transform(new System.Numerics.Vector4(p, 1f), vp).W;
+            if (best == null || depth < best.Value.Depth) best = (p, depth);
+        }
+        return best == null ? null : new CLI.Vector3(best.Value.P.X, best.Value.P.Y, best.Value.P.Z);
+    }
+
     /// <summary>Fits a plane to the drawn points around the given point (least squares); null with fewer than 3.</summary>
     public Plane? pickPlane(CLI.Vector3 point, uint tolerance, float inlierThreshold)
     {

@@ -15,4 +15,16 @@ public static class ColorMapUnitsExtensions
         ColorMapUnits.Inches => 0.0254,
         _ => 0.3048,
     };
+
+    public static string GetAbbreviation(this ColorMapUnits units) => units switch
+    {
+        ColorMapUnits.Millimeters => "mm",
+        ColorMapUnits.Centimeters => "cm",
+        ColorMapUnits.Meters => "m",
+        ColorMapUnits.Inches => "in",
+        _ => "ft",
+    };
+
+    /// <summary>A length in metres expressed in the unit.</summary>
+    public static double FromMeters(this float meters, ColorMapUnits units) => meters / units.InMeters();
 }

@@ -6,6 +6,8 @@ namespace UIComponents;
 public class PointCloudModel
 {
     public string Name { get; set; } = "";
+    /// <summary>The source's own id of the cloud, when it has one besides the name.</summary>
+    public string? InternalName { get; set; }
     /// <summary>Where the source keeps it (for the text-file sources: the file).</summary>
     public string DataPath { get; set; } = "";
     /// <summary>Lower corner of the data, metres.</summary>

@@ -25,7 +25,7 @@ namespace GarriVik
                 var wih = new System.Windows.Interop.WindowInteropHelper(dlg);
                 wih.Owner = commandData.Application.MainWindowHandle;
                 dlg.ShowDialog();
-                licensedProduct.RunLicenseCheck(alertUser: false);
+                licensedProduct.RunLicenseCheck(quiet: true);
                 return Result.Succeeded;
             }
             catch (Exception ex) {

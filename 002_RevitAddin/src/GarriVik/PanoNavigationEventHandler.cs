@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System;
 using System.Drawing;
+using Point = System.Drawing.Point;
 
 namespace GarriVik
 {

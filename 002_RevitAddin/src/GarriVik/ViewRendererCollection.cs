@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.UI;
 using CLI;
 using RevitHookTest;
+using Viewport = Autodesk.Revit.DB.Viewport;
 using System;
 using System.Collections.Generic;
 using System.Linq;
