@@ -83,7 +83,7 @@ public static class DocumentCommands
         {
             string category = element.Category?.Name ?? "-";
             output.WriteLine($"  {element.Id} {element.GetType().Name} [{category}] \"{element.Name}\"");
-            foreach (ParameterSlot slot in element.ParameterSlots.OrderBy(s => s.Name, StringComparer.Ordinal))
+            foreach (ParameterSlot slot in element.ParameterSlots.Where(s => s.Value is not null).OrderBy(s => s.Name, StringComparer.Ordinal))
                 output.WriteLine($"      {slot.Name} = {Show(slot.Value)}");
             foreach (string line in DescribeStorage(element)) output.WriteLine("      " + line);
         }

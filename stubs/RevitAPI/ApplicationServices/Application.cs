@@ -72,11 +72,9 @@ public partial class Application
         return document;
     }
 
-    private static void SeedProject(Document document)
-    {
-        Level level = Level.Create(document, 0.0);
-        level.Name = "Level 1";
-    }
+    /// <summary>What a new project holds, as Revit's default template: one level with its plan, phases,
+    /// project information and site, a few materials, basic host types, view types and a door and window family.</summary>
+    private static void SeedProject(Document document) => ProjectSeed.Fill(document);
 
     private readonly List<Autodesk.Revit.UI.UIApplication> _sessions = new();
 
@@ -84,6 +82,22 @@ public partial class Application
     {
         if (!_sessions.Contains(session)) _sessions.Add(session);
     }
+
+    public event EventHandler<FailuresProcessingEventArgs>? FailuresProcessing;
+
+    /// <summary>The shortest curve Revit accepts (feet).</summary>
+    public double ShortCurveTolerance => Line.ShortCurveTolerance;
+
+    internal FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
+    {
+        var args = new FailuresProcessingEventArgs(accessor);
+        Raise(FailuresProcessing, args);
+        return args.GetProcessingResult();
+    }
+
+    /// <summary>A warning left at commit: Revit shows it to the user; the host writes it to its error output.</summary>
+    internal void ReportWarning(Document document, FailureMessage warning)
+        => Console.Error.WriteLine($"[RevitAPI] warning in '{document.Title}': {warning.Description} ({string.Join(", ", warning.Failing)})");
 
     internal void Forget(Document document)
     {

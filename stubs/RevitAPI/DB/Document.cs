@@ -179,9 +179,11 @@ public partial class Document
         if (!ProcessFailures(transaction))
         {
             RollBackFrame(transaction, raiseChanged: false);
+            transaction.Finalize(committed: false);
             return TransactionStatus.RolledBack;
         }
         ChangeFrame frame = PopFrame(transaction);
+        transaction.Finalize(committed: true);
         if (_frames.Count > 0) frame.MergeInto(_frames[^1]);
         if (!frame.IsEmpty) IsModified = true;
         Application.RaiseDocumentChanged(new DocumentChangedEventArgs(
@@ -193,6 +195,7 @@ public partial class Document
     internal void RollBackFrame(object owner, bool raiseChanged)
     {
         ChangeFrame frame = PopFrame(owner);
+        if (owner is Transaction) _posted.Clear();
         foreach (var (element, snapshot) in frame.Snapshots) element.Data = snapshot;
         foreach (Element element in frame.Added) _elements.Remove(element.Id.Value);
         foreach (Element element in frame.Deleted) _elements[element.Id.Value] = element;

@@ -47,6 +47,7 @@ public partial class Element : IDisposable
     {
         Document?.NoteModified(this);
         Data[key] = value;
+        if (Document is not null && Document.Holds(this)) Data["VersionGuid"] = Guid.NewGuid();
     }
 
     internal void Remove(string key)

@@ -3,4 +3,8 @@ namespace Autodesk.Revit.DB;
 
 public enum FailureSeverity
 {
+    None = 0,
+    Warning = 1,
+    Error = 2,
+    DocumentCorruption = 3,
 }

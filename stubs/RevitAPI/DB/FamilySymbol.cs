@@ -1,7 +1,35 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB): a family type (symbol).
+// Stand-in for Revit's API (Autodesk.Revit.DB): a family type (symbol); placed only once activated.
 namespace Autodesk.Revit.DB;
 
 public partial class FamilySymbol : InsertableObject
 {
     protected FamilySymbol() { }
+
+    internal static FamilySymbol Make(Document document, Family family, string name, double width, double depth, double height)
+    {
+        BuiltInCategory category = (BuiltInCategory)(int)family.FamilyCategoryId.Value;
+        var symbol = Make<FamilySymbol>(document, family.Name, name, category);
+        symbol.Data["FamilyId"] = family.Id;
+        symbol.DeclareParameter("Width", StorageType.Double, width);
+        symbol.DeclareParameter("Depth", StorageType.Double, depth);
+        symbol.DeclareParameter("Height", StorageType.Double, height);
+        return symbol;
+    }
+
+    public Family Family => (Family)Document.GetElement(Get<ElementId>("FamilyId")!)!;
+    public override string FamilyName => Family.Name;
+    public bool IsActive => Get<bool>("IsActive");
+
+    public void Activate() => Set("IsActive", true);
+
+    public override ElementType Duplicate(string name)
+    {
+        var copy = (FamilySymbol)base.Duplicate(name);
+        copy.Set("IsActive", false);
+        return copy;
+    }
+
+    internal double Size(string name, double fallback) => LookupParameter(name) is { } p && p.AsDouble() > 0 ? p.AsDouble() : fallback;
+
+    internal override bool DependsOn(ElementId id) => id == Get<ElementId>("FamilyId");
 }

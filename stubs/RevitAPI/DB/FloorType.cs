@@ -4,4 +4,5 @@ namespace Autodesk.Revit.DB;
 public partial class FloorType : HostObjAttributes
 {
     protected FloorType() { }
+    public bool IsFoundationSlab => Get<bool>("IsFoundationSlab");
 }

@@ -41,3 +41,15 @@ public partial class Level : DatumPlane
 
     internal override bool DependsOn(ElementId id) => false;
 }
+
+public partial class Level
+{
+    public Reference GetPlaneReference() => new(Id, UniqueId, ElementReferenceType.REFERENCE_TYPE_SURFACE);
+
+    internal override Curve? ModelCurveOf(View view)
+    {
+        XYZ right = view.RightDirection;
+        XYZ origin = new(view.Origin.X, view.Origin.Y, Elevation);
+        return Line.CreateBound(origin - right * 50, origin + right * 50);
+    }
+}

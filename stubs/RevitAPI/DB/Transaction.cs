@@ -55,11 +55,26 @@ public partial class Transaction : IDisposable
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction is not started.");
         Document.RollBackFrame(this, raiseChanged: false);
         _status = TransactionStatus.RolledBack;
+        Finalize(committed: false);
         return _status;
     }
 
     public void Dispose()
     {
         if (_status == TransactionStatus.Started && Document.IsValidObject) RollBack();
+    }
+}
+
+public partial class Transaction
+{
+    private FailureHandlingOptions _failureOptions = new();
+
+    public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions.Copy();
+    public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options.Copy();
+
+    internal void Finalize(bool committed)
+    {
+        if (_failureOptions.Finalizer is not { } finalizer) return;
+        if (committed) finalizer.OnCommitted(Document, GetName()); else finalizer.OnRolledBack(Document, GetName());
     }
 }

@@ -6,4 +6,7 @@ public partial class ArgumentException : ApplicationException
     public ArgumentException() { }
     public ArgumentException(string message) : base(message) { }
     public ArgumentException(string message, Exception innerException) : base(message, innerException) { }
+    public ArgumentException(string message, string paramName) : base(message) => ParamName = paramName;
+
+    public string? ParamName { get; }
 }

@@ -6,4 +6,5 @@ public partial class ArgumentOutOfRangeException : ArgumentException
     public ArgumentOutOfRangeException() { }
     public ArgumentOutOfRangeException(string message) : base(message) { }
     public ArgumentOutOfRangeException(string message, Exception innerException) : base(message, innerException) { }
+    public ArgumentOutOfRangeException(string paramName, string message) : base(message, paramName) { }
 }

@@ -7,4 +7,5 @@ public enum UndoOperation
     TransactionUndone = 1,
     TransactionRedone = 2,
     TransactionGroupRolledBack = 3,
+    TransactionRolledBack = 4,
 }

@@ -1,0 +1,57 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB): the contents of a new project document (the stand-in's
+// default template).
+namespace Autodesk.Revit.DB;
+
+internal static class ProjectSeed
+{
+    private const double Mm = 1 / 304.8;
+
+    internal static void Fill(Document document)
+    {
+        ProjectInfo.Make(document);
+        SiteLocation.Make(document);
+        ProjectLocation.Make(document, "Internal");
+        Phase.Make(document, "Existing");
+        Phase.Make(document, "New Construction");
+
+        ElementId concrete = Material.Create(document, "Concrete");
+        Material.Create(document, "Glass");
+        Material.Create(document, "Default");
+
+        var wall = ElementType.Make<WallType>(document, "Basic Wall", "Generic - 200mm", BuiltInCategory.OST_Walls);
+        wall.Data["Kind"] = WallKind.Basic;
+        wall.Data[HostObjAttributes.StructureKey] = Layers(200 * Mm, concrete);
+        var curtain = ElementType.Make<WallType>(document, "Curtain Wall", "Curtain Wall", BuiltInCategory.OST_Walls);
+        curtain.Data["Kind"] = WallKind.Curtain;
+        var floor = ElementType.Make<FloorType>(document, "Floor", "Generic 150mm", BuiltInCategory.OST_Floors);
+        floor.Data[HostObjAttributes.StructureKey] = Layers(150 * Mm, concrete);
+        var ceiling = ElementType.Make<CeilingType>(document, "Compound Ceiling", "Generic", BuiltInCategory.OST_Ceilings);
+        ceiling.Data[HostObjAttributes.StructureKey] = Layers(50 * Mm, ElementId.InvalidElementId);
+        var roof = ElementType.Make<RoofType>(document, "Basic Roof", "Generic - 400mm", BuiltInCategory.OST_Roofs);
+        roof.Data[HostObjAttributes.StructureKey] = Layers(400 * Mm, concrete);
+
+        ViewFamilyType plan = ViewFamilyType.Make(document, ViewFamily.FloorPlan, "Floor Plan");
+        ViewFamilyType.Make(document, ViewFamily.CeilingPlan, "Ceiling Plan");
+        ViewFamilyType threeD = ViewFamilyType.Make(document, ViewFamily.ThreeDimensional, "3D View");
+        ViewFamilyType.Make(document, ViewFamily.Section, "Building Section");
+        ViewFamilyType.Make(document, ViewFamily.Elevation, "Building Elevation");
+
+        Level level = Level.Create(document, 0.0);
+        level.Name = "Level 1";
+        ViewPlan.Create(document, plan.Id, level.Id);
+        View3D.CreateIsometric(document, threeD.Id);
+
+        Family door = Family.Make(document, "M_Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted);
+        FamilySymbol.Make(document, door, "0915 x 2134mm", 915 * Mm, 150 * Mm, 2134 * Mm);
+        Family window = Family.Make(document, "M_Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted);
+        FamilySymbol.Make(document, window, "0915 x 1220mm", 915 * Mm, 150 * Mm, 1220 * Mm);
+    }
+
+    private static CompoundStructure Layers(double width, ElementId material)
+    {
+        CompoundStructure structure = CompoundStructure.CreateSimpleCompoundStructure(
+            new List<CompoundStructureLayer> { new(width, MaterialFunctionAssignment.Structure, material) });
+        structure.StructuralMaterialIndex = 0;
+        return structure;
+    }
+}
