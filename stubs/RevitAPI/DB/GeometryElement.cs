@@ -20,6 +20,7 @@ public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObjec
             Solid solid => solid.TransformedBy(transform),
             Curve curve => curve.CreateTransformed(transform),
             GeometryInstance instance => instance.TransformedBy(transform),
+            Mesh mesh => mesh.TransformedBy(transform),
             _ => o,
         }));
 
@@ -38,9 +39,10 @@ public partial class GeometryInstance : GeometryObject
     }
 
     public Transform Transform { get; }
+    internal ElementId? DefinitionTypeId { get; init; }
     public GeometryElement GetSymbolGeometry() => _symbolGeometry;
     public GeometryElement GetSymbolGeometry(Transform transform) => _symbolGeometry.GetTransformed(transform);
     public GeometryElement GetInstanceGeometry() => _symbolGeometry.GetTransformed(Transform);
     public GeometryElement GetInstanceGeometry(Transform transform) => _symbolGeometry.GetTransformed(transform.Multiply(Transform));
-    internal GeometryInstance TransformedBy(Transform transform) => new(_symbolGeometry, transform.Multiply(Transform));
+    internal GeometryInstance TransformedBy(Transform transform) => new(_symbolGeometry, transform.Multiply(Transform)) { DefinitionTypeId = DefinitionTypeId };
 }

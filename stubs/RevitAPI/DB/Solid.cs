@@ -2,7 +2,7 @@
 // with its real volume, area and centroid.
 namespace Autodesk.Revit.DB;
 
-public partial class Solid : GeometryObject
+public partial class Solid : GeometryObject, IStoredValue
 {
     private readonly List<PlanarFace> _faces;
 
@@ -97,4 +97,29 @@ public partial class Solid : GeometryObject
 
     internal Solid TransformedBy(Transform transform)
         => new(_faces.Select(f => (IReadOnlyList<XYZ>)f.Polygon.Select(transform.OfPoint).ToList()), _faces.FirstOrDefault()?.MaterialElementId);
+
+    void IStoredValue.WriteStored(System.Text.Json.Utf8JsonWriter writer)
+    {
+        writer.WriteStartObject();
+        writer.WriteNumber("material", _faces.FirstOrDefault()?.MaterialElementId.Value ?? -1);
+        writer.WriteStartArray("faces");
+        foreach (PlanarFace face in _faces)
+        {
+            writer.WriteStartArray();
+            foreach (XYZ v in face.Polygon) { writer.WriteNumberValue(v.X); writer.WriteNumberValue(v.Y); writer.WriteNumberValue(v.Z); }
+            writer.WriteEndArray();
+        }
+        writer.WriteEndArray();
+        writer.WriteEndObject();
+    }
+
+    internal static object ReadStored(System.Text.Json.JsonElement json)
+    {
+        var faces = json.GetProperty("faces").EnumerateArray().Select(f =>
+        {
+            double[] v = f.EnumerateArray().Select(e => e.GetDouble()).ToArray();
+            return (IReadOnlyList<XYZ>)Enumerable.Range(0, v.Length / 3).Select(i => new XYZ(v[3 * i], v[3 * i + 1], v[3 * i + 2])).ToList();
+        }).ToList();
+        return new Solid(faces, new ElementId(json.GetProperty("material").GetInt64()));
+    }
 }

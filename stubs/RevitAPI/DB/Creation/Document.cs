@@ -108,3 +108,29 @@ public partial class Document
         return array;
     }
 }
+
+public partial class Document
+{
+    /// <summary>A rectangular opening in a wall between two corners.</summary>
+    public Opening NewOpening(Wall wall, XYZ pntStart, XYZ pntEnd)
+    {
+        if (wall.Get<Curve>(LocationCurve.CurveKey) is not Line)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("Only straight walls take a rectangular opening.");
+        if (Math.Abs(pntStart.Z - pntEnd.Z) < 1e-9)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The opening has no height.");
+        return Opening.InWall(Owner, wall, pntStart, pntEnd);
+    }
+
+    /// <summary>An opening cut by a profile through a floor, roof or ceiling.</summary>
+    public Opening NewOpening(Element hostElement, CurveArray profile, bool bPerpendicularFace)
+    {
+        if (hostElement is not (Floor or Ceiling or RoofBase or Toposolid))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The host must be a floor, roof or ceiling.");
+        if (profile.Size < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("The profile must be closed.");
+        return Opening.InHost(Owner, hostElement, profile);
+    }
+
+    /// <summary>A footprint roof; each footprint curve becomes a model curve of the roof's sketch (the mapping).</summary>
+    public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
+        => FootPrintRoof.Make(Owner, footPrint, level, roofType, out footPrintToModelCurvesMapping);
+}

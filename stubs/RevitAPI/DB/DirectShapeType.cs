@@ -1,7 +1,0 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB): a direct shape type.
-namespace Autodesk.Revit.DB;
-
-public partial class DirectShapeType : ElementType
-{
-    protected DirectShapeType() { }
-}
