@@ -35,7 +35,6 @@ namespace GarriVik
                 if (mainUI.DialogResult ?? false)
                 {
                     PointStreamApp.Instance.LicensedProduct.RunLicenseCheck(true);
-                    PointStreamApp.Instance.LicensedProduct.LicenseValid = CLI.LicenseCheckResult.Success;
                     success = PointStreamApp.Instance.InsertPointClouds(commandData.Application, mainUI.Model.Result);
                 }
 

@@ -6,3 +6,4 @@ public partial class UIApplication
 {
     public IntPtr MainWindowHandle => IntPtr.Zero;
 }
+
