@@ -29,7 +29,16 @@ public class PointCloud : IDisposable
 
     public string name() => _name;
     public bool Visible { get; set; } = true;
-    public System.Windows.Media.Color UniformColor { get; set; } = System.Windows.Media.Color.FromRgb(255, 255, 255);
+    // Kept as ARGB so that the class itself needs no WPF types until the colour is read or set.
+    private uint _uniformArgb = 0xFFFFFFFF;
+
+    public System.Windows.Media.Color UniformColor
+    {
+        get => System.Windows.Media.Color.FromArgb((byte)(_uniformArgb >> 24), (byte)(_uniformArgb >> 16), (byte)(_uniformArgb >> 8), (byte)_uniformArgb);
+        set => _uniformArgb = (uint)(value.A << 24 | value.R << 16 | value.G << 8 | value.B);
+    }
+
+    internal uint UniformArgb => _uniformArgb;
     public bool IsDisposed { get; private set; }
     public int PointCount => RelativePoints.Count;
 

@@ -10,7 +10,7 @@ public class PointCloudRenderer : RendererBase
     private readonly int _maxPointCount;
     private readonly List<PointCloud> _clouds = new();
     private readonly Dictionary<string, bool> _visible = new();
-    private readonly Dictionary<string, System.Windows.Media.Color> _uniform = new();
+    private readonly Dictionary<string, uint> _uniform = new();
     private readonly Dictionary<string, bool> _selected = new();
 
     public PointCloudRenderer(int maxPointCount)
@@ -32,7 +32,14 @@ public class PointCloudRenderer : RendererBase
     public float RelativePointSize { get; private set; }
     public float TomographicContrast { get; private set; }
     public bool UseCloudColorsInTomographicRenderModes { get; set; }
-    public System.Windows.Media.Color TomographicColor { get; set; }
+    // Colours are kept as ARGB so that the class needs no WPF types until a colour is set.
+    private uint _tomographicArgb = 0xFF666666;
+
+    public System.Windows.Media.Color TomographicColor
+    {
+        get => System.Windows.Media.Color.FromArgb((byte)(_tomographicArgb >> 24), (byte)(_tomographicArgb >> 16), (byte)(_tomographicArgb >> 8), (byte)_tomographicArgb);
+        set => _tomographicArgb = Pack(value);
+    }
     public float IntensityBlendFactor { get; set; } = 1f;
     public bool MeshClippingActive { get; set; }
     public ColorMap DistanceColorMap { get; private set; }
@@ -63,7 +70,7 @@ public class PointCloudRenderer : RendererBase
     public void setRelativePointSize(float size) => RelativePointSize = size;
     public void setTomographicContrast(float contrast) => TomographicContrast = contrast;
     public void setPointCloudVisible(string name, bool visible) { _visible[name] = visible; Dirty = true; }
-    public void setPointCloudUniformColor(string name, System.Windows.Media.Color color) { _uniform[name] = color; Dirty = true; }
+    public void setPointCloudUniformColor(string name, System.Windows.Media.Color color) { _uniform[name] = Pack(color); Dirty = true; }
     public void setPointCloudSelected(string name, bool selected) => _selected[name] = selected;
     public void setDistanceColorMap(ColorMap map) => DistanceColorMap = map;
     public void setUseSignedDistance(bool signed) => UseSignedDistance = signed;
@@ -111,10 +118,10 @@ public class PointCloudRenderer : RendererBase
         switch (RenderMode)
         {
             case RenderMode.Cloud:
-                return Pack(_uniform.TryGetValue(name, out var u) ? u : cloud.UniformColor);
+                return _uniform.TryGetValue(name, out var u) ? u : cloud.UniformArgb;
             case RenderMode.Xray:
             case RenderMode.TomographicColoring:
-                return UseCloudColorsInTomographicRenderModes ? 0xFF000000u | (uint)cloud.Colors[index] : Pack(TomographicColor);
+                return UseCloudColorsInTomographicRenderModes ? 0xFF000000u | (uint)cloud.Colors[index] : _tomographicArgb;
             default:
                 return 0xFF000000u | (uint)cloud.Colors[index];
         }
