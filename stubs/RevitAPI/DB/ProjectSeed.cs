@@ -30,6 +30,17 @@ internal static class ProjectSeed
         var roof = ElementType.Make<RoofType>(document, "Basic Roof", "Generic - 400mm", BuiltInCategory.OST_Roofs);
         roof.Data[HostObjAttributes.StructureKey] = Layers(400 * Mm, concrete);
 
+        var runType = ElementType.Make<Autodesk.Revit.DB.Architecture.StairsRunType>(document, "Monolithic Run", "50mm Tread 13mm Riser", BuiltInCategory.OST_StairsRuns);
+        var landingType = ElementType.Make<Autodesk.Revit.DB.Architecture.StairsLandingType>(document, "Monolithic Landing", "300mm Thickness", BuiltInCategory.OST_Stairs);
+        landingType.Data["Thickness"] = 300 * Mm;
+        var stairsType = ElementType.Make<Autodesk.Revit.DB.Architecture.StairsType>(document, "Assembled Stair", "Stair", BuiltInCategory.OST_Stairs);
+        stairsType.Data["RunType"] = runType.Id;
+        stairsType.Data["LandingType"] = landingType.Id;
+        stairsType.Data["MaxRiserHeight"] = 180 * Mm;
+        stairsType.Data["MinTreadDepth"] = 280 * Mm;
+        stairsType.Data["MinRunWidth"] = 1000 * Mm;
+        ElementType.Make<Autodesk.Revit.DB.Architecture.RailingType>(document, "Railing", "900mm", BuiltInCategory.OST_StairsRailing);
+
         ViewFamilyType plan = ViewFamilyType.Make(document, ViewFamily.FloorPlan, "Floor Plan");
         ViewFamilyType.Make(document, ViewFamily.CeilingPlan, "Ceiling Plan");
         ViewFamilyType threeD = ViewFamilyType.Make(document, ViewFamily.ThreeDimensional, "3D View");
