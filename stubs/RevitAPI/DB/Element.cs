@@ -69,7 +69,14 @@ public partial class Element : IDisposable
            || Data.TryGetValue("LevelId", out object? level) && id.Equals(level);
 
     // ---- parameters ----
-    internal IEnumerable<ParameterSlot> ParameterSlots => Data.Values.OfType<ParameterSlot>();
+    internal IEnumerable<ParameterSlot> ParameterSlots
+    {
+        get
+        {
+            MaterializeAllBound();
+            return Data.Values.OfType<ParameterSlot>();
+        }
+    }
 
     internal ParameterSlot DeclareParameter(BuiltInParameter parameter, StorageType storageType, object? value = null, bool readOnly = false, string? name = null)
     {
@@ -87,7 +94,16 @@ public partial class Element : IDisposable
         return slot;
     }
 
-    internal ParameterSlot? FindSlot(string key) => Data.TryGetValue("p:" + key, out object? slot) ? slot as ParameterSlot : null;
+    internal ParameterSlot? FindSlot(string key)
+    {
+        if (Data.TryGetValue("p:" + key, out object? slot)) return slot as ParameterSlot;
+        if (key.StartsWith("guid:", StringComparison.Ordinal) || key.StartsWith("name:", StringComparison.Ordinal))
+        {
+            MaterializeAllBound();
+            if (Data.TryGetValue("p:" + key, out slot)) return slot as ParameterSlot;
+        }
+        return null;
+    }
 
     internal void WriteSlot(ParameterSlot slot) => Set("p:" + slot.Key, slot);
 

@@ -31,7 +31,11 @@ public partial class Parameter : IDisposable
         get
         {
             ParameterSlot slot = Slot;
-            return new InternalDefinition(slot.Name, slot.BuiltIn, slot.StorageType);
+            return new InternalDefinition(slot.Name, slot.BuiltIn, slot.StorageType)
+            {
+                DataTypeId = new ForgeTypeId(slot.UnitTypeId ?? string.Empty),
+                ParameterElementId = slot.Guid != Guid.Empty ? SharedParameterElement.Lookup(Element.Document, slot.Guid)?.Id ?? ElementId.InvalidElementId : ElementId.InvalidElementId,
+            };
         }
     }
 
