@@ -6,4 +6,6 @@ public partial class Document
     private Autodesk.Revit.UI.Selection.Selection? _selection;
     internal Autodesk.Revit.UI.Selection.Selection UISelection => _selection ??= new Autodesk.Revit.UI.Selection.Selection(this);
     internal int Redraws { get; set; }
+    internal List<ElementId> OpenViewIds { get; } = new();
+    internal List<ElementId> ShownElementIds { get; set; } = new();
 }

@@ -20,4 +20,28 @@ public partial class UIDocument
     public void RefreshActiveView() => Document.Redraws++;
 
     public void UpdateAllOpenViews() => Document.Redraws++;
+
+    /// <summary>The view shown; setting it opens the view's window when needed and makes it active.</summary>
+    public View? ActiveView
+    {
+        get => Document.ActiveView;
+        set
+        {
+            if (value is null || value.Document != Document || value.IsTemplate)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be made active.");
+            if (!Document.OpenViewIds.Contains(value.Id)) Document.OpenViewIds.Add(value.Id);
+            Document.ActiveViewId = value.Id;
+        }
+    }
+
+    public IList<UIView> GetOpenUIViews()
+    {
+        if (Document.OpenViewIds.Count == 0 && Document.ActiveView is { } first) Document.OpenViewIds.Add(first.Id);
+        return Document.OpenViewIds.Where(id => Document.GetElement(id) is View).Select(id => new UIView(Document, id)).ToList();
+    }
+
+    /// <summary>Shows the elements: the stand-in records them as the ones last shown.</summary>
+    public void ShowElements(ICollection<ElementId> elementIds) => Document.ShownElementIds = elementIds.ToList();
+    public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
+    public void ShowElements(Element element) => ShowElements(element.Id);
 }

@@ -60,9 +60,20 @@ public partial class StairsRun : Element
     }
 
     public int ActualTreadsNumber => Math.Max(1, (int)Math.Round(PathCurve.Length / GetStairs().ActualTreadDepth));
-    public int ActualRisersNumber => ActualTreadsNumber + 1;
+    public int ActualRisersNumber
+        => Get<double?>("TopElevation") is { } top
+            ? Math.Max(1, (int)Math.Round((top - BaseElevation) / GetStairs().ActualRiserHeight))
+            : ActualTreadsNumber + 1;
     public double BaseElevation { get => Get<double>("BaseElevation"); set => Set("BaseElevation", value); }
-    public double TopElevation => BaseElevation + ActualRisersNumber * GetStairs().ActualRiserHeight;
+    public double TopElevation
+    {
+        get => Get<double?>("TopElevation") ?? BaseElevation + ActualRisersNumber * GetStairs().ActualRiserHeight;
+        set
+        {
+            if (value <= BaseElevation) throw new Autodesk.Revit.Exceptions.ArgumentException("The top must be above the run's base.");
+            Set("TopElevation", value);
+        }
+    }
     public double Height => TopElevation - BaseElevation;
 
     public CurveLoop GetStairsPath()

@@ -134,3 +134,31 @@ public partial class Document
     public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
         => FootPrintRoof.Make(Owner, footPrint, level, roofType, out footPrintToModelCurvesMapping);
 }
+
+public partial class Document
+{
+    /// <summary>A room on a level at a plan point (the room's boundary follows from the walls around it).</summary>
+    public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+        => Autodesk.Revit.DB.Architecture.Room.Make(Owner, level, point);
+
+    public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+    {
+        if (Owner.GetElement(roomId.HostElementId) is not Autodesk.Revit.DB.Architecture.Room room)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a room.");
+        if (Owner.GetElement(viewId) is not ViewPlan) throw new Autodesk.Revit.Exceptions.ArgumentException("Rooms are tagged in plan views.");
+        return Autodesk.Revit.DB.Architecture.RoomTag.Make(Owner, room, point, viewId);
+    }
+
+    public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view)
+    {
+        var lines = new ModelCurveArray();
+        foreach (Curve curve in curves)
+        {
+            ModelCurve line = ModelCurve.Make(Owner, curve, sketchPlane);
+            line.Set("Category", (long)BuiltInCategory.OST_RoomSeparationLines);
+            line.Set("OwnerViewId", view.Id);
+            lines.Append(line);
+        }
+        return lines;
+    }
+}
