@@ -41,6 +41,15 @@ internal static class ProjectSeed
         stairsType.Data["MinRunWidth"] = 1000 * Mm;
         ElementType.Make<Autodesk.Revit.DB.Architecture.RailingType>(document, "Railing", "900mm", BuiltInCategory.OST_StairsRailing);
 
+        ElementType.Make<Autodesk.Revit.DB.Plumbing.PipeType>(document, "Pipe Types", "Default", BuiltInCategory.OST_PipeCurves);
+        var coldWater = ElementType.Make<Autodesk.Revit.DB.Plumbing.PipingSystemType>(document, "Piping System", "Domestic Cold Water", BuiltInCategory.OST_PipingSystem);
+        coldWater.Data["Classification"] = MEPSystemClassification.DomesticColdWater;
+        ElementType.Make<Autodesk.Revit.DB.Mechanical.DuctType>(document, "Rectangular Duct", "Default", BuiltInCategory.OST_DuctCurves);
+        var supply = ElementType.Make<Autodesk.Revit.DB.Mechanical.MechanicalSystemType>(document, "Duct System", "Supply Air", BuiltInCategory.OST_DuctSystem);
+        supply.Data["Classification"] = MEPSystemClassification.SupplyAir;
+        ElementType.Make<Autodesk.Revit.DB.Electrical.CableTrayType>(document, "Cable Tray with Fittings", "Default", BuiltInCategory.OST_CableTray);
+        ElementType.Make<Autodesk.Revit.DB.Electrical.ConduitType>(document, "Conduit with Fittings", "Default", BuiltInCategory.OST_Conduit);
+
         ViewFamilyType plan = ViewFamilyType.Make(document, ViewFamily.FloorPlan, "Floor Plan");
         ViewFamilyType.Make(document, ViewFamily.CeilingPlan, "Ceiling Plan");
         ViewFamilyType threeD = ViewFamilyType.Make(document, ViewFamily.ThreeDimensional, "3D View");

@@ -12,7 +12,7 @@ public partial class TextNote : Element
         if (document.GetElement(viewId) is not View) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view.");
         if (document.GetElement(typeId) is not TextNoteType type) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a text note type.");
         if (string.IsNullOrEmpty(text)) throw new Autodesk.Revit.Exceptions.ArgumentException("The text is empty.");
-        var note = document.AddElement(new TextNote(), BuiltInCategory.OST_GenericModel);
+        var note = document.AddElement(new TextNote(), BuiltInCategory.OST_TextNotes);
         note.Data["TypeId"] = type.Id;
         note.Data["Name"] = type.Name;
         note.Data["OwnerViewId"] = viewId;

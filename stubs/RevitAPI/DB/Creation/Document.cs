@@ -162,3 +162,26 @@ public partial class Document
         return lines;
     }
 }
+
+public partial class Document
+{
+    public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => NewFitting(RoutingPreferenceRuleGroupType.Elbows, connector1, connector2);
+    public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => NewFitting(RoutingPreferenceRuleGroupType.Transitions, connector1, connector2);
+    public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve) => NewFitting(RoutingPreferenceRuleGroupType.Junctions, connector, curve.ConnectorManager.Lookup(0));
+
+    /// <summary>A fitting from the run type's routing preferences; with no fitting family for the group, Revit fails (as here).</summary>
+    private FamilyInstance NewFitting(RoutingPreferenceRuleGroupType group, Connector connector1, Connector connector2)
+    {
+        if (connector1.Owner.Document.GetElement(connector1.Owner.GetTypeId()) is not MEPCurveType type)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The connector is not on a MEP curve.");
+        ElementId[] rules = type.Get<ElementId[]>("Rules:" + group) ?? Array.Empty<ElementId>();
+        if (rules.FirstOrDefault(id => Owner.GetElement(id) is FamilySymbol) is not { } symbolId)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException($"Failed to insert the fitting: no {group} fitting is set in the routing preferences.");
+        var symbol = (FamilySymbol)Owner.GetElement(symbolId)!;
+        if (!symbol.IsActive) symbol.Activate();
+        FamilyInstance fitting = FamilyInstance.Place(Owner, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural, null, null);
+        fitting.Set(LocationPoint.PointKey, connector1.Origin);
+        fitting.Set("SystemId", (connector1.Owner as MEPCurve)?.MEPSystem?.Id ?? ElementId.InvalidElementId);
+        return fitting;
+    }
+}

@@ -1,7 +1,0 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB): a MEP system.
-namespace Autodesk.Revit.DB;
-
-public partial class MEPSystem : Element
-{
-    protected MEPSystem() { }
-}
