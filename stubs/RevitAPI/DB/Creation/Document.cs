@@ -185,3 +185,17 @@ public partial class Document
         return fitting;
     }
 }
+
+public partial class Document
+{
+    public Dimension NewDimension(View view, Line line, ReferenceArray references) => Dimension.Make(Owner, view, line, references);
+
+    public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+    {
+        Dimension dimension = Dimension.Make(Owner, view, line, references);
+        dimension.Set("TypeId", dimensionType.Id);
+        return dimension;
+    }
+
+    public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) => ReferencePlane.Make(Owner, bubbleEnd, freeEnd, cutVec, pView);
+}
