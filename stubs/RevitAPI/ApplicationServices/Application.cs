@@ -99,6 +99,23 @@ public partial class Application
     internal void ReportWarning(Document document, FailureMessage warning)
         => Console.Error.WriteLine($"[RevitAPI] warning in '{document.Title}': {warning.Description} ({string.Join(", ", warning.Failing)})");
 
+    /// <summary>Opens a document the model made itself (a family opened for editing).</summary>
+    internal void Adopt(Document document) => _documents.Add(document);
+
+    /// <summary>A new family document from a family template: the template is a family file of this stand-in.</summary>
+    public Document NewFamilyDocument(string templateFileName)
+    {
+        if (string.IsNullOrEmpty(templateFileName) || !File.Exists(templateFileName))
+            throw new Autodesk.Revit.Exceptions.FileNotFoundException($"The family template '{templateFileName}' does not exist.");
+        Document document = DocumentFile.Read(this, templateFileName);
+        if (!document.IsFamilyDocument) throw new Autodesk.Revit.Exceptions.ArgumentException($"'{templateFileName}' is not a family template.");
+        document.PathName = string.Empty;
+        document.Title = $"Family{++_untitled}";
+        _documents.Add(document);
+        Raise(DocumentCreated, new DocumentCreatedEventArgs(document, RevitAPIEventStatus.Succeeded));
+        return document;
+    }
+
     internal void Forget(Document document)
     {
         _documents.Remove(document);
