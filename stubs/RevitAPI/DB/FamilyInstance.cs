@@ -104,7 +104,7 @@ public partial class FamilyInstance : Instance
     public ICollection<ElementId> GetSubComponentIds()
         => Document.AllElements.Where(e => e.Get<ElementId>("SuperComponentId") == Id).Select(e => e.Id).ToList();
 
-    public MEPModel? MEPModel => null;
+    public MEPModel? MEPModel => Category?.BuiltInCategory is BuiltInCategory.OST_PipeFitting or BuiltInCategory.OST_DuctFitting or BuiltInCategory.OST_MechanicalEquipment or BuiltInCategory.OST_PlumbingFixtures or BuiltInCategory.OST_ElectricalEquipment or BuiltInCategory.OST_DuctTerminal or BuiltInCategory.OST_PipeAccessory or BuiltInCategory.OST_DuctAccessory ? new MEPModel(this) : null;
 
     public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new List<Reference>();
     public IList<Reference> GetFamilyPointPlacementReferences() => new List<Reference>();
@@ -137,6 +137,3 @@ public partial class FamilyInstance : Instance
     internal override void OnTypeChanged() => Set("Name", Symbol.Name);
 }
 
-public partial class MEPModel
-{
-}
