@@ -129,7 +129,7 @@ public partial class BindingMap : IEnumerable<Binding>
         if (Find(definition) is not { BoundCategories.Length: > 0 } parameter) return false;
         string key = parameter.SlotKey;
         parameter.Set("Categories", Array.Empty<long>());
-        foreach (Element element in _document.AllElements.Where(e => e.FindSlot(key) is not null).ToList()) element.Remove("p:" + key);
+        foreach (Element element in _document.AllElements.Where(e => e.Data.ContainsKey("p:" + key)).ToList()) element.Remove("p:" + key);
         return true;
     }
 
@@ -171,7 +171,7 @@ public partial class Element
     /// <summary>Gives the element the bound parameter when its category is bound and it lacks it.</summary>
     internal void MaterializeBound(ParameterElement parameter, bool recorded = false)
     {
-        if (!parameter.Binds(this) || FindSlot(parameter.SlotKey) is not null) return;
+        if (!parameter.Binds(this) || Data.ContainsKey("p:" + parameter.SlotKey)) return;
         var slot = new ParameterSlot(parameter.SlotKey, parameter.ParameterName, DefinitionFile.StorageOf(parameter.DataType), null, false,
             BuiltInParameter.INVALID, parameter.SharedGuid, parameter.DataType.TypeId);
         // A lazy read adds the empty slot without recording a change (a rollback to a state without it reads the same).
