@@ -62,6 +62,7 @@ public partial class Document
 
     private partial bool ProcessFailures(Transaction transaction)
     {
+        UpdaterRegistry.Run(this, _frames[^1]);
         List<FailureMessage> failures = TakeFailures(_frames[^1]);
         if (failures.Count == 0) return true;
         FailureHandlingOptions options = transaction.GetFailureHandlingOptions();
