@@ -134,3 +134,68 @@ public partial class Document
     public FootPrintRoof NewFootPrintRoof(CurveArray footPrint, Level level, RoofType roofType, out ModelCurveArray footPrintToModelCurvesMapping)
         => FootPrintRoof.Make(Owner, footPrint, level, roofType, out footPrintToModelCurvesMapping);
 }
+
+public partial class Document
+{
+    /// <summary>A room on a level at a plan point (the room's boundary follows from the walls around it).</summary>
+    public Autodesk.Revit.DB.Architecture.Room NewRoom(Level level, UV point)
+        => Autodesk.Revit.DB.Architecture.Room.Make(Owner, level, point);
+
+    public Autodesk.Revit.DB.Architecture.RoomTag NewRoomTag(LinkElementId roomId, UV point, ElementId viewId)
+    {
+        if (Owner.GetElement(roomId.HostElementId) is not Autodesk.Revit.DB.Architecture.Room room)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a room.");
+        if (Owner.GetElement(viewId) is not ViewPlan) throw new Autodesk.Revit.Exceptions.ArgumentException("Rooms are tagged in plan views.");
+        return Autodesk.Revit.DB.Architecture.RoomTag.Make(Owner, room, point, viewId);
+    }
+
+    public ModelCurveArray NewRoomBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view)
+    {
+        var lines = new ModelCurveArray();
+        foreach (Curve curve in curves)
+        {
+            ModelCurve line = ModelCurve.Make(Owner, curve, sketchPlane);
+            line.Set("Category", (long)BuiltInCategory.OST_RoomSeparationLines);
+            line.Set("OwnerViewId", view.Id);
+            lines.Append(line);
+        }
+        return lines;
+    }
+}
+
+public partial class Document
+{
+    public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) => NewFitting(RoutingPreferenceRuleGroupType.Elbows, connector1, connector2);
+    public FamilyInstance NewTransitionFitting(Connector connector1, Connector connector2) => NewFitting(RoutingPreferenceRuleGroupType.Transitions, connector1, connector2);
+    public FamilyInstance NewTakeoffFitting(Connector connector, MEPCurve curve) => NewFitting(RoutingPreferenceRuleGroupType.Junctions, connector, curve.ConnectorManager.Lookup(0));
+
+    /// <summary>A fitting from the run type's routing preferences; with no fitting family for the group, Revit fails (as here).</summary>
+    private FamilyInstance NewFitting(RoutingPreferenceRuleGroupType group, Connector connector1, Connector connector2)
+    {
+        if (connector1.Owner.Document.GetElement(connector1.Owner.GetTypeId()) is not MEPCurveType type)
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The connector is not on a MEP curve.");
+        ElementId[] rules = type.Get<ElementId[]>("Rules:" + group) ?? Array.Empty<ElementId>();
+        if (rules.FirstOrDefault(id => Owner.GetElement(id) is FamilySymbol) is not { } symbolId)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException($"Failed to insert the fitting: no {group} fitting is set in the routing preferences.");
+        var symbol = (FamilySymbol)Owner.GetElement(symbolId)!;
+        if (!symbol.IsActive) symbol.Activate();
+        FamilyInstance fitting = FamilyInstance.Place(Owner, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural, null, null);
+        fitting.Set(LocationPoint.PointKey, connector1.Origin);
+        fitting.Set("SystemId", (connector1.Owner as MEPCurve)?.MEPSystem?.Id ?? ElementId.InvalidElementId);
+        return fitting;
+    }
+}
+
+public partial class Document
+{
+    public Dimension NewDimension(View view, Line line, ReferenceArray references) => Dimension.Make(Owner, view, line, references);
+
+    public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
+    {
+        Dimension dimension = Dimension.Make(Owner, view, line, references);
+        dimension.Set("TypeId", dimensionType.Id);
+        return dimension;
+    }
+
+    public ReferencePlane NewReferencePlane(XYZ bubbleEnd, XYZ freeEnd, XYZ cutVec, View pView) => ReferencePlane.Make(Owner, bubbleEnd, freeEnd, cutVec, pView);
+}
