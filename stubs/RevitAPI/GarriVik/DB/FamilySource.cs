@@ -1,8 +1,0 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB): which version of a shared family to keep.
-namespace Autodesk.Revit.DB;
-
-public enum FamilySource
-{
-    Family,
-    Project,
-}
