@@ -93,6 +93,13 @@ public partial class DimensionSegment
 {
     public double? Value => null;
     public string ValueOverride { get; set; } = string.Empty;
+    public string Prefix { get; set; } = string.Empty;
+    public string Suffix { get; set; } = string.Empty;
+    public string Above { get; set; } = string.Empty;
+    public string Below { get; set; } = string.Empty;
+    public bool IsLocked { get; set; }
+    public XYZ TextPosition { get; set; } = XYZ.Zero;
+    public XYZ LeaderEndPosition { get; set; } = XYZ.Zero;
 }
 
 public partial class ReferenceArray : IEnumerable<Reference>

@@ -23,7 +23,9 @@ public abstract partial class EditScope : IDisposable
         _group.Start();
     }
 
-    public TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor)
+    public TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor) => CommitScope();
+
+    private protected TransactionStatus CommitScope()
     {
         if (!IsActive) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The edit scope is not active.");
         return _group!.Assimilate();

@@ -39,3 +39,12 @@ public partial class Family : Element
 
     internal override IEnumerable<ElementId> GetDependentIds() => GetFamilySymbolIds();
 }
+
+public partial class Family
+{
+    public Autodesk.Revit.DB.Structure.StructuralMaterialType StructuralMaterialType
+    {
+        get => Get<Autodesk.Revit.DB.Structure.StructuralMaterialType?>("StructuralMaterialType") ?? Autodesk.Revit.DB.Structure.StructuralMaterialType.Undefined;
+        set => Set("StructuralMaterialType", value);
+    }
+}

@@ -42,8 +42,10 @@ public partial class Sketch : Element
 
     public SketchPlane SketchPlane => (SketchPlane)Document.GetElement(Get<ElementId>("SketchPlaneId")!)!;
 
-    /// <summary>The sketch's own elements (its plane; its lines live in its profile).</summary>
-    public IList<ElementId> GetAllElements() => new List<ElementId> { Get<ElementId>("SketchPlaneId")! };
+    /// <summary>The sketch's own elements: its plane, and its sketch lines while it is being edited.</summary>
+    public IList<ElementId> GetAllElements()
+        => new List<ElementId> { Get<ElementId>("SketchPlaneId")! }
+            .Concat(Document.AllElements.OfType<ModelCurve>().Where(c => c.Get<ElementId>("SketchId") == Id).Select(c => c.Id)).ToList();
 
     internal override bool DependsOn(ElementId id) => id == OwnerId;
 }

@@ -15,6 +15,7 @@ public partial class Railing : Element
         if (document.GetElement(baseLevelId) is not Level) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a level.");
         Railing railing = Make(document, type, baseLevelId);
         railing.SetPath(curveLoop);
+        railing.Set("TopRail", ContinuousRail.Make<TopRail>(document, railing).Id);
         return railing;
     }
 
@@ -43,6 +44,7 @@ public partial class Railing : Element
             Railing railing = Make(document, type, stairs.LevelId);
             railing.Set("HostId", stairs.Id);
             railing.Set("Path", new LoopValue(curves.ToArray()));
+            railing.Set("TopRail", ContinuousRail.Make<TopRail>(document, railing).Id);
             created.Add(railing.Id);
         }
         return created;
