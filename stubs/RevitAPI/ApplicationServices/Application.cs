@@ -72,17 +72,48 @@ public partial class Application
         return document;
     }
 
-    private static void SeedProject(Document document)
-    {
-        Level level = Level.Create(document, 0.0);
-        level.Name = "Level 1";
-    }
+    /// <summary>What a new project holds, as Revit's default template: one level with its plan, phases,
+    /// project information and site, a few materials, basic host types, view types and a door and window family.</summary>
+    private static void SeedProject(Document document) => ProjectSeed.Fill(document);
 
     private readonly List<Autodesk.Revit.UI.UIApplication> _sessions = new();
 
     internal void WatchClose(Autodesk.Revit.UI.UIApplication session)
     {
         if (!_sessions.Contains(session)) _sessions.Add(session);
+    }
+
+    public event EventHandler<FailuresProcessingEventArgs>? FailuresProcessing;
+
+    /// <summary>The shortest curve Revit accepts (feet).</summary>
+    public double ShortCurveTolerance => Line.ShortCurveTolerance;
+
+    internal FailureProcessingResult RaiseFailuresProcessing(FailuresAccessor accessor)
+    {
+        var args = new FailuresProcessingEventArgs(accessor);
+        Raise(FailuresProcessing, args);
+        return args.GetProcessingResult();
+    }
+
+    /// <summary>A warning left at commit: Revit shows it to the user; the host writes it to its error output.</summary>
+    internal void ReportWarning(Document document, FailureMessage warning)
+        => Console.Error.WriteLine($"[RevitAPI] warning in '{document.Title}': {warning.Description} ({string.Join(", ", warning.Failing)})");
+
+    /// <summary>Opens a document the model made itself (a family opened for editing).</summary>
+    internal void Adopt(Document document) => _documents.Add(document);
+
+    /// <summary>A new family document from a family template: the template is a family file of this stand-in.</summary>
+    public Document NewFamilyDocument(string templateFileName)
+    {
+        if (string.IsNullOrEmpty(templateFileName) || !File.Exists(templateFileName))
+            throw new Autodesk.Revit.Exceptions.FileNotFoundException($"The family template '{templateFileName}' does not exist.");
+        Document document = DocumentFile.Read(this, templateFileName);
+        if (!document.IsFamilyDocument) throw new Autodesk.Revit.Exceptions.ArgumentException($"'{templateFileName}' is not a family template.");
+        document.PathName = string.Empty;
+        document.Title = $"Family{++_untitled}";
+        _documents.Add(document);
+        Raise(DocumentCreated, new DocumentCreatedEventArgs(document, RevitAPIEventStatus.Succeeded));
+        return document;
     }
 
     internal void Forget(Document document)
