@@ -26,7 +26,7 @@ public partial class DefinitionFile
             if (f[0] == "GROUP" && f.Length >= 3 && int.TryParse(f[1], out int id)) GroupRows.Add((id, f[2]));
             else if (f[0] == "PARAM" && f.Length >= 6 && Guid.TryParse(f[1], out Guid guid) && int.TryParse(f[5], out int group))
                 ParamRows.Add(new SharedRow(guid, f[2], f[3], group, f.Length <= 6 || f[6] != "0", f.Length > 7 ? f[7] : string.Empty,
-                    f.Length <= 8 || f[8] != "0"));
+                    f.Length <= 8 || f[8] != "0", f.Length > 9 && f[9] == "1"));
         }
     }
 
@@ -42,7 +42,7 @@ public partial class DefinitionFile
         };
         lines.AddRange(GroupRows.Select(g => $"GROUP\t{g.Id}\t{g.Name}"));
         lines.Add("*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEWHENNOVALUE");
-        lines.AddRange(ParamRows.Select(p => $"PARAM\t{p.Guid:D}\t{p.Name}\t{p.DataType}\t\t{p.Group}\t{(p.Visible ? 1 : 0)}\t{p.Description}\t{(p.UserModifiable ? 1 : 0)}\t0"));
+        lines.AddRange(ParamRows.Select(p => $"PARAM\t{p.Guid:D}\t{p.Name}\t{p.DataType}\t\t{p.Group}\t{(p.Visible ? 1 : 0)}\t{p.Description}\t{(p.UserModifiable ? 1 : 0)}\t{(p.HideWhenNoValue ? 1 : 0)}"));
         File.WriteAllLines(Filename, lines);
     }
 
@@ -73,7 +73,7 @@ public partial class DefinitionFile
             : StorageType.Double;
 }
 
-internal sealed record SharedRow(Guid Guid, string Name, string DataType, int Group, bool Visible, string Description, bool UserModifiable);
+internal sealed record SharedRow(Guid Guid, string Name, string DataType, int Group, bool Visible, string Description, bool UserModifiable, bool HideWhenNoValue = false);
 
 public partial class DefinitionGroups : IEnumerable<DefinitionGroup>
 {
@@ -134,7 +134,8 @@ public partial class Definitions : IEnumerable<Definition>
             throw new Autodesk.Revit.Exceptions.ArgumentException($"The definition '{option.Name}' already exists.");
         Guid guid = option.GUID == Guid.Empty ? Guid.NewGuid() : option.GUID;
         if (_file.ParamRows.Any(p => p.Guid == guid)) throw new Autodesk.Revit.Exceptions.ArgumentException("The GUID is already used in the file.");
-        var row = new SharedRow(guid, option.Name, DefinitionFile.FileTypeOf(option.GetDataType()), _group, option.Visible, option.Description, option.UserModifiable);
+        var row = new SharedRow(guid, option.Name, DefinitionFile.FileTypeOf(option.GetDataType()), _group, option.Visible, option.Description, option.UserModifiable,
+            option.HideWhenNoValue);
         _file.ParamRows.Add(row);
         _file.Save();
         return Of(row);
@@ -142,7 +143,8 @@ public partial class Definitions : IEnumerable<Definition>
 
     public int Size => Rows.Count();
     public bool Contains(Definition definition) => Rows.Any(r => r.Name == definition.Name);
-    private static Definition Of(SharedRow row) => new ExternalDefinition(row.Name, row.Guid) { DataType = DefinitionFile.SpecOf(row.DataType), Visible = row.Visible };
+    private Definition Of(SharedRow row)
+        => new ExternalDefinition(row.Name, row.Guid) { DataType = DefinitionFile.SpecOf(row.DataType), Visible = row.Visible, File = _file };
     public IEnumerator<Definition> GetEnumerator() => Rows.Select(Of).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -170,7 +172,22 @@ public partial class ExternalDefinitionCreationOptions
 public partial class ExternalDefinition
 {
     internal ForgeTypeId DataType { get; init; } = SpecTypeId.String.Text;
+    internal DefinitionFile? File { get; init; }
     public bool Visible { get; init; } = true;
+
+    /// <summary>Kept in the shared parameter file's HIDEWHENNOVALUE column.</summary>
+    public bool HideWhenNoValue
+    {
+        get => File?.ParamRows.FirstOrDefault(r => r.Guid == GUID)?.HideWhenNoValue ?? false;
+        set
+        {
+            if (File is null) return;
+            int index = File.ParamRows.FindIndex(r => r.Guid == GUID);
+            if (index < 0) return;
+            File.ParamRows[index] = File.ParamRows[index] with { HideWhenNoValue = value };
+            File.Save();
+        }
+    }
     public override ForgeTypeId GetDataType() => DataType;
 }
 

@@ -70,6 +70,18 @@ public partial class Transaction
     private FailureHandlingOptions _failureOptions = new();
 
     public FailureHandlingOptions GetFailureHandlingOptions() => _failureOptions.Copy();
+
+    public TransactionStatus Commit(FailureHandlingOptions options)
+    {
+        SetFailureHandlingOptions(options);
+        return Commit();
+    }
+
+    public TransactionStatus RollBack(FailureHandlingOptions options)
+    {
+        SetFailureHandlingOptions(options);
+        return RollBack();
+    }
     public void SetFailureHandlingOptions(FailureHandlingOptions options) => _failureOptions = options.Copy();
 
     internal void Finalize(bool committed)

@@ -14,7 +14,6 @@ public partial class Document
 {
     public bool Export(string folder, string name, IFCExportOptions options)
     {
-        if (IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Export cannot run inside a transaction.");
         Directory.CreateDirectory(folder);
         string schema = options.FileVersion == IFCVersion.IFC4x3 ? "IFC4X3_ADD2" : options.FileVersion is IFCVersion.IFC2x3 or IFCVersion.IFC2x3CV2 ? "IFC2X3" : "IFC4";
         var exporter = new IfcExporter(this, schema, options);
@@ -195,14 +194,16 @@ internal sealed class IfcExporter
         }
     }
 
+    /// <summary>Writes the GlobalIds into IfcGUID: inside the caller's open transaction, or in one of its own.</summary>
     internal void StoreGuids()
     {
-        using var transaction = new Transaction(_document, "Store IFC GUIDs");
-        transaction.Start();
+        Transaction? own = _document.IsModifiable ? null : new Transaction(_document, "Store IFC GUIDs");
+        own?.Start();
         foreach (var (id, guid) in _guids)
             if (_document.GetElement(id)?.get_Parameter(BuiltInParameter.IFC_GUID) is { IsReadOnly: false } parameter && parameter.AsString() != guid)
                 parameter.Set(guid);
-        transaction.Commit();
+        own?.Commit();
+        own?.Dispose();
     }
 
     // ---- building blocks ----
