@@ -11,6 +11,9 @@ internal static class ProjectSeed
         ProjectInfo.Make(document);
         SiteLocation.Make(document);
         ProjectLocation.Make(document, "Internal");
+        BasePoint.Make(document, survey: false);
+        BasePoint.Make(document, survey: true);
+        SunAndShadowSettings.Make(document);
         Phase.Make(document, "Existing");
         Phase.Make(document, "New Construction");
 
