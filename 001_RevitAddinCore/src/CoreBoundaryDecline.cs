@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum CoreBoundaryDecline
+{
+    StatedCountsDoNotFit,
+    NoCoreLayer,
+    ShellPrioritiesDescend,
+    CoreFreeBeneficial,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum CoreBoundaryOutcome
+{
+    DeclinedWithFinding,
+    Apply,
+    SkippedNoReason,
+    SkippedNoCore,
+}

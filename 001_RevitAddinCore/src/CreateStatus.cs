@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum CreateStatus
+{
+    Created,
+    Deferred,
+    Failed,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum CurtainGridAlign
+{
+    Beginning,
+    Center,
+    End,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum CurveReadOutcome
+{
+    Straight,
+    Curved,
+    Elliptical,
+    NotCurveLocated,
+    UnboundCurve,
+    UnsupportedKind,
+}

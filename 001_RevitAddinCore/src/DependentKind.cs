@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum DependentKind
+{
+    Tag,
+    Dimension,
+    ModelElement,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum DocumentBindingState
+{
+    Unstamped,
+    Unbound,
+    Bound,
+    StoredStateUnreadable,
+    ClaimNotHeld,
+    ConnectedToCentral,
+}

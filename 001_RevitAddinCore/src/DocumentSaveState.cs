@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum DocumentSaveState
+{
+    SaveUnconfirmed,
+    NeverSaved,
+    NotSaved,
+    SavedLocally,
+}

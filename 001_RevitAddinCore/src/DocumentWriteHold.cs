@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum DocumentWriteHold
+{
+    None,
+    History,
+    ReadOnly,
+    UnqualifiedWorksharing,
+    UnqualifiedFamilyDocument,
+    UncertainEvidence,
+    CentralModel,
+    Denied,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ExportedProductMatch
+{
+    None,
+    Several,
+    OtherClass,
+    Unique,
+}

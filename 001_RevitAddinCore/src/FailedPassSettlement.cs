@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum FailedPassSettlement
+{
+    ElementRefused,
+    StepHeld,
+    NothingToPark,
+    Parked,
+}

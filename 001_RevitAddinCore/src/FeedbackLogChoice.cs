@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum FeedbackLogChoice
+{
+    None,
+    Detailed,
+    Scrubbed,
+}

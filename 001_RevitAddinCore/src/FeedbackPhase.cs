@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum FeedbackPhase
+{
+    Editing,
+    Failed,
+    Sent,
+    Sending,
+}

@@ -1,0 +1,22 @@
+namespace RevitAddin.Core;
+
+public enum FieldMatch
+{
+    Unreadable,
+    Design,
+    OtherAppStamp,
+    Drift,
+    Caller,
+    Converged,
+    Differs,
+    Foreign,
+    KeepsCurrentPersons,
+    LastWrite,
+    Matches,
+    Neither,
+    Record,
+    Uncorroborated,
+    Unobserved,
+    WriterStates,
+    WritesRequest,
+}

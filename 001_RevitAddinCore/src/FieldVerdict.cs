@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum FieldVerdict
+{
+    KeepPersons,
+    Converged,
+    Write,
+    WriteOverUnread,
+    KeepUnreadable,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum FireRatingState
+{
+    Absent,
+    Cleared,
+    Hours,
+    Unreadable,
+}

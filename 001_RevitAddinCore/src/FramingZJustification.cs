@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum FramingZJustification
+{
+    Center,
+    Top,
+    Bottom,
+    Origin,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum GridAxisUpdateDecision
+{
+    NotComparable,
+    Unchanged,
+    HostOwnsIt,
+    Write,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum HostDocumentReleaseOutcome
+{
+    Released,
+    NotHeld,
+    Refused,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum HostFloor
+{
+    CreatedByFennoRa,
+    NotCreatedByFennoRa,
+    NotBuiltYet,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum HostThicknessVerdict
+{
+    Match,
+    Fallback,
+    Honored,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum IdentityStampOutcome
+{
+    NotCommitted,
+    Stamped,
+    NothingToStamp,
+    Failed,
+    Committed,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum InferredConnectionsFeedback
+{
+    None,
+    NoSelection,
+    NotTracked,
+    NoEdges,
+    FullReach,
+}

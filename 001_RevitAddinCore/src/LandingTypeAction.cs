@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum LandingTypeAction
+{
+    Keep,
+    AssembledStair,
+    NoMonolithicType,
+    Use,
+    Copy,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum LastWriteVerdict
+{
+    NoLastWrite,
+    RevitShowsLastWrite,
+    ChangedSinceLastWrite,
+    Authored,
+    Verified,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum LifecycleReport
+{
+    None,
+    NotOwned,
+    Refused,
+    Gone,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum LinkedContextLogLevel
+{
+    Information,
+    Warning,
+    Error,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum LinkedContextPassEnd
+{
+    Closing,
+    Transient,
+    Persistent,
+    FeatureOff,
+    Settled,
+}

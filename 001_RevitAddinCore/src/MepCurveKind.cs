@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum MepCurveKind
+{
+    Duct,
+    Pipe,
+    CableTray,
+    Conduit,
+}

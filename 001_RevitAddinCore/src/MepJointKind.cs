@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum MepJointKind
+{
+    Takeoff,
+    Unsupported,
+    Connect,
+    Elbow,
+    Transition,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ModelGroupStampAction
+{
+    None,
+    Clear,
+    PreserveHumanValue,
+    Write,
+}

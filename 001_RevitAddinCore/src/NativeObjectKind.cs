@@ -1,0 +1,15 @@
+namespace RevitAddin.Core;
+
+public enum NativeObjectKind
+{
+    UnlistedFamilyType,
+    AutomaticSketchDimension,
+    SketchPlane,
+    Schedule,
+    SystemBrowser,
+    ParameterBinding,
+    PlanSketch,
+    ScheduleField,
+    SheetTitle,
+    WallOpening,
+}

@@ -1,0 +1,15 @@
+namespace RevitAddin.Core;
+
+public enum NativeOperationHoldReason
+{
+    ChangeFailed,
+    ChangeIncomplete,
+    CopiedElementsUnmarked,
+    EditDependenciesUnchecked,
+    ProjectConnectionPending,
+    SavedChangesPending,
+    SavedChangesHeld,
+    StoredStateUnreadable,
+    ChangeCaptureFailed,
+    ImportFailed,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum NativeReferenceHold
+{
+    Refused,
+    Identity,
+    Geometry,
+    TargetPlacement,
+}

@@ -1,0 +1,6 @@
+namespace RevitAddin.Core;
+
+public enum NativeReferenceTarget
+{
+    ModelSurface,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum NativeUpdateEvent
+{
+    Begin,
+    Completed,
+    Reset,
+    PassLeftWork,
+    PassLeftOnlyBlocked,
+}

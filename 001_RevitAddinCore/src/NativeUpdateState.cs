@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum NativeUpdateState
+{
+    Working,
+    Idle,
+    Attention,
+    BlockedPattern,
+}

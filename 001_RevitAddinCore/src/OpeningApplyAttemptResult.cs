@@ -1,0 +1,7 @@
+namespace RevitAddin.Core;
+
+public enum OpeningApplyAttemptResult
+{
+    Committed,
+    RolledBack,
+}

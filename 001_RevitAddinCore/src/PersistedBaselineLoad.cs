@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum PersistedBaselineLoad
+{
+    StaleOnDisk,
+    Loaded,
+    NothingToLoad,
+    Unreadable,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum PhaseWriteBlock
+{
+    None,
+    NotOwned,
+    HeldForPerson,
+    RevitRefuses,
+}

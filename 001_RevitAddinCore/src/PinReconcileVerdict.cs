@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum PinReconcileVerdict
+{
+    Skip,
+    Contradiction,
+    Target,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum ProjectAttachAction
+{
+    RefuseConnectedToCentral,
+    Bind,
+    StayUnbound,
+    BindNewDesignForCopy,
+    RebindToReported,
+    SwitchToStamp,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ProjectCarrierKind
+{
+    Text,
+    Angle,
+    SurveyFrame,
+    YesNo,
+    Integer,
+}

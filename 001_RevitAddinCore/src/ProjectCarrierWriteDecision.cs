@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum ProjectCarrierWriteDecision
+{
+    NothingToDo,
+    CannotClear,
+    HostOwnsIt,
+    Write,
+    Unchanged,
+    Absorb,
+}

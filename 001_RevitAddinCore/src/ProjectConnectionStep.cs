@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ProjectConnectionStep
+{
+    Nothing,
+    QueueRetry,
+    StopRetrying,
+    RequeueAwaitingReport,
+    ReportSession,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum PsetBindingCategory
+{
+    DuctAccessories,
+    FireAlarmDevices,
+    DuctSystems,
+    PlumbingFixtures,
+}

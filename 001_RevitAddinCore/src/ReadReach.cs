@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum ReadReach
+{
+    ItselfAndItsSketchOwner,
+    Every,
+    Itself,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum RebuildRule
+{
+    Never,
+    ByField,
+    Always,
+    Conditional,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ReconcileDisposition
+{
+    Rebound,
+    ReboundViaOtherCategory,
+    ReboundViaOpeningClass,
+    ReboundViaFullScan,
+    Gap,
+}

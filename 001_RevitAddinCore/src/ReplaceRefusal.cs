@@ -1,0 +1,12 @@
+namespace RevitAddin.Core;
+
+public enum ReplaceRefusal
+{
+    None,
+    Deferred,
+    Pinned,
+    UnexpectedRemoval,
+    Preservation,
+    CreateDidNotLand,
+    TypeNotRequested,
+}

@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum ReplacementRefusal
+{
+    None,
+    NotOwned,
+    Pinned,
+    Grouped,
+    DependentData,
+    ViewOverrides,
+    UnrestorableParameters,
+    ForeignStorage,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum RetryWhen
+{
+    NextPass,
+    NewSnapshot,
+    FamilyLoadOrNewSnapshot,
+}

@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum ReverseChannelGate
+{
+    Disconnected,
+    ClaimNotHeld,
+    ConnectedToCentral,
+    HeldForWireSchema,
+    NoSession,
+    AnotherProject,
+    AnotherDocument,
+    Open,
+}

@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum ReverseFamilyKind
+{
+    Column,
+    Footing,
+    Framing,
+    Elevator,
+    Door,
+    Window,
+    Floor,
+    MassInPlace,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ReverseZFrame
+{
+    PointVerbatim,
+    PointWorldRelative,
+    LineWorldRelative,
+    Bespoke,
+}

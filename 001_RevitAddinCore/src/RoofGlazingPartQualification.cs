@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum RoofGlazingPartQualification
+{
+    Unavailable,
+    Changed,
+    Matches,
+}

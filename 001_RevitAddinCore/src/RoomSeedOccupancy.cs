@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum RoomSeedOccupancy
+{
+    Free,
+    SharedWithDesignRoom,
+    PersonsRoom,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum RoomTextRestamp
+{
+    NothingToWrite,
+    HumanHeld,
+    Write,
+}

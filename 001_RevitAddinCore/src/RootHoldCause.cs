@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum RootHoldCause
+{
+    LevelHeld,
+    HeldOut,
+    KeptInPlace,
+    RefusedByRevit,
+    NotApplied,
+    HeldForAPerson,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum SavedRecoveryAction
+{
+    AdoptReflected,
+    Submit,
+    Answer,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum StructuralMaterialClass
+{
+    Wood,
+    Steel,
+    Concrete,
+    ReinforcedConcrete,
+}

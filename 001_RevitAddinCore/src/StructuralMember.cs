@@ -1,0 +1,7 @@
+namespace RevitAddin.Core;
+
+public enum StructuralMember
+{
+    Framing,
+    Column,
+}

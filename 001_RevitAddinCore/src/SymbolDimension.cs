@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum SymbolDimension
+{
+    WebThickness,
+    FlangeThickness,
+    WebFillet,
+    Depth,
+    Height,
+    Width,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum SymbolSizeSubstitutionCause
+{
+    MintFailed,
+    MintUnavailable,
+    HumanEditWins,
+    NoMatchingType,
+    NotWritable,
+    SmallestGreaterFamily,
+}

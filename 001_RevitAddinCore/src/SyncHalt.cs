@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum SyncHalt
+{
+    None,
+    PauseOrHardStop,
+    WireSchemaAlone,
+    PauseOrHardStopAndWireSchema,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum TypeAuthority
+{
+    Stated,
+    FennoRaDecidesType,
+    PickedMinted,
+    Picked,
+    Fallback,
+    Named,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum UidCarriage
+{
+    Unknown,
+    NeverCarried,
+    Write,
+    NoWritableCarrier,
+}

@@ -1,0 +1,15 @@
+namespace RevitAddin.Core;
+
+public enum UidStampTarget
+{
+    Missing,
+    GroupMember,
+    HeldByAnotherUser,
+    MonitorsLinkElement,
+    NoWritableParameter,
+    Unreadable,
+    RolledBack,
+    AlreadyCurrent,
+    Writable,
+    NeverCarriesUid,
+}

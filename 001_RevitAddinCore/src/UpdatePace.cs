@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum UpdatePace
+{
+    Slow,
+    Balanced,
+    Fast,
+    ChatOnly,
+}
