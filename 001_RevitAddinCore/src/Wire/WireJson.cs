@@ -13,7 +13,7 @@ internal static class WireJson
     /// A JSON null deserializes to null, and that null is turned into a JsonException naming the
     /// type.
     /// </summary>
-    internal static T Read<T>(JsonElement element, JsonSerializerOptions options)
+    internal static T Read<T>(JsonElement element, JsonSerializerOptions? options = null)
         => JsonSerializer.Deserialize<T>(element, options)
             ?? throw new JsonException(typeof(T).Name + " cannot be null");
 
@@ -74,7 +74,7 @@ internal static class WireJson
         JsonSerializerOptions options,
         string unionName,
         (string[] Keys, Func<JsonElement, JsonSerializerOptions, T> Read)[] members,
-        Func<JsonElement, JsonSerializerOptions, T>? fallback)
+        Func<JsonElement, JsonSerializerOptions, T>? fallback = null)
     {
         (string[] Keys, Func<JsonElement, JsonSerializerOptions, T> Read)? chosen = null;
         foreach (var member in members)
