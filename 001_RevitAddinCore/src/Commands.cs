@@ -1,19 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using RevitAddin.Core.Compiler;
-using RevitAddin.Core.Logging;
-using RevitAddin.Core.ModelGraph;
-using RevitAddin.Core.ModelIr;
-using RevitAddin.Core.Operations.Deferred;
-using RevitAddin.Core.Operations.Internals;
-using RevitAddin.Core.Operations.Internals.Audits;
-using RevitAddin.Core.Revit;
-using RevitAddin.Core.Telemetry;
-using RevitAddin.Core.Tools;
-using RevitAddin.Core.Validation;
 using RevitAddin.Core.Wire;
 using RevitAddin.Core.Wire.Options;
-using RevitAddin.Core.Contracts;
-using static RevitAddin.Core.Contracts.Contracts;
 
 namespace RevitAddin.Core;
 

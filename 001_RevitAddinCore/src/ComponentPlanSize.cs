@@ -1,12 +1,5 @@
 namespace RevitAddin.Core;
 
-/// <summary>The symbol actually placed for a component: its names, live footprint and height,
-/// and which of its dimensions can be written.</summary>
-public sealed record LiveSymbol(
-    string FamilyName, string Name, double WidthMeters, double DepthMeters, bool MintedByFennoRa,
-    double? HeightMeters = null, bool WidthWritable = false, bool DepthWritable = false,
-    bool HeightWritable = false);
-
 /// <summary>
 /// Sizing for components: a component's footprint (width and depth) is set on its type.
 /// Height is type-owned and is only reported, never substituted.

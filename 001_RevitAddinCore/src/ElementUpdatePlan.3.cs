@@ -1,4 +1,3 @@
-using RevitAddin.Core.Material;
 using RevitAddin.Core.Wire;
 
 namespace RevitAddin.Core;

@@ -1,4 +1,3 @@
-using RevitAddin.Core.Validation;
 
 namespace RevitAddin.Core;
 

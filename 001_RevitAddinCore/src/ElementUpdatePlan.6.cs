@@ -1,4 +1,3 @@
-using RevitAddin.Core.DataEntry;
 
 namespace RevitAddin.Core;
 

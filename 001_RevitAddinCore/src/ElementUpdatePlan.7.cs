@@ -1,5 +1,3 @@
-using RevitAddin.Foundation;
-using RevitAddin.Foundation.Units;
 using FlightData = RevitAddin.Core.StairFlightData;
 
 namespace RevitAddin.Core;
@@ -29,6 +27,4 @@ public static partial class ElementUpdatePlan
 
     /// <summary>One flight already paired with its own landings' elevations.</summary>
     private readonly record struct FlightShape(StairFlightData Flight, StairLevelOf Base, StairLevelOf? Top);
-
-    private readonly partial record struct BuiltFlights(IReadOnlyList<FlightData> Runs, IReadOnlyList<FlightShape> Residue);
 }

@@ -1,4 +1,3 @@
-using RevitAddin.Revit;
 
 namespace RevitAddin.Core;
 

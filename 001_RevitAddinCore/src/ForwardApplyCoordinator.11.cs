@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RevitAddin.Core.Persistence;
 using RevitAddin.Core.Wire;
 
 namespace RevitAddin.Core;

@@ -1,6 +1,3 @@
-using RevitAddin.Commands;
-using RevitAddin.Core.Contract;
-using RevitAddin.Core.Hosting;
 using RevitAddin.Core.Wire;
 namespace RevitAddin.Core;
 public sealed partial class ForwardApplyCoordinator : IPhaseSyncState

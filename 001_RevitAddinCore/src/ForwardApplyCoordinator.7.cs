@@ -1,4 +1,3 @@
-using RevitAddin.Core.Checkpoints;
 using RevitAddin.Core.Wire;
 
 namespace RevitAddin.Core;

@@ -311,7 +311,6 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     private ModelSnapshot? _sourceBodySnapshot;
     private ModelSnapshot? _systemEvidenceSnapshot;
     private IReadOnlyDictionary<string, InapplicableIntent> _systemEvidence = new Dictionary<string, InapplicableIntent>();
-    private readonly HashSet<string> _reportedUncarriedSystemEvidence = new(StringComparer.Ordinal);
     private static readonly string[] FamilyUnjudgedFields;
     private static readonly string[] DuctRunUnjudgedFields;
     private (long Version, WallRunHistory History)? _wallRuns;

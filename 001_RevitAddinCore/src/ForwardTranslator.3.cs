@@ -429,7 +429,7 @@ public static partial class ForwardTranslator
     /// A design box is produced only for a picked-library type with no host, no path and no body
     /// bounds of its own. Every other case leaves it null.
     /// </summary>
-    private static FamilyPlanBounds? LibraryPlacementBoundsOf(
+    private static Wire.FamilyPlanBounds? LibraryPlacementBoundsOf(
         FamilyInstance data,
         FamilyType symbol,
         bool hasPath) =>
@@ -463,7 +463,7 @@ public static partial class ForwardTranslator
     // Current-build proof shared with remedial preservation. A legacy complete
     // annotation-only node cannot select a drawing or origin carrier over body
     // bounds; feature-line content remains sufficient for its drawing route.
-    private static FamilyPlanBounds? DrawingBoundsOf(FamilyInstance data, FamilyType symbol) =>
+    private static Wire.FamilyPlanBounds? DrawingBoundsOf(FamilyInstance data, FamilyType symbol) =>
         data.FamilyTypeProvenance is TypeProvenance.StatedDrawing
             && Path.GetExtension(data.FamilyTypeSource)?.ToLowerInvariant() is ".dwg" or ".dxf"
                 ? symbol.PlanBounds

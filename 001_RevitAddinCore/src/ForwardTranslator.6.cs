@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using RevitAddin.Core.ConceptResolution;
 
 namespace RevitAddin.Core;
 
@@ -367,7 +366,7 @@ public static partial class ForwardTranslator
     /// </summary>
     public static InapplicableIntent? MemberCurveInapplicableIntent(
         CreateMemberCommand command,
-        Core.ConceptResolution.AxisKind axisKind,
+        AxisKind axisKind,
         string hostReason)
     {
         System.ArgumentNullException.ThrowIfNull(command);
@@ -377,7 +376,7 @@ public static partial class ForwardTranslator
             "Revit would not place a curve-driven brace on this arc");
         // Elliptical goes to the ellipse path. Every other kind goes to the arc path, which
         // returns null unless the kind is Arc.
-        return axisKind == Core.ConceptResolution.AxisKind.Elliptical
+        return axisKind == AxisKind.Elliptical
             ? EllipseAxisInapplicableIntent(
                 command.SourceName, command.EllipseMeters,
                 in words, hostReason)
@@ -398,7 +397,7 @@ public static partial class ForwardTranslator
     /// </summary>
     public static InapplicableIntent? BeamCurveInapplicableIntent(
         CreateBeamCommand command,
-        Core.ConceptResolution.AxisKind axisKind,
+        AxisKind axisKind,
         string hostReason)
     {
         System.ArgumentNullException.ThrowIfNull(command);
@@ -406,7 +405,7 @@ public static partial class ForwardTranslator
             "beam",
             "beam",
             "Revit would not place a curve-driven beam on this arc");
-        return axisKind == Core.ConceptResolution.AxisKind.Elliptical
+        return axisKind == AxisKind.Elliptical
             ? EllipseAxisInapplicableIntent(
                 command.SourceName,
                 command.EllipseMeters,
@@ -428,7 +427,7 @@ public static partial class ForwardTranslator
     /// </summary>
     public static InapplicableIntent? WallCurveInapplicableIntent(
         CreateWallCommand command,
-        Core.ConceptResolution.AxisKind axisKind,
+        AxisKind axisKind,
         string hostReason)
     {
         System.ArgumentNullException.ThrowIfNull(command);
@@ -436,7 +435,7 @@ public static partial class ForwardTranslator
             "wall",
             "wall",
             "Revit would not place a curved wall on this arc");
-        if (axisKind == Core.ConceptResolution.AxisKind.Elliptical)
+        if (axisKind == AxisKind.Elliptical)
             return EllipseAxisInapplicableIntent(
                 command.SourceName,
                 command.EllipseMeters,
@@ -455,7 +454,7 @@ public static partial class ForwardTranslator
     // the host's own curve refusal.
     private static InapplicableIntent? EllipseAxisInapplicableIntent(
         string sourceName,
-        Core.ConceptResolution.EllipseAxis? ellipseMeters,
+        EllipseAxis? ellipseMeters,
         in CurveRefusalWords words,
         string hostReason)
     {
@@ -498,13 +497,13 @@ public static partial class ForwardTranslator
         PointXYZ start,
         PointXYZ end,
         PointXYZ? pointOnArcMeters,
-        Core.ConceptResolution.AxisKind axisKind,
+        AxisKind axisKind,
         in CurveRefusalWords words,
         string hostReason)
     {
         // Any axis kind other than Arc, including an arc with no on-path point, yields null. This
         // is why the member and beam callers can send every non-elliptical kind here.
-        if (axisKind != Core.ConceptResolution.AxisKind.Arc || pointOnArcMeters is not { } onArc) return null;
+        if (axisKind != AxisKind.Arc || pointOnArcMeters is not { } onArc) return null;
         // Finiteness is tested first, so a non-finite point never reaches IsClosedSweep or
         // Distance.
         var offChord = Core.ConceptResolution.ElementAxis.OffChordDistance(start, end, onArc);

@@ -1,9 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Path = System.IO.Path;
-using RevitAddin.Core.Coordination;
-using RevitAddin.Core.Data;
-using RevitAddin.Core.Failures;
 using RevitAddin.Core.Wire;
 
 namespace RevitAddin.Core;

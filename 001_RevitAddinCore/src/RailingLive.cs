@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RevitAddin.Core.Commander;
 
 namespace RevitAddin.Core
 {

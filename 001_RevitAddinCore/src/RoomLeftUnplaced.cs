@@ -1,7 +1,6 @@
 using System.Linq;
 using FluentValidation;
 using FluentValidation.Results;
-using RevitAddin.Core.Contracts;
 
 namespace RevitAddin.Core;
 

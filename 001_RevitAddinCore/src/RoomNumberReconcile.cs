@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RevitAddin.Core.Contracts;
 
 namespace RevitAddin.Core;
 
