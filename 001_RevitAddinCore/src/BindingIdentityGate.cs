@@ -360,7 +360,7 @@ public sealed class ElementUidRefresh
             // never written and the pass is unfinished.
             if (!Record(
                     new List<UidRefresh>(capacity: 1) { Single },
-                    writer.Write(Enumerable.Repeat(Single, 1)),
+                    writer.Write([Single]),
                     surfaced))
                 return false;
         }

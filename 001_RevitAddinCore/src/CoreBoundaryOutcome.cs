@@ -6,4 +6,6 @@ public enum CoreBoundaryOutcome
     Apply,
     SkippedNoReason,
     SkippedNoCore,
+    Keep,
+    Decline,
 }

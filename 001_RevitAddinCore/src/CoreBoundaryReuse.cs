@@ -5,4 +5,6 @@ public enum CoreBoundaryReuse
     Satisfied,
     Repair,
     HumanHeld,
+    PickOverridden,
+    YieldToLaterWriter,
 }

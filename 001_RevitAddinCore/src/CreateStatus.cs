@@ -5,4 +5,6 @@ public enum CreateStatus
     Created,
     Deferred,
     Failed,
+    Applied,
+    Success,
 }

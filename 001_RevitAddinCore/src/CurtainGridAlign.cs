@@ -5,4 +5,5 @@ public enum CurtainGridAlign
     Beginning,
     Center,
     End,
+    Start,
 }

@@ -5,4 +5,7 @@ public enum CurtainPanelSwapChange
     None,
     DoorRemoved,
     DoorAdded,
+    Revert,
+    NativeMoves,
+    Retirement,
 }

@@ -3,4 +3,6 @@ namespace RevitAddin.Core;
 public enum CurtainPart
 {
     Panel,
+    GridLine,
+    Mullion,
 }

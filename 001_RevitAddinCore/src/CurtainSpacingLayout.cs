@@ -5,4 +5,6 @@ public enum CurtainSpacingLayout
     FixedDistance,
     FixedNumber,
     MaximumSpacing,
+    Fixed,
+    FixedCount,
 }

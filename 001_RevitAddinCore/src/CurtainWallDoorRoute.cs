@@ -5,4 +5,6 @@ public enum CurtainWallDoorRoute
     PanelSwap,
     WallDoor,
     Hold,
+    PanelDoor,
+    Held,
 }

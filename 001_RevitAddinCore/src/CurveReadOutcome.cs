@@ -8,4 +8,11 @@ public enum CurveReadOutcome
     NotCurveLocated,
     UnboundCurve,
     UnsupportedKind,
+    Exact,
+    Unsupported,
+    Missing,
+    Unbounded,
+    Unrepresentable,
+    Line,
+    Arc,
 }

@@ -5,4 +5,5 @@ public enum DeleteStatus
     Applied,
     Deferred,
     Failed,
+    Deleted,
 }

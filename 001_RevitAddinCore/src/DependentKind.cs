@@ -5,4 +5,5 @@ public enum DependentKind
     Tag,
     Dimension,
     ModelElement,
+    NestedComponent,
 }

@@ -10,4 +10,9 @@ public enum DocumentWriteHold
     UncertainEvidence,
     CentralModel,
     Denied,
+    Unknown,
+    FamilyDocument,
+    RedoWouldBeLost,
+    Workshared,
+    Forbidden,
 }

@@ -5,4 +5,5 @@ public enum DoorOperationFault
     None,
     Undecodable,
     Unrecognised,
+    Unmodeled,
 }

@@ -6,4 +6,9 @@ public enum ExportedProductMatch
     Several,
     OtherClass,
     Unique,
+    Missing,
+    Duplicate,
+    Exact,
+    SharedGuid,
+    Found,
 }

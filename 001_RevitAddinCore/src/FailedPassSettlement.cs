@@ -6,4 +6,7 @@ public enum FailedPassSettlement
     StepHeld,
     NothingToPark,
     Parked,
+    NotCurrent,
+    HeldOutElements,
+    HeldOutStep,
 }

@@ -19,4 +19,9 @@ public enum FieldMatch
     Unobserved,
     WriterStates,
     WritesRequest,
+    Unknown,
+    Independent,
+    Satisfied,
+    SatisfiedByLastWrite,
+    NotVerifiable,
 }

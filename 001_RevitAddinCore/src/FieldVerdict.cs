@@ -7,4 +7,13 @@ public enum FieldVerdict
     Write,
     WriteOverUnread,
     KeepUnreadable,
+    Indeterminate,
+    Destructive,
+    HostBeats,
+    HostUnreadable,
+    Same,
+    HostChanged,
+    Unreadable,
+    Undecidable,
+    Conflicted,
 }

@@ -6,4 +6,8 @@ public enum FireRatingState
     Cleared,
     Hours,
     Unreadable,
+    Missing,
+    Readable,
+    None,
+    NotSpecified,
 }

@@ -6,4 +6,5 @@ public enum FramingEnds
     None = 0,
     Start = 1 << 0,
     End = 1 << 1,
+    Neither = None,
 }

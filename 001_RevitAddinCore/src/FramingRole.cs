@@ -4,4 +4,5 @@ public enum FramingRole
 {
     Beam,
     Brace,
+    Column,
 }

@@ -10,4 +10,12 @@ public enum HealVerdict
     KeepKindMismatch,
     KeepOperationMismatch,
     Heal,
+    TypeLabelMissing,
+    DeclinedKindMismatch,
+    DeclinedOperationMismatch,
+    Retype,
+    StampStale,
+    AuthoredMissing,
+    AlreadyCorrect,
+    PlacedTagMissing,
 }

@@ -39,4 +39,6 @@ public enum HeldFields : long
     Sill = 1L << 32,
     Extents = 1L << 33,
     FireRating = 1L << 34,
+    Number = 1L << 35,
+    SystemEvidence = 1L << 36,
 }

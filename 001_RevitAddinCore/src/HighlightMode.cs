@@ -5,4 +5,5 @@ public enum HighlightMode
     Managed,
     LatestChanges,
     Off,
+    Selected,
 }

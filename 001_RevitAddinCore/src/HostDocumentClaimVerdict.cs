@@ -5,4 +5,7 @@ public enum HostDocumentClaimVerdict
     Awaited,
     Held,
     Refused,
+    Accepted,
+    Undecided,
+    Unclaimed,
 }

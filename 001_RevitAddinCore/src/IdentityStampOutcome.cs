@@ -7,4 +7,8 @@ public enum IdentityStampOutcome
     NothingToStamp,
     Failed,
     Committed,
+    DocumentRefused,
+    Written,
+    Absent,
+    Applied,
 }

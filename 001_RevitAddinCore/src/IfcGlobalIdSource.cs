@@ -5,4 +5,8 @@ public enum IfcGlobalIdSource
     IfcGuidParameter,
     IdentityCarrier,
     ExportId,
+    Computed,
+    Native,
+    AdoptedUid,
+    ElementParameter,
 }

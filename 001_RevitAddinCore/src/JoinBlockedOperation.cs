@@ -5,4 +5,7 @@ public enum JoinBlockedOperation
     Create,
     StampIdentity,
     Update,
+    Cut,
+    Unjoin,
+    Creating,
 }

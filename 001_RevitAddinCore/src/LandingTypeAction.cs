@@ -7,4 +7,7 @@ public enum LandingTypeAction
     NoMonolithicType,
     Use,
     Copy,
+    Assembled,
+    NoMonolithicSource,
+    Duplicate,
 }

@@ -5,4 +5,9 @@ public enum LevelUpdateKind
     ReElevate,
     Rename,
     SetBuildingStory,
+    SingleElevation,
+    Elevation,
+    Shift,
+    SetName,
+    SetIsBuildingStory,
 }

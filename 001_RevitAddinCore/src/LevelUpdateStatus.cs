@@ -3,4 +3,7 @@ namespace RevitAddin.Core;
 public enum LevelUpdateStatus
 {
     RolledBack,
+    Updated,
+    Failed,
+    Unavailable,
 }

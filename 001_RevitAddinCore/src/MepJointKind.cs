@@ -7,4 +7,9 @@ public enum MepJointKind
     Connect,
     Elbow,
     Transition,
+    TapToTap,
+    TapAtPoint,
+    Direct,
+    ElbowToPeer,
+    TransitionToPeer,
 }

@@ -5,4 +5,6 @@ public enum MepSystemTypeAction
     Create,
     Refuse,
     Use,
+    ManualRefused,
+    Join,
 }

@@ -4,4 +4,6 @@ public enum ModelGroupHoldOutReason
 {
     UncoveredCategory,
     NoWritableCarrier,
+    UnwritableCarrier,
+    MissingMember,
 }

@@ -6,4 +6,5 @@ public enum ModelGroupStampAction
     Clear,
     PreserveHumanValue,
     Write,
+    LeaveHumanEdit,
 }

@@ -11,4 +11,6 @@ public enum MullionShape
     VCorner,
     L,
     V,
+    Rectangle,
+    Outline,
 }

@@ -5,4 +5,6 @@ public enum NativeEffect
     OperationSupport,
     RequiresContract,
     DerivedBookkeeping,
+    Replace,
+    OutstandingEffect,
 }

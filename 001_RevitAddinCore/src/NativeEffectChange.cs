@@ -4,4 +4,7 @@ public enum NativeEffectChange
 {
     Added,
     Deleted,
+    Modified,
+    Removed,
+    Changed,
 }

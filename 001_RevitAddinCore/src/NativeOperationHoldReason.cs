@@ -12,4 +12,13 @@ public enum NativeOperationHoldReason
     StoredStateUnreadable,
     ChangeCaptureFailed,
     ImportFailed,
+    CaptureFailure,
+    IntegrityObservationFailed,
+    IdentityProofRequired,
+    IncompleteOperation,
+    OperationFailed,
+    ProjectConnectionRequired,
+    ManualEditsAwaitingReadback,
+    SaveNeeded,
+    RetainedMembershipReviewTerminal,
 }

@@ -6,4 +6,6 @@ public enum NativeReferenceHold
     Identity,
     Geometry,
     TargetPlacement,
+    None,
+    File,
 }

@@ -3,4 +3,9 @@ namespace RevitAddin.Core;
 public enum NativeReferenceTarget
 {
     ModelSurface,
+    Grid,
+    ReferencePlane,
+    Wall,
+    Instance,
+    Qualified,
 }

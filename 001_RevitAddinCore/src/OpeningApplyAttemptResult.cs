@@ -4,4 +4,7 @@ public enum OpeningApplyAttemptResult
 {
     Committed,
     RolledBack,
+    CreateSucceeded,
+    Failed,
+    Threw,
 }

@@ -4,4 +4,6 @@ public enum OpeningApplyState
 {
     RolledBackExhausted,
     Committed,
+    Succeeded,
+    Failed,
 }

@@ -3,4 +3,8 @@ namespace RevitAddin.Core;
 public enum OpeningHostKind
 {
     Roof,
+    Wall,
+    Floor,
+    Ceiling,
+    Unsupported,
 }

@@ -5,4 +5,5 @@ public enum OperationFit
     Match,
     Unstated,
     Contradicts,
+    None,
 }

@@ -4,4 +4,6 @@ public enum ParameterSource
 {
     SharedOrProject,
     Family,
+    BuiltIn,
+    Shared,
 }

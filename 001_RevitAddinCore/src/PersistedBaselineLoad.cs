@@ -6,4 +6,6 @@ public enum PersistedBaselineLoad
     Loaded,
     NothingToLoad,
     Unreadable,
+    HadNothingToLoad,
+    RejectedAsStale,
 }

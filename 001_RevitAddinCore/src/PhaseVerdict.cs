@@ -5,4 +5,7 @@ public enum PhaseVerdict
     Refused,
     Differs,
     Same,
+    AdoptBaseline,
+    Resolve,
+    InSync,
 }

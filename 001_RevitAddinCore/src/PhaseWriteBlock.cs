@@ -6,4 +6,5 @@ public enum PhaseWriteBlock
     NotOwned,
     HeldForPerson,
     RevitRefuses,
+    ThreeWayMismatch,
 }

@@ -5,4 +5,7 @@ public enum PileCapReading
     NotBound,
     NotAFamilyInstance,
     Placed,
+    Unresolved,
+    Bound,
+    NotAFamily,
 }

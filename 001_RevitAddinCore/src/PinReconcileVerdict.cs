@@ -5,4 +5,5 @@ public enum PinReconcileVerdict
     Skip,
     Contradiction,
     Target,
+    Unproven,
 }

@@ -4,4 +4,7 @@ public enum PlanRangeAwaits
 {
     None,
     LevelAbove,
+    Above,
+    Below,
+    Concrete,
 }

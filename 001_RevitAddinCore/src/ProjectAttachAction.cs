@@ -8,4 +8,9 @@ public enum ProjectAttachAction
     BindNewDesignForCopy,
     RebindToReported,
     SwitchToStamp,
+    RequireWithoutProject,
+    GiveUpSwitch,
+    OpenClaimed,
+    ReconnectDisconnected,
+    AskWidgetToSwitch,
 }

@@ -7,4 +7,7 @@ public enum ProjectCarrierKind
     SurveyFrame,
     YesNo,
     Integer,
+    SiteAngle,
+    Bool,
+    Int,
 }

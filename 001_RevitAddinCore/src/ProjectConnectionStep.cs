@@ -7,4 +7,9 @@ public enum ProjectConnectionStep
     StopRetrying,
     RequeueAwaitingReport,
     ReportSession,
+    WaitForAuthorization,
+    None,
+    RetryAfterDelay,
+    RetryAwaitingReport,
+    ServiceSessionReport,
 }

@@ -5,4 +5,6 @@ public enum ProjectContextReadinessAction
     PublishObservation,
     WaitForValidObservation,
     ActivateWithoutPublication,
+    Publish,
+    Block,
 }

@@ -3,4 +3,6 @@ namespace RevitAddin.Core;
 public enum ProjectInformationOrigin
 {
     Opened,
+    TemplateDefault,
+    OpenedModel,
 }

@@ -5,4 +5,6 @@ public enum ReadReach
     ItselfAndItsSketchOwner,
     Every,
     Itself,
+    Unknown,
+    Host,
 }

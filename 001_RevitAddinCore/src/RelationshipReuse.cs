@@ -5,4 +5,6 @@ public enum RelationshipReuse
     None,
     Whole,
     Patch,
+    Unchanged,
+    Patched,
 }

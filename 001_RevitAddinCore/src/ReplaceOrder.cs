@@ -4,4 +4,5 @@ public enum ReplaceOrder
 {
     DeleteFirst,
     CreateFirst,
+    DeleteThenCreate,
 }

@@ -9,4 +9,12 @@ public enum ReplaceRefusal
     Preservation,
     CreateDidNotLand,
     TypeNotRequested,
+    NoActiveDocument,
+    HostRefused,
+    LandedTypeMismatch,
+    DeleteFailed,
+    CarryOverFailed,
+    StaleElement,
+    RecreateFailed,
+    AmbiguousOpeningReplacement,
 }

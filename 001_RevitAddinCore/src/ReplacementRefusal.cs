@@ -10,4 +10,5 @@ public enum ReplacementRefusal
     ViewOverrides,
     UnrestorableParameters,
     ForeignStorage,
+    CarryOverReferencesRemoved,
 }

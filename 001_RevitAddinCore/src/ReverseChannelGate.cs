@@ -10,4 +10,9 @@ public enum ReverseChannelGate
     AnotherProject,
     AnotherDocument,
     Open,
+    AwaitingGrants,
+    ClaimUnproven,
+    CentralModel,
+    ProjectMismatch,
+    SessionOnAnotherDocument,
 }

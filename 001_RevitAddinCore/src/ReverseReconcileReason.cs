@@ -5,4 +5,5 @@ public enum ReverseReconcileReason
     General,
     HandledHeldFields,
     KeptByAVeto,
+    ElementsChanged,
 }

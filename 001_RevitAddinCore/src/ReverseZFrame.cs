@@ -6,4 +6,8 @@ public enum ReverseZFrame
     PointWorldRelative,
     LineWorldRelative,
     Bespoke,
+    Opening,
+    Verbatim,
+    LevelRelativeLine,
+    LevelRelativePoint,
 }

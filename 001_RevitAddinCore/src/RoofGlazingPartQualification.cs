@@ -5,4 +5,7 @@ public enum RoofGlazingPartQualification
     Unavailable,
     Changed,
     Matches,
+    None,
+    Qualified,
+    Unqualified,
 }

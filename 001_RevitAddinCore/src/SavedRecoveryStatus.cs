@@ -5,4 +5,5 @@ public enum SavedRecoveryStatus
     Hold,
     Ready,
     Pending,
+    Delayed,
 }

@@ -4,4 +4,7 @@ public enum SendPriority
 {
     Human,
     BestEffort,
+    Lo,
+    Progress,
+    Control,
 }

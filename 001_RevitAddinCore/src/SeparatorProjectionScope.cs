@@ -5,4 +5,6 @@ public enum SeparatorProjectionScope
     OutsideExport,
     UnstatableCurve,
     Projected,
+    Unprojected,
+    Unstatable,
 }

@@ -4,4 +4,6 @@ public enum StackedWallDecision
 {
     Diverge,
     Place,
+    Refused,
+    Resolved,
 }

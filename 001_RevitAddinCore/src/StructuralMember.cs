@@ -4,4 +4,5 @@ public enum StructuralMember
 {
     Framing,
     Column,
+    Beam,
 }

@@ -5,4 +5,5 @@ public enum SymbolAction
     PlaceExisting,
     Substitute,
     Mint,
+    Use,
 }

@@ -8,4 +8,7 @@ public enum SymbolDimension
     Depth,
     Height,
     Width,
+    ISectionWebThickness,
+    ISectionFlangeThickness,
+    ISectionWebFilletRadius,
 }

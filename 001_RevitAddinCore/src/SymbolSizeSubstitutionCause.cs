@@ -8,4 +8,5 @@ public enum SymbolSizeSubstitutionCause
     NoMatchingType,
     NotWritable,
     SmallestGreaterFamily,
+    HumanCorrected,
 }

@@ -8,4 +8,8 @@ public enum TypeAuthority
     Picked,
     Fallback,
     Named,
+    Authored,
+    Preview,
+    Preferred,
+    Inferred,
 }

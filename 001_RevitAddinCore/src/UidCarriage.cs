@@ -6,4 +6,7 @@ public enum UidCarriage
     NeverCarried,
     Write,
     NoWritableCarrier,
+    ClearedCopy,
+    CleanClaimRefused,
+    NotWrittenNoSnapshot,
 }

@@ -12,4 +12,11 @@ public enum UidStampTarget
     AlreadyCurrent,
     Writable,
     NeverCarriesUid,
+    Gone,
+    RestrictedByApplication,
+    Immutable,
+    OpenWorkshareLink,
+    CheckedOutByOther,
+    Refused,
+    Absent,
 }

@@ -5,4 +5,7 @@ public enum UidWriteOutcome
     RolledBack,
     Committed,
     DocumentRefused,
+    NotCommitted,
+    Refused,
+    Written,
 }

@@ -6,4 +6,5 @@ public enum UpdatePace
     Balanced,
     Fast,
     ChatOnly,
+    Relaxed,
 }

@@ -1,7 +1,5 @@
-using RevitAddin.Core.AI.Tools;
-using RevitAddin.Core.Lanlafen.DSL.Models;
 
-namespace RevitAddin.Core.AI.Revit;
+namespace RevitAddin.Core;
 
 /// <summary>Chooses which loaded opening symbol serves a requested door or window: host compatibility, ranking by
 /// authored identity, operation fit and size, and the eligibility of doors whose family is demanded.</summary>
