@@ -34,7 +34,7 @@ public sealed record InapplicableIntent(
     string Requested,
     string Actual,
     string Reason,
-    string Severity = SeverityHigh,
+    string Severity = InapplicableIntent.SeverityHigh,
     double? ActualValue = null,
     string? Remediation = null,
     string? Missing = null)

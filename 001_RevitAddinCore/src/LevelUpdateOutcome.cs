@@ -1,4 +1,3 @@
-using Lanlafen.Contracts.Models;
 
 namespace RevitAddin.Core;
 
