@@ -216,6 +216,13 @@ public sealed class CheckpointTooLargeException : InvalidOperationException
     public long Bytes { get; }
     public long LimitBytes { get; }
 
+    public CheckpointTooLargeException(long bytes, long limitBytes)
+        : base($"The checkpoint is {Megabytes(bytes)} MB, over the {Megabytes(limitBytes)} MB limit.")
+    {
+        Bytes = bytes;
+        LimitBytes = limitBytes;
+    }
+
     private static string Megabytes(long bytes) =>
         (bytes / 1048576.0).ToString("0.#",
             System.Globalization.CultureInfo.InvariantCulture);
