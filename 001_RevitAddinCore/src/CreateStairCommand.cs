@@ -141,8 +141,7 @@ public sealed record CreateStairCommand : IElementCommand, IResolvesOnlyItsOwnLe
     /// </summary>
     private static StairFlightData Stripped(StairFlightData flight)
     {
-        flight.Identity = null;
-        return flight;
+        return flight with { Identity = null };
     }
 
     /// <summary>

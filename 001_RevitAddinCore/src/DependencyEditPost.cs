@@ -26,7 +26,7 @@ public sealed class DependencyEditPost
 	/// Every hold this type takes goes under the single ReceiptKey, so the constructor, Conclude
 	/// and IsHeld all reach the same hold.
 	/// </summary>
-	private readonly HumanDeleteHolds _receipt = new(makeWayForTheDeletion: false);
+	private readonly HumanDeleteHolds _receipt = new(preserveNativeAbsence: false);
 
 	/// <param name="targets">
 	/// Every shared element the edit will change, named by the durable

@@ -143,11 +143,10 @@ public static class LevelDrift
     public static LevelState BaselineAfterWrite(LevelState live, LevelState? baseline, LevelField held)
     {
         if (baseline is not LevelState prior) return live;
-        var written = live;
-        written.Name = held.HasFlag(LevelField.Name) ? prior.Name : live.Name;
+        var written = live with { Name = held.HasFlag(LevelField.Name) ? prior.Name : live.Name };
         // Only name and elevation are pinned. The story flag stays at its live value even when it
         // is held.
-        written.ElevationMeters = held.HasFlag(LevelField.Elevation) ? prior.ElevationMeters : live.ElevationMeters;
+        written = written with { ElevationMeters = held.HasFlag(LevelField.Elevation) ? prior.ElevationMeters : live.ElevationMeters };
         return written;
     }
 }

@@ -55,7 +55,7 @@ public sealed class LevelIdentityLedger
     /// indistinguishable from a delete-undo unless the human's delete
     /// is remembered.
     /// </summary>
-    public HumanDeleteHolds DeletedStories { get; } = new(negative: false);
+    public HumanDeleteHolds DeletedStories { get; } = new(preserveNativeAbsence: false);
 
     /// <summary>
     /// Human-added Level ids and the AFTER identity that produced
