@@ -118,7 +118,7 @@ public static class CoreBoundaryApplication
             (ILayeredHostCommand written) => written.GetType() == target.GetType()
                 ? LastWrittenBoundary(target.Layers, written.Layers, written.StatedCore, revitYear)
                 : null,
-            currentTypeOwnedBoundary);
+            currentTypeOwnedBoundary, null);
     }
 
     /// <summary>

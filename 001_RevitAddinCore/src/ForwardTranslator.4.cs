@@ -205,7 +205,7 @@ public static partial class ForwardTranslator
             $"approximated as a {command.WidthMeters}m x {command.HeightMeters}m bounding rectangle",
             "the two-point NewOpening(Wall) overload cuts only an axis rectangle, not an "
             + "arbitrary polygon",
-            severity: "high");
+            Severity: "high");
     }
 
     // A slab void with no plan profile and no depth magnitude has no
@@ -226,7 +226,7 @@ public static partial class ForwardTranslator
                 "give the OpeningElement a profile (a plan polygon Revit can sketch), or a depth > 0 "
                 + "so it can be cut as its width x depth rectangle — the mesh itself stays in the IFC "
                 + "either way",
-                severity: "high");
+                Severity: "high");
         }
         return new InapplicableIntent(
             command.SourceName, "opening",
@@ -235,7 +235,7 @@ public static partial class ForwardTranslator
             "set depth > 0 on the OpeningElement — the plan Y extent of the void, alongside "
             + "width (X) — or give it a profile; the DSL check MAGNITUDE-OPENING-NON-POSITIVE-DEPTH "
             + "reports the same gap before the model ever reaches a host",
-            severity: "high");
+            Severity: "high");
     }
 
     public static InapplicableIntent? OpeningMeshApproximation(
@@ -264,7 +264,7 @@ public static partial class ForwardTranslator
             drawn + " — Revit cuts a void from a plan profile and cannot sketch a tessellated surface",
             $"the IFC export carries the mesh unchanged, so the Revit document and the IFC file differ "
             + $"here by design; {closing}",
-            severity: "high");
+            Severity: "high");
     }
 
     public static InapplicableIntent? OpeningCreationFailure(
@@ -285,7 +285,7 @@ public static partial class ForwardTranslator
             $"not created ({reason})",
             $"Revit rejected the requested cut on {hostLabel} {command.HostId}; correct the host "
             + "or opening geometry",
-            severity: "high");
+            Severity: "high");
     }
 
     public static CreateSlabOpeningCommand? TryParseSlabOpening(string name, OpeningElement data)

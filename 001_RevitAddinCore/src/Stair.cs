@@ -121,8 +121,8 @@ public readonly record struct StairLandingData
             BoundaryMeters,
             hostLevelElevationMeters,
             ThicknessMeters,
-            FloorType: "",
-            MaterialLayers: null,
+            structuralRole: "",
+            layers: null,
             LevelName,
             LevelElevationMeters - hostLevelElevationMeters
         );
