@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum CoreBoundaryReuse
+{
+    Satisfied,
+    Repair,
+    HumanHeld,
+    PickOverridden,
+    YieldToLaterWriter,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum CreateStatus
+{
+    Created,
+    Deferred,
+    Failed,
+    Applied,
+    Success,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum CurtainPanelSwapChange
+{
+    None,
+    DoorRemoved,
+    DoorAdded,
+    Revert,
+    NativeMoves,
+    Retirement,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum CurtainWallDoorRoute
+{
+    PanelSwap,
+    WallDoor,
+    Hold,
+    PanelDoor,
+    Held,
+}

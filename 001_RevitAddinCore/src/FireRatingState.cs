@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum FireRatingState
+{
+    Absent,
+    Cleared,
+    Hours,
+    Unreadable,
+    Missing,
+    Readable,
+    None,
+    NotSpecified,
+}

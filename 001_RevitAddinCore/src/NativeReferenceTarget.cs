@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum NativeReferenceTarget
+{
+    ModelSurface,
+    Grid,
+    ReferencePlane,
+    Wall,
+    Instance,
+    Qualified,
+}

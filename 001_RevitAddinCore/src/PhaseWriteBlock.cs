@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum PhaseWriteBlock
+{
+    None,
+    NotOwned,
+    HeldForPerson,
+    RevitRefuses,
+    ThreeWayMismatch,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum PinReconcileVerdict
+{
+    Skip,
+    Contradiction,
+    Target,
+    Unproven,
+}

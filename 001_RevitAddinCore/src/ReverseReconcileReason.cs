@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ReverseReconcileReason
+{
+    General,
+    HandledHeldFields,
+    KeptByAVeto,
+    ElementsChanged,
+}

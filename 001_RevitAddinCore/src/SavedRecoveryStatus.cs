@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum SavedRecoveryStatus
+{
+    Hold,
+    Ready,
+    Pending,
+    Delayed,
+}

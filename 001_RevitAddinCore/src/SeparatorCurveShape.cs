@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum SeparatorCurveShape
+{
+    Other,
+    Unsupported,
+    Line,
+    Arc,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum SymbolAction
+{
+    PlaceExisting,
+    Substitute,
+    Mint,
+    Use,
+}

@@ -1,0 +1,12 @@
+namespace RevitAddin.Core;
+
+public enum SymbolSizeSubstitutionCause
+{
+    MintFailed,
+    MintUnavailable,
+    HumanEditWins,
+    NoMatchingType,
+    NotWritable,
+    SmallestGreaterFamily,
+    HumanCorrected,
+}

@@ -1,0 +1,12 @@
+namespace RevitAddin.Core;
+
+public enum UidCarriage
+{
+    Unknown,
+    NeverCarried,
+    Write,
+    NoWritableCarrier,
+    ClearedCopy,
+    CleanClaimRefused,
+    NotWrittenNoSnapshot,
+}
