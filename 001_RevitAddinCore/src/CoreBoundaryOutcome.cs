@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum CoreBoundaryOutcome
+{
+    DeclinedWithFinding,
+    Apply,
+    SkippedNoReason,
+    SkippedNoCore,
+    Keep,
+    Decline,
+}

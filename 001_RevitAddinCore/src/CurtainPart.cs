@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum CurtainPart
+{
+    Panel,
+    GridLine,
+    Mullion,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum DependentKind
+{
+    Tag,
+    Dimension,
+    ModelElement,
+    NestedComponent,
+}

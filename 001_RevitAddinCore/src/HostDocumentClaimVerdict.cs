@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum HostDocumentClaimVerdict
+{
+    Awaited,
+    Held,
+    Refused,
+    Accepted,
+    Undecided,
+    Unclaimed,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum MepSystemTypeAction
+{
+    Create,
+    Refuse,
+    Use,
+    ManualRefused,
+    Join,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum OperationFit
+{
+    Match,
+    Unstated,
+    Contradicts,
+    None,
+}

@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum ReverseZFrame
+{
+    PointVerbatim,
+    PointWorldRelative,
+    LineWorldRelative,
+    Bespoke,
+    Opening,
+    Verbatim,
+    LevelRelativeLine,
+    LevelRelativePoint,
+}
