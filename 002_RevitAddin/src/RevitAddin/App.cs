@@ -77,11 +77,8 @@ public sealed partial class App : IPayload
     /// <summary>True once every command this payload started has returned.</summary>
     public bool IsIdle => Volatile.Read(ref _runningCommands) == 0;
 
-    /// <summary>The commit this build was made from, as the build stamped it after '+' in its version.</summary>
-    public string SourceCommit =>
-        InformationalVersion(typeof(App)) is { } version && version.IndexOf('+') is var plus and >= 0
-            ? version[(plus + 1)..]
-            : "unknown";
+    /// <summary>The commit this build was made from, as the build stamped it into its version.</summary>
+    public string SourceCommit => BuildProvenance.ParseGitSha(InformationalVersion(typeof(App)));
 
     public string Label => ProductName;
 
@@ -148,8 +145,8 @@ public sealed partial class App : IPayload
         events.DocumentWorksharingEnabled -= OnWorksharingEnabled;
         events.DocumentSynchronizingWithCentral -= OnSynchronizingWithCentral;
 
+        // The loader takes the pane's content back itself once Stop returns.
         ReleaseSession();
-        host.Pane.SetContent(null!);
         PostProductTourToWidget = null;
         PaneDocumentOpened = null;
         PaneDocumentClosing = null;

@@ -1,4 +1,3 @@
-using System.Windows;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -15,9 +14,10 @@ public class PayloadSessionCollection;
 
 /// <summary>
 /// A Revit session as the loader hands it to a payload, without the loader's WPF ribbon and pane
-/// (WPF does not run here): the stand-in host session, the loader's own event hub attached to it,
-/// a ribbon that keeps what the payload binds and presses it as the loader's ribbon does, and the
-/// loader's pane registered with the host.
+/// (WPF does not run here): the stand-in host session, the loader's own event hub attached to it and
+/// a ribbon that keeps what the payload binds and presses it as the loader's ribbon does. The
+/// loader's pane is a WPF element (its content is one): no pane host can even be loaded on this
+/// machine, so asking for it fails as it would in a session whose pane did not come up.
 /// </summary>
 public sealed class PayloadSession : IPayloadHost, IDisposable
 {
@@ -30,18 +30,16 @@ public sealed class PayloadSession : IPayloadHost, IDisposable
         _controlled = new UIControlledApplication(Ui, new AddInId(Guid.NewGuid()));
         _hub.Attach(_controlled);
         Ribbon = new BoundRibbon();
-        Pane = new RegisteredPane(Ui);
         Logger = new LoggerConfiguration().WriteTo.Sink(LogLines).CreateLogger();
     }
 
     public UIApplication Ui { get; }
     public BoundRibbon Ribbon { get; }
-    public RegisteredPane Pane { get; }
     public LogLines LogLines { get; } = new();
 
     public IRevitEvents Events => _hub;
     IRibbonHost IPayloadHost.Ribbon => Ribbon;
-    IPaneHost IPayloadHost.Pane => Pane;
+    IPaneHost IPayloadHost.Pane => throw new PlatformNotSupportedException("The loader's pane is WPF, which does not run here.");
     public ILogger Logger { get; }
     public string InstallDirectory => AppContext.BaseDirectory;
     public string RevitVersion => "2025";
@@ -90,21 +88,55 @@ public sealed class BoundRibbon : IRibbonHost
     public void Unbind() => Bound.Clear();
 }
 
-public sealed class RegisteredPane : IPaneHost, IDockablePaneProvider
-{
-    public RegisteredPane(UIApplication ui) => ui.RegisterDockablePane(Id, RegisteredTitle, this);
-
-    public DockablePaneId Id { get; } = new(Guid.NewGuid());
-    public string RegisteredTitle => "Lanlafen AI";
-    public int ContentSets { get; private set; }
-
-    public void SetContent(FrameworkElement content) => ContentSets++;
-
-    public void SetupDockablePane(DockablePaneProviderData data) => data.VisibleByDefault = false;
-}
-
 public sealed class LogLines : Serilog.Core.ILogEventSink
 {
     public List<string> Lines { get; } = [];
     public void Emit(Serilog.Events.LogEvent logEvent) { lock (Lines) Lines.Add(logEvent.RenderMessage()); }
+}
+
+/// <summary>
+/// The host stand-in shows a task dialog by writing it to standard output: this keeps what is
+/// written while in use and puts the previous writer back when done.
+/// </summary>
+public sealed class DialogOutput : TextWriter
+{
+    private readonly TextWriter _previous = Console.Out;
+    private readonly Action<string> _seen;
+    private readonly System.Text.StringBuilder _text = new();
+    private readonly System.Text.StringBuilder _line = new();
+
+    public DialogOutput(Action<string>? seen = null)
+    {
+        _seen = seen ?? (_ => { });
+        Console.SetOut(this);
+    }
+
+    /// <summary>The lines that opened a task dialog.</summary>
+    public List<string> Dialogs { get; } = [];
+
+    /// <summary>Everything written, dialogs with their full text.</summary>
+    public string Text { get { lock (_text) return _text.ToString(); } }
+
+    public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+
+    public override void Write(char value)
+    {
+        string line;
+        lock (_text)
+        {
+            _text.Append(value);
+            if (value != '\n') { _line.Append(value); return; }
+            line = _line.ToString();
+            _line.Clear();
+            if (!line.StartsWith("[TaskDialog]", StringComparison.Ordinal)) return;
+            Dialogs.Add(line);
+        }
+        _seen(line);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        Console.SetOut(_previous);
+        base.Dispose(disposing);
+    }
 }
