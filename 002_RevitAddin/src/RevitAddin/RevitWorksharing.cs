@@ -20,9 +20,9 @@ internal static class RevitWorksharing
         // reports OwnedElsewhere.
         if (HeldByAnotherUser(document, element.Id))
         {
-            return StampTarget.OwnedElsewhere;
+            return StampTarget.ForeignHeld;
         }
-        return element.GroupId != ElementId.InvalidElementId ? StampTarget.Grouped : StampTarget.Writable;
+        return element.GroupId != ElementId.InvalidElementId ? StampTarget.NativeGroupMember : StampTarget.Writable;
     }
 
     /// Whether a workshared `document` has `elementId` checked out by a different user.
