@@ -30,6 +30,11 @@ public sealed partial class App : IPayload
 
     private static UpdatePacePreference? _pace;
 
+    private static ILogger? _hostLog;
+
+    /// <summary>The recent log events of this session, which a feedback report carries.</summary>
+    internal static RecentItems<Serilog.Events.LogEvent> FeedbackLog { get; } = new(500);
+
     private IPayloadHost? _host;
 
     /// <summary>The loader's surface while the payload runs; null before Start and after Stop.</summary>
@@ -89,6 +94,11 @@ public sealed partial class App : IPayload
         Host = host;
         RevitVersion = host.RevitVersion;
         ProductTourPush = new PendingWidgetPush();
+        // The payload's own log goes to the host's log and into the recent events a feedback
+        // report carries.
+        _hostLog = Log.Logger;
+        Log.Logger = FeedbackLogSink.Wrap(host.Logger, FeedbackLog);
+        StartSessionState();
 
         var commands = new Dictionary<RibbonButton, IExternalCommand>
         {
@@ -147,6 +157,7 @@ public sealed partial class App : IPayload
 
         // The loader takes the pane's content back itself once Stop returns.
         ReleaseSession();
+        StopSessionState();
         PostProductTourToWidget = null;
         PaneDocumentOpened = null;
         PaneDocumentClosing = null;
@@ -156,6 +167,9 @@ public sealed partial class App : IPayload
         CurrentUiApp = null;
         _pace = null;
         host.Logger.Information("[app] {Label} stopped; {Running} command(s) still running", Label, Volatile.Read(ref _runningCommands));
+        (Log.Logger as IDisposable)?.Dispose();
+        Log.Logger = _hostLog ?? Log.Logger;
+        _hostLog = null;
         Host = null;
         _host = null;
     }
@@ -169,7 +183,6 @@ public sealed partial class App : IPayload
     static partial void ReleaseSession();
     static partial void OnSessionIdling(UIApplication app);
     static partial void OnSessionDocumentChanged(DocumentChangedEventArgs e);
-    static partial void OnSessionDocumentSaved(Document document, bool succeeded);
     static partial void OnSessionDialogBoxShowing(DialogBoxShowingEventArgs e);
 
     /// <summary>The bound buttons are enabled; each keeps the text the loader gave it.</summary>
@@ -285,10 +298,10 @@ public sealed partial class App : IPayload
     private static void OnDocumentChanged(object? sender, DocumentChangedEventArgs e) => OnSessionDocumentChanged(e);
 
     private static void OnDocumentSaved(object? sender, DocumentSavedEventArgs e) =>
-        OnSessionDocumentSaved(e.Document, e.Status == RevitAPIEventStatus.Succeeded);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: false);
 
     private static void OnDocumentSavedAs(object? sender, DocumentSavedAsEventArgs e) =>
-        OnSessionDocumentSaved(e.Document, e.Status == RevitAPIEventStatus.Succeeded);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: false);
 
     private static void OnViewActivated(object? sender, ViewActivatedEventArgs e) => PaneViewActivated?.Invoke(sender, e);
 

@@ -1,0 +1,73 @@
+using Autodesk.Revit.DB;
+using RevitAddin.Core;
+using Serilog;
+
+namespace RevitAddin;
+
+/// <summary>
+/// The session's per-document state that outlives a pane: which project each document was bound to,
+/// whether each document differs from its saved file, what holds the model, and the highlight.
+/// </summary>
+public sealed partial class App
+{
+    /// <summary>The project each open document was last bound to, by its save-invariant key.</summary>
+    public static DocumentProjectMemory ProjectMemory { get; private set; } = new();
+
+    /// <summary>Whether each open document differs from its saved file, by its save-invariant key.</summary>
+    public static DocumentSavedStateCache DocumentSavedStates { get; private set; } = new();
+
+    /// <summary>What keeps Lanlafen AI from changing the model right now.</summary>
+    public static NativeHoldState CurrentNativeHold { get; private set; } = NativeHoldState.None;
+
+    /// <summary>The elevation highlight's mode and changed set; null while the payload is stopped.</summary>
+    public static HighlightController? Highlight { get; private set; }
+
+    // One slot each, filled by the newest pane.
+    public static Action<string>? PaneDocumentSavedStateChanged { get; set; }
+    public static Action<string, string>? PaneDocumentKeyRenamed { get; set; }
+    public static Action<Document>? PaneStampUndoneOrRedone { get; set; }
+
+    private static void StartSessionState()
+    {
+        ProjectMemory = new DocumentProjectMemory();
+        DocumentSavedStates = new DocumentSavedStateCache();
+        CurrentNativeHold = NativeHoldState.None;
+        Highlight = new HighlightController();
+    }
+
+    private static void StopSessionState()
+    {
+        Highlight = null;
+        CurrentNativeHold = NativeHoldState.None;
+        DocumentSavedStates.Clear();
+        PaneDocumentSavedStateChanged = null;
+        PaneDocumentKeyRenamed = null;
+        PaneStampUndoneOrRedone = null;
+    }
+
+    public static void PublishNativeHold(NativeHoldState state) =>
+        CurrentNativeHold = state ?? throw new ArgumentNullException(nameof(state));
+
+    /// <summary>
+    /// Reads whether <paramref name="document"/> differs from its saved file now (with a save's
+    /// outcome when one just ended) and tells the pane when the reading changed.
+    /// </summary>
+    public static void CaptureDocumentSavedState(Document document, bool? saveSucceeded, bool fennoRaApplied, bool settledAfterSave)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        if (document.IsFamilyDocument) return;
+        var key = RevitDocumentKeys.SaveInvariantKeyFor(document, Log.Logger);
+        if (key is null) return;
+        var before = DocumentSavedStates.Read(key);
+        var after = DocumentSavedStates.Observe(
+            key, !string.IsNullOrEmpty(document.PathName), document.IsModified, saveSucceeded, fennoRaApplied, settledAfterSave);
+        if (!ReferenceEquals(before, after)) PaneDocumentSavedStateChanged?.Invoke(key);
+    }
+
+    /// <summary>A document's key moved (its first Save As): what is kept under the old key follows it.</summary>
+    public static void RenameDocumentKey(string oldKey, string newKey)
+    {
+        ProjectMemory.Rename(oldKey, newKey);
+        PaneDocumentKeyRenamed?.Invoke(oldKey, newKey);
+    }
+}
