@@ -5,6 +5,13 @@ public sealed record CheckpointReadScope(
     string NativeOperationId,
     long NativeRevision);
 
+public enum CheckpointReadSliceStatus
+{
+    Pending,
+    Complete,
+    Invalidated,
+}
+
 /// <summary>
 /// Reads inputs in order across several calls, checking the deadline only between reads. Results
 /// are available only once every input has been read under the same scope. Empty input completes on
