@@ -84,8 +84,13 @@ public sealed class BoundRibbon : IRibbonHost
         TryChangePace = tryChange;
     }
 
-    /// <summary>What the loader does to a stopped payload's bindings.</summary>
-    public void Unbind() => Bound.Clear();
+    /// <summary>What the loader's ribbon does to a stopped payload's bindings: commands and pace go.</summary>
+    public void Unbind()
+    {
+        Bound.Clear();
+        Pace = null;
+        TryChangePace = null;
+    }
 }
 
 public sealed class LogLines : Serilog.Core.ILogEventSink
