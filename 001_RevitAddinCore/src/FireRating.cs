@@ -50,7 +50,7 @@ public static partial class FireRatingCarrier
     /// <summary>
     /// The IFC common property sets that carry FireRating, each with the IFC entity it belongs to.
     /// </summary>
-    public static IReadOnlyList<(string Pset, string Default)> StandardPsets { get; } =
+    public static IReadOnlyList<(string Pset, string Ifc)> StandardPsets { get; } =
     [
         ("Pset_WallCommon", "IfcWall"),
         ("Pset_DoorCommon", "IfcDoor"),
