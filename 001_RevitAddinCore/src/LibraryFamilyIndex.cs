@@ -61,7 +61,7 @@ public sealed class LibraryFamilyIndex
 
     /// <summary>A root's persisted display name, or the one its folder's own label gives.</summary>
     public string LibraryName(string root) =>
-        _libraryNames.TryGetValue(root, out string? persisted) ? persisted : LibraryRoot.DisplayNameOf(root);
+        _libraryNames.TryGetValue(root, out string? persisted) ? persisted : LibraryRoot.DisplayNameOf(root, null);
 
     private static string ComputeHash(IEnumerable<LibraryFamily> families,
         IReadOnlyDictionary<string, string> libraryNames)

@@ -32,7 +32,7 @@ public static class MepRevitChoices
     {
         MepSystemTypePick pick = MepSystemTypePick.For(candidates, system, curve);
         // Any action other than Use yields null.
-        return pick.Action == MepSystemTypePickAction.Use ? pick.Name : null;
+        return pick.Action == MepSystemTypeAction.Use ? pick.Name : null;
     }
 
     /// <summary>
