@@ -1,35 +1,86 @@
 using System.Security.Cryptography;
-using System.Text.Json;
+using System.Text;
+
 using RevitAddin.Core.Wire;
 
 namespace RevitAddin.Core;
 
 /// <summary>
-/// The digests a held model and the service's change sets are compared by: each entity's SHA-256
-/// over its JSON, the list hash over the entity digests in order, and the removal column's hash.
-/// Hashes are lowercase hex, so the service computes the same text from the same model.
+/// The entity-list digest — one sha256 per entity over its type, its name, and its raw data, and
+/// one sha256 fold over those per-entity digests as the list's identity; the removal column folds
+/// the same way over its entries.
 /// </summary>
-public static class EntityDigest
+public static partial class EntityDigest
 {
-    /// <summary>The SHA-256 of the entity's JSON (UTF-8, as the wire serializes it).</summary>
+    private const string HashPrefix = "sha256:";
+
+    /// <summary>
+    /// One entity digest: the length-framed type, the optional name, then the raw data.
+    /// </summary>
     public static byte[] Of(WireEntity entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
-        return SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(entity));
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        // Length framing keeps field boundaries distinct, so type "ab" with name "c" never hashes
+        // like type "a" with name "bc".
+        AppendFramed(sha, entity.Type);
+        AppendOptional(sha, entity.Name);
+        // Data entity digest is the raw JSON-object octet string.
+        sha.AppendData(Encoding.UTF8.GetBytes(entity.Data.GetRawText()));
+        return sha.GetHashAndReset();
     }
 
-    /// <summary>The hash of the entity list: SHA-256 over the digests concatenated in order.</summary>
-    public static string ListHash(IReadOnlyList<byte[]> digests)
+    /// <summary>
+    /// The list's identity (ADR 14): one sha256 over the held per-entity digests, in
+    /// order, no length prefix — the reference composition.
+    /// </summary>
+    public static string ListHash(IEnumerable<byte[]> digests)
     {
         ArgumentNullException.ThrowIfNull(digests);
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        foreach (var digest in digests) hash.AppendData(digest);
-        return Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        foreach (var digest in digests)
+            sha.AppendData(digest);
+        // Lowercase hex behind "sha256:". Served hashes are compared to this as ordinal strings,
+        // so their spelling must match exactly.
+        return HashPrefix + Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();
     }
 
-    /// <summary>The hash of the declared-removals column's JSON; null when the model ships none.</summary>
-    public static string? RemovalsHash(DeclaredRemovals? removals) =>
-        removals is null
-            ? null
-            : Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(removals))).ToLowerInvariant();
+    /// <summary>
+    /// The fields of a removal entry, in projection order.
+    /// </summary>
+    public static readonly IReadOnlyList<string> RemovalFields =
+    [
+        "Name", "EntityType", "IfcGlobalId", "FanOut", "PreviousEntities", "SupersededByStair", "RekeyedTo",
+    ];
+
+    /// <summary>
+    /// The removal column's identity: the list composition over the ordered
+    /// entry digests, or null when the column does not ship.
+    /// </summary>
+    public static string? RemovalsHash(DeclaredRemovals? removals)
+        => removals is { } column ? ListHash(column.Entities.Select(RemovalOf)) : null;
+
+    // Presence octet then length-framed bytes: a null is not an empty string.
+    private static void AppendOptional(IncrementalHash sha, string? text)
+    {
+        // A null name appends only the 0 octet. An empty name appends 1 then a zero length, so the
+        // two never collide.
+        if (text is null)
+        {
+            sha.AppendData(new byte[] { 0 });
+            return;
+        }
+        sha.AppendData(new byte[] { 1 });
+        AppendFramed(sha, text);
+    }
+
+    private static void AppendFramed(IncrementalHash sha, string text)
+    {
+        var bytes = Encoding.UTF8.GetBytes(text);
+        Span<byte> length = stackalloc byte[4];
+        // A four-byte big-endian length comes before the UTF-8 bytes.
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(length, (uint)bytes.Length);
+        sha.AppendData(length);
+        sha.AppendData(bytes);
+    }
 }
