@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum DeleteStatus
+{
+    Applied,
+    Deferred,
+    Failed,
+    Deleted,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum DoorOperationFault
+{
+    None,
+    Undecodable,
+    Unrecognised,
+    Unmodeled,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum HighlightMode
+{
+    Managed,
+    LatestChanges,
+    Off,
+    Selected,
+}

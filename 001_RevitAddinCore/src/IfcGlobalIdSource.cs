@@ -1,0 +1,12 @@
+namespace RevitAddin.Core;
+
+public enum IfcGlobalIdSource
+{
+    IfcGuidParameter,
+    IdentityCarrier,
+    ExportId,
+    Computed,
+    Native,
+    AdoptedUid,
+    ElementParameter,
+}

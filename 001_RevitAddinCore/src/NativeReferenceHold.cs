@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum NativeReferenceHold
+{
+    Refused,
+    Identity,
+    Geometry,
+    TargetPlacement,
+    None,
+    File,
+}

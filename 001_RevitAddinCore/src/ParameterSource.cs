@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ParameterSource
+{
+    SharedOrProject,
+    Family,
+    BuiltIn,
+    Shared,
+}

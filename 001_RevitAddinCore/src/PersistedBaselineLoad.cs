@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum PersistedBaselineLoad
+{
+    StaleOnDisk,
+    Loaded,
+    NothingToLoad,
+    Unreadable,
+    HadNothingToLoad,
+    RejectedAsStale,
+}

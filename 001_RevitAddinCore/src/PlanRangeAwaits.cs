@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum PlanRangeAwaits
+{
+    None,
+    LevelAbove,
+    Above,
+    Below,
+    Concrete,
+}

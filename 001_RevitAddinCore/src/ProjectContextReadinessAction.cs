@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ProjectContextReadinessAction
+{
+    PublishObservation,
+    WaitForValidObservation,
+    ActivateWithoutPublication,
+    Publish,
+    Block,
+}

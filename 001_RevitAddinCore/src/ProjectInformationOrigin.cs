@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum ProjectInformationOrigin
+{
+    Opened,
+    TemplateDefault,
+    OpenedModel,
+}

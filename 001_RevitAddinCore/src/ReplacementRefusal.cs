@@ -1,0 +1,14 @@
+namespace RevitAddin.Core;
+
+public enum ReplacementRefusal
+{
+    None,
+    NotOwned,
+    Pinned,
+    Grouped,
+    DependentData,
+    ViewOverrides,
+    UnrestorableParameters,
+    ForeignStorage,
+    CarryOverReferencesRemoved,
+}

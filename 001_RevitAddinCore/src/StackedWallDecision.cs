@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum StackedWallDecision
+{
+    Diverge,
+    Place,
+    Refused,
+    Resolved,
+}
