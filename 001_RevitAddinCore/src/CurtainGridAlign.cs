@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum CurtainGridAlign
+{
+    Beginning,
+    Center,
+    End,
+    Start,
+}

@@ -1,0 +1,14 @@
+namespace RevitAddin.Core;
+
+public enum ExportedProductMatch
+{
+    None,
+    Several,
+    OtherClass,
+    Unique,
+    Missing,
+    Duplicate,
+    Exact,
+    SharedGuid,
+    Found,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum JoinBlockedOperation
+{
+    Create,
+    StampIdentity,
+    Update,
+    Cut,
+    Unjoin,
+    Creating,
+}

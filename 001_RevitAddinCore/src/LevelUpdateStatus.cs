@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum LevelUpdateStatus
+{
+    RolledBack,
+    Updated,
+    Failed,
+    Unavailable,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum NativeEffect
+{
+    OperationSupport,
+    RequiresContract,
+    DerivedBookkeeping,
+    Replace,
+    OutstandingEffect,
+}

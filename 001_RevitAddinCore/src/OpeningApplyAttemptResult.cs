@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum OpeningApplyAttemptResult
+{
+    Committed,
+    RolledBack,
+    CreateSucceeded,
+    Failed,
+    Threw,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum OpeningHostKind
+{
+    Roof,
+    Wall,
+    Floor,
+    Ceiling,
+    Unsupported,
+}

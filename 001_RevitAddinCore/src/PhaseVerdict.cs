@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum PhaseVerdict
+{
+    Refused,
+    Differs,
+    Same,
+    AdoptBaseline,
+    Resolve,
+    InSync,
+}

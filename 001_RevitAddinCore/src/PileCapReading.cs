@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum PileCapReading
+{
+    NotBound,
+    NotAFamilyInstance,
+    Placed,
+    Unresolved,
+    Bound,
+    NotAFamily,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ReconcileSweepHoldState
+{
+    None,
+    On,
+    OnWaitingForDrain,
+    Stalled,
+}

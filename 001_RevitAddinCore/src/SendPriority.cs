@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum SendPriority
+{
+    Human,
+    BestEffort,
+    Lo,
+    Progress,
+    Control,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum UidWriteOutcome
+{
+    RolledBack,
+    Committed,
+    DocumentRefused,
+    NotCommitted,
+    Refused,
+    Written,
+}
