@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum CurtainSpacingLayout
+{
+    FixedDistance,
+    FixedNumber,
+    MaximumSpacing,
+    Fixed,
+    FixedCount,
+}

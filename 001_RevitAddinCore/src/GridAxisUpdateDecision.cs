@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum GridAxisUpdateDecision
+{
+    NotComparable,
+    Unchanged,
+    HostOwnsIt,
+    Write,
+    NoEdit,
+    Frozen,
+}

@@ -1,0 +1,14 @@
+namespace RevitAddin.Core;
+
+public enum IdentityStampOutcome
+{
+    NotCommitted,
+    Stamped,
+    NothingToStamp,
+    Failed,
+    Committed,
+    DocumentRefused,
+    Written,
+    Absent,
+    Applied,
+}

@@ -1,0 +1,13 @@
+namespace RevitAddin.Core;
+
+public enum LandingTypeAction
+{
+    Keep,
+    AssembledStair,
+    NoMonolithicType,
+    Use,
+    Copy,
+    Assembled,
+    NoMonolithicSource,
+    Duplicate,
+}

@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum ModelGroupHoldOutReason
+{
+    UncoveredCategory,
+    NoWritableCarrier,
+    UnwritableCarrier,
+    MissingMember,
+}

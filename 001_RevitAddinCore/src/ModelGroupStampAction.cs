@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ModelGroupStampAction
+{
+    None,
+    Clear,
+    PreserveHumanValue,
+    Write,
+    LeaveHumanEdit,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum NativeEffectChange
+{
+    Added,
+    Deleted,
+    Modified,
+    Removed,
+    Changed,
+}

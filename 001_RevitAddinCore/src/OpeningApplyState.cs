@@ -1,0 +1,9 @@
+namespace RevitAddin.Core;
+
+public enum OpeningApplyState
+{
+    RolledBackExhausted,
+    Committed,
+    Succeeded,
+    Failed,
+}

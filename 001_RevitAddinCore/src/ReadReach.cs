@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum ReadReach
+{
+    ItselfAndItsSketchOwner,
+    Every,
+    Itself,
+    Unknown,
+    Host,
+}

@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum RelationshipReuse
+{
+    None,
+    Whole,
+    Patch,
+    Unchanged,
+    Patched,
+}

@@ -1,0 +1,8 @@
+namespace RevitAddin.Core;
+
+public enum ReplaceOrder
+{
+    DeleteFirst,
+    CreateFirst,
+    DeleteThenCreate,
+}

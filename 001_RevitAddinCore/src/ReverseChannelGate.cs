@@ -1,0 +1,18 @@
+namespace RevitAddin.Core;
+
+public enum ReverseChannelGate
+{
+    Disconnected,
+    ClaimNotHeld,
+    ConnectedToCentral,
+    HeldForWireSchema,
+    NoSession,
+    AnotherProject,
+    AnotherDocument,
+    Open,
+    AwaitingGrants,
+    ClaimUnproven,
+    CentralModel,
+    ProjectMismatch,
+    SessionOnAnotherDocument,
+}

@@ -1,0 +1,11 @@
+namespace RevitAddin.Core;
+
+public enum RoofGlazingPartQualification
+{
+    Unavailable,
+    Changed,
+    Matches,
+    None,
+    Qualified,
+    Unqualified,
+}

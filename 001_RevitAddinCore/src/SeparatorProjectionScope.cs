@@ -1,0 +1,10 @@
+namespace RevitAddin.Core;
+
+public enum SeparatorProjectionScope
+{
+    OutsideExport,
+    UnstatableCurve,
+    Projected,
+    Unprojected,
+    Unstatable,
+}
