@@ -5,6 +5,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using WallType = Autodesk.Revit.DB.WallType;
+using CurtainGridLine = Autodesk.Revit.DB.CurtainGridLine;
 using Serilog;
 
 namespace RevitAddin;

@@ -5,6 +5,7 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Level = Autodesk.Revit.DB.Level;
 using Serilog;
 
 namespace RevitAddin;
