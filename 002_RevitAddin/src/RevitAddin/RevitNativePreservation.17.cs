@@ -143,12 +143,4 @@ internal sealed partial class RevitNativePreservation
         IReadOnlySet<long> DemandFactors,
         // Panel schedule template readings by element id.
         IReadOnlyDictionary<long, PanelScheduleTemplateReading> Templates);
-
-    private sealed partial record RailDatumLine(
-        XYZ Normal,
-        double ProjectionDistance,
-        XYZ Origin,
-        XYZ Direction,
-        XYZ Start,
-        XYZ End);
 }

@@ -37,56 +37,6 @@ internal sealed partial class RevitNativePreservation
                 && Y.IsAlmostEqualTo(actual.Y);
     }
 
-    private sealed partial record RailDatumLine
-    {
-        public XYZ Origin { get; init; }
-
-        public XYZ Direction { get; init; }
-
-        public XYZ Start { get; init; }
-
-        public XYZ End { get; init; }
-
-        /// <summary>
-        /// Every point and the projection distance share the one-millimetre tolerance; a single
-        /// field beyond it fails the match.
-        /// </summary>
-        internal bool Matches(RailDatumLine other)
-            => Normal.IsAlmostEqualTo(other.Normal)
-                && Math.Abs(ProjectionDistance - other.ProjectionDistance) <= 0.003280839895013123
-                && Origin.DistanceTo(other.Origin) <= 0.003280839895013123
-                && Direction.IsAlmostEqualTo(other.Direction)
-                && Start.DistanceTo(other.Start) <= 0.003280839895013123
-                && End.DistanceTo(other.End) <= 0.003280839895013123;
-
-        /// <summary>
-        /// Deconstructing assignments depend on this out order; reordering silently swaps
-        /// same-typed values such as Start and End.
-        /// </summary>
-        public void Deconstruct(
-            out XYZ Normal,
-            out double ProjectionDistance,
-            out XYZ Origin,
-            out XYZ Direction,
-            out XYZ Start,
-            out XYZ End)
-        {
-            Normal = this.Normal;
-            ProjectionDistance = this.ProjectionDistance;
-            Origin = this.Origin;
-            Direction = this.Direction;
-            Start = this.Start;
-            End = this.End;
-        }
-    }
-
-    private sealed record RailDatumView(
-        string Uid,
-        RailDatumLine[] Model,
-        RailDatumLine[] Specific);
-
-    private sealed record RailDatumObservation(RailDatumView[] Views);
-
     private sealed class RailPathIndex
     {
         /// <summary>
