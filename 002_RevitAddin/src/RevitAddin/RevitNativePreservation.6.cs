@@ -9,6 +9,8 @@ using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Parameter = Autodesk.Revit.DB.Parameter;
+using WallType = Autodesk.Revit.DB.WallType;
 using Serilog;
 
 namespace RevitAddin;

@@ -2,6 +2,10 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using ColumnKind = RevitAddin.Core.ColumnKind;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Level = Autodesk.Revit.DB.Level;
+using WallType = Autodesk.Revit.DB.WallType;
 
 namespace RevitAddin;
 

@@ -4,6 +4,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Level = Autodesk.Revit.DB.Level;
+using WallType = Autodesk.Revit.DB.WallType;
 using Serilog;
 
 namespace RevitAddin;
