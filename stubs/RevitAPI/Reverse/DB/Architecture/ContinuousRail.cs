@@ -1,22 +1,11 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.Architecture): a continuous rail (top rail or handrail) of a
-// railing: the railing it belongs to, its path with the start and end extensions, and its supports.
+// Stand-in for Revit's API (Autodesk.Revit.DB.Architecture): a continuous rail's supports (the rest of the
+// rail is in DB/Architecture/ContinuousRail.cs).
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB.Architecture;
 
-public partial class ContinuousRail : Element
+public partial class ContinuousRail
 {
-    protected ContinuousRail() { }
-
-    public ElementId HostRailingId => Get<ElementId>("HostRailingId") ?? ElementId.InvalidElementId;
-
-    public IList<Curve> GetPath() => CurvesOf("Path");
-    public IList<Curve> GetStartExtensionPath() => CurvesOf("StartExtensionPath");
-    public IList<Curve> GetEndExtensionPath() => CurvesOf("EndExtensionPath");
-
+    /// <summary>The supports placed along the rail; none unless the document records some.</summary>
     public IList<ElementId> GetSupports() => (Get<ElementId[]>("Supports") ?? Array.Empty<ElementId>()).ToList();
-
-    private IList<Curve> CurvesOf(string key) => (Get<LoopValue>(key)?.Curves ?? Array.Empty<Curve>()).Select(c => c.Clone()).ToList();
-
-    internal override bool DependsOn(ElementId id) => id == HostRailingId;
 }
