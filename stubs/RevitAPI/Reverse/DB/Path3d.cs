@@ -5,12 +5,16 @@ public partial class Path3d : Element
 {
     protected Path3d() { }
 
+    private LoopValue[] Loops => Get<LoopValue[]>("Loops") ?? Array.Empty<LoopValue>();
+
+    public int NumCurveLoops => Loops.Length;
+
     public CurveArrArray AllCurveLoops
     {
         get
         {
             var loops = new CurveArrArray();
-            foreach (LoopValue loop in Get<LoopValue[]>("Loops") ?? Array.Empty<LoopValue>())
+            foreach (LoopValue loop in Loops)
             {
                 var array = new CurveArray();
                 foreach (Curve curve in loop.Curves) array.Append(curve.Clone());
