@@ -203,7 +203,7 @@ internal static class RevitDrawingInventory
         bool? scale = null, range = null, farClip = null;
         if (view.IsTemplate) {
             var c = RevitDrawingViewSettings.ControlledBy(view);
-            scale = c.Scale; range = c.ViewRange; farClip = c.FarClipping;
+            scale = c.Scale; range = c.Range; farClip = c.FarClip;
         }
         // Placeholder sheets get no sheet bounds.
         DrawingBox2? sheetBounds = sheet is { IsPlaceholder: false }

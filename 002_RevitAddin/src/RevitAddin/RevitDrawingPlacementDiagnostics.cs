@@ -31,7 +31,7 @@ internal static class RevitDrawingPlacementDiagnostics
         var actualViewId = target is Viewport v2 ? v2.ViewId : ((ScheduleSheetInstance)target).ScheduleId;
         // Invariant formatting with "R" prints exact doubles with '.' in any culture. An expected
         // id is blank when its unique id is not found.
-        return FormattableString.Invariant(
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"Sheet actual={actualSheetId.Value}, expected={document.GetElement(drawing.SheetUniqueId)?.Id.Value}; " +
             $"view actual={actualViewId.Value}, expected={document.GetElement(drawing.ViewUniqueId)?.Id.Value};\n" +
             $"center feet actual=({actual.X:R},{actual.Y:R},{actual.Z:R}), expected=({expected.X:R},{expected.Y:R},{expected.Z:R}), " +

@@ -5,6 +5,10 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using RoofType = Autodesk.Revit.DB.RoofType;
+using CeilingType = Autodesk.Revit.DB.CeilingType;
+using FloorType = Autodesk.Revit.DB.FloorType;
+using WallType = Autodesk.Revit.DB.WallType;
 
 namespace RevitAddin;
 

@@ -1,8 +1,12 @@
+using System.IO;
 using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Parameter = Autodesk.Revit.DB.Parameter;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Level = Autodesk.Revit.DB.Level;
 using Element = Autodesk.Revit.DB.Element;
 using Serilog;
 

@@ -3,6 +3,8 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.IFC;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Line = Autodesk.Revit.DB.Line;
+using Arc = Autodesk.Revit.DB.Arc;
 
 namespace RevitAddin;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
