@@ -1,0 +1,128 @@
+using System.IO;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.IFC;
+using RevitAddin.Core;
+using Xunit;
+
+namespace RevitAddin.Tests.Ifc;
+
+/// <summary>
+/// The IFC export of a stand-in model: Revit's exporter (its stand-in) writes the file under the add-in's
+/// parameter-template scope, and the add-in projects its own property sets into the written file.
+/// </summary>
+public sealed class IfcExportTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ifc-export-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
+    }
+
+    [Fact]
+    public void TheModelIsExportedAndTheAddInsPropertySetIsProjectedIntoTheFile()
+    {
+        var document = IfcDocuments.Project();
+        var wall = IfcDocuments.Wall(document, 0, 20);
+        string path = Path.Combine(_folder, "model.ifc");
+
+        IfcDocuments.InTransaction(document, () =>
+        {
+            using (RevitIfcParameterTemplateScope.Apply(document))
+                return document.Export(_folder, "model", new IFCExportOptions());
+        });
+        Assert.True(File.Exists(path));
+
+        var file = IFCFile.Create(new IFCFileModelOptions());
+        file.Read(new IFCFileReadOptions { FileName = path });
+        string wallGlobalId = IfcGuidEncoder.ToIfcGuid(ExportUtils.GetExportId(document, wall.Id));
+        var exportedWall = file.GetInstances("IfcWall", true)
+            .Single(handle => RevitIfcFileProjection.Text(handle, "GlobalId") == wallGlobalId);
+        RevitIfcFileProjection.AddElementIdentity(file, exportedWall, "Wall A", "uid-1");
+        RevitIfcFileProjection.ReplaceExport(file, path);
+
+        string text = File.ReadAllText(path);
+        Assert.Contains("'FennoRa_Element'", text);
+        Assert.Contains("IFCLABEL('uid-1')", text);
+        Assert.Contains(wallGlobalId, text);
+    }
+
+    [Fact]
+    public void TheParameterTemplateIsPinnedForTheExportAndRestoredAfterwards()
+    {
+        var document = IfcDocuments.Project();
+        var template = IfcDocuments.InTransaction(document, () => IFCParameterTemplate.GetOrCreateInSessionTemplate(document));
+        IfcDocuments.InTransaction(document, () => template.ExportRevitMaterialParameters = true);
+
+        IfcDocuments.InTransaction(document, () =>
+        {
+            using (RevitIfcParameterTemplateScope.Apply(document))
+            {
+                Assert.True(template.ExportRevitElementParameters);
+                Assert.False(template.ExportRevitMaterialParameters);
+            }
+            return 0;
+        });
+
+        Assert.False(template.ExportRevitElementParameters);
+        Assert.True(template.ExportRevitMaterialParameters);
+    }
+
+    [Fact]
+    public void TheExportedLengthUnitIsReadAsMetersPerUnit()
+    {
+        var document = IfcDocuments.Project();
+        IfcDocuments.Wall(document, 0, 10);
+        document.Export(_folder, "units", new IFCExportOptions());
+        var file = IFCFile.Create(new IFCFileModelOptions());
+        file.Read(new IFCFileReadOptions { FileName = Path.Combine(_folder, "units.ifc") });
+
+        Assert.Equal(0.001, RevitIfcFileProjection.MetersPerLengthUnit(file), 12);
+    }
+
+    [Fact]
+    public void AnExportWarningIsRecordedAndTheExportGoesOn()
+    {
+        var document = IfcDocuments.Project();
+        var wall = IfcDocuments.Wall(document, 0, 10);
+        var failureId = new FailureDefinitionId(Guid.NewGuid());
+
+        var (status, recorder) = CommitWithRecorder(document, new FailureMessage(failureId).SetFailingElement(wall.Id));
+
+        var failure = Assert.Single(recorder.Failures);
+        Assert.Equal(failureId.Guid.ToString(), failure.FailureId);
+        Assert.Equal("Warning", failure.Severity);
+        Assert.Equal([wall.Id.Value], failure.ElementIds);
+        Assert.Equal(TransactionStatus.Committed, status);
+    }
+
+    [Fact]
+    public void AnExportErrorIsRecordedAndRollsTheExportBack()
+    {
+        var document = IfcDocuments.Project();
+        var wall = IfcDocuments.Wall(document, 0, 10);
+        var error = new FailureMessage(new FailureDefinitionId(Guid.NewGuid()), FailureSeverity.Error, "The element cannot be exported.", [wall.Id]);
+
+        var (status, recorder) = CommitWithRecorder(document, error);
+
+        var failure = Assert.Single(recorder.Failures);
+        Assert.Equal("Error", failure.Severity);
+        Assert.Equal("The element cannot be exported.", failure.Description);
+        Assert.Equal(TransactionStatus.RolledBack, status);
+        Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Autodesk.Revit.DB.Wall)));
+    }
+
+    /// <summary>Adds a wall in a transaction whose failures go through the recorder, posts the failure, commits.</summary>
+    private static (TransactionStatus Status, RevitIfcExportFailureRecorder Recorder) CommitWithRecorder(Document document, FailureMessage failure)
+    {
+        var recorder = new RevitIfcExportFailureRecorder();
+        using var transaction = new Transaction(document, "export");
+        transaction.Start();
+        var options = transaction.GetFailureHandlingOptions();
+        options.SetFailuresPreprocessor(recorder);
+        transaction.SetFailureHandlingOptions(options);
+        Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0)), IfcDocuments.FirstLevel(document).Id, false);
+        document.PostFailure(failure);
+        return (transaction.Commit(), recorder);
+    }
+}
