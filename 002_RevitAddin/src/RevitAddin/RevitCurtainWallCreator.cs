@@ -7,6 +7,10 @@ using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using WallType = Autodesk.Revit.DB.WallType;
 using CurtainGridLine = Autodesk.Revit.DB.CurtainGridLine;
+using Line = Autodesk.Revit.DB.Line;
+using WallKind = Autodesk.Revit.DB.WallKind;
+using WallFunction = Autodesk.Revit.DB.WallFunction;
+using CurtainGridLayout = RevitAddin.Core.CurtainGridLayout;
 using Serilog;
 
 namespace RevitAddin;

@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 
 namespace RevitAddin;
 

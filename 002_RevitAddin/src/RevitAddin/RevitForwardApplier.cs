@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 using Serilog;
 using Serilog.Events;
 

@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using Grid = Autodesk.Revit.DB.Grid;
+using Line = Autodesk.Revit.DB.Line;
 using Serilog;
 
 namespace RevitAddin;
