@@ -1,3 +1,4 @@
+using System.IO;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using Serilog;
