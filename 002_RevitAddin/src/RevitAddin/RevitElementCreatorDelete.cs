@@ -48,7 +48,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         // With no native element there is nothing to vet, so the guarded delete runs without
         // preservation parts.
         if (authorizedNative is null)
-            return this.DeleteGuarded(elementId, sourceName);
+            return this.DeleteGuarded(elementId, sourceName, false);
         // Flooring carriers are refused before preservation checks while flooring writes are
         // disabled.
         if (RevitFlooringCovering.IsCarrier(authorizedNative) && !FlooringCoveringSupport.Enabled)
