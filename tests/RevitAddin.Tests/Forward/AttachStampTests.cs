@@ -28,8 +28,10 @@ public sealed class AttachStampTests : IDisposable
             Level level = Level.Create(document, 10.0);
             FennoRaOwnedLevel.StampOwned(level);
             FennoRaElementIdentity.Write(level, "2VJ3sdfHr0pBf8kC$Ge0aQ");
+            FennoRaLevelIdentity.Write(level, "story-2", writtenIsBuildingStory: true);
             Level provisioned = Level.Create(document, 20.0);
             FennoRaViewMark.StampLevelProvisioned(provisioned);
+            FennoRaLevelIdentity.Write(provisioned, "story-3", writtenIsBuildingStory: null);
             transaction.Commit();
             levelId = level.Id.Value;
             viewMarkedId = provisioned.Id.Value;
@@ -46,6 +48,10 @@ public sealed class AttachStampTests : IDisposable
         Assert.Equal("2VJ3sdfHr0pBf8kC$Ge0aQ", FennoRaElementIdentity.Read(level2));
         Assert.True(FennoRaViewMark.IsLevelProvisioned(provisioned2));
         Assert.False(FennoRaOwnedLevel.IsOwned(provisioned2));
+        Assert.Equal(new Core.LevelIdentityStamp("story-2", true), FennoRaLevelIdentity.Read(level2));
+        // An identity on a level this project maintains is not a mere binding; on any other level it is.
+        Assert.False(FennoRaLevelIdentity.IsBound(level2));
+        Assert.True(FennoRaLevelIdentity.IsBound(provisioned2));
     }
 
     [Fact]
@@ -58,6 +64,7 @@ public sealed class AttachStampTests : IDisposable
         Level owned = Level.Create(document, 10.0);
         FennoRaOwnedLevel.StampOwned(owned);
         FennoRaElementIdentity.Write(owned, "0aQ2VJ3sdfHr0pBf8kC$Ge");
+        FennoRaLevelIdentity.Write(owned, "story-2", writtenIsBuildingStory: false);
         Level copy = Level.Create(document, 20.0);
         // What copy/paste does: the pasted element carries the source's entities unchanged.
         foreach (Guid schemaGuid in owned.GetEntitySchemaGuids())
@@ -68,6 +75,7 @@ public sealed class AttachStampTests : IDisposable
         Assert.True(FennoRaOwnedLevel.IsOwned(owned));
         Assert.False(FennoRaOwnedLevel.IsOwned(copy));
         Assert.Null(FennoRaElementIdentity.Read(copy));
+        Assert.Null(FennoRaLevelIdentity.Read(copy));
         Assert.Equal("0aQ2VJ3sdfHr0pBf8kC$Ge", FennoRaElementIdentity.ReadCopiedFrom(copy, owned.UniqueId));
         transaction.RollBack();
     }
