@@ -47,7 +47,7 @@ internal sealed class RevitLibraryFamilyLoader : ILibraryFamilyLoader
                 .GroupBy(family => family.Name, StringComparer.Ordinal)
                 .ToDictionary(
                     group => group.Key,
-                    group => group.SelectMany(family => family.GetFamilySymbolIds().Select(id => doc.GetElement(id))
+                    group => (IReadOnlySet<string>)group.SelectMany(family => family.GetFamilySymbolIds().Select(id => doc.GetElement(id))
                             .OfType<FamilySymbol>())
                         .Where(symbol => !RevitMintedTypeStamp.IsMintedByFennoRa(symbol))
                         .Select(symbol => symbol.Name)
