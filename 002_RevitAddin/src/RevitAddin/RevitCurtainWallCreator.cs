@@ -5,6 +5,12 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using WallType = Autodesk.Revit.DB.WallType;
+using CurtainGridLine = Autodesk.Revit.DB.CurtainGridLine;
+using Line = Autodesk.Revit.DB.Line;
+using WallKind = Autodesk.Revit.DB.WallKind;
+using WallFunction = Autodesk.Revit.DB.WallFunction;
+using CurtainGridLayout = RevitAddin.Core.CurtainGridLayout;
 using Serilog;
 
 namespace RevitAddin;

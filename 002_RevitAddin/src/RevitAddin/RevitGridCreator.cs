@@ -4,6 +4,8 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Grid = Autodesk.Revit.DB.Grid;
+using Line = Autodesk.Revit.DB.Line;
 using Serilog;
 
 namespace RevitAddin;
