@@ -22,7 +22,7 @@ public class GarriVikStartTests
         Assert.Contains("starting 'GarriVik' (GarriVik.PointStreamApp)", output.ToString());
         // Logging is set up and the launch is tracked with the host's version before anything else.
         Assert.Equal(Quabevel.EnvConfig.ProductType.Quabevel, Quabevel.EnvConfig.Product);
-        var launched = Assert.Single(Logging.EventTracker.Inst.Events, e => e.Name == "RevitLaunched");
+        var launched = Assert.Single(global::Logging.EventTracker.Inst.Events, e => e.Name == "RevitLaunched");
         Assert.Equal("2025", launched.Properties!["Version"]);
         // WPF does not run on this machine: the render settings (WPF colours) stop the start, which the
         // host reports as a failed start.
