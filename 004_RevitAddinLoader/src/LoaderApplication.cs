@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using RevitAddin.Core;
 using RevitAddin.Update;
+using UpdateOutcome = RevitAddin.Update.UpdateOutcome;
 using Serilog;
 using Serilog.Core;
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using RevitAddin.Core;
 using RevitAddin.Update;
+using UpdateOutcome = RevitAddin.Update.UpdateOutcome;
 using Serilog;
 
 namespace RevitAddin.Loader;
