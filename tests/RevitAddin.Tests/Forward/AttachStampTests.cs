@@ -48,7 +48,7 @@ public sealed class AttachStampTests : IDisposable
         Assert.Equal("2VJ3sdfHr0pBf8kC$Ge0aQ", FennoRaElementIdentity.Read(level2));
         Assert.True(FennoRaViewMark.IsLevelProvisioned(provisioned2));
         Assert.False(FennoRaOwnedLevel.IsOwned(provisioned2));
-        Assert.Equal(new Core.LevelIdentityStamp("story-2", true), FennoRaLevelIdentity.Read(level2));
+        Assert.Equal(new RevitAddin.Core.LevelIdentityStamp("story-2", true), FennoRaLevelIdentity.Read(level2));
         // An identity on a level this project maintains is not a mere binding; on any other level it is.
         Assert.False(FennoRaLevelIdentity.IsBound(level2));
         Assert.True(FennoRaLevelIdentity.IsBound(provisioned2));
