@@ -236,7 +236,7 @@ public sealed class FamilyLibraryPublication(IClock clock)
             // After Reset, or for a post that was never taken, it is ignored.
             if (!ReferenceEquals(_attempt, post) || post.Epoch != _epoch) return;
             _attempt = null;
-            if (outcome == SendOutcome.Ok)
+            if (outcome == SendOutcome.Delivered)
             {
                 _deliveredHash = post.Hash;
                 // The human flag is cleared only if no human change was offered while this post

@@ -70,32 +70,26 @@ public static class InstanceFireRating
         // A cleared carrier reports "(cleared in Revit)". Any other state quotes the live text, so
         // text 90 reads "90" in quotes. Confidence is medium here and high for a failed write.
         return new InapplicableIntent(
-            SourceName: sourceName,
-            FieldPath: Field,
-            RequestedValue: requested,
-            ExistingValue: live.State == FireRatingState.Cleared
+            Element: sourceName,
+            Field: Field,
+            Requested: requested,
+            Actual: live.State == FireRatingState.Cleared
                 ? "(cleared in Revit)"
                 : "\"" + live.Text + "\"",
             Reason: reason,
-            Confidence: "medium",
-            Options: null,
-            Raw: null,
-            RecordedValue: null);
+            Severity: "medium");
     }
 
     /// <summary>
     /// The rating could not be stored in the carrier parameter.
     /// </summary>
     public static InapplicableIntent CarrierWriteFailedFinding(string sourceName, double hours) => new(
-        SourceName: sourceName,
-        FieldPath: Field,
-        RequestedValue: Describe(hours),
-        ExistingValue: "(not written)",
+        Element: sourceName,
+        Field: Field,
+        Requested: Describe(hours),
+        Actual: "(not written)",
         Reason: "Revit could not store the requested rating in FennoRa_FireRating; check the parameter binding and write access before retrying",
-        Confidence: "high",
-        Options: null,
-        Raw: null,
-        RecordedValue: null);
+        Severity: "high");
 
     /// <summary>
     /// Display text for a rating in hours; NaN reads as "(no rating)".

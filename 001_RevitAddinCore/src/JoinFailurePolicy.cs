@@ -121,10 +121,7 @@ public static class JoinFailurePolicy
             action,
             consequence,
             UnownedJoinReason(elementKind, unownedElementIds),
-            Confidence: "high",
-            AreaDifferencePercent: null,
-            Value: null,
-            MatchedCandidateAction: null);
+            Severity: "high");
     }
 
     /// <summary>The user-visible reason a join failure's elements are unowned.</summary>

@@ -78,11 +78,11 @@ public static class LevelDeleteRefusal
             : NativeEffectRefusal.Listed(effects);
 
         return new InapplicableIntent(
-            element: levelName,
-            field: ExistenceField,
-            designValue: "deleted",
-            liveValue: "preserved",
-            guidance: $"Deleting level '{levelName}' would also {what}, which Lanlafen AI may not change. The level is kept and the rest of the design was written. The delete is retried on each later sync. In Revit, move or remove what depends on the level.",
-            confidence: "high");
+            Element: levelName,
+            Field: ExistenceField,
+            Requested: "deleted",
+            Actual: "preserved",
+            Reason: $"Deleting level '{levelName}' would also {what}, which Lanlafen AI may not change. The level is kept and the rest of the design was written. The delete is retried on each later sync. In Revit, move or remove what depends on the level.",
+            Severity: "high");
     }
 }

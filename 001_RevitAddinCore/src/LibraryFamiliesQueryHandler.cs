@@ -32,11 +32,11 @@ public sealed class LibraryFamiliesQueryHandler : IHostQueryHandler
         if (_builder is null)
         {
             // With no builder at all, the widget is told a first build is pending.
-            return LibraryFamiliesResponse.NotReady(firstBuild: true);
+            return LibraryFamiliesResponse.NotReady(disabled: true);
         }
         if (!_builder.Ready.IsCompleted)
         {
-            return LibraryFamiliesResponse.NotReady(firstBuild: false);
+            return LibraryFamiliesResponse.NotReady(disabled: false);
         }
         // If there is no params, parameters stays undefined, and both helpers treat it as no
         // filter and the default limit.

@@ -245,6 +245,9 @@ public sealed class LinkedContextRefreshQueue
 
     private bool Watching => _live && !_featureOff;
 
+    /// <summary>Whether link status is compared at all: a session is live and the feature is on.</summary>
+    public bool ComparesStatus { get { lock (_gate) return Watching; } }
+
     private void Settle(LinkedContextPassEnd end, LinkedContextRefreshRun run)
     {
         var facts = run.Facts;

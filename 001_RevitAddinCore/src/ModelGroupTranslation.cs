@@ -70,7 +70,7 @@ public sealed class ModelGroupMemberHoldOuts
                 $"Revit cannot write {ModelGroupPlan.InstanceNameParameterName} on a {member.Category} element, " +
                 $"so a schedule or view filter on the group instance name does not list this member of " +
                 $"'{member.InstanceName}'. The member itself is in the model.",
-                Confidence: "low"),
+                Severity: "low"),
             ModelGroupHoldOutReason.NoWritableCarrier => new InapplicableIntent(
                 member.Member,
                 Field,
@@ -79,7 +79,7 @@ public sealed class ModelGroupMemberHoldOuts
                 $"Revit refused {ModelGroupPlan.InstanceNameParameterName} on this {member.Category} " +
                 $"element, so it does not carry the group instance name '{member.InstanceName}'. " +
                 $"The member itself is in the model.",
-                Confidence: "high"),
+                Severity: "high"),
             _ => throw new ArgumentOutOfRangeException(nameof(member), member.Reason, "Unknown hold-out reason."),
         };
 

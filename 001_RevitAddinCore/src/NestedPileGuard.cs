@@ -38,10 +38,10 @@ public static class NestedPileGuard
         // field's value (the cap's source name).
         return new InapplicableIntent(
             pile.SourceName,
-            Authored: "cap_id",
-            Observed: pile.CapSourceName,
-            Never: $"{nestedFoundationCount} Structural Foundations sub-component(s) nested in the cap's family",
-            Warning: $"the pile cap '{pile.CapSourceName}' is a family that already nests {nestedFoundationCount} " +
+            Field: "cap_id",
+            Requested: pile.CapSourceName,
+            Actual: $"{nestedFoundationCount} Structural Foundations sub-component(s) nested in the cap's family",
+            Reason: $"the pile cap '{pile.CapSourceName}' is a family that already nests {nestedFoundationCount} " +
                      "Structural Foundations sub-component(s) (stock pile cap families nest their piles that way), " +
                      "so Lanlafen AI does not place this pile beside it (it would stand twice). The DSL and IFC still " +
                      "carry the pile; to model the piles separately, use a pile cap family without nested foundations.");

@@ -99,7 +99,7 @@ public readonly record struct ImportFindingPoint(
         {
             // The elevation is converted to feet before matching, and the level is chosen using
             // both the converted name and the optional uid.
-            int index = LevelResolution.PickIndex(levels, RevitLengthUnits.ToFeet(point.Elevation), new(
+            int index = LevelResolution.PickIndex(levels, RevitLengthUnits.ToFeet(point.Elevation), new LevelRef(
                 RevitName.FromDsl(point.Level),
                 point.LevelUid));
             // A negative index means no level matched; the point is listed as unresolved instead

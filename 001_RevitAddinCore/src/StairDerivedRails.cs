@@ -102,15 +102,12 @@ public static class StairDerivedRails
     /// </summary>
     public static InapplicableIntent UnbuiltFinding(string stairName, CreateRailingCommand rail, string? reason) =>
         new(
-            Source: rail.SourceName,
-            Code: "stair_hosting",
-            Construct: $"DSL rail hosted on stair {stairName}",
-            Omitted: "rail not built; no standalone sketch or auto-rail substitution",
+            Element: rail.SourceName,
+            Field: "stair_hosting",
+            Requested: $"DSL rail hosted on stair {stairName}",
+            Actual: "rail not built; no standalone sketch or auto-rail substitution",
             Reason: reason,
-            Confidence: "high",
-            LineNumber: null,
-            StairName: null,
-            Flights: null);
+            Severity: "high");
 
     /// <summary>
     /// The chain holding an elevation: the first whose span contains it, otherwise the

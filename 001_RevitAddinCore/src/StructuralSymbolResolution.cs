@@ -31,12 +31,12 @@ public static class StructuralSymbolResolution
         RevitName typeName,
         string placed)
         => new(
-            Source: sourceName,
-            Kind: "family_type",
+            Element: sourceName,
+            Field: "family_type",
             Requested: family.IsEmpty ? typeName.Value : $"{family.Value} : {typeName.Value}",
-            Applied: placed,
+            Actual: placed,
             Reason: MissingFamilyReason(family.Value, typeName.Value),
-            Confidence: "high");
+            Severity: "high");
 
     /// <summary>
     /// Names the exact case — family with type not available, family without a type

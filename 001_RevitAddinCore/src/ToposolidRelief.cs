@@ -104,11 +104,11 @@ public static class ToposolidRelief
             : "ground takes its relief through Revit's slab shape editor, which accepts any number of points on every supported year — a refusal here is unexplained, so the host's own message is carried verbatim";
 
         return new InapplicableIntent(
-            CanonicalName: command.SourceName,
+            Element: command.SourceName,
             Field: Field,
-            RequestedValue: $"a {command.ReliefMeters.Count}-point graded surface",
-            NotApplied: notApplied,
-            FixByCase: fixByCase,
+            Requested: $"a {command.ReliefMeters.Count}-point graded surface",
+            Actual: notApplied,
+            Reason: fixByCase,
             Severity: "high");
     }
 }

@@ -19,11 +19,11 @@ public static class ToposolidSubDivision
 
         // Severity is low because the platform was built and only its build-up differs.
         return new InapplicableIntent(
-            CanonicalName: command.SourceName,
+            Element: command.SourceName,
             Field: TypeField,
-            RequestedValue: Requested(command),
-            NotApplied: "not assigned — the platform still built, at the right footprint and on the right host, wearing the host terrain's build-up instead",
-            FixByCase: $"this Revit gives a toposolid sub-division no assignable type of its own, and said so: \"{hostMessage}\". The platform is correct in every other respect; only its build-up is the host's rather than the one stated here. The IFC export carries the authored build-up either way",
+            Requested: Requested(command),
+            Actual: "not assigned — the platform still built, at the right footprint and on the right host, wearing the host terrain's build-up instead",
+            Reason: $"this Revit gives a toposolid sub-division no assignable type of its own, and said so: \"{hostMessage}\". The platform is correct in every other respect; only its build-up is the host's rather than the one stated here. The IFC export carries the authored build-up either way",
             Severity: "low");
     }
 

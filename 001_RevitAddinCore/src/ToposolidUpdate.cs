@@ -59,11 +59,11 @@ public static class ToposolidUpdate
         // Only a count of exactly one is singular, so zero reads "0 graded platforms".
         var platforms = $"{subDivisionCount} graded platform{(subDivisionCount == 1 ? string.Empty : "s")}";
         return new InapplicableIntent(
-            CanonicalName: command.SourceName,
+            Element: command.SourceName,
             Field: changedField,
-            RequestedValue: $"a changed {changedField} on this terrain",
-            NotApplied: "not applied — the terrain keeps its current value",
-            FixByCase: $"honoring this edit means rebuilding the terrain, and Revit would delete the {platforms} standing on it with nothing to rebuild them. Move the change to the platforms first, or re-author the site so the platforms are created after the terrain settles",
+            Requested: $"a changed {changedField} on this terrain",
+            Actual: "not applied — the terrain keeps its current value",
+            Reason: $"honoring this edit means rebuilding the terrain, and Revit would delete the {platforms} standing on it with nothing to rebuild them. Move the change to the platforms first, or re-author the site so the platforms are created after the terrain settles",
             Severity: "high");
     }
 }

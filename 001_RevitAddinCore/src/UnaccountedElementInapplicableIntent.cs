@@ -14,11 +14,11 @@ public static class UnaccountedElementInapplicableIntent
 
         // The field is always "create" and the severity always high, whatever the element's kind.
         return new InapplicableIntent(
-            CanonicalName: name,
+            Element: name,
             Field: "create",
-            RequestedValue: $"apply {kind} '{name}' from the design",
-            NotApplied: "unaccounted after an apply pass — it was not created, updated, deleted, queued or refused",
-            FixByCase: "Lanlafen AI lost track of this element while sending the design to Revit. This is a bug in Lanlafen AI, not a problem with your design. There is most likely nothing to fix in the model. The element is tried again on the next pass and often lands then. If it does not, please report it — this message and the model are what we need.",
+            Requested: $"apply {kind} '{name}' from the design",
+            Actual: "unaccounted after an apply pass — it was not created, updated, deleted, queued or refused",
+            Reason: "Lanlafen AI lost track of this element while sending the design to Revit. This is a bug in Lanlafen AI, not a problem with your design. There is most likely nothing to fix in the model. The element is tried again on the next pass and often lands then. If it does not, please report it — this message and the model are what we need.",
             Severity: "high");
     }
 }

@@ -130,11 +130,11 @@ public static class UncarriedSystemEvidence
     }
 
     private static InapplicableIntent FindingFor(string system) => new(
-        CanonicalName: system,
+        Element: system,
         Field: Field,
-        RequestedValue: "the declared FennoRa_DuctSystem on its Revit Duct System",
-        NotApplied: "not shown in Revit",
-        FixByCase: $"The system '{system}' has no duct run, and Revit makes a Duct System only from its runs. The declaration is shown in Revit once a duct run names the system; until then it is kept in the design and its IFC export.",
+        Requested: "the declared FennoRa_DuctSystem on its Revit Duct System",
+        Actual: "not shown in Revit",
+        Reason: $"The system '{system}' has no duct run, and Revit makes a Duct System only from its runs. The declaration is shown in Revit once a duct run names the system; until then it is kept in the design and its IFC export.",
         Severity: "low");
 
     /// <summary>

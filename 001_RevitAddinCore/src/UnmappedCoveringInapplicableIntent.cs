@@ -32,8 +32,8 @@ public static class UnmappedCoveringInapplicableIntent {
         return new InapplicableIntent(
             Element: Element,
             Field: Field,
-            Summary: $"create {names.Count} {noun} in Revit: {list}",
-            Outcome: "not created — the native covering capability is disabled or does not support this form",
+            Requested: $"create {names.Count} {noun} in Revit: {list}",
+            Actual: "not created — the native covering capability is disabled or does not support this form",
             Reason: "Lanlafen AI preserves these coverings in the design and IFC. Enable the native FLOORING "
                 + "capability for a supported horizontal finish, or resolve its unsupported body or covering "
                 + "kind. No replacement geometry or ownership of an existing human element is inferred.",

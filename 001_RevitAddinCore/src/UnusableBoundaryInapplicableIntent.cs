@@ -19,8 +19,8 @@ public static class UnusableBoundaryInapplicableIntent {
         return new InapplicableIntent(
             Element: entityName,
             Field: "create",
-            Summary: $"create {entityType} '{entityName}' from its boundary outline",
-            Outcome: "not created — its boundary is missing, or has fewer than "
+            Requested: $"create {entityType} '{entityName}' from its boundary outline",
+            Actual: "not created — its boundary is missing, or has fewer than "
                 + $"{MinOutlinePoints} usable corner points",
             Reason: "Revit builds this element by tracing a closed outline, so it needs a boundary of at "
                 + $"least {MinOutlinePoints} corner points; this one has no usable "

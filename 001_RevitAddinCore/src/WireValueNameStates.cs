@@ -66,4 +66,5 @@ public enum ApplyOp
     UnboundMissing,
     WrongElementType,
     Relinquished,
+    PendingDeletion,
 }
