@@ -358,7 +358,7 @@ public sealed record AcceptedCheckpointRecovery(
         // Distrusted entries alone do not make the result Review.
         return new AcceptedCheckpointRecovery(
                 hasNativeChange
-                    ? CheckpointRecoveryState.Review
+                    ? CheckpointRecoveryState.Reconcile
                     : CheckpointRecoveryState.Unchanged,
                 hasNativeChange
                     ? "Preserve and reconcile native changes before any forward seeding."
@@ -395,7 +395,7 @@ public sealed record AcceptedCheckpointRecovery(
         using var currentContext = JsonDocument.Parse(context.After.ToJsonString());
         var detail = NativeStateDifference.First(
             oldContext.RootElement, currentContext.RootElement, "context")
-            .Describe();
+            .Describe(null, false);
         // The phase note is added only when no state key differs, so a hold with an empty id list
         // still says why.
         var phaseChange = about.Length == 0 && PhasesDiffer(context)

@@ -5,7 +5,13 @@ using RevitAddin.Core.Wire;
 namespace RevitAddin.Core;
 
 /// <summary>One stored design text, checked and read into its model.</summary>
-internal sealed record AcceptedDesignForm(ModelSnapshot Model);
+internal sealed record AcceptedDesignForm(ModelSnapshot Model)
+{
+    private Func<NativeCheckpointEntry, bool>? _namedByDesign;
+
+    /// <summary>Whether an inventory entry is one this design still names (made once per form).</summary>
+    public Func<NativeCheckpointEntry, bool> NamedByDesign => _namedByDesign ??= AcceptedCheckpoint.NamedByDesign(Model);
+}
 
 /// <summary>
 /// The forms of a checkpoint's stored design text: its JSON, its checked model and its shared

@@ -54,7 +54,7 @@ public static class CurtainWallGeometry
         // The axis is built at elevation zero only to read its kind. Only Circlish or Ellipselet
         // axes pass.
         if (Axis(command, baseElevationMeters: 0.0) is not
-            { Kind: AxisKind.Circlish or AxisKind.Ellipselet })
+            { Kind: AxisKind.Arc or AxisKind.Elliptical })
         {
             return "The exact location curve cannot form a bounded native curtain host.";
         }

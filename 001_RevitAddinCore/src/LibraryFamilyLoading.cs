@@ -128,6 +128,6 @@ public static class LibraryFamilyLoading
         // Kinds with no IFC class, such as components and elevators, accept a family of any
         // category.
         return kind is null || string.Equals(
-            FamilyLibraryMapping.IfcTypeFor(family.Category), kind, StringComparison.Ordinal);
+            FamilyLibraryMapping.IfcTypeFor(family.Category, false), kind, StringComparison.Ordinal);
     }
 }

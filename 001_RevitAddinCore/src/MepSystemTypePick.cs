@@ -64,7 +64,7 @@ public readonly record struct MepSystemTypePick(MepSystemTypeAction Action, stri
         // Other curve kinds have no unstated classification and throw here.
         var unstated = MepRevitChoices.UnstatedClassification(curve)
             ?? throw new ArgumentOutOfRangeException(nameof(curve), curve, "only a pipe or a duct is placed in a system type");
-        var determined = system is not null && system.Classification is not MepSystemClassification.Indeterminate;
+        var determined = system is not null && system.Classification is not MepSystemClassification.NotStated;
         // The classification is carried as the enum member name, compared against each candidate's
         // Detail and parsed back below.
         var classification = determined ? system!.Classification.ToString() : unstated;

@@ -57,12 +57,12 @@ public static class StructuralSubstitutionFindings
 
         // With a null sink, nothing is reported in either branch.
         sink?.Report(new InapplicableIntent(
-            Source: sourceName,
-            Kind: "section_analysis",
+            Element: sourceName,
+            Field: "section_analysis",
             Requested: "verified engineering properties for the custom I-section",
-            Applied: "native catalog analysis properties inherited from the base type",
+            Actual: "native catalog analysis properties inherited from the base type",
             Reason: "Lanlafen AI resized the I-section geometry. Revit's catalog area, inertia, section moduli and other analysis properties may retain the base type's values. Verify these properties and material specifications before using this custom type for structural analysis or fabrication.",
-            Confidence: "low"));
+            Severity: "low"));
     }
 
     /// <summary>
@@ -212,12 +212,12 @@ public static class StructuralSubstitutionFindings
         }
 
         return new InapplicableIntent(
-            Source: sourceName,
-            Kind: "family_type_size",
+            Element: sourceName,
+            Field: "family_type_size",
             Requested: $"a {kindNoun} section {authored}",
-            Applied: placed,
+            Actual: placed,
             Reason: reason,
-            Confidence: "low");
+            Severity: "low");
     }
 
     private static InapplicableIntent PlanSizeIntent(
@@ -257,11 +257,11 @@ public static class StructuralSubstitutionFindings
         }
 
         return new InapplicableIntent(
-            Source: sourceName,
-            Kind: "family_type_size",
+            Element: sourceName,
+            Field: "family_type_size",
             Requested: $"a {kindNoun} sized {authored}",
-            Applied: $"'{placedName}' ({measured}; placed size)",
+            Actual: $"'{placedName}' ({measured}; placed size)",
             Reason: reason,
-            Confidence: "low");
+            Severity: "low");
     }
 }
