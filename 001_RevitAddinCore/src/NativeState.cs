@@ -87,7 +87,7 @@ public sealed record NativeStateDifference(string Path, string Before, string Af
                         NativeStateComparison.RowsShownOnBothSides(field.Value, otherField) is { } rows)
                     {
                         var (label, previousRow, currentRow) = rows.First(row =>
-                            !NativeStateComparison.Same(row.Previous, row.Current, withinRoundOff));
+                            !NativeStateComparison.Same(row.Before, row.After, withinRoundOff));
                         return First(previousRow, currentRow, $"{childPath}[{label}]", withinRoundOff);
                     }
 
