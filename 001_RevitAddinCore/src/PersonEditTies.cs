@@ -365,8 +365,8 @@ public static class PhasePlan
         var live = ReadBack(sync.Live, sync.DocumentPhases);
         return
         [
-            new(key, "phase_created", live.Created ?? ReverseTranslator.WireNull, 0),
-            new(key, "phase_demolished", live.Demolished ?? ReverseTranslator.WireNull, 0),
+            new(key, "phase_created", live.Created is { } created ? ReverseTranslator.ToWireValue(created) : ReverseTranslator.WireNull, 0),
+            new(key, "phase_demolished", live.Demolished is { } demolished ? ReverseTranslator.ToWireValue(demolished) : ReverseTranslator.WireNull, 0),
         ];
     }
 

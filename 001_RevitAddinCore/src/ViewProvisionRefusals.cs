@@ -153,7 +153,7 @@ public sealed class ViewProvisionRefusals<TDocument> where TDocument : class
         new(
             roomName,
             "create",
-            NativeEffectRefusal.Requested(roomName, "room", placed: true),
+            NativeEffectRefusal.Requested(roomName, "room", create: true),
             "held until the floor plan of its level can be made",
             $"The floor plan for {levelName} was refused: {planRefusal}",
             "high");
