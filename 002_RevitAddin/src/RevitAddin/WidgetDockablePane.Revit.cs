@@ -122,7 +122,7 @@ public sealed partial class WidgetDockablePane
 
                     _log.Information("Server build {Version} ({Revision})", frame.ServerVersion, frame.ServerRevision);
                     var serverMatches = WireSchemaGate.Matches(frame.WireSchemaSha256);
-                    guard.ReceiveGrants(admitSynchronization: !serverMatches);
+                    guard.ReceiveGrants(admitSynchronization: serverMatches);
                     // Logged once per sustained mismatch; a matching frame re-arms the log.
                     if (!serverMatches
                         && Interlocked.Exchange(ref _wireSchemaMismatchLogged, 1) == 0)
@@ -140,7 +140,7 @@ public sealed partial class WidgetDockablePane
                     // buy-credits target.
                     Volatile.Write(ref _buyCreditsUrl, frame.BuyCreditsUrl);
                     App.Host?.OfferPayload(new RevitAddin.Update.PayloadOffer(
-                        service, session.SessionToken, frame.AddinPayloadSha256, frame.ClientUpdateUrl, serverMatches));
+                        service, session.SessionToken, frame.AddinPayloadSha256, frame.ClientUpdateUrl, !serverMatches));
                     resend = serverMatches;
                 }
                 // Resent outside the lock, so the resend does not hold _ssePeerSync, which the
