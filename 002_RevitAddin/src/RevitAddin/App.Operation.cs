@@ -15,6 +15,7 @@ public sealed partial class App
 
     static partial void BindOperationCommands(Dictionary<RibbonButton, IExternalCommand> commands)
     {
+        CurrentGuard ??= new OperationGuard();
         commands[RibbonButton.Pause] = new OperationPauseCommand();
         commands[RibbonButton.Terminate] = new OperationControlCommand();
     }

@@ -30,6 +30,6 @@ public sealed class OperationControlCommand : IExternalCommand
     private static bool IsTerminalHold(OperationGuard? guard)
     {
         // A null guard is never held, so the stop path runs.
-        return guard is not null && guard.State == AddinRunState.Held;
+        return guard is not null && guard.State == AddinRunState.Stopped;
     }
 }

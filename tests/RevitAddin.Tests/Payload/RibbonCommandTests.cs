@@ -102,4 +102,19 @@ public class RibbonCommandTests : IDisposable
         App.RequestProductTour();
         Assert.Equal(2, tours);
     }
+
+    [Fact]
+    public void Pause_and_Stop_on_a_stopped_guard_resume_it_without_asking()
+    {
+        var guard = App.CurrentGuard!;
+        foreach (var button in new[] { RibbonButton.Terminate, RibbonButton.Pause })
+        {
+            guard.Stop();
+
+            var (result, _) = _session.Press(button);
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Equal(RevitAddin.Core.AddinRunState.Running, guard.State);
+        }
+    }
 }
