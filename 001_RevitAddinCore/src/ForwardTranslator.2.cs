@@ -131,7 +131,7 @@ public static partial class ForwardTranslator
         // Built once, so rebinding a renamed element is a dictionary lookup rather than a
         // scan of every declaration in the snapshot for each command.
         var previousKeys = RemovalDeclarations.DeclaredRekeys(model)
-            .ToLookup(rekey => rekey.To, rekey => rekey.From, StringComparer.Ordinal);
+            .ToLookup(rekey => rekey.Guid, rekey => rekey.Name, StringComparer.Ordinal);
         // GUIDs are immutable while names are not, so the element that still holds a
         // command's GUID under any of its previous keys is that one element, renamed. Only a
         // previous key can qualify: a live key of the latest model is the current holder.
@@ -289,14 +289,14 @@ public static partial class ForwardTranslator
         var wallElementType = data.FamilyType?.TypeMark?.Trim() ?? "";
         return new CreateWallCommand(
             name, start.X, start.Y, end.X, end.Y,
-            extent.Item1, extent.Item2, type.Height,
-            external, type.Function, type.WallName, flipped, extent.Item3, extent.Item4, locationLineReference,
+            extent.Item1, extent.Item2, type.Thickness,
+            external, type.FunctionName, type.TypeName, flipped, extent.Item3, extent.Item4, locationLineReference,
             joinStart, joinStartAllow, joinEnd, joinEndAllow,
-            type.StructuralMaterialName, type.StructuralMaterialAppearance, type.ThermalResistance,
+            type.StructuralUsage, type.Kind, type.FireRatingHours,
             elevationProfile, new EquatableArray<MaterialLayerSpec>(layers),
             LevelRefOf(data.BaseLevel), LevelRefOf(data.TopLevel), extent.Item5,
             location.PointOnArcMeters, location.EllipseMeters, ParseStatedShellCounts(data.FamilyType?.Structure),
-            SourceWallAssemblySpec.Of(data.AssemblySource), WallType: wallElementType);
+            SourceWallAssemblySpec.Of(data.AssemblySource), TypeMark: wallElementType);
     }
 
     /// <summary>

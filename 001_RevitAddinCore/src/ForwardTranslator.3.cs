@@ -110,7 +110,7 @@ public static partial class ForwardTranslator
         var name = RevitName.FromDsl(entity.Name);
         if (name.IsEmpty)
             return null;
-        var (data, dataError) = ReadEntityData(entity);
+        var (data, dataError, _) = ReadEntityData(entity);
         // When there is a read error, it is reported in preference to the missing-elevation
         // message.
         if (data is not Level level || ElevationOf(level) is not { } elevation)
@@ -369,16 +369,16 @@ public static partial class ForwardTranslator
             data.Mirrored ?? false,
             family,
             symbol.Name ?? "",
-            HasType: !typeName.IsEmpty,
-            SymbolWidth: symbol.Width?.Value ?? 0,
-            SymbolDepth: symbol.Depth?.Value ?? 0,
-            SymbolHeight: symbol.Height?.Value ?? 0,
-            SourceCategory: symbol.Category.Name ?? "",
-            HostAuthority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),
-            SymbolBounds: LibraryPlacementBoundsOf(data, symbol, hasPath),
-            PropertySets: EvidencePsetStamps.For(symbol.Category.Name ?? "", data.PropertySets),
-            DrawingBounds: hasPath ? null : symbol.BodyBounds,
-            ResolvedDrawingBounds: hasPath ? null : DrawingBoundsOf(data, symbol),
+            TypeNameAuthored: !typeName.IsEmpty,
+            WidthMeters: symbol.Width?.Value ?? 0,
+            DepthMeters: symbol.Depth?.Value ?? 0,
+            HeightMeters: symbol.Height?.Value ?? 0,
+            DslCategory: symbol.Category.Name ?? "",
+            Authority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),
+            LibraryPlacementBounds: LibraryPlacementBoundsOf(data, symbol, hasPath),
+            EvidenceStamps: EvidencePsetStamps.For(symbol.Category.Name ?? "", data.PropertySets),
+            PhysicalBounds: hasPath ? null : symbol.BodyBounds,
+            DrawingPlanBounds: hasPath ? null : DrawingBoundsOf(data, symbol),
             HostId: string.IsNullOrEmpty(data.HostId) ? null : data.HostId,
             InstanceParameters: InstanceParameterIntent.Parse(data.InstanceParameters),
             PathStart: pathStart,
@@ -509,10 +509,10 @@ public static partial class ForwardTranslator
             local.Select(frame.ToWorld).ToList(),
             ElevationOf(data.Level) ?? 0,
             thicknessMeters,
-            CoveringColor: "",
-            LayerRefs: layers,
+            structuralRole: "",
+            layers: layers,
             LevelRefOf(data.Level),
-            FlooringCoveringFrame.NativeTop(StoryRelativeBaseZ(data.Origin), thicknessMeters),
+            FlooringCoveringFrame.NativeTop(StoryRelativeBaseZ(data.Origin, null), thicknessMeters),
             ParseStatedShellCounts(data.FamilyType?.Structure),
             RevitTypeName(data.FamilyType?.Name, data.FamilyType?.TypeName),
             data.FireRatingHours) { CoveringFrame = frame };
@@ -588,15 +588,15 @@ public static partial class ForwardTranslator
             name,
             loc.X, loc.Y, loc.Z ?? 0,
             ElevationOf(data.Level) ?? 0,
-            Length: data.Length?.Value ?? 0,
+            LengthMeters: data.Length?.Value ?? 0,
             Section: section,
             Family: family,
             TypeName: typeName,
-            Level: LevelRefOf(data.Level),
-            CapId: data.CapId ?? string.Empty,
-            TypeNameText: data.FamilyType?.Name ?? "",
-            SourceCategory: data.FamilyType?.Category.Name ?? "",
-            HostAuthority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance));
+            LevelName: LevelRefOf(data.Level),
+            CapSourceName: data.CapId ?? string.Empty,
+            DslTypeName: data.FamilyType?.Name ?? "",
+            DslCategory: data.FamilyType?.Category.Name ?? "",
+            Authority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance));
     }
 
     public static IReadOnlyList<CreateGridCommand> TryParseGrid(string name, Grid data)

@@ -430,7 +430,7 @@ public static partial class ForwardTranslator
             data.HostId, data.Level, ft?.Family, ft?.TypeName, data.HandFlipped, data.Mark, ft?.Name);
         return command is null
             ? null
-            : command.Value with
+            : command with
             {
                 DslCategory = DslCategoryOf(ft?.Name, ft?.Category, "Windows"),
                 Authority = HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),
@@ -453,7 +453,7 @@ public static partial class ForwardTranslator
             data.HostId, data.Level, ft?.Family, ft?.TypeName, data.HandFlipped, data.Mark, ft?.Name);
         return command is null
             ? null
-            : command.Value with
+            : command with
             {
                 DslCategory = DslCategoryOf(ft?.Name, ft?.Category, "Doors"),
                 Authority = HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),

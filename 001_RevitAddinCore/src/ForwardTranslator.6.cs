@@ -242,7 +242,7 @@ public static partial class ForwardTranslator
         var profileSection = ProfileBoundingSection.FromProfile(data.Profile);
         var (famName, typeName) = ReadFamilyIdentity(data.FamilyType?.Family, data.FamilyType?.TypeName);
         // Classify the wire kind through the closed column-kind vocabulary.
-        var colKind = Core.ConceptResolution.ColumnKindResolution
+        var colKind = Core.ColumnKindResolution
             .Classify(WireName(data.Kind, string.Empty));
         // Only the location's X and Y are used. Absent elevations, height, rotation and offsets
         // all become 0.0.
@@ -506,14 +506,14 @@ public static partial class ForwardTranslator
         if (axisKind != AxisKind.Arc || pointOnArcMeters is not { } onArc) return null;
         // Finiteness is tested first, so a non-finite point never reaches IsClosedSweep or
         // Distance.
-        var offChord = Core.ConceptResolution.ElementAxis.OffChordDistance(start, end, onArc);
+        var offChord = Core.ElementAxis.OffChordDistance(start, end, onArc);
         string classification, receipt;
         if (double.IsFinite(offChord))
         {
-            if (Core.ConceptResolution.ElementAxis.IsClosedSweep(start, end, onArc))
+            if (Core.ElementAxis.IsClosedSweep(start, end, onArc))
             {
                 // A closed arc is described by its diameter, measured from the start to the on-arc point.
-                classification = $"a closed (full-circle) arc axis {Meters(Core.ConceptResolution.ElementAxis.Distance(start, onArc))} m across";
+                classification = $"a closed (full-circle) arc axis {Meters(Core.ElementAxis.Distance(start, onArc))} m across";
                 receipt = "Revit's three-point arc cannot express a closed circle — Arc.Create takes two DISTINCT ends plus an interior point, and this axis begins and ends at the same point. Split the circle into two or more sub-arcs and it places";
             }
             else

@@ -103,9 +103,9 @@ public static partial class ForwardTranslator
             // The measured interval, so a product declining the authored lip is an account of
             // *that* lip rather than of whatever the type says, and a product reading it later
             // knows what was asked rather than what was settled.
-            PatchRecord: data.WallPatch is null ? "" : JsonParameterText.Encode(JsonSerializer.Serialize(data.WallPatch)),
+            PatchParameterText: data.WallPatch is null ? "" : JsonParameterText.Encode(JsonSerializer.Serialize(data.WallPatch)),
             // The file's triangles must not be dropped in silence. sync:geometry-faithfulness:exempt
-            ProductionInapplicability: data.Mesh?.Faces is { Count: > 0 }
+            SourceGeometryConflict: data.Mesh?.Faces is { Count: > 0 }
                 ? "the measured source mesh has no verified native cladding carrier; retain the " +
                   "source and resolve its surface before native placement"
                 : "");
@@ -582,7 +582,7 @@ public static partial class ForwardTranslator
         panel is null
             ? null
             : new CurtainPanelStatement(panel.Name, panel.Offset ?? 0, panel.Thickness ?? 0,
-                FamilyName: null, Appearance: null);
+                MaterialName: null, Appearance: null);
 
     /// <summary>
     /// A curtain wall whose location_line cannot be read yields no command; otherwise the
@@ -603,7 +603,7 @@ public static partial class ForwardTranslator
         double startY = curve.StartMeters.Y;
         double endX = curve.EndMeters.X;
         double endY = curve.EndMeters.Y;
-        var (baseOffset, topOffset, unconnectedHeight) = ReadWallVerticalExtent(
+        var (baseElevation, unconnectedHeight, baseOffset, _, _) = ReadWallVerticalExtent(
             data.BaseLevel, data.TopLevel, data.UnconnectedHeight, data.TopOffset, data.BaseOffset);
         var type = data.FamilyType;
         // Unstated grid spacings and mullion sizes go out as 0 instead of being omitted.
@@ -613,36 +613,36 @@ public static partial class ForwardTranslator
         double mullionDepth = type?.MullionDepth ?? 0;
         var elevationProfile = ParseElevationProfile(data.ElevationProfile);
         return new CreateCurtainWallCommand(
-            name, startX, startY, endX, endY, baseOffset, topOffset, unconnectedHeight,
+            name, startX, startY, endX, endY, baseElevation, unconnectedHeight, baseOffset,
             RevitTypeName(type?.Name, type?.TypeName),
-            uLayout: WireName(type?.ULayout, string.Empty), uValue: uValue,
-            uJustification: WireName(type?.UJustification, string.Empty),
-            vLayout: WireName(type?.VLayout, string.Empty), vValue: vValue,
-            vJustification: WireName(type?.VJustification, string.Empty),
-            mullionWidth: mullionWidth, mullionDepth: mullionDepth,
-            function: WireName(type?.Function, string.Empty),
-            elevationProfile: elevationProfile is null ? null : new EquatableArray<PointXY>(elevationProfile),
-            gridOverrides: ParseGridOverrides(data.GridOverrides),
-            baseLevel: LevelRefOf(data.BaseLevel),
-            topLevel: LevelRefOf(data.TopLevel),
-            panelsRemovedByType: type is not null && type.CurtainPanel.GetValueOrDefault() == CurtainPanelKind.Empty,
-            uAdjustForMullionSize: type?.UAdjustForMullionSize,
-            vAdjustForMullionSize: type?.VAdjustForMullionSize,
-            mullions: ParseMullionSlots(type),
-            panelType: ParsePanelType(type?.PanelType),
-            pointOnArcMeters: curve.PointOnArcMeters,
-            ellipseMeters: curve.EllipseMeters,
-            uGridAnchorsMeters: data.ResolvedUGridAnchors is { } uAnchors
+            ULayout: WireName(type?.ULayout, string.Empty), UValue: uValue,
+            UJustification: WireName(type?.UJustification, string.Empty),
+            VLayout: WireName(type?.VLayout, string.Empty), VValue: vValue,
+            VJustification: WireName(type?.VJustification, string.Empty),
+            MullionWidthMeters: mullionWidth, MullionDepthMeters: mullionDepth,
+            Function: WireName(type?.Function, string.Empty),
+            ElevationProfile: elevationProfile is null ? null : new EquatableArray<PointXY>(elevationProfile),
+            GridOverrides: ParseGridOverrides(data.GridOverrides),
+            BaseLevelName: LevelRefOf(data.BaseLevel),
+            TopLevelName: LevelRefOf(data.TopLevel),
+            EmptyPanels: type is not null && type.CurtainPanel.GetValueOrDefault() == CurtainPanelKind.Empty,
+            UAdjustForMullionSize: type?.UAdjustForMullionSize,
+            VAdjustForMullionSize: type?.VAdjustForMullionSize,
+            MullionSlots: ParseMullionSlots(type),
+            PanelType: ParsePanelType(type?.PanelType),
+            PointOnArcMeters: curve.PointOnArcMeters,
+            EllipseMeters: curve.EllipseMeters,
+            ResolvedUGridAnchors: data.ResolvedUGridAnchors is { } uAnchors
                 ? new EquatableArray<PointXYZ>([.. uAnchors.Select(ToMeters)])
                 : null,
-            vGridAnchorsMeters: data.ResolvedVGridAnchors is { } vAnchors
+            ResolvedVGridAnchors: data.ResolvedVGridAnchors is { } vAnchors
                 ? new EquatableArray<PointXYZ>([.. vAnchors.Select(ToMeters)])
                 : null,
-            curvedGridRejection: data.ResolvedCurvedJointRejection,
-            uAngleRadians: type?.UAngle?.Value ?? 0,
-            vAngleRadians: type?.VAngle?.Value ?? 0,
-            panelOverrides: ParsePanelOverrides(data.PanelOverrides),
-            panelFacets: ParsePanelFacets(data.PanelFacets));
+            ResolvedCurvedJointRejection: data.ResolvedCurvedJointRejection,
+            UAngleRadians: type?.UAngle?.Value ?? 0,
+            VAngleRadians: type?.VAngle?.Value ?? 0,
+            PanelOverrides: ParsePanelOverrides(data.PanelOverrides),
+            PanelFacets: ParsePanelFacets(data.PanelFacets));
     }
 
     /// <summary>

@@ -117,15 +117,15 @@ public static class StairRunLayout
         double zTopMeters = RevitLengthUnits.ToMeters(layout.OriginFeet.Z) - baseLevelElevationMeters;
         // The tread depth undoes the forward length: 2.52 m over 10 risers gives 0.28 m.
         return new StairFlightData(
-            X: baseXMeters,
-            Y: baseYMeters,
-            ZTop: zTopMeters,
+            OriginXMeters: baseXMeters,
+            OriginYMeters: baseYMeters,
+            OriginZMeters: zTopMeters,
             DirectionX: ux,
             DirectionY: uy,
             WidthMeters: RevitLengthUnits.ToMeters(layout.WidthFeet),
             TreadDepthMeters: RevitLengthUnits.ToMeters(runLengthFeet / (riserCount - 1)),
             RiserCount: riserCount,
-            IsWinder: true,
+            IsStraight: true,
             BaseLevelElevationMeters: baseLevelElevationMeters);
     }
 }

@@ -22,7 +22,7 @@ public static class StairSectionPlan
         ArgumentNullException.ThrowIfNull(head);
         if (head.Count < 2)
             return null;
-        var gaze = StairWalkPlan.StartGaze(head).Direction;
+        var gaze = StairWalkPlan.StartGaze(head).Gaze;
         // Exact comparison: any nonzero vertical component, however small, gives no frame.
         if (gaze.Z != 0)
             return null;
