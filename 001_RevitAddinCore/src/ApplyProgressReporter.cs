@@ -313,7 +313,7 @@ namespace RevitAddin.Core
         /// rather than changing it under the next reader.
         /// </remarks>
         public static bool IsHostWrite(ApplyOp op) =>
-            op is ApplyOp.Added or ApplyOp.Updated or ApplyOp.Placed or ApplyOp.Image;
+            op is ApplyOp.Created or ApplyOp.Updated or ApplyOp.Recreated;
 
         /// <summary>
         /// Held elements are sent by name only when NamesItsHeldElements holds; otherwise Held is

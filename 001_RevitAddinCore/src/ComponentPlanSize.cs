@@ -90,7 +90,7 @@ public static class ComponentPlanSize
         return StructuralSubstitutionFindings.Intent(
             command.SourceName, Kind, new SymbolSizeSubstitution(placed.FamilyName, placed.Name, placed.WidthMeters,
                 placed.HeightMeters, command.WidthMeters, 0, cause, null, null,
-                DepthMeters: placed.DepthMeters, RequestedDepthMeters: command.DepthMeters));
+                PlacedDepthMeters: placed.DepthMeters, RequestedDepthMeters: command.DepthMeters));
     }
 
     private static string? HeightSentence(double heightMeters, LiveSymbol placed)

@@ -81,7 +81,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             CreateFamilyCommand command when live is FamilyLive family
                 => (UnreadableEvidenceCarriers.FindingOn(name, command.EvidenceStamps, family.EvidenceStamps,
                         "The family"), FamilyUnjudgedFields),
-            CreateMepCurveCommand { Curve: MepCurveShape.Plain } command when live is MepCurveLive plain
+            CreateMepCurveCommand { Curve: MepCurveKind.Duct } command when live is MepCurveLive plain
                 => (UncarriedSystemEvidence.UnjudgedOn(command, plain), DuctRunUnjudgedFields),
             _ => (null, (string[])[]),
         };

@@ -123,8 +123,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 _changed |= receipt.Op != ApplyOp.Unchanged;
                 // HeldOut counts toward maxWrites even though it writes nothing; Unchanged never
                 // counts, and a Replaced counts once.
-                _writes += receipt.Op is ApplyOp.Created or ApplyOp.Deleted or ApplyOp.Modified
-                                       or ApplyOp.Replaced or ApplyOp.HeldOut ? 1 : 0;
+                _writes += receipt.Op is ApplyOp.Created or ApplyOp.Deleted or ApplyOp.Updated
+                                       or ApplyOp.Recreated or ApplyOp.HeldOut ? 1 : 0;
             }
         }
 

@@ -230,7 +230,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // The skip is reported under the old name, with the new name carried alongside it.
         if (previous != null)
         {
-            applied.Add(new AppliedElement(previous, binding.ElementId, binding.Command.Kind, ApplyOp.Skipped,
+            applied.Add(new AppliedElement(previous, binding.ElementId, binding.Command.Kind, ApplyOp.Unchanged,
                 null, null, false, null, name, null));
         }
         _inapplicableIntents?.Report(MonitoredElementInapplicableIntent(name, binding.Command.Kind, "re-stamp"));

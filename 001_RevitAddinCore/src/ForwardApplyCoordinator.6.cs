@@ -634,7 +634,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             "written over: Revit held a value for " + field + " that Lanlafen AI did not write",
             $"Revit held a value for {field} of {kind} '{name}' that Lanlafen AI did not write and cannot read " +
             "back; the design's change was written over it",
-            severity: "low");
+            Severity: "low");
     }
 
     public static InapplicableIntent RebuildOverUnreadValueInapplicableIntent(

@@ -22,7 +22,7 @@ public static class ForwardApplyReport
     /// </summary>
     public static int NativeWriteCount(System.Collections.Generic.IEnumerable<AppliedElement> outcomes) =>
         System.Linq.Enumerable.Count(outcomes, element => element.Op
-            is ApplyOp.Create or ApplyOp.Update or ApplyOp.Reconnect or ApplyOp.RebuildSystem);
+            is ApplyOp.Created or ApplyOp.Updated or ApplyOp.Recreated);
 
     /// <summary>
     /// The Heartbeat/AfterAction body when the document closes with intents still queued — two

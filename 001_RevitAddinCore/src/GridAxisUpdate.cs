@@ -84,7 +84,7 @@ public static class GridAxisUpdate
             new PointXYZ(
                 RevitLengthUnits.ToFeet(command.EndXMeters),
                 RevitLengthUnits.ToFeet(command.EndYMeters),
-                0));
+                0), null);
     }
 
     /// <summary>Whether a live grid may be edited to <paramref name="target"/>, and how.</summary>
@@ -101,7 +101,7 @@ public static class GridAxisUpdate
         bool pinned = false)
     {
         // Only straight-line datums can be compared; a null axis or any other kind is not judged.
-        if (live is not { Kind: DatumAxisKind.Line })
+        if (live is not { Kind: AxisKind.Straight })
         {
             return GridAxisUpdateDecision.NotComparable;
         }

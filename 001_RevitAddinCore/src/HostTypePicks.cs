@@ -43,7 +43,7 @@ public sealed class HostTypePicks
             Payload = new RevitAddin.Core.Wire.HostTypePickPayload
             {
                 FamilyTypeElement = familyKey,
-                Rung = minted ? RevitAddin.Core.Wire.HostTypePickPayloadRung.Minted : RevitAddin.Core.Wire.HostTypePickPayloadRung.NearestSized,
+                Rung = minted ? RevitAddin.Core.Wire.HostTypePickPayloadRung.Minted : RevitAddin.Core.Wire.HostTypePickPayloadRung.Library,
                 Candidate = new RevitAddin.Core.Wire.HostTypePickCandidate
                 {
                     Category = category,

@@ -178,30 +178,30 @@ public static class LevelConstraintRebind
         if (decision.Action != LevelConstraintAction.KeepHumanConstraint)
         {
             return new InapplicableIntent(
-                element: element,
-                field: field,
-                designValue: heldAt,
-                liveValue: liveName,
-                guidance: $"the design sets this {elementNoun}'s {constraintLabel} to '{heldAt}', but it could not be moved there — Revit refused the change, or that level cannot constrain this {elementNoun}; it is still '{liveName}'.",
-                confidence: "high",
-                delta: null,
-                ruleId: null,
-                repairHint: null);
+                Element: element,
+                Field: field,
+                Requested: heldAt,
+                Actual: liveName,
+                Reason: $"the design sets this {elementNoun}'s {constraintLabel} to '{heldAt}', but it could not be moved there — Revit refused the change, or that level cannot constrain this {elementNoun}; it is still '{liveName}'.",
+                Severity: "high",
+                ActualValue: null,
+                Remediation: null,
+                Missing: null);
         }
 
         // A kept human edit may be intentional, so it is reported with low confidence.
         return new InapplicableIntent(
-            element: element,
-            field: field,
-            designValue: heldAt,
-            liveValue: liveName,
-            guidance: liveLevelId is null && field == "top_level"
+            Element: element,
+            Field: field,
+            Requested: heldAt,
+            Actual: liveName,
+            Reason: liveLevelId is null && field == "top_level"
                 ? UnboundByAPersonReason(elementNoun, constraintLabel, heldAt)
                 : $"the design sets this {elementNoun}'s {constraintLabel} to '{heldAt}', but in Revit it is '{liveName}' — a human edit the forward pass will not overwrite. It stands until the reverse channel incorporates it into the design; if nobody changed it, set the {constraintLabel} to '{heldAt}' in Revit.",
-            confidence: "low",
-            delta: null,
-            ruleId: null,
-            repairHint: null);
+            Severity: "low",
+            ActualValue: null,
+            Remediation: null,
+            Missing: null);
     }
 
     /// <summary>The sentence for a constraint a person left unconnected.</summary>
@@ -217,13 +217,13 @@ public static class LevelConstraintRebind
         string missingLevelName,
         string standInLevelName)
         => new InapplicableIntent(
-            element: element,
-            field: field,
-            designValue: missingLevelName,
-            liveValue: standInLevelName,
-            guidance: $"the design sets this {elementNoun}'s {constraintLabel} to '{missingLevelName}', but that level does not exist in Revit yet, so Lanlafen AI set it to '{standInLevelName}', the level nearest its elevation. Once '{missingLevelName}' exists, Lanlafen AI moves the {constraintLabel} there the next time it updates this {elementNoun}.",
-            confidence: "low",
-            delta: null,
-            ruleId: null,
-            repairHint: null);
+            Element: element,
+            Field: field,
+            Requested: missingLevelName,
+            Actual: standInLevelName,
+            Reason: $"the design sets this {elementNoun}'s {constraintLabel} to '{missingLevelName}', but that level does not exist in Revit yet, so Lanlafen AI set it to '{standInLevelName}', the level nearest its elevation. Once '{missingLevelName}' exists, Lanlafen AI moves the {constraintLabel} there the next time it updates this {elementNoun}.",
+            Severity: "low",
+            ActualValue: null,
+            Remediation: null,
+            Missing: null);
 }

@@ -54,7 +54,7 @@ public readonly record struct LocationLineRule(bool SlidesWithJoins, bool Either
         {
             case AxisKind.Straight:
             {
-                return new ElementAxis(Flat(line.StartFeet), Flat(line.EndFeet));
+                return new ElementAxis(Flat(line.StartFeet), Flat(line.EndFeet), null);
             }
             case AxisKind.Arc:
             {
@@ -87,15 +87,15 @@ public readonly record struct LocationLineRule(bool SlidesWithJoins, bool Either
         double endYMeters)
     {
         var segment = RoomSeparatorGeometry.BuildSegment(startXMeters, startYMeters,
-            endXMeters, endYMeters, requestedDepthMeters: 0);
+            endXMeters, endYMeters, levelElevationFeet: 0);
         return segment is { } validated
-            ? new ElementAxis(validated.StartFeet, validated.EndFeet)
+            ? new ElementAxis(validated.StartFeet, validated.EndFeet, null)
             : null;
     }
 
     private static ElementAxis? Reversed(ElementAxis line) => line.Kind switch
     {
-        AxisKind.Straight => new ElementAxis(line.EndFeet, line.StartFeet),
+        AxisKind.Straight => new ElementAxis(line.EndFeet, line.StartFeet, null),
         AxisKind.Arc => ElementAxis.ThroughPoint(line.EndFeet, line.StartFeet, line.PointOnArcFeet!.Value),
         _ => null,
     };

@@ -195,7 +195,7 @@ public static class MepRunNetwork
 
     /// <summary>The evidence stamps for the run's system pset, planned only for line runs whose system may be authored.</summary>
     private static EvidenceStampPlan? SystemEvidenceOf(CreateMepCurveCommand run, string name, Dictionary<string, MepSystem> systems) =>
-        run.Curve is AuthoredCurve.Line && systems.TryGetValue(name, out var system) && MepSystemOwnership.MayBeAuthored(system)
+        run.Curve is MepCurveKind.Duct && systems.TryGetValue(name, out var system) && MepSystemOwnership.MayBeAuthored(system)
             && EvidencePsetStamps.Plan(EvidencePsets.DuctSystem, system.PropertySets?.GetValueOrDefault("FennoRa_DuctSystem")) is { } plan
                 ? plan : null;
 

@@ -54,7 +54,7 @@ public static class OpeningIdentityHeal
                 requestedKind,
                 record.AuthoredFamily,
                 record.AuthoredType,
-                new OpeningSymbolInfo(record.AuthoredType, record.AuthoredFamily)
+                new OpeningSymbolInfo(record.AuthoredType, record.AuthoredFamily, null, null)
                 {
                     Kind = authoredTypeKind,
                 }))

@@ -59,7 +59,7 @@ public static class OpeningStampRead
         IEnumerable<string> panelOperations)
     {
         ArgumentNullException.ThrowIfNull(panelOperations);
-        var panel = OpeningStampedFacts.Window(panelOperations, partitioning).Operation;
+        var panel = OpeningStampedFacts.Window(panelOperations, partitioning, string.Empty).Operation;
         // An empty combined operation gives no panels, where Split would give one empty entry.
         var operations = panel.Length == 0
             ? Array.Empty<string>()

@@ -29,5 +29,5 @@ public static class PointHeightFrame
     /// on a level at 3.0 gives 2.2, and InFrame(2.2) on that level gives back 5.2.
     /// </summary>
     private static bool LevelRelative(ReverseFamilyKind category)
-        => FamilyReversePlacement.Plan(category, exported: false).ZFrame is ReverseZFrame.PointVerbatim;
+        => FamilyReversePlacement.Plan(category, isCovering: false).ZFrame is ReverseZFrame.PointVerbatim;
 }

@@ -253,7 +253,7 @@ public static class ProjectInformationCarriers
             // treat the carrier as empty. The design's value is then written over it, or nothing
             // happens when the design states none. The ! holds because keepFirstSight is only true
             // when firstSight is not null.
-            var decision = Decide(carrier, keepFirstSight && firstSight!.Origin == IntakeOrigin.External ? null : held, want, remembered);
+            var decision = Decide(carrier, keepFirstSight && firstSight!.Origin == ProjectInformationOrigin.TemplateDefault ? null : held, want, remembered);
             switch (decision)
             {
                 case ProjectCarrierWriteDecision.Write:
@@ -276,8 +276,8 @@ public static class ProjectInformationCarriers
                         "(not stated)",
                         held,
                         $"Revit's native {carrier.Parameter} cannot represent unknown; the previous value was preserved. The design's clear remains unapplied.",
-                        Confidence: "high",
-                        EvidenceAxis: null));
+                        Severity: "high",
+                        Missing: null));
                     break;
                 // Like Absorb, this puts the carrier in agreed; unlike Absorb, it also raises a
                 // finding for the designer.
@@ -304,8 +304,8 @@ public static class ProjectInformationCarriers
             $"\"{target}\"",
             $"\"{live}\"",
             $"Revit's Project Information {carrier.Parameter} holds this file's own value, as it was when Lanlafen AI first opened the model; Lanlafen AI kept it rather than overwrite it. Edit it in Revit's Project Information, or change the design, so the two agree",
-            Confidence: "medium",
-            EvidenceAxis: null);
+            Severity: "medium",
+            Missing: null);
     }
 
     /// <summary>
@@ -321,8 +321,8 @@ public static class ProjectInformationCarriers
             target is null ? "(not stated)" : $"\"{target}\"",
             $"\"{live}\"",
             $"Revit's Project Information {carrier.Parameter} holds a value Lanlafen AI did not write, a person's edit Lanlafen AI has not incorporated into the design yet; Lanlafen AI kept it rather than overwrite it. Edit it in Revit's Project Information, or change the design, so the two agree",
-            Confidence: "medium",
-            EvidenceAxis: null);
+            Severity: "medium",
+            Missing: null);
     }
 
     /// <summary>

@@ -30,10 +30,10 @@ public readonly record struct RampFlightFootprint(
         ],
         hostLevelElevationMeters,
         thicknessMeters,
-        defaultFloorTypeName: "",
+        structuralRole: "",
         layers: null,
         levelName: levelName,
-        troughRelativeElevationMeters:
+        baseOffsetMeters:
             RevitLengthUnits.ToMeters(Origin.Z) - hostLevelElevationMeters);
 
     /// <summary>

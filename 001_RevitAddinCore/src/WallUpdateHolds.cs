@@ -46,9 +46,9 @@ public static class WallUpdateHolds
         // A null decision holds nothing. Only these three withheld outcomes hold the location
         // curve.
         if (locationWrite
-            is WallLocationWriteDecision.WithheldHumanOwned
-            or WallLocationWriteDecision.WithheldPlacementCannotBeReadBack
-            or WallLocationWriteDecision.WithheldUnproven)
+            is WallLocationWriteDecision.HostOwnsIt
+            or WallLocationWriteDecision.NotComparable
+            or WallLocationWriteDecision.HostOwnsProfile)
         {
             holds |= HeldFields.LocationCurve;
         }
