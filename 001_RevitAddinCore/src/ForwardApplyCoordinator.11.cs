@@ -304,7 +304,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             lock (_gate) { UnbindLocked(name); }
             _inapplicableIntents?.ReportClean(name, KeptField);
             applied.Add(new AppliedElement(name, elementId, target.Kind,
-                ApplyOp.UnboundMissing, null, UnboundMissingReason: null, Found: true));
+                ApplyOp.UnboundMissing, null, RecreateReason: null, WillRecreate: true));
             return;
         }
 
@@ -314,7 +314,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         {
             lock (_gate) { UnbindLocked(name); }
             _inapplicableIntents?.ReportClean(name, KeptField);
-            applied.Add(new AppliedElement(name, elementId, target.Kind, ApplyOp.UnboundMissing, null, UnboundMissingReason: null, Found: true));
+            applied.Add(new AppliedElement(name, elementId, target.Kind, ApplyOp.UnboundMissing, null, RecreateReason: null, WillRecreate: true));
             return;
         }
 
@@ -340,7 +340,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             _inapplicableIntents?.Report(StaleBindingInapplicableIntent(name, target.Kind, elementId));
         applied.Add(new AppliedElement(name, elementId, target.Kind,
             ApplyOp.WrongElementType, null,
-            UnboundMissingReason: null, Found: false));
+            RecreateReason: null, WillRecreate: false));
     }
 
     // Report every absorbed name while its carrier is still unapplied — including

@@ -167,7 +167,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 // reason gives an unread-element finding.
                 VetoUpdate(name, target, oldId, result.PreservationCause switch
                 {
-                    ReplacementRefusal.None when result.HostReason is { } description => RefusedUpdateInapplicableIntent(name, target.Kind, description, revitRefused: false, refusedByFennoRaAgent: false),
+                    ReplacementRefusal.None when result.HostReason is { } description => RefusedUpdateInapplicableIntent(name, target.Kind, description, revitRefused: false, refusedByFennoRa: false),
                     ReplacementRefusal.None => UnreadElementInapplicableIntent(name, target.Kind),
                     ReplacementRefusal.NotOwned => NotOwnedInapplicableIntent(name, target.Kind),
                     _ => RebuildWouldNotPreserveInapplicableIntent(name, target.Kind, result.PreservationCause),

@@ -100,7 +100,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                    coordinator.BatchYields(this) ||
                    (nextKind is not null &&
                     !coordinator._elementCost.ShouldStart(
-                        nextKind, deadline.RemainingMilliseconds(now), changed: true));
+                        nextKind, deadline.RemainingMilliseconds(now), hasChangedThisPass: true));
         }
 
         public int WritesLeft(IReadOnlyList<AppliedElement> applied)

@@ -385,7 +385,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         return commands;
     }
 
-    private IReadOnlyList<(string, IElementCommand)> ElementsToUpdateForPass(WalkKey key, ModelSnapshot model,
+    private IReadOnlyList<(string Name, IElementCommand Command)> ElementsToUpdateForPass(WalkKey key, ModelSnapshot model,
         Dictionary<string, IElementCommand> appliedCommands)
     {
         return UpdatePlanForPass(key, model, appliedCommands).Updates;

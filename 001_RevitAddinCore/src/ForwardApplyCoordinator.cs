@@ -228,7 +228,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
 
     private readonly Dictionary<string, PendingRailRetirement> _pendingRailRetirements = new(StringComparer.Ordinal);
 
-    private readonly Dictionary<string, (long Version, string Origin)> _reverseAdopt = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (long ElementId, string ObservedUniqueId)> _reverseAdopt = new(StringComparer.Ordinal);
 
     private readonly Dictionary<string, string> _restampsOwed = new(StringComparer.Ordinal);
 
@@ -241,7 +241,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     private static readonly IReadOnlySet<string> FieldsNoElementCommandCarries;
     private IReadOnlyCollection<string>? _openDocumentKeys;
     private const string HumanDeletedField = "existence";
-    private (ModelSnapshot Snapshot, IReadOnlyDictionary<string, IElementCommand> Commands, IReadOnlySet<string> Guids)? _humanDeleteCommands;
+    private (ModelSnapshot Snapshot, IReadOnlyDictionary<string, IElementCommand> Commands, IReadOnlySet<string> PostParse)? _humanDeleteCommands;
     private const string ImportBindingField = "import_binding";
     private static readonly IReadOnlyDictionary<string, string> NoImportObservations =
         new Dictionary<string, string>(StringComparer.Ordinal);
@@ -275,7 +275,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     /// <summary>Tuple-keyed (not string-concatenated) because an element
     /// and a parameter value are both free text that may contain the very
     /// separator a concatenation would use, so a key could collide.</summary>
-    private readonly Dictionary<(string Guid, string Key), (string Value, string Outcome)> _heldSteps = new();
+    private readonly Dictionary<(string DocumentKey, string Step), (string Inputs, string Authorization)> _heldSteps = new();
 
     private readonly Dictionary<string, string> _humanDeleteRepairNames = new(StringComparer.Ordinal);
     public const string ObservedImportsField = "observed_imports";
@@ -300,7 +300,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     private string? _nativeIdentitiesDocumentKey;
     private bool _observedImportsAbsentReported;
     private string? _observedImportsClearedFor;
-    private readonly Dictionary<(string Id, string Name), PhaseNames> _syncedPhases = [];
+    private readonly Dictionary<(string DocumentKey, string Name), PhaseNames> _syncedPhases = [];
 
     private readonly HashSet<string> _roomsAwaitingBoundary = new(StringComparer.Ordinal);
     private readonly HashSet<string> _boundariesLanded = new(StringComparer.Ordinal);
@@ -316,14 +316,14 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     private (long Version, WallRunHistory History)? _wallRuns;
     private ModelSnapshot? _designWaitingForPass;
 
-    private (ModelSnapshot Snapshot, string BranchId, string Incomplete)? _incompleteProposalHold;
-    private (ModelSnapshot Snapshot, DesignPhases Design)? _designPhases;
+    private (ModelSnapshot Model, string Doc, string Preferred)? _incompleteProposalHold;
+    private (ModelSnapshot Snapshot, DesignPhases Phases)? _designPhases;
     private DesignPhases _phasesReconciledAsOf;
     private int _queuedChangeCount;
 
     private volatile bool _countsEachNewDesign;
 
-    private (ModelSnapshot Snapshot, LevelHolds Holds, HashSet<string> Held, IReadOnlyDictionary<string, string> Levels)? _levelHeldMemo;
+    private (ModelSnapshot Model, LevelHolds Holds, HashSet<string> Held, IReadOnlyDictionary<string, string> Waits)? _levelHeldMemo;
 
     private ILibraryFamilyLoader? _libraryLoader;
     private System.Func<LibraryFamilyIndex>? _libraryIndex;
