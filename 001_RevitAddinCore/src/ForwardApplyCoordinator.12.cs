@@ -54,7 +54,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             // Copied under the gate so ElementsToCreateForPass works on a set that cannot change
             // under it after the lock is released.
             alreadyBoundNames = new(_applied.Keys, StringComparer.Ordinal);
-            nonActionable = NonActionableNamesLocked(restartable: false);
+            nonActionable = NonActionableNamesLocked(missingLevelWaitsAreWork: false);
             // Stamp the walk with the binding set version as it stands now.
             completedWalk = key with { BoundSetVersion = _boundSetVersion };
         }

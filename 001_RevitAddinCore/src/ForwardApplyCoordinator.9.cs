@@ -98,7 +98,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         var transientDefers = new List<IElementCommand>();
         var updateDefers = new List<IElementCommand>();
         var createsReached = 0;
-        int? coordinatedCreatesReached = null;
+        IReadOnlySet<string>? coordinatedCreatesReached = null;
         LoadLibraryFamiliesForPass(toCreate, model, bound, passGeneration, applied, suspended, ref guardStateChanged,
             writeScope);
         var remainingCreatesOwed = false;
@@ -175,8 +175,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         lock (_gate)
         {
             boundNow = new HashSet<string>(_applied.Keys, StringComparer.Ordinal);
-            var walkKey = key;
-            walkKey.BoundSetVersion = _boundSetVersion;
+            var walkKey = key with { BoundSetVersion = _boundSetVersion };
             deleteKey = walkKey;
         }
 
@@ -207,6 +206,30 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         }
 
         return FinishPass();
+
+        // The pass stops starting work once the batch is spent (a scoped batch) or the pass is
+        // cancelled, past its deadline, yielding to input, or out of budget for the next kind.
+        bool PassInterrupted(string? nextKind) =>
+            batchBudget is not null
+                ? batchBudget.Exhausted(this, token, passDeadline, guardStateChanged, applied, nextKind)
+                : PassExhaustedCheck(token, passDeadline, guardStateChanged, applied, nextKind);
+
+        // A name re-stamped at the start of this pass left its old identity behind: its receipt is
+        // already in the pass's list, so the create path does not build it a second time.
+        bool WasRestamped(string name) =>
+            applied.Any(element => element.Op == ApplyOp.Updated
+                && string.Equals(element.SourceName, name, StringComparison.Ordinal));
+
+        // Every exit of the pass: the unaccounted design elements are reported, the no-net-change
+        // strike and the pass outcome recorded, and the pass's receipts returned.
+        IReadOnlyList<AppliedElement> FinishPass()
+        {
+            ReportPassEndGaps(bound, toCreate, transientDefers, applied,
+                new PassEndContext(passGeneration, hasActiveDocument, createsGated, createsReached, coordinatedCreatesReached));
+            CompletePassProgress(hasActiveDocument, guardStateChanged, applied, attemptedAny, passDeadline,
+                pinWorkPending: false, transientDefers, updateDefers, passGeneration, passStarted);
+            return applied;
+        }
     }
 
     /// <summary>Whether a bound name is actionable in the active document: unbound, bound here, or bound to a
@@ -563,7 +586,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // it never replaces the hold or reports a parked intent.
         if (IsLatestLocked(model))
         {
-            parked = new MassDeleteHold(baseHash, deletes, boundCount, MassDeleteAnswer.Pending, false);
+            parked = new MassDeleteHold(baseHash, deletes, boundCount, MassDeleteAnswer.WithheldForConfirmation, false);
             _massDeleteHold = parked;
             _inapplicableIntents?.Report(MassDeleteInapplicableIntent.Parked(deletes.Count, boundCount));
         }
@@ -579,7 +602,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             lock (_gate)
             {
                 var hold = _massDeleteHold;
-                return hold is not null && hold.Answer == MassDeleteAnswer.Pending && !hold.Asked;
+                return hold is not null && hold.Answer == MassDeleteAnswer.WithheldForConfirmation && !hold.Asked;
             }
         }
     }
@@ -590,7 +613,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         lock (_gate)
         {
             var hold = _massDeleteHold;
-            if (hold is null || hold.Answer != MassDeleteAnswer.Pending || hold.Asked)
+            if (hold is null || hold.Answer != MassDeleteAnswer.WithheldForConfirmation || hold.Asked)
             {
                 return null;
             }
@@ -609,7 +632,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         lock (_gate)
         {
             // The release fails if the hold was replaced or answered after it was taken.
-            if (!ReferenceEquals(_massDeleteHold, taken) || taken.Answer != MassDeleteAnswer.Pending)
+            if (!ReferenceEquals(_massDeleteHold, taken) || taken.Answer != MassDeleteAnswer.WithheldForConfirmation)
             {
                 return false;
             }

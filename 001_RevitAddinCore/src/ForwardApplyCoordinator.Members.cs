@@ -20,7 +20,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     public Func<string, long, LastWriteEvidence>? LastWriteEvidenceOf { get; set; }
 
     /// <summary>When true, every newly observed design records the queued change count at once.</summary>
-    public bool CountsEachNewDesign { get; set; }
+    public bool CountsEachNewDesign
+    {
+        get => _countsEachNewDesign;
+        set => _countsEachNewDesign = value;
+    }
 
     // ---- walk counters: each counts one walk actually performed (a memo hit does not count) ----
 
@@ -98,4 +102,119 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         budget.YieldsToInput
         && _inputPending is not null
         && InputYieldPolicy.ShouldYield(_inputPending.UserInputWaiting(), hasChangedThisPass: true);
+
+    /// <summary>Records how many changes a pass would queue, and hands the count back.</summary>
+    private int RecordQueuedChangeCount(int count)
+    {
+        lock (_gate) _queuedChangeCount = count;
+        return count;
+    }
+
+    // ---- who may be acted on now ----
+
+    /// <summary>
+    /// The names a pass must not act on now: every name whose lifecycle state is not actionable
+    /// (refused, blocked, unsatisfiable, corrupt...) and every name held for a level the document
+    /// does not have. When <paramref name="missingLevelWaitsAreWork"/> is true, a name waiting only
+    /// for a missing level counts as work and is left actionable.
+    /// </summary>
+    private HashSet<string> NonActionableNamesLocked(bool missingLevelWaitsAreWork)
+    {
+        var names = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var (name, state) in _lifecycle)
+        {
+            if (!ElementLifecycleMachine.IsActionable(state)) names.Add(name);
+        }
+        names.UnionWith(LevelHeldNamesLocked());
+        if (missingLevelWaitsAreWork) names.ExceptWith(MissingLevelWaitsLocked().Keys);
+        return names;
+    }
+
+    /// <summary>The rail retirements still in flight whose rail a pass may act on.</summary>
+    private int ActionableRailRetirementCountLocked(IReadOnlySet<string> suspended) =>
+        _pendingRailRetirements.Keys.Count(name => !suspended.Contains(name));
+
+    /// <summary>The names the lifecycle holds blocked, plus the host's own blockers.</summary>
+    private HashSet<string> BlockedNamesLocked(IEnumerable<string>? hostBlockers)
+    {
+        var names = new HashSet<string>(
+            _lifecycle.Where(pair => pair.Value == ElementState.Blocked).Select(pair => pair.Key),
+            StringComparer.Ordinal);
+        if (hostBlockers is not null) names.UnionWith(hostBlockers);
+        return names;
+    }
+
+    /// <summary>The standing refusals: recorded situations whose name the lifecycle still holds refused.</summary>
+    private IEnumerable<KeyValuePair<string, RefusedSituation>> LiveRefusalsLocked() =>
+        _refusals.Where(pair => _lifecycle.GetValueOrDefault(pair.Key) == ElementState.Refused);
+
+    /// <summary>Whether a refused situation still holds: its fingerprint over the incoming design is unchanged.</summary>
+    private static bool SituationHolds(IReadOnlyDictionary<string, WireEntity> byName, string name, string fingerprint, string hostName) =>
+        string.Equals(RefusalFingerprint.Compute(byName, name, hostName), fingerprint, StringComparison.Ordinal);
+
+    /// <summary>Names whose delete Revit refused and whose finding is held against the element.</summary>
+    private HashSet<string> HeldDeleteNamesLocked() => new(_refusedDeleteBindings.Keys, StringComparer.Ordinal);
+
+    /// <summary>Names whose diverged verdict says a person changed them since the last write.</summary>
+    private HashSet<string> HeldForAPersonNamesLocked() =>
+        new(_divergedVerdicts.Where(pair => pair.Value == LastWriteVerdict.ChangedSinceLastWrite).Select(pair => pair.Key),
+            StringComparer.Ordinal);
+
+    /// <summary>Whether a binding still carries a diverged verdict.</summary>
+    private bool IsDivergedBindingLocked(string key) => _divergedVerdicts.ContainsKey(key);
+
+    // ---- refused deletes ----
+
+    /// <summary>Keeps a refused delete's receipt and finding, so a rollback that restores the element keeps its finding.</summary>
+    private void RememberRefusedDelete(string name, long elementId, InapplicableIntent finding)
+    {
+        lock (_gate)
+        {
+            if (_applied.TryGetValue(name, out var bound) && bound.ElementId == elementId)
+                _refusedDeleteBindings[name] = new RefusedDelete(bound, finding);
+        }
+    }
+
+    /// <summary>Puts back the refused-delete receipts a rollback captured.</summary>
+    private void RestoreDeleteFindingReceiptsLocked(IEnumerable<KeyValuePair<string, RefusedDelete>> receipts)
+    {
+        _refusedDeleteBindings.Clear();
+        foreach (var (name, receipt) in receipts) _refusedDeleteBindings[name] = receipt;
+    }
+
+    /// <summary>Forgets every refused delete (a reset or a fresh document).</summary>
+    private void ForgetDeleteFindingState()
+    {
+        _refusedDeleteBindings.Clear();
+        _refusedByRevit.Clear();
+    }
+
+    /// <summary>Forgets the person's dependency edits and their holds (a reset or a fresh document).</summary>
+    private void ClearDeliveredDependencyPostsLocked()
+    {
+        _dependencyEditPosts.Clear();
+        _dependencyHolds.Clear();
+    }
+
+    // ---- rooms waiting for their boundary ----
+
+    private void ForgetRoomsAwaitingBoundaryLocked()
+    {
+        _roomsAwaitingBoundary.Clear();
+        _boundariesLanded.Clear();
+    }
+
+    /// <summary>A newly bound wall, curtain wall or separator may close a waiting room's boundary.</summary>
+    private void NoteBindingForRoomsAwaitingBoundaryLocked(string name, IElementCommand baseline)
+    {
+        if (RoomPlacement.Bounds(baseline)) _boundariesLanded.Add(name);
+    }
+
+    /// <summary>Once a boundary element has landed, every room waiting for its boundary is released to try again.</summary>
+    private void WakeRoomsWhoseBoundaryLandedLocked()
+    {
+        if (_boundariesLanded.Count == 0) return;
+        foreach (var room in _roomsAwaitingBoundary) _lifecycle.Remove(room);
+        _boundariesLanded.Clear();
+    }
 }
