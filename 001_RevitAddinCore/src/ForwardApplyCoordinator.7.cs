@@ -254,7 +254,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 ? "check the host the requested type could not stand in, or load a type of the design's size; "
                 : "load the requested family and type into the project or a family library; ") +
             "the element keeps its previous state and stays owned by Lanlafen AI, and the update is retried on" +
-            " the next model change", ExplicitReason: missing);
+            " the next model change", Missing: missing);
 
     /// <summary>
     /// Publishes a document's levels (name and elevation) and the level moves it refused. An unchanged set is

@@ -68,14 +68,13 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         lock (_gate) return passGeneration != _snapshotGeneration;
     }
 
-    /// <summary>Whether an element id is still bound to a live element of the active document.</summary>
-    private bool HasLiveElement(long elementId)
+    /// <summary>Whether a source name is bound to an element of the active document.</summary>
+    private bool HasLiveElement(string name)
     {
         lock (_gate)
         {
-            return _activeDocumentKey is { } documentKey
-                && _boundNamesByElement.TryGetValue((elementId, documentKey), out var names)
-                && names.Count > 0;
+            return _applied.TryGetValue(name, out var bound)
+                && !DocumentMismatch(bound.DocumentKey, _activeDocumentKey);
         }
     }
 
@@ -217,4 +216,62 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         foreach (var room in _roomsAwaitingBoundary) _lifecycle.Remove(room);
         _boundariesLanded.Clear();
     }
+
+    // ---- findings (the vetoes' wording, in the style of NotOwnedInapplicableIntent) ----
+
+    public static InapplicableIntent PinnedElementInapplicableIntent(string name, string kind) => new(
+        name, HeldOutField,
+        $"update {kind} '{name}'",
+        "vetoed: the element is pinned in Revit (until it is unpinned or the model changes)",
+        "Lanlafen AI does not rebuild a pinned element, so the update was skipped — unpin the element in Revit " +
+        "and re-sync, or keep it pinned and the design's change stays unapplied",
+        "high");
+
+    public static InapplicableIntent MonitoredElementInapplicableIntent(string name, string kind, string action) => new(
+        name, HeldOutField,
+        $"{action} {kind} '{name}'",
+        "vetoed: the element is monitored from a linked model",
+        $"a monitored element follows its linked model, so Lanlafen AI did not {action} it — stop monitoring it in " +
+        "Revit (Collaborate > Coordination Review) to let the design drive it",
+        "high");
+
+    public static InapplicableIntent ModelGroupMemberInapplicableIntent(string name, string kind, string group, string action) => new(
+        name, HeldOutField,
+        $"{action} {kind} '{name}'",
+        $"vetoed: the element is a member of model group '{group}'",
+        $"writing one member would edit every instance of group '{group}', so Lanlafen AI did not {action} it — " +
+        "ungroup the element in Revit, or edit the group, and re-sync",
+        "high");
+
+    public static InapplicableIntent UnreadElementInapplicableIntent(string name, string kind) => new(
+        name, HeldOutField,
+        $"update {kind} '{name}'",
+        "unchanged: the element could not be read back before its rebuild (held out until the next model change)",
+        "Lanlafen AI rebuilds only an element whose current state it has read, so nothing of it is lost; the " +
+        "update is retried on the next model change",
+        "high");
+
+    public static InapplicableIntent HeldWholeInapplicableIntent(string name, string kind) => new(
+        name, HeldOutField,
+        $"update {kind} '{name}'",
+        "kept in place: a coordinated change it belongs to could not be applied whole",
+        "the elements of one coordinated change are written together or not at all, and part of this one was " +
+        "refused, so this element keeps its previous state until the whole change can land",
+        "high");
+
+    public static InapplicableIntent RebuildWouldLoseInapplicableIntent(string name, string kind, IReadOnlyList<DependentElement> lost) => new(
+        name, PreservationField,
+        $"update {kind} '{name}'",
+        $"vetoed: the rebuild would also remove {lost.Count} other element(s)",
+        "Revit reported that rebuilding this element removes element(s) " +
+        string.Join(", ", lost.Select(element => element.Id.ToString(System.Globalization.CultureInfo.InvariantCulture))) +
+        " as well, so the rebuild rolled back and nothing was lost; the element keeps its previous state",
+        "high");
+
+    public static InapplicableIntent KeptDeleteInapplicableIntent(string name, string kind, string reason) => new(
+        name, DeleteIntentField,
+        $"delete {kind} '{name}'",
+        "kept: the element stays in Revit",
+        $"Lanlafen AI did not delete the element: {reason}; it stays owned and the removal is retried on the next model change",
+        "high");
 }
