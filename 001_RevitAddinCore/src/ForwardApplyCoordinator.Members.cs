@@ -274,4 +274,97 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         "kept: the element stays in Revit",
         $"Lanlafen AI did not delete the element: {reason}; it stays owned and the removal is retried on the next model change",
         "high");
+
+    // ---- receipts and unbinding ----
+
+    /// <summary>The plan anchor a receipt records for where the command put its element; null when it has none.</summary>
+    private static string? CommandGeometry(IElementCommand command) =>
+        command.PrimaryAnchor is { } anchor
+            ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{anchor.X:R},{anchor.Y:R}")
+            : null;
+
+    /// <summary>Drops a name's binding (its element is gone or no longer its own) and receipts the drop; the
+    /// design still holds the name, so a later pass recreates it.</summary>
+    private void DropPairing(string name, long elementId, string kind, ApplyOp op, List<AppliedElement> applied, string? reason)
+    {
+        lock (_gate) { UnbindLocked(name); }
+        _inapplicableIntents?.ReportClean(name, KeptField);
+        applied.Add(new AppliedElement(name, elementId, kind, op, null, RecreateReason: reason, WillRecreate: true));
+    }
+
+    /// <summary>Every other name bound to an element a replace removed loses its binding with it.</summary>
+    private void UnbindCascade(IReadOnlyCollection<long> removedIds, string replacedName, List<AppliedElement> applied)
+    {
+        var dropped = new List<(string Name, long ElementId, string Kind)>();
+        lock (_gate)
+        {
+            foreach (var (name, bound) in _applied.ToList())
+            {
+                if (name != replacedName && removedIds.Contains(bound.ElementId)
+                    && !DocumentMismatch(bound.DocumentKey, _activeDocumentKey))
+                    dropped.Add((name, bound.ElementId, bound.Command.Kind));
+            }
+        }
+        foreach (var (name, elementId, kind) in dropped)
+            DropPairing(name, elementId, kind, ApplyOp.UnboundMissing, applied, "removed with '" + replacedName + "'");
+    }
+
+    /// <summary>Of the pending writes of the latest design, how many no pass has attempted yet.</summary>
+    private int NeverAttemptedCount()
+    {
+        ModelSnapshot? latest;
+        lock (_gate) latest = _latest;
+        if (latest is null) return 0;
+        var pending = PendingNativeWrites(latest);
+        lock (_gate)
+        {
+            return pending.Count(command => !_lifecycle.ContainsKey(command.SourceName)
+                && !_deferAges.ContainsKey(command.SourceName));
+        }
+    }
+
+    /// <summary>Bound names whose held-back fields (beyond <paramref name="allowed"/>) a person owns: no write touches them.</summary>
+    private HashSet<string> UntouchableNamesLocked(HeldFields allowed) =>
+        new(_applied.Where(pair => pair.Value.HeldBack is { } held && (held.Fields & ~allowed) != HeldFields.None)
+                .Select(pair => pair.Key),
+            StringComparer.Ordinal);
+
+    // ---- curtain wall qualification ----
+
+    /// <summary>The curtain walls of a design whose curved joints the source did not qualify, by name (memoized per snapshot).</summary>
+    private IReadOnlyDictionary<string, InapplicableIntent> CurtainQualificationRefusalsLocked(ModelSnapshot? model)
+    {
+        if (model is null) return new Dictionary<string, InapplicableIntent>();
+        if (!ReferenceEquals(model, _curtainQualificationSnapshot))
+        {
+            _curtainQualificationRefusals.Clear();
+            foreach (var command in DesignCommandsFor(model).All)
+            {
+                if (CurtainWallQualification.Rejection(command) is { } refusal)
+                    _curtainQualificationRefusals[command.SourceName] = refusal;
+            }
+            _curtainQualificationSnapshot = model;
+        }
+        return _curtainQualificationRefusals;
+    }
+
+    /// <summary>Reports each refused curtain wall once and cleans the ones the latest design no longer refuses.</summary>
+    private void ReportCurtainQualifications(ModelSnapshot model)
+    {
+        lock (_gate)
+        {
+            if (!IsLatestLocked(model)) return;
+            var refusals = CurtainQualificationRefusalsLocked(model);
+            foreach (var name in _reportedCurtainQualifications.Except(refusals.Keys).ToArray())
+            {
+                _inapplicableIntents?.ReportClean(name, CurtainWallQualification.Field);
+                _reportedCurtainQualifications.Remove(name);
+            }
+            foreach (var (name, refusal) in refusals)
+            {
+                _inapplicableIntents?.Report(refusal);
+                _reportedCurtainQualifications.Add(name);
+            }
+        }
+    }
 }
