@@ -83,7 +83,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // A blank name or a non-positive element id is silently ignored, and then no preservation
         // conflict is reported either.
         if (string.IsNullOrWhiteSpace(name) || elementId <= 0) return;
-        Bind(name, elementId, command, uniqueId, reverseAdopted: true);
+        Bind(name, elementId, command, uniqueId, adopted: true);
         // The conflict is reported only after the binding is made, so the finding always names an
         // element that is bound.
         if (preservationConflict is not null)

@@ -367,4 +367,210 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             }
         }
     }
+
+    // ---- one element's attempt ----
+
+    /// <summary>
+    /// Moves a name through the lifecycle for one attempt's outcome. A success clears any
+    /// deviation (healthy states are derived, never stored); a deviation is stored and, only on
+    /// entering it, its finding reported and a held-out receipt recorded. A pass whose snapshot
+    /// generation is stale records nothing.
+    /// </summary>
+    private void RecordAttempt(
+        string name, string kind, long elementId, ApplyAttempt attempt, long passGeneration,
+        List<AppliedElement> applied, ref bool guardStateChanged,
+        InapplicableIntent? refusedFinding = null, IElementCommand? command = null,
+        InapplicableIntent? notOwnedFinding = null)
+    {
+        LifecycleTransition transition;
+        lock (_gate)
+        {
+            if (IsStalePass(passGeneration)) return;
+            transition = ElementLifecycleMachine.Next(CurrentStateLocked(name), attempt);
+            if (transition.State is ElementState.Applied or ElementState.Pending)
+                _lifecycle.Remove(name);
+            else
+                _lifecycle[name] = transition.State;
+            if (transition.State == ElementState.Refused && command?.HostSourceName is { } hostName && _latest is not null)
+                RecordRefusedSituationLocked(name, hostName);
+        }
+        guardStateChanged |= transition.GuardStateMoved;
+        var finding = transition.Report switch
+        {
+            LifecycleReport.Refused => refusedFinding ?? RefusedInapplicableIntent(name, kind),
+            LifecycleReport.NotOwned => notOwnedFinding ?? NotOwnedInapplicableIntent(name, kind),
+            _ => null,
+        };
+        if (finding is not null)
+        {
+            _inapplicableIntents?.Report(finding);
+            applied.Add(new AppliedElement(name, elementId, kind, ApplyOp.HeldOut, null, HeldOutCause: finding.Reason));
+        }
+        else if (attempt.Result == AttemptResult.Ok)
+        {
+            applied.Add(new AppliedElement(name, elementId, kind, attempt.HostWritten ? ApplyOp.Updated : ApplyOp.Unchanged));
+        }
+    }
+
+    /// <summary>
+    /// A deferred write whose host this design can never produce is no transient wait: it is held
+    /// out as unsatisfiable with the dangling-host finding, and true is returned. Any other defer
+    /// is transient (false) and waits for a later pass.
+    /// </summary>
+    private bool ClassifyTransientDefer(IElementCommand target, string name, long elementId, long passGeneration,
+        HashSet<string> suspended, IReadOnlySet<string> designCreateNames, List<AppliedElement> applied)
+    {
+        if (target.HostSourceName is not { } hostName || !IsUnresolvableHost(hostName, designCreateNames))
+            return false;
+        suspended.Add(name);
+        EnterStateWithFinding(name, ElementState.Unsatisfiable, passGeneration,
+            DanglingHostInapplicableIntent(name, target.Kind, hostName),
+            new AppliedElement(name, elementId, target.Kind, ApplyOp.HeldOut, null),
+            applied, target);
+        return true;
+    }
+
+    /// <summary>
+    /// What one create's result means for the name: a created element is bound and receipted
+    /// (a room still unplaced waits for its boundary); a deferral either waits for a later pass
+    /// (transient) or blocks on the user's input; a failure or a held-out refusal is recorded
+    /// with its finding.
+    /// </summary>
+    private void ConsumeCreateResult(
+        IElementCommand command, CreateResult result, ModelSnapshot model, long passGeneration,
+        List<AppliedElement> applied, HashSet<string> suspended, IReadOnlySet<string> designCreateNames,
+        HashSet<string> createdThisPass, List<IElementCommand> transientDefers, Func<string, bool> isLeaving,
+        ref bool guardStateChanged)
+    {
+        var name = command.SourceName;
+        switch (result.Status)
+        {
+            case CreateStatus.Created:
+                Bind(name, result.ElementId, command, result.UniqueId ?? string.Empty,
+                    adopted: result.AdoptedExisting, identitySnapshot: model);
+                createdThisPass.Add(name);
+                lock (_gate)
+                {
+                    _lifecycle.Remove(name);
+                    if (result.AwaitsBoundary) _roomsAwaitingBoundary.Add(name);
+                }
+                _inapplicableIntents?.ReportClean(name, HeldOutField);
+                if (result.AwaitsBoundary) _inapplicableIntents?.Report(RoomPlacement.AwaitsBoundaryFinding(name));
+                applied.Add(new AppliedElement(name, result.ElementId, command.Kind, ApplyOp.Created, null,
+                    CommandGeometry(command)));
+                guardStateChanged = true;
+                return;
+            case CreateStatus.Deferred when !result.NeedsUserInput:
+                if (!ClassifyTransientDefer(command, name, 0, passGeneration, suspended, designCreateNames, applied))
+                    transientDefers.Add(command);
+                else
+                    guardStateChanged = true;
+                return;
+            default:
+                // A create the same pass already re-stamped under this name left with its old identity;
+                // there is nothing to build a second time.
+                if (isLeaving(name)) return;
+                lock (_gate)
+                {
+                    if (result.HeldForDoorOperation is { } hold) _heldForDoorFamily[name] = hold;
+                    if (result.NeedsAuthoredValue) _blockedOnAuthoredValue.Add(name);
+                }
+                RecordAttempt(name, command.Kind, 0, ApplyAttempt.FromCreate(result), passGeneration, applied,
+                    ref guardStateChanged, result.HeldOutFinding ?? RefusedInapplicableIntent(name, command.Kind), command);
+                return;
+        }
+    }
+
+    /// <summary>
+    /// Walks the creates this pass still owes, from the first one not yet reached (a coordinated
+    /// batch may have reached some by name), in creation order. True when the pass was interrupted
+    /// (deadline, input, budget or cancellation) before the creates were done.
+    /// </summary>
+    private bool ApplyRemainingCreates(
+        WallRunPacing pacing, IReadOnlyList<IElementCommand> toCreate, ref int createsReached,
+        IReadOnlySet<string>? coordinatedCreatesReached, Func<string?, bool> passInterrupted, ModelSnapshot model,
+        long passGeneration, string? passDocumentKey, CancellationToken token, List<AppliedElement> applied,
+        HashSet<string> suspended, IReadOnlySet<string> designCreateNames, HashSet<string> createdThisPass,
+        List<IElementCommand> transientDefers, Func<string, bool> isLeaving, ref bool attemptedAny,
+        ref bool guardStateChanged)
+    {
+        for (; createsReached < toCreate.Count; createsReached++)
+        {
+            var command = toCreate[createsReached];
+            if (coordinatedCreatesReached?.Contains(command.SourceName) == true) continue;
+            if (token.IsCancellationRequested || passInterrupted(command.Kind) || pacing.Yields(command, token, this))
+                return true;
+            attemptedAny = true;
+            ApplyOneCreate(command, model, passGeneration, applied, suspended, designCreateNames, createdThisPass,
+                transientDefers, isLeaving, ref guardStateChanged);
+        }
+        return false;
+    }
+
+    // ---- deletes ----
+
+    /// <summary>
+    /// A delete the pass must not run now: a name not actionable, or one whose binding a person's
+    /// edit holds (the element is kept; its gone-ness is settled by unbinding only when it is gone).
+    /// </summary>
+    private bool SkipHeldDelete(string name, HashSet<string> suspended, HashSet<string> unbindableWhenGone,
+        string? passDocumentKey, List<AppliedElement> applied)
+    {
+        if (unbindableWhenGone.Contains(name))
+        {
+            DropHeldPairingIfGone(name, passDocumentKey ?? string.Empty, applied);
+            return true;
+        }
+        return suspended.Contains(name);
+    }
+
+    /// <summary>
+    /// Deletes one bound element the design removed. An applied delete unbinds the name (and any
+    /// other name bound to a removed element); a deferral waits (a coordinated batch collects it in
+    /// <paramref name="holeDefers"/>); a refusal keeps the element, its binding and a held
+    /// finding, so a rollback that restores the element keeps the finding too.
+    /// </summary>
+    private void ApplyOneDelete(string name, string? passDocumentKey, long passGeneration, List<AppliedElement> applied,
+        ref bool guardStateChanged, List<IElementCommand>? holeDefers)
+    {
+        BoundElement? bound;
+        lock (_gate) _applied.TryGetValue(name, out bound);
+        if (bound is null) return;
+        var outcome = _creator.Delete(bound.ElementId, name);
+        switch (outcome.Status)
+        {
+            case DeleteStatus.Applied:
+                DropPairing(name, bound.ElementId, bound.Command.Kind, ApplyOp.Deleted, applied, null);
+                applied[^1] = applied[^1] with { WillRecreate = false };
+                UnbindCascade(outcome.RemovedIds, name, applied);
+                lock (_gate) _lifecycle.Remove(name);
+                _inapplicableIntents?.ReportClean(name, DeleteIntentField);
+                guardStateChanged = true;
+                return;
+            case DeleteStatus.Deferred:
+                holeDefers?.Add(bound.Command);
+                return;
+            default:
+                var finding = outcome.UnauthorizedReason is { } reason
+                    ? KeptDeleteInapplicableIntent(name, bound.Command.Kind, reason)
+                    : RefusedDeleteInapplicableIntent(name, bound.Command.Kind);
+                RecordAttempt(name, bound.Command.Kind, bound.ElementId, ApplyAttempt.FromDelete(outcome), passGeneration,
+                    applied, ref guardStateChanged, finding, bound.Command);
+                RememberRefusedDelete(name, bound.ElementId, finding);
+                return;
+        }
+    }
+
+    /// <summary>
+    /// How a pass paces its run of creates: a scoped batch that yields between wall calls stops
+    /// before the next wall once its deadline (on the batch's own clock) has passed, so one long
+    /// wall run cannot hold the host; without a batch the pass's own interruption check governs.
+    /// </summary>
+    private sealed class WallRunPacing(BatchBudget? batch, PassDeadline deadline)
+    {
+        public bool Yields(IElementCommand next, CancellationToken token, ForwardApplyCoordinator coordinator) =>
+            token.IsCancellationRequested
+            || batch is { YieldsBetweenWallCalls: true } && next is CreateWallCommand
+                && deadline.Expired(batch.DeadlineNow(coordinator));
+    }
 }
