@@ -190,7 +190,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             var waitingNames = new System.Collections.Generic.List<string>();
             waitingNames.AddRange(unlanded.Except(heldUnlanded));
             var waiting = ties.WaitingWith(
-                new SeedList<string>(waitingNames),
+                waitingNames,
                 heldUnlanded);
             // This branch is taken only when every unlanded member and every member waiting with
             // them is suspended. Any live waiter falls through to hold and settle.
@@ -202,7 +202,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 _coordinatedComponentCursor++;
                 // The cursor has already advanced, so an exhausted budget resumes at the next
                 // component. It returns with settled still false.
-                if (budget.Exhausted(this, token, deadline, changed, applied)) return true;
+                if (budget.Exhausted(this, token, deadline, changed, applied, null)) return true;
                 var next = NextCoordinatedComponent(plan, suspended);
                 // This is the only place settled becomes true: every component was walked with
                 // nothing but suspended members left.

@@ -268,7 +268,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // A parsed dependent can temporarily out-vote an unchanged parent while
         // the parse exception routes the host restore. Once no current parent
         // remains, the unparsed suffix is stale helper geometry.
-        return !sawCurrentPrefix && pins.KnownTypeHeldOut;
+        return !sawCurrentPrefix && pins.HeldOut.Count > 0;
     }
 
     IReadOnlyDictionary<string, IElementCommand> HumanDeleteCommands(ModelSnapshot snapshot)

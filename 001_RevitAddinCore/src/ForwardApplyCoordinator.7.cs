@@ -431,7 +431,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         var reportedRows = new HashSet<LibraryRowKey>();
         // Rebinds whose family failed to load are remembered here. LibraryRebinds then filters out
         // the same name, family and type on later passes.
-        foreach (var command in rebinds.Where(command => failedFamilies.ContainsKey(command.Family!)))
+        foreach (var command in rebinds.Where(command => failedFamilies.ContainsKey(LibraryFamilyLoading.AuthoredFamily(command)!)))
             lock (_gate)
             {
                 _failedLibraryRebinds.Add(RebindKey(command));

@@ -480,7 +480,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             model = _latest;
             boundNames = new HashSet<string>(_applied.Keys, StringComparer.Ordinal);
             commands = _applied.ToDictionary(static kv => kv.Key, static kv => kv.Value.Command, StringComparer.Ordinal);
-            DocumentRefusal refusal = DocumentMismatch(_homeDocumentKey, _activeDocumentKey);
+            bool refusal = DocumentMismatch(_homeDocumentKey, _activeDocumentKey);
             key = CurrentWalkKeyLocked(refusal);
         }
         // The design expansion runs outside the lock, on the copies taken above.

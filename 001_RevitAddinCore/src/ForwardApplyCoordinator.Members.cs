@@ -573,4 +573,34 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             || batch is { YieldsBetweenWallCalls: true } && next is CreateWallCommand
                 && deadline.Expired(batch.DeadlineNow(coordinator));
     }
+
+    /// <summary>
+    /// One scoped batch over <paramref name="proposal"/>: at most <paramref name="maxWrites"/>
+    /// native writes (within <paramref name="writeScope"/> when given) before the deadline, on the
+    /// active document only while the proposal is still the latest design. False when the proposal
+    /// was not the pass's accepted snapshot (nothing is written then).
+    /// </summary>
+    public bool TryApplyBatch(
+        ModelSnapshot proposal, CancellationToken token, bool hasActiveDocument, PassDeadline deadline, int maxWrites,
+        out IReadOnlyList<AppliedElement> applied, bool pinWorkPending = false, IReadOnlySet<string>? writeScope = null,
+        bool amortizePreparation = false, bool yieldsToInput = false)
+    {
+        ArgumentNullException.ThrowIfNull(proposal);
+        lock (_gate)
+        {
+            if (_activeDocumentKey is not { } documentKey || !IsLatestLocked(proposal))
+            {
+                applied = Array.Empty<AppliedElement>();
+                return false;
+            }
+            _requiredBatchBudget = new BatchBudget(maxWrites, proposal, documentKey, _batchDocumentVersion,
+                writeScope!, amortizePreparation, yieldsToInput);
+            _requiredPassSnapshot = proposal;
+            _pinWorkPending = pinWorkPending;
+            _hasActiveDocument = hasActiveDocument;
+            _passDeadline = deadline;
+        }
+        applied = Apply(token, out var accepted);
+        return accepted;
+    }
 }
