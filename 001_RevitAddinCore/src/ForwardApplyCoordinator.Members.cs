@@ -603,4 +603,109 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         applied = Apply(token, out var accepted);
         return accepted;
     }
+
+    // ---- waits and holds on the update path ----
+
+    /// <summary>
+    /// A pinned element is not rebuilt: the update is vetoed with the pinned finding. The veto is
+    /// the wait: Vetoed is the state a native unpin revives (<see cref="ReviveVetoedGrid"/>).
+    /// </summary>
+    private void WaitOrRefuseForPin(string name, IElementCommand target, long elementId, long passGeneration,
+        List<IElementCommand> updateDefers, List<AppliedElement> applied, ref bool guardStateChanged)
+    {
+        _ = updateDefers;
+        VetoUpdate(name, target, elementId, PinnedElementInapplicableIntent(name, target.Kind), passGeneration,
+            applied, ref guardStateChanged);
+    }
+
+    /// <summary>
+    /// A room Revit could not place yet: it waits for the walls or separators around its seed. The
+    /// name joins the rooms a landed boundary wakes; its finding is reported when asked.
+    /// </summary>
+    private void AwaitBoundary(string name, IElementCommand target, long elementId, long passGeneration,
+        List<AppliedElement> applied, bool report, ref bool guardStateChanged)
+    {
+        lock (_gate)
+        {
+            if (IsStalePass(passGeneration)) return;
+            guardStateChanged |= _roomsAwaitingBoundary.Add(name);
+        }
+        if (report) _inapplicableIntents?.Report(RoomPlacement.AwaitsBoundaryFinding(name));
+        applied.Add(new AppliedElement(name, elementId, target.Kind, ApplyOp.Unchanged));
+    }
+
+    /// <summary>
+    /// A binding whose last write can no longer be trusted (a pending deletion the design
+    /// reintroduced, or a person's post) goes back to unjudged, so the next judgment reads it
+    /// before anything is written; <paramref name="askTheReverseRead"/> requests that read now.
+    /// </summary>
+    private void DistrustBinding(string name, bool askTheReverseRead, DivergenceOrigin origin)
+    {
+        lock (_gate)
+        {
+            _divergedVerdicts.Remove(name);
+            _divergedUnjudged.Add(name);
+        }
+        _log?.Invoke("[apply] binding '" + name + "' distrusted (" + origin + "); it waits for the next judgment");
+        if (askTheReverseRead) RequestReverseReconcile?.Invoke(ReverseReconcileReason.General);
+    }
+
+    /// <summary>
+    /// A door type change waits while the door is held for its operation (no loaded symbol offers
+    /// the stated operation): nothing is written, the user's choice is asked for. True when held.
+    /// </summary>
+    private bool HoldDoorForItsOperation(string name, long elementId, IElementCommand target, long passGeneration,
+        List<AppliedElement> applied, ref bool guardStateChanged)
+    {
+        lock (_gate)
+        {
+            if (!_heldForDoorFamily.ContainsKey(name)) return false;
+        }
+        RecordAttempt(name, target.Kind, elementId, ApplyAttempt.FromCreate(CreateResult.DeferredNeedsUserInput),
+            passGeneration, applied, ref guardStateChanged, command: target);
+        return true;
+    }
+
+    /// <summary>
+    /// When every update is the same plan shift of what was built (and each command is exactly its
+    /// built command translated by it), the elements are moved together in one call and their
+    /// baselines advanced; the remaining updates (none) are returned. Null when the updates are no
+    /// single rigid translation or the move did not land: each is then written on its own.
+    /// </summary>
+    private IReadOnlyList<(string Name, IElementCommand Command)>? TryApplyRigidTranslation(
+        IReadOnlyDictionary<string, IElementCommand> prior,
+        IReadOnlyList<(string Name, IElementCommand Command)> updates,
+        List<AppliedElement> applied)
+    {
+        if (updates.Count < 2) return null;
+        double? dx = null, dy = null;
+        var ids = new List<long>();
+        foreach (var (name, command) in updates)
+        {
+            if (!prior.TryGetValue(name, out var before)
+                || before.PrimaryAnchor is not { } from || command.PrimaryAnchor is not { } to)
+                return null;
+            var (shiftX, shiftY) = (to.X - from.X, to.Y - from.Y);
+            if (dx is null) (dx, dy) = (shiftX, shiftY);
+            else if (Math.Abs(dx.Value - shiftX) > 1e-9 || Math.Abs(dy!.Value - shiftY) > 1e-9) return null;
+            if (!Equals(before.TranslatedBy(shiftX, shiftY), command) || TryGetBoundElementId(name) is not { } id)
+                return null;
+            ids.Add(id);
+        }
+        if (dx is not { } moveX || dy is not { } moveY || (moveX == 0 && moveY == 0)) return null;
+        if (_creator.MoveElements(ids, moveX, moveY) is not (UpdateOutcome.Applied or UpdateOutcome.Updated))
+            return null;
+        lock (_gate)
+        {
+            foreach (var (name, command) in updates)
+            {
+                if (_applied.TryGetValue(name, out var bound))
+                    WriteBindingLocked(name, bound with { Command = command });
+            }
+        }
+        for (var i = 0; i < updates.Count; i++)
+            applied.Add(new AppliedElement(updates[i].Name, ids[i], updates[i].Command.Kind, ApplyOp.Updated, null,
+                CommandGeometry(updates[i].Command)));
+        return Array.Empty<(string Name, IElementCommand Command)>();
+    }
 }
