@@ -708,4 +708,58 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 CommandGeometry(updates[i].Command)));
         return Array.Empty<(string Name, IElementCommand Command)>();
     }
+
+    // ---- held behind a root ----
+
+    /// <summary>
+    /// Holds a dependent behind the root it waits for: it enters Blocked with the held-behind-root
+    /// finding (once), and is remembered so the root's release frees it again.
+    /// </summary>
+    private void HoldBehindRoot(string name, IElementCommand command, long elementId, HeldRoot root,
+        long passGeneration, List<AppliedElement> applied, ref bool guardStateChanged)
+    {
+        lock (_gate)
+        {
+            if (IsStalePass(passGeneration)) return;
+            _heldBehindRoot[name] = root;
+        }
+        var finding = HeldBehindRootInapplicableIntent.Of(name, command.Kind, elementId != 0, root.Name, root.Kind,
+            root.How, root.Cause, root.Via?.Name, root.Via?.Kind);
+        if (EnterStateWithFinding(name, ElementState.Blocked, passGeneration, finding,
+                new AppliedElement(name, elementId, command.Kind, ApplyOp.HeldOut, null), applied, command))
+            guardStateChanged = true;
+    }
+
+    /// <summary>
+    /// Whether a write must wait behind one of the roots the element stands on (a wall it is
+    /// joined to, a room it bounds...) because that root is itself held, refused or kept in place.
+    /// When it must, the element is suspended for the pass and held behind the first such root.
+    /// </summary>
+    private bool HoldBehindAHeldRoot(string name, IElementCommand target, IElementCommand? lastWritten, long elementId,
+        ModelSnapshot model, long passGeneration, HashSet<string> suspended, List<AppliedElement> applied,
+        ref bool guardStateChanged)
+    {
+        _ = lastWritten;
+        var dependents = DependentsFor(DesignCommandsFor(model));
+        HeldRoot? held = null;
+        lock (_gate)
+        {
+            foreach (var row in dependents.RootsOf(name))
+            {
+                if (row.Root == name) continue;
+                var rootBound = _applied.GetValueOrDefault(row.Root);
+                var rootCommand = dependents.CommandOf(row.Root) ?? rootBound?.Command;
+                if (rootCommand is null) continue;
+                if (HoldCauseLocked(row.Root, rootBound, suspended, rootCommand) is { } cause)
+                {
+                    held = new HeldRoot(row.Root, rootCommand.Kind, row.Kind, cause);
+                    break;
+                }
+            }
+        }
+        if (held is not { } root) return false;
+        suspended.Add(name);
+        HoldBehindRoot(name, target, elementId, root, passGeneration, applied, ref guardStateChanged);
+        return true;
+    }
 }
