@@ -762,4 +762,66 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         HoldBehindRoot(name, target, elementId, root, passGeneration, applied, ref guardStateChanged);
         return true;
     }
+
+    // ---- rebuilds ----
+
+    /// <summary>
+    /// Rebuilds an element whose change cannot be written in place: refused (a veto) when the
+    /// rebuild would take tags, dimensions or elements the design does not own with it;
+    /// otherwise replaced through the creator under the plan for the target, bound to the new
+    /// element on success, and recorded by its refusal otherwise.
+    /// </summary>
+    private void ReplaceForUpdate(
+        string name, long oldId, IElementCommand target, UpdateContext context, ModelSnapshot model,
+        long passGeneration, HashSet<string> suspended, IReadOnlySet<string> designCreateNames,
+        List<IElementCommand> transientDefers, List<IElementCommand> updateDefers,
+        List<AppliedElement> applied, ref bool guardStateChanged,
+        string? rebuildReason = null, KeptValues? kept = null, IReadOnlyList<ElementField>? fields = null,
+        RebuildCarrying? rebuild = null)
+    {
+        _ = model;
+        var guard = RebuildLossGuard.Decide(_creator.ReadDependents(oldId), id =>
+        {
+            lock (_gate) return _applied.Values.Any(bound => bound.ElementId == id);
+        });
+        if (guard.Losses.Count > 0)
+        {
+            VetoUpdate(name, target, oldId, RebuildWouldLoseInapplicableIntent(name, target.Kind, guard.Losses),
+                passGeneration, applied, ref guardStateChanged);
+            return;
+        }
+        var built = rebuild?.Built ?? target;
+        var plan = ReplacePlan.For(built, guard.AllowedRemovals) with { AuthorizedFields = fields ?? Array.Empty<ElementField>() };
+        UpdateBegins?.Invoke(oldId);
+        var result = _creator.Replace(oldId, built, context, plan);
+        if (result.Refusal == ReplaceRefusal.None)
+        {
+            BindReplacement(name, oldId, target, result, applied, rebuildReason ?? "rebuilt", kept!, rebuild?.HeldBack);
+            guardStateChanged = true;
+            return;
+        }
+        RecordReplacement(name, oldId, target, result, passGeneration, suspended, designCreateNames,
+            transientDefers, updateDefers, applied, ref guardStateChanged);
+    }
+
+    /// <summary>
+    /// A replace whose create half did not land: a transient deferral waits for a later pass (the
+    /// old element still stands); anything else is recorded against the name with its finding.
+    /// </summary>
+    private void RecordUnfinishedReplacement(
+        CreateResult creation, IElementCommand target, string name, long oldId, long passGeneration,
+        HashSet<string> suspended, IReadOnlySet<string> designCreateNames, List<IElementCommand> transientDefers,
+        List<AppliedElement> applied, ref bool guardStateChanged)
+    {
+        if (creation.Status == CreateStatus.Deferred && !creation.NeedsUserInput)
+        {
+            if (ClassifyTransientDefer(target, name, oldId, passGeneration, suspended, designCreateNames, applied))
+                guardStateChanged = true;
+            else
+                transientDefers.Add(target);
+            return;
+        }
+        RecordAttempt(name, target.Kind, oldId, ApplyAttempt.FromCreate(creation), passGeneration, applied,
+            ref guardStateChanged, creation.HeldOutFinding ?? RefusedUpdateInapplicableIntent(name, target.Kind), target);
+    }
 }
