@@ -824,4 +824,56 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         RecordAttempt(name, target.Kind, oldId, ApplyAttempt.FromCreate(creation), passGeneration, applied,
             ref guardStateChanged, creation.HeldOutFinding ?? RefusedUpdateInapplicableIntent(name, target.Kind), target);
     }
+
+    // ---- retirements ----
+
+    /// <summary>
+    /// A new design no longer owes the refused deletes of names it states again: their held
+    /// findings are superseded and the receipts forgotten. True when any was retired.
+    /// </summary>
+    private bool RetireSupersededDeletesLocked(ModelSnapshot model)
+    {
+        if (_refusedDeleteBindings.Count == 0) return false;
+        var present = DesignCommandsFor(model).Present;
+        var retired = _refusedDeleteBindings.Keys.Where(present.Contains).ToList();
+        foreach (var name in retired)
+        {
+            _refusedDeleteBindings.Remove(name);
+            _inapplicableIntents?.ReportSuperseded(name, DeleteIntentField);
+        }
+        return retired.Count > 0;
+    }
+
+    /// <summary>
+    /// Finishes the rail retirements a commit gate left in flight: a rail the re-create path has
+    /// since bound to a new element is settled; otherwise the retired rail element is deleted now
+    /// (while the pass is not interrupted). A suspended rail waits.
+    /// </summary>
+    private void DrainPendingRailRetirements(ModelSnapshot model, long passGeneration, HashSet<string> suspended,
+        List<AppliedElement> applied, Func<string?, bool> passInterrupted, ref bool attemptedAny, ref bool guardStateChanged)
+    {
+        _ = model;
+        List<(string Rail, PendingRailRetirement Retirement)> due;
+        lock (_gate)
+        {
+            if (IsStalePass(passGeneration)) return;
+            due = _pendingRailRetirements.Where(pair => !suspended.Contains(pair.Key))
+                .Select(pair => (pair.Key, pair.Value)).ToList();
+        }
+        foreach (var (rail, retirement) in due)
+        {
+            bool settled;
+            lock (_gate)
+                settled = _applied.TryGetValue(rail, out var bound) && bound.ElementId != retirement.RailId;
+            if (!settled)
+            {
+                if (passInterrupted("railing")) return;
+                attemptedAny = true;
+                if (_creator.Delete(retirement.RailId, rail).Status != DeleteStatus.Applied) continue;
+                applied.Add(new AppliedElement(rail, retirement.RailId, "railing", ApplyOp.Deleted));
+            }
+            lock (_gate) _pendingRailRetirements.Remove(rail);
+            guardStateChanged = true;
+        }
+    }
 }
