@@ -876,4 +876,38 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             guardStateChanged = true;
         }
     }
+
+    // ---- reads the host (RevitForwardApplier) makes ----
+
+    /// <summary>The latest accepted design, or null before the first one.</summary>
+    public ModelSnapshot? LatestSnapshot
+    {
+        get { lock (_gate) return _latest; }
+    }
+
+    /// <summary>The kind of the command bound under a source name, or null when the name is unbound.</summary>
+    public string? BoundKind(string sourceName)
+    {
+        lock (_gate) return _applied.TryGetValue(sourceName, out var bound) ? bound.Command.Kind : null;
+    }
+
+    /// <summary>The elements of one kind bound in a document, with their source names, in name order.</summary>
+    public IReadOnlyList<(long ElementId, string SourceName)> BoundElementsOfKind(string kind, string? documentKey)
+    {
+        lock (_gate)
+        {
+            return _applied
+                .Where(pair => pair.Value.Command.Kind == kind
+                    && string.Equals(pair.Value.DocumentKey, documentKey, StringComparison.Ordinal))
+                .OrderBy(pair => pair.Key, StringComparer.Ordinal)
+                .Select(pair => (pair.Value.ElementId, pair.Key))
+                .ToList();
+        }
+    }
+
+    /// <summary>The command last written to a bound element (its held-back record when one stands), or null.</summary>
+    public IElementCommand? LastWrittenCommand(string sourceName)
+    {
+        lock (_gate) return _applied.TryGetValue(sourceName, out var bound) ? bound.LastWritten : null;
+    }
 }
