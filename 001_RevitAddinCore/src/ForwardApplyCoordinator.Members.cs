@@ -910,4 +910,88 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     {
         lock (_gate) return _applied.TryGetValue(sourceName, out var bound) ? bound.LastWritten : null;
     }
+
+    // ---- seeding from the document ----
+
+    /// <summary>A refusal a persisted baseline carried into this session: the name, its kind and the host it was refused on.</summary>
+    private sealed record SeededRefusal(string Name, string Kind, string HostName);
+
+    /// <summary>
+    /// Binds the design's elements that the document already holds (by IFC GlobalId) without
+    /// writing anything: the whole design is reconciled first (renamed elements by their previous
+    /// keys), and the caller's existing map is filled as each name binds; a persisted baseline
+    /// whose fingerprint no longer matches the design seeds an unknown baseline, so the next pass
+    /// judges the element before writing it.
+    /// </summary>
+    public IReadOnlyList<ReconciledBinding> SeedFromExisting(
+        ModelSnapshot snapshot,
+        IReadOnlyDictionary<string, long> existingByGuid,
+        IReadOnlyDictionary<string, AppliedBaselineRecord> persistedBaselines,
+        IReadOnlyDictionary<long, string> uniqueIdsByElementId,
+        IReadOnlySet<long>? adoptedElementIds = null,
+        IReadOnlySet<string>? ambiguousGuids = null)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        ArgumentNullException.ThrowIfNull(existingByGuid);
+        ArgumentNullException.ThrowIfNull(persistedBaselines);
+        ArgumentNullException.ThrowIfNull(uniqueIdsByElementId);
+        var refusals = new List<SeededRefusal>();
+        IReadOnlyList<ReconciledBinding> reconciled;
+        lock (_gate)
+        {
+            if (_activeDocumentKey is { } documentKey)
+                RecordNativeIdentitiesLocked(documentKey, existingByGuid.Keys, ambiguousGuids);
+            reconciled = SeedFromExistingLocked(
+                snapshot,
+                new Dictionary<string, long>(existingByGuid, StringComparer.Ordinal),
+                new Dictionary<string, AppliedBaselineRecord>(persistedBaselines, StringComparer.Ordinal),
+                uniqueIdsByElementId,
+                adoptedElementIds is null ? new HashSet<long>() : new HashSet<long>(adoptedElementIds),
+                refusals,
+                false);
+        }
+        ReportSeededRefusals(refusals);
+        return reconciled;
+    }
+
+    private IReadOnlyList<ReconciledBinding> SeedFromExistingLocked(
+        ModelSnapshot snapshot,
+        Dictionary<string, long> existing,
+        Dictionary<string, AppliedBaselineRecord> baselines,
+        IReadOnlyDictionary<long, string> uniqueIdsByElementId,
+        HashSet<long> adopted,
+        List<SeededRefusal> seededRefusals,
+        bool fromCheckpoint)
+    {
+        _ = fromCheckpoint;
+        var reconciled = ForwardTranslator.ElementsToReconcile(snapshot, existing);
+        foreach (var binding in reconciled)
+        {
+            var baseline = AppliedBaselineWrite.RecordOf(baselines, binding.SourceName, binding.ElementId);
+            var command = baseline is null || CommandFingerprint.Matches(baseline.Fingerprint, binding.Command)
+                ? binding.Command
+                : new UnknownBaselineCommand(binding.SourceName, binding.Command.Kind, baseline.Fingerprint);
+            Bind(binding.SourceName, binding.ElementId, command,
+                uniqueIdsByElementId.GetValueOrDefault(binding.ElementId) ?? string.Empty,
+                adopted: adopted.Contains(binding.ElementId) || baseline?.Adopted == true,
+                identitySnapshot: snapshot);
+            if (baseline is null) continue;
+            if (baseline.Diverged) _divergedUnjudged.Add(binding.SourceName);
+            if (baseline.StampPending) _restampsOwed[binding.SourceName] = binding.SourceName;
+            if (baseline.Refused is { } refused)
+            {
+                _lifecycle[binding.SourceName] = ElementState.Refused;
+                if (_latest is not null) RecordRefusedSituationLocked(binding.SourceName, refused.Host);
+                seededRefusals.Add(new SeededRefusal(binding.SourceName, binding.Command.Kind, refused.Host));
+            }
+        }
+        return reconciled;
+    }
+
+    /// <summary>Each refusal a baseline carried in is reported again, so the session states what it inherited.</summary>
+    private void ReportSeededRefusals(IReadOnlyList<SeededRefusal> refusals)
+    {
+        foreach (var refusal in refusals)
+            _inapplicableIntents?.Report(RefusedInapplicableIntent(refusal.Name, refusal.Kind));
+    }
 }
