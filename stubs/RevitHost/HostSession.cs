@@ -137,21 +137,34 @@ public sealed class HostSession
         return true;
     }
 
-    /// <summary>Presses a ribbon push button by its name or its text: runs its command class, as the host does.</summary>
+    /// <summary>
+    /// Presses a ribbon push button by its name or its text, also one inside a split button or a radio button
+    /// group: runs its command class, as the host does. A button of a disabled item or panel cannot be pressed.
+    /// </summary>
     public Result? Press(string button)
     {
-        var push = PushButtons().FirstOrDefault(candidate =>
-            string.Equals(candidate.Name, button, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(candidate.ItemText?.ReplaceLineEndings(" "), button, StringComparison.OrdinalIgnoreCase));
-        if (push is null)
+        var found = PushButtons().FirstOrDefault(candidate =>
+            string.Equals(candidate.Button.Name, button, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(candidate.Button.ItemText?.ReplaceLineEndings(" "), button, StringComparison.OrdinalIgnoreCase));
+        if (found.Button is null)
         {
             _output.WriteLine($"no ribbon button '{button}' (ribbon lists them)");
             return null;
         }
-        if (!push.Enabled)
+        var (panel, container, push) = found;
+        if (!panel.Enabled || container?.Enabled == false || !push.Enabled)
         {
-            _output.WriteLine($"'{push.Name}' is disabled");
+            _output.WriteLine($"'{push.Name}' is disabled{(panel.Enabled ? string.Empty : $" (panel '{panel.Name}' is disabled)")}");
             return null;
+        }
+        // A click on a group's button makes it the current one; a synchronized split button shows the last pressed.
+        if (container is RadioButtonGroup group && push is ToggleButton toggle)
+        {
+            group.Current = toggle;
+        }
+        else if (container is SplitButton split && split.IsSynchronizedWithCurrentItem)
+        {
+            split.CurrentButton = push;
         }
         var message = string.Empty;
         Result result;
@@ -196,6 +209,11 @@ public sealed class HostSession
                     var state = (item.Enabled ? "enabled" : "disabled") + (item.Visible ? string.Empty : ", hidden");
                     var kind = item is PushButton push ? $"button -> {push.ClassName}" : item.ItemType.ToString();
                     _output.WriteLine($"    {item.Name} \"{text}\" ({state}) {kind}");
+                    foreach (var inner in InnerButtons(item))
+                    {
+                        var innerState = (inner.Enabled ? "enabled" : "disabled") + (IsCurrent(item, inner) ? ", current" : string.Empty);
+                        _output.WriteLine($"      {inner.Name} \"{inner.ItemText?.ReplaceLineEndings(" ")}\" ({innerState}) button -> {inner.ClassName}");
+                    }
                 }
             }
         }
@@ -223,11 +241,27 @@ public sealed class HostSession
         _started.Clear();
     }
 
-    private IEnumerable<PushButton> PushButtons() =>
+    /// <summary>Every push button on the ribbon with its panel and the split button or group holding it (null when on the panel).</summary>
+    private IEnumerable<(Autodesk.Revit.UI.RibbonPanel Panel, RibbonItem? Container, PushButton Button)> PushButtons() =>
         AdWindows.ComponentManager.Ribbon.Tabs
             .SelectMany(tab => PanelsOf(tab.Title))
-            .SelectMany(panel => panel.GetItems())
-            .OfType<PushButton>();
+            .SelectMany(panel => panel.GetItems().SelectMany(item => item is PushButton push
+                ? [(panel, (RibbonItem?)null, push)]
+                : InnerButtons(item).Select(inner => (panel, (RibbonItem?)item, inner))));
+
+    private static IEnumerable<PushButton> InnerButtons(RibbonItem item) => item switch
+    {
+        SplitButton split => split.GetItems(),
+        RadioButtonGroup group => group.GetItems(),
+        _ => [],
+    };
+
+    private static bool IsCurrent(RibbonItem container, PushButton button) => container switch
+    {
+        SplitButton split => split.CurrentButton == button,
+        RadioButtonGroup group => group.Current == button,
+        _ => false,
+    };
 
     private IEnumerable<Autodesk.Revit.UI.RibbonPanel> PanelsOf(string tab) =>
         _ribbon.GetRibbonPanels(tab);

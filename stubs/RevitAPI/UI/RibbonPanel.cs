@@ -93,6 +93,8 @@ public partial class RibbonPanel
         RibbonItem item = itemData switch
         {
             PushButtonData push => new PushButton(push, new AdWindows.RibbonButton()),
+            SplitButtonData split => new SplitButton(split),
+            RadioButtonGroupData group => new RadioButtonGroup(group),
             ComboBoxData combo => new ComboBox(combo, new AdWindows.RibbonCombo()),
             _ => throw new Autodesk.Revit.Exceptions.ArgumentException(
                 $"{itemData.GetType().Name} cannot be added to a panel."),

@@ -29,8 +29,11 @@ public partial class UIDocument
         {
             if (value is null || value.Document != Document || value.IsTemplate)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be made active.");
+            View? previous = Document.ActiveView;
             if (!Document.OpenViewIds.Contains(value.Id)) Document.OpenViewIds.Add(value.Id);
             Document.ActiveViewId = value.Id;
+            // The host tells its subscribers (UIApplication and UIControlledApplication) that another view became active.
+            if (!Equals(previous?.Id, value.Id)) Application?.RaiseViewActivated(new Autodesk.Revit.UI.Events.ViewActivatedEventArgs(Document, previous, value));
         }
     }
 
