@@ -27,4 +27,27 @@ public class GarriVikColourTests
         Assert.Equal(0.150 / 0.3048, tolerance.MaxValue, 9);
         Assert.Equal(-0.050 / 0.3048, tolerance.PassMinValue, 9);
     }
+
+    [Fact]
+    public void The_projects_colour_maps_are_kept_in_the_document_and_a_document_without_them_keeps_the_maps_in_memory()
+    {
+        var (_, doc) = GarriVikFixture.NewProject();
+        var inMemory = new DocumentData();
+        inMemory.ProjectDataStore.ColorMaps = ToggleAnalysisCmd.CreateDefaultColorMaps(ColorMapUnits.Millimeters);
+
+        // Nothing stored yet: reading the document leaves the maps in memory as they are.
+        inMemory.Deserialize(doc);
+        Assert.Equal(6, inMemory.ProjectDataStore.ColorMaps.Count);
+
+        GarriVikFixture.InTransaction(doc, "Saving", () => { inMemory.Serialize(doc); return 0; });
+        var reopened = new DocumentData();
+        reopened.Deserialize(doc);
+
+        Assert.NotSame(inMemory.ProjectDataStore, reopened.ProjectDataStore);
+        Assert.Equal(inMemory.ProjectDataStore.ColorMaps.Select(m => m.Name), reopened.ProjectDataStore.ColorMaps.Select(m => m.Name));
+        var tolerance = reopened.ProjectDataStore.ColorMaps.Single(m => m.Name == "Tolerance Check (-150-150 mm)");
+        Assert.Equal((-150, -50, -20, 20, 50, 150), (tolerance.MinValue, tolerance.PassMinValue, tolerance.WarnMinValue, tolerance.WarnMaxValue, tolerance.PassMaxValue, tolerance.MaxValue));
+        Assert.Equal(CLI.ColorMap.intensity, tolerance.ColorMap);
+        Assert.Equal(ColorMapUnits.Millimeters, tolerance.Units);
+    }
 }

@@ -1,4 +1,5 @@
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using GarriVik;
 using Xunit;
@@ -34,5 +35,44 @@ public class GarriVikLicenceTests
         Assert.Contains("QuabevelUpdateAvailableEventHandler", ran);
         Assert.NotEqual(CLI.LicenseCheckResult.valid, product.LicenseValid);
         Assert.False(product.UpdateAvailable());
+    }
+
+    [Fact]
+    public void A_refused_licence_hands_Revit_no_points_where_the_engine_serves_no_iterator_of_its_own()
+    {
+        var path = GarriVikFixture.WritePointFile((0, 0, 0), (1, 0, 0), (2, 0, 0));
+        using var cache = new CLI.RenderCache();
+        var app = new PointStreamApp();
+        var product = new LicensedProduct(null!, new List<RibbonPanel>());
+        var access = new PointStreamAccess("Scan L");
+        // OnStartup makes the product and InitPointCloud the cloud; both stop at WPF here (render settings, the WPF
+        // colour in Globals), so the two are put where they would have put them.
+        const System.Reflection.BindingFlags NonPublic = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(PointStreamApp).GetProperty(nameof(PointStreamApp.LicensedProduct), NonPublic)!.SetValue(app, product);
+        typeof(PointStreamAccess).GetField("m_pointcloud", NonPublic)!.SetValue(access, new CLI.PointCloud(cache, new CLI.Location(path), "Scan L", 1.0));
+        var support = PointStreamAccess.PointStreamAccessApiSupport;
+        PointStreamApp.Instance = app;
+        try
+        {
+            PointStreamAccess.PointStreamAccessApiSupport = PointStreamAccessApiSupport.None;
+            var all = GarriVikPointFilterTests.KeepFromX(-100);
+
+            // Before the check has answered, the points are streamed at the coarsest level.
+            var unanswered = GarriVikPointFilterTests.ReadAll(access.CreatePointSetIterator(all, ElementId.InvalidElementId));
+            // The server's answer, as LicenseEventHandler hands it to the product (after setting its WPF ribbon icon).
+            product.LicenseValid = new CLI.QuabevelForRevitLicenseCheck().check();
+            var refused = GarriVikPointFilterTests.ReadAll(access.CreatePointSetIterator(all, ElementId.InvalidElementId));
+            var refusedByDensity = GarriVikPointFilterTests.ReadAll(access.CreatePointSetIterator(all, 1.0, ElementId.InvalidElementId));
+
+            Assert.Equal(3, unanswered.Count);
+            Assert.Equal(CLI.LicenseCheckResult.license_invalid, product.LicenseValid);
+            Assert.Empty(refused);
+            Assert.Empty(refusedByDensity);
+        }
+        finally
+        {
+            PointStreamAccess.PointStreamAccessApiSupport = support;
+            PointStreamApp.Instance = null;
+        }
     }
 }

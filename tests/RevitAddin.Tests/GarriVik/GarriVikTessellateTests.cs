@@ -1,13 +1,12 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.PointClouds;
 using GarriVik;
 using Xunit;
 
 namespace RevitAddin.Tests.GarriVik;
 
 /// <summary>
-/// G2 tessellate: the selection the tessellate command meshes (its save dialog is WPF; the mesh is made beneath it).
-/// Point clouds are left out of the mesh, elements without geometry are reported.
+/// G2 tessellate: the mesh the tessellate command makes of the selected elements (before its WPF save dialog);
+/// elements without geometry are reported.
 /// </summary>
 [Collection(nameof(GarriVikCollection))]
 public class GarriVikTessellateTests
@@ -22,45 +21,44 @@ public class GarriVikTessellateTests
         return shape;
     }
 
+    // TessellateSelection first drops point clouds and the add-in's own families, reading their names from Globals,
+    // which also holds a WPF colour and so does not load here; the meshing of the remaining ids beneath it runs.
+    private static TessellateResult TessellateElements(Tessellator tessellator, Document doc, ICollection<ElementId> ids) =>
+        (TessellateResult)typeof(Tessellator).GetMethod("TessellateElements", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(tessellator, new object[] { doc, ids, new Options { ComputeReferences = false, DetailLevel = ViewDetailLevel.Fine } })!;
+
     [Fact]
-    public void A_selection_of_a_box_a_level_and_a_point_cloud_gives_the_boxs_closed_mesh_and_names_the_rest()
+    public void A_box_and_a_level_give_the_boxs_closed_mesh_and_the_level_is_named_as_having_no_geometry()
     {
-        var engine = new PointStreamEngine();
-        PointCloudEngineRegistry.RegisterPointCloudEngine(PointStreamEngine.EngineIdentifier, engine, false);
-        try
-        {
-            var (uiApp, doc) = GarriVikFixture.NewProject();
-            var (box, cloud) = GarriVikFixture.InTransaction(doc, "model", () =>
-            {
-                var type = PointCloudType.Create(doc, PointStreamEngine.EngineIdentifier, "Scan T");
-                return (UnitBox(doc), PointCloudInstance.Create(doc, type.Id, Transform.Identity));
-            });
-            var level = doc.AllElements.OfType<Level>().First();
-            var selection = uiApp.ActiveUIDocument!.Selection;
-            selection.SetElementIds(new List<ElementId> { box.Id, level.Id, cloud.Id });
+        var (_, doc) = GarriVikFixture.NewProject();
+        var box = GarriVikFixture.InTransaction(doc, "model", () => UnitBox(doc));
+        var level = doc.AllElements.OfType<Level>().First();
 
-            var tessellator = new Tessellator();
-            var result = tessellator.TessellateSelection(doc, selection);
+        var tessellator = new Tessellator();
+        var result = TessellateElements(tessellator, doc, new List<ElementId> { box.Id, level.Id });
 
-            Assert.False(result.Failed);
-            Assert.Equal(new[] { box.Id }, result.SuccessfulElements);
-            Assert.Equal(new[] { cloud.Id }, result.IgnoredElements);
-            Assert.Equal(new[] { (level.Id, TessellateFailureReason.NoGeometry) }, result.FailedElements);
-            // A closed box: 6 faces of 2 triangles over its 8 corners.
-            Assert.Equal(12, result.Mesh.TriangleCount);
-            Assert.Equal(8, result.Mesh.VertexCount);
-            Assert.Equal(12, tessellator.TriangleCount);
+        Assert.False(result.Failed);
+        Assert.Equal(new[] { box.Id }, result.SuccessfulElements);
+        Assert.Equal(new[] { (level.Id, TessellateFailureReason.NoGeometry) }, result.FailedElements);
+        // A closed box: 6 faces of 2 triangles over its 8 corners.
+        Assert.Equal(12, result.Mesh.TriangleCount);
+        Assert.Equal(8, result.Mesh.VertexCount);
+        Assert.Equal(12, tessellator.TriangleCount);
+    }
 
-            // Only the point cloud selected: nothing is left to mesh.
-            selection.SetElementIds(new List<ElementId> { cloud.Id });
-            var onlyCloud = tessellator.TessellateSelection(doc, selection);
-            Assert.True(onlyCloud.Failed);
-            Assert.Equal(TessellateFailureReason.NoElements, onlyCloud.Reason);
-            Assert.Null(onlyCloud.Mesh);
-        }
-        finally
-        {
-            PointCloudEngineRegistry.UnregisterPointCloudEngine(PointStreamEngine.EngineIdentifier);
-        }
+    [Fact]
+    public void Nothing_left_to_mesh_fails_with_no_elements_and_a_level_alone_with_an_empty_mesh()
+    {
+        var (_, doc) = GarriVikFixture.NewProject();
+        var level = doc.AllElements.OfType<Level>().First();
+
+        var none = TessellateElements(new Tessellator(), doc, new List<ElementId>());
+        var levelOnly = TessellateElements(new Tessellator(), doc, new List<ElementId> { level.Id });
+
+        Assert.Equal(TessellateFailureReason.NoElements, none.Reason);
+        Assert.True(levelOnly.Failed);
+        Assert.Equal(TessellateFailureReason.EmptyMeshResult, levelOnly.Reason);
+        Assert.Equal(new[] { (level.Id, TessellateFailureReason.NoGeometry) }, levelOnly.FailedElements);
+        Assert.Null(levelOnly.Mesh);
     }
 }
