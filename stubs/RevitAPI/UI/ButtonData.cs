@@ -7,7 +7,21 @@ public abstract partial class ButtonData : RibbonItemData
 {
     protected ButtonData(string name, string text) : base(name) => Text = text;
 
-    public ImageSource? Image { get; set; }
+    private ImageSource? _image;
+    private ImageSource? _largeImage;
 
-    public ImageSource? LargeImage { get; set; }
+    public ImageSource? Image
+    {
+        get => _image;
+        set { _image = value; HasImages = true; }
+    }
+
+    public ImageSource? LargeImage
+    {
+        get => _largeImage;
+        set { _largeImage = value; HasImages = true; }
+    }
+
+    /// <summary>Whether images were set (read without touching the WPF image types).</summary>
+    internal bool HasImages { get; private set; }
 }

@@ -10,6 +10,15 @@ public partial class PushButton : RibbonItem
     {
         AssemblyName = data.AssemblyName;
         ClassName = data.ClassName;
+        // Images are WPF (PresentationCore): only a button given images touches them.
+        if (data.HasImages)
+        {
+            CopyImages(data, native);
+        }
+    }
+
+    private static void CopyImages(ButtonData data, global::Autodesk.Windows.RibbonButton native)
+    {
         native.Image = data.Image;
         native.LargeImage = data.LargeImage;
     }
