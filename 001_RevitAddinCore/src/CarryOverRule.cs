@@ -27,4 +27,16 @@ public sealed partial record CarryOverRule(bool OwnsMark)
         // CarriesKind.
         return !parameter.IntegrationOwned && !parameter.IsReadOnly && CarriesKind(parameter);
     }
+
+    // Whether the parameter's kind is one carried over: the listed built-ins (the mark only while
+    // the rebuilt target does not own it), and project or shared parameters that are not this
+    // add-in's own. A parameter with no value has nothing to carry.
+    private bool CarriesKind(ParameterFacts parameter) => parameter.HasValue && parameter.BuiltIn switch
+    {
+        CarryOverBuiltIn.Mark => !OwnsMark,
+        CarryOverBuiltIn.NotBuiltIn => (parameter.SharedGuid is not null || parameter.IsProjectParameter)
+            && !(parameter.Name ?? "").StartsWith(FennoRaParameterPrefix, StringComparison.Ordinal),
+        CarryOverBuiltIn.Other => false,
+        var kind => CarriedKinds.Contains(kind),
+    };
 }

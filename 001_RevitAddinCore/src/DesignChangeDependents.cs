@@ -497,7 +497,7 @@ public static partial class DesignChangeDependents
 
     /// <summary>The plan component of a wall's reading, so heights and levels from two levels compare alike.</summary>
     private static WallJoinReach? InPlan(WallJoinReach? reach) =>
-        reach is null ? null : reach.Value with { BottomMeters = 0, TopMeters = 0 };
+        reach is null ? null : reach with { BottomMeters = 0, TopMeters = 0 };
 
     /// <summary>
     /// Whether the two walls' curve parameters and location line are the same, which the end points alone
@@ -528,7 +528,7 @@ public static partial class DesignChangeDependents
             return room.BoundaryMeters;
         }
 
-        return command is not null ? BoundedRoomReach.OutlineOf(command)?.Outline : null;
+        return command is not null ? BoundedRoomReach.OutlineOf(command)?.Boundary : null;
     }
 
     private static bool Same(PointXY a, PointXY b) => Distance(a, b) <= ToleranceMeters;
@@ -550,6 +550,47 @@ public static partial class DesignChangeDependents
         var t = lengthSquared <= 0 ? 0 : Math.Clamp(((point.X - start.X) * dx + (point.Y - start.Y) * dy) / lengthSquared, 0, 1);
         var foot = new PointXY(start.X + (t * dx), start.Y + (t * dy));
         return Distance(point, foot);
+    }
+
+    /// <summary>
+    /// Each room's plan separators: every room separator is laid into its own grid, then each room's
+    /// outline edges are measured against it.
+    /// </summary>
+    private static void AddRoomsAlongSeparators(DesignChangeDependents.Index index, IReadOnlyList<IElementCommand> all)
+    {
+        var separators = new List<WallRun>();
+        var grid = new PlanGrid();
+        foreach (var command in all)
+        {
+            // A separator is a line at its base elevation with no thickness or height.
+            if (command is CreateRoomSeparatorCommand separator)
+            {
+                var run = new WallRun(separator.SourceName,
+                    new PointXY(separator.StartXMeters, separator.StartYMeters),
+                    new PointXY(separator.EndXMeters, separator.EndYMeters),
+                    separator.BaseElevationMeters, separator.BaseElevationMeters, 0,
+                    separator.PointOnArcMeters is not null,
+                    separator.PointOnArcMeters is { } through
+                        ? ArcThrough(new PointXY(separator.StartXMeters, separator.StartYMeters),
+                            new PointXY(separator.EndXMeters, separator.EndYMeters), through)
+                        : null);
+                grid.Add(separators.Count, run);
+                separators.Add(run);
+            }
+        }
+
+        if (separators.Count == 0)
+        {
+            return;
+        }
+
+        foreach (var command in all)
+        {
+            if (command is CreateRoomCommand room && RingOf(room) is { Count: >= 3 } ring)
+            {
+                AddRoomEdgesAlongSeparators(index, grid, separators, room, ring);
+            }
+        }
     }
 
     /// <summary>A room's roots: the plan separators standing on each edge of its outline.</summary>

@@ -113,7 +113,7 @@ public static class ElementUpdatePlanTable
 
     private static string CarriedName(CarryOverBuiltIn kind) => kind switch
     {
-        CarryOverBuiltIn.SharedParameter => "ProjectOrSharedParameter",
+        CarryOverBuiltIn.NotBuiltIn => "ProjectOrSharedParameter",
         _ => kind.ToString(),
     };
 }

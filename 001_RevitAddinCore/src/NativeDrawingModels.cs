@@ -21,6 +21,14 @@ public static partial class NativeDrawingPolicy
         };
     }
 
+    /// <summary>
+    /// Every drawing names the element that owns it and its purpose, within the same 256 limit as
+    /// the publication's identities.
+    /// </summary>
+    private static string? ValidateCommon(NativeDrawingSpec drawing)
+        => Text(drawing.SourceId, 256) && Text(drawing.Purpose, 256)
+            ? null : "A native drawing requires a source identity and a purpose.";
+
     private static string? TextNote(NativeDrawingSpec drawing)
         => drawing.ViewUniqueId is not null && drawing.TextTypeUniqueId is not null && Text(drawing.Text, 4000) && FinitePoint(drawing.Origin)
             ? null : "A text note requires native view and text type identities, finite project position and bounded text.";

@@ -46,7 +46,7 @@ public static class NativeEffectRefusal
         }
 
         return ForwardApplyCoordinator.PreservationRefusedInapplicableIntent(
-            name, intent, new Optional<string>(refusal.Message));
+            name, intent, new[] { refusal.Message });
     }
 
     public static Exception AfterRetry(Exception first, Exception retry)

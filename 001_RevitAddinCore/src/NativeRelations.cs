@@ -96,6 +96,21 @@ public static partial class NativeRelations
         [ElementField.Line, ElementField.Position, ElementField.Rotation, ElementField.Sketch,
          ElementField.Level, ElementField.BaseLevel, ElementField.BaseOffset, ElementField.Type];
 
+    // Each relation's anchor write moves the related element when it touches one of the fields
+    // that relation derives from its anchor; a change of native class replaces the anchor and so
+    // moves every one of them.
+    private static bool SketchPartAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, SketchesAPart);
+    private static bool WallProfileAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, SketchesAWallProfile);
+    private static bool DimensionAnchorMoves(IReadOnlyCollection<ElementField> fields) => NativeStateReleases.Geometry(fields) || NativeStateReleases.NativeClass(fields);
+    private static bool NestedComponentAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, MovesANestedComponent) || Touches(fields, InstanceFlips);
+    private static bool HostedInsertAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, MovesAHostedInsert);
+    private static bool CurtainLayoutAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, RelaysACurtainLayout);
+    private static bool RailPartAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, MovesARailPart);
+    private static bool RunCenterLineAnchorMoves(IReadOnlyCollection<ElementField> fields) => Touches(fields, MirroredOntoARunsCenterLine);
+
+    private static bool Touches(IReadOnlyCollection<ElementField> fields, ElementField[] derived)
+        => NativeStateReleases.NativeClass(fields) || fields.Any(derived.Contains);
+
     /// <summary>
     /// AnchorMoves tests the fields an anchor write touches, and Derived lists the fields of the
     /// related element that then move. TakesTheAnchorsFields is set only for sketch parts, nested

@@ -10,6 +10,10 @@ public enum ReverseLevelSource
     HostOffset,
     Face,
     HostLevel,
+    BaseLevelParam,
+    TopLevelParam,
+    ReferenceLevelThenInstance,
+    InstanceLevel,
 }
 
 // The producer's material_components[i].level_ref, with the source that drove it.

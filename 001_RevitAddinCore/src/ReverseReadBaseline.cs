@@ -581,7 +581,7 @@ public sealed class ReverseReadBaseline
             byKey[fieldItem.ElementGuid] = byKey.TryGetValue(fieldItem.ElementGuid, out var previous)
                 ? (fieldItem with
                 {
-                    Overrides = new BoundedArray<FieldOverrideItem>([.. previous.Overrides, .. fieldItem.Overrides]),
+                    Overrides = [.. previous.Overrides, .. fieldItem.Overrides],
                     ElementId = fieldItem.ElementId ?? previous.ElementId
                 })
                 : fieldItem;

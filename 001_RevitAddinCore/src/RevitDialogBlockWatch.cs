@@ -122,6 +122,23 @@ public sealed partial class RevitDialogBlockWatch
         }
     }
 
+    /// <summary>
+    /// Closes the open dialog, if any, and reports how long it blocked the interactive thread.
+    /// Callers hold <see cref="_gate"/>.
+    /// </summary>
+    private RevitDialogBlock? CloseOpen()
+    {
+        var open = _open;
+        if (open is null)
+        {
+            return null;
+        }
+
+        _open = null;
+        return new RevitDialogBlock(open.DialogId, open.ShownAt, _clock.Now - open.ShownAt,
+            open.Pending, open.DuringPass, open.NoticeCount is not null);
+    }
+
     /// <summary>The interactive thread came back from the API; the open
     /// dialog, if any, is closed.</summary>
     public RevitDialogBlock? ApiThreadReturned()

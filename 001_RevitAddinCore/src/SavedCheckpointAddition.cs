@@ -19,8 +19,8 @@ public sealed class SavedCheckpointAddition
         Spec = spec with
         {
             ElementId = 0,
-            Fields = new ReadOnlyDictionary<string, object>(spec.Fields.ToDictionary(
-                pair => pair.Key, pair => ReverseTranslator.ToWireValue(pair.Value), StringComparer.Ordinal)),
+            Fields = new ReadOnlyDictionary<string, object?>(spec.Fields.ToDictionary(
+                pair => pair.Key, pair => (object?)ReverseTranslator.ToWireValue(pair.Value!), StringComparer.Ordinal)),
         };
     }
 
@@ -71,7 +71,7 @@ public sealed class SavedCheckpointAddition
                     ? y.GetInt32() : (int?)null;
                 var actual = HostTypeStructure.BuildStructure(source.Layers.Select(layer =>
                         new ReadMaterialLayer(layer.MaterialName.Value, layer.ThicknessMeters, layer.Function)).ToArray(),
-                    CoreBoundaryApplication.AsBuilt(source.Layers, source.StatedCore, year), year);
+                    CoreBoundaryApplication.AsBuilt(source.Layers, source.StatedCore, year), year, null);
                 if (actual is null || !Contains(fields.Current.Value, JsonSerializer.SerializeToElement(actual)))
                     return false;
             }
