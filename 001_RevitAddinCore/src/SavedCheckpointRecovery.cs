@@ -266,7 +266,7 @@ public sealed class SavedCheckpointRecovery
         // Pairs with the Volatile.Write in Conclude so a conclusion recorded on another thread is
         // observed.
         var conclusion = Volatile.Read(ref _conclusion);
-        if (conclusion is { Conclusion: HumanEditConclusionKind.Receipt, Receipt: { } receipt })
+        if (conclusion is { Conclusion: SendConclusion.Applied, Receipt: { } receipt })
         {
             // Any omitted count means unlisted outcomes, so the receipt cannot be trusted to
             // describe the design.
@@ -274,7 +274,7 @@ public sealed class SavedCheckpointRecovery
                 return Answer(Settle(SavedRecoveryStatus.Hold, OutcomesUnlistedReason));
             // Every outcome other than Obeyed counts as not taken.
             var notTaken = new HashSet<string>((conclusion.Applied?.Outcomes ?? Array.Empty<Wire.HumanEditResult>())
-                .Where(result => result.Outcome is not Wire.HumanEditResultKind.Obeyed)
+                .Where(result => result.Outcome is not Wire.HumanEditResultOutcome.Absorbed)
                 .Select(result => result.Element), StringComparer.Ordinal);
             // A not-taken deletion is tolerated only if the model already lacks those elements.
             // Any not-taken addition holds.
@@ -300,7 +300,7 @@ public sealed class SavedCheckpointRecovery
         }
         // A missing conclusion, or a receipt the model does not yet reflect, stays pending and
         // unsettled. Any other conclusion kind settles a hold.
-        return Answer(conclusion is null || conclusion.Conclusion is HumanEditConclusionKind.Receipt
+        return Answer(conclusion is null || conclusion.Conclusion is SendConclusion.Applied
             ? Gate(SavedRecoveryStatus.Pending, AwaitingReceiptReason)
             : Settle(SavedRecoveryStatus.Hold, OperationRefusedReason));
     }

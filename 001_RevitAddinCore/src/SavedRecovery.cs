@@ -5,8 +5,8 @@ namespace RevitAddin.Core;
 /// <summary>The fetch-time gate over the concrete Saved parent.</summary>
 public sealed record SavedRecoveryGate(
     SavedRecoveryStatus Status,
-    string Reason,
-    AcceptedCheckpoint Checkpoint)
+    string? Reason,
+    AcceptedCheckpoint? Checkpoint = null)
 {
     /// <summary>
     /// Only Ready allows forward seeding. Pending and every other status block it, whatever Settled
@@ -26,7 +26,7 @@ public sealed record SavedRecoveryGate(
     /// <summary>Deferred governed native input that must settle before the person may be offered recovery.</summary>
     public bool Settled { get; init; }
     /// <summary>True only for a pending commit already serialized in the current parent projection.</summary>
-    public bool PersonMayAccept { get; init; }
+    public bool PersonMayAccept { get; set; }
     /// <summary>
     /// Matches on the exact Reason text. These two pending reasons mark a recovery waiting on its
     /// own queued operation, so any rewording of either message makes this false.

@@ -36,4 +36,5 @@ public enum CheckpointRecoveryState
     Reconcile,
     Hold,
     Retired,
+    Empty,
 }
