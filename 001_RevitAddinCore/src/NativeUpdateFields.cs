@@ -163,50 +163,50 @@ public static class NativeUpdateFields
         {
             nameof(CreateGridCommand.StartXMeters) or nameof(CreateGridCommand.StartYMeters) or
                 nameof(CreateGridCommand.EndXMeters) or nameof(CreateGridCommand.EndYMeters) or
-                nameof(CreateGridCommand.PointOnArcMeters) or nameof(CreateGridCommand.EllipseMeters) or
+                "PointOnArcMeters" or "EllipseMeters" or
                 nameof(CreateWallCommand.LocationLineRef) => ElementField.Line,
             nameof(CreateWallCommand.JoinAllowedStart) or nameof(CreateWallCommand.JoinTypeStart) or
                 nameof(CreateWallCommand.JoinTypeEnd) or nameof(CreateWallCommand.JoinAllowedEnd)
                 when target is CreateWallCommand => ElementField.Line,
-            nameof(CreateSystemPanelCommand.BottomElevationMeters) when target is CreateGridCommand => ElementField.Extents,
-            nameof(CreateSystemPanelCommand.TopElevationMeters) =>
+            "BottomElevationMeters" when target is CreateGridCommand => ElementField.Extents,
+            "TopElevationMeters" =>
                 target is CreateGridCommand ? ElementField.Extents : ElementField.TopLevel,
             nameof(CreateGridCommand.IsU) when target is CreateGridCommand => ElementField.Line,
-            nameof(CreateRoomCommand.BoundaryMeters) or nameof(CreateRoomCommand.Boundary)
+            nameof(CreateRoomCommand.BoundaryMeters) or "Boundary"
                 => ElementField.Sketch,
-            nameof(CreateMassCommand.OriginXMeters) or nameof(CreateMassCommand.OriginYMeters) or
+            "OriginXMeters" or "OriginYMeters" or
                 nameof(CreateFamilyCommand.LocationXMeters) or nameof(CreateFamilyCommand.LocationYMeters)
                 => ElementField.Position,
-            nameof(CreateMassCommand.OriginZMeters) or nameof(CreateFamilyCommand.LocationZMeters)
+            "OriginZMeters" or nameof(CreateFamilyCommand.LocationZMeters)
                 => ElementField.Height,
             nameof(CreateFamilyCommand.RotationZRadians) => ElementField.Rotation,
             nameof(CreateFamilyCommand.HostId) when target is CreateFamilyCommand => ElementField.Host,
-            nameof(CreateBeamCommand.BaseLevelName) or nameof(CreateMemberCommand.BaseLevelName)
-                or nameof(CreateBeamCommand.BaseElevationMeters) or nameof(CreateMemberCommand.BaseElevationMeters)
+            "BaseLevelName" or "BaseLevelName"
+                or "BaseElevationMeters" or "BaseElevationMeters"
                 => ElementField.BaseLevel,
-            nameof(CreateBeamCommand.TopLevelName) or nameof(CreateMemberCommand.TopLevelName)
+            "TopLevelName" or "TopLevelName"
                 => ElementField.TopLevel,
             nameof(CreateRoofCommand.LevelName) or nameof(CreateRoofCommand.LevelElevationMeters)
                 => ElementField.Level,
-            nameof(CreateRoofCommand.HeightMeters) => ElementField.UnconnectedHeight,
-            nameof(CreateBeamCommand.BaseOffsetMeters) or nameof(CreateMemberCommand.BaseOffsetMeters)
+            "HeightMeters" => ElementField.UnconnectedHeight,
+            "BaseOffsetMeters" or "BaseOffsetMeters"
                 => ElementField.BaseOffset,
-            nameof(CreateBeamCommand.TopOffsetMeters) or nameof(CreateMemberCommand.TopOffsetMeters)
+            "TopOffsetMeters" or "TopOffsetMeters"
                 => ElementField.TopOffset,
             nameof(CreateWallCommand.WallKindName) or nameof(CreateWallCommand.StatedCore)
                 or nameof(CreateWallCommand.ThicknessMeters) or nameof(CreateRoofCommand.TypeName)
                 or nameof(CreateFloorCommand.TypeName)
-                or nameof(CreateCeilingCommand.TypeName) or nameof(CreateFloorCommand.Function)
+                or nameof(CreateCeilingCommand.TypeName) or "Function"
                 or nameof(CreateWallCommand.Layers)
                 => ElementField.Type,
-            nameof(CreateFloorCommand.ElevationProfile)
+            "ElevationProfile"
                 => ElementField.Sketch,
             nameof(CreateWallCommand.FireRatingHours)
                 => ElementField.FireRating,
             nameof(CreateWallCommand.Flipped) when target is CreateWallCommand => ElementField.WallFlip,
             nameof(CreateBeamCommand.StructuralUsage) or nameof(CreateMemberCommand.StructuralUsage)
                 when target is CreateBeamCommand or CreateMemberCommand => ElementField.StructuralUsage,
-            nameof(CreateDoorCommand.IsExternal) or nameof(CreateMemberCommand.StructuralRole)
+            "IsExternal" or "StructuralRole"
                 or nameof(CreateBeamCommand.StructuralUsage)
                 => ElementField.Stamps,
             nameof(CreateWallHostedCoveringCommand.PatchParameterText)
