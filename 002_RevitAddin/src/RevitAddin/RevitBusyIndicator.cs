@@ -130,8 +130,8 @@ public sealed class RevitBusyIndicator : IDisposable
     {
         // Button text is rewritten only on change; the working state is pushed every tick.
         if (view.ButtonTextChanged)
-            _ribbon.Update(RibbonButton.Open, view.ButtonText, "Cowork with FennoRa — open the AI panel.", true, true);
-        _ribbon.ShowWorking(RibbonButton.Open, view.Busy);
+            _ribbon.Update(RibbonButton.Cowork, view.ButtonText, "Cowork with FennoRa — open the AI panel.", true, true);
+        _ribbon.ShowWorking(RibbonButton.Cowork, view.Busy);
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ public sealed class RevitBusyIndicator : IDisposable
         if (_appliedControls == view) return;
         _appliedControls = view;
         Relabel(RibbonButton.Pause, view.Pause, view.PauseEnabled);
-        Relabel(RibbonButton.Stop, view.Stop, view.StopEnabled);
+        Relabel(RibbonButton.Terminate, view.Stop, view.StopEnabled);
     }
 
     private void Relabel(RibbonButton button, OperationControlAction action, bool enabled)

@@ -81,7 +81,7 @@ public sealed class RevitCeilingCreator
             // type and for the structure report after commit.
             var lastWritten = CoreBoundaryApplication.LastWrittenBoundary(command, context, CoreBoundaryYearLimits.TryParseYear(
                 doc.Application.VersionNumber), RevitCompoundStructureRebuilder.OwnedLiveBoundaryOfTypeOf(
-                doc, context, hostObject: null, command.Layers));
+                doc, context, element: null, command.Layers));
             using var transaction = RevitDocumentWriteGuard.NewTransaction(doc,
                 FennoRaTransactionName.For(TransactionOp.Create, Noun, command.SourceName));
             transaction.Start();
@@ -134,16 +134,16 @@ public sealed class RevitCeilingCreator
         var sketch = RevitSketchRewrite.SketchOf(ceiling);
         return new CeilingLive(
             Pinned: ceiling.Pinned,
-            Loops: RevitSketchRewrite.ReadSingleLoop(sketch),
-            Editable: RevitSketchRewrite.IsEditable(doc, sketch),
-            Straight: RevitSketchRewrite.IsStraight(sketch),
+            RingFeet: RevitSketchRewrite.ReadSingleLoop(sketch),
+            SketchEditable: RevitSketchRewrite.IsEditable(doc, sketch),
+            SketchStraight: RevitSketchRewrite.IsStraight(sketch),
             ShortCurveToleranceFeet: doc.Application.ShortCurveTolerance,
             LevelId: RevitCreatorSupport.LevelIdOrNull(ceiling.LevelId),
-            Candidates: RevitCreatorSupport.LevelCandidatesOf(doc),
+            Levels: RevitCreatorSupport.LevelCandidatesOf(doc),
             HeightOffsetMeters: RevitCeilingHeightOffsetReader.ReadMeters(ceiling),
-            TypeMatch: RevitHostTypeMinter.TypeMatch(ceiling, target, context,
+            Type: RevitHostTypeMinter.TypeMatch(ceiling, target, context,
                 RevitCreatorSupport.HostTypesOf(doc)),
-            Fire: RevitFireRating.ReadOf(ceiling));
+            FireRatingHours: RevitFireRating.ReadOf(ceiling));
     }
 
     /// <summary>

@@ -123,7 +123,7 @@ internal static class RevitHostTypeMinter
         types?.Register(typeof(TType), typeId);
         // The rebuilt flag tells the boundary report that the structure is the design's own, so
         // there is nothing left to report.
-        return new HostTypeChoice(typeId.Id, structureRebuilt);
+        return new HostTypeChoice(typeId.Id, structureRebuilt, IsAdopted: false);
     }
 
     /// <summary>

@@ -214,7 +214,7 @@ internal static class RevitInPlaceWrite
     internal static void Suppress(Transaction tx)
     {
         var options = tx.GetFailureHandlingOptions();
-        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(log: null));
+        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
         // Failures left by a rollback are cleared rather than shown to the user.
         options.SetClearAfterRollback(true);
         tx.SetFailureHandlingOptions(options);

@@ -150,7 +150,7 @@ public sealed class RevitRailingCreator
                 doc.Regenerate();
                 RevitPlacedTypeStamp.Mark(railing, new PlacedTypeRecord(
                     railingType.UniqueId,
-                    Height: RevitRailingGeometry.ReadHeightMeters(railing)));
+                    WidthMeters: null, HeightMeters: RevitRailingGeometry.ReadHeightMeters(railing)));
 
                 var status = tx.Commit();
                 if (status != TransactionStatus.Committed)
@@ -203,14 +203,14 @@ public sealed class RevitRailingCreator
         return new RailingLive(
             railing.Pinned,
             // Transaction-free: the detection pass reads only.
-            Path: PathSegmentsOf(railing),
-            ShortCurveTolerance: doc.Application.ShortCurveTolerance,
+            PathSegmentsFeet: PathSegmentsOf(railing),
+            ShortCurveToleranceFeet: doc.Application.ShortCurveTolerance,
             // The level is matched over the document's levels, never
             // constructed, so the read stays transaction-free.
-            BaseLevelId: RevitCreatorSupport.LevelIdOrNull(railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_BASE_LEVEL_PARAM)?.AsElementId()),
+            LevelId: RevitCreatorSupport.LevelIdOrNull(railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_BASE_LEVEL_PARAM)?.AsElementId()),
             Levels: RevitCreatorSupport.LevelCandidatesOf(doc),
             // Its own offset from the host level as stored, unclamped.
-            Offset: railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET) is { StorageType: StorageType.Double } offset
+            BaseOffsetMeters: railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET) is { StorageType: StorageType.Double } offset
                 ? Meters(offset.AsDouble())
                 : null);
     }
@@ -236,7 +236,7 @@ public sealed class RevitRailingCreator
         {
             var stamp = RevitPlacedTypeStamp.Read(railing);
             placedTypeStillDescribes = stamp is not null
-                && stamp.StillDescribes(currentType.UniqueId, Height: height);
+                && stamp.StillDescribes(currentType.UniqueId, null, height);
         }
         else
         {
@@ -365,7 +365,7 @@ public sealed class RevitRailingCreator
             doc.Regenerate();
             RevitPlacedTypeStamp.Mark(railing, new PlacedTypeRecord(
                 newType.UniqueId,
-                Height: RevitRailingGeometry.ReadHeightMeters(railing)));
+                WidthMeters: null, HeightMeters: RevitRailingGeometry.ReadHeightMeters(railing)));
             // A type change that did not take also skips Commit. Disposing the started transaction
             // rolls back both the change and the stamp written just above.
             if (railing.GetTypeId() != newTypeId

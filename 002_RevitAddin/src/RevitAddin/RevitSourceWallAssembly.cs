@@ -51,7 +51,7 @@ internal static class RevitSourceWallAssembly
         }
         // The instance IFC class wins. The type's export class is used only when the instance has
         // no value.
-        Parameter? type = wall.get_Parameter(BuiltInParameter.IFC_EXPORT_ELEMENT_AS);
+        Autodesk.Revit.DB.Parameter? type = wall.get_Parameter(BuiltInParameter.IFC_EXPORT_ELEMENT_AS);
         if (type?.HasValue != true)
         {
             type = wall.Document.GetElement(wall.GetTypeId())?.get_Parameter(

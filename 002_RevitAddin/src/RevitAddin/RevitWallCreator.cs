@@ -241,7 +241,7 @@ public sealed partial class RevitWallCreator
                 }
 
                 // A straight run with an elevation profile is created with its native profile sketch.
-                IList<Curve>? creationLoop = baseline.Value.Axis.Kind != AxisKind.Line ? null
+                IList<Curve>? creationLoop = baseline.Value.Axis.Kind != AxisKind.Straight ? null
                     : RevitCreatorSupport.BuildElevationProfileLoop(command.ElevationProfile, start, end, command.BaseOffsetMeters);
                 if (creationLoop is not null)
                 {
@@ -722,7 +722,7 @@ public sealed partial class RevitWallCreator
         // The out value defaults to the source flip, so arcs and ellipses keep it unchanged. The
         // remaining steps apply only to straight designs.
         nativeFlipped = sourceFlipped;
-        if (sourceAxis.Kind != AxisKind.Line)
+        if (sourceAxis.Kind != AxisKind.Straight)
         {
             return true;
         }
@@ -787,7 +787,7 @@ public sealed partial class RevitWallCreator
             case AxisKind.Arc:
                 locatedAsDesigned = location.Curve is Arc liveArc && LiesOnCircle(liveArc, baseline);
                 break;
-            case AxisKind.Ellipse:
+            case AxisKind.Elliptical:
                 locatedAsDesigned = location.Curve is Autodesk.Revit.DB.Ellipse liveEllipse && LiesOnEllipse(liveEllipse, baseline);
                 break;
             default:
@@ -832,24 +832,24 @@ public sealed partial class RevitWallCreator
 
     private static AxisKind? LiveKindOf(Curve live) => live switch
     {
-        Line => AxisKind.Line,
+        Line => AxisKind.Straight,
         Arc => AxisKind.Arc,
-        Autodesk.Revit.DB.Ellipse => AxisKind.Ellipse,
+        Autodesk.Revit.DB.Ellipse => AxisKind.Elliptical,
         _ => null,
     };
 
     private static string CurveWord(AxisKind? kind) => kind switch
     {
-        AxisKind.Line => "straight",
+        AxisKind.Straight => "straight",
         AxisKind.Arc => "curved",
-        AxisKind.Ellipse => "elliptical",
+        AxisKind.Elliptical => "elliptical",
         _ => "spline or other unreadable",
     };
 
     /// <summary>Names the run the design actually drew, for the report's requested text.</summary>
     private static string RequestedCurvePhrase(AxisKind wanted, XYZ start, XYZ end, in WallBaseline baseline)
     {
-        if (wanted == AxisKind.Ellipse && baseline.Axis.EllipseFeet is { } feet)
+        if (wanted == AxisKind.Elliptical && baseline.Axis.EllipseFeet is { } feet)
         {
             return $"an elliptical run with " +
                 $"{RevitLengthUnits.ToMeters(feet.RadiusXFeet)} m x " +
@@ -1321,7 +1321,7 @@ public sealed partial class RevitWallCreator
         in WallBaseline baseline)
     {
         // A straight wall, or a curved wall without profile vertices, raises no conflict.
-        if (baseline.Axis.Kind == AxisKind.Line
+        if (baseline.Axis.Kind == AxisKind.Straight
             || command.ElevationProfile is not { Count: > 0 } profile)
         {
             return;

@@ -1,8 +1,8 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.Architecture): the edit mode in which a stair is made:
+// Stand-in for Revit's API (Autodesk.Revit.DB): the edit mode in which a stair is made:
 // transactions inside it are kept or undone together when it commits or is cancelled.
 using Autodesk.Revit.DB;
 
-namespace Autodesk.Revit.DB.Architecture;
+namespace Autodesk.Revit.DB;
 
 public partial class StairsEditScope : EditScope
 {
