@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB): the edit mode in which a stair is made:
 // transactions inside it are kept or undone together when it commits or is cancelled.
-using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB;
 
