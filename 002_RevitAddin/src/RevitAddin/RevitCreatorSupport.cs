@@ -980,7 +980,7 @@ internal static class RevitCreatorSupport
     /// Revit's three-point arc; an elliptical arc lowers to Revit's exact
     /// elliptical bound arc.
     /// </summary>
-    internal static Curve ToRevitCurve(in ElementAxis axis)
+    internal static Curve ToRevitCurve(this in ElementAxis axis)
     {
         var start = new XYZ(axis.StartFeet.X, axis.StartFeet.Y, axis.StartFeet.Z);
         var end = new XYZ(axis.EndFeet.X, axis.EndFeet.Y, axis.EndFeet.Z);
@@ -1000,12 +1000,12 @@ internal static class RevitCreatorSupport
     /// <summary>Converts a live Revit curve back to the core axis — a line bound
     /// by its endpoints, an arc by its endpoints and midpoint, a bound ellipse
     /// by its endpoints and ellipse.</summary>
-    internal static ElementAxis? ToElementAxis(Curve curve)
+    internal static ElementAxis? ToElementAxis(this Curve curve)
     {
         switch (curve)
         {
             case Line line:
-                return new ElementAxis(ToPointXYZ(line.GetEndPoint(0)), ToPointXYZ(line.GetEndPoint(1)));
+                return new ElementAxis(ToPointXYZ(line.GetEndPoint(0)), ToPointXYZ(line.GetEndPoint(1)), null);
             case Arc arc:
                 // Parameter 0.5, normalized, is the arc's midpoint, the third point needed to
                 // rebuild it.
@@ -1024,7 +1024,7 @@ internal static class RevitCreatorSupport
 
     private static XYZ ToXYZ(PointXYZ point) => new(point.X, point.Y, point.Z);
 
-    internal static PointXYZ ToPointXYZ(XYZ point) => new(point.X, point.Y, point.Z);
+    internal static PointXYZ ToPointXYZ(this XYZ point) => new(point.X, point.Y, point.Z);
 
     /// <summary>
     /// Builds the closed curve loop for an elevation wall: per profile point,

@@ -160,7 +160,7 @@ namespace RevitAddin
             var reach = new PreexistingWallReach(collector.OfClass(typeof(Wall)).ToElements()
                 .Where(wall => !preservation.OwnsCreated(wall.Id.Value) &&
                     !PreexistingWallReach.IsTrustedOwnWall(wall.Id.Value, wall.Pinned, changedBeforeThePass, owned))
-                .Select(static wall => new WallBox(wall.Id.Value, wall.Pinned, ReferenceLine(wall), ((Wall)wall).Width)));
+                .Select(static wall => WallBoxOf(wall, ReferenceLine(wall), ((Wall)wall).Width)!));
             _preexistingWallReach = (preservation, reach);
             return reach;
         }

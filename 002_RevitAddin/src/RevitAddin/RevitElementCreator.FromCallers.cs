@@ -49,4 +49,25 @@ public sealed partial class RevitElementCreator
         var open = new OpenTransaction { doc = pipe.Document };
         return CapturePipeEnd(pipe, end, ref open);
     }
+
+    /// <summary>The straight reference line of a wall's location, or null for a wall without one.</summary>
+    private static Line? ReferenceLine(Element wall)
+        => (wall.Location as LocationCurve)?.Curve as Line;
+
+    /// <summary>
+    /// A standing wall's reach box in metres: its reference line widened by its thickness plus one
+    /// foot, between the bottom and top of its bounds. A wall without a straight line has no box.
+    /// </summary>
+    private static WallBox? WallBoxOf(Element wall, Line? line, double widthFeet)
+    {
+        if (line is null || wall.get_BoundingBox(null) is not { } bounds)
+            return null;
+        var past = RevitLengthUnits.ToMeters(widthFeet) + 0.3048;
+        var (start, end) = (line.GetEndPoint(0), line.GetEndPoint(1));
+        return new WallBox(
+            RevitLengthUnits.ToMeters(Math.Min(start.X, end.X)) - past, RevitLengthUnits.ToMeters(Math.Min(start.Y, end.Y)) - past,
+            RevitLengthUnits.ToMeters(bounds.Min.Z),
+            RevitLengthUnits.ToMeters(Math.Max(start.X, end.X)) + past, RevitLengthUnits.ToMeters(Math.Max(start.Y, end.Y)) + past,
+            RevitLengthUnits.ToMeters(bounds.Max.Z));
+    }
 }

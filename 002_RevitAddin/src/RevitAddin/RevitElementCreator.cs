@@ -70,7 +70,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
     private readonly ListInapplicableIntentSink _inapplicableIntents = new();
     private const double LocationCurveToleranceFeet = 1e-06;
     private IReadOnlySet<long>? _changedBeforeThePass;
-    private (RevitNativePreservation, PreexistingWallReach)? _preexistingWallReach;
+    private (RevitNativePreservation Preservation, PreexistingWallReach Reach)? _preexistingWallReach;
 
     public RevitElementCreator()
         : this(Logging.Base.ForContext<RevitElementCreator>()) { }
@@ -491,7 +491,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         InapplicableIntent? failure = CurtainWallQualification.Observe(target, _inapplicableIntents);
         if (failure is not null)
         {
-            return new UpdateResult(Outcome: UpdateOutcome.Held, Held: default, Reason: failure.Reason);
+            return new UpdateResult(Outcome: UpdateOutcome.Held, Held: default, HostReason: failure.Reason);
         }
 
         // Timing is measured only when verbose opening outcomes are on, so the common path skips
@@ -502,7 +502,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         {
             // Only Applied or Generated count as success for the scope. A refusal thrown inside
             // becomes Held, with the exception message as its reason.
-            UpdateResult updateResult = scope.Explained(Scoped(() => UpdateGuarded(elementId, target, context), (UpdateResult result) => result.Outcome is UpdateOutcome.Applied or UpdateOutcome.Generated, (Exception refusal) => new UpdateResult(Outcome: RefusedStep(target, false, refusal, UpdateOutcome.Held), Held: default, Reason: refusal.Message), target.SourceName, StepOwnership(target)));
+            UpdateResult updateResult = scope.Explained(Scoped(() => UpdateGuarded(elementId, target, context), (UpdateResult result) => result.Outcome is UpdateOutcome.Applied or UpdateOutcome.Generated, (Exception refusal) => new UpdateResult(Outcome: RefusedStep(target, false, refusal, UpdateOutcome.Held), Held: default, HostReason: refusal.Message), target.SourceName, StepOwnership(target)));
             // Held counts as written along with Applied. Generated and other outcomes do not mark
             // the element.
             if (updateResult.Outcome is UpdateOutcome.Applied or UpdateOutcome.Held)

@@ -326,7 +326,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         if (element is null) return UpdateOutcome.Vanished;
         if (command.First is not { } first || command.Second is not { } second)
             return new UpdateResult(UpdateOutcome.Refused, 0,
-                Reason: "The reviewed fitting needs two different pipe ends, one per socket.");
+                HostReason: "The reviewed fitting needs two different pipe ends, one per socket.");
         // A DirectShape proxy cannot be updated in place. It goes through replacement and
         // promotion instead.
         if (element is DirectShape)
@@ -344,7 +344,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
             doc.GetElement(new ElementId(secondId)) is not Pipe secondPipe ||
             !JoinsReviewedEnds(fitting, firstPipe, first.EndIndex, secondPipe, second.EndIndex))
             return new UpdateResult(UpdateOutcome.Refused, 0,
-                Reason: "The existing fitting connects different pipe ends. Its current joins were retained.");
+                HostReason: "The existing fitting connects different pipe ends. Its current joins were retained.");
         // Nothing is written. A fitting that already joins the reviewed ends counts as applied.
         return UpdateOutcome.Applied;
     }

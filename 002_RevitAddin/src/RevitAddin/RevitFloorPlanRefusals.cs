@@ -3,6 +3,7 @@ using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using Serilog;
 using ILogger = Serilog.ILogger;
+using Level = Autodesk.Revit.DB.Level;
 
 namespace RevitAddin;
 

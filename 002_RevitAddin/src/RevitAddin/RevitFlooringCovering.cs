@@ -3,6 +3,7 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using FloorType = Autodesk.Revit.DB.FloorType;
 
 namespace RevitAddin;
 
