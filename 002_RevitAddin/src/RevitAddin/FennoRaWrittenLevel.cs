@@ -5,6 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Architecture;
 using RevitAddin.Core;
+using AddInId = Autodesk.Revit.UI.AddInId;
 
 namespace RevitAddin
 {

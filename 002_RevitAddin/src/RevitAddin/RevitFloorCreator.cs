@@ -861,7 +861,7 @@ public sealed class RevitFloorCreator
     {
         // Only a Set decision moves the floor; any other action keeps its current LevelId and
         // counts as no relevel.
-        if (decision.Action != LevelConstraintAction.Set
+        if (decision.Action != LevelConstraintAction.Rebind
             || decision.DesiredLevelId is not { } desiredLevelId)
         {
             return false;

@@ -41,6 +41,50 @@ public sealed class RevitGridCreator
     }
 
     /// <summary>
+    /// Creates the grid a command describes in the active document: its straight line in plan,
+    /// its tag as the grid's name when given, and its vertical extent (the command's band, else
+    /// the span of the document's levels). Null when there is no active document to create in.
+    /// </summary>
+    public CreateResult? CreateGridAxis(CreateGridCommand command)
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        if (_activeDocument is not { } doc)
+            return null;
+        try
+        {
+            using var transaction = RevitDocumentWriteGuard.NewTransaction(
+                doc,
+                FennoRaTransactionName.For(TransactionOp.Create, "Grid", command.SourceName));
+            transaction.Start();
+            var options = transaction.GetFailureHandlingOptions();
+            options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(null));
+            options.SetClearAfterRollback(true);
+            transaction.SetFailureHandlingOptions(options);
+
+            var axis = GridAxisUpdate.AxisOf(command);
+            var grid = Grid.Create(doc, (Line)RevitCreatorSupport.ToRevitCurve(axis));
+            if (!command.Tag.IsEmpty)
+                grid.Name = command.Tag.Value;
+            if (command.BottomElevationMeters is { } bottom && command.TopElevationMeters is { } top)
+                grid.SetVerticalExtents(RevitCreatorSupport.Feet(bottom), RevitCreatorSupport.Feet(top));
+            else if (RequiredSpan(doc) is { } band)
+                grid.SetVerticalExtents(band.Bottom, band.Top);
+
+            var status = transaction.Commit();
+            if (status == TransactionStatus.Committed)
+                return CreateResult.Ok(grid.Id.Value, grid.UniqueId);
+            _log.Warning("forward apply: grid {Grid} was not created — {Reason}",
+                command.SourceName, RevitCreatorSupport.DescribeRollback(transaction, status));
+            return CreateResult.Failed;
+        }
+        catch (Exception ex)
+        {
+            _log.Error(ex, "forward apply: creating grid {Grid} failed", command.SourceName);
+            return CreateResult.Failed;
+        }
+    }
+
+    /// <summary>
     /// Revives the vetoed binding of a grid that the user has unpinned. Returns false when
     /// the element is not a grid, is still pinned, or the coordinator declines.
     /// </summary>
@@ -89,7 +133,7 @@ public sealed class RevitGridCreator
         var targetAxis = GridAxisUpdate.AxisOf(target);
         var currentAxis = RevitCreatorSupport.ToElementAxis(grid.Curve);
         var lastWrittenAxis = context.LastWrittenValue(
-            (CreateGridCommand written) => GridAxisUpdate.AxisOf(written), currentAxis);
+            (CreateGridCommand written) => (ElementAxis?)GridAxisUpdate.AxisOf(written), currentAxis, null);
         var lineDecision = GridAxisUpdate.Decide(
             targetAxis,
             currentAxis,
@@ -138,7 +182,7 @@ public sealed class RevitGridCreator
         (double Bottom, double Top)? currentWithholdings = requiredBand is { } band
             ? (Meters(band.Bottom), Meters(band.Top))
             : null;
-        var edit = GridHeightUpdate.Decide(target, context, currentMeters, currentWithholdings);
+        var edit = GridHeightUpdate.Decide(target, context, currentMeters, currentWithholdings, false);
         // A Frozen height is decided again, with the extra flag, only when write evidence exists
         // for this grid; otherwise the frozen decision stands.
         if (edit.Decision == GridAxisUpdateDecision.Frozen

@@ -83,6 +83,9 @@ internal static partial class RevitHostTypeProvenance
     /// restamp that follows records the merged build-up as this design's rather than asserting
     /// the design over layers it then learns it wrote.
     /// </summary>
+    /// <summary>Whether the type carries FennoRa's layer stamp for its own unique id.</summary>
+    public static bool IsStampedByFennoRa(HostObjAttributes type) => ReadLayerStamp(type) is not null;
+
     public static bool HoldsOnlyFennoRaLayers(HostObjAttributes type) =>
         HostTypeProvenance.RestampsExistingType(ReadLayerStamp(type), RevitHostTypeStructureReader.ReadType(type)?.Fingerprint);
 
@@ -120,7 +123,7 @@ internal static partial class RevitHostTypeProvenance
         var assignment = ReadAssignment(instance);
         return HostTypeProvenance.LayersWrittenByFennoRa(
             live.LayerStamp, live.Fingerprint, assignment, live.Type.UniqueId, restoredByUndoRedo,
-            contradictsDesign: ContradictsDesign(live.Type, assignment, design));
+            typeContradictsDesign: ContradictsDesign(live.Type, assignment, design));
     }
 
     /// <summary>Whether the design's name could not describe this type on its own terms.</summary>
@@ -237,7 +240,7 @@ internal static partial class RevitHostTypeProvenance
         {
             RevitNativeEffectContract stamped;
             using var effects = new RevitNativeEffectAudit(document);
-            var preservation = new RevitNativePreservation(document, preserveProgress: false);
+            var preservation = new RevitNativePreservation(document);
             // The metadata is captured before the group starts, so the post-commit validation
             // measures against the state before any stamp. Several stamps can name one instance,
             // so each instance is captured once.
@@ -278,8 +281,8 @@ internal static partial class RevitHostTypeProvenance
                 // The post-condition passes on null. Otherwise it returns the audit's description
                 // of what the stamp changed beyond the capture.
                 RevitOperationCommit.Complete(
-                    document, group, onRevertedCallback: () => { },
-                    postConditions: () => effects.Validate(stamped, out var finalProblem) ? null : finalProblem);
+                    document, group, persistRequired: () => { },
+                    verifyEffects: () => effects.Validate(stamped, out var finalProblem) ? null : finalProblem);
                 log.Information("[reverse] first-sight layer stamps for {Count} element(s): Committed", writable.Count);
             }
             finally { group.Dispose(); }

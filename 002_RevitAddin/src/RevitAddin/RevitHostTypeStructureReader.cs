@@ -39,6 +39,13 @@ internal static class RevitHostTypeStructureReader
         };
 
     /// <summary>
+    /// Whether a type is one of the five layered host types with a stack of its own to read: a
+    /// curtain or stacked wall type, or a type without layers, is not.
+    /// </summary>
+    internal static bool IsLayeredHostType(HostObjAttributes type) =>
+        KindOf(type) is not null && ReadType(type) is not null;
+
+    /// <summary>
     /// Every placed host of one layered kind. The collector skips element types, so it
     /// counts *instances* only (ADR-0010: "instances, and only instances").
     /// </summary>

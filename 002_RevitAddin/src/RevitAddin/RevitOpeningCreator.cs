@@ -2215,13 +2215,13 @@ public sealed class RevitOpeningCreator
             : DoorOperationToken.Unfuse(declaredToken);
         switch (OpeningSymbolSelection.NativeOperationWrite(command, demand.Mechanism, demand.PanelCount, declared))
         {
-            case OpeningSymbolSelection.NativeDoorOperationWrite.Leave:
+            case OpeningSymbolSelection.NativeDoorOperationWrite.LeaveToExporter:
                 _log.Debug(
                     "forward apply: door {Name} native Operation left to Revit's IFC exporter — the family declares nothing, and a {Operation} door with {Leaves} leaf asks nothing it must prove or the design names the family",
                     command.SourceName, command.Operation, command.PanelCount);
                 _inapplicableIntents?.ReportClean(command.SourceName, OperationField);
                 return;
-            case OpeningSymbolSelection.NativeDoorOperationWrite.DeclineOnly:
+            case OpeningSymbolSelection.NativeDoorOperationWrite.Refuse:
                 if (!string.IsNullOrEmpty(declaredToken))
                 {
                     ReportOperationNotWritable(command, command.Operation,

@@ -56,7 +56,7 @@ public sealed class RevitRoofCreator
                 _divergences?.Report(new InapplicableIntent(command.SourceName, "family_type.sloped_glazing",
                     "framed sloped glazing", "missing system roof type",
                     "The project is missing a native Sloped Glazing system roof type to duplicate.",
-                    "high", ReasonCode: "sloped_glazing_roof_type"));
+                    "high", Missing: "sloped_glazing_roof_type"));
                 return null;
             }
             _log.Warning("forward apply: no RoofType in document; skipping roof {Roof}", command.SourceName);
@@ -86,7 +86,7 @@ public sealed class RevitRoofCreator
             footprint = BuildFootprint(doc, cleaned.Vertices);
             var lastWrittenBoundary = CoreBoundaryApplication.LastWrittenBoundary(
                 command, context, CoreBoundaryYearLimits.TryParseYear(doc.Application.VersionNumber),
-                RevitCompoundStructureRebuilder.OwnedLiveBoundaryOfTypeOf(doc, context, intersectedHost: null, command.Layers));
+                RevitCompoundStructureRebuilder.OwnedLiveBoundaryOfTypeOf(doc, context, element: null, command.Layers));
             using var transaction = RevitDocumentWriteGuard.NewTransaction(doc,
                 FennoRaTransactionName.For(TransactionOp.Create, "Roof", command.SourceName));
             transaction.Start();
@@ -463,7 +463,7 @@ public sealed class RevitRoofCreator
 
         var outcome = RevitHostTypeMinter.RetypeInPlace(roof, "Roof", string.Empty, target,
             RevitHostTypeMinter.LastWrittenBoundary(roof, target, context),
-            _log, _divergences, fallbackBaseType: ResolveRoofType(doc));
+            _log, _divergences, structureBase: ResolveRoofType(doc));
         // The thickness is reported only when the type actually changed.
         if (outcome == UpdateOutcome.Updated) ReportThicknessOutcome(doc, roof, target);
         // Unchanged counts as applied because the roof already carries the type.
