@@ -469,7 +469,7 @@ internal sealed class RevitLevelProvisioner
             var current = ReadLevelMetadataTarget(byId[change.ElementId]);
             // When the ledger knows this level under an empty identity, the bound baseline takes
             // the name the ledger held; otherwise it takes the live name.
-            var liveName = _identities.TryResolve(change.ElementId, ref held) && held.Uid.Length == 0
+            var liveName = _identities.TryResolve(change.ElementId, out held) && held.Uid.Length == 0
                 ? held.Name : current.Level.Name;
             targets[change.ElementId] = current with
             {
@@ -685,7 +685,7 @@ internal sealed class RevitLevelProvisioner
 
             // One level, or a failure that is not about any one level: one
             // finding for the whole transaction.
-            if (stop.Cause == LevelDeleteRefusalCause.ConvergenceFailed || targets.Length == 1)
+            if (stop.Cause == LevelDeleteRefusalCause.Other || targets.Length == 1)
             {
                 held.Add(HoldOrPause(
                     document,
@@ -796,10 +796,10 @@ internal sealed class RevitLevelProvisioner
                 var precondition = RevitNativePreservation.Combine(
                     RevitLevelReferenceCensus.SketchesLeftOnLevelPlanes(document, levels)
                         .Select(left => preservation.Capture(
-                            left.Sketch,
+                            left.Owner,
                             Array.Empty<ElementField>(),
                             reason => changed ??= reason,
-                            trackedIds: new HashSet<long> { left.LevelId }))
+                            trackedIds: new HashSet<long> { left.PlaneId }))
                         .ToList());
                 // The levels and their own plans are what the deletion may remove.
                 var supported = new HashSet<long>(ids);
@@ -838,7 +838,7 @@ internal sealed class RevitLevelProvisioner
                 {
                     unqualified = deleted.Except(supported).ToArray();
                     return LevelDeleteStop.Of(
-                        LevelDeleteRefusalCause.Constraint,
+                        LevelDeleteRefusalCause.NativeEffectAudit,
                         "The level deletion would remove an unqualified dependent.");
                 }
 
@@ -879,7 +879,7 @@ internal sealed class RevitLevelProvisioner
             LevelDeleteRefusal.StopOf);
         // Only Constraint refusals are given effects; every other outcome, null included, is
         // returned as it is.
-        if (outcome is null || outcome.Cause != LevelDeleteRefusalCause.Constraint)
+        if (outcome is null || outcome.Cause != LevelDeleteRefusalCause.NativeEffectAudit)
         {
             return outcome;
         }
@@ -892,7 +892,7 @@ internal sealed class RevitLevelProvisioner
     }
 
     private static LevelDeleteStop Refusal(string reason)
-        => LevelDeleteStop.Of(LevelDeleteRefusalCause.ConvergenceFailed, reason);
+        => LevelDeleteStop.Of(LevelDeleteRefusalCause.Other, reason);
 
     private static LevelDeleteStop Changed(
         Document document,
@@ -903,7 +903,7 @@ internal sealed class RevitLevelProvisioner
         effects.AddRange(observation.Original
             .Where(state => !StillHolds(document, state))
             .Select(state => FactOf(document, state.Id, NativeEffectChange.Changed)));
-        return new LevelDeleteStop(LevelDeleteRefusalCause.Excluded, reason, effects);
+        return new LevelDeleteStop(LevelDeleteRefusalCause.ProtectedStateChanged, reason, effects);
     }
 
     /// <summary>
@@ -935,14 +935,14 @@ internal sealed class RevitLevelProvisioner
             var element = document.GetElement(new ElementId(id));
             if (element is null)
             {
-                return new NativeEffectFact(change, "");
+                return new NativeEffectFact(change, "", false, "", "");
             }
             return new NativeEffectFact(
                 change, element.GetType().Name, element is ElementType, element.Category?.Name, element.Name);
         }
         catch (Exception)
         {
-            return new NativeEffectFact(change, "");
+            return new NativeEffectFact(change, "", false, "", "");
         }
     }
 
@@ -1154,7 +1154,7 @@ internal sealed class RevitLevelProvisioner
                     sketchedHosts,
                     owned)).ToList());
             RevitLevelSectionReadback.ReadMissing(
-                document, sections, beforeCommit: true);
+                document, sections, beforeWrite: true);
 
             // The checks capture the expected end state before the loop writes anything. Built
             // afterwards, they would expect the values already written.
@@ -1196,7 +1196,7 @@ internal sealed class RevitLevelProvisioner
                     : new LevelMoveRefusal("Revit refused the level update.", false);
             }
             RevitLevelSectionReadback.ReadMissing(
-                document, sections, beforeCommit: false);
+                document, sections, beforeWrite: false);
 
             // Only the first failing check is reported; the checks after it are still evaluated
             // but their results are dropped.
@@ -2119,7 +2119,7 @@ internal sealed class RevitLevelProvisioner
             // human's flag stays recognised as drift.
             if (!pair.Removals.HasFlag(LevelField.StoryFlag) && identity is not null)
             {
-                identity = identity with
+                identity = identity.Value with
                 {
                     WrittenIsBuildingStory = RevitLevelStoryFlag.Read(pair.Level),
                 };
