@@ -7,4 +7,6 @@ public enum WriteIntent
 {
     DesignOriginated,
     HumanOriginated,
+    /// <summary>A recovery: the design's current values are written whatever the live and last-written values say.</summary>
+    RecoverCurrent,
 }

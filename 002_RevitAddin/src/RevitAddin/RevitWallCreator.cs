@@ -414,7 +414,7 @@ public sealed partial class RevitWallCreator
                     FeetFromMeters(CompoundStructurePlan.BuildableWidthMeters(command.Layers, command.ThicknessMeters)),
                     compound?.GetWidth() ?? 0,
                     1e-09);
-                if (widthScale.Action is WallWidthAction.RescaleLayers && compound is not null)
+                if (widthScale.Action is WallWidthAction.Scale && compound is not null)
                 {
                     for (int i = 0; i < compound.LayerCount; i++)
                     {
@@ -582,7 +582,7 @@ public sealed partial class RevitWallCreator
     private void ReportIfcCarriers(CreateWallCommand command, WallIfcCarrierDecision decision, IReadOnlyList<string> refused)
     {
         foreach (IGrouping<WallStampSkip, WallIfcCarrierSkip> reason in decision.Skips
-            .Where(skip => skip.Reason is not WallStampSkip.Unspecified)
+            .Where(skip => skip.Reason is not WallStampSkip.None)
             .GroupBy(skip => skip.Reason))
         {
             _log.Warning(
@@ -756,6 +756,53 @@ public sealed partial class RevitWallCreator
         // gives false.
         nativeFlipped = sourceFlipped != alignment < 0;
         return true;
+    }
+
+    /// <summary>Whether the wall's top is bound to a level rather than left unconnected.</summary>
+    private static bool HasTopLevelConstraint(Wall wall) =>
+        wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.AsElementId() is { } top
+        && top != ElementId.InvalidElementId;
+
+    /// <summary>
+    /// Reports a location curve the update left to the host: still on the design's run it is
+    /// clean, otherwise the divergence is reported with why the host kept its curve.
+    /// </summary>
+    private void ReportHostOwnedLocationCurve(
+        long elementId,
+        CreateWallCommand target,
+        in WallBaseline baseline,
+        XYZ start,
+        XYZ end,
+        Curve live,
+        WallLocationWriteDecision decision)
+    {
+        bool onDesign = baseline.Axis.Kind switch
+        {
+            AxisKind.Arc => live is Arc liveArc && LiesOnCircle(liveArc, baseline),
+            AxisKind.Elliptical => live is Autodesk.Revit.DB.Ellipse liveEllipse && LiesOnEllipse(liveEllipse, baseline),
+            _ => live is Line liveLine && LiesOnRun(liveLine, start, end),
+        };
+        if (onDesign)
+        {
+            _inapplicableIntents?.ReportClean(target.SourceName, "location_line");
+            return;
+        }
+        string why = decision switch
+        {
+            WallLocationWriteDecision.HostOwnsProfile => "the wall's edited elevation profile is kept, so its run is not moved",
+            WallLocationWriteDecision.NotComparable => "the live curve cannot be compared with the design's run",
+            _ => "a person moved the wall in Revit since FennoRa last wrote it",
+        };
+        _log.Information(
+            "forward apply: wall {Id} ({Wall}) keeps its own location curve: {Why}",
+            elementId, target.SourceName, why);
+        _inapplicableIntents?.Report(new InapplicableIntent(
+            target.SourceName,
+            "location_line",
+            RequestedCurvePhrase(baseline.Axis.Kind, start, end, baseline),
+            $"a {CurveWord(LiveKindOf(live))} location curve in Revit",
+            $"The wall keeps its own location curve: {why}.",
+            "medium"));
     }
 
     /// <summary>
@@ -1062,7 +1109,7 @@ public sealed partial class RevitWallCreator
                 _inapplicableIntents?.ReportClean(
                     target.SourceName, "elevation_profile");
                 break;
-            case WallProfileAction.DiagnoseStaleParameters:
+            case WallProfileAction.PreserveHostProfile:
                 // The live sketch carries a human profile edit the design cannot express; keep it and report.
                 _log.Warning(
                     "forward apply: wall {Id} ({Wall}) holds an edited elevation profile the design cannot express; keeping Revit's sketch and reporting the divergence",
@@ -1197,8 +1244,8 @@ public sealed partial class RevitWallCreator
                 end.ToPointXYZ(),
                 plane.Origin.ToPointXYZ(),
                 plane.Normal.ToPointXYZ(),
-                ref designStart,
-                ref designEnd))
+                out designStart,
+                out designEnd))
         {
             return "the wall's elevation sketch plane is not parallel to the design wall run";
         }
@@ -2063,7 +2110,7 @@ public sealed partial class RevitWallCreator
         // When the live sketch holds a human profile edit, the host keeps its profile. The
         // location decision is told so it can avoid fighting that sketch.
         WallLocationWriteDecision locationDecision = DecideLocationWrite(
-            wall, baseline.Value, context, profileAction == WallProfileAction.DiagnoseStaleParameters);
+            wall, baseline.Value, context, profileAction == WallProfileAction.PreserveHostProfile);
         bool structureRebuilt = false;
         bool flipApplied = false;
         InapplicableIntent? topFinding = null;

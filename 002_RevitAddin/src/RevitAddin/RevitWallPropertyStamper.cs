@@ -142,17 +142,17 @@ public sealed class RevitWallPropertyStamper
             : 0;
         var facts = new WallStampFacts(
             WallId: wall.Id.Value,
-            IsStackedMember: wall.IsStackedWallMember,
-            InsideGroup: wall.GroupId != ElementId.InvalidElementId,
+            IsStackedWallMember: wall.IsStackedWallMember,
+            IsInModelGroup: wall.GroupId != ElementId.InvalidElementId,
             Projection: projection,
-            LengthM: lengthM,
+            RunLengthMeters: lengthM,
             // What the wall already carries, so a stamp that finds nothing to change stays
             // quiet instead of rewriting the same values on every save.
-            RecordedProfile: SharedParameterStamping.Read(
+            Profile: SharedParameterStamping.Read(
                 wall, "FennoRa_WallElevationProfile", StorageType.String),
-            RecordedProfileStatus: SharedParameterStamping.Read(
+            ProfileStatus: SharedParameterStamping.Read(
                 wall, "FennoRa_WallElevationProfileStatus", StorageType.String),
-            RecordedLength: SharedParameterStamping.Read(
+            RunLength: SharedParameterStamping.Read(
                 wall, "FennoRa_WallRunLength", StorageType.Double)
         );
         return (wall, facts);
@@ -217,8 +217,7 @@ public sealed class RevitWallPropertyStamper
         // parameter name is logged as empty.
         foreach (var group in decisions
                      .Where(entry => entry.Decision.Skip
-                                         is not WallStampSkip.None
-                                         and not WallStampSkip.NoChange)
+                                         is not WallStampSkip.None)
                      .GroupBy(entry => (entry.Decision.Skip, entry.Decision.ParameterName)))
         {
             var wallIds = group.Select(entry => entry.WallId).ToArray();
