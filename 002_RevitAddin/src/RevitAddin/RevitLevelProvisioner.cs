@@ -798,8 +798,7 @@ internal sealed class RevitLevelProvisioner
                         .Select(left => preservation.Capture(
                             left.Owner,
                             Array.Empty<ElementField>(),
-                            reason => changed ??= reason,
-                            trackedIds: new HashSet<long> { left.PlaneId }))
+                            reason => changed ??= reason))
                         .ToList());
                 // The levels and their own plans are what the deletion may remove.
                 var supported = new HashSet<long>(ids);

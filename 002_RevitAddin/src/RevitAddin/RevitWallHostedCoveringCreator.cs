@@ -455,12 +455,12 @@ public sealed class RevitWallHostedCoveringCreator
             // patched target returns NotCovered, which leaves the patch to
             // UpdateWallHostedCovering.
             return target.Patch is null
-                ? LiveReadResult.Read(new CoveringFormLive(patchWall.Pinned, AlreadyHostedOnAWall: true))
+                ? LiveReadResult.Read(new CoveringFormLive(patchWall.Pinned, IsPatch: true))
                 : LiveReadResult.NotCovered;
         }
         // A patch is authored as a wall, so a family instance under it is read for its form only.
         if (target.Patch is not null)
-            return LiveReadResult.Read(new CoveringFormLive(instance.Pinned, AlreadyHostedOnAWall: false));
+            return LiveReadResult.Read(new CoveringFormLive(instance.Pinned, IsPatch: false));
         if (HostWallOf(doc, target, hostResolver) is not { } host)
         {
             // The host's claim is missing because it has not been matched yet (the dispatch is
@@ -477,21 +477,21 @@ public sealed class RevitWallHostedCoveringCreator
         var levelElevationFeet = LevelElevationFeetOf(doc, instance);
         var live = new CoveringLive(
             Pinned: instance.Pinned,
-            Location: new HostedPlacement(
+            Placement: new HostedPlacement(
                 instance.Host?.Id.Value,
                 instance.Location is LocationPoint locationPoint ? ToPoint(locationPoint.Point) : null),
             // The command computes this same point the same way, so matches compare the floats.
-            Projected: new HostedPlacement(
+            DesignPlacement: new HostedPlacement(
                 host.Id.Value,
                 ToPoint(PointOn(liveHost, target, levelElevationFeet))),
-            Authored: authored is null ? null : new HostedPlacement(
+            LastWrittenPlacement: authored is null ? null : new HostedPlacement(
                 HostWallOf(doc, authored, hostResolver)?.Id.Value,
                 ToPoint(PointOn(liveHost, authored, levelElevationFeet))),
             LevelId: RevitCreatorSupport.LevelIdOrNull(instance.LevelId),
-            LevelCandidates: RevitCreatorSupport.LevelCandidatesOf(doc),
-            FireRating: FireRatingOf(instance),
-            TypeMark: instance.get_Parameter(BuiltInParameter.IFC_EXPORT_PREDEFINEDTYPE)?.AsString() ?? string.Empty,
-            HostedId: instance.LookupParameter(HostKeyParameter)?.AsString());
+            Levels: RevitCreatorSupport.LevelCandidatesOf(doc),
+            FireRatingHours: FireRatingOf(instance),
+            CoveringType: instance.get_Parameter(BuiltInParameter.IFC_EXPORT_PREDEFINEDTYPE)?.AsString() ?? string.Empty,
+            HostKeyStamp: instance.LookupParameter(HostKeyParameter)?.AsString());
         return LiveReadResult.Read(live);
     }
 
@@ -505,7 +505,7 @@ public sealed class RevitWallHostedCoveringCreator
                 doc,
                 instance,
                 PointOn(instance.Host as Wall, target, LevelElevationFeetOf(doc, instance)),
-                alsoFaceHost: false,
+                inPlan: false,
                 suppress: RevitInPlaceWrite.Suppress,
                 Noun,
                 target.SourceName))
@@ -597,7 +597,7 @@ public sealed class RevitWallHostedCoveringCreator
 
         var written = context.LastWritten as CreateWallHostedCoveringCommand;
         if (written is null && !existingWall.Pinned &&
-            WallPatchReplacement.MayRebuild(written, command, committedValuesAreTrusted: false, context.RevitShowsLastWrite))
+            WallPatchReplacement.MayRebuild(written, command, liveMatchesLastWritten: false, context.RevitShowsLastWrite))
             return UpdateOutcome.ReplacementRequired;
         if (written is not null &&
             !RevitSourceWallAssembly.Matches(
@@ -1164,7 +1164,7 @@ public sealed class RevitWallHostedCoveringCreator
             var chord = ElementAxis.Build(
                 new PointXYZ(wall.StartXMeters, wall.StartYMeters, 0),
                 new PointXYZ(wall.EndXMeters, wall.EndYMeters, 0),
-                arc, offsetMeters: 0);
+                arc, levelElevationMeters: 0);
             if (chord is not { Kind: AxisKind.Arc })
                 return (null, "the wall creator would draw this measured arc as a chord");
         }
