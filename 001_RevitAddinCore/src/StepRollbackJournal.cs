@@ -22,6 +22,7 @@ public sealed class StepRollbackJournal
     {
         var names = failingNames.ToList();
         _current?.Add(names.Count == 0 ? description : $"{description} ({string.Join(", ", names)})", revit: true);
+        _current?.FailureIds.Add(failureId);
     }
 
     /// <summary>Records a write FennoRa refused itself inside the open step.</summary>
@@ -39,6 +40,9 @@ public sealed class StepRollbackJournal
             _journal = journal;
             _outer = outer;
         }
+
+        /// <summary>The host failure definitions that forced a rollback in this step.</summary>
+        public HashSet<Guid> FailureIds { get; } = [];
 
         public bool RevitRefused { get; private set; }
 

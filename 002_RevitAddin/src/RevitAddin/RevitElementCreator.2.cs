@@ -104,8 +104,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         Func<DeleteOutcome> deleteOriginal = () => DeleteOriginal(elementId, target, closure, requiredValues);
         ReplacementResult built;
         if (plan.Order != ReplaceOrder.DeleteThenCreate) {
-            var createContext = context;
-            createContext.ReplacedElementId = elementId;
+            var createContext = context with { ReplacedElementId = elementId };
             built = CreateThenDelete(elementId, target, createContext, plan, deleteOriginal, ref createdId);
         } else {
             built = DeleteThenCreate(elementId, target, context, plan, deleteOriginal, ref createdId);

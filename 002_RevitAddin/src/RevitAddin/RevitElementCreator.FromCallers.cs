@@ -70,4 +70,53 @@ public sealed partial class RevitElementCreator
             RevitLengthUnits.ToMeters(Math.Max(start.X, end.X)) + past, RevitLengthUnits.ToMeters(Math.Max(start.Y, end.Y)) + past,
             RevitLengthUnits.ToMeters(bounds.Max.Z));
     }
+
+    /// <summary>
+    /// Whether the rebuilt element still stands as created (same id and unique id), holds what the
+    /// original's preservation requires, carries the carried-over values and, for a family with
+    /// read-only values, carries them.
+    /// </summary>
+    private static bool RebuildStillPreserved(Document document, ReplacementResult built, CarryOverParams? carryOver,
+        Func<Element, bool> preserves, RevitReadOnlyFamilyValues? requiredValues)
+        => document.GetElement(new ElementId(built.Creation.ElementId)) is { } rebuilt
+            && rebuilt.UniqueId == built.Creation.UniqueId
+            && preserves(rebuilt)
+            && (carryOver is null || RevitCarryOver.MatchesAll(rebuilt, carryOver.Values))
+            && (requiredValues is null || requiredValues.Matches(rebuilt));
+
+    /// <summary>The refusal for a rebuild that does not preserve what it must, or null when it does.</summary>
+    private static ReplacementResult? RebuildRefusal(Document document, ReplacementResult built, CarryOverParams? carryOver,
+        Func<Element, bool> preserves, RevitReadOnlyFamilyValues? requiredValues)
+        => RebuildStillPreserved(document, built, carryOver, preserves, requiredValues)
+            ? null
+            : ReplacementResult.Refused(ReplaceRefusal.Preservation);
+
+    private sealed partial class CreateAttempt
+    {
+        /// <summary>One attempt at the create, under the create's context and, for a wall, its inline identity.</summary>
+        public CreateResult AttemptCore(IElementCommand command, WallIdentityAttempt? identity)
+            => Creator.CreateGuarded(command, Context, identity);
+
+        /// <summary>
+        /// A wall Revit could not build joined to the walls it meets is built again on the design's
+        /// line with both ends held square, and reported so; otherwise the first result stands.
+        /// </summary>
+        public CreateResult QualifyJoinHeldSquare(CreateWallCommand wall, CreateResult result)
+        {
+            var sink = Creator._inapplicableIntents;
+            var scope = Rollbacks as StepRollbackJournal.Scope;
+            var retry = WallJoinHeldSquare.Retry(
+                wall,
+                sink.ReportsSince(FirstAttempt),
+                scope?.FailureIds ?? new HashSet<Guid>(),
+                JoinsKeptMoving);
+            if (retry is null)
+                return result;
+            var squared = AttemptCore(retry, null);
+            if (squared.Status != CreateStatus.Applied)
+                return result;
+            sink.Report(WallJoinHeldSquare.Finding(wall.SourceName, SettleReason ?? scope?.Reason() ?? string.Empty));
+            return squared;
+        }
+    }
 }

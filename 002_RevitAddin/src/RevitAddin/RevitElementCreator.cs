@@ -40,7 +40,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
     private readonly RevitGridCreator _grids = new(Logging.Base);
     private readonly RevitCurtainWallCreator _curtainWalls = new(Logging.Base);
     private readonly RevitRoomSeparatorCreator _roomSeparators = new(Logging.Base);
-    private readonly RevitFramingUpdate _framing = new();
+    private readonly RevitFramingUpdate _framing;
     private readonly RevitRoofCreator _roofs = new(Logging.Base);
     private readonly RevitRoomCreator _rooms = new();
     private readonly ILogger _log;
@@ -79,6 +79,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
     {
         _log = log;
         _importedMeshes = new(log);
+        _framing = new(log, _inapplicableIntents);
     }
 
     /// <summary>
@@ -545,8 +546,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         {
             // A held-out replacement is tagged with the "create" field, and its reason is copied
             // to HostReason.
-            var replacementResult = ReplacementResult.CreateDidNotLand(CreateResult.HeldOutWith(inapplicableIntent with { Field = "create" }));
-            replacementResult.HostReason = inapplicableIntent.Reason;
+            var replacementResult = ReplacementResult.CreateDidNotLand(CreateResult.HeldOutWith(inapplicableIntent with { Field = "create" })) with { HostReason = inapplicableIntent.Reason };
             return replacementResult;
         }
 
