@@ -74,7 +74,7 @@ internal static class RevitDocumentWriteGuard
         var carriedAdded = changed.AddedForTheCarry;
         var carriedCache = entry.CarriedNativeReads.Adopt(carriedChanged, carriedAdded, changed.ByAPerson,
             RevitChangedElements.FactsOf(document, carriedChanged, carriedAdded),
-            (cache, ids) => cache.DropReads(ids), startRecording: false, changed.RemovedWithoutPriorState);
+            (cache, ids) => cache.DropReads(ids), unverified: false, changed.RemovedWithoutPriorState);
         // A carried cache is reused only while it is still enabled; otherwise the pass starts with
         // an empty cache.
         entry.NativeReads = carriedCache is { Enabled: true } ? carriedCache : new NativeStateReadCache();

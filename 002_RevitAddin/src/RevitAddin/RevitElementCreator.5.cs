@@ -20,7 +20,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
         // Only a wall with a curtain grid is observed; any other host gives no observation.
         var hostObservation = host?.CurtainGrid is not null
             ? _preservation!.CaptureHost(host, null,
-                reason => _log.Warning("forward apply: delete of curtain door {Name} changed its host's protected state: {Reason}", sourceName, reason), declaredUpstreamStranding: true)
+                reason => _log.Warning("forward apply: delete of curtain door {Name} changed its host's protected state: {Reason}", sourceName, reason), besideItsInserts: true)
             : null;
         // CaptureCellSwap hands back an action instead of registering at once. It is held until
         // the cell has committed its panel.
@@ -57,7 +57,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
     /// This carries pending stair-run children between updates; UpdateOwnedRun reads from it and
     /// StampOwnedRun settles it.
     /// </summary>
-    public IdentityStampRepairs IdentityRepairs { get; } = new();
+    public IdentityStampRepairs IdentityRepairs { get; }
 
     /// <summary>
     /// Builds the stair, then stamps each native run with its exact source
@@ -121,11 +121,11 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
     {
         // An identical command returns Unchanged without reading the document.
         if (target.Equals(prior))
-            return UpdateResult.Unchanged;
+            return UpdateOutcome.Unchanged;
 
         Element? existing = _activeDocument?.GetElement(new ElementId(elementId));
         if (existing is not Stairs stair)
-            return UpdateResult.Failed;
+            return UpdateOutcome.Failed;
 
         // Keep the current measured bindings so the same Revit run (and its
         // native name) can be matched and re-stamped if the next update changes
@@ -166,7 +166,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
             // One flight's failure sets Stale, and later successes never clear it.
             stale |= !UpdateOwnedRun(owner, wanted, written, runsBySource);
         }
-        return stale ? UpdateResult.Stale : UpdateResult.Applied;
+        return stale ? UpdateOutcome.Failed : UpdateOutcome.Applied;
     }
 
     /// <summary>Updates one formerly identified run while preserving absent/colliding state explicitly.</summary>
@@ -255,7 +255,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
                 return null;
             return new LiveIdentityStamp(
                 RevitDocumentKeys.KeyFor(document, _log), element.UniqueId,
-                new IdentityStampValues(RevitIfcExporter.TryGlobalIdFor(element, _log, requireRegistered: true),
+                new IdentityStampValues(RevitIfcExporter.TryGlobalIdFor(element, _log, includeUnstamped: false),
                     RevitElementIdentityStamp.ReadSourceName(element), RevitElementIdentityStamp.ReadUid(element)),
                 RevitMonitoredElements.IsMonitoring(element));
         }
@@ -306,7 +306,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
                     && IdentityStampRepairs.PreservesHumanIdentity(target, live.Values)
                     && (createdByThisOperation || OwnedInActiveDocument()(target.Owner?.ElementId ?? target.ElementId))
                     && document.GetElement(new ElementId(target.ElementId)) is Element provenanceElement
-                    && RevitWorksharing.WriteRefusal(document, provenanceElement) == StampTarget.Owned
+                    && RevitWorksharing.WriteRefusal(document, provenanceElement) == StampTarget.Writable
                     && (target.Owner is null || IsCurrentOwnedRun(document, target));
                 // A refusal reports Absent with no join ids.
                 if (!provenOwner)
@@ -323,18 +323,18 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
                                 && target.Uid is not null))
                     .Select(parameter => parameter.GUID).ToHashSet();
                 var metadataObservation = Preservation.CaptureMetadataObservation(
-                    element, [FennoRaElementIdentity.SchemaGuid], preservedIdentityParameters,
-                    [-1019000]);
+                    [element], new HashSet<Guid> { FennoRaElementIdentity.SchemaGuid }, preservedIdentityParameters,
+                    new HashSet<long> { -1019000 });
                 // A stair run's owning stair is observed too, so its metadata
                 // change is accepted together with the run's.
                 RevitNativePreservation.Observation? ownerMetadataObservation =
                     target.Owner is { } owner
                     && document.GetElement(new ElementId(owner.ElementId)) is Stairs ownerStair
-                        ? Preservation.CaptureMetadataObservation([ownerStair], [], null, null)
+                        ? Preservation.CaptureMetadataObservation([ownerStair], new HashSet<Guid>(), null, null)
                         : null;
                 RevitCreatorSupport.SuppressApplyFailures preservationSuppression =
                     RevitCreatorSupport.SuppressApplyFailures.UnjoinOwnedJoins(
-                        OwnedInActiveDocument(), null, includeHostStructureOwnership: false);
+                        OwnedInActiveDocument(), null);
                 var stamp = RevitElementIdentityStamp.Stamp(document, target.ElementId, target.Identity, target.Uid, _log, preservationSuppression);
                 // A reported write is trusted only when the stamp and the exporter's global id
                 // both read back as the target's. Otherwise it becomes Absent.
@@ -402,7 +402,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
             || !flights.TryGetValue(target.SourceName, out var flight) || flight.Binding != target.Identity
             || flight.Uid != target.Uid || flight.DslTypeName != target.Kind)
             return false;
-        return RevitWorksharing.WriteRefusal(document, run) == StampTarget.Owned;
+        return RevitWorksharing.WriteRefusal(document, run) == StampTarget.Writable;
     }
 
     /// <summary>Writes the world-owned identity fields only, for accepted bindings read back after source equivalence.</summary>
@@ -442,7 +442,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IWallRunReach
         // stamp is written.
         var jointFailurePolicy = RevitCreatorSupport.SuppressApplyFailures.UnjoinOwnedJoins(
             JoinFailurePolicy.OwnedOrBeingCreated(OwnedInActiveDocument(), () => elementId),
-            null, includeHostStructureOwnership: false);
+            null);
         var identity = ElementBindingIdentity.ForSnapshot(
             _identitySnapshot, sourceName);
         string? uid = ElementBindingIdentity.UidForSnapshot(_identitySnapshot, sourceName);

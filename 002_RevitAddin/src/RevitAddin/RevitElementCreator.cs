@@ -80,6 +80,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         _log = log;
         _importedMeshes = new(log);
         _framing = new(log, _inapplicableIntents);
+        IdentityRepairs = new(_inapplicableIntents);
     }
 
     /// <summary>

@@ -226,7 +226,7 @@ internal static class RevitPhaseWrites
                 {
                     // Every write's scope is checked before the transaction opens, so a refusal
                     // returns before anything is changed.
-                    if (RevitWorksharing.WriteRefusal(document, write.Element) != StampTarget.Native)
+                    if (RevitWorksharing.WriteRefusal(document, write.Element) != StampTarget.Writable)
                     {
                         return "Phase reconciliation cannot write this native ownership or group scope.";
                     }
