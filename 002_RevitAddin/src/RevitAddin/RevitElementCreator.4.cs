@@ -351,7 +351,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
                     _log.Warning("forward apply: delete {Id} ({Name}) rolled back: Revit's delete also took what is not its parts: [{Unexpected}]",
                         elementId, sourceName, string.Join(", ", unexpected.Select(unexpectedId => DescribeElement(doc, unexpectedId))));
                     return RevitAddin.Core.DeleteOutcome.NotPreserved(
-                        RevitAddin.Core.ReplacementRefusal.DeletedBeyondParts, CategoriesOf(doc, unexpected));
+                        RevitAddin.Core.ReplacementRefusal.DependentData, CategoriesOf(doc, unexpected));
                 }
                 var status = transaction.Commit();
                 if (status != TransactionStatus.Committed)

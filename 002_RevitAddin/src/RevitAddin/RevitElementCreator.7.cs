@@ -121,7 +121,7 @@ namespace RevitAddin
                 // This is set only when the body reaches its end. Otherwise it stays null and no
                 // scope.validate segment is logged.
                 scopeValidationStarted = trace.Stamp;
-                return new WallBatchResult(batchReceipts, slideStopped ? WallBatchCompletion.Slid : WallBatchCompletion.Complete);
+                return new WallBatchResult(batchReceipts, slideStopped ? WallBatchCompletion.BudgetYield : WallBatchCompletion.Complete);
             },
             batch => batch is not null && batch.Results.All(static receipt => receipt.Status == CreateStatus.Success),
             static _ => null);

@@ -406,5 +406,5 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
     /// was made.</summary>
     public IReadOnlyList<CreateResult> CreateWalls(
         IReadOnlyList<CreateWallCommand> commands) =>
-        this.CreateWallRun(commands)?.Results;
+        this.CreateWallRun(commands, static () => false)?.Results;
 }
