@@ -282,7 +282,7 @@ internal static partial class RevitHostTypeProvenance
                 // of what the stamp changed beyond the capture.
                 RevitOperationCommit.Complete(
                     document, group, persistRequired: () => { },
-                    verifyEffects: () => effects.Validate(stamped, out var finalProblem) ? null : finalProblem);
+                    verifyEffects: () => effects.Validate([stamped], out var finalProblem) ? null : finalProblem);
                 log.Information("[reverse] first-sight layer stamps for {Count} element(s): Committed", writable.Count);
             }
             finally { group.Dispose(); }
