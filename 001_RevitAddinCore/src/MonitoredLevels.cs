@@ -4,7 +4,7 @@ namespace RevitAddin.Core;
 /// Levels that monitor a linked model's level carry the same Revit Uid as the level they monitor,
 /// so an identity match by Uid is decided among the trusted claimants only.
 /// </summary>
-public static class MonitoredLevels
+public static partial class MonitoredLevels
 {
     /// <summary>
     /// The claimants an identity match may land on: those that do not monitor a link element; when
