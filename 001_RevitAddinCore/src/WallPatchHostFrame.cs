@@ -21,6 +21,12 @@ public sealed record WallPatchHostFrame(
     bool IsColumnFace = false)
 {
     /// <summary>
+    /// How near another wall's axis must come to a host's end point for that end to count as
+    /// joined: 1 mm, the cladding surfaces' own tolerance.
+    /// </summary>
+    public const double EndpointToleranceMeters = 0.001;
+
+    /// <summary>
     /// Every authored input is copied from the create command except IsColumnFace, which keeps its
     /// default of false.
     /// </summary>
