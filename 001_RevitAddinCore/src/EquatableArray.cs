@@ -5,6 +5,7 @@ namespace RevitAddin.Core;
 // Value-equality wrapper over a sequence. Two EquatableArray<T> are equal when
 // their items are pairwise equal, so records holding one don't leak reference
 // equality up through the tree.
+[System.Runtime.CompilerServices.CollectionBuilder(typeof(EquatableArray), nameof(EquatableArray.Create))]
 public readonly struct EquatableArray<T>(IReadOnlyList<T> items) :
     IEquatable<EquatableArray<T>>, IReadOnlyList<T>
     where T : IEquatable<T>
@@ -36,4 +37,13 @@ public readonly struct EquatableArray<T>(IReadOnlyList<T> items) :
     }
     public static bool operator ==(EquatableArray<T> left, EquatableArray<T> right) => left.Equals(right);
     public static bool operator !=(EquatableArray<T> left, EquatableArray<T> right) => !left.Equals(right);
+
+    /// <summary>An array of items as a value-equal sequence.</summary>
+    public static implicit operator EquatableArray<T>(T[] items) => new(items);
+}
+
+/// <summary>Builds an <see cref="EquatableArray{T}"/> from a collection expression.</summary>
+public static class EquatableArray
+{
+    public static EquatableArray<T> Create<T>(ReadOnlySpan<T> items) where T : IEquatable<T> => new(items.ToArray());
 }

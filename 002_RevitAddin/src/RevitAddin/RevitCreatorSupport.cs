@@ -422,7 +422,7 @@ internal static class RevitCreatorSupport
     }
 
     /// <summary>Host types of every concrete class, collected once per pass the same way WallTypes are.</summary>
-    internal static HostTypesByName HostTypesOf(Document doc)
+    internal static HostTypesByName HostTypesOf(this Document doc)
     {
         if (_hostTypes is null || !_hostTypes.Reads(doc)) { _hostTypes = new(doc); }
         return _hostTypes;

@@ -4,6 +4,8 @@ using RevitAddin.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ArgumentException = System.ArgumentException;
+using InvalidOperationException = System.InvalidOperationException;
 
 namespace RevitAddin;
 
@@ -235,7 +237,7 @@ internal static class RevitRoofGlazing
     {
         // Records are loaded once per document and extended on mint, so a later request for the
         // same size finds the new type instead of duplicating again.
-        _mullionTypes ??= [.. RevitMullionTypes.Records(doc)];
+        _mullionTypes ??= [.. RevitMullionTypes.Records(doc, measureCorners: false)];
         var plan = (MullionSlotPlan.Stand)CurtainMullionSlotPlan.Stated(new MullionSlotStatement.Rectangle(
             "FennoRa Roof Mullion", request.MullionWidthMeters, request.MullionDepthMeters), _mullionTypes);
         switch (plan.Type)
@@ -437,9 +439,9 @@ internal static class RevitRoofGlazing
             // Each face maps its own line direction through its own orientation, so faces with
             // different orientations on one roof are handled independently.
             foreach (PointXYZ anchor in face.UAnchorsMeters)
-                Add(grid, orientation.MapLineDirection(native: false), anchor);
+                Add(grid, orientation.MapLineDirection(alongU: false), anchor);
             foreach (PointXYZ anchor in face.VAnchorsMeters)
-                Add(grid, orientation.MapLineDirection(native: true), anchor);
+                Add(grid, orientation.MapLineDirection(alongU: true), anchor);
         }
         document.Regenerate();
         RoofGlazingGridRead result = ReadGrids(roof, command);
@@ -511,8 +513,7 @@ internal static class RevitRoofGlazing
         double delta = roofElevation - command.LevelElevationMeters - command.BaseOffsetMeters;
         PointXYZ Lift(PointXYZ p)
         {
-            p.Z = p.Z + delta;
-            return p;
+            return p with { Z = p.Z + delta };
         }
         return [.. command.GlazingFaces.Select(face => face with
         {
