@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Autodesk.Revit.DB;
-using RevitAddin.BatchC;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using Serilog;

@@ -257,10 +257,10 @@ public sealed class RevitCurtainWallCreator
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName,
             "family_type",
-            Intent: "the curtain wall as the design states it",
-            Produced: "(no curtain wall placed)",
+            Requested: "the curtain wall as the design states it",
+            Actual: "(no curtain wall placed)",
             Reason: $"Revit did not build it: {rollback}",
-            Risk: "high"));
+            Severity: "high"));
     }
 
     /// <summary>
@@ -711,10 +711,10 @@ public sealed class RevitCurtainWallCreator
             type.Name, command.SourceName);
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName, CurtainPanelField,
-            Intent: "empty curtain panels (Revit's Empty System Panel)",
-            Produced: $"the curtain type's own panel on '{type.Name}'",
+            Requested: "empty curtain panels (Revit's Empty System Panel)",
+            Actual: $"the curtain type's own panel on '{type.Name}'",
             Reason: "the document has no writable 'Empty System Panel' type, so this curtain wall's cells are not empty. Load or keep the Empty System Panel in the project (it ships with Revit's templates) and re-apply.",
-            Risk: "high"));
+            Severity: "high"));
     }
 
     private static void PermitReferencedPanelTypes(
@@ -830,10 +830,10 @@ public sealed class RevitCurtainWallCreator
             command.SourceName, panel.Name, refused);
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName, PanelTypeField,
-            Intent: $"the System Panel type '{panel.Name}' ({panel.OffsetMeters} m offset, {panel.ThicknessMeters} m thick)",
-            Produced: $"the curtain type's own panel on '{type.Name}'",
+            Requested: $"the System Panel type '{panel.Name}' ({panel.OffsetMeters} m offset, {panel.ThicknessMeters} m thick)",
+            Actual: $"the curtain type's own panel on '{type.Name}'",
             Reason: $"The panels keep another type because {refused}.",
-            Risk: command.EmptyPanels ? "low" : "high"));
+            Severity: command.EmptyPanels ? "low" : "high"));
     }
 
     /// <summary>The first panel type — of the wall's live panels, then the type's default panel —
@@ -1025,10 +1025,10 @@ public sealed class RevitCurtainWallCreator
             command.SourceName, reason);
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName, GridField(command),
-            Intent: "the resolved interior grid lines",
-            Produced: "the curtain type's own grid layout",
+            Requested: "the resolved interior grid lines",
+            Actual: "the curtain type's own grid layout",
             Reason: reason,
-            Risk: "high"));
+            Severity: "high"));
     }
 
     /// <summary>Disallows joins at both ends of the wall.</summary>
@@ -1199,10 +1199,10 @@ public sealed class RevitCurtainWallCreator
             command.SourceName, field, refusal);
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName, field,
-            Intent: "the mullion the design states in " + CurtainMullionSlots.DslField(slot),
-            Produced: "the mullion the curtain type was duplicated with",
+            Requested: "the mullion the design states in " + CurtainMullionSlots.DslField(slot),
+            Actual: "the mullion the curtain type was duplicated with",
             Reason: $"That slot keeps another mullion because {refusal}; its glass and rails do not stand where the design puts them.",
-            Risk: "high"));
+            Severity: "high"));
     }
 
     private void ReportShorthand(CreateCurtainWallCommand command, WallType type, string? refusal)
@@ -1217,10 +1217,10 @@ public sealed class RevitCurtainWallCreator
             command.SourceName, command.MullionWidthMeters, command.MullionDepthMeters, refusal);
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName, MullionSizeField,
-            Intent: $"{command.MullionWidthMeters} x {command.MullionDepthMeters} m mullions",
-            Produced: $"the mullions of the curtain type '{type.Name}' was duplicated from",
+            Requested: $"{command.MullionWidthMeters} x {command.MullionDepthMeters} m mullions",
+            Actual: $"the mullions of the curtain type '{type.Name}' was duplicated from",
             Reason: $"The mullions keep another size because {refusal}.",
-            Risk: "low"));
+            Severity: "low"));
     }
 
     // — Grid angles -----------------------------------------------------------------------------
@@ -1466,10 +1466,10 @@ public sealed class RevitCurtainWallCreator
         _inapplicableIntents?.Report(new InapplicableIntent(
             command.SourceName,
             PanelOverridesField,
-            Intent: requested,
-            Produced: "the curtain wall's default cell panel",
+            Requested: requested,
+            Actual: "the curtain wall's default cell panel",
             Reason: reason,
-            Risk: "high"));
+            Severity: "high"));
     }
 
     private static string DescribeOverrideRequest(CurtainPanelOverrideIntent entry)

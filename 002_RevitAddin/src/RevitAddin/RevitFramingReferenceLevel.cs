@@ -76,8 +76,8 @@ internal static class RevitFramingReferenceLevel
 
         findings?.Report(new InapplicableIntent(
             element, Field,
-            WrittenValue: level.Name,
-            LiveValue: live ?? "(none)",
+            Requested: level.Name,
+            Actual: live ?? "(none)",
             Reason: $"Revit placed this framing on the level nearest its line, '{live}', " +
                     $"and refused the design's Reference Level '{level.Name}'; the line " +
                     $"stands where the design puts it",

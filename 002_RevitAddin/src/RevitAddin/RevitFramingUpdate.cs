@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Parameter = Autodesk.Revit.DB.Parameter;
 using Autodesk.Revit.DB.Structure;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;

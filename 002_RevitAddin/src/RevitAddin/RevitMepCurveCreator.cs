@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using Line = Autodesk.Revit.DB.Line;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;

@@ -486,7 +486,7 @@ namespace RevitAddin
                 refusal.Actual,
                 refusal.Reason,
                 "high",
-                MissingHost: refusal.Missing));
+                Missing: refusal.Missing));
         }
 
         private JointRefusal? PlaceElbow(

@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Parameter = Autodesk.Revit.DB.Parameter;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 
