@@ -55,8 +55,8 @@ public sealed class RevitBeamCreator
             doc, BuiltInCategory.OST_StructuralFraming, command.Family.Value, command.TypeName.Value,
             command.CrossSectionWidthMeters, command.CrossSectionDepthMeters, _log, entity,
             out backupUsed, out librariesExhausted, out pendingSymbol, out substitution,
-            sectionFamilyClass: command.ISection,
-            materialChoice: RevitFramingMaterial.ChoiceMaterialOf(command));
+            requestedISection: command.ISection,
+            material: RevitFramingMaterial.ChoiceMaterialOf(command));
         // An owned family replaces whatever was resolved, so the substitution, pending mint and
         // backup flag are cleared; otherwise the size and arbitrary-family reports would describe
         // a symbol that is not placed.
@@ -81,9 +81,9 @@ public sealed class RevitBeamCreator
         {
             // An authored I-section with no typed symbol is held out rather than deferred, since
             // waiting for a family would not supply the typing.
-            if (StructuralSectionProof.UntypedISectionRefusal(command.SourceName, command.Family, command.TypeName, command.ISection, symbol: null, "create") is { } refused) return CreateResult.HeldOutWith(refused);
+            if (StructuralSectionProof.UntypedISectionRefusal(command.SourceName, command.Family, command.TypeName, command.ISection, actual: null, "create") is { } refused) return CreateResult.HeldOutWith(refused);
             _log.Warning("forward apply: no structural framing family loaded; deferring beam {Beam}", command.SourceName);
-            return Wait(LibraryFamilyMiss.Decide(command, hasLockedFamily: false,
+            return Wait(LibraryFamilyMiss.Decide(command, familyInProject: false,
                 (CreateResult.DeferredMissingFamily, null)));
         }
 

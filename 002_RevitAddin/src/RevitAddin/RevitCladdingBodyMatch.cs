@@ -295,7 +295,7 @@ internal static class RevitCladdingBodyMatch
             if (FinishCutThroughWallOpening.Clip(
                 frame.Rect(corners),
                 frame.Finish,
-                tolerance: RevitLengthUnits.ToFeet(1e-4)) is { } part)
+                noise: RevitLengthUnits.ToFeet(1e-4)) is { } part)
                 yield return (opening, part);
         }
     }

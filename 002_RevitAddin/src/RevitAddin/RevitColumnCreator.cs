@@ -230,7 +230,7 @@ public sealed class RevitColumnCreator
                 var placementStatus = columnTransaction.Commit();
                 if (placementStatus != TransactionStatus.Committed)
                 {
-                    joinSuppressor.ReportUnownedJoin(_inapplicableIntents, command.SourceName, "column");
+                    joinSuppressor.ReportUnownedJoin(_inapplicableIntents, command.SourceName, "column", JoinBlockedOperation.Create);
                     _log.Warning("forward apply: column {Column} not committed (status={Status}; unowned elements at the join: {Unowned})",
                         command.SourceName, placementStatus,
                         string.Join(",", joinSuppressor.LastUnownedJoinElementIds));

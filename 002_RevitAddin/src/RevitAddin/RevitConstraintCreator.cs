@@ -264,7 +264,7 @@ public sealed class RevitConstraintCreator {
 			() => {
 				// The observation is taken before the dimension exists. It is enlisted only after
 				// the locked dimension reads back with two references.
-				var observation = preservation.CaptureMetadataObservation(members, []);
+				var observation = preservation.CaptureMetadataObservation(members, new HashSet<Guid>());
 				var result = CreateWallPairDimension(document, plan, a, b, view, preservation);
 				if (result.Id is not { } id) {
 					return result;
@@ -331,7 +331,7 @@ public sealed class RevitConstraintCreator {
 			Core.FennoRaTransactionName.For(
 				Core.TransactionOp.DeleteRelationConstraint, "Relation constraint"),
 			() => {
-				var observation = preservation.CaptureMetadataObservation(members, []);
+				var observation = preservation.CaptureMetadataObservation(members, new HashSet<Guid>());
 				using var tx = RevitDocumentWriteGuard.NewTransaction(
 					document, Core.FennoRaTransactionName.For(
 						Core.TransactionOp.DeleteRelationConstraint, "Lock Constraint"));
@@ -662,11 +662,11 @@ public sealed class RevitConstraintCreator {
 		Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(
 			version == IdentityVersion - 1
 				? new[] {
-					preservation.ReadMetadata(dimension, [SchemaGuid], null, null),
+					preservation.ReadMetadata(dimension, new HashSet<Guid> { SchemaGuid }, null, null),
 					RevitNativePreservation.TypeState(dimension.DimensionType, null, false),
 				}
 				: new[] {
-					preservation.ReadDimensionFollowingItsReferences(dimension, [SchemaGuid]),
+					preservation.ReadDimensionFollowingItsReferences(dimension, new HashSet<Guid> { SchemaGuid }),
 					RevitNativePreservation.TypeState(dimension.DimensionType, null, false),
 					// The current version also covers where the dimension lies in plan, so a moved
 					// dimension reads as a person's change.

@@ -16,10 +16,11 @@ internal static class RevitCurtainPanelAlias
     {
         // The schema is only built when lookup finds none, so every stamp in the session shares
         // one definition.
-        var schema = Schema.Lookup(SchemaGuid) ?? new SchemaBuilder(SchemaGuid)
+        var builder = Schema.Lookup(SchemaGuid) is null ? new SchemaBuilder(SchemaGuid)
             .SetSchemaName("FennoRaCurtainPanelAlias").SetReadAccessLevel(AccessLevel.Public)
-            .SetWriteAccessLevel(AccessLevel.Public).AddSimpleField(UniqueIdField, typeof(string))
-            .AddSimpleField(AllocatedField, typeof(string)).AddSimpleField(AuthoredField, typeof(string)).Finish();
+            .SetWriteAccessLevel(AccessLevel.Public) : null;
+        builder?.AddSimpleField(UniqueIdField, typeof(string)); builder?.AddSimpleField(AllocatedField, typeof(string)); builder?.AddSimpleField(AuthoredField, typeof(string));
+        var schema = Schema.Lookup(SchemaGuid) ?? builder!.Finish();
         var entity = new Entity(schema);
         // The allocated name is read after duplication, so it is Revit's actual name for the type.
         // The unique id lets a later copy, whose id differs, be told apart.

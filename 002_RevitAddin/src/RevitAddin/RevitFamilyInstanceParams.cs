@@ -202,7 +202,7 @@ internal static class RevitFamilyInstanceParams
         }
         var accepted = new JsonArray();
         // The same step is kept in feet for Set and in metres for Classify.
-        double stepFeet = RevitLengthUnits.ToFeet(InstanceLengthParamPlan.DeltaMeters);
+        double stepFeet = RevitLengthUnits.ToFeet(InstanceLengthParamPlan.ProbeStepMeters);
         foreach ((string name, double initialFeet) in candidates)
         {
             if (accepted.Count >= MaxLengthParams)
@@ -212,17 +212,17 @@ internal static class RevitFamilyInstanceParams
             double initialMeters = RevitLengthUnits.ToMeters(initialFeet);
             (InstanceLengthParamFact? fact, bool tryReverse) = ProbeSingleLengthParam(
                 document, trial, name, initialFeet, initialMeters,
-                stepFeet, InstanceLengthParamPlan.DeltaMeters, defaultBounds);
+                stepFeet, InstanceLengthParamPlan.ProbeStepMeters, defaultBounds);
             // A forward step that was rejected, corrected or unmeasurable gets
             // one try in the opposite direction when the value leaves room.
             if (fact is null && tryReverse
-                && initialMeters > InstanceLengthParamPlan.DeltaMeters * 1.5)
+                && initialMeters > InstanceLengthParamPlan.ProbeStepMeters * 1.5)
             {
                 // Reached only when the initial value exceeds 1.5 × DeltaMeters. With a 0.1 m
                 // delta, the value must exceed 0.15 m, so the reversed value stays above 0.05 m.
                 fact = ProbeSingleLengthParam(
                     document, trial, name, initialFeet, initialMeters,
-                    -stepFeet, -InstanceLengthParamPlan.DeltaMeters, defaultBounds)
+                    -stepFeet, -InstanceLengthParamPlan.ProbeStepMeters, defaultBounds)
                     .Fact;
             }
             if (fact is not null)
@@ -530,7 +530,7 @@ internal static class RevitFamilyInstanceParams
     {
         try
         {
-            return RevitFamilyBodyMeasurement.BoundsAtLocation(trial, location: null);
+            return RevitFamilyBodyMeasurement.BoundsAtLocation(trial, observePoint: null);
         }
         catch (Exceptions.ApplicationException)
         {

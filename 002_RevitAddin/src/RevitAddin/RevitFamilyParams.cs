@@ -686,17 +686,17 @@ internal static partial class RevitFamilyParams
 
     /// <summary>The exact ordered layer rows of the type. Reads only, so it needs no
     /// Transaction. A throwing call means no layers.</summary>
-    public static IReadOnlyList<Wire.LayerEntry> LayersFor(ElementType type)
+    public static IReadOnlyList<Core.Wire.LayerEntry> LayersFor(ElementType type)
     {
         try
         {
             if (CompoundStructureOrNull(type) is not { } compound)
                 return [];
-            var result = new List<Wire.LayerEntry>();
+            var result = new List<Core.Wire.LayerEntry>();
             // Rows follow the order GetLayers returns, and each thickness is converted from feet
             // on its own.
             foreach (var layer in compound.GetLayers())
-                result.Add(new Wire.LayerEntry
+                result.Add(new Core.Wire.LayerEntry
                 {
                     Function = MaterialLayerFunctionMapping.ToDslFunction((int)layer.Function),
                     ThicknessM = ToMeters(layer.Width),

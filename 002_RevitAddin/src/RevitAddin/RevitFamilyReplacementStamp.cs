@@ -32,7 +32,7 @@ internal static class RevitFamilyReplacementStamp
         // with nothing written.
         if (RevitElementIdentityStamp.ReadSourceName(element) != identity.SourceName
             || FennoRaElementIdentity.ReadCopiedFrom(element, originalUniqueId) != identity.IfcGlobalId
-            || RevitWorksharing.WriteRefusal(document, element) != StampTarget.Fields)
+            || RevitWorksharing.WriteRefusal(document, element) != StampTarget.Writable)
             return false;
         // The unique id and stored uid are read before stamping, so the read-back below can prove
         // that neither moved.

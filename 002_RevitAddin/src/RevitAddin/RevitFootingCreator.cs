@@ -442,7 +442,7 @@ public sealed class RevitFootingCreator
 				resolveByName ? command.Family.Value : "", resolveByName ? command.TypeName.Value : "",
 				command.WidthMeters, command.LengthMeters, _log, $"footing {command.SourceName}", out blind,
 				out missed, out mint, out size,
-				requestedThicknessMeters: command.DepthMeters > 0d ? command.DepthMeters : null);
+				requestedDepthM: command.DepthMeters > 0d ? command.DepthMeters : null);
 	}
 
 	/// <summary>

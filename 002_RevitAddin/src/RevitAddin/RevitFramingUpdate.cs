@@ -181,7 +181,7 @@ internal sealed class RevitFramingUpdate
             design.Family.Value, design.TypeName.Value, subject);
         _inapplicableIntents?.Report(StructuralSymbolResolution.MissingFamilyIntent(
             subject, design.Family, design.TypeName,
-            writtenValue: "(the structural family it has)"));
+            placed: "(the structural family it has)"));
 
         return false;
     }

@@ -84,7 +84,7 @@ public sealed class RevitMemberCreator
                 out structuralFamilyUnloaded, out size,
                 out substitution,
                 null, design.ISection, design.Material,
-                requireSectionRepresentation:
+                requestedRectangle:
                     design.RequiresRectangularSection);
         // This is checked before the null type, because an unloaded authored family waits for the
         // user instead of counting as missing.

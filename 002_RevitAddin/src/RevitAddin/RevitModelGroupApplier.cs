@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
-using RevitOverlay;
+using static RevitAddin.RevitOverlay;
 using Serilog;
 
 namespace RevitAddin;

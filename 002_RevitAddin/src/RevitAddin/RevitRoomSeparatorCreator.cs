@@ -117,7 +117,7 @@ public sealed class RevitRoomSeparatorCreator
                     && doc.GetElement(created.Id) is ModelCurve draft)
                 {
                     // Reapply the intended curve.
-                    ((CurveElement)draft).SetGeometryCurve(geometry, keepJoins: true);
+                    ((CurveElement)draft).SetGeometryCurve(geometry, overrideJoins: false);
                     // Regenerated again so the width below reflects the reapplied curve, not the
                     // first result.
                     doc.Regenerate();
@@ -222,7 +222,7 @@ public sealed class RevitRoomSeparatorCreator
             target.SourceName));
         transaction.Start();
         RevitInPlaceWrite.Suppress(transaction);
-        separator.SetGeometryCurve(RevitCreatorSupport.ToRevitCurve(axis), keepJoins: true);
+        separator.SetGeometryCurve(RevitCreatorSupport.ToRevitCurve(axis), overrideJoins: false);
         doc.Regenerate();
         // Commit runs only when the regenerated line matches the target in either end order;
         // otherwise disposal rolls the move back and the element stays as it was.

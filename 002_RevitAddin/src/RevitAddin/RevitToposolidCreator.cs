@@ -118,7 +118,7 @@ public sealed class RevitToposolidCreator
             var options = tx.GetFailureHandlingOptions();
             // Apply failures are handled by the preprocessor. Clearing after rollback keeps a
             // rolled-back attempt from leaving its failure messages behind.
-            options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(onFailure: null));
+            options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
             options.SetClearAfterRollback(true);
             tx.SetFailureHandlingOptions(options);
 
@@ -341,7 +341,7 @@ public sealed class RevitToposolidCreator
             command.SourceName,
             "toposolid",
             CompoundStructurePlan.BuildableWidthMeters(command.Layers, command.ThicknessMeters),
-            new RevitPlacedHostTypeReader(doc).TryGetCompoundWidthMeters(ground.Id.Value));
+            new RevitPlacedHostTypeReader(doc).TryGetCompoundWidthMeters(ground.Id.Value), 0.001);
 
     /// <summary>
     /// Re-type the toposolid in place when its build-up changed. A sub-division that
@@ -618,7 +618,7 @@ public sealed class RevitToposolidCreator
         {
         tx.Start();
         var options = tx.GetFailureHandlingOptions();
-        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(onFailure: null));
+        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
         options.SetClearAfterRollback(true);
         tx.SetFailureHandlingOptions(options);
 
@@ -649,7 +649,7 @@ public sealed class RevitToposolidCreator
 
         RevitDocumentWriteGuard.CommitOwnEditScope(
             editScope,
-            new RevitCreatorSupport.SuppressApplyFailures(onFailure: null));
+            new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
     }
 
     /// <summary>
@@ -684,7 +684,7 @@ public sealed class RevitToposolidCreator
             FennoRaTransactionName.For(TransactionOp.Update, "Toposolid", target.SourceName));
         tx.Start();
         var options = tx.GetFailureHandlingOptions();
-        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(onFailure: null));
+        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
         options.SetClearAfterRollback(true);
         tx.SetFailureHandlingOptions(options);
 
@@ -763,7 +763,7 @@ public sealed class RevitToposolidCreator
             FennoRaTransactionName.For(TransactionOp.Update, "Toposolid", target.SourceName));
         tx.Start();
         var options = tx.GetFailureHandlingOptions();
-        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(onFailure: null));
+        options.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(observeEveryFailure: null));
         options.SetClearAfterRollback(true);
         tx.SetFailureHandlingOptions(options);
         live.Set(desired);

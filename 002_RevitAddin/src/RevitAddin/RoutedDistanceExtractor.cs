@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.IFC;
 using RevitAddin.Core;
 using Serilog;
 using A = Autodesk.Revit.DB.Architecture;
