@@ -194,7 +194,7 @@ internal static class RevitFramingMaterial
 
   private static RoundColumnCandidate RoundCandidate(FamilySymbol symbol)
   {
-    var info = symbol.ToSymbolInfo();
+    var info = RevitFamilyParams.ToSymbolInfo(symbol);
     // A section counts as square when width and height differ by at most 0.001 m. For example,
     // 0.300 and 0.3005 give size 0.300, while 0.300 and 0.400 give null. A missing height leaves
     // the width as the size.

@@ -82,4 +82,8 @@ public enum BuiltInCategory
     OST_WindowTags = -2000600,
     OST_Windows = -2000014,
     ToString = -2010034,
+    OST_PathOfTravelLines = -2000834,
+    OST_DuctInsulations = -2008123,
+    OST_PipeInsulations = -2008122,
+    OST_DuctLinings = -2008124,
 }
