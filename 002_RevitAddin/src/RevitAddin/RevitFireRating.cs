@@ -36,7 +36,7 @@ internal static class RevitFireRating
     {
         // Any state other than Readable answers null.
         var reading = FireRatingParameter.Read(element);
-        return reading.State == FireRatingState.Readable ? reading.Hours : null;
+        return reading.State == FireRatingState.Hours ? reading.Hours : null;
     }
 
     public static bool Write(Element element, IElementCommand target, IInapplicableIntentSink findings)
