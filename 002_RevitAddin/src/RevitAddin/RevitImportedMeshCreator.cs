@@ -8,7 +8,10 @@ namespace RevitAddin;
 /// <summary>Exact foreign-CAD triangulations as generic DirectShape meshes, not Pipe/Duct placeholders.</summary>
 internal sealed class RevitImportedMeshCreator
 {
+    private readonly Serilog.ILogger _log;
     private Document? _document;
+
+    internal RevitImportedMeshCreator(Serilog.ILogger log) => _log = log;
 
     internal void SetActiveDocument(Document document) => _document = document;
 

@@ -16,7 +16,7 @@ namespace RevitAddin;
 /// Places a decoded MEP run command as a Revit pipe, duct, cable tray or conduit on a level of its own,
 /// sizes, insulates and joins it, and reports what Revit could not do.
 /// </summary>
-public sealed class RevitMepCurveCreator
+public sealed partial class RevitMepCurveCreator
 {
     /// <summary>
     /// Fields that get a clean report after a successful create unless this call refused them.
