@@ -88,15 +88,17 @@ internal static class RevitColumnCladdingGeometry
                     RevitLengthUnits.ToMeters(start.Y),
                     RevitLengthUnits.ToMeters(end.X),
                     RevitLengthUnits.ToMeters(end.Y),
-                    Thickness: 0,
-                    ExtensionRole: "finish_face_exterior",
-                    IsExterior: outward.DotProduct(plane.FaceNormal) < 0,
+                    ThicknessMeters: 0,
+                    LocationLineRef: "finish_face_exterior",
+                    Flipped: outward.DotProduct(plane.FaceNormal) < 0,
                     // Math: JOIN-MOD
                     // Math: CLAD-COLUMN-ORIGIN
                     // IfcLocalPlacement composes every ancestor placement into
                     // document coordinates (see RevitWallJoinMath.Additions),
                     // so the column's own heights are document heights too.
-                    BaseZMeters: RevitLengthUnits.ToMeters(transform.Origin.Z));
+                    BaseElevationMeters: RevitLengthUnits.ToMeters(transform.Origin.Z),
+                    BaseOffsetMeters: 0,
+                    IsColumnFace: true);
             }
         }
 
@@ -159,14 +161,16 @@ internal static class RevitColumnCladdingGeometry
                     RevitLengthUnits.ToMeters(start.Y),
                     RevitLengthUnits.ToMeters(end.X),
                     RevitLengthUnits.ToMeters(end.Y),
-                    Thickness: 0,
-                    ExtensionRole: "finish_face_exterior",
-                    IsExterior: curveArea > 0,
-                    BaseZMeters: RevitLengthUnits.ToMeters(transform.Origin.Z),
+                    ThicknessMeters: 0,
+                    LocationLineRef: "finish_face_exterior",
+                    Flipped: curveArea > 0,
+                    BaseElevationMeters: RevitLengthUnits.ToMeters(transform.Origin.Z),
+                    BaseOffsetMeters: 0,
                     PointOnArcMeters: new PointXYZ(
                         RevitLengthUnits.ToMeters(middle.X),
                         RevitLengthUnits.ToMeters(middle.Y),
-                        0));
+                        0),
+                    IsColumnFace: true);
             }
         }
 

@@ -77,7 +77,7 @@ public sealed class RevitImportPlaceholderCreator
         }
         // Initial writes skip the hand-move check. Later writes compare against the last written
         // command when it is an import placeholder command, else the stored one.
-        if(context.Intent!=WriteIntent.Initial
+        if(context.Intent!=WriteIntent.RecoverCurrent
             && !ImportPlaceholderGeometry.CanOverwrite(
         current,context.LastWritten as CreateImportPlaceholderCommand??state.Command,command))
     {

@@ -88,7 +88,7 @@ internal sealed class RevitImportedMeshCreator
             ImportPlaceholderGeometry.SameFrame(live.Frame, state.WrittenFrame);
         // ReviewOnly proceeds past a detected human edit and replaces the body with the command's
         // mesh.
-        if (!metadataChangedByEdit && !placementChangedByEdit && context.Intent != WriteIntent.ReviewOnly)
+        if (!metadataChangedByEdit && !placementChangedByEdit && context.Intent != WriteIntent.RecoverCurrent)
             throw new InvalidOperationException("Preserved human imported-mesh body, class or placement edit; reconcile before design overwrite.");
 
         // The finally block disposes the transaction on every path, including throws from

@@ -540,9 +540,7 @@ namespace RevitAddin
             var targetBefore = audit.Preservation.Capture(
                 targetRun,
                 authority,
-                removable: mergeBefore?.Removable,
-                connectorFieldsMayChange: true,
-                structuralSpecificationTypeMayChange: false);
+                deletable: mergeBefore?.Removable);
             var originalEnd = targetLine.GetEndPoint(targetIndex);
             var farEnd = targetLine.GetEndPoint(1 - targetIndex);
             // The far end's physical peers are captured now so the check can prove the elbow left
