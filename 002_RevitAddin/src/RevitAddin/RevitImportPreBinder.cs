@@ -324,7 +324,7 @@ public sealed class RevitImportPreBinder
                         // Stage owns its write's transaction and throws with the real
                         // cause when the native change is refused (plan §9).
                         Stage("Bind imported source metadata",
-                            () => RevitIfcPsetParameters.EnsureBoundBeforeWriting(document, _log));
+                            () => RevitIfcPsetParameters.EnsureBoundBeforeWriting(document, _log, null!));
                         Stage("Record imported source assemblies", () =>
                         {
                             RecordSourceAssemblies(document, preservation, assemblies);
@@ -362,11 +362,9 @@ public sealed class RevitImportPreBinder
                             decision => new AppliedBaselineRecord(
                                 decision.ElementId!.Value,
                                 CommandFingerprint.Compute(commandsByName[decision.Candidate.SourceName]),
-                                UnknownElement: false,
-                                RejectedByValidation: false,
                                 Refused: null,
-                                AssemblySourceCreated: true,
-                                HeldBack: null),
+                                Adopted: true,
+                                Held: null),
                             StringComparer.Ordinal);
                     // Stamps are read before the save stage, so they are stored together with the
                     // records and baselines they belong to.

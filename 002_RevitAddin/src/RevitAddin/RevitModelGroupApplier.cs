@@ -132,19 +132,19 @@ internal sealed class RevitModelGroupApplier
             points.AddRange(members.Select(m => new Vec3(m.Anchor.X, m.Anchor.Y, m.Anchor.Z)));
             // When Centroid yields nothing, the group adds neither glyphs nor stamps, and it is
             // not counted as unresolved either.
-            if (ModelGroupPlan.Centroid(points) is { } centroid)
+            if (ModelGroupPlan.Centroid(points, ModelGroupPlan.PinLiftFeet) is { } centroid)
             {
                 var centroidXyz = new XYZ(centroid.X, centroid.Y, centroid.Z);
                 // The label sits at the highest member top. For member tops of 3.0 and 7.5, the
                 // label Z is 7.5.
                 var labelZ = members.Max(m => m.TopZ);
                 elements.Add(new InferredConnectionsElementGlyph(
-                    Anchor: centroidXyz, BoxMin: null, BoxMax: null, labelZ, colour, IsPlacementMarker: true));
+                    Anchor: centroidXyz, BoxMin: null, BoxMax: null, labelZ, colour, IsRoot: true));
                 foreach (var m in members)
                 {
                     elements.Add(new InferredConnectionsElementGlyph(
                         Anchor: m.Anchor, BoxMin: m.BoxMin, BoxMax: m.BoxMax, m.TopZ, colour,
-                        IsPlacementMarker: false));
+                        IsRoot: false));
                     leaders.Add(new InferredConnectionsArrowGlyph(centroidXyz, m.Anchor, colour));
                     stamps.Add(new Stamp(m.Id, group.InstanceName, m.Name));
                 }
