@@ -32,7 +32,7 @@ internal static class RevitDestructiveRequalification
         if (element == null) return null;
         // Fresh native reads through a probe that does not record them;
         // a re-derived hold skips the recovery evidence read.
-        var probe = new RevitNativePreservation(document, recordReads: false);
+        var probe = new RevitNativePreservation(document, false);
         var nativeToken = owed.ReDerived
             ? null
             : probe.ReadRecoveryEvidence(element, isEligibleClass: null);

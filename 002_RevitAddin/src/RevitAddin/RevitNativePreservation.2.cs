@@ -520,13 +520,13 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     public RevitNativePreservation(
         Document document,
-        bool captureCreationTypes = false)
+        bool allowMutation = false)
     {
         bwc = document;
         _cellSwaps = [];
         // The entry census is read only at construction. When it is not requested, TypesAtEntry is
         // null.
-        _creationAtEntry = captureCreationTypes
+        _creationAtEntry = allowMutation
             ? ReadCreationEntry(bwc)
             : null;
         _latest = new();

@@ -12,6 +12,9 @@ using RevitAddin.Core.Wire;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using WallType = Autodesk.Revit.DB.WallType;
 using Serilog;
+using Grid = Autodesk.Revit.DB.Grid;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Level = Autodesk.Revit.DB.Level;
 
 namespace RevitAddin;
 

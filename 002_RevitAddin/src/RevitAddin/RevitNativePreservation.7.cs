@@ -5,7 +5,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Structure;
 using RevitAddin.Core;
-using RevitAddin.RevitApi;
 
 namespace RevitAddin;
 

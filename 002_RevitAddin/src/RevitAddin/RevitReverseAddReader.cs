@@ -6,6 +6,10 @@ using ColumnKind = RevitAddin.Core.ColumnKind;
 using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 using Level = Autodesk.Revit.DB.Level;
 using WallType = Autodesk.Revit.DB.WallType;
+using CurtainGridLayout = RevitAddin.Core.CurtainGridLayout;
+using CurtainGridLine = Autodesk.Revit.DB.CurtainGridLine;
+using Line = Autodesk.Revit.DB.Line;
+using WallKind = Autodesk.Revit.DB.WallKind;
 
 namespace RevitAddin;
 

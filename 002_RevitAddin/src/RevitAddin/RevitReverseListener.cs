@@ -12,6 +12,8 @@ using RevitAddin.Core.Wire;
 using RevitAddin.Loader;
 using Serilog;
 using Serilog.Events;
+using Level = Autodesk.Revit.DB.Level;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 
 namespace RevitAddin;
 

@@ -8,6 +8,11 @@ using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
 using Level = Autodesk.Revit.DB.Level;
 using WallType = Autodesk.Revit.DB.WallType;
 using Serilog;
+using Parameter = Autodesk.Revit.DB.Parameter;
+using Line = Autodesk.Revit.DB.Line;
+using Arc = Autodesk.Revit.DB.Arc;
+using Grid = Autodesk.Revit.DB.Grid;
+using WallKind = Autodesk.Revit.DB.WallKind;
 
 namespace RevitAddin;
 
