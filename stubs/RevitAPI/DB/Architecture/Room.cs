@@ -38,8 +38,9 @@ public partial class RoomTag : Element
         return tag;
     }
 
-    public LinkElementId TaggedLocalRoomId => new(Get<ElementId>("RoomId") ?? ElementId.InvalidElementId);
-    public Room? Room => Document.GetElement(TaggedLocalRoomId.HostElementId) as Room;
+    public ElementId TaggedLocalRoomId => Get<ElementId>("RoomId") ?? ElementId.InvalidElementId;
+    public LinkElementId TaggedRoomId => new(TaggedLocalRoomId);
+    public Room? Room => Document.GetElement(TaggedLocalRoomId) as Room;
     public View? View => Document.GetElement(OwnerViewId) as View;
 
     public FamilySymbol? RoomTagType

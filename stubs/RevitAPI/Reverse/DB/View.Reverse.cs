@@ -5,6 +5,10 @@ public partial class View
 {
     /// <summary>The view this one depends on; InvalidElementId for a view that is not a dependent.</summary>
     public ElementId GetPrimaryViewId() => Get<ElementId>("PrimaryViewId") ?? ElementId.InvalidElementId;
+
+    /// <summary>The views that depend on this one (whose primary view it is).</summary>
+    public ICollection<ElementId> GetDependentViewIds() =>
+        Document.AllElements.OfType<View>().Where(view => view.GetPrimaryViewId() == Id).Select(view => view.Id).ToList();
 }
 
 public partial class ViewCropRegionShapeManager
