@@ -12,4 +12,13 @@ public enum NativeObjectKind
     ScheduleField,
     SheetTitle,
     WallOpening,
+    Element,
+    Sheet,
+    SharedParameter,
+    Material,
+    DisplayBandDefinition,
+    HostGraphics,
+    NestedFamilyType,
+    TopLevelFamilyType,
+    Unknown,
 }

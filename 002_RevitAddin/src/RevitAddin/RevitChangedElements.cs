@@ -17,12 +17,12 @@ internal static class RevitChangedElements
         Element element,
         Element? sketchOwner,
         IReadOnlySet<long>? partsOfNewTypes = null) => new(
-        ElementClass: element.GetType().Name,
-        RevitBookkeeping: RevitNativeObjectFacts.IsRevitsBookkeeping(element),
-        SketchOwner: sketchOwner?.Id.Value,
-        SketchOwnerClass: sketchOwner?.GetType().Name,
+        ClassName: element.GetType().Name,
+        RevitsBookkeeping: RevitNativeObjectFacts.IsRevitsBookkeeping(element),
+        SketchOwnerId: sketchOwner?.Id.Value,
+        SketchOwnerClassName: sketchOwner?.GetType().Name,
         TypeOrPartOfANewType: TypeOrPartOfANewType(element, partsOfNewTypes ?? new HashSet<long>()),
-        MirrorBookkeeping: IsRevitsMepBookkeeping(element));
+        RevitsMepBookkeeping: IsRevitsMepBookkeeping(element));
 
     // Revit's own MEP bookkeeping, two kinds: the center line of a run, and a system browser view
     // that is not a template.

@@ -16,16 +16,16 @@ internal static class RevitNativeObjectFacts
         // StoresData counts every schema, including writable ones that ReadStorage skips.
         return new RevitAddin.Core.NativeEffectFacts(
             AddedByOperation: addedByOperation,
-            Saved: true,
+            Exists: true,
             Kind: KindOf(element),
-            Categorized: element.Category is not null,
-            OwnedByView: element.OwnerViewId != ElementId.InvalidElementId,
-            TypedByType: element.GetTypeId() != ElementId.InvalidElementId,
-            StoresData: element.GetEntitySchemaGuids().Count > 0,
+            HasCategory: element.Category is not null,
+            HasOwnerView: element.OwnerViewId != ElementId.InvalidElementId,
+            HasType: element.GetTypeId() != ElementId.InvalidElementId,
+            HasStorage: element.GetEntitySchemaGuids().Count > 0,
             HasWritableParameter: element.Parameters.Cast<Parameter>()
                 .Any(parameter => !parameter.IsReadOnly),
             // A sketch plane whose only dependents are itself.
-            OwnReferenceIsPrivate: isSketchPlane
+            HostsNothing: isSketchPlane
                 && ((SketchPlane)element).GetDependentElements(null)
                     .All(id => id == element.Id));
     }
@@ -38,12 +38,12 @@ internal static class RevitNativeObjectFacts
     internal static RevitAddin.Core.NativeEffectFacts Absent(bool addedByOperation) =>
         new(
             AddedByOperation: addedByOperation,
-            Saved: false,
+            Exists: false,
             Kind: RevitAddin.Core.NativeObjectKind.Unknown,
-            Categorized: false,
-            OwnedByView: false,
-            TypedByType: false,
-            StoresData: false,
+            HasCategory: false,
+            HasOwnerView: false,
+            HasType: false,
+            HasStorage: false,
             HasWritableParameter: false);
 
     /// <summary>

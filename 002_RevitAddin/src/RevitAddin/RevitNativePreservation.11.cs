@@ -41,7 +41,7 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     private static object? RailCurveAppearance(Autodesk.Revit.DB.Element element)
         => element is Autodesk.Revit.DB.ModelCurve curve && IsRailPathExtension(curve)
-            ? new { LineStyle = curve.LineStyle?.UniqueId, curve.IsReferenceLine, curve.SupportsTangentLocks }
+            ? new { LineStyle = curve.LineStyle?.UniqueId, curve.IsReferenceLine, SupportsTangentLocks = curve.SupportsTangentLocks() }
             : null;
 
     private IReadOnlyCollection<ElementField> RailModelCurveFields(
@@ -322,7 +322,7 @@ internal sealed partial class RevitNativePreservation
                 || curve.SketchPlane is not null
                 || !IsRailPathExtension(curve)
                 || curve.IsReferenceLine
-                || curve.SupportsTangentLocks
+                || curve.SupportsTangentLocks()
                 || !SameRailCurvePath(
                     RevitRailingCreator.PathSegmentsOf([pathCurve]),
                     RevitRailingCreator.PathSegmentsOf([curve.GeometryCurve])))

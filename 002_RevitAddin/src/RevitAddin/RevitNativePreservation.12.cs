@@ -250,7 +250,7 @@ sealed partial class RevitNativePreservation
 
     /// <summary>Reads the protected states of a root's run center lines in ordinal order.</summary>
     string[] ReplacementRunCenterLineStates(Element root, IReadOnlyCollection<ElementField> fields) => RevitNativeObjectFacts.RunCenterLines(root)
-        .Select(part => RunCenterLineState(part, Read(part, fields, [], readWhole: false)))
+        .Select(part => RunCenterLineState(part, Read(part, fields, new HashSet<Guid>())))
         .Order(StringComparer.Ordinal).ToArray();
 
     /// <summary>

@@ -10,7 +10,7 @@ internal sealed partial class RevitNativePreservation
 {
     /// <summary>Covers a transaction, retaining native evidence before ordering or commit can hide it.</summary>
     private StepAttempt<T> Attempt<T>(string transactionName, Func<T> write, Func<T, bool> landed,
-        RetryEvidence? retry)
+        RetryEvidence? retry = null)
     {
         UnobservedEffects unobservedBeforeFailure = UnobservedEffects.None;
         ForgetDeletedViews();

@@ -193,10 +193,10 @@ internal sealed partial class RevitNativePreservation
         GeometryObject geometry = target is null || parsed is null || (!known && !compareOnly) || parsed.ElementReferenceType == ElementReferenceType.REFERENCE_TYPE_NONE ? null : target.GetGeometryObjectFromReference(parsed);
         var verdict = NativeReferenceReading.Decide(new NativeReferenceFacts(
             Linked: linked,
-            Resolves: target is not null,
-            KnownProfile: known,
-            CategoryAuthorityPresent: ReferenceTargetKind(target),
-            AnchorGeometryQualified: geometry is PlanarFace or Curve or Edge,
+            TargetFound: target is not null,
+            TargetQualified: known,
+            Target: ReferenceTargetKind(target),
+            GeometryPositioned: geometry is PlanarFace or Curve or Edge,
             ReferencesAvailable: referencesAvailable,
             MeasurementFollows: measurementFollows,
             CompareOnly: compareOnly));

@@ -266,7 +266,7 @@ internal sealed partial class RevitNativePreservation
                 return $"Protected native element {id} is missing or has a different identity.";
             var currentState = expected.Read(element);
             if (!SameOnStandingViews(expected.State, currentState, element))
-                return "Protected native state changed for " + ChangeOf(expected, currentState).Summary + ".";
+                return "Protected native state changed for " + ChangeOf(expected, currentState).Description + ".";
         }
         // An id required to be deleted fails if it still resolves.
         return _deleted.Contains(id) && bwc.GetElement(new ElementId(id)) is not null

@@ -107,17 +107,17 @@ internal sealed partial class RevitNativePreservation
         /// <summary>Captured raw tree; an absent getter result is a real value.</summary>
         internal List<(
             long Id,
-            string Type,
+            string Uid,
             ElementField[] Fields,
-            string ParameterHash,
-            RailPathObservation Path)> Elements { get; } =
+            string State,
+            RailPathObservation RailPath)> Elements { get; } =
             new();
 
         /// <summary>Names of the stair's own rails — the only type-parameter carriers.</summary>
         internal string[] RailUids { get; set; } = Array.Empty<string>();
 
         /// <summary>Element and family type names by captured element id.</summary>
-        internal Dictionary<long, (string ElementType, string FamilyType)> Types { get; } =
+        internal Dictionary<long, (string Uid, string State)> Types { get; } =
             new();
 
         /// <summary>Dimension ids that regenerating member geometry rewrites.</summary>
@@ -132,6 +132,12 @@ internal sealed partial class RevitNativePreservation
         /// View ids mapped to their declared element scope.
         /// </summary>
         internal Dictionary<long, IReadOnlySet<long>> ViewScopes { get; } = new();
+
+        /// <summary>Rows (by index in Elements) a regenerated rail path may re-type, with the fields allowed to move.</summary>
+        internal Dictionary<int, ElementField[]> PathTypedObservations { get; } = new();
+
+        /// <summary>Rail and path states that hold whatever anchor the rail is moved to, by UniqueId.</summary>
+        internal Dictionary<string, ObservationState> AnchorIrrelevantPathRailStates { get; } = new(StringComparer.Ordinal);
     }
 
     /// <summary>

@@ -259,10 +259,10 @@ internal sealed partial class RevitNativePreservation
         // Maps each row's UniqueId to its index in tree.Elements. ToDictionary throws if two rows
         // share a UniqueId.
         var rows = tree.Elements.Select(
-                (row, index) => (row.ElementUid, index))
-            .ToDictionary(row => row.ElementUid, row => row.index,
+                (row, index) => (row.Uid, index))
+            .ToDictionary(row => row.Uid, row => row.index,
                 StringComparer.Ordinal);
-        var rails = tree.Elements.Select(row => bwc.GetElement(row.ElementUid))
+        var rails = tree.Elements.Select(row => bwc.GetElement(row.Uid))
             .OfType<ContinuousRail>()
             .ToArray();
         // Set before the index is read, because the index is built from these rail ids.
@@ -296,8 +296,8 @@ internal sealed partial class RevitNativePreservation
                 {
                     QualifyPathObservation(plane,
                         new RailPathObservation(host.UniqueId, rail.UniqueId,
-                            plane.UniqueId, planeHostOffset, PlaneFrame: anchor,
-                            DatumPlane: null));
+                            plane.UniqueId, planeHostOffset, Plane: anchor,
+                            Datum: null));
                 }
             }
             foreach (var curveId in paths.CurvesOf(rail.UniqueId)
@@ -309,8 +309,8 @@ internal sealed partial class RevitNativePreservation
                 {
                     QualifyPathObservation(curve,
                         new RailPathObservation(host.UniqueId, rail.UniqueId,
-                            curve.UniqueId, curveHostOffset, PlaneFrame: null,
-                            DatumPlane: null));
+                            curve.UniqueId, curveHostOffset, Plane: null,
+                            Datum: null));
                 }
             }
             foreach (var datumId in paths.DatumsOf(rail.UniqueId)
@@ -324,7 +324,7 @@ internal sealed partial class RevitNativePreservation
                     QualifyPathObservation(datum,
                         new RailPathObservation(host.UniqueId, rail.UniqueId,
                             datum.UniqueId, datumHostOffset,
-                            PlaneFrame: null, datumObservation));
+                            Plane: null, datumObservation));
                 }
             }
 
@@ -349,9 +349,9 @@ internal sealed partial class RevitNativePreservation
                         ContinuousRailPathState(rail, fields,
                             new RailPathObservation(host.UniqueId, rail.UniqueId,
                                 rail.UniqueId, host_offset,
-                                PlaneFrame: null,
-                                DatumPlane: null)),
-                        current.TypeId.Value);
+                                Plane: null,
+                                Datum: null)),
+                        current.GetTypeId().Value);
                     tree.AnchorIrrelevantPathRailStates.TryAdd(rail.UniqueId,
                         state);
                 }
@@ -361,14 +361,14 @@ internal sealed partial class RevitNativePreservation
                     && ContinuousRailPathState(rail, fields,
                         new RailPathObservation(host.UniqueId, rail.UniqueId,
                             observed_path.UniqueId, observed_offset,
-                            PlaneFrame: null,
-                            DatumPlane: null))
-                        is am<bool> whole_path_changed
+                            Plane: null,
+                            Datum: null))
+                        is CollapsedRailPath whole_path_changed
                     && whole_path_changed.FreezeElement())
                 {
                     tree.AnchorIrrelevantPathRailStates.TryAdd(observed_path.UniqueId,
                         new ObservationState(observed_path.Name, whole_path_changed,
-                            observed_path.TypeId.Value));
+                            observed_path.GetTypeId().Value));
                 }
             }
 
@@ -401,7 +401,7 @@ internal sealed partial class RevitNativePreservation
             && observation is not null
             && observation.RailUid == rail.UniqueId
             && HasOriginalHostOffset(rail, observation)
-            ? new am<bool>(true)
+            ? new CollapsedRailPath(true)
             : RailPathState(rail.GetPath());
     }
 
@@ -419,7 +419,7 @@ internal sealed partial class RevitNativePreservation
             && observation is not null
             && paths?.IsUnique(observation.RailUid, path.UniqueId) == true
             && HasOriginalHostOffset(path, observation)
-            ? new am<bool>(true)
+            ? new CollapsedRailPath(true)
             : path.AllCurveLoops.Cast<CurveArray>().Select(loop =>
                 RailPathState(loop.Cast<Curve>())).ToArray();
     }

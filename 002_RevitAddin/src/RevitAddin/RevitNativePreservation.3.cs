@@ -296,17 +296,17 @@ internal sealed partial class RevitNativePreservation
             tracked is null ? null : WritableIntegrationSchemas(element, modelCurveReleases)
                 .Concat(tracked.Schemas).ToHashSet(),
             tracked?.Parameters, tracked?.Builtins, false, false,
-            allowID: tree.ViewScopes.GetValueOrDefault(element.Id.Value),
-            sketchCandidate: false, railPath: railPath, railPaths: railPaths,
-            wallProfileElements: null,
-            regeneratedNeighbor: tree.RegeneratedNeighbor,
-            expectedDatumFeet: hostBottom, spansNoWrite: tree.SpansNoWrite,
-            native: _added.Contains(element.Id.Value)
+            viewScope: tree.ViewScopes.GetValueOrDefault(element.Id.Value),
+            heightFollowsLevel: false, railPath: railPath, railPaths: railPaths,
+            requiredRailDatumViews: null,
+            compareOnly: tree.RegeneratedNeighbor,
+            curtainGridDatumFeet: hostBottom, spansNoWrite: tree.SpansNoWrite,
+            createdInOperation: _added.Contains(element.Id.Value)
                 || _created.ContainsKey(element.Id.Value));
     }
 
-    private bool VerifyObserved(ObservedTree tree, IReadOnlySet<long>? deletable,
-        Action<string>? reportFailure)
+    private bool VerifyObserved(ObservedTree tree, IReadOnlySet<long>? deletable = null,
+        Action<string>? reportFailure = null)
     {
         // The rail path index is read once per verification and shared by every element.
         var railPaths = tree.RailUids.Length == 0
@@ -377,7 +377,7 @@ internal sealed partial class RevitNativePreservation
     /// Removed elements are dropped. Types are frozen with the full cached read rather than the
     /// observed fields.
     /// </summary>
-    private ProtectedState[] FreezeObserved(ObservedTree tree, IReadOnlySet<long>? deletable) =>
+    private ProtectedState[] FreezeObserved(ObservedTree tree, IReadOnlySet<long>? deletable = null) =>
         tree.Elements.Where(row => !Removed(row.Id, deletable))
             .Select(row => FreezeObservedElement(bwc.GetElement(new ElementId(row.Id))!,
                 row.Fields, row.RailPath, tree.RegeneratedNeighbor))

@@ -31,8 +31,8 @@ internal sealed partial class RevitNativePreservation
             // Keyed by view Uid, so the frozen state covers these views and no others.
             string[] requiredViews = datum.Views.Select(view => view.Uid).ToArray();
             return Freeze(element, current => Read(
-                current,
-                observedViews: requiredViews));
+                current, fields,
+                requiredRailDatumViews: requiredViews));
         }
         if (element is Dimension && fields.Contains(ElementField.DimensionStyle))
             return Freeze(element, current => Read(current, fields));
@@ -47,14 +47,14 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     private ProtectedState[] ProtectedStates(ObservedTree tree) => tree.Elements.Select(row => new ProtectedState(
             row.Id,
-            row.Class,
-            element => ReadObserved(tree, element, row.Fields, row.Observation),
-            row.Verifier,
+            row.Uid,
+            element => ReadObserved(tree, element, row.Fields, row.RailPath),
+            row.State,
             WithinRoundOff: tree.WithinRoundOff)).Concat(tree.Types.Select(row => new ProtectedState(
             row.Key,
-            row.Value.Class,
+            row.Value.Uid,
             element => TypeStateCached((ElementType)element),
-            row.Value.Verifier,
+            row.Value.State,
             WithinRoundOff: false))).ToArray();
 
     /// <summary>
@@ -74,8 +74,8 @@ internal sealed partial class RevitNativePreservation
         return Observe(
             host, [], reportFailure,
             surrender,
-            regenerating: written is { } id ? new HashSet<long> { id } : null,
-            checksPriorFeedback: besideItsInserts && written is null);
+            written: written is { } id ? new HashSet<long> { id } : null,
+            besideTheRootsInserts: besideItsInserts && written is null);
     }
 
     /// <summary>

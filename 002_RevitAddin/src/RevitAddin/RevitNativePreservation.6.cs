@@ -304,7 +304,7 @@ internal sealed partial class RevitNativePreservation
         ProtectedState state = Freeze(marker, current => ReadElevationMarkerState(current, placedElevation.Id));
         return new Observation(
             new HashSet<long> { state.Id },
-            () => state.State == state.Read(state.Element),
+            () => state.State == state.Read(marker),
             () => new[] { state },
             [state],
             null,
@@ -343,7 +343,7 @@ internal sealed partial class RevitNativePreservation
             parameters = marker.Parameters.Cast<Parameter>()
                 .OrderBy(parameter => parameter.Id.Value).Select(MarkerParameterState).ToArray(),
             metadata = RevitNativeMetadataState.ReadStorage(
-                marker, new HashSet<Guid>(), includeUnknownSize: false),
+                marker, new HashSet<Guid>(), false),
             occupiedSiblings = slots.Select(marker.GetViewId)
                     .Where(id => id != ElementId.InvalidElementId && id != placedElevationId)
                     .Select(id => bwc!.GetElement(id) is ViewSection sibling
@@ -506,7 +506,7 @@ internal sealed partial class RevitNativePreservation
         ProtectedState state = Freeze(element, read);
         return new Observation(
             new HashSet<long> { state.Id },
-            () => state.State == state.Read(state.Element),
+            () => state.State == state.Read(element),
             () => new[] { state },
             [state],
             null, null);

@@ -46,7 +46,7 @@ internal sealed partial class RevitNativePreservation
         // A view target is recorded through RecordCreatedView and skipped in the next loop, so it
         // is not frozen a second time with the new-view identity reader.
         if (target is View view)
-            RecordCreatedView(view, structuralView: true);
+            RecordCreatedView(view, qualifiedKind: true);
         foreach (Element element in elements)
         {
             if (ReferenceEquals(element, target) && target is View)
@@ -82,7 +82,7 @@ internal sealed partial class RevitNativePreservation
         RequireExportSetup();
         // && binds tighter than ||, so orthographic 3D views, elevations and sections count as
         // structural, while perspective 3D views and every other view type do not.
-        RecordCreatedView(view, structuralView: view is View3D view3D && !view3D.IsPerspective
+        RecordCreatedView(view, qualifiedKind: view is View3D view3D && !view3D.IsPerspective
             || view.ViewType is ViewType.Elevation or ViewType.Section);
     }
 
@@ -134,6 +134,7 @@ internal sealed partial class RevitNativePreservation
         };
         // When the height follows the level, heights are taken relative to the outline's lowest point.
         double origin = heightFollowsLevel && profile is not null ? profile.Min.Z : 0;
+        double[] Value(XYZ point) => [point.X, point.Y, point.Z - origin];
         return new
         {
             min = profile is null ? null : Value(profile.Min),

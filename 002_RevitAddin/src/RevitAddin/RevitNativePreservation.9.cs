@@ -54,9 +54,9 @@ internal sealed partial class RevitNativePreservation
             new HashSet<long> { id },
             () => Levels(level) == before,
             () => [new ProtectedState(id, uid, Levels, before,
-                sectionWitnesses: sectionWitnesses)],
+                SectionWitnesses: sectionWitnesses)],
             [new ProtectedState(id, uid, Levels, before,
-                sectionWitnesses: sectionWitnesses)]);
+                SectionWitnesses: sectionWitnesses)]);
 
         // A rename adds the renamed-association check and an elevation edit adds the
         // moving-element check. A single-elevation edit returns only the level's own observation.
@@ -95,7 +95,7 @@ internal sealed partial class RevitNativePreservation
         // A template plan's payload is a fingerprint of the elements bound to its view template,
         // or "none" when it has no template.
         var before = plans.Where(plan => plan.IsTemplate)
-            .Select(plan => new ProtectedState(plan.Id.Value, plan.UniqueId, element =>
+            .Select(plan => Freeze(plan, element =>
                 (element as ViewPlan)!.ViewTemplateId == ElementId.InvalidElementId
                     ? "none" : FingerprintCache.For(bwc!, bwc!.GetElement((element as ViewPlan)!.ViewTemplateId)!
                         .GetDependentElements(new BindingAssociationFilter(
@@ -111,28 +111,26 @@ internal sealed partial class RevitNativePreservation
         // therefore left out of the normalised comparison.
         var frozenReferences = new HashSet<long>(named.Where(element => !RevitAuthoredStateReadings.IsQualified(element)).Select(element => element.Id.Value));
         var unchanged = plans.Where(plan => !plan.IsTemplate)
-            .Select(plan => new ProtectedState(plan.Id.Value, plan.UniqueId,
-                element => BindingEncoding.Normalised((element as View)!, oldName),
-                views: viewName))
+            .Select(plan => Freeze(plan,
+                element => BindingEncoding.Normalised((element as View)!, oldName)))
             .Concat(named.Where(element => !frozenReferences.Contains(element.Id.Value))
-                .Select(element => new ProtectedState(element.Id.Value, element.UniqueId,
-                element => BindingEncoding.Normalised(element!, oldName), views: viewName)))
+                .Select(element => Freeze(element,
+                element => BindingEncoding.Normalised(element!, oldName))))
             // A rename changes the associations' Level parameter value but not id/Uid.
             .Concat(RailingsRenamedWith(named)
                 .Where(id => !frozenReferences.Contains(id))
                 .Select(id => bwc!.GetElement(new ElementId(id))).OfType<Element>()
-                .Select(part => new ProtectedState(part.Id.Value, part.UniqueId,
-                    element => RevitAuthoredStateReadings.RequiredElement(element).Association(ownerHostedViews: true) ?? "none",
-                    views: new HashSet<long> { -1005112L })))
+                .Select(part => Freeze(part,
+                    element => RevitAuthoredStateReadings.RequiredElement(element).Association(ownerHostedViews: true) ?? "none")))
             .ToArray();
         return Combine([
             new Observation(before.Select(state => state.Id).ToHashSet(),
                 () => before.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } plan
-                    && Freeze(plan, element => TemplatedBy(element!, false)).Payload == state.Payload),
+                    && state.Read(plan) == state.State),
                 () => [.. before], before),
             new Observation(unchanged.Select(state => state.Id).ToHashSet(),
                 () => unchanged.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } element
-                    && state.Payload == Freeze(element, ReadFullCached).Payload),
+                    && state.Read(element) == state.State),
                 () => [.. unchanged], unchanged)]);
     }
 
@@ -245,7 +243,7 @@ internal sealed partial class RevitNativePreservation
         var scope = riding.Keys.Concat(members).Concat(syncedPoints).ToArray();
         var first = new Observation(new HashSet<long>(scope),
             () => before.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } element
-                && Freeze(element, ReadFullCached).Payload == state.Payload),
+                && Freeze(element, ReadFullCached).State == state.State),
             () => [.. before], before,
             new HashSet<long>(members.Concat(syncedPoints)), societies);
         return Combine([first, .. dimension]);

@@ -176,7 +176,7 @@ internal sealed partial class RevitNativePreservation
 
     /// <summary>Bounds interface/type/property/schema metadata without charging bulky geometry.</summary>
     internal string ReadMetadata(Element element, IReadOnlySet<Guid> schemas,
-        IReadOnlySet<Guid>? parameters,
+        IReadOnlySet<Guid>? parameters = null,
         IReadOnlySet<long>? writableBuiltins = null)
     {
         // In this condition, && binds tighter than ||. A parameter is writable if it is shared and

@@ -19,7 +19,7 @@ internal sealed partial class RevitNativePreservation
     private readonly Dictionary<long, long> _cellSwaps = [];
     private long _observations;
     private Document bwc;
-    private readonly CreationEntryCensus _creationAtEntry = new();
+    private readonly CreationEntryCensus? _creationAtEntry;
     private readonly PersistentDictionary<long, ProtectedState> _latest;
     private StepEffects? _step;
     private readonly PersistentSet<long> _scope;
@@ -27,8 +27,8 @@ internal sealed partial class RevitNativePreservation
     private readonly PersistentSet<long> _modified;
     private readonly PersistentSet<long> _deleted;
     private readonly PersistentDictionary<long, string> _created;
-    private readonly PersistentDictionary<long, (string Name, string Longest)> _activated;
-    private readonly PersistentDictionary<long, (string Revealed, string Vertical, Func<ElementType, string> Read)> _layerWrites;
+    private readonly PersistentDictionary<long, (string Uid, string State)> _activated;
+    private readonly PersistentDictionary<long, (string Uid, string State, Func<ElementType, string> Read)> _layerWrites;
     private View[]? _views;
     private string[]? _viewUids;
     private string? _qualificationFailure;
@@ -189,7 +189,7 @@ internal sealed partial class RevitNativePreservation
                 // A new child without a qualified profile is accepted only when it is classified
                 // as replaced.
                 foreach (var part in derivedElements.Where(part => !KnownProfile(part)
-                    && NativeEffectDisposition.Classify(RevitNativeObjectFacts.Of(part)) != NativeEffect.Replace))
+                    && NativeEffectDisposition.Classify(RevitNativeObjectFacts.Of(part, true)) != NativeEffect.Replace))
                     throw new InvalidOperationException($"The new native child {part.Id.Value} ({part.GetType().Name}; category={part.Category?.Name ?? "none"}) has no qualified profile.");
                 _added.UnionWith(derived);
                 _step?.Added.UnionWith(derived);

@@ -1,0 +1,123 @@
+using System.Text.Json.Nodes;
+using Autodesk.Revit.DB;
+
+namespace RevitAddin;
+
+/// <summary>Members the other pieces call and none of them holds, written from those calls.</summary>
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>
+    /// The state as the owner's standing views show it: every per-view entry (an object naming its
+    /// view by UniqueId) of a view no longer in the owner's document is dropped.
+    /// </summary>
+    private static string KeepStandingViews(string state, Element owner)
+    {
+        if (string.IsNullOrEmpty(state) || JsonNode.Parse(state) is not { } root) return state;
+        DropGoneViews(root, owner.Document);
+        return root.ToJsonString();
+    }
+
+    private static void DropGoneViews(JsonNode node, Document document)
+    {
+        switch (node)
+        {
+            case JsonArray array:
+                for (int index = array.Count - 1; index >= 0; index--)
+                {
+                    if (array[index] is JsonObject entry && entry["view"] is JsonValue view
+                        && view.TryGetValue(out string? uid) && document.GetElement(uid) is not View)
+                        array.RemoveAt(index);
+                    else if (array[index] is { } item)
+                        DropGoneViews(item, document);
+                }
+                break;
+            case JsonObject obj:
+                foreach (var (_, value) in obj.ToList())
+                    if (value is not null) DropGoneViews(value, document);
+                break;
+        }
+    }
+
+    /// <summary>Whether the element is hosted (as its Revit host reads) by one of the moving owners.</summary>
+    private static bool IsHostedByAnyMovingOwner(Element element, IReadOnlySet<long> movingIds) =>
+        HostOf(element) is { } host && movingIds.Contains(host);
+}
+
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>A root parameter is one the project added (a shared parameter), not one Revit builds in.</summary>
+    private static bool IsRootParameter(Parameter parameter) => parameter.IsShared;
+
+    /// <summary>
+    /// The datum's end as the view draws it in 2D: the view-specific curve's end point, its height
+    /// taken from <paramref name="origin"/>; null when the view draws no view-specific curve.
+    /// </summary>
+    private static double[]? DatumEndState(DatumPlane datum, DatumEnds end, View view, double origin)
+    {
+        Curve? curve = datum.GetCurvesInView(DatumExtentType.ViewSpecific, view).FirstOrDefault();
+        if (curve is null) return null;
+        XYZ point = curve.GetEndPoint(end == DatumEnds.End0 ? 0 : 1);
+        return [point.X, point.Y, point.Z - origin];
+    }
+
+    /// <summary>A datum curve's end points, their heights taken from <paramref name="origin"/>.</summary>
+    private static double[][] NormalizeSourceElevation(Curve curve, double origin)
+    {
+        XYZ start = curve.GetEndPoint(0), end = curve.GetEndPoint(1);
+        return [[start.X, start.Y, start.Z - origin], [end.X, end.Y, end.Z - origin]];
+    }
+
+    /// <summary>
+    /// A view's own state: its kind, scale, detail level, template and crop, and its parameters.
+    /// </summary>
+    private static string ViewState(Element element)
+    {
+        View view = (View)element;
+        return System.Text.Json.JsonSerializer.Serialize(new
+        {
+            type = view.ViewType.ToString(),
+            template = view.IsTemplate,
+            viewTemplate = view.ViewTemplateId == ElementId.InvalidElementId
+                ? null : view.Document.GetElement(view.ViewTemplateId)?.UniqueId,
+            scale = view.Scale,
+            detail = view.DetailLevel.ToString(),
+            cropActive = view.CropBoxActive,
+            parameters = view.Parameters.Cast<Parameter>().OrderBy(parameter => parameter.Id.Value)
+                .Select(parameter => ParameterState(parameter)).ToArray(),
+        });
+    }
+}
+
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>The state a rail path collapses to when a geometry write left it at its original host offset.</summary>
+    private sealed record CollapsedRailPath(bool Unchanged)
+    {
+        /// <summary>Whether the element is frozen as this marker rather than by its full path.</summary>
+        internal bool FreezeElement() => Unchanged;
+    }
+
+    /// <summary>A protected reading of a rail or path element: its name, its state and its type.</summary>
+    private sealed record ObservationState(string Name, object State, long TypeId);
+
+    /// <summary>
+    /// A hosted rail's path elements are regenerated with its railing, so their identities may
+    /// change under a write; a rail without a host railing keeps its own path.
+    /// </summary>
+    private static bool RailingPathIdentityMayBeRegenerated(Autodesk.Revit.DB.Architecture.ContinuousRail rail) =>
+        rail.HostRailingId != ElementId.InvalidElementId;
+
+    /// <summary>Whether every main path of the rail is one of the rail's declared dependents.</summary>
+    private bool RailPathsAreDeclaredDependents(Autodesk.Revit.DB.Architecture.ContinuousRail rail, RailPathIndex paths)
+    {
+        if (paths.MainPaths.GetValueOrDefault(rail.UniqueId) is not { Count: > 0 } mains) return false;
+        var dependents = DependentsOf(rail).ToHashSet();
+        return mains.All(uid => bwc.GetElement(uid) is { } path && dependents.Contains(path.Id));
+    }
+}
+
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>A level's protected state: its elevation and how each overridable view draws it.</summary>
+    private string Levels(Element level) => System.Text.Json.JsonSerializer.Serialize(LevelState((Level)level, false));
+}
