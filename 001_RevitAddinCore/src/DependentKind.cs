@@ -6,4 +6,6 @@ public enum DependentKind
     Dimension,
     ModelElement,
     NestedComponent,
+    Unreadable,
+    SelfOwned,
 }

@@ -226,7 +226,7 @@ internal static class RevitCarryOver
     {
         // Built-in parameters carry negative ids, so only a non-negative, non-shared id is
         // recorded as a project-parameter identity.
-        var captured = new CarryOverValue(BuiltInIdOf(parameter), parameter.Definition.Name, SharedGuidOf(parameter))
+        var captured = new CarryOverValue(BuiltInIdOf(parameter), parameter.Definition.Name, SharedGuidOf(parameter), null, null, null, null)
         {
             ProjectParameterId = parameter.Id.Value >= 0 && !parameter.IsShared ? parameter.Id.Value : null,
             HasValue = parameter.HasValue,
@@ -254,10 +254,10 @@ internal static class RevitCarryOver
         // None means "not built in", while Unmapped means built in but outside NamedBuiltIns. The
         // rule sees the difference.
         if (BuiltInIdOf(parameter) is not { } id)
-            return CarryOverBuiltIn.None;
+            return CarryOverBuiltIn.NotBuiltIn;
         return NamedBuiltIns.TryGetValue((BuiltInParameter)id, out var named)
             ? named
-            : CarryOverBuiltIn.Unmapped;
+            : CarryOverBuiltIn.Other;
     }
 
     /// <summary>The raw <c>BuiltInParameter</c> id, or <see langword="null"/> for a shared or project parameter (the intent's <c>BuiltInParameterId</c>).</summary>
@@ -276,10 +276,10 @@ internal static class RevitCarryOver
     /// <summary>Named <c>BuiltInParameter</c> values the carry-over rule refers to; anything else built-in carries as <see cref="CarryOverBuiltIn.Unmapped"/>.</summary>
     private static readonly Dictionary<BuiltInParameter, CarryOverBuiltIn> NamedBuiltIns = new()
     {
-        [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = CarryOverBuiltIn.AllModelInstanceComments,
-        [BuiltInParameter.ALL_MODEL_MARK] = CarryOverBuiltIn.AllModelMark,
+        [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = CarryOverBuiltIn.Comments,
+        [BuiltInParameter.ALL_MODEL_MARK] = CarryOverBuiltIn.Mark,
         [BuiltInParameter.PHASE_CREATED] = CarryOverBuiltIn.PhaseCreated,
         [BuiltInParameter.PHASE_DEMOLISHED] = CarryOverBuiltIn.PhaseDemolished,
-        [BuiltInParameter.ALL_MODEL_TYPE_MARK] = CarryOverBuiltIn.AllModelTypeMark,
+        [BuiltInParameter.ALL_MODEL_TYPE_MARK] = CarryOverBuiltIn.Other,
     };
 }

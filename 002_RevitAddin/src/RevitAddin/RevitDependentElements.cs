@@ -59,7 +59,7 @@ internal static class RevitDependentElements
         if (ownRailingParts.Contains(dependent.Id.Value) || IsPartOf(dependent, owner)
             || (owner is Stairs stairs && IsStairPart(dependent, stairs)))
             return RevitAddin.Core.DependentKind.SelfOwned;
-        return dependent is Dimension ? RevitAddin.Core.DependentKind.Dimension : RevitAddin.Core.DependentKind.Blocker;
+        return dependent is Dimension ? RevitAddin.Core.DependentKind.Dimension : RevitAddin.Core.DependentKind.ModelElement;
     }
 
     private static bool IsTag(Element dependent)

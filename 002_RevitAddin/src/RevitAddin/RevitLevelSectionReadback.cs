@@ -49,7 +49,7 @@ internal sealed class RevitLevelSectionReadback
         if (FennoRaOwnedLevel.IsOwned(_level))
         {
             // First throws if the captured original state does not include this level.
-            ProtectedState original = observation.Original.First(state => state.Uid == _levelUid);
+            RevitNativePreservation.ProtectedState original = observation.Original.First(state => state.Uid == _levelUid);
             foreach ((string uid, bool appearing) in NativeStateComparison.SectionVisibilityChanges(
                          original.State, _targetFeet))
                 (appearing ? _appearing : _disappearing).Add(uid);
@@ -138,7 +138,7 @@ internal sealed class RevitLevelSectionReadback
             // Serialize<object> writes the runtime type's properties, not only those of the
             // declared return type.
             string json = JsonSerializer.Serialize<object>(
-                RevitNativePreservation.ReadLevelView(level, section, includeScopeBox: true,
+                RevitNativePreservation.ReadLevelView(level, section, normalizeElevation: true,
                     RevitLevelElevation.ProjectFeet(level)));
             _witnesses.Add(uid, json);
         }

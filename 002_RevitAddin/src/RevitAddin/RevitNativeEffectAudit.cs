@@ -269,7 +269,7 @@ internal sealed class RevitNativeEffectAudit : IDisposable
         // collectors hundreds of times at every native call.
         var context = new Lazy<ReadReachContext>(() => ReadReachContext.Of(_document, added, modified));
         cache.ObserveChanges(added, modified, deleted,
-            reachOf: (id, wasAdded) => ReadsReachedBy(id, wasAdded, context.Value), committed);
+            readsReached: (id, wasAdded) => ReadsReachedBy(id, wasAdded, context.Value), committed);
         }
         catch (Exception failure)
         {
@@ -294,14 +294,14 @@ internal sealed class RevitNativeEffectAudit : IDisposable
         var reach = element is null
             ? ReadReach.Unknown
             : NativeStateReadReach.Of(
-                type: kind,
+                revitClassName: kind,
                 added: added,
                 sketchOwner: sketchOwner is null ? null : (sketchOwner.GetType().Name, context.Added.Contains(sketchOwner.Id.Value)),
                 // MEP/analytical bookkeeping Revit acquires incidentally (below), except
                 // element classes whose semantic contract is proven to notice the change.
-                mepBookkeeping: !CheckpointTouches.InstanceClasses.Contains(kind) && RevitNativeObjectFacts.IsRevitsBookkeeping(element),
-                partOfNewType: RevitChangedElements.TypeOrPartOfANewType(element, context.PartsOfNewTypes),
-                mepSystemBookkeeping: RevitChangedElements.IsRevitsMepBookkeeping(element));
+                revitsBookkeeping: !CheckpointTouches.InstanceClasses.Contains(kind) && RevitNativeObjectFacts.IsRevitsBookkeeping(element),
+                newTypeOrPartOfOne: RevitChangedElements.TypeOrPartOfANewType(element, context.PartsOfNewTypes),
+                revitsMepBookkeeping: RevitChangedElements.IsRevitsMepBookkeeping(element));
 
         if (reach == ReadReach.Unknown)
         {

@@ -121,3 +121,9 @@ internal sealed partial class RevitNativePreservation
     /// <summary>A level's protected state: its elevation and how each overridable view draws it.</summary>
     private string Levels(Element level) => System.Text.Json.JsonSerializer.Serialize(LevelState((Level)level, false));
 }
+
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>The parameter a bound element carries its server GUID in: the IFC GUID the binding writes.</summary>
+    internal static readonly BuiltInParameter ServerGuidParameter = BuiltInParameter.IFC_GUID;
+}

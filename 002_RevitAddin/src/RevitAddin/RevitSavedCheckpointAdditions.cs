@@ -134,7 +134,7 @@ internal static class RevitSavedCheckpointAdditions
         Document document, RevitNativePreservation preservation, Wall wall, string ifc, LevelSpec story,
         IReadOnlyDictionary<string, Level> levels)
     {
-        var observation = preservation.Capture(wall);
+        var observation = preservation.Capture(wall, []);
         // A capture whose scope is not exactly the wall alone, or that does not verify, rejects
         // the wall.
         if (observation.Scope.Count != 1 || !observation.Verify()) return null;

@@ -107,7 +107,8 @@ public partial class FamilyInstance : Instance
     public MEPModel? MEPModel => Category?.BuiltInCategory is BuiltInCategory.OST_PipeFitting or BuiltInCategory.OST_DuctFitting or BuiltInCategory.OST_MechanicalEquipment or BuiltInCategory.OST_PlumbingFixtures or BuiltInCategory.OST_ElectricalEquipment or BuiltInCategory.OST_DuctTerminal or BuiltInCategory.OST_PipeAccessory or BuiltInCategory.OST_DuctAccessory ? new MEPModel(this) : null;
 
     public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType) => new List<Reference>();
-    public IList<Reference> GetFamilyPointPlacementReferences() => new List<Reference>();
+    public IList<FamilyPointPlacementReference> GetFamilyPointPlacementReferences() =>
+        Get<List<FamilyPointPlacementReference>>("PointPlacementReferences") ?? new List<FamilyPointPlacementReference>();
 
     public override ElementId LevelId => ParameterValue<ElementId>(BuiltInParameter.FAMILY_LEVEL_PARAM)
         ?? ParameterValue<ElementId>(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM) ?? base.LevelId;
