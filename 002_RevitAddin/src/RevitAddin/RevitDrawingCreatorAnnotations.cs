@@ -37,7 +37,7 @@ internal static class RevitDrawingCreatorAnnotations
         else
         {
             view3d.ViewTemplateId = template.Id;
-            controlsScale = RevitDrawingViewSettings.ControlledBy(template).Template;
+            controlsScale = RevitDrawingViewSettings.ControlledBy(template).Scale;
         }
         document.Regenerate();
         return controlsScale;

@@ -61,7 +61,7 @@ public static class RevitFamilyLibraryReader
             category,
             NonEmpty(family.Name, category),
             symbol.Name,
-            FamilyLibraryMapping.IfcTypeFor(category, isSystemType: false),
+            FamilyLibraryMapping.IfcTypeFor(category, isSystem: false),
             RevitFamilyParams.HostOf(family),
             false,
             false,
@@ -124,7 +124,7 @@ public static class RevitFamilyLibraryReader
                 typeCategory,
                 NonEmpty(elementTypeInstance.FamilyName, typeCategory),
                 elementTypeInstance.Name,
-                FamilyLibraryMapping.IfcTypeFor(typeCategory, isSystemType: true),
+                FamilyLibraryMapping.IfcTypeFor(typeCategory, isSystem: true),
                 defaultType != ElementId.InvalidElementId && elementTypeInstance.Id == defaultType,
                 RevitFamilyParams.ForSystemType(elementTypeInstance),
                 RevitFamilyParams.LayersFor(elementTypeInstance)));

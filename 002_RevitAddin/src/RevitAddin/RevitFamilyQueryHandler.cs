@@ -261,12 +261,12 @@ public sealed class RevitFamilyQueryHandler : IExternalEventHandler, IDisposable
             families = RevitFamilyTypeReader.Read(document, category);
             // Category and, when given, the type-level identities.
             if (narrowing.Identities.Count > 0)
-                families = FamilyTypeIdentityFilter.Apply(families, narrowing.Identities, exact: true);
+                families = FamilyTypeIdentityFilter.Apply(families, narrowing.Identities, fallbackToAllOnNoMatch: false);
         }
         // Whole-project fallback narrowed by identities; never a pick of every family.
         else if (narrowing.Identities.Count > 0)
             families = FamilyTypeIdentityFilter.Apply(
-                RevitFamilyTypeReader.Read(document), narrowing.Identities, exact: false);
+                RevitFamilyTypeReader.Read(document), narrowing.Identities, fallbackToAllOnNoMatch: false);
         else
         {
             _log.Information("[family] no narrowing signal for pick; returning empty (never all families)");

@@ -49,7 +49,7 @@ internal static class RevitFamilyTypeReader
                 "loadable",
                 familyName,
                 symbol.Name,
-                FamilyLibraryMapping.IfcTypeFor(categoryName, isSystemType: false),
+                FamilyLibraryMapping.IfcTypeFor(categoryName, isSystem: false),
                 RevitFamilyParams.ForSymbol(symbol, planBounds.GetValueOrDefault(symbol.Id.Value))));
         }
     }
@@ -101,7 +101,7 @@ internal static class RevitFamilyTypeReader
             "system",
             familyName,
             type.Name,
-            FamilyLibraryMapping.IfcTypeFor(categoryName, isSystemType: true),
+            FamilyLibraryMapping.IfcTypeFor(categoryName, isSystem: true),
             RevitFamilyParams.ForSystemType(type)));
     }
 

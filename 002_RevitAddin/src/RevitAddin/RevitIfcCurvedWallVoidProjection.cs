@@ -65,7 +65,7 @@ internal sealed class RevitIfcCurvedWallVoidProjection
                 sweeps.Add(host.Id.Value, calculated);
             }
 
-            var sweep = RevitCurvedWallNativeCut.Sweep(
+            (double Start, double Depth) sweep = RevitCurvedWallNativeCut.Sweep(
                 host,
                 instance,
                 cut,

@@ -22,7 +22,7 @@ public sealed class RevitIfcPsetParameters
     /// </summary>
     private static readonly HashSet<string> IntegrationParameterNames =
         IfcUserDefinedPsets.RequiredParameters()
-        .Select(static parameter => parameter.Name)
+        .Select(static parameter => parameter.RevitParameter)
         .Append("IfcTag")
         .ToHashSet(StringComparer.Ordinal);
 

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using Serilog;
+using Parameter = Autodesk.Revit.DB.Parameter;
 
 namespace RevitAddin;
 

@@ -2,6 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Level = Autodesk.Revit.DB.Level;
 
 namespace RevitAddin;
 

@@ -187,7 +187,7 @@ internal sealed class RevitViewProvisioner
 				// Taken before the transaction, so it reflects the level's metadata before the
 				// mark is stamped.
 				RevitNativePreservation.Observation observation = preservation.CaptureMetadataObservation(new[] { level },
-					[FennoRaViewMark.SchemaGuid]);
+					new HashSet<Guid> { FennoRaViewMark.SchemaGuid });
 				ViewPlan view;
 				using (Transaction transaction = RevitDocumentWriteGuard.NewTransaction(document, FennoRaTransactionName.For(TransactionOp.ProvisionFloorPlan, "Provision View")))
 				{

@@ -82,4 +82,5 @@ public enum BuiltInCategory
     OST_WindowTags = -2000600,
     OST_Windows = -2000014,
     ToString = -2010034,
+    OST_RvtLinks = -2001353,
 }

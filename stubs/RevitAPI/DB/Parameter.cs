@@ -77,7 +77,12 @@ public partial class Parameter : IDisposable
         };
     }
 
-    public void ClearValue() => Element.WriteSlot(Slot with { Value = null });
+    /// <summary>Clears the value; true once it holds none.</summary>
+    public bool ClearValue()
+    {
+        Element.WriteSlot(Slot with { Value = null });
+        return true;
+    }
 
     private bool Write(StorageType storageType, object? value)
     {

@@ -103,6 +103,6 @@ public partial class InsulationLiningBase
 
 public partial class RevitLinkInstance
 {
-    /// <summary>The linked document when it is loaded (this stand-in's documents link none).</summary>
-    public Document? GetLinkDocument() => null;
+    /// <summary>The linked document when its link type has it loaded.</summary>
+    public Document? GetLinkDocument() => (Document.GetElement(GetTypeId()) as RevitLinkType)?.LinkedDocument is { IsValidObject: true } linked ? linked : null;
 }
