@@ -172,7 +172,7 @@ internal sealed class RevitFamilyLibraryPublisher : IDisposable
         {
             // Any exception, cancellation included, counts as transient so the post is handed
             // back. It is then rethrown so the sender sees the failure.
-            CompletePublication(post, SendOutcome.Transient, null);
+            CompletePublication(post, SendOutcome.Retry, null);
             throw;
         }
     }
