@@ -83,7 +83,7 @@ internal static class RevitDrawingInventory
         // or an unreadable receipt.
         try {
             result = result with {
-                FileTitle = document.Title, DocumentGuid = document.CreationGUID.ToString(),
+                DocumentTitle = document.Title, DocumentCreationGuid = document.CreationGUID.ToString(),
                 ProjectId = ProjectBinding.ReadBoundProjectId(document),
             };
             using (var collector = new FilteredElementCollector(document))
@@ -182,15 +182,15 @@ internal static class RevitDrawingInventory
         Level level => new NativeDrawingResource(
             level.UniqueId, "level", level.Name, null, null, RevitLevelElevation.ProjectMeters(level)),
         ViewFamilyType family => new NativeDrawingResource(
-            family.UniqueId, "view_family_type", family.Name, null, family.ViewFamily.ToString()),
+            family.UniqueId, "view_family_type", family.Name, null, family.ViewFamily.ToString(), null),
         TextNoteType noteType => new NativeDrawingResource(
-            noteType.UniqueId, "text_note_type", noteType.Name),
+            noteType.UniqueId, "text_note_type", noteType.Name, null, null, null),
         DimensionType dimension => new NativeDrawingResource(
-            dimension.UniqueId, "dimension_type", dimension.Name, dimension.FamilyName, dimension.StyleType.ToString()),
+            dimension.UniqueId, "dimension_type", dimension.Name, dimension.FamilyName, dimension.StyleType.ToString(), null),
         FamilySymbol title when title.Category?.BuiltInCategory == BuiltInCategory.OST_TitleBlocks =>
-            new NativeDrawingResource(title.UniqueId, "title_block_type", title.Name, title.FamilyName),
+            new NativeDrawingResource(title.UniqueId, "title_block_type", title.Name, title.FamilyName, null, null),
         FamilySymbol tag => new NativeDrawingResource(
-            tag.UniqueId, "tag_type", tag.Name, tag.FamilyName, tag.Category?.Name),
+            tag.UniqueId, "tag_type", tag.Name, tag.FamilyName, tag.Category?.Name, null),
         _ => throw new InvalidOperationException("An unexpected native drawing resource passed its class filter.")
     };
 

@@ -266,7 +266,7 @@ public sealed class RevitFamilyQueryHandler : IExternalEventHandler, IDisposable
         // Whole-project fallback narrowed by identities; never a pick of every family.
         else if (narrowing.Identities.Count > 0)
             families = FamilyTypeIdentityFilter.Apply(
-                RevitFamilyTypeReader.Read(document), narrowing.Identities, fallbackToAllOnNoMatch: false);
+                RevitFamilyTypeReader.Read(document, null), narrowing.Identities, fallbackToAllOnNoMatch: false);
         else
         {
             _log.Information("[family] no narrowing signal for pick; returning empty (never all families)");
