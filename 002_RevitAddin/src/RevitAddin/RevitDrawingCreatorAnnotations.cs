@@ -143,7 +143,7 @@ internal static class RevitDrawingCreatorAnnotations
             {
                 throw new InvalidOperationException("Revit refused to assign the requested room tag type.");
             }
-            return (roomTag, []);
+            return (roomTag, Array.Empty<Element>());
         }
         var tag = IndependentTag.Create(document, tagType.Id, view.Id, new Reference(target), drawing.Leader ?? false, TagOrientation.Horizontal, point);
         return (tag, []);
@@ -164,7 +164,7 @@ internal static class RevitDrawingCreatorAnnotations
             refs.Append(reference);
         }
         var dim = document.Create.NewDimension(view, line, refs, dimType) ?? throw new InvalidOperationException("Revit refused to create the linear dimension.");
-        return (dim, []);
+        return (dim, Array.Empty<Element>());
     }
 
     private static Reference? ResolveDimensionReference(Element element, View view, XYZ lineDir)
