@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
+using RevitAddin.Core;
 
 namespace RevitAddin;
 
