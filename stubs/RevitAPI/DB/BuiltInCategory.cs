@@ -86,4 +86,5 @@ public enum BuiltInCategory
     OST_DuctInsulations = -2008123,
     OST_PipeInsulations = -2008122,
     OST_DuctLinings = -2008124,
+    OST_RvtLinks = -2001353,
 }
