@@ -128,6 +128,141 @@ public sealed class ServiceClient
         ModelIntents.Acknowledge(intent, receipt);
     }
 
+    /// <summary>
+    /// The client of the configured service: the shared <paramref name="http"/> is pointed at the
+    /// config's base URL unless it already has an origin (a sign-in may have moved it).
+    /// </summary>
+    public static ServiceClient Create(AddinConfig config, HttpClient http, PendingModelRequests modelIntents)
+    {
+        ArgumentNullException.ThrowIfNull(config);
+        ArgumentNullException.ThrowIfNull(http);
+        http.BaseAddress ??= config.ServiceUri;
+        return new ServiceClient(http, modelIntents);
+    }
+
+    /// <summary>
+    /// POST sessions/{id}/events: sends one event of the session; the answer is classified by
+    /// <see cref="SendResult.OfResponseAsync"/>, a transport failure throws.
+    /// </summary>
+    public async Task<SendResult> SendAsync(string sessionId, string sessionToken, IEvent sessionEvent, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(sessionEvent);
+        using var request = Request(HttpMethod.Post, $"sessions/{Escape(sessionId)}/events", sessionToken);
+        request.Content = JsonContent.Create(new EventIn { Event = sessionEvent });
+        using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+        return await SendResult.OfResponseAsync(response, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// GET sessions/{id}/events/stream: the session's server-sent event stream, line by line, from
+    /// after <paramref name="lastEventId"/> when one is given. A stream that sends nothing (not even
+    /// a keep-alive comment) for <paramref name="readTimeout"/> is dead and throws
+    /// <see cref="TimeoutException"/>; a refused subscription throws with its status.
+    /// </summary>
+    public async IAsyncEnumerable<string> StreamLinesAsync(string sessionId, string sessionToken, string? lastEventId,
+        TimeSpan readTimeout, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
+    {
+        using var request = Request(HttpMethod.Get, $"sessions/{Escape(sessionId)}/events/stream", sessionToken);
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        if (lastEventId is not null) request.Headers.TryAddWithoutValidation("Last-Event-ID", lastEventId);
+        // The stream lives as long as the session: only the read timeout below bounds it.
+        RequestTimeouts.ForLongWork(request);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        await using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var reader = new StreamReader(body, Encoding.UTF8);
+        while (true)
+        {
+            string? line;
+            using (var read = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                read.CancelAfter(readTimeout);
+                try
+                {
+                    line = await reader.ReadLineAsync(read.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                {
+                    throw new TimeoutException($"The event stream sent nothing for {readTimeout.TotalSeconds:0} s.");
+                }
+            }
+            if (line is null) yield break;
+            yield return line;
+        }
+    }
+
+    /// <summary>
+    /// POST sessions/{id}/feedback: files a feedback report (message, the disclosed diagnostics and
+    /// the consented screenshot as base64). The service's answer is the result: filed, or refused
+    /// with its status, detail and Retry-After; a request that reaches no service is Unreachable.
+    /// An unreadable acknowledgement throws <see cref="JsonException"/>. <paramref name="timeout"/>
+    /// bounds the post when given.
+    /// </summary>
+    public async Task<FeedbackUploadResult> PostFeedbackAsync(string sessionId, string sessionToken, FeedbackUpload upload,
+        TimeSpan? timeout, CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(upload);
+        using var request = Request(HttpMethod.Post, $"sessions/{Escape(sessionId)}/feedback", sessionToken);
+        var body = new Dictionary<string, object?>
+        {
+            ["message"] = upload.Message,
+            ["client_diagnostics"] = upload.Diagnostics,
+        };
+        if (!upload.Screenshot.IsEmpty) body["screenshot_png_base64"] = Convert.ToBase64String(upload.Screenshot.Span);
+        request.Content = JsonContent.Create(body);
+        using var bounded = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        if (timeout is { } limit) bounded.CancelAfter(limit);
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.SendAsync(request, bounded.Token).ConfigureAwait(false);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode is null)
+        {
+            return new FeedbackUploadResult.Unreachable();
+        }
+        using (response)
+        {
+            if (!response.IsSuccessStatusCode)
+            {
+                var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                var retryAfter = response.Headers.RetryAfter is { } header
+                    ? header.Delta ?? (header.Date is { } date ? date - DateTimeOffset.UtcNow : null)
+                    : null;
+                return new FeedbackUploadResult.Refused((int)response.StatusCode, ProblemDetailsResponse.DetailOf(text), retryAfter);
+            }
+            var filed = await response.Content.ReadFromJsonAsync<FeedbackFiled>(ct).ConfigureAwait(false)
+                ?? throw new JsonException("The feedback acknowledgement is empty.");
+            return new FeedbackUploadResult.Filed(filed.FeedbackId, filed.ExpiresAt);
+        }
+    }
+
+    /// <summary>
+    /// POST projects/{id}/host-documents: claims the project's design for this file (its document
+    /// key and saved path, and the path it was saved under before). The caller reads the answer:
+    /// 2xx claimed, 409 another file holds it.
+    /// </summary>
+    public async Task<HttpResponseMessage> PostHostDocumentAsync(string projectId, string sessionToken, string hostKind,
+        string documentId, string? path, string? previousPath, CancellationToken ct)
+    {
+        using var request = Request(HttpMethod.Post, $"projects/{Escape(projectId)}/host-documents", sessionToken);
+        request.Content = JsonContent.Create(new HostDocumentIn
+        {
+            HostKind = hostKind,
+            DocumentId = documentId,
+            Path = path,
+            PreviousPath = previousPath,
+        });
+        return await _http.SendAsync(request, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>GET projects/{id}/bindings: the project's element bindings as the service last knows them.</summary>
+    public async Task<Bindings> GetBindingsAsync(string projectId, string sessionToken, CancellationToken ct)
+    {
+        using var request = Request(HttpMethod.Get, $"projects/{Escape(projectId)}/bindings", sessionToken);
+        return await SendForAsync<Bindings>(request, ct).ConfigureAwait(false);
+    }
+
     private static string Escape(string segment) => Uri.EscapeDataString(segment ?? throw new ArgumentNullException(nameof(segment)));
 
     private static HttpRequestMessage Request(HttpMethod method, string path, string sessionToken)

@@ -1,4 +1,4 @@
-// Stand-in for the product's web service (loopback only): serves the add-in payload and installer routes from a folder; `publish` writes a signed payload into that folder.
+// Stand-in for the product's web service (loopback only): serves the add-in payload and installer routes from a folder, and the add-in's session routes (events, SSE, feedback, uploads); `publish` writes a signed payload into that folder.
 using System.Globalization;
 using RevitAddin.Stubs.Service;
 
@@ -29,15 +29,19 @@ int Serve()
     var portText = Option("port") ?? Environment.GetEnvironmentVariable(PortVariable);
     var port = portText is null ? DefaultPort : int.Parse(portText, NumberStyles.None, CultureInfo.InvariantCulture);
     var folder = Path.GetFullPath(Option("folder") ?? Environment.GetEnvironmentVariable(FolderVariable) ?? "service-data");
+    var payload = new PayloadRoutes(Path.Combine(folder, "payload"), Option("token"));
+    using var sessions = new SessionRoutes(folder, payload.ServedPayloadSha256, Option("wire-schema"));
     var routes = new IServiceRoutes[]
     {
-        new PayloadRoutes(Path.Combine(folder, "payload"), Option("token")),
+        payload,
         new InstallerRoutes(Path.Combine(folder, "installers")),
+        sessions,
     };
 
     using var host = new ServiceHost(port, routes, line => Console.WriteLine($"[service] {line}"));
+    sessions.BaseAddress = host.BaseAddress;
     host.Start();
-    Console.WriteLine($"[service] serving {folder} (payload/, installers/); set the add-in's baseUrl to {host.BaseAddress}");
+    Console.WriteLine($"[service] serving {folder} (payload/, installers/; sessions, their events and SSE stream, feedback/ and uploads/); set the add-in's baseUrl to {host.BaseAddress}");
     Console.WriteLine("[service] press Enter or close standard input to stop");
 
     using var stop = new ManualResetEventSlim();
@@ -79,7 +83,7 @@ int Publish()
 int Usage(string problem)
 {
     Console.Error.WriteLine($"service: {problem}");
-    Console.Error.WriteLine("usage: Service [serve] [--port N] [--folder DIR] [--token T]");
+    Console.Error.WriteLine("usage: Service [serve] [--port N] [--folder DIR] [--token T] [--wire-schema SHA256]");
     Console.Error.WriteLine("       Service publish --from DIR [--folder DIR] [--key KEY.pem] [--pin INSTALL_DIR] [--label L]");
     Console.Error.WriteLine("                       [--years 2025,2026] [--tfm net8.0-windows] [--min-loader 2.0] [--floor 0] [--commit SHA1] [--unsigned]");
     Console.Error.WriteLine($"settings: {PortVariable} (port, default {DefaultPort}), {FolderVariable} (folder, default ./service-data)");
