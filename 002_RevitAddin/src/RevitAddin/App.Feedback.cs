@@ -1,4 +1,5 @@
 using Autodesk.Revit.UI;
+using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using RevitAddin.Loader;
 

@@ -10,9 +10,6 @@ namespace RevitAddin;
 /// <summary>The active document's project binding and the Disconnect button that follows it.</summary>
 public sealed partial class App
 {
-    /// <summary>The binding stamp of the document the session is attached to; null when none.</summary>
-    public static ProjectBindingData? CurrentBinding { get; set; }
-
     static partial void BindProjectCommands(Dictionary<RibbonButton, IExternalCommand> commands) =>
         commands[RibbonButton.Disconnect] = new DisconnectProjectCommand();
 

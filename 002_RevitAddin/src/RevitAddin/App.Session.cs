@@ -16,6 +16,9 @@ public sealed partial class App
     /// <summary>Whether each open document differs from its saved file, by its save-invariant key.</summary>
     public static DocumentSavedStateCache DocumentSavedStates { get; private set; } = new();
 
+    /// <summary>The binding stamp of the document the session is attached to; null when none.</summary>
+    public static ProjectBindingData? CurrentBinding { get; set; }
+
     /// <summary>What keeps Lanlafen AI from changing the model right now.</summary>
     public static NativeHoldState CurrentNativeHold { get; private set; } = NativeHoldState.None;
 

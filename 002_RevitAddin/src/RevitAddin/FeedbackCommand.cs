@@ -19,7 +19,7 @@ public sealed class FeedbackCommand : IExternalCommand
             var opened = new OpenPanelCommand().Execute(commandData, ref message, elements);
             if (opened is not Result.Succeeded) return opened;
         }
-        App.OpenFeedback(FeedbackClientDiagnosticsOrigin.RibbonCommand, null);
+        App.OpenFeedback(FeedbackClientDiagnosticsOrigin.Ribbon, null);
         return Result.Succeeded;
     }
 }

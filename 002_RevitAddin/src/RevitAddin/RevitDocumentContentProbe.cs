@@ -44,8 +44,8 @@ internal static class RevitDocumentContentProbe
         return category != null
                && category.CategoryType == CategoryType.Model
                && DocumentContentRule.CountsAsContent(
-                   exemptKind: true,
-                   builtInCategory: (long)category.BuiltInCategory,
-                   idPreserves: element.get_BoundingBox(null) != null);
+                   isModelCategory: true,
+                   builtInCategoryId: (long)category.BuiltInCategory,
+                   hasBoundingBox: element.get_BoundingBox(null) != null);
     }
 }
