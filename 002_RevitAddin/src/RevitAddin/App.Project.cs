@@ -10,6 +10,15 @@ namespace RevitAddin;
 /// <summary>The active document's project binding and the Disconnect button that follows it.</summary>
 public sealed partial class App
 {
+    /// <summary>The user's standing request to reconnect a disconnected document; null when none.</summary>
+    public static ReconnectRequest? ReconnectRequested { get; set; }
+
+    /// <summary>The pane's switch to a document's project (the page asks again for it); null while no pane listens.</summary>
+    public static Action<Document?>? RequestPaneSwitchProject { get; set; }
+
+    /// <summary>The pane's close of a project's session; null while no pane listens.</summary>
+    public static Action<string>? RequestPaneCloseProject { get; set; }
+
     static partial void BindProjectCommands(Dictionary<RibbonButton, IExternalCommand> commands) =>
         commands[RibbonButton.Disconnect] = new DisconnectProjectCommand();
 
@@ -26,6 +35,20 @@ public sealed partial class App
         CurrentBinding = disconnected;
         RefreshDisconnectButton(disconnected);
         Log.Information("[project] {Title} disconnected from its project", document.Title);
+    }
+
+    /// <summary>
+    /// Asks to reconnect the active, disconnected document to <paramref name="target"/>: the
+    /// request stands until a session it admits binds the document, and the pane asks the page
+    /// for that project. A document that is not disconnected throws with the user's sentence.
+    /// </summary>
+    public static void ReconnectActiveDocument(UIApplication app, ReconnectTarget target)
+    {
+        var document = ResolveActiveDocument(app)
+                       ?? throw new InvalidOperationException("Open a project to reconnect it to Lanlafen AI.");
+        ReconnectRequested = ProjectBinding.ReconnectRequestFor(document, target, Log.Logger);
+        Log.Information("[project] {Title}: reconnect to the {Target} project requested", document.Title, target);
+        RequestPaneSwitchProject?.Invoke(document);
     }
 
     /// <summary>Disconnect is offered only while the attached document is bound to a project.</summary>

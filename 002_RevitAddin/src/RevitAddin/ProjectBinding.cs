@@ -230,7 +230,7 @@ public sealed class ProjectBinding
         var documentKey = RevitDocumentKeys.KeyFor(document, log);
         // Only a Disconnected stamp with a derivable document key can reconnect. A family
         // document, a missing stamp or a missing key all throw.
-        if (current?.State != ProjectBindingState.Disconnected || documentKey is null)
+        if (current?.State != ProjectBindingState.Unbound || documentKey is null)
             throw new InvalidOperationException(ProjectDisconnectPrompts.NotDisconnected(document.Title));
         return ReconnectRequest.For(documentKey, current, target);
     }

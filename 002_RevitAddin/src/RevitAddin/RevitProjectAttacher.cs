@@ -878,7 +878,7 @@ public sealed class RevitProjectAttacher : IExternalEventHandler
         var documentStamp = documentPresent ? ProjectBinding.ReadStamp(document) : ProjectStampReading.Unstamped;
         var stamped = documentStamp.Stamp;
         var storedProjectId = stamped?.BoundProjectId;   // null, or the document's project to honor
-        var disconnected = stamped is { State: ProjectBindingState.Disconnected };
+        var disconnected = stamped is { State: ProjectBindingState.Unbound };
         var documentKey = document is null ? null : RevitDocumentKeys.KeyFor(document, _log);
         // Only a reconnect request that names this document counts for this report.
         var pendingReconnect = App.ReconnectRequested?.Names(documentKey) == true;
