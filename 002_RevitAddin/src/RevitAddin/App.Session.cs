@@ -25,6 +25,18 @@ public sealed partial class App
     /// <summary>The elevation highlight's mode and changed set; null while the payload is stopped.</summary>
     public static HighlightController? Highlight { get; private set; }
 
+    /// <summary>What the running payload holds of Revit (external events, overlays); released at Stop.</summary>
+    public static PayloadResources Resources { get; private set; } = new();
+
+    /// <summary>Select by keys on Revit's main thread; null while the payload is stopped.</summary>
+    public static RevitSelectByKeysApplier? SelectByKeysApplier { get; private set; }
+
+    /// <summary>
+    /// How a design key names an element of a document (the pane installs it over its binding ledger
+    /// and GlobalId index); null while nothing can resolve keys, so every key is unresolved.
+    /// </summary>
+    public static Func<Document, string, ElementId?>? KeyResolver { get; set; }
+
     // One slot each, filled by the newest pane.
     public static Action<string>? PaneDocumentSavedStateChanged { get; set; }
     public static Action<string, string>? PaneDocumentKeyRenamed { get; set; }
@@ -36,11 +48,16 @@ public sealed partial class App
         DocumentSavedStates = new DocumentSavedStateCache();
         CurrentNativeHold = NativeHoldState.None;
         Highlight = new HighlightController();
+        Resources = new PayloadResources();
+        SelectByKeysApplier = new RevitSelectByKeysApplier((document, key) => KeyResolver?.Invoke(document, key), Log.Logger, Resources);
     }
 
     private static void StopSessionState()
     {
         Highlight = null;
+        SelectByKeysApplier = null;
+        KeyResolver = null;
+        Resources.ReleaseAll();
         CurrentNativeHold = NativeHoldState.None;
         DocumentSavedStates.Clear();
         PaneDocumentSavedStateChanged = null;
