@@ -50,7 +50,7 @@ public sealed partial class WidgetDockablePane
             {
                 // Opens the feedback form prefilled from the payload.
                 App.OpenFeedback(
-                    FeedbackClientDiagnosticsOrigin.Explicit,
+                    FeedbackClientDiagnosticsOrigin.Chat,
                     FeedbackForm.PrefillFrom(envelope.Payload));
                 return;
             }

@@ -94,10 +94,10 @@ public sealed partial class WidgetDockablePane
         App.ForwardCatchUp = () => _resumeCatchUp?.Invoke() ?? Task.CompletedTask;
 
         var peer = new SseModelPeer(
-            subscribe: (lastEventId, token) =>
+            openStream: (lastEventId, token) =>
                 client.StreamLinesAsync(session.SessionId, session.SessionToken, lastEventId, SseReadTimeout, token),
-            refresh: token => ApplyLatestModelAsync(client, session, token),
-            reportFailure: failure =>
+            onModelChange: token => ApplyLatestModelAsync(client, session, token),
+            onError: failure =>
             {
                 _log.Warning(failure, "SSE event-peer stream iteration failed (reconnecting)");
                 // Only the current, uncancelled peer may report the connection lost.
@@ -152,7 +152,7 @@ public sealed partial class WidgetDockablePane
                     sender.ResendRetained();
                 }
             },
-            onStreamEnd: () =>
+            onAwaitingGrants: () =>
             {
                 // A stream that ends without being cancelled returns the guard to awaiting grants
                 // until the next connection's frame.

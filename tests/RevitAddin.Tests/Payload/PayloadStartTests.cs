@@ -26,9 +26,14 @@ public class PayloadStartTests
         Assert.Equal("2025", App.RevitVersion);
         Assert.Equal("Lanlafen AI", payload.Label);
         Assert.NotEmpty(payload.SourceCommit);
-        // Every bound button is enabled; the loader builds them disabled.
-        Assert.Superset(
-            new HashSet<RibbonButton> { RibbonButton.Cowork, RibbonButton.DeleteViews, RibbonButton.About, RibbonButton.ProductTour },
+        // Every button the loader builds is bound to its command; each bound one is enabled (the
+        // loader builds them disabled).
+        Assert.Equal(
+            new HashSet<RibbonButton>
+            {
+                RibbonButton.Cowork, RibbonButton.DeleteViews, RibbonButton.Pause, RibbonButton.Terminate,
+                RibbonButton.AddFamilyLibrary, RibbonButton.About, RibbonButton.ProductTour, RibbonButton.Feedback,
+            },
             session.Ribbon.Bound.Keys.ToHashSet());
         Assert.All(session.Ribbon.Bound.Keys, button => Assert.True(session.Ribbon.Enabled[button]));
         Assert.NotNull(session.Ribbon.Pace);
