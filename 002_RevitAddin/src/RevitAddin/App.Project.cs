@@ -19,6 +19,15 @@ public sealed partial class App
     /// <summary>The pane's close of a project's session; null while no pane listens.</summary>
     public static Action<string>? RequestPaneCloseProject { get; set; }
 
+    // The pane's answers to the attacher, one slot each, filled by the newest pane (null: no pane listens).
+    public static Action<Document>? RequestPaneReattach { get; set; }
+    public static Action? RequestPaneImportOffer { get; set; }
+    public static Action<Document>? RequestPaneCentralRecheck { get; set; }
+    public static Action<ProjectBindingData?>? RequestPaneEndSessionForReconnectCard { get; set; }
+    public static Action<Document>? RequestPaneBindingResync { get; set; }
+    public static Action<string?>? RequestPaneClaimConflict { get; set; }
+    public static Action<HostDocumentReleaseNotice>? RequestPaneHostDocumentReleaseNotice { get; set; }
+
     static partial void BindProjectCommands(Dictionary<RibbonButton, IExternalCommand> commands) =>
         commands[RibbonButton.Disconnect] = new DisconnectProjectCommand();
 
