@@ -65,6 +65,13 @@ public sealed partial class App
         Host?.Ribbon.Update(RibbonButton.Disconnect, ButtonText(RibbonButton.Disconnect), ButtonToolTip(RibbonButton.Disconnect),
             enabled: binding is { State: ProjectBindingState.Bound }, visible: true);
 
+    /// <summary>The document's stamp, as it reads now, becomes the session's binding and the Disconnect button follows it.</summary>
+    public static void PublishProjectStamp(Document document)
+    {
+        CurrentBinding = ProjectBinding.ReadForDisplay(document, Log.Logger);
+        RefreshDisconnectButton(CurrentBinding);
+    }
+
     public static void RefreshDisconnectButtonFor(Document document) =>
         RefreshDisconnectButton(ProjectBinding.ReadForDisplay(document, Log.Logger));
 

@@ -55,6 +55,9 @@ public sealed partial class App
     private static void StopSessionState()
     {
         Highlight = null;
+        ImportDocAvailable = false;
+        ImportDocTitle = null;
+        ImportDocIsEmpty = false;
         SelectByKeysApplier = null;
         KeyResolver = null;
         Resources.ReleaseAll();
@@ -82,6 +85,29 @@ public sealed partial class App
         var after = DocumentSavedStates.Observe(
             key, !string.IsNullOrEmpty(document.PathName), document.IsModified, saveSucceeded, fennoRaApplied, settledAfterSave);
         if (!ReferenceEquals(before, after)) PaneDocumentSavedStateChanged?.Invoke(key);
+    }
+
+    /// <summary>Whether the open model can fill a design (a project document is open); the pane's import offer.</summary>
+    public static bool ImportDocAvailable { get; private set; }
+
+    /// <summary>The title of the model the import offer names; null when none is offered.</summary>
+    public static string? ImportDocTitle { get; private set; }
+
+    /// <summary>True when the offered model holds no model content (nothing to import).</summary>
+    public static bool ImportDocIsEmpty { get; private set; }
+
+    /// <summary>
+    /// Publishes the offer to fill <paramref name="projectId"/>'s design (or the one the page picks)
+    /// from <paramref name="document"/>: its title and whether it holds content. No project document,
+    /// no offer.
+    /// </summary>
+    public static void PublishImportOffer(Document? document, string? projectId)
+    {
+        var available = document is { IsValidObject: true, IsFamilyDocument: false };
+        ImportDocAvailable = available;
+        ImportDocTitle = available ? document!.Title : null;
+        ImportDocIsEmpty = available && RevitDocumentContentProbe.IsEmpty(document!);
+        Log.Debug("[import] offer for {Project}: available={Available} empty={Empty}", projectId ?? "(picked)", available, ImportDocIsEmpty);
     }
 
     /// <summary>A document's key moved (its first Save As): what is kept under the old key follows it.</summary>
