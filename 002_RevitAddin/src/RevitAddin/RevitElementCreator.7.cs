@@ -121,7 +121,7 @@ namespace RevitAddin
                 // This is set only when the body reaches its end. Otherwise it stays null and no
                 // scope.validate segment is logged.
                 scopeValidationStarted = trace.Stamp;
-                return new WallBatchResult(batchReceipts, slideStopped ? WallBatchCompletion.Slid : WallBatchCompletion.Complete);
+                return new WallBatchResult(batchReceipts, slideStopped ? WallBatchCompletion.BudgetYield : WallBatchCompletion.Complete);
             },
             batch => batch is not null && batch.Results.All(static receipt => receipt.Status == CreateStatus.Success),
             static _ => null);
@@ -160,7 +160,7 @@ namespace RevitAddin
             var reach = new PreexistingWallReach(collector.OfClass(typeof(Wall)).ToElements()
                 .Where(wall => !preservation.OwnsCreated(wall.Id.Value) &&
                     !PreexistingWallReach.IsTrustedOwnWall(wall.Id.Value, wall.Pinned, changedBeforeThePass, owned))
-                .Select(static wall => new WallBox(wall.Id.Value, wall.Pinned, ReferenceLine(wall), ((Wall)wall).Width)));
+                .Select(static wall => WallBoxOf(wall, ReferenceLine(wall), ((Wall)wall).Width)!));
             _preexistingWallReach = (preservation, reach);
             return reach;
         }
