@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
+using Serilog;
 using RevitAddin.Core;
 using Xunit;
 
@@ -63,5 +65,31 @@ public sealed class SystemRulesTests
         Assert.Equal(Path.Combine(hint, "Metric Profile-Mullion.rft"), MullionProfileTemplate.Choose(candidates, hint));
         Assert.Equal(Path.Combine(installed, "Metric Profile-Mullion.rft"), MullionProfileTemplate.Choose(candidates[..3], hint));
         Assert.Null(MullionProfileTemplate.Choose(candidates[1..2], hint));
+    }
+
+    [Fact]
+    public void A_framing_level_revit_keeps_is_reported_low_and_the_member_stays_on_its_line()
+    {
+        Document document = SystemsDocument.NewProject();
+        var findings = new ListInapplicableIntentSink();
+        using var transaction = new Transaction(document, "FennoRa: framing");
+        transaction.Start();
+        Level lower = SystemsDocument.Only<Level>(document);
+        Level upper = Level.Create(document, 12);
+        upper.Name = "Level 2";
+        Family family = Family.Make(document, "M_Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural);
+        FamilySymbol symbol = FamilySymbol.Make(document, family, "300 x 600mm", 1, 2, 2);
+        symbol.Activate();
+        Line axis = Line.CreateBound(new XYZ(0, 0, 10), new XYZ(20, 0, 10));
+        FamilyInstance beam = document.Create.NewFamilyInstance(axis, symbol, lower, StructuralType.Beam);
+
+        RevitFramingReferenceLevel.HoldOnCreate(beam, upper, "beam-1", findings, Log.Logger);
+        transaction.Commit();
+
+        InapplicableIntent finding = Assert.Single(findings.Drain().InapplicableIntents);
+        Assert.Equal(("beam-1", "level", "Level 2", "Level 1", "low"),
+            (finding.Element, finding.Field, finding.Requested, finding.Actual, finding.Severity));
+        Assert.Equal(lower.Id, beam.get_Parameter(BuiltInParameter.SCHEDULE_LEVEL_PARAM)!.AsElementId());
+        Assert.Equal(20, ((LocationCurve)beam.Location).Curve.GetEndPoint(1).X, 9);
     }
 }
