@@ -54,7 +54,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             // Copied under the gate so ElementsToCreateForPass works on a set that cannot change
             // under it after the lock is released.
             alreadyBoundNames = new(_applied.Keys, StringComparer.Ordinal);
-            nonActionable = NonActionableNamesLocked(restartable: false);
+            nonActionable = NonActionableNamesLocked(missingLevelWaitsAreWork: false);
             // Stamp the walk with the binding set version as it stands now.
             completedWalk = key with { BoundSetVersion = _boundSetVersion };
         }
@@ -81,7 +81,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             CreateFamilyCommand command when live is FamilyLive family
                 => (UnreadableEvidenceCarriers.FindingOn(name, command.EvidenceStamps, family.EvidenceStamps,
                         "The family"), FamilyUnjudgedFields),
-            CreateMepCurveCommand { Curve: MepCurveShape.Plain } command when live is MepCurveLive plain
+            CreateMepCurveCommand { Curve: MepCurveKind.Duct } command when live is MepCurveLive plain
                 => (UncarriedSystemEvidence.UnjudgedOn(command, plain), DuctRunUnjudgedFields),
             _ => (null, (string[])[]),
         };
@@ -167,7 +167,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 // reason gives an unread-element finding.
                 VetoUpdate(name, target, oldId, result.PreservationCause switch
                 {
-                    ReplacementRefusal.None when result.HostReason is { } description => RefusedUpdateInapplicableIntent(name, target.Kind, description, revitRefused: false, refusedByFennoRaAgent: false),
+                    ReplacementRefusal.None when result.HostReason is { } description => RefusedUpdateInapplicableIntent(name, target.Kind, description, revitRefused: false, refusedByFennoRa: false),
                     ReplacementRefusal.None => UnreadElementInapplicableIntent(name, target.Kind),
                     ReplacementRefusal.NotOwned => NotOwnedInapplicableIntent(name, target.Kind),
                     _ => RebuildWouldNotPreserveInapplicableIntent(name, target.Kind, result.PreservationCause),

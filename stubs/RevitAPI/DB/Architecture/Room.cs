@@ -39,6 +39,7 @@ public partial class RoomTag : SpatialElementTag
     }
 
     public ElementId TaggedLocalRoomId => Get<ElementId>("RoomId") ?? ElementId.InvalidElementId;
+    public LinkElementId TaggedRoomId => new(TaggedLocalRoomId);
     public Room? Room => Document.GetElement(TaggedLocalRoomId) as Room;
     public View? View => Document.GetElement(OwnerViewId) as View;
 
