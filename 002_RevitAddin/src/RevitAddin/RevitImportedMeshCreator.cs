@@ -11,7 +11,7 @@ internal sealed class RevitImportedMeshCreator
     private readonly Serilog.ILogger _log;
     private Document? _document;
 
-    internal RevitImportedMeshCreator(Serilog.ILogger log) => _log = log;
+    internal RevitImportedMeshCreator(Serilog.ILogger? log = null) => _log = log ?? Serilog.Log.Logger;
 
     internal void SetActiveDocument(Document document) => _document = document;
 
