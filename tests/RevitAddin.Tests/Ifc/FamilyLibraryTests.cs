@@ -24,6 +24,26 @@ public sealed class FamilyLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task AFolderTheUserAddsIsRememberedAndItsFamiliesAreReadIntoTheIndex()
+    {
+        var project = IfcDocuments.Project();
+        string folder = Path.Combine(_root, "Doors and Windows");
+        LibraryFolders.SaveFamily(project, "M_Single-Flush", folder);
+        LibraryFolders.SaveFamily(project, "M_Fixed", folder);
+        var folders = new LibraryFolderSettings(Path.Combine(_root, "family-libraries.json"), _ => { });
+        var index = App.NewFamilyLibraryIndex(folders.Load, Path.Combine(_root, "cache"), LibraryFolders.PartAtomOf,
+            new LoggerConfiguration().CreateLogger());
+        var posted = new List<LibraryFolderResult>();
+
+        await LibraryFolderRequest.Handle(index, folders, () => folder, posted.Add, (_, ex) => throw ex);
+
+        Assert.Equal([("added", (int?)null), ("added", 2)], posted.Select(result => (result.Status, result.Families)));
+        Assert.EndsWith("Doors and Windows", Assert.Single(folders.Load()));
+        Assert.Equal(["Doors", "Windows"], index.Current.Families.Select(family => family.Category).Order());
+        Assert.Contains(index.Current.Families, family => family.FamilyName == "M_Fixed" && family.Types.Count > 0);
+    }
+
+    [Fact]
     public async Task AnUnreadableFamilyFileIsSkippedAndTheSkipIsLoggedWhileTheRestIsIndexed()
     {
         var project = IfcDocuments.Project();
