@@ -83,7 +83,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // A blank name or a non-positive element id is silently ignored, and then no preservation
         // conflict is reported either.
         if (string.IsNullOrWhiteSpace(name) || elementId <= 0) return;
-        Bind(name, elementId, command, uniqueId, reverseAdopted: true);
+        Bind(name, elementId, command, uniqueId, adopted: true);
         // The conflict is reported only after the binding is made, so the finding always names an
         // element that is bound.
         if (preservationConflict is not null)
@@ -268,7 +268,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // A parsed dependent can temporarily out-vote an unchanged parent while
         // the parse exception routes the host restore. Once no current parent
         // remains, the unparsed suffix is stale helper geometry.
-        return !sawCurrentPrefix && pins.KnownTypeHeldOut;
+        return !sawCurrentPrefix && pins.HeldOut.Count > 0;
     }
 
     IReadOnlyDictionary<string, IElementCommand> HumanDeleteCommands(ModelSnapshot snapshot)
@@ -634,7 +634,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             "written over: Revit held a value for " + field + " that Lanlafen AI did not write",
             $"Revit held a value for {field} of {kind} '{name}' that Lanlafen AI did not write and cannot read " +
             "back; the design's change was written over it",
-            severity: "low");
+            Severity: "low");
     }
 
     public static InapplicableIntent RebuildOverUnreadValueInapplicableIntent(

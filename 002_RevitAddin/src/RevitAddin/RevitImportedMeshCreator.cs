@@ -8,7 +8,10 @@ namespace RevitAddin;
 /// <summary>Exact foreign-CAD triangulations as generic DirectShape meshes, not Pipe/Duct placeholders.</summary>
 internal sealed class RevitImportedMeshCreator
 {
+    private readonly Serilog.ILogger _log;
     private Document? _document;
+
+    internal RevitImportedMeshCreator(Serilog.ILogger log) => _log = log;
 
     internal void SetActiveDocument(Document document) => _document = document;
 
@@ -85,7 +88,7 @@ internal sealed class RevitImportedMeshCreator
             ImportPlaceholderGeometry.SameFrame(live.Frame, state.WrittenFrame);
         // ReviewOnly proceeds past a detected human edit and replaces the body with the command's
         // mesh.
-        if (!metadataChangedByEdit && !placementChangedByEdit && context.Intent != WriteIntent.ReviewOnly)
+        if (!metadataChangedByEdit && !placementChangedByEdit && context.Intent != WriteIntent.RecoverCurrent)
             throw new InvalidOperationException("Preserved human imported-mesh body, class or placement edit; reconcile before design overwrite.");
 
         // The finally block disposes the transaction on every path, including throws from
