@@ -8,4 +8,7 @@ public interface IIdentityStampRepairHost
 
     /// <summary>Writes the intended identity stamp onto the target element.</summary>
     IdentityStampAttempt RepairIdentityStamp(IdentityStampTarget target);
+
+    /// <summary>The repairs this host has made and still owes.</summary>
+    IdentityStampRepairs IdentityRepairs { get; }
 }

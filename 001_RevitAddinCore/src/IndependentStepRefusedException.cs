@@ -15,6 +15,9 @@ namespace RevitAddin.Core;
 /// </remarks>
 public sealed class IndependentStepRefusedException : System.InvalidOperationException
 {
+    public IndependentStepRefusedException(string step, string element, string inputs, System.Exception inner)
+        : base($"{step} refused on {element}: {inner.Message}", inner) => (Step, Element, Inputs) = (step, element, inputs);
+
     /// <summary>Which pre-pass step refused.</summary>
     public string Step { get; }
 

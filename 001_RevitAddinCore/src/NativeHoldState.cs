@@ -361,6 +361,8 @@ public sealed class NativePassIncompleteException : InvalidOperationException
     /// <summary>The gap named when a coordinated wall change lost part of a committed sweep — never a clean outcome.</summary>
     public const string CoordinatedChangeRefused = "A coordinated wall change did not land in full; its native batch must roll back.";
 
+    public NativePassIncompleteException(string gap) : base(gap) => Gap = gap;
+
     public string Gap { get; } = "";
     public bool Superseded => Gap == NewerDesignArrived;
 }
