@@ -31,11 +31,23 @@ public sealed partial class App
     /// <summary>Select by keys on Revit's main thread; null while the payload is stopped.</summary>
     public static RevitSelectByKeysApplier? SelectByKeysApplier { get; private set; }
 
+    /// <summary>The elements this session made or adopted, by their design keys; the pane and the appliers share it.</summary>
+    public static BindingLedger Ledger { get; private set; } = new();
+
     /// <summary>
-    /// How a design key names an element of a document (the pane installs it over its binding ledger
-    /// and GlobalId index); null while nothing can resolve keys, so every key is unresolved.
+    /// How a design key names an element of a document, when the pane installs a fuller resolver
+    /// (its GlobalId index behind the ledger); null: the ledger alone resolves keys.
     /// </summary>
     public static Func<Document, string, ElementId?>? KeyResolver { get; set; }
+
+    /// <summary>The element a design key names in the document, or null when it names none there.</summary>
+    public static ElementId? ResolveKey(Document document, string key)
+    {
+        if (KeyResolver is { } resolve) return resolve(document, key);
+        return Ledger.TryResolveSourceName(key, out var id) && document.GetElement(new ElementId(id)) is not null
+            ? new ElementId(id)
+            : null;
+    }
 
     // One slot each, filled by the newest pane.
     public static Action<string>? PaneDocumentSavedStateChanged { get; set; }
@@ -49,7 +61,8 @@ public sealed partial class App
         CurrentNativeHold = NativeHoldState.None;
         Highlight = new HighlightController();
         Resources = new PayloadResources();
-        SelectByKeysApplier = new RevitSelectByKeysApplier((document, key) => KeyResolver?.Invoke(document, key), Log.Logger, Resources);
+        Ledger = new BindingLedger();
+        SelectByKeysApplier = new RevitSelectByKeysApplier(ResolveKey, Log.Logger, Resources);
     }
 
     private static void StopSessionState()

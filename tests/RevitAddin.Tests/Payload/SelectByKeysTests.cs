@@ -30,7 +30,8 @@ public class SelectByKeysTests : IDisposable
                 keys[key] = Level.Create(document, elevation).Id;
             transaction.Commit();
         }
-        App.KeyResolver = (d, key) => ReferenceEquals(d, document) && keys.TryGetValue(key, out var id) ? id : null;
+        // The session's ledger records the elements by their design keys, as the forward apply does.
+        foreach (var (key, id) in keys) App.Ledger.RecordCreated(id.Value, key);
         return (document, keys);
     }
 
@@ -40,15 +41,22 @@ public class SelectByKeysTests : IDisposable
     public void The_keys_that_name_elements_become_the_selection_and_are_shown_and_the_rest_are_counted()
     {
         var (document, keys) = DocumentWithLevels();
+        using (var deleting = new Transaction(document, "delete level-2"))
+        {
+            // A key whose element is gone names nothing.
+            deleting.Start();
+            document.Delete(keys["level-2"]);
+            deleting.Commit();
+        }
         App.PublishSessionDocument(document);
         (int Resolved, int Unresolved)? reported = null;
         App.SelectByKeysApplier!.SelectionReported = (resolved, unresolved) => reported = (resolved, unresolved);
 
-        App.SelectByKeysApplier.RequestSelect(["level-3", "level-1", "wall-gone"]);
+        App.SelectByKeysApplier.RequestSelect(["level-3", "level-1", "level-2", "wall-never-made"]);
         Assert.Null(reported); // applied on Revit's turn, not on the caller's
         HostGoesIdle();
 
-        Assert.Equal((2, 1), reported);
+        Assert.Equal((2, 2), reported);
         var selected = _session.Ui.ActiveUIDocument!.Selection.GetElementIds();
         Assert.Equal(new[] { keys["level-3"], keys["level-1"] }.OrderBy(i => i.Value), selected.OrderBy(i => i.Value));
     }
