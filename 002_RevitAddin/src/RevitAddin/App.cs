@@ -110,6 +110,7 @@ public sealed partial class App : IPayload
         BindOperationCommands(commands);
         BindProjectCommands(commands);
         BindFamilyLibraryCommands(commands);
+        StartFamilyLibraries();
         BindFeedbackCommands(commands);
         foreach (var (button, command) in commands)
         {
