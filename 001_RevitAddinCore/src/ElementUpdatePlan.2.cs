@@ -184,7 +184,7 @@ public static partial class ElementUpdatePlan
     private static KindDecision Elevator(CreateElevatorCommand target, UpdateContext context, ElevatorLive live)
     {
         // When the placement field is "origin", position and height are tied to the base level.
-        FamilyReverseFieldPlan position = FamilyReversePlacement.Plan(live.Category, gear: false, "elevator");
+        FamilyReverseFieldPlan position = FamilyReversePlacement.Plan(live.Category, isCovering: false, "elevator");
         bool levelJoined = position.PlacementField == "origin";
         (FieldDecision level, InapplicableIntent intent) = LevelField(target.SourceName, "elevator", "Level",
             Statement(target), context.LastWritten is CreateElevatorCommand written ? Statement(written) : null,

@@ -69,7 +69,7 @@ public static partial class ElementUpdatePlan
     {
         ArgumentNullException.ThrowIfNull(raw);
         if (FramingDesign.Of(target) is not { } design) { return false; }
-        if (context.Intent != UpdateIntent.Recompute || context.RevitShowsLastWrite) { return false; }
+        if (context.Intent != WriteIntent.DesignOriginated || context.RevitShowsLastWrite) { return false; }
         if (FramingDesign.Of(context.LastWritten) is not { } anchor) { return false; }
         if (raw.Justification != FramingZJustification.Top || raw.Offset.CentroidAboveCurveMeters is not { } centroid) { return false; }
         // A zero offset puts centroid and top on the same line, leaving nothing to tell apart.
@@ -99,10 +99,10 @@ public static partial class ElementUpdatePlan
         // it converges instead of writing.
         var @fixed = new[]
         {
-            Compare<CreateMepCurveCommand, string>(ElementField.Kind, target, context, true, live.Type.Detail, ShapeOf, string.Equals, true, InPlace(ElementField.Kind, localRebuild)),
+            Compare<CreateMepCurveCommand, string>(ElementField.Kind, target, context, true, live.Type?.Detail, ShapeOf, string.Equals, true, InPlace(ElementField.Kind, localRebuild)),
             levelDecision,
             LineField(LocationLineRule.Joined, live.AxisFeet, AxisOn(target, live.Levels), anchored == null ? null : AxisOn(anchored, live.Levels), context),
-            Compare<CreateMepCurveCommand, string>(ElementField.NominalSize, target, context, true, live.Type.Name, run => MepRevitChoices.CurveType(live.Types, run) ?? live.Type.Name, string.Equals),
+            Compare<CreateMepCurveCommand, string>(ElementField.NominalSize, target, context, true, live.Type?.Name, run => MepRevitChoices.CurveType(live.Types, run) ?? live.Type?.Name, string.Equals),
             Compare<CreateMepCurveCommand, MepSection>(ElementField.Section, target, context, true, live.Section, SectionOf, (a, b) => a.Same(b)),
             Compare<CreateMepCurveCommand, MepSection>(ElementField.Insulation, target, context, true, live.Insulation, InsulationOf, (a, b) => a.Same(b)),
             Compare<CreateMepCurveCommand, string>(ElementField.Network, target, context, true, LiveNetwork(live), run => DesignNetwork(run, live), string.Equals, true, live.CanDisconnectFixtureJoints),
@@ -280,22 +280,22 @@ public static partial class ElementUpdatePlan
         && RevitLengthUnits.CoincidentFeet(left.X, left.Y, 0, right.X, right.Y, 0, 0.003280839895013123);
 
     private static FamilyReverseFieldPlan ReversePlanOf(ReverseFamilyKind category) =>
-        FamilyReversePlacement.Plan(category, reverseRead: false);
+        FamilyReversePlacement.Plan(category, isCovering: false);
 
     private static bool PostsLevel(FamilyReverseFieldPlan plan, string designField) =>
         plan.LevelRefs.Any(level => level.Field == designField);
 
-    private static FieldDecision PositionField<TCommand>(TCommand target, UpdateContext context, PointPlacementLive? point, Func<TCommand, PointXY> of, bool reverseRead)
+    private static FieldDecision PositionField<TCommand>(TCommand target, UpdateContext context, PointPlacementLive? point, Func<TCommand, PointXY> of, bool twin)
         where TCommand : IElementCommand =>
-        Compare<TCommand, PointXY>(ElementField.Position, target, context, point != null, point is null ? default : new(point.XMeters, point.YMeters), of, SamePoint, reverseRead, point != null);
+        Compare<TCommand, PointXY>(ElementField.Position, target, context, point != null, point is null ? default : new(point.XMeters, point.YMeters), of, SamePoint, twin, point != null);
 
-    private static FieldDecision HeightField<TCommand>(TCommand target, UpdateContext context, double? liveHeightMeters, Func<TCommand, double?> of, bool reverseRead)
+    private static FieldDecision HeightField<TCommand>(TCommand target, UpdateContext context, double? liveHeightMeters, Func<TCommand, double?> of, bool twin)
         where TCommand : IElementCommand =>
-        Compare(ElementField.Height, target, context, liveHeightMeters is not null, liveHeightMeters, of, SameLength, reverseRead, liveHeightMeters is not null);
+        Compare(ElementField.Height, target, context, liveHeightMeters is not null, liveHeightMeters, of, SameLength, twin, liveHeightMeters is not null);
 
-    private static FieldDecision TypeField<TCommand, TRequest>(TCommand target, UpdateContext context, Func<TCommand, TRequest> requestOf, Func<TRequest, bool> holds, bool inPlace = true)
+    private static FieldDecision TypeField<TCommand, TRequest>(TCommand target, UpdateContext context, Func<TCommand, TRequest> requestOf, Func<TRequest, bool> holds, bool inPlace = true, bool replaceable = true)
         where TCommand : IElementCommand =>
-        TypeField(requestOf(target), WrittenValue<TCommand, TRequest>(context, requestOf), context, holds, inPlace);
+        TypeField(requestOf(target), WrittenValue<TCommand, TRequest>(context, requestOf), context, holds, inPlace && replaceable);
 
     private static FieldDecision TypeField<TRequest>(TRequest design, Written<TRequest>? lastWritten, UpdateContext context, Func<TRequest, bool> holds, bool inPlace = true)
     {

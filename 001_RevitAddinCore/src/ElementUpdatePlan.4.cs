@@ -239,7 +239,7 @@ public static partial class ElementUpdatePlan
         // value, and the field can only change by rebuilding.
         if (cut is null)
         {
-            return Compare(ElementField.Extents, target, context, other: false, default, WallCutOf, SameWallCut, inPlace: false, rebuildOnly: InPlace(ElementField.Extents, SlabOpeningRebuildOnly));
+            return Compare(ElementField.Extents, target, context, liveDefined: false, default, WallCutOf, SameWallCut, inPlace: false, rebuildOnly: InPlace(ElementField.Extents, SlabOpeningRebuildOnly));
         }
 
         var live = SpanOf(cut);
@@ -291,7 +291,7 @@ public static partial class ElementUpdatePlan
             ElementField.Extents,
             target,
             context,
-            other: true,
+            liveDefined: true,
             (live.Width, live.Height),
             command => (command.WidthMeters, command.HeightMeters),
             (a, b) => SameLength(a.Item1, b.Item1) && SameLength(a.Item2, b.Item2),
@@ -426,7 +426,7 @@ public static partial class ElementUpdatePlan
                     : FieldMatch.WritesRequest
             : FieldMatch.Uncorroborated;
         // The kind counts as found only when the rails were already built as the request states.
-        return new(ElementField.Rails, Verdict(match, found: built, other: false, context.Intent), InPlace(ElementField.Rails, StairRebuildOnly));
+        return new(ElementField.Rails, Verdict(match, built, defined: false, context.Intent), InPlace(ElementField.Rails, StairRebuildOnly));
     }
 
     /// <summary>

@@ -461,5 +461,12 @@ public static partial class ElementUpdatePlan
     private static readonly ElementField[] WindowWellRebuildOnly = [];
 
     /// <summary>A field's verdict, and whether it can be applied in place.</summary>
-    private readonly record struct FieldDecision(ElementField Field, FieldVerdict Verdict, bool InPlace = true);
+    private readonly record struct FieldDecision(ElementField Field, FieldVerdict Verdict, bool InPlace = true, bool Defined = true)
+    {
+        /// <summary>What a retype of this field does to the placed line, when the kind knows it.</summary>
+        public FieldEffect? Effect { get; init; }
+
+        /// <summary>Set when a retype that replaces the line marks every field of the kind.</summary>
+        public bool TurnReplaces { get; init; }
+    }
 }

@@ -55,7 +55,10 @@ public static partial class ElementUpdatePlan
 		StructuralMaterialClass? Class = null,
 		bool RequiresRectangularSection = false,
 		bool RequiresSectionProof = false,
-		bool IsCircularSection = false);
+		bool IsCircularSection = false,
+		bool MemberTerms = false,
+		bool EvidenceStamps = false,
+		bool MoveWithHost = false);
 
 	private readonly partial record struct RailingTypeRequest(
 		RevitName? Declared,

@@ -38,7 +38,7 @@ public static partial class ElementUpdatePlan
     /// The form is judged as a flag: the live patch flag against whether the target states a patch.
     /// </summary>
     private static ElementUpdatePlan.FieldDecision CoveringForm(CreateWallHostedCoveringCommand target, UpdateContext context, bool isPatch) =>
-        Compare(ElementField.Kind, target, context, liveRead: true, isPatch, command => command.Patch is not null, (a, b) => a == b, reverseRead: false,
+        Compare(ElementField.Kind, target, context, liveDefined: true, isPatch, command => command.Patch is not null, (a, b) => a == b, reverseRead: false,
             inPlace: InPlace(ElementField.Kind, CoveringRebuildOnly));
 
     private static (ElementUpdatePlan.FieldDecision Decision, InapplicableIntent? Divergence)? CoveringLevel(
@@ -65,7 +65,7 @@ public static partial class ElementUpdatePlan
         command.LevelElevationMeters is { } elevation ? new LevelStatement(command.LevelName, elevation) : null;
 
     private static ElementUpdatePlan.FieldDecision CoveringFireRating(CreateWallHostedCoveringCommand target, UpdateContext context, double live) =>
-        Compare(ElementField.FireRating, target, context, liveRead: true, live,
+        Compare(ElementField.FireRating, target, context, liveDefined: true, live,
             command => command.FireRatingHours, SameRating);
 
     /// <summary>
@@ -196,11 +196,12 @@ public static partial class ElementUpdatePlan
     /// write; otherwise it is written over unread. A live value equal to the last write gets a
     /// Write verdict. A value matching neither is someone else's change and is kept.
     /// </summary>
-    public static FieldVerdict Verdict(FieldMatch match, bool designEqualsLastWrite, bool reverseRead, WriteIntent intent) => match switch
+    public static FieldVerdict Verdict(FieldMatch match, bool designEqualsLastWrite, bool defined, WriteIntent intent) => match switch
     {
-        FieldMatch.Design => FieldVerdict.Converged,
+        FieldMatch.Design or FieldMatch.Caller or FieldMatch.Converged => FieldVerdict.Converged,
         FieldMatch.Unobserved => designEqualsLastWrite ? FieldVerdict.Converged : FieldVerdict.WriteOverUnread,
-        FieldMatch.LastWrite => FieldVerdict.Write,
+        FieldMatch.LastWrite or FieldMatch.Record or FieldMatch.Differs => FieldVerdict.Write,
+        FieldMatch.Unreadable => FieldVerdict.KeepUnreadable,
         _ => FieldVerdict.KeepPersons,
     };
 
@@ -309,14 +310,22 @@ public static partial class ElementUpdatePlan
     /// The design comes from the target. The last written value exists only when the context's last
     /// write is the same command type.
     /// </summary>
-    private static ElementUpdatePlan.FieldDecision Compare<TCommand, T>(ElementField field, TCommand target, UpdateContext context, bool liveRead, T live,
-        Func<TCommand, T> of, Func<T, T, bool> same, bool reverseRead = true, bool inPlace = true)
+    private static ElementUpdatePlan.FieldDecision Compare<TCommand, T>(ElementField field, TCommand target, UpdateContext context, bool liveDefined, T live,
+        Func<TCommand, T> of, Func<T, T, bool> same, bool replaceable = true, bool inPlace = true,
+        bool keepAllowed = true, bool rebuildOnly = true, bool reverseRead = true)
         where TCommand : IElementCommand =>
-        Compare(field, context, liveRead, live, of(target), WrittenValue(context, of), same, reverseRead, inPlace);
+        Compare(field, context, liveDefined, live, of(target), WrittenValue(context, of), same, replaceable && reverseRead, inPlace && rebuildOnly, keepAllowed);
 
-    private static ElementUpdatePlan.FieldDecision Compare<T>(ElementField field, UpdateContext context, bool liveRead, T live, T design,
-        ElementUpdatePlan.Written<T>? lastWritten, Func<T, T, bool> same, bool reverseRead = true, bool inPlace = true)
+    /// <summary>
+    /// A field that may not be kept for a person (keepAllowed false) is written instead; a false
+    /// rebuildOnly (the kind's InPlace answer) takes the field out of the in-place writes.
+    /// </summary>
+    private static ElementUpdatePlan.FieldDecision Compare<T>(ElementField field, UpdateContext context, bool hasDesign, T live, T design,
+        ElementUpdatePlan.Written<T>? lastWritten, Func<T, T, bool> same, bool replaceable = true, bool inPlace = true,
+        bool keepAllowed = true)
     {
+        bool liveRead = hasDesign;
+        bool reverseRead = replaceable;
         bool designEqualsLastWrite = lastWritten is { } written && same(design, written.Value);
         // Order matters here. An unread field is Unobserved before anything is compared. A live
         // value equal to the design counts as Design even when it also equals the last write.
@@ -327,7 +336,8 @@ public static partial class ElementUpdatePlan
                 : IsLastWrite(context, lastWritten, value => same(live, value))
                     ? FieldMatch.LastWrite
                     : FieldMatch.Neither;
-        return new FieldDecision(field, Verdict(match, designEqualsLastWrite, reverseRead, context.Intent), inPlace);
+        var verdict = Verdict(match, designEqualsLastWrite, reverseRead, context.Intent);
+        return new FieldDecision(field, !keepAllowed && verdict == FieldVerdict.KeepPersons ? FieldVerdict.Write : verdict, inPlace);
     }
 
     private static ElementUpdatePlan.Written<T>? WrittenValue<TCommand, T>(UpdateContext context, Func<TCommand, T> of)
@@ -370,7 +380,8 @@ public static partial class ElementUpdatePlan
     private static (ElementUpdatePlan.FieldDecision Decision, InapplicableIntent? Divergence) LevelField(
         string element, string noun, string constraintLabel, LevelStatement design, LevelStatement? lastWritten,
         long? liveLevelId, IReadOnlyList<LevelCandidate> levels, UpdateContext context,
-        ElementField field = ElementField.Level, bool reverseRead = true, bool inPlace = true)
+        ElementField field = ElementField.Level, bool reverseRead = true, bool inPlace = true,
+        bool keepAllowed = true, bool replaceable = true, bool other = true)
     {
         // The last written level statement is resolved against the current levels before the
         // rebind decision.
@@ -380,7 +391,7 @@ public static partial class ElementUpdatePlan
         {
             LevelConstraintAction.Keep => FieldVerdict.Converged,
             LevelConstraintAction.Rebind => FieldVerdict.Write,
-            _ => FieldVerdict.KeepPersons,
+            _ => keepAllowed ? FieldVerdict.KeepPersons : FieldVerdict.Write,
         };
         // A divergence finding is produced only when the person's level is kept. The desired level
         // name becomes empty when its id is not among the candidates.
