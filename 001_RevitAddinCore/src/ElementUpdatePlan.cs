@@ -184,7 +184,7 @@ public static partial class ElementUpdatePlan
             var verdict = FireRatingVerdict(target, context, reading);
             decision = decision with
             {
-                Fields = decision.Fields.Select(field => field.Field == ElementField.FireRating ? verdict : field).ToArray()
+                Fields = decision.Fields.Select(field => field.Field == ElementField.FireRating ? field with { Verdict = verdict } : field).ToArray()
             };
         }
 
