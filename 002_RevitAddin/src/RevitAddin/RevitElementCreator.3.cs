@@ -320,7 +320,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
     private readonly Dictionary<string, IReadOnlyDictionary<string, StairFlightIdentity>> _stairIdentities =
         new(StringComparer.Ordinal);
 
-    private readonly RevitImportedMeshCreator _importedMeshes = new();
+    private readonly RevitImportedMeshCreator _importedMeshes;
 
     internal RevitFloorPlanRefusals FloorPlanRefusals { get; } = new();
 
