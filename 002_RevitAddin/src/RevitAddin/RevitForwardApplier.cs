@@ -2240,7 +2240,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
                         return await SendResult.OfResponseAsync(response, token).ConfigureAwait(false);
                     },
                     ct).ConfigureAwait(false);
-                if (result.Outcome != SendOutcome.Ok)
+                if (result.Outcome != SendOutcome.Delivered)
                     log.Warning(
                         "[apply] inapplicable-intent report not delivered ({Outcome}: {Reason}); the next pass resends it",
                         result.Outcome, result.Reason);
