@@ -2875,10 +2875,10 @@ public sealed class RevitForwardApplier : IExternalEventHandler
     {
         switch (element.Op)
         {
-            case ApplyOp.NoChange:
+            case ApplyOp.Unchanged:
                 _log.Debug("forward apply: {Kind} entity={Name} already current — no-op (round-trip re-sync absorbed)", element.Kind, element.SourceName);
                 break;
-            case ApplyOp.IdentityCollision:
+            case ApplyOp.WrongElementType:
                 _log.Error("forward apply: bound {Kind} ElementId={ElementId} for entity={Name} resolves to a DIFFERENT element type (id reused) — failing loud as an inapplicable-intent finding; no retry, no delete", element.Kind, element.ElementId, element.SourceName);
                 break;
             case ApplyOp.HeldOut:
@@ -2898,7 +2898,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
                 _log.Information("forward apply: {Kind} ElementId={ElementId} handed over from entity={Name} to entity={Holder} — not deleted",
                     element.Kind, element.ElementId, element.SourceName, element.HandedTo);
                 break;
-            case ApplyOp.Unbound:
+            case ApplyOp.UnboundMissing:
                 _log.Warning("forward apply: bound {Kind} ElementId={ElementId} for entity={Name} is gone from its own document — unbound; the create path re-materializes it if the entity is still in the DSL",
                     element.Kind, element.ElementId, element.SourceName);
                 if (!forgotten)
