@@ -16,11 +16,26 @@ public sealed partial class App
     /// <summary>Whether each open document differs from its saved file, by its save-invariant key.</summary>
     public static DocumentSavedStateCache DocumentSavedStates { get; private set; } = new();
 
+    /// <summary>The binding stamp of the document the session is attached to; null when none.</summary>
+    public static ProjectBindingData? CurrentBinding { get; set; }
+
     /// <summary>What keeps Lanlafen AI from changing the model right now.</summary>
     public static NativeHoldState CurrentNativeHold { get; private set; } = NativeHoldState.None;
 
     /// <summary>The elevation highlight's mode and changed set; null while the payload is stopped.</summary>
     public static HighlightController? Highlight { get; private set; }
+
+    /// <summary>What the running payload holds of Revit (external events, overlays); released at Stop.</summary>
+    public static PayloadResources Resources { get; private set; } = new();
+
+    /// <summary>Select by keys on Revit's main thread; null while the payload is stopped.</summary>
+    public static RevitSelectByKeysApplier? SelectByKeysApplier { get; private set; }
+
+    /// <summary>
+    /// How a design key names an element of a document (the pane installs it over its binding ledger
+    /// and GlobalId index); null while nothing can resolve keys, so every key is unresolved.
+    /// </summary>
+    public static Func<Document, string, ElementId?>? KeyResolver { get; set; }
 
     // One slot each, filled by the newest pane.
     public static Action<string>? PaneDocumentSavedStateChanged { get; set; }
@@ -33,11 +48,19 @@ public sealed partial class App
         DocumentSavedStates = new DocumentSavedStateCache();
         CurrentNativeHold = NativeHoldState.None;
         Highlight = new HighlightController();
+        Resources = new PayloadResources();
+        SelectByKeysApplier = new RevitSelectByKeysApplier((document, key) => KeyResolver?.Invoke(document, key), Log.Logger, Resources);
     }
 
     private static void StopSessionState()
     {
         Highlight = null;
+        ImportDocAvailable = false;
+        ImportDocTitle = null;
+        ImportDocIsEmpty = false;
+        SelectByKeysApplier = null;
+        KeyResolver = null;
+        Resources.ReleaseAll();
         CurrentNativeHold = NativeHoldState.None;
         DocumentSavedStates.Clear();
         PaneDocumentSavedStateChanged = null;
@@ -62,6 +85,29 @@ public sealed partial class App
         var after = DocumentSavedStates.Observe(
             key, !string.IsNullOrEmpty(document.PathName), document.IsModified, saveSucceeded, fennoRaApplied, settledAfterSave);
         if (!ReferenceEquals(before, after)) PaneDocumentSavedStateChanged?.Invoke(key);
+    }
+
+    /// <summary>Whether the open model can fill a design (a project document is open); the pane's import offer.</summary>
+    public static bool ImportDocAvailable { get; private set; }
+
+    /// <summary>The title of the model the import offer names; null when none is offered.</summary>
+    public static string? ImportDocTitle { get; private set; }
+
+    /// <summary>True when the offered model holds no model content (nothing to import).</summary>
+    public static bool ImportDocIsEmpty { get; private set; }
+
+    /// <summary>
+    /// Publishes the offer to fill <paramref name="projectId"/>'s design (or the one the page picks)
+    /// from <paramref name="document"/>: its title and whether it holds content. No project document,
+    /// no offer.
+    /// </summary>
+    public static void PublishImportOffer(Document? document, string? projectId)
+    {
+        var available = document is { IsValidObject: true, IsFamilyDocument: false };
+        ImportDocAvailable = available;
+        ImportDocTitle = available ? document!.Title : null;
+        ImportDocIsEmpty = available && RevitDocumentContentProbe.IsEmpty(document!);
+        Log.Debug("[import] offer for {Project}: available={Available} empty={Empty}", projectId ?? "(picked)", available, ImportDocIsEmpty);
     }
 
     /// <summary>A document's key moved (its first Save As): what is kept under the old key follows it.</summary>

@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using FamilyInstance = Autodesk.Revit.DB.FamilyInstance;
+using Parameter = Autodesk.Revit.DB.Parameter;
 using Autodesk.Revit.DB.Structure;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
@@ -179,7 +181,7 @@ internal sealed class RevitFramingUpdate
             design.Family.Value, design.TypeName.Value, subject);
         _inapplicableIntents?.Report(StructuralSymbolResolution.MissingFamilyIntent(
             subject, design.Family, design.TypeName,
-            writtenValue: "(the structural family it has)"));
+            placed: "(the structural family it has)"));
 
         return false;
     }
