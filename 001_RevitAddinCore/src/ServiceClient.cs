@@ -154,6 +154,18 @@ public sealed class ServiceClient
     }
 
     /// <summary>
+    /// POST sessions/{id}/events with an apply pass's progress as its host_apply_progress event;
+    /// the caller reads the service's answer from the response.
+    /// </summary>
+    public async Task<HttpResponseMessage> PostApplyProgressAsync(string sessionId, string sessionToken,
+        ApplyProgress progress, CancellationToken ct)
+    {
+        using var request = Request(HttpMethod.Post, $"sessions/{Escape(sessionId)}/events", sessionToken);
+        request.Content = JsonContent.Create(new EventIn { Event = ApplyProgressReporter.Build(progress) });
+        return await _http.SendAsync(request, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// GET sessions/{id}/events/stream: the session's server-sent event stream, line by line, from
     /// after <paramref name="lastEventId"/> when one is given. A stream that sends nothing (not even
     /// a keep-alive comment) for <paramref name="readTimeout"/> is dead and throws
