@@ -166,6 +166,18 @@ public sealed class ServiceClient
     }
 
     /// <summary>
+    /// POST sessions/{id}/events with one committed-apply warning review as its event; the caller
+    /// reads the service's answer from the response.
+    /// </summary>
+    public async Task<HttpResponseMessage> PostWarningReviewAsync(string sessionId, string sessionToken,
+        RevitWarningsEvent report, CancellationToken ct)
+    {
+        using var request = Request(HttpMethod.Post, $"sessions/{Escape(sessionId)}/events", sessionToken);
+        request.Content = JsonContent.Create(new EventIn { Event = report });
+        return await _http.SendAsync(request, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// GET sessions/{id}/events/stream: the session's server-sent event stream, line by line, from
     /// after <paramref name="lastEventId"/> when one is given. A stream that sends nothing (not even
     /// a keep-alive comment) for <paramref name="readTimeout"/> is dead and throws
