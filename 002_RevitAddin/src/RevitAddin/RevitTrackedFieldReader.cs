@@ -898,9 +898,9 @@ public sealed class RevitTrackedFieldReader : ITrackedFieldReader
     private static Level? ResolveReverseLevel(FamilyInstance familyInstance, ReverseLevelSource source) =>
         source switch
         {
-            ReverseLevelSource.Base => LevelFromParam(familyInstance, BuiltInParameter.FAMILY_BASE_LEVEL_PARAM),
-            ReverseLevelSource.Top => LevelFromParam(familyInstance, BuiltInParameter.FAMILY_TOP_LEVEL_PARAM),
-            ReverseLevelSource.Instance => InstanceLevel(familyInstance),
+            ReverseLevelSource.BaseLevelParam => LevelFromParam(familyInstance, BuiltInParameter.FAMILY_BASE_LEVEL_PARAM),
+            ReverseLevelSource.TopLevelParam => LevelFromParam(familyInstance, BuiltInParameter.FAMILY_TOP_LEVEL_PARAM),
+            ReverseLevelSource.InstanceLevel => InstanceLevel(familyInstance),
             _ => LevelFromParam(familyInstance, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM)
                 ?? InstanceLevel(familyInstance),
         };
