@@ -111,10 +111,10 @@ internal sealed class RevitCheckpointContinuation(
         // a pass that did not complete is named before any gap the host reports
         var gap = passExit != PassExit.Completed ? $"the pass ended {passExit}" : hostGap();
         var settle = CheckpointFullRead.SettleDueAtTheSyncsEnd(
-            checkpointOwes: OwesFullRead,
-            hasPending: hasPending,
-            unverified: unverified,
-            gap: gap);
+            owes: OwesFullRead,
+            workRemains: hasPending,
+            neverSettles: unverified,
+            passGap: gap);
         // Logged only when neither pending work nor an unverified read explains why it did not
         // settle.
         if (!settle && OwesFullRead && !hasPending && !unverified)

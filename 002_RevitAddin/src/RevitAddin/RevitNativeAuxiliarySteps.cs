@@ -47,7 +47,7 @@ internal static class RevitNativeAuxiliarySteps
                     if (!owns(elementId) || document.GetElement(new ElementId(elementId)) is not { } element
                         || string.IsNullOrEmpty(uniqueId) || element.UniqueId != uniqueId)
                         return "Pin reconciliation cannot prove the exact native binding identity.";
-                    if (RevitWorksharing.WriteRefusal(document, element) != StampTarget.Verified)
+                    if (RevitWorksharing.WriteRefusal(document, element) != StampTarget.Writable)
                         return "Pin reconciliation cannot write this native ownership or group scope.";
                     observations.Add(creator.CaptureNativeFields(element,
                         new(ElementField.Pinned)));

@@ -205,7 +205,7 @@ sealed partial class RevitNativePreservation
         Add(element.GetTypeId());
         Add(element.LevelId);
         // A material is not asked for its own material dependencies.
-        var materials = element is Autodesk.Revit.DB.Material ? System.Array.Empty<(string role, ElementId id)>()
+        IEnumerable<(string role, ElementId id)> materials = element is Autodesk.Revit.DB.Material ? System.Array.Empty<(string role, ElementId id)>()
             : RevitMaterialDependencies.Read(element);
         foreach (var material in materials)
         {

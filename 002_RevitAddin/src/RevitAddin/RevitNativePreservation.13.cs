@@ -61,12 +61,12 @@ internal sealed partial class RevitNativePreservation
                 () => VerifyChanged(out string failure) ? null : failure);
             RevitOperationCommit.Complete(bwc, group, () => { }, () =>
             {
-                if (audit.Validate(contract, out string failure)) return null;
+                if (audit.Validate([contract], out string failure)) return null;
                 // Unexplained effects are measured only on a first attempt, and against this
                 // step's own modifications rather than the contract's list that includes earlier
                 // steps.
                 unobservedBeforeFailure = retry is null
-                    ? audit.Unexplained(contract with { Modified = stepEffects.Modified })
+                    ? audit.Unexplained([contract with { Modified = stepEffects.Modified }])
                     : UnobservedEffects.None;
                 return failure;
             });

@@ -1176,7 +1176,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
             }
             // A pass that reaches this point counts as successful even if Drain returned false.
             // Only an exception out of the pass adds to the consecutive-failure count.
-            _failedPasses.RecordPass(failed: false, madeProgress: true);
+            _failedPasses.RecordPass(incomplete: false, advanced: true);
             FlushFindings?.Invoke();
             if (ReverseDrainContinuation.Needed(_pendingElementIds.Count, _pendingAddedIds.Count,
                 _pendingDeletedIds.Count, document != null, moreOwnedFieldWork))
@@ -1188,7 +1188,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
             SweepCannotRunNow();
             // After FailedPassReRaiseLimit (3) failures in a row the warning fires once and
             // nothing re-raises. Below that, a re-raise happens only while captures remain.
-            SweepStallOutcome outcome = _failedPasses.RecordPass(failed: true, madeProgress: false);
+            SweepStallOutcome outcome = _failedPasses.RecordPass(incomplete: true, advanced: false);
             if (outcome.JustReachedLimit)
             {
                 _log.Warning(

@@ -383,7 +383,7 @@ internal static class RevitReverseReadBaselines
             // A level whose key cannot be formed is left out entirely, even from the distrusted
             // ones.
             if (key is not null)
-                loads.Add(new PersistedStampLoad(id, key, inLockstep));
+                loads.Add(new PersistedStampLoad(id, key, inLockstep, false));
         }
         return loads;
     }
@@ -486,7 +486,7 @@ internal static class RevitReverseReadBaselines
         Document document, ForwardApplyCoordinator coordinator, Core.BindingLedger ledger) =>
         new(
             // Whether the binding under the key is diverged.
-            BrokenOrGone: key =>
+            StillDiverged: key =>
             {
                 // A key with no bound identity is not reported as diverged.
                 var identity = ledger.IdentityForServerKey(key);
@@ -498,7 +498,7 @@ internal static class RevitReverseReadBaselines
                 : null,
             // The judgement goes to the binding only while it still holds this element
             // under this key.
-            RecoverByNarrowRead: (key, elementId, evidence) =>
+            Judged: (key, elementId, evidence) =>
             {
                 // If the element has moved to another key or lost its binding, the evidence is
                 // dropped.
@@ -507,10 +507,10 @@ internal static class RevitReverseReadBaselines
                     coordinator.JudgedByTheReverseRead(identity.SourceName, elementId, evidence);
             },
             // Whether the element is now a Room.
-            IsRoomNow: elementId => document.GetElement(new ElementId(elementId)) is Autodesk.Revit.DB.Architecture.Room,
+            IsRoom: elementId => document.GetElement(new ElementId(elementId)) is Autodesk.Revit.DB.Architecture.Room,
             // The design's room fields for recovery, while the binding still holds this
             // element under this key.
-            RoomDesignFields: (key, elementId) =>
+            RoomFieldsInDesign: (key, elementId) =>
             {
                 var identity = ledger.IdentityForElement(elementId);
                 return identity is not null && identity.ServerKey == key
