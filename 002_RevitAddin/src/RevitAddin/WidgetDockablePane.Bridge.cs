@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.IFC;
 using Microsoft.Web.WebView2.Core;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Document = Autodesk.Revit.DB.Document;
+using Grid = System.Windows.Controls.Grid;
 
 namespace RevitAddin;
 

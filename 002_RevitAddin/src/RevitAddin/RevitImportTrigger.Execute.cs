@@ -1,0 +1,89 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+
+namespace RevitAddin;
+
+public sealed partial class RevitImportTrigger
+{
+  /// <summary>
+  /// Runs the pending import context inside Revit's API callback. Phase one (no attempt yet):
+  /// export the document to IFC, gzip it, accept the attempt under the evidence fence and hand the
+  /// file to the detached direct upload. Phase two (re-raised when the upload ends): once the upload
+  /// finished without failure, read the service's model and pre-bind the imported entities.
+  /// </summary>
+  public void Execute(UIApplication app)
+  {
+    ImportContext? context;
+    lock (_contextGate)
+    {
+      context = _pending;
+      _pending = null;
+    }
+
+    if (context is null || !IsCurrent(context))
+      return;
+
+    try
+    {
+      if (context.Attempt is not { } attempt)
+        StartAttempt(context);
+      else if (DirectUploadFinished(context, attempt))
+        FinishAttempt(context, attempt);
+    }
+    catch (Exception ex)
+    {
+      _log.Warning(ex, "[import] import for session {Session} failed", context.SessionId);
+      _reportFailure?.Invoke(context.SessionId, ex.Message);
+      ClearSession();
+    }
+  }
+
+  private void StartAttempt(ImportContext context)
+  {
+    var document = context.Document;
+    RevitDocumentWriteGuard.Demand(document);
+    var tempDir = ImportTempDirectory.CreateNew();
+    var exporter = new RevitIfcExporter(document, _log);
+    var ifcPath = exporter.ExportToIfc(tempDir);
+    if (ifcPath is null)
+    {
+      DeleteImportTempDir(tempDir);
+      throw new InvalidOperationException("The IFC export produced no file.");
+    }
+
+    var rawSize = new FileInfo(ifcPath).Length;
+    var file = GzippedIfc.Create(ifcPath, ifcPath + ".gz");
+    var revision = RevitDocumentWriteGuard.NativeRevision(document);
+    var identity = new ModelIdentity(context.Client.ServiceKey, string.Empty, string.Empty,
+      string.Empty, context.SessionId, string.Empty, revision);
+    var intent = new ModelMutationIntent(Guid.NewGuid().ToString("N"), identity,
+      $"sessions/{context.SessionId}/import", "POST", "{}");
+    var upload = new DirectUpload(tempDir, new CancellationTokenSource());
+    var attempt = new ImportAttempt(intent, null, revision,
+      RevitDocumentWriteGuard.NativeEvidenceIncarnation(document), file.GzipSha256,
+      ObjectRef: false, rawSize, upload, App.ReconnectRequested);
+
+    AcceptCurrent(context, attempt, upload.Cancellation.Token, () => context.Attempt = attempt);
+    StartDirectUpload(context, attempt, upload, ImportUploadPlan.Inline, file);
+  }
+
+  private void FinishAttempt(ImportContext context, ImportAttempt attempt)
+  {
+    using var timeout = new CancellationTokenSource(ImportPreflightTimeout);
+    var model = context.Client.GetModelAsync(context.SessionId, context.SessionToken, timeout.Token)
+      .GetAwaiter().GetResult();
+    if (!IsCurrent(context))
+      return;
+
+    _preBinder.PreBind(context.Document, model, BuildTagMap(null), attempt.ExportedElementIds,
+      acceptCurrent: accept => AcceptCurrent(context, attempt, timeout.Token, accept),
+      cancellationToken: timeout.Token, recovery: attempt.Recovery);
+
+    lock (_contextGate)
+    {
+      if (ReferenceEquals(context.Attempt, attempt)) context.Attempt = null;
+    }
+    _log.Information("[import] import for session {Session} pre-bound", context.SessionId);
+  }
+}
