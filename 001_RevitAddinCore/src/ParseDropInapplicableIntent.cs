@@ -31,24 +31,20 @@ public static class ParseDropInapplicableIntent
         InapplicableIntent.SeverityHigh);
 
     /// <summary>A constraint relation the plan could not govern.</summary>
-    public static InapplicableIntent ForRelation(HeldOutEntity entity)
-    {
-        ArgumentNullException.ThrowIfNull(entity);
-        return new(entity.Name, Field,
-            $"{entity.Type} '{entity.Name}' (entity {entity.Position})",
-            "not applied: the constraint relation could not be read",
-            Because(entity.Reason, "the relation does not read"),
-            InapplicableIntent.SeverityHigh);
-    }
+    public static InapplicableIntent ForRelation(HeldOutEntity entity) => ForEntity(entity,
+        "not applied: the constraint relation could not be read", "the relation does not read");
 
     /// <summary>A model-group receipt the plan could not read.</summary>
-    public static InapplicableIntent ForReceipt(HeldOutEntity entity)
+    public static InapplicableIntent ForReceipt(HeldOutEntity entity) => ForEntity(entity,
+        "not applied: the model-group receipt could not be read, so no group stamp is cleared", "the receipt does not read");
+
+    private static InapplicableIntent ForEntity(HeldOutEntity entity, string effect, string fallback)
     {
         ArgumentNullException.ThrowIfNull(entity);
         return new(entity.Name, Field,
             $"{entity.Type} '{entity.Name}' (entity {entity.Position})",
-            "not applied: the model-group receipt could not be read, so no group stamp is cleared",
-            Because(entity.Reason, "the receipt does not read"),
+            effect,
+            Because(entity.Reason, fallback),
             InapplicableIntent.SeverityHigh);
     }
 
