@@ -12,7 +12,7 @@ namespace RevitAddin.Core;
 /// is the configured service. Every call carries the session's token as a bearer token; a reply
 /// outside 2xx throws <see cref="HttpRequestException"/> with its status.
 /// </summary>
-public sealed class ServiceClient
+public sealed partial class ServiceClient
 {
     private readonly HttpClient _http;
 
