@@ -29,7 +29,7 @@ namespace RevitAddin.Stubs.Service;
 /// <item><c>GET /projects/{id}/bindings</c>: the element bindings the project's events reported.</item>
 /// </list>
 /// </summary>
-public sealed class SessionRoutes : IServiceRoutes, IDisposable
+public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
 {
     /// <summary>The wire schema this service speaks; the add-in synchronizes only with a match.</summary>
     public const string DefaultWireSchemaSha256 = "2362f1ad8363da94f688843c58a40986d2512952672fbd48d8bfcc4e5bbc27d4";
