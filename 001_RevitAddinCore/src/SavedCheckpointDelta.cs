@@ -29,6 +29,12 @@ public sealed record SavedCheckpointDelta
     /// <summary>Accepted elements whose measured fields differ from the checkpoint's read.</summary>
     public IReadOnlyList<SavedCheckpointChange> Changes { get; init; } = Array.Empty<SavedCheckpointChange>();
 
+    /// <summary>
+    /// Accepted elements Revit gave a new version while every measured field reads as accepted:
+    /// regenerated, nothing to post.
+    /// </summary>
+    public IReadOnlyList<NativeCheckpointEntry> Regenerated { get; init; } = Array.Empty<NativeCheckpointEntry>();
+
     /// <summary>Accepted elements no longer in the document.</summary>
     public IReadOnlyList<NativeCheckpointEntry> Deleted { get; init; } = Array.Empty<NativeCheckpointEntry>();
 
@@ -51,7 +57,8 @@ public sealed record SavedCheckpointDelta
         ArgumentNullException.ThrowIfNull(plan);
         ArgumentNullException.ThrowIfNull(additions);
         // A plan that may not reconcile carries its own reason and ids; nothing is measured.
-        if (plan.State is CheckpointRecoveryState.Hold or CheckpointRecoveryState.Retired)
+        if (plan.State is CheckpointRecoveryState.Hold or CheckpointRecoveryState.Retired
+            or CheckpointRecoveryState.Refused)
             return new SavedCheckpointDelta(checkpoint)
             {
                 Reason = plan.Reason ?? SavedCheckpointRecovery.UnreadableCheckpointReason,
@@ -77,6 +84,7 @@ public sealed record SavedCheckpointDelta
 
         var accepted = checkpoint.Inventory.ToDictionary(entry => entry.NativeUniqueId, StringComparer.Ordinal);
         var changes = new List<SavedCheckpointChange>();
+        var regenerated = new List<NativeCheckpointEntry>();
         foreach (var native in plan.Changed)
         {
             // Only fields whose reading differs are the person's change; a version bump that
@@ -85,11 +93,13 @@ public sealed record SavedCheckpointDelta
                 ? ChangedFields(before.ReadEvidenceJson, native.ReadEvidenceJson)
                 : ReadFields(native.ReadEvidenceJson);
             if (fields.Count > 0) changes.Add(new SavedCheckpointChange(native, fields));
+            else regenerated.Add(native);
         }
 
         var delta = new SavedCheckpointDelta(checkpoint)
         {
             Changes = changes.AsReadOnly(),
+            Regenerated = regenerated.AsReadOnly(),
             Deleted = plan.Deleted,
             Additions = plan.AddedNativeUniqueIds.Select(id => byNativeId[id][0]).ToArray(),
             FromOwedCheckpoint = checkpoint.FullReadOwed,

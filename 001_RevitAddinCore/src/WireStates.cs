@@ -37,4 +37,6 @@ public enum CheckpointRecoveryState
     Hold,
     Retired,
     Empty,
+    /// <summary>No checkpoint could be read or compared; the reason says why.</summary>
+    Refused,
 }

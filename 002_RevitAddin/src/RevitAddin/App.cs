@@ -99,6 +99,7 @@ public sealed partial class App : IPayload
         _hostLog = Log.Logger;
         Log.Logger = FeedbackLogSink.Wrap(host.Logger, FeedbackLog);
         StartSessionState();
+        StartReverse(host);
 
         var commands = new Dictionary<RibbonButton, IExternalCommand>
         {
@@ -157,6 +158,7 @@ public sealed partial class App : IPayload
         events.DocumentSynchronizingWithCentral -= OnSynchronizingWithCentral;
 
         // The loader takes the pane's content back itself once Stop returns.
+        StopReverse(host);
         ReleaseSession();
         StopSessionState();
         PostProductTourToWidget = null;
@@ -182,6 +184,8 @@ public sealed partial class App : IPayload
     static partial void BindFeedbackCommands(Dictionary<RibbonButton, IExternalCommand> commands);
     static partial void FillPane(IPaneHost pane);
     static partial void ReleaseSession();
+    static partial void StartReverse(IPayloadHost host);
+    static partial void StopReverse(IPayloadHost host);
     static partial void OnSessionIdling(UIApplication app);
     static partial void OnSessionDocumentChanged(DocumentChangedEventArgs e);
     static partial void OnSessionDialogBoxShowing(DialogBoxShowingEventArgs e);

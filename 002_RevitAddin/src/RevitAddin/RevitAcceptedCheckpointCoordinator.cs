@@ -345,7 +345,7 @@ public static class RevitAcceptedCheckpointCoordinator
                 designRoots,
                 checkpoint.Inventory.Select(entry => entry.NativeUniqueId).ToHashSet(StringComparer.Ordinal),
                 out var contextReason,
-                compared: stateCompared);
+                readWhole: stateCompared);
             if (context == null)
                 return Refuse(checkpoint, ids, contextReason);
             var additions = RevitSavedCheckpointAdditions.Read(
@@ -353,18 +353,18 @@ public static class RevitAcceptedCheckpointCoordinator
             var scope = RevitSavedCheckpointScope.Read(
                 document, checkpoint, census.Elements, census.ElementIds, stateCompared);
             var nativeCensus = new NativeCheckpointCensus(
-                IsComplete: true,
-                Versions: census.Versions,
-                Entries: entries,
-                UnrelatedUniqueIds: scope.UnrelatedUniqueIds,
-                ObservedDocumentOpened: observedOpened,
-                AdditionUniqueIds: additions.Select(addition => addition.NativeUniqueId).ToArray())
+                Complete: true,
+                NativeVersions: census.Versions,
+                SupportedEntries: entries,
+                KnownUnrelatedUniqueIds: scope.UnrelatedUniqueIds,
+                SavedStateComparison: observedOpened,
+                SupportedAdditionUniqueIds: additions.Select(addition => addition.NativeUniqueId).ToArray())
             {
                 RecoveryContextJson = context,
+                // The ids are sorted ordinally so they come out in a stable order.
+                StateComparedUniqueIds = stateCompared.Order(StringComparer.Ordinal).ToArray(),
+                PersonAccepted = personAccepted,
             };
-            // The ids are sorted ordinally so they come out in a stable order.
-            nativeCensus.StateComparedUniqueIds = stateCompared.Order(StringComparer.Ordinal).ToArray();
-            nativeCensus.PersonAccepted = personAccepted;
             return new NativeCheckpointRecoveryRead(
                 checkpoint,
                 checkpoint.Recover(
@@ -590,13 +590,13 @@ public static class RevitAcceptedCheckpointCoordinator
             : TouchedBy(document, touches.Ids, touches.Added);
         bool owed = prior?.FullReadOwed ?? false;
         var read = CheckpointFullRead.ForBatch(new CheckpointBatchFacts(
-            Prior: prior != null, OwedFullRead: owed,
-            TouchednessKnown: touchednessKnown, OutsideChange: touches?.OutsideChange ?? false,
+            PriorExists: prior != null, PriorOwesFullRead: owed,
+            TouchesKnown: touchednessKnown, OutsideChange: touches?.OutsideChange ?? false,
             RemovedPreexisting: touches?.RemovedPreexisting ?? false,
-            ReachesAnEntry: ownerships?.Blockers.Count ?? 0,
+            BlockerCount: ownerships?.Blockers.Count ?? 0,
             PendingChangeCount: pendingChangeCount,
             PendingRemoval: touchednessKnown && pendingChangeCount > 0 && pendingRemoval(),
-            Scoped: scoped, NeverSettles: neverSettles, ResumptionReads: deferCompletionRead));
+            Scoped: scoped, NeverSettles: neverSettles, DeferCompletionRead: deferCompletionRead));
         if (read.Mode == CheckpointReadMode.EveryEntry)
         {
             var because = read.EveryEntryReason is { } reason
@@ -993,8 +993,8 @@ public static class RevitAcceptedCheckpointCoordinator
                     element.Id.Value,
                     signature,
                     () => System.Text.Json.JsonSerializer.Serialize(read(element)),
-                    canStoreInSpan: !element.Document.IsModifiable,
-                    retainForSave: false));
+                    cacheable: !element.Document.IsModifiable,
+                    fresh: false));
 
     private static NativeIdentityEvidence ReadNativeIdentity(Element element)
     {

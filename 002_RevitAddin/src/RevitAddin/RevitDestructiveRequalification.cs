@@ -35,7 +35,7 @@ internal static class RevitDestructiveRequalification
         var probe = new RevitNativePreservation(document, false);
         var nativeToken = owed.ReDerived
             ? null
-            : probe.ReadRecoveryEvidence(element, isEligibleClass: null);
+            : probe.ReadRecoveryEvidence(element, readWhole: null);
         // The masked evidence always comes from the non-recording probe, while the release
         // decision is made by the caller's preservation.
         var release = preservation.RequalifyDestructiveEvidence(

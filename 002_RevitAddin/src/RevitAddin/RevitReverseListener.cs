@@ -1448,7 +1448,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
         // Recorded before any settling or logging, so a later step that throws still leaves this
         // recovery found by the next call for the same incarnation.
         _savedRecoveries.Add((document, recovery));
-        if (read.Plan.State == CheckpointRecoveryState.LeftForAnotherProject)
+        if (read.Plan.State == CheckpointRecoveryState.Retired)
             _log.Information("[recovery] the saved checkpoint is a design this file left for project {Project}: it is retired, and the new design owns nothing here until it adopts the model (its import) or creates its own elements", projectId);
         if (recovery.Checkpoint is null)
         {

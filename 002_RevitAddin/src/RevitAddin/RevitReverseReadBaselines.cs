@@ -472,7 +472,7 @@ internal static class RevitReverseReadBaselines
             key,
             FennoRaReverseReadBaselineStamp.Read(element),
             fields,
-            hasBaseline: true,
+            wholeRead: true,
             element is Autodesk.Revit.DB.Architecture.Room,
             roomDesign: element is Autodesk.Revit.DB.Architecture.Room
                 && identity?.ServerKey == key

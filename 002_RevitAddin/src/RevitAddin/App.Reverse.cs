@@ -1,0 +1,110 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+using RevitAddin.Loader;
+using Serilog;
+
+namespace RevitAddin;
+
+/// <summary>
+/// The reverse path of the running payload: the listener that reads a person's edits back from
+/// DocumentChanged and posts them, the state it shares with the forward apply (the coordinator,
+/// the read baseline and its inbox, the forward pass echoes, the tracked-field reader), and the
+/// background sender its batches go through. Built at Start, let go at Stop.
+/// </summary>
+public sealed partial class App
+{
+    /// <summary>
+    /// How many captured element ids one reverse drain pass reads at most (adds, modifies and
+    /// deletes together, foreign ones included); the rest waits for the next pass.
+    /// </summary>
+    internal const int MaxReverseIdsPerPass = 500;
+
+    /// <summary>How many edits the background sender keeps queued before it drops best-effort ones.</summary>
+    private const int SenderCapacity = 1000;
+
+    /// <summary>
+    /// Tells the pane that a person's edit landed on elements Lanlafen AI made (document, session
+    /// id, the source names, at most 12); the pane sets it, and until then nothing is shown.
+    /// </summary>
+    internal static Action<Document, string, string[]>? ReportAffectedNativeEdit { get; set; }
+
+    /// <summary>The session's forward apply coordinator, which the reverse listener consults; null while stopped.</summary>
+    internal static ForwardApplyCoordinator? Coordinator { get; private set; }
+
+    /// <summary>The element creator behind <see cref="Coordinator"/>; null while stopped.</summary>
+    internal static RevitElementCreator? ElementCreator { get; private set; }
+
+    /// <summary>What was last read back or written per element, shared by both directions; null while stopped.</summary>
+    internal static ReverseReadBaseline? ReadBaseline { get; private set; }
+
+    /// <summary>The sweeps asked of the read baseline and the add claims not held; null while stopped.</summary>
+    internal static ReverseReadBaselineInbox? ReadBaselineInbox { get; private set; }
+
+    /// <summary>The forward pass's own writes, so they are not read back as a person's; null while stopped.</summary>
+    internal static ForwardPassEchoes? ForwardEchoes { get; private set; }
+
+    /// <summary>Reads the tracked fields of bound elements; null while stopped.</summary>
+    internal static RevitTrackedFieldReader? TrackedFieldReader { get; private set; }
+
+    private static EventHandler<DocumentChangedEventArgs>? _reverseSubscription;
+    private static ExternalEvent? _reverseEvent;
+
+    static partial void StartReverse(IPayloadHost host)
+    {
+        var log = Log.Logger;
+        var creator = new RevitElementCreator(log);
+        var coordinator = new ForwardApplyCoordinator(creator, log: message => log.Information("{Message}", message));
+        var baseline = new ReverseReadBaseline();
+        var reader = new RevitTrackedFieldReader(
+            () => CurrentDocument, Ledger, log,
+            lastWritten: coordinator.LastWrittenCommand,
+            boundKind: coordinator.BoundKind,
+            readBaseline: baseline,
+            phaseSync: coordinator);
+        ElementCreator = creator;
+        Coordinator = coordinator;
+        ReadBaseline = baseline;
+        ReadBaselineInbox = new ReverseReadBaselineInbox(baseline, Ledger);
+        ForwardEchoes = new ForwardPassEchoes(baseline);
+        TrackedFieldReader = reader;
+        if (CurrentSender is null)
+        {
+            var sender = new BackgroundSender(SenderCapacity,
+                message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message));
+            sender.Start();
+            CurrentSender = sender;
+        }
+        var listener = new RevitReverseListener(
+            () => CurrentReverseSession, reader, log, Ledger, coordinator, baseline,
+            ReadBaselineInbox, ForwardEchoes);
+        _reverseEvent = ExternalEvent.Create(listener);
+        listener.Bind(_reverseEvent);
+        _reverseSubscription = listener.Subscribe(host.Events);
+        CurrentReverseListener = listener;
+    }
+
+    static partial void StopReverse(IPayloadHost host)
+    {
+        if (CurrentReverseListener is { } listener)
+        {
+            // What a person changed and the drain has not posted yet goes out before the payload does.
+            listener.DrainBeforeQuit();
+            if (_reverseSubscription is { } handler) host.Events.DocumentChanged -= handler;
+        }
+        _reverseSubscription = null;
+        _reverseEvent?.Dispose();
+        _reverseEvent = null;
+        CurrentReverseListener = null;
+        CurrentSender?.Dispose();
+        CurrentSender = null;
+        ReportAffectedNativeEdit = null;
+        TrackedFieldReader = null;
+        ForwardEchoes = null;
+        ReadBaselineInbox = null;
+        ReadBaseline = null;
+        Coordinator = null;
+        ElementCreator = null;
+    }
+}
