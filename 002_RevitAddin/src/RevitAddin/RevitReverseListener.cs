@@ -1145,7 +1145,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
                 HoldAtTheGate(gateState, session);
                 SweepCannotRunNow();
                 // Only the grants gate schedules a continuation. Other gates wait for a new event.
-                if (gateState == ReverseChannelGate.AwaitingGrants) RequestContinuationOrDefer(guard);
+                if (gateState == ReverseChannelGate.HeldForWireSchema) RequestContinuationOrDefer(guard);
                 return;
             }
             drainedDocumentKey = RevitDocumentKeys.KeyFor(document!, _log);
@@ -1273,7 +1273,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
                 && !RevitDocumentKeys.IsSameDocument(sessionDocument, document, _log));
         // The refusal warning is logged once per refusal; any other gate re-arms it.
         _refusedHoldWarned &= gate is ReverseChannelGate.Disconnected
-            or ReverseChannelGate.ClaimUnproven or ReverseChannelGate.CentralModel;
+            or ReverseChannelGate.ClaimNotHeld or ReverseChannelGate.ConnectedToCentral;
         return gate == ReverseChannelGate.Open && session is not null;
     }
 
@@ -1291,7 +1291,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
                         _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
                 }
                 break;
-            case ReverseChannelGate.ClaimUnproven:
+            case ReverseChannelGate.ClaimNotHeld:
                 if (CapturedBacklog > 0 && !_refusedHoldWarned)
                 {
                     _refusedHoldWarned = true;
@@ -1299,7 +1299,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
                         _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
                 }
                 break;
-            case ReverseChannelGate.CentralModel:
+            case ReverseChannelGate.ConnectedToCentral:
                 if (CapturedBacklog > 0 && !_refusedHoldWarned)
                 {
                     _refusedHoldWarned = true;
@@ -1307,7 +1307,7 @@ public sealed class RevitReverseListener : IExternalEventHandler
                         _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
                 }
                 break;
-            case ReverseChannelGate.AwaitingGrants:
+            case ReverseChannelGate.HeldForWireSchema:
                 _log.Information("[reverse] Execute HOLD: awaiting a matching grants frame — holding {Add} added / {Mod} modified / {Del} deleted edit(s), reconcile armed={Reconcile}",
                     _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count, _lap.Owed(_inbox.Requested));
                 break;
@@ -1317,12 +1317,12 @@ public sealed class RevitReverseListener : IExternalEventHandler
                         session is not null, App.CurrentSender is not null,
                         _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
                 break;
-            case ReverseChannelGate.ProjectMismatch:
+            case ReverseChannelGate.AnotherProject:
                 _log.Warning("[reverse] Execute HOLD: this document is bound to project {Owned} but the live session is on {SessionProject} — holding {Add} added / {Mod} modified / {Del} deleted edit(s) until the two agree, rather than posting them into the wrong project",
                     App.CurrentBinding?.ProjectId, session?.ProjectId,
                     _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
                 break;
-            case ReverseChannelGate.SessionOnAnotherDocument:
+            case ReverseChannelGate.AnotherDocument:
                 if (CapturedBacklog > 0)
                     _log.Warning("[reverse] Execute HOLD: the live session belongs to another document — holding {Add} added / {Mod} modified / {Del} deleted edit(s) rather than reading them out of this one and posting them to the session's design",
                         _pendingAddedIds.Count, _pendingElementIds.Count, _pendingDeletedIds.Count);
