@@ -47,7 +47,9 @@ public partial class Element
     public virtual ElementId LevelId => Get<ElementId>("LevelId") ?? ElementId.InvalidElementId;
     public ElementId OwnerViewId => Get<ElementId>("OwnerViewId") ?? ElementId.InvalidElementId;
     public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-    public Guid VersionGuid => Get<Guid?>("VersionGuid") ?? Guid.Empty;
+    // An element not changed since it was made still has a version, the first one, fixed by its identity.
+    public Guid VersionGuid => Get<Guid?>("VersionGuid")
+        ?? new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(UniqueId + "#version")));
     public WorksetId WorksetId => new(0);
     public DesignOption? DesignOption => null;
 
