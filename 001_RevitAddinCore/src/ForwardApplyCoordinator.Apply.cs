@@ -89,8 +89,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
 
     /// <summary>
     /// Why the proposal's batch cannot be accepted yet, or null: a canceled pass, a newer design,
-    /// a coordinated wall change that did not land in full, a binding that refuses sync, or the
-    /// host's own gap (pins, levels) when one is given.
+    /// a coordinated wall change that did not land in full (taken once), a binding that refuses
+    /// sync, or the host's own gap (pins, levels) when one is given.
     /// </summary>
     public string? BatchAcceptanceGap(ModelSnapshot snapshot, bool canceled = false, string? hostGap = null)
     {
@@ -101,8 +101,13 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         {
             if (!IsLatestLocked(snapshot))
                 return "A newer design arrived while the pass was writing it.";
+            // The coordinated gap belongs to the batch that left it: it is taken here, so that batch
+            // rolls back and the retry starts clean.
             if (_coordinatedBatchGap is { } coordinated)
+            {
+                _coordinatedBatchGap = null;
                 return coordinated;
+            }
             if (_activeBinding.RefusesSync)
                 return "The document no longer accepts this project's design.";
         }
