@@ -309,82 +309,32 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         Action<(string Reason, string Anchor)> standInRefused,
         Action<HeldFields> held) => target switch
     {
-        CreateCeilingCommand createCeiling => element is Ceiling ceiling ? () => WriteCeilingShape(doc, ceiling, createCeiling, fields) : null,
-        CreateRoofCommand createRoof => element is RoofBase roof ? () => WriteRoofShape(doc, roof, createRoof, fields, context.LastWritten as CreateRoofCommand, held) : null,
-        CreateWindowWellCommand createWell => element is Floor floor ? () => WriteWindowWellShape(doc, floor, createWell, fields) : null,
-        CreateColumnCommand createColumn => element is FamilyInstance pit
-            ? () => RevitPitIfcPropertyWriter.Rewrite(doc, pit, createColumn.IfcPredefinedType!) == UpdateOutcome.Delivered
-            : null,
-        CreateFamilyCommand createFamily => element is FamilyInstance familyInstance ? () => WriteFamilyInstance(doc, familyInstance, createFamily, fields) : null,
-        CreateFootingCommand { FootingKind: "strip" } createDrags => element is WallFoundation foundation ? () => WriteStripFootingShape(doc, foundation, createDrags, fields) : null,
-        CreateFootingCommand createFooting => element is FamilyInstance footing ? () => WriteFootingInstance(doc, footing, createFooting, fields) : null,
-        CreateElevatorCommand createElevator => element is FamilyInstance elevator ? () => WriteElevatorInstance(doc, elevator, createElevator, fields) : null,
+        CreateCeilingCommand createCeiling => element is Ceiling ceiling ? () => _ceilings.WriteInPlace(doc, ceiling, createCeiling, context, fields) : null,
+        CreateRoofCommand createRoof => element is RoofBase roof ? () => _roofs.WriteInPlace(doc, roof, createRoof, context, fields) : null,
+        CreateWindowWellCommand createWell => element is Floor floor ? () => _windowWells.WriteInPlace(doc, floor, createWell, fields) : null,
+        CreateColumnCommand createColumn => element is FamilyInstance column ? () => _columns.WriteInPlace(doc, column, createColumn, context, fields) : null,
+        CreateFamilyCommand createFamily => element is FamilyInstance familyInstance ? () => _families.WriteInPlace(doc, familyInstance, createFamily, fields) : null,
+        CreateFootingCommand { FootingKind: "strip" } createDrags => element is WallFoundation foundation ? () => _footings.WriteInPlace(doc, foundation, createDrags, fields) : null,
+        CreateFootingCommand createFooting => element is FamilyInstance footing ? () => _footings.WriteInPlace(doc, footing, createFooting, fields) : null,
+        CreateElevatorCommand createElevator => element is FamilyInstance elevator ? () => _elevators.WriteInPlace(doc, elevator, createElevator, fields) : null,
         CreateBeamCommand or CreateMemberCommand => element is FamilyInstance framingInstance
-            ? () => WriteFamilyInstance(doc, framingInstance, target, fields, curveStyleType: RevitExtrusionSegments.Type)
+            ? () => _framing.WriteInPlace(doc, framingInstance, target, context, fields)
             : null,
-        CreateCurtainWallCommand createWall => element is Wall wall ? () => WriteCurtainWallShape(doc, wall, createWall, fields) : null,
+        CreateCurtainWallCommand createWall => element is Wall wall ? () => _curtainWalls.WriteInPlace(doc, wall, createWall, fields) : null,
         CreateRoomSeparatorCommand createSeparator => element is CurveElement curve
-            ? () =>
-            {
-                EnlistRevisionCloudCat9Identity(curve, fields);
-                return RevitCreatorSupport.WriteAndAlign(doc, element, createSeparator.StartX, createSeparator.StartY, createSeparator.EndX, createSeparator.EndY, fields);
-            }
+            ? () => RevitRoomSeparatorCreator.WriteInPlace(doc, curve, createSeparator, fields)
             : null,
-        CreateOpeningCommand createOpening => element is FamilyInstance
-            ? () =>
-            {
-                var proof = RevitOpeningCreator.OpeningRoleOperationProofFor(element, fields);
-                // The write aborts only when a proof exists and was not performed. A null proof
-                // proceeds to the write.
-                var abort = proof is OpeningRoleOperationProof { Performed: false };
-                var state = RevitOpeningCreator.UnimplementedDoorWindowHostStateFor(element, fields);
-                if (abort)
-                {
-                    // The reason joins the non-null refusals and always ends with the checkpoint
-                    // marker. A boundary refusal "r" with no host state gives
-                    // "r;opening_kind_checkpoint_aborted".
-                    standInRefused((string.Join(";",
-                            new[] { proof?.BoundaryRefusal }.Concat(state is null ? Array.Empty<string>() : new[] { state.RefusalReason })
-                                .Where(reason => reason is not null)
-                                .Append("opening_kind_checkpoint_aborted")),
-                        RevitOpeningCreator.PartsAnchorName));
-                    return false;
-                }
-
-                var written = RevitOpeningCreator.WriteFor(doc, element, createOpening, fields, carryOpeningKind);
-                // Proofs are consumed after the write whether or not it succeeded.
-                if (proof is not null)
-                {
-                    RevitOpeningCreator.ConsumeBoundaryOperationProof(element, proof);
-                }
-
-                if (state is not null)
-                {
-                    RevitOpeningCreator.ConsumeHostStateProof(element);
-                }
-
-                return written;
-            }
+        CreateOpeningCommand createOpening => element is FamilyInstance opening
+            ? () => _openings.WriteInPlace(doc, opening, createOpening, fields, carryOpeningKind,
+                context.LastWritten as CreateOpeningCommand, refused => standInRefused((refused.Required, refused.Gap)))
             : null,
-        CreateStairCommand etch => element is Autodesk.Revit.DB.Architecture.Stairs
-            ? () =>
-            {
-                // An anchored stair moves its component by the anchor's offset, converted from
-                // meters to feet. Otherwise the etched component shape is written.
-                if (etch.Anchor is { } anchor && RevitStairCreator.CentreFor(doc, etch, (long)anchor.WallElementId) is { } moved)
-                {
-                    var failure = RevitStairCreator.MoveComponent(doc, moved.StairsId, etch.SliceIndex, RevitCreatorSupport.Feet(moved.Dx), RevitCreatorSupport.Feet(moved.Dy), new ElementId((long)anchor.WallElementId));
-                    return failure is null;
-                }
-
-                var component = RevitStairCreator.EtchComponentShape(doc, element, etch);
-                return component.Failure is null;
-            }
+        CreateStairCommand stair => element is Autodesk.Revit.DB.Architecture.Stairs stairs
+            ? () => _stairs.WriteInPlace(doc, stairs, stair, fields)
             : null,
         CreateRailingCommand railing => element is Autodesk.Revit.DB.Architecture.Railing railingElement
-            ? () => RevitRailingCreator.WriteRoute(doc, railingElement, railing) is null
+            ? () => _railings.WriteInPlace(doc, railingElement, railing, fields)
             : null,
-        CreateWallHostedCoveringCommand covering => element is FamilyInstance coveringInstance ? () => WriteWallHostedCovering(doc, coveringInstance, covering) : null,
+        CreateWallHostedCoveringCommand covering => element is FamilyInstance coveringInstance ? () => _wallHostedCoverings.WriteInPlace(doc, coveringInstance, covering, fields) : null,
         CreateMepCurveCommand mepCurve => element is MEPCurve ? () => RevitMepCurveCreator.WriteEndpoints(doc, element, mepCurve, fields) : null,
         _ => throw new InvalidOperationException("no in-place write for " + target.Kind),
     };

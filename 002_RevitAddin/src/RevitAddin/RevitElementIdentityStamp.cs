@@ -73,7 +73,7 @@ internal static class RevitElementIdentityStamp
     internal static string RefusalReason(string sourceName, IdentityStampOutcome outcome)
     {
         // LastFailure may be null, in which case the outcome's description supplies the reason.
-        RevitCreatorSupport.IdentityWriteFailure? failure = RevitCreatorSupport.LastFailure;
+        RevitCreatorSupport.CapturedFailure? failure = RevitCreatorSupport.LastFailure;
         return ElementIdentityStamp.StampRefusalReason(
             sourceName, outcome, failure?.TransactionName, failure?.Reasons);
     }

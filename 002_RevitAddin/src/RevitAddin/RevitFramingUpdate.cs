@@ -62,6 +62,31 @@ internal sealed class RevitFramingUpdate
 
     private static string Outcome(bool written) => written ? "written" : "refused";
 
+    /// <summary>
+    /// Writes the framing's changed fields in place, in the order the plan decides them: level,
+    /// location line, type, material, fire rating and structural usage. The first refused write
+    /// stops the later ones.
+    /// </summary>
+    public bool WriteInPlace(
+        Document doc, FamilyInstance framing, IElementCommand target, UpdateContext context,
+        IReadOnlyList<ElementField> fields)
+    {
+        var design = FramingDesign.Of(target)
+            ?? throw new ArgumentException($"a {target.Kind} is not a beam or a brace", nameof(target));
+        var subject = target.SourceName;
+        var written = (!fields.Contains(ElementField.Level) || WriteLevel(doc, framing, design, subject))
+            && (!fields.Contains(ElementField.Line) || WriteLine(doc, framing, design, subject))
+            && (!fields.Contains(ElementField.Type) || Retype(doc, framing, design, target, context))
+            && (!fields.Contains(ElementField.StructuralMaterial)
+                || RevitFramingMaterial.Write(doc, framing, RevitFramingMaterial.StatedMaterial.Of(target, context.LastWritten),
+                    _inapplicableIntents))
+            && (!fields.Contains(ElementField.FireRating) || RevitFireRating.Write(framing, target, _inapplicableIntents!))
+            && (!fields.Contains(ElementField.StructuralUsage) || RevitFramingUsage.Write(framing, target, _inapplicableIntents));
+        _log.Debug("forward apply: {Kind} ElementId={Id} ({Name}) {Fields} in place: {Outcome}",
+            target.Kind, framing.Id.Value, subject, string.Join(", ", fields.Select(ElementUpdatePlan.FieldName)), Outcome(written));
+        return written;
+    }
+
     private static bool WriteLevel(
         Document doc, FamilyInstance framing, FramingDesign design, string subject)
     {
