@@ -36,6 +36,10 @@ public sealed record NativeEffectFacts(
     /// <summary>True when the object is state Revit maintains on its own.</summary>
     public bool IsRevitsBookkeeping
         => HasNoAuthorableSurface || Kind == NativeObjectKind.AutomaticSketchDimension;
+
+    /// <summary>The facts of an object no longer in the document: nothing of it can be read.</summary>
+    public static NativeEffectFacts Absent(bool addedByOperation)
+        => new(addedByOperation, Exists: false, default, false, false, false, false, false);
 }
 
 /// <summary>

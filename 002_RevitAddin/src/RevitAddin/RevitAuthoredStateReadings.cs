@@ -205,6 +205,39 @@ internal sealed class RevitAuthoredStateReadings
             _retaken.RemoveRange(mark, _retaken.Count - mark);
     }
 
+    /// <summary>The element whose association is read; one no longer valid is refused.</summary>
+    internal static RequiredReading RequiredElement(Autodesk.Revit.DB.Element element) =>
+        element is { IsValidObject: true }
+            ? new RequiredReading(element)
+            : throw new InvalidOperationException("The element to read is no longer in the document.");
+
+    /// <summary>A reading of one element that must still be in the document.</summary>
+    internal readonly record struct RequiredReading(Autodesk.Revit.DB.Element Element)
+    {
+        /// <summary>
+        /// What ties the element to its context, by unique id so that renaming the level leaves it
+        /// as it was: its level, its host (a railing's or an instance's), and with
+        /// <paramref name="ownerHostedViews"/> the view that owns it; null when it has none of them.
+        /// </summary>
+        internal string? Association(bool ownerHostedViews)
+        {
+            var document = Element.Document;
+            string? Uid(Autodesk.Revit.DB.ElementId id) =>
+                id == Autodesk.Revit.DB.ElementId.InvalidElementId ? null : document.GetElement(id)?.UniqueId;
+            var level = Uid(Element.LevelId);
+            var host = Element switch
+            {
+                Autodesk.Revit.DB.Architecture.Railing railing => Uid(railing.HostId),
+                Autodesk.Revit.DB.FamilyInstance { Host: { } instanceHost } => instanceHost.UniqueId,
+                _ => null,
+            };
+            var view = ownerHostedViews ? Uid(Element.OwnerViewId) : null;
+            return level is null && host is null && view is null
+                ? null
+                : JsonSerializer.Serialize(new { level, host, view });
+        }
+    }
+
     /// <summary>One element's full reading, through the reader's cache.</summary>
     private static string Read(RevitNativePreservation reader, Autodesk.Revit.DB.Element element)
         => reader.ReadFullCached(element);

@@ -50,7 +50,7 @@ internal static class RevitNativeAuxiliarySteps
                     if (RevitWorksharing.WriteRefusal(document, element) != StampTarget.Writable)
                         return "Pin reconciliation cannot write this native ownership or group scope.";
                     observations.Add(creator.CaptureNativeFields(element,
-                        new(ElementField.Pinned)));
+                        [ElementField.Pinned]));
                 }
                 using (var transaction = RevitDocumentWriteGuard.NewTransaction(document,
                     FennoRaTransactionName.For(TransactionOp.Modified, "Reconcile Pins", null)))
@@ -175,7 +175,7 @@ internal static class RevitNativeAuxiliarySteps
                             || carrier.StorageType != StorageType.String)
                             return UidWriteOutcome.Refused;
                         prepared.Add((refresh, element.UniqueId,
-                            creator.CaptureNativeMetadata(new(element), [], [carrier.GUID])));
+                            creator.CaptureNativeMetadata([element], new HashSet<Guid>(), new HashSet<Guid> { carrier.GUID })));
                     }
                     // The inner writer stamps the whole batch at once. Any outcome other than
                     // Written fails the step and is returned as it is.

@@ -132,7 +132,7 @@ sealed partial class RevitNativePreservation
     string ReadRecoveryDependency(Element element) => element switch
     {
         ElementType type and (WallType or LevelType) => TypeStateCached(type),
-        Level level => CachedRead(level.Id.Value, false, () => RevitLevelState.Read(level, RecoveryDocument), "recovery-level"),
+        Level level => CachedRead(level.Id.Value, false, () => Levels(level), "recovery-level"),
         Phase phase => CachedRead(element.Id.Value, false, () => RevitPhaseState.ReadDefinition(phase), "recovery-phase"),
         Autodesk.Revit.DB.Material material => CachedRead(element.Id.Value, false, () => ReadRecoveryMaterial(material), "recovery-material"),
         _ => JsonSerializer.Serialize(new { type = element.GetType().Name, category = element.Category?.Id.Value })
@@ -282,7 +282,7 @@ sealed partial class RevitNativePreservation
                 .Select(bwc.GetElement).OfType<Dimension>()
                 .Any(dimension => dimension.References.Cast<Reference>().Any(reference => moved(reference.ElementId.Value))))
         .Select(host => Capture(host, releases?.Invoke(host) ?? [], reportFailure,
-            scope: new HashSet<long>([.. RevitReplacementProtection.AutomaticSketchDimensionIds(host),
+            derived: new HashSet<long>([.. RevitReplacementProtection.AutomaticSketchDimensionIds(host),
                 RevitSketchRewrite.SketchOf(host).Id.Value])))
         .ToArray();
 

@@ -81,8 +81,7 @@ internal sealed partial class RevitNativePreservation
         _step?.Modified.Add(id);
         string StairLayerState(ElementType current) =>
             TypeState(current, new HashSet<Guid> { RevitHostTypeProvenance.LayerStampSchemaGuid },
-                guardedStairDepthTextId: authored.Contains(current.Id.Value) ? null : current.Id,
-                guardedTreadShapeId: authored.Contains(current.Id.Value) ? null : current.Id);
+                writableParameters: authored);
     }
 
     /// <summary>The layer-stamp entry's capture: the type's state with the

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
+using RevitAddin.Core;
 
 namespace RevitAddin;
 
@@ -126,4 +127,49 @@ internal sealed partial class RevitNativePreservation
 {
     /// <summary>The parameter a bound element carries its server GUID in: the IFC GUID the binding writes.</summary>
     internal static readonly BuiltInParameter ServerGuidParameter = BuiltInParameter.IFC_GUID;
+}
+
+internal sealed partial class RevitNativePreservation
+{
+    /// <summary>What a rigid plan translation may change: the element's point, line or sketch.</summary>
+    private static readonly ElementField[] RigidTranslation = [ElementField.Position, ElementField.Line, ElementField.Sketch];
+
+    /// <summary>
+    /// Observes an element a rigid translation moves: its placement is released, everything else
+    /// of it and of what it carries must read as before.
+    /// </summary>
+    internal Observation Observe(Element root) => Observe(root, RigidTranslation);
+
+    /// <summary>
+    /// Splits the elements deleted while binding parameters (after <paramref name="deletedBefore"/>)
+    /// into Revit's own deletions, which are recorded as this pass's deletions, and the rest, which
+    /// are returned for the pass to refuse. Without the pass-entry census none is Revit's own.
+    /// </summary>
+    internal IReadOnlyList<long> RecordRevitsOwnDeletions(IEnumerable<long> deletedBefore, IEnumerable<long> deletedAfter)
+    {
+        if (TypesAtEntry is not { } types || InstancesAtEntry is not { } instances)
+            return deletedAfter.Except(deletedBefore).Distinct().Order().ToArray();
+        var (revitsOwn, remaining) = NativeEffectDisposition.PartitionRevitsOwnDeletions(deletedBefore, deletedAfter,
+            id => types.Contains(id) || instances.Contains(id),
+            id => _added.Contains(id) || _created.ContainsKey(id),
+            id => BareRecordsAtEntry?.GetValueOrDefault(id)!);
+        RecordDeleted(revitsOwn);
+        return remaining;
+    }
+
+    /// <summary>
+    /// Checks a committed wall batch before its walls are recorded as created: every receipt must
+    /// name a wall still in the document under its unique id, of a kind preservation can observe.
+    /// </summary>
+    internal void VerifyCreatedWallBatch(IReadOnlyList<CreateResult> receipts)
+    {
+        foreach (var receipt in receipts)
+        {
+            if (bwc.GetElement(new ElementId(receipt.ElementId)) is not Wall wall
+                || receipt.UniqueId is { } uid && wall.UniqueId != uid)
+                throw new InvalidOperationException($"The committed wall batch has no wall {receipt.ElementId} under its receipt.");
+            if (!KnownProfile(wall))
+                throw new InvalidOperationException($"The new wall {receipt.ElementId} has no qualified preservation profile.");
+        }
+    }
 }
