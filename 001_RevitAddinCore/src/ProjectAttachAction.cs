@@ -1,5 +1,9 @@
 namespace RevitAddin.Core;
 
+/// <summary>
+/// What a session report does to a document (<see cref="PaneAttachPolicy.DecideProjectAttach"/>).
+/// The attacher's names for the same decisions are the same values.
+/// </summary>
 public enum ProjectAttachAction
 {
     RefuseConnectedToCentral,
@@ -8,9 +12,9 @@ public enum ProjectAttachAction
     BindNewDesignForCopy,
     RebindToReported,
     SwitchToStamp,
-    RequireWithoutProject,
-    GiveUpSwitch,
-    OpenClaimed,
-    ReconnectDisconnected,
-    AskWidgetToSwitch,
+    RequireWithoutProject = RefuseConnectedToCentral,
+    GiveUpSwitch = RebindToReported,
+    OpenClaimed = BindNewDesignForCopy,
+    ReconnectDisconnected = StayUnbound,
+    AskWidgetToSwitch = SwitchToStamp,
 }

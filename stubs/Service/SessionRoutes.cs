@@ -110,6 +110,9 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
                     case ["events", "stream"] when method == "GET": Stream(context, session); break;
                     case ["feedback"] when method == "POST": Feedback(context, session); break;
                     case ["uploads"] when method == "POST": AnnounceUpload(context, session); break;
+                    case [] when method == "GET": State(context, session); break;
+                    case ["project", "context"] when method == "GET": ProjectContext(context, session); break;
+                    case ["operations", var operationId] when method == "GET": Operation(context, session, operationId); break;
                     default: Respond.Text(context, HttpStatusCode.NotFound, $"No session route {method} {path}."); break;
                 }
                 return true;

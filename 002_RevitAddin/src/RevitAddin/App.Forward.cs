@@ -43,8 +43,8 @@ public sealed partial class App
     /// <summary>The session's linked context host; null while no session runs.</summary>
     internal static RevitLinkedContextHost? CurrentLinkedContext { get; set; }
 
-    /// <summary>Sends a published native hold to the service through the session's reporter.</summary>
-    internal static void ReportNativeHoldToService(NativeHoldState state) => NativeHoldServiceReport?.Invoke(state);
+    /// <summary>Sends a published native hold to the service: through the session's reporter when one is wired, else to the live session once per distinct state.</summary>
+    internal static void ReportNativeHoldToService(NativeHoldState state) => (NativeHoldServiceReport ?? SendNativeHold)(state);
 
     /// <summary>Logs a Revit dialog that held the interactive thread, when one did.</summary>
     internal static void LogDialogClosed(RevitDialogBlock? closed, string during)

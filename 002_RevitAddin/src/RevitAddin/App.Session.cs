@@ -63,10 +63,16 @@ public sealed partial class App
         Resources = new PayloadResources();
         Ledger = new BindingLedger();
         SelectByKeysApplier = new RevitSelectByKeysApplier(ResolveKey, Log.Logger, Resources);
+        StartPaneSession();
     }
+
+    // The pane's part of the session (App.Pane.cs); a part not in the build starts nothing.
+    static partial void StartPaneSession();
+    static partial void StopPaneSession();
 
     private static void StopSessionState()
     {
+        StopPaneSession();
         Highlight = null;
         ImportDocAvailable = false;
         ImportDocTitle = null;

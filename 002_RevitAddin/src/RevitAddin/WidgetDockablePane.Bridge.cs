@@ -393,7 +393,7 @@ public sealed partial class WidgetDockablePane
         try
         {
             var render = connections.Current();
-            PostToTrustedWidget(_core, InferredConnectionsStateMessage.Build(render.Precedents, render.Dependents));
+            PostToTrustedWidget(_core, InferredConnectionsStateMessage.Build(render.Precedents, render.Dependents, null));
             _log.Information("InferredConnections state resynced: precedents={Precedents} dependents={Dependents}",
                 render.Precedents, render.Dependents);
         }

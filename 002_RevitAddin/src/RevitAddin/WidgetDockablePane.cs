@@ -747,7 +747,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         // Inferred connections (P7.1 addendum 2). The late-load push mirrors the Highlight block.
         if (App.InferredConnectionsApplier is { } connections)
             connections.StatePushed = (precedents, dependents) => _ = _root.Dispatcher.InvokeAsync(() =>
-                PostToTrustedWidget(core, InferredConnectionsStateMessage.Build(precedents, dependents)));
+                PostToTrustedWidget(core, InferredConnectionsStateMessage.Build(precedents, dependents, null)));
         // Click-to-select (S7 v28 f30.1/.12): the applier's click-resolution counts, shaped to gate honesty.
         if (App.SelectByKeysApplier is { } selection)
             selection.SelectionReported = (resolved, unresolved) =>
@@ -1770,7 +1770,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         var mode = PaneAttachPolicy.Decide(
             _widgetPage.IsOpen && !_attaching, newKey, sameDoc ? _attachedDocKey : null);
         // No attach now: either the page is not open or an attach is already running.
-        if (mode == PaneAttachMode.None)
+        if (mode == PaneAttachMode.NoOp)
         {
             // The branch where no document attach runs (widget page not open, or an attach in progress). A
             // mid-step switch still sees the central connection here (v32 f1).
@@ -1781,7 +1781,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         // alone.
         App.PublishSessionDocument(doc);
         _attachedDocKey = newKey;
-        if (mode == PaneAttachMode.InPlace)
+        if (mode == PaneAttachMode.PostSwitch)
         {
             // Same project: the pane posts a `host_document` envelope so the browser resets
             // THAT DOCUMENT's per-document page state while its server memory (profile, completed/skipped
