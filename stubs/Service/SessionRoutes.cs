@@ -110,6 +110,14 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
                     case ["events", "stream"] when method == "GET": Stream(context, session); break;
                     case ["feedback"] when method == "POST": Feedback(context, session); break;
                     case ["uploads"] when method == "POST": AnnounceUpload(context, session); break;
+                    case ["family-library"] when method == "POST": PostFamilyLibrary(context, session); break;
+                    case ["native-drawings", "permits"] when method == "POST": PermitNativeDrawing(context, session); break;
+                    case ["native-drawings", "attempts", var attemptId] when method == "POST": CompleteNativeDrawing(context, session, attemptId); break;
+                    case ["project", "context"] when method == "POST": PostProjectContext(context, session); break;
+                    case ["linked-context"] when method == "GET": GetLinkedContext(context, session); break;
+                    case ["linked-context"] when method == "PUT": PutLinkedContext(context, session); break;
+                    case ["linked-context", "uploads"] when method == "POST": AnnounceLinkedUpload(context, session); break;
+                    case ["linked-context", "uploads", var linkedUploadId] when method == "POST": TakeLinkedUpload(context, session, linkedUploadId); break;
                     default: Respond.Text(context, HttpStatusCode.NotFound, $"No session route {method} {path}."); break;
                 }
                 return true;

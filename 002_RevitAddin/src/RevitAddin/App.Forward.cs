@@ -41,7 +41,7 @@ public sealed partial class App
     internal static RevitHighlightApplier? HighlightApplier { get; set; }
 
     /// <summary>The session's linked context host; null while no session runs.</summary>
-    internal static RevitLinkedContextHost? CurrentLinkedContext { get; set; }
+    internal static RevitLinkedContextRefresher? CurrentLinkedContext { get; set; }
 
     /// <summary>Sends a published native hold to the service through the session's reporter.</summary>
     internal static void ReportNativeHoldToService(NativeHoldState state) => NativeHoldServiceReport?.Invoke(state);

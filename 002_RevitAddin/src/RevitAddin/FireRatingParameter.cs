@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
+using Serilog;
 
 namespace RevitAddin;
 
@@ -55,6 +56,37 @@ internal static class FireRatingParameter
         ArgumentNullException.ThrowIfNull(element);
         var parameter = element.LookupParameter(FireRatingCarrier.Parameter);
         return parameter is { IsReadOnly: false, StorageType: StorageType.String } && parameter.Set(text);
+    }
+
+    /// <summary>
+    /// Inside the export's rollback scope: an owned element whose carrier records a clear as blank
+    /// text gets the clear text, so the exported FireRating says "Not specified" instead of an empty
+    /// value the exporter drops. Elements not owned keep what they hold.
+    /// </summary>
+    public static void PrepareClearsForExport(Document document, ILogger log, Func<long, bool> ownsElement)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        ArgumentNullException.ThrowIfNull(ownsElement);
+        var blankClears = new FilteredElementCollector(document)
+            .WhereElementIsNotElementType()
+            .Where(element => ownsElement(element.Id.Value)
+                && ReadCarrier(element) is { State: FireRatingState.Cleared } reading
+                && reading.Text != FireRatingCarrier.ClearText)
+            .ToList();
+        // No transaction is opened when no owned element holds a blank clear.
+        if (blankClears.Count == 0) return;
+        using var transaction = RevitDocumentWriteGuard.NewTransaction(
+            document, FennoRaTransactionName.For(TransactionOp.Export, "Fire rating clears for IFC"));
+        if (transaction.Start() != TransactionStatus.Started)
+        {
+            log.Warning("[ifc-export] could not open a transaction; {Count} cleared fire ratings export blank", blankClears.Count);
+            return;
+        }
+        var prepared = blankClears.Count(element => StampText(element, FireRatingCarrier.ClearText));
+        if (transaction.Commit() != TransactionStatus.Committed)
+            throw new InvalidOperationException("The cleared fire ratings could not be prepared for the IFC export.");
+        log.Debug("[ifc-export] {Prepared} of {Count} cleared fire ratings export as '{Text}'",
+            prepared, blankClears.Count, FireRatingCarrier.ClearText);
     }
 
     /// <summary>The first retired carrier, in the consolidation's order, that holds a readable rating.</summary>
