@@ -5,6 +5,8 @@ public enum CreateStatus
     Created,
     Deferred,
     Failed,
-    Applied,
-    Success,
+    /// <summary>The creators' name for <see cref="Created"/>: one status, so the coordinator reads it as written.</summary>
+    Applied = Created,
+    /// <summary>The wall batch receipts' name for <see cref="Created"/>.</summary>
+    Success = Created,
 }

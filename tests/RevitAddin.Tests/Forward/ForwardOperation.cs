@@ -12,8 +12,11 @@ internal sealed class ForwardOperation : IDisposable
     private readonly RevitNativeEffectAudit _audit;
     private readonly TransactionGroup _group;
 
+    private readonly Document _document;
+
     public ForwardOperation(Document document)
     {
+        _document = document;
         _audit = new RevitNativeEffectAudit(document);
         _group = RevitDocumentWriteGuard.NewTransactionGroup(
             document, FennoRaTransactionName.ForApplyPass(1));
@@ -42,7 +45,10 @@ internal sealed class ForwardOperation : IDisposable
 
     public void Dispose()
     {
-        RevitInPlaceWrite.RollBackIfOpen(_group);
+        // A terminate before Keep: the open operation is rolled back and the rollback confirmed,
+        // as the pass's rollback scope does.
+        if (_group.GetStatus() == TransactionStatus.Started)
+            RevitOperationCommit.RollBack(_document, _group);
         _group.Dispose();
         _audit.Dispose();
     }
