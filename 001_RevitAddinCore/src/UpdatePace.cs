@@ -6,5 +6,6 @@ public enum UpdatePace
     Balanced,
     Fast,
     ChatOnly,
-    Relaxed,
+    /// <summary>The forward applier's starting pace, before a pass reads the chosen one: the slow pace.</summary>
+    Relaxed = Slow,
 }
