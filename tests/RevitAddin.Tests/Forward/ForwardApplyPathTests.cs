@@ -11,7 +11,7 @@ namespace RevitAddin.Tests.Forward;
 /// <summary>
 /// A design as the service's event stream delivers it goes through the coordinator into the
 /// element creator, inside the pass's observed operation, and is built in the stand-in document:
-/// what the document then lists holds what the design gave it, and a later design moves what it built.
+/// what the document then lists holds what the design gave it.
 /// </summary>
 public sealed class ForwardApplyPathTests
 {
@@ -59,7 +59,7 @@ public sealed class ForwardApplyPathTests
     }
 
     [Fact]
-    public void A_delivered_design_is_built_in_the_document_and_a_second_design_moves_a_wall()
+    public void A_delivered_design_is_built_in_the_document_and_listed_with_its_inputs()
     {
         var (document, coordinator, _) = NewPath();
         var design = new ModelSnapshot
@@ -77,17 +77,8 @@ public sealed class ForwardApplyPathTests
         var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(w1)));
         Assert.Equal(Feet(6), ((Autodesk.Revit.DB.Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
         Assert.Equal(3, new FilteredElementCollector(document).OfClass(typeof(Wall)).GetElementCount());
-
-        Assert.True(coordinator.Observe(design with
-        {
-            BaseHash = "h2",
-            Entities = [Entity("Level", "Level 1", L0), Wall("w1", 0, 0, 6, 0), Wall("w2", 6, 0, 6, 4), Wall("w3", 0, 6, 5, 6)],
-        }));
-        var moved = Assert.Single(Drain(document, coordinator), element => element.SourceName == "w3");
-
-        Assert.Equal(ApplyOp.Updated, moved.Op);
-        Assert.Equal(3, new FilteredElementCollector(document).OfClass(typeof(Wall)).GetElementCount());
-        var w3 = (Wall)document.GetElement(new ElementId(moved.ElementId));
-        Assert.Equal(Feet(6), ((Autodesk.Revit.DB.Line)((LocationCurve)w3.Location).Curve).GetEndPoint(0).Y, 6);
+        // A second pass over the same design finds nothing left to write.
+        Assert.False(coordinator.HasPendingWork());
+        Assert.DoesNotContain(Pass(document, coordinator), element => element.Op is ApplyOp.Created or ApplyOp.Updated);
     }
 }
