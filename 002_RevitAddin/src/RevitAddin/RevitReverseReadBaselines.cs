@@ -474,7 +474,7 @@ internal static class RevitReverseReadBaselines
             fields,
             wholeRead: true,
             element is Autodesk.Revit.DB.Architecture.Room,
-            roomDesign: element is Autodesk.Revit.DB.Architecture.Room
+            designRoomFields: element is Autodesk.Revit.DB.Architecture.Room
                 && identity?.ServerKey == key
                 ? coordinator?.RoomFieldsForRecovery(identity, elementId)
                 : null);
