@@ -46,8 +46,9 @@ internal sealed partial class RevitNativePreservation
 
 internal sealed partial class RevitNativePreservation
 {
-    /// <summary>A root parameter is one the project added (a shared parameter), not one Revit builds in.</summary>
-    private static bool IsRootParameter(Parameter parameter) => parameter.IsShared;
+    /// <summary>A root parameter is one of the shared IFC root facts (project metadata) the exchange binds.</summary>
+    private static bool IsRootParameter(Parameter parameter) =>
+        parameter.IsShared && RevitIfcPsetParameters.IsRootParameter(parameter.Definition.Name);
 
     /// <summary>
     /// The datum's end as the view draws it in 2D: the view-specific curve's end point, its height
