@@ -1,5 +1,9 @@
 using System.IO;
+using System.Text.Json.Nodes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using RevitAddin.Core;
+using RevitAddin.Tests.Payload;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -62,4 +66,58 @@ public sealed class FamilyLibraryTests : IDisposable
         Assert.Equal(1, index.Current.FamilyCountIn(folder));
         Assert.Contains(log.Lines, line => line.StartsWith("Warning") && line.Contains("skipped") && line.Contains(broken));
     }
+
+    [Fact]
+    public async Task TheDocumentsFamilyLibraryIsPublishedToTheService()
+    {
+        using var service = new ServiceStandIn();
+        var project = IfcDocuments.Project();
+        var library = RevitFamilyLibraryReader.Read(project, CancellationToken.None);
+        var log = new LoggerConfiguration().CreateLogger();
+        using var sender = new BackgroundSender(16);
+        sender.Start();
+        using var publisher = new RevitFamilyLibraryPublisher(new SystemClock(), log, () => sender);
+        publisher.SetSession(service.SessionId, service.SessionToken);
+
+        Assert.True(publisher.Offer(project, service.Client(), service.SessionId, service.SessionToken, publisher.Generation,
+            library, FamilyLibrarySerializer.Hash(library), humanChanged: false));
+
+        string? published = null;
+        for (var waited = 0; published is null && waited < 100; waited++)
+        {
+            await Task.Delay(100);
+            published = service.Sessions.FamilyLibraryOf(service.SessionId);
+        }
+        var entries = Assert.IsType<JsonArray>(JsonNode.Parse(published!)!["entries"]);
+        Assert.Equal(library.Entries!.Count, entries.Count);
+        Assert.Contains(entries, entry => entry!.ToJsonString().Contains("M_Fixed"));
+    }
+
+    [Fact]
+    public async Task AFamilyOfTheLibraryIsLoadedIntoAProjectThatLacksIt()
+    {
+        var source = IfcDocuments.Project();
+        string folder = Path.Combine(_root, "Windows");
+        string path = LibraryFolders.SaveFamily(source, "M_Fixed", folder);
+        var log = new LoggerConfiguration().CreateLogger();
+        var index = App.NewFamilyLibraryIndex(() => [folder], Path.Combine(_root, "cache"), LibraryFolders.PartAtomOf, log);
+        Assert.True(await index.Rebuild());
+        var project = IfcDocuments.Project();
+        IfcDocuments.InTransaction(project, () => project.Delete(FamilyNamed(project, "M_Fixed")!.Id));
+        var loader = new RevitLibraryFamilyLoader(() => project,
+            () => new RevitDialogCancelGuard(new UIApplication(project.Application), log, RevitLibraryFamilyLoader.LogContext),
+            log, () => null);
+
+        var outcome = loader.Load([new LibraryFamilyLoad(Assert.Single(index.Current.Families), [], FamilyPresent: false)]);
+
+        Assert.Empty(outcome.Failures);
+        Assert.Equal(["M_Fixed"], outcome.Loaded);
+        var family = FamilyNamed(project, "M_Fixed");
+        Assert.NotNull(family);
+        Assert.NotEmpty(family.GetFamilySymbolIds());
+        Assert.Equal(path, Assert.Single(index.Current.Families).Path);
+    }
+
+    private static Family? FamilyNamed(Document document, string name) =>
+        new FilteredElementCollector(document).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(family => family.Name == name);
 }

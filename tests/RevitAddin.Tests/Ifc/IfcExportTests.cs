@@ -2,6 +2,7 @@ using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
 using RevitAddin.Core;
+using Serilog;
 using Xunit;
 
 namespace RevitAddin.Tests.Ifc;
@@ -45,6 +46,25 @@ public sealed class IfcExportTests : IDisposable
         Assert.Contains("'FennoRa_Element'", text);
         Assert.Contains("IFCLABEL('uid-1')", text);
         Assert.Contains(wallGlobalId, text);
+    }
+
+    [Fact]
+    public void TheExportPipelineWritesTheModelAndLeavesTheDocumentAsItWas()
+    {
+        var document = IfcDocuments.Project();
+        var wall = IfcDocuments.Wall(document, 0, 20);
+        var before = new FilteredElementCollector(document).WhereElementIsNotElementType().ToElementIds().Select(id => id.Value).Order().ToList();
+
+        string path = RevitIfcExportPipeline.ExportWithFennoRaPsets(document, _folder, Log.Logger,
+            out var exportedIds, out var failures, id => id == wall.Id.Value);
+
+        Assert.Equal(Path.Combine(_folder, "model.ifc"), path);
+        string wallGlobalId = Assert.Single(exportedIds, pair => pair.Value == wall.Id.Value).Key;
+        string text = File.ReadAllText(path);
+        Assert.Contains(wallGlobalId, text);
+        Assert.Contains("IFCWALL", text);
+        Assert.Empty(failures);
+        Assert.Equal(before, new FilteredElementCollector(document).WhereElementIsNotElementType().ToElementIds().Select(id => id.Value).Order().ToList());
     }
 
     [Fact]
