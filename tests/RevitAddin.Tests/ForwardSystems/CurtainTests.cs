@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
+using RevitAddin.Tests.Forward;
 using Serilog;
 using Xunit;
 
@@ -14,12 +15,16 @@ public sealed class CurtainTests
     public void A_curtain_wall_is_built_on_its_line_with_the_grid_the_design_states()
     {
         Document document = SystemsDocument.NewProject();
+        using var operation = new ForwardOperation(document);
+        var before = SystemsDocument.Ids(document);
         var curtains = new RevitCurtainWallCreator(Log.Logger);
         curtains.SetActiveDocument(document);
 
         long? id = curtains.CreateCurtainWall(new CreateCurtainWallCommand(
             "cw-1", 0, 0, 6, 0, 0, 3, 0, RevitName.FromDsl("Curtain Wall"),
             "fixed_distance", 1.5, "beginning", "fixed_distance", 1.5, "beginning", 0.05, 0.15));
+
+        Assert.Equal(TransactionStatus.Committed, operation.Keep(document, SystemsDocument.Ids(document).Except(before)));
 
         var wall = (Wall)document.GetElement(new ElementId(id!.Value));
         Assert.Equal(WallKind.Curtain, wall.WallType.Kind);

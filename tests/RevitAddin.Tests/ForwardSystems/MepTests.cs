@@ -4,6 +4,7 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using RevitAddin.Tests.Forward;
 using Serilog;
 using Xunit;
 
@@ -32,10 +33,13 @@ public sealed class MepTests
     public void A_duct_run_and_a_pipe_run_are_built_with_their_ends_sizes_and_systems()
     {
         var (creator, _, document) = Setup();
+        using var operation = new ForwardOperation(document);
 
         long? ductId = Create(creator, Run("duct-1", MepCurveKind.Duct, ConnectorShape.Rectangular, 1, width: 0.4, height: 0.3,
             system: new MepRunSystem("SA-1", MepSystemClassification.SupplyAir, "Supply Air")));
         long? pipeId = Create(creator, Run("pipe-1", MepCurveKind.Pipe, ConnectorShape.Round, 3, diameter: 0.05));
+
+        Assert.Equal(TransactionStatus.Committed, operation.Keep(document, [ductId!.Value, pipeId!.Value]));
 
         var duct = (Duct)document.GetElement(new ElementId(ductId!.Value));
         var line = (Line)((LocationCurve)duct.Location).Curve;
@@ -54,6 +58,7 @@ public sealed class MepTests
     public void A_run_whose_shape_has_no_type_in_the_document_is_reported_and_not_placed()
     {
         var (creator, findings, document) = Setup();
+        using var operation = new ForwardOperation(document);
 
         long? id = Create(creator, Run("duct-oval", MepCurveKind.Duct, ConnectorShape.Oval, 1, width: 0.4, height: 0.3));
 

@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
+using RevitAddin.Tests.Forward;
 using Serilog;
 using Xunit;
 
@@ -24,8 +25,10 @@ public sealed class MeshTests
         Document document = SystemsDocument.NewProject();
         var meshes = new RevitImportedMeshCreator(Log.Logger);
         meshes.SetActiveDocument(document);
+        using var operation = new ForwardOperation(document);
 
         CreateResult result = meshes.Create(Mesh(3));
+        Assert.Equal(TransactionStatus.Committed, operation.Keep(document, [result.ElementId]));
 
         var shape = (DirectShape)document.GetElement(new ElementId(result.ElementId));
         Assert.True(RevitImportedMeshReader.IsImported(shape));
@@ -45,6 +48,7 @@ public sealed class MeshTests
         int before = SystemsDocument.All<Element>(document).Count;
         var meshes = new RevitImportedMeshCreator(Log.Logger);
         meshes.SetActiveDocument(document);
+        using var operation = new ForwardOperation(document);
 
         Assert.Throws<InvalidOperationException>(() => meshes.Create(Mesh(3, ifcType: "")));
 
@@ -59,9 +63,19 @@ public sealed class MeshTests
         var meshes = new RevitImportedMeshCreator(Log.Logger);
         meshes.SetActiveDocument(document);
         CreateImportedMeshCommand first = Mesh(3);
-        long id = meshes.Create(first).ElementId;
+        long id;
+        using (var operation = new ForwardOperation(document))
+        {
+            id = meshes.Create(first).ElementId;
+            operation.Keep(document, [id]);
+        }
 
-        UpdateOutcome outcome = meshes.Update(id, Mesh(5), UpdateContext.FromDesign(first));
+        UpdateOutcome outcome;
+        using (var operation = new ForwardOperation(document))
+        {
+            outcome = meshes.Update(id, Mesh(5), UpdateContext.FromDesign(first));
+            Assert.Equal(TransactionStatus.Committed, operation.Keep(document, [], [id]));
+        }
 
         Assert.Equal(UpdateOutcome.Applied, outcome);
         var shape = Assert.Single(SystemsDocument.All<DirectShape>(document));

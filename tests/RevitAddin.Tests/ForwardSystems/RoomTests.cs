@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using RevitAddin.Core;
+using RevitAddin.Tests.Forward;
 using Serilog;
 using Xunit;
 
@@ -13,6 +14,7 @@ public sealed class RoomTests
     public void A_room_and_a_separator_are_built_where_the_design_puts_them()
     {
         Document document = SystemsDocument.NewProject();
+        using var operation = new ForwardOperation(document);
         var separators = new RevitRoomSeparatorCreator(Log.Logger);
         separators.SetActiveDocument(document);
         var rooms = new RevitRoomCreator(Log.Logger);
@@ -22,6 +24,8 @@ public sealed class RoomTests
         long? roomId = rooms.CreateRoom(new CreateRoomCommand(
             "room-1", [new PointXY(0, 0), new PointXY(4, 0), new PointXY(4, 2), new PointXY(0, 2)], 0,
             "Office", "101", "Admin", 2.7));
+
+        Assert.Equal(TransactionStatus.Committed, operation.Keep(document, [separatorId!.Value, roomId!.Value]));
 
         var separator = (CurveElement)document.GetElement(new ElementId(separatorId!.Value));
         Curve line = separator.GeometryCurve;

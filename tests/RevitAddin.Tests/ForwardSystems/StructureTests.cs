@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RevitAddin.Core;
+using RevitAddin.Tests.Forward;
 using Serilog;
 using Xunit;
 
@@ -33,6 +34,7 @@ public sealed class StructureTests
     public void A_column_a_beam_and_a_footing_are_placed_with_their_families_sizes_and_positions()
     {
         Document document = Project();
+        using var operation = new ForwardOperation(document);
         var columns = new RevitColumnCreator(Log.Logger);
         columns.SetActiveDocument(document);
         var beams = new RevitBeamCreator(Log.Logger);
@@ -50,6 +52,9 @@ public sealed class StructureTests
         CreateResult footing = footings.CreateFooting(new CreateFootingCommand(
             "ftg-1", 2, 3, 0, 0, 1.8, 1.2, 0.45,
             Family: RevitName.FromDsl("M_Footing-Rectangular"), TypeName: RevitName.FromDsl("1800 x 1200 x 450mm")));
+
+        Assert.Equal(TransactionStatus.Committed,
+            operation.Keep(document, [column.ElementId, beam.ElementId, footing.ElementId]));
 
         var placedColumn = (FamilyInstance)document.GetElement(new ElementId(column.ElementId));
         Assert.Equal("300 x 450mm", placedColumn.Symbol.Name);

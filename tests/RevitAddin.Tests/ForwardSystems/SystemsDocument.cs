@@ -16,6 +16,10 @@ internal static class SystemsDocument
     internal static T Only<T>(Document document, string name) where T : Element =>
         new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().Single(element => element.Name == name);
 
+    /// <summary>The ids of every element the document holds, to tell what an operation added.</summary>
+    internal static IReadOnlySet<long> Ids(Document document) =>
+        All<Element>(document).Select(element => element.Id.Value).ToHashSet();
+
     internal static IReadOnlyList<T> All<T>(Document document) where T : Element =>
         new FilteredElementCollector(document).OfClass(typeof(T)).Cast<T>().ToList();
 }
