@@ -9,10 +9,15 @@ public enum DocumentWriteHold
     UnqualifiedFamilyDocument,
     UncertainEvidence,
     CentralModel,
-    Denied,
     Unknown,
     FamilyDocument,
     RedoWouldBeLost,
     Workshared,
     Forbidden,
+
+    /// <summary>
+    /// The attach policy's name for the hold under which nothing waits (PaneAttachPolicy.ReportAwaitsWriteAuthority):
+    /// the same value as <see cref="None"/>.
+    /// </summary>
+    Denied = None,
 }
