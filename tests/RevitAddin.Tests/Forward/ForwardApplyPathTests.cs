@@ -10,7 +10,8 @@ namespace RevitAddin.Tests.Forward;
 
 /// <summary>
 /// A design as the service's event stream delivers it goes through the coordinator into the
-/// element creator, inside the pass's observed operation, and is built in the stand-in document:
+/// element creator, inside the pass's observed operation, and is built in the stand-in document (walls
+/// and a door hosted in one of them):
 /// what the document then lists holds what the design gave it.
 /// </summary>
 public sealed class ForwardApplyPathTests
@@ -26,6 +27,10 @@ public sealed class ForwardApplyPathTests
         Entity("WallInstance", name, """{"name":"@n","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":@x0,"y":@y0},"end":{"x":@x1,"y":@y1}}}"""
             .Replace("@n", name).Replace("@L", L0).Replace("@x0", $"{x0}").Replace("@y0", $"{y0}").Replace("@x1", $"{x1}").Replace("@y1", $"{y1}"));
 
+    private static WireEntity Door(string name, string host) =>
+        Entity("DoorInstance", name, """{"name":"@n","host_id":"@h","level":@L,"origin":{"x":2,"y":0},"family_type":{"name":"D1","family":"Single","type_name":"0915 x 2134","width":{"value":0.915},"height":{"value":2.134}}}"""
+            .Replace("@n", name).Replace("@h", host).Replace("@L", L0));
+
     private static double Feet(double meters) => meters / 0.3048;
 
     private static (Document Document, ForwardApplyCoordinator Coordinator, RevitElementCreator Creator) NewPath()
@@ -34,6 +39,8 @@ public sealed class ForwardApplyPathTests
         var creator = new RevitElementCreator(Log);
         creator.SetActiveDocument(document);
         var coordinator = new ForwardApplyCoordinator(creator);
+        // A hosted element finds its host among the coordinator's bindings.
+        creator.SetHostResolver(coordinator.TryGetBoundElementId);
         coordinator.SetActiveDocumentIdentity("doc-1", DocumentBinding.Unstamped);
         return (document, coordinator, creator);
     }
@@ -65,17 +72,20 @@ public sealed class ForwardApplyPathTests
         var design = new ModelSnapshot
         {
             BaseHash = "h1",
-            Entities = [Entity("Level", "Level 1", L0), Wall("w1", 0, 0, 6, 0), Wall("w2", 6, 0, 6, 4), Wall("w3", 0, 5, 5, 5)],
+            Entities = [Entity("Level", "Level 1", L0), Wall("w1", 0, 0, 6, 0), Wall("w2", 6, 0, 6, 4), Wall("w3", 0, 5, 5, 5), Door("d1", "w1")],
         };
 
         Assert.True(coordinator.Observe(design));
         var applied = Drain(document, coordinator);
 
-        Assert.Equal(["w1", "w2", "w3"], applied.Where(element => element.Op == ApplyOp.Created).Select(element => element.SourceName));
+        Assert.Equal(["w1", "w2", "w3", "d1"], applied.Where(element => element.Op == ApplyOp.Created).Select(element => element.SourceName));
         Assert.Equal(0, coordinator.PendingCount());
         long w1 = coordinator.TryGetBoundElementId("w1")!.Value;
         var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(w1)));
         Assert.Equal(Feet(6), ((Autodesk.Revit.DB.Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
+        var door = Assert.IsType<FamilyInstance>(document.GetElement(new ElementId(coordinator.TryGetBoundElementId("d1")!.Value)));
+        Assert.Equal(w1, door.Host.Id.Value);
+        Assert.Equal(Feet(2), ((LocationPoint)door.Location).Point.X, 6);
         Assert.Equal(3, new FilteredElementCollector(document).OfClass(typeof(Wall)).GetElementCount());
         // A second pass over the same design finds nothing left to write.
         Assert.False(coordinator.HasPendingWork());
