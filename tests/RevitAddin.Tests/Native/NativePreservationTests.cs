@@ -90,4 +90,38 @@ public sealed class NativePreservationTests
 
         Assert.Equal([standing, 987654L], preservation.RecordRevitsOwnDeletions([], [987654L, standing]));
     }
+    private static XYZ Start(Document document, long id) =>
+        ((LocationCurve)document.GetElement(new ElementId(id))!.Location).Curve.GetEndPoint(0);
+
+    [Fact]
+    public void An_apply_moves_walls_under_native_preservation_and_the_move_is_delivered()
+    {
+        var (document, first, second) = TwoWalls();
+        var creator = new RevitElementCreator(Log);
+        creator.SetActiveDocument(document);
+        var before = Start(document, second);
+
+        Assert.Equal(UpdateOutcome.Delivered, creator.MoveElements([first, second], 1, 0));
+
+        Assert.True(Start(document, second).IsAlmostEqualTo(before + new XYZ(1 / 0.3048, 0, 0)));
+    }
+
+    [Fact]
+    public void A_wall_the_user_pinned_in_Revit_holds_the_apply_move_and_nothing_moves()
+    {
+        var (document, first, second) = TwoWalls();
+        using (var transaction = new Transaction(document, "User pins"))
+        {
+            transaction.Start();
+            document.GetElement(new ElementId(second))!.Pinned = true;
+            transaction.Commit();
+        }
+        var creator = new RevitElementCreator(Log);
+        creator.SetActiveDocument(document);
+        var before = Start(document, first);
+
+        Assert.Equal(UpdateOutcome.GeometryHeldFor, creator.MoveElements([first, second], 1, 0));
+
+        Assert.True(Start(document, first).IsAlmostEqualTo(before));
+    }
 }
