@@ -47,7 +47,7 @@ public sealed class NativePreservationTests
         var readings = RevitAuthoredStateReadings.Take(document);
         Assert.Empty(readings.Unread);
 
-        UserComments(document, edited, "moved by the architect");
+        UserComments(document, edited, "checked by the architect");
 
         var readsAsBefore = readings.Comparison();
         Assert.False(readsAsBefore(document.GetElement(new ElementId(edited))!));
@@ -90,6 +90,7 @@ public sealed class NativePreservationTests
 
         Assert.Equal([standing, 987654L], preservation.RecordRevitsOwnDeletions([], [987654L, standing]));
     }
+
     private static XYZ Start(Document document, long id) =>
         ((LocationCurve)document.GetElement(new ElementId(id))!.Location).Curve.GetEndPoint(0);
 
