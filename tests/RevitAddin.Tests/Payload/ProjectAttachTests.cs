@@ -52,6 +52,13 @@ public sealed class ProjectAttachTests : IDisposable
         var document = SessionDocument();
         _attacher.ReportWidgetSession(projectId, _service.SessionToken, document);
         HostGoesIdle();
+        // A fresh document keeps Redo until the person allows new changes: the report waits for
+        // the page's authorization (its history token), and is then serviced again.
+        Assert.Null(ProjectBinding.Read(document));
+        _attacher.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
+        HostGoesIdle();
+        _attacher.RetryReportAwaitingWriteAuthority(document);
+        HostGoesIdle();
         return document;
     }
 
@@ -60,7 +67,7 @@ public sealed class ProjectAttachTests : IDisposable
     {
         var document = Attached();
 
-        Assert.Equal("project-1", ProjectBinding.Read(document)?.BoundProjectId);
+        Assert.True("project-1" == ProjectBinding.Read(document)?.BoundProjectId, string.Join("\n", _session.LogLines.Lines));
         Assert.Equal("project-1", App.CurrentBinding?.BoundProjectId);
         Assert.True(_session.Ribbon.Enabled[RibbonButton.Disconnect]);
 
