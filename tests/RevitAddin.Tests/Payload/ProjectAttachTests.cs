@@ -67,7 +67,7 @@ public sealed class ProjectAttachTests : IDisposable
     {
         var document = Attached();
 
-        Assert.True("project-1" == ProjectBinding.Read(document)?.BoundProjectId, string.Join("\n", _session.LogLines.Lines));
+        Assert.Equal("project-1", ProjectBinding.Read(document)?.BoundProjectId);
         Assert.Equal("project-1", App.CurrentBinding?.BoundProjectId);
         Assert.True(_session.Ribbon.Enabled[RibbonButton.Disconnect]);
 
