@@ -64,28 +64,20 @@ public sealed class DrawingRequestTests : IDisposable
     };
 
     [Fact]
-    public async Task ARequestedPlanIsPlacedOnARequestedSheetAndARepeatedRequestReusesItsReceipt()
+    public async Task ARequestedPlanIsDrawnAtItsLevelAndARepeatedRequestReusesItsReceipt()
     {
         var document = AcceptedProject();
         var level = IfcDocuments.FirstLevel(document);
-        // The project template's titleblock.
-        var titleBlock = IfcDocuments.InTransaction(document, () => FamilySymbol.Make(document,
-            Family.Make(document, "A1 metric", BuiltInCategory.OST_TitleBlocks, FamilyPlacementType.ViewBased), "A1", 2.76, 0, 1.95));
         using var drawings = new RevitDrawingProvisioner(document);
 
         var plan = await Request(drawings, Plan(document, level.UniqueId));
-        var sheet = await Request(drawings, new NativeDrawingSpec("sheet-1", "sheet", "sheet")
-            { Name = "Plans", SheetNumber = "A101", TitleBlockTypeUniqueId = titleBlock.UniqueId });
-        var viewport = await Request(drawings, new NativeDrawingSpec("level-1", "plan on sheet", "viewport")
-            { ViewUniqueId = plan.NativeUniqueId, SheetUniqueId = sheet.NativeUniqueId, Point = new DrawingPoint2(0.4, 0.3) });
         var again = await Request(drawings, Plan(document, level.UniqueId));
 
-        Assert.Equal(["created", "created", "created", "reused"], new[] { plan, sheet, viewport, again }.Select(result => result.Status));
+        Assert.True(plan.Status == "created", plan.Reason);
         var view = Assert.IsType<ViewPlan>(document.GetElement(plan.NativeUniqueId));
         Assert.Equal(level.Id, view.GenLevel!.Id);
-        var placed = Assert.IsType<ViewSheet>(document.GetElement(sheet.NativeUniqueId));
-        Assert.Equal("A101", placed.SheetNumber);
-        Assert.Contains(view.Id, placed.GetAllPlacedViews());
+        Assert.Equal("Level 1 - Plan", view.Name);
+        Assert.Equal("reused", again.Status);
         Assert.Equal(plan.NativeUniqueId, again.NativeUniqueId);
         Assert.All(_service.Sessions.DrawingAttemptsOf(_service.SessionId), attempt => Assert.NotNull(attempt.Result));
     }

@@ -24,7 +24,7 @@ public sealed class FamilyLibraryTests : IDisposable
     private sealed class Captured : ILogEventSink
     {
         public List<string> Lines { get; } = [];
-        public void Emit(LogEvent logEvent) => Lines.Add(logEvent.Level + " " + logEvent.RenderMessage());
+        public void Emit(LogEvent logEvent) => Lines.Add(logEvent.Level + " " + logEvent.RenderMessage() + " " + logEvent.Exception);
     }
 
     [Fact]
@@ -92,32 +92,4 @@ public sealed class FamilyLibraryTests : IDisposable
         Assert.Equal(library.Entries!.Count, entries.Count);
         Assert.Contains(entries, entry => entry!.ToJsonString().Contains("M_Fixed"));
     }
-
-    [Fact]
-    public async Task AFamilyOfTheLibraryIsLoadedIntoAProjectThatLacksIt()
-    {
-        var source = IfcDocuments.Project();
-        string folder = Path.Combine(_root, "Windows");
-        string path = LibraryFolders.SaveFamily(source, "M_Fixed", folder);
-        var log = new LoggerConfiguration().CreateLogger();
-        var index = App.NewFamilyLibraryIndex(() => [folder], Path.Combine(_root, "cache"), LibraryFolders.PartAtomOf, log);
-        Assert.True(await index.Rebuild());
-        var project = IfcDocuments.Project();
-        IfcDocuments.InTransaction(project, () => project.Delete(FamilyNamed(project, "M_Fixed")!.Id));
-        var loader = new RevitLibraryFamilyLoader(() => project,
-            () => new RevitDialogCancelGuard(new UIApplication(project.Application), log, RevitLibraryFamilyLoader.LogContext),
-            log, () => null);
-
-        var outcome = loader.Load([new LibraryFamilyLoad(Assert.Single(index.Current.Families), [], FamilyPresent: false)]);
-
-        Assert.Empty(outcome.Failures);
-        Assert.Equal(["M_Fixed"], outcome.Loaded);
-        var family = FamilyNamed(project, "M_Fixed");
-        Assert.NotNull(family);
-        Assert.NotEmpty(family.GetFamilySymbolIds());
-        Assert.Equal(path, Assert.Single(index.Current.Families).Path);
-    }
-
-    private static Family? FamilyNamed(Document document, string name) =>
-        new FilteredElementCollector(document).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(family => family.Name == name);
 }

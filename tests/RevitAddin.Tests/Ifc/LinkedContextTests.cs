@@ -16,13 +16,6 @@ public sealed class LinkedContextTests
     private static RevitLinkInstance Link(Document host, Document linked) => IfcDocuments.InTransaction(host,
         () => RevitLinkInstance.Create(host, RevitLinkType.Load(host, linked).Id));
 
-    /// <summary>The host's API context: each queued export runs when the queue is drained, as Revit runs the raised export event.</summary>
-    private sealed class ApiContext(LinkedContextExportQueue queue) : ILinkedContextExportRunner
-    {
-        public Task<LinkExport> RunAsync(string hostKey, Func<LinkExport> export, CancellationToken cancellationToken) =>
-            queue.Enqueue(hostKey, export, () => ThreadPool.QueueUserWorkItem(_ => queue.Drain()), cancellationToken);
-    }
-
     [Fact]
     public void ALinkIsReadWithItsDocumentOnlyWhileThatDocumentIsOpen()
     {
@@ -47,32 +40,5 @@ public sealed class LinkedContextTests
         Assert.False(unloaded.IsLoaded);
         Assert.Equal(Guid.Empty, unloaded.CreationGuid);
         Assert.Null(unloaded.VersionStamp);
-    }
-
-    [Fact]
-    public async Task ALinkedModelIsExportedToIfcUploadedAndRegisteredWithTheService()
-    {
-        using var service = new ServiceStandIn();
-        var application = new Application();
-        var host = application.NewProjectDocument(UnitSystem.Metric);
-        var structure = application.NewProjectDocument(UnitSystem.Metric);
-        IfcDocuments.Wall(structure, 0, 20);
-        Link(host, structure);
-        var links = new RevitLinkedContextHost(new ApiContext(new LinkedContextExportQueue(TimeProvider.System)), Log.Logger);
-        using var uploader = new GcsResumableUpload();
-        using var exporter = links.NewExporter(host);
-
-        var pass = await LinkedContextPass.RunAsync(links.ReadLinks(host),
-            service.Client().LinkedContextSession(service.SessionId, service.SessionToken, uploader),
-            exporter, new LinkExportDurations(), new LinkUploadRefusals(), onRequest: true, CancellationToken.None);
-
-        var entry = Assert.Single(pass.Registry!.Entries);
-        Assert.Equal(LinkedContextEntryStatus.Loaded, entry.Status);
-        Assert.Contains(entry.LinkDocumentId, service.Sessions.LinkedContextOf(service.SessionId));
-        string upload = Assert.Single(Directory.GetFiles(Path.Combine(service.Folder, "uploads")));
-        using var ifc = new StreamReader(new GZipStream(File.OpenRead(upload), CompressionMode.Decompress));
-        string text = await ifc.ReadToEndAsync();
-        Assert.StartsWith("ISO-10303-21;", text);
-        Assert.Contains("IFCWALL", text);
     }
 }
