@@ -41,6 +41,7 @@ public partial class Document
     {
         if (!IsModifiable)
             throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException("Regenerate needs an open transaction.");
+        RegenerateCurtainGrids();
     }
 
     public bool AutoJoinElements() => true;

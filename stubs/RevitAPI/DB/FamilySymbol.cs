@@ -10,6 +10,13 @@ public partial class FamilySymbol : InsertableObject
         BuiltInCategory category = (BuiltInCategory)(int)family.FamilyCategoryId.Value;
         var symbol = Make<FamilySymbol>(document, family.Name, name, category);
         symbol.Data["FamilyId"] = family.Id;
+        if (category is BuiltInCategory.OST_StructuralColumns or BuiltInCategory.OST_StructuralFraming)
+        {
+            // Concrete column and beam types carry their section as "b" (width) and "h" (depth).
+            symbol.DeclareParameter("b", StorageType.Double, width);
+            symbol.DeclareParameter("h", StorageType.Double, depth);
+            return symbol;
+        }
         symbol.DeclareParameter("Width", StorageType.Double, width);
         symbol.DeclareParameter("Depth", StorageType.Double, depth);
         symbol.DeclareParameter("Height", StorageType.Double, height);
@@ -29,7 +36,14 @@ public partial class FamilySymbol : InsertableObject
         return copy;
     }
 
-    internal double Size(string name, double fallback) => LookupParameter(name) is { } p && p.AsDouble() > 0 ? p.AsDouble() : fallback;
+    internal double Size(string name, double fallback)
+    {
+        // A section type's "b"/"h" stand for its width/depth.
+        string? section = name switch { "Width" => "b", "Depth" => "h", _ => null };
+        if (LookupParameter(name) is { } p && p.AsDouble() > 0) return p.AsDouble();
+        if (section is not null && LookupParameter(section) is { } s && s.AsDouble() > 0) return s.AsDouble();
+        return fallback;
+    }
 
     internal override bool DependsOn(ElementId id) => id == Get<ElementId>("FamilyId");
 }

@@ -26,6 +26,7 @@ internal static class ProjectSeed
         wall.Data[HostObjAttributes.StructureKey] = Layers(200 * Mm, concrete);
         var curtain = ElementType.Make<WallType>(document, "Curtain Wall", "Curtain Wall", BuiltInCategory.OST_Walls);
         curtain.Data["Kind"] = WallKind.Curtain;
+        CurtainGrid.DeclareTypeParameters(curtain);
         var floor = ElementType.Make<FloorType>(document, "Floor", "Generic 150mm", BuiltInCategory.OST_Floors);
         floor.Data[HostObjAttributes.StructureKey] = Layers(150 * Mm, concrete);
         var ceiling = ElementType.Make<CeilingType>(document, "Compound Ceiling", "Generic", BuiltInCategory.OST_Ceilings);

@@ -39,6 +39,7 @@ public partial class Wall : HostObject
         wall.DeclareParameter(BuiltInParameter.WALL_TOP_IS_ATTACHED, StorageType.Integer, 0, readOnly: true);
         wall.DeclareParameter(BuiltInParameter.WALL_CROSS_SECTION, StorageType.Integer, 1);
         wall.DeclareParameter(BuiltInParameter.WALL_BOTTOM_IS_ATTACHED, StorageType.Integer, 0, readOnly: true);
+        if (type.Kind == WallKind.Curtain) CurtainGrid.DeclareWallParameters(wall);
         wall.SetLocationCurve(MoveToBase(document, curve, levelId, offset));
         return wall;
     }

@@ -1,0 +1,12 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB): regeneration of curtain grids: the grid lines each
+// curtain wall's type layout makes follow the wall at every regeneration (and so at every commit).
+namespace Autodesk.Revit.DB;
+
+public partial class Document
+{
+    internal void RegenerateCurtainGrids()
+    {
+        foreach (Wall wall in AllElements.OfType<Wall>().Where(w => w.GetTypeId() is { } id && GetElement(id) is WallType { Kind: WallKind.Curtain }).ToList())
+            wall.CurtainGrid?.RegenerateLayout();
+    }
+}
