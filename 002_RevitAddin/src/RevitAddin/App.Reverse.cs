@@ -83,10 +83,12 @@ public sealed partial class App
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
         CurrentReverseListener = listener;
+        StartApply();
     }
 
     static partial void StopReverse(IPayloadHost host)
     {
+        StopApply();
         if (CurrentReverseListener is { } listener)
         {
             // What a person changed and the drain has not posted yet goes out before the payload does.

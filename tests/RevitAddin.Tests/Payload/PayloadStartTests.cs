@@ -28,13 +28,7 @@ public class PayloadStartTests
         Assert.NotEmpty(payload.SourceCommit);
         // Every button the loader builds is bound to its command; each bound one is enabled (the
         // loader builds them disabled).
-        Assert.Equal(
-            new HashSet<RibbonButton>
-            {
-                RibbonButton.Cowork, RibbonButton.DeleteViews, RibbonButton.Pause, RibbonButton.Terminate,
-                RibbonButton.AddFamilyLibrary, RibbonButton.About, RibbonButton.ProductTour, RibbonButton.Feedback,
-            },
-            session.Ribbon.Bound.Keys.ToHashSet());
+        Assert.Equal(Enum.GetValues<RibbonButton>().ToHashSet(), session.Ribbon.Bound.Keys.ToHashSet());
         Assert.All(session.Ribbon.Bound.Keys, button => Assert.True(session.Ribbon.Enabled[button]));
         Assert.NotNull(session.Ribbon.Pace);
         Assert.True(payload.IsIdle);
