@@ -1,0 +1,94 @@
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
+using WireEntity = RevitAddin.Core.Wire.WireEntity;
+using Xunit;
+
+namespace RevitAddin.Tests.Payload;
+
+/// <summary>
+/// A5 from the running payload: the applier App builds at Start takes a design as the pane hands it
+/// one (OnModelChanged, after the event stream's model read) and writes it into the bound document on
+/// Revit's turn.
+/// </summary>
+[Collection(nameof(PayloadSession))]
+public sealed class ForwardApplyFromAppTests : IDisposable
+{
+    private const string L0 = """{"name":"Level 1","elevation":{"value":0}}""";
+
+    private readonly PayloadSession _session = new();
+    private readonly ServiceStandIn _service = new(projectId: "project-1");
+    private readonly App _app = new();
+    private readonly RevitProjectAttacher _attacher;
+
+    public ForwardApplyFromAppTests()
+    {
+        _app.Start(_session);
+        var client = _service.Client();
+        _attacher = new RevitProjectAttacher(() => client, () => _service.BaseAddress.AbsoluteUri, App.Ledger, _session.Logger);
+        _attacher.Bind(ExternalEvent.Create(_attacher));
+    }
+
+    public void Dispose()
+    {
+        _app.Stop();
+        _session.Dispose();
+        _service.Dispose();
+    }
+
+    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+
+    private static WireEntity Entity(string type, string name, string json) =>
+        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
+
+    /// <summary>The session's document bound to project-1 as the widget's session report binds it.</summary>
+    private Document Attached()
+    {
+        var document = _session.NewDocument();
+        App.PublishSessionDocument(document);
+        _attacher.ReportWidgetSession("project-1", _service.SessionToken, document);
+        HostGoesIdle();
+        _attacher.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
+        HostGoesIdle();
+        _attacher.RetryReportAwaitingWriteAuthority(document);
+        HostGoesIdle();
+        // The pane's established session: the reverse drain reads the document once (the forward
+        // pass holds every write until then), and the pane asks that reconcile at once.
+        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
+            string.Empty, null, "project-1", document);
+        App.CurrentReverseListener!.RequestReconcile();
+        return document;
+    }
+
+    [Fact]
+    public void A_design_handed_to_the_apps_applier_is_built_in_the_bound_document()
+    {
+        var document = Attached();
+        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
+        var design = new ModelSnapshot
+        {
+            ProjectId = "project-1",
+            BaseHash = "h1",
+            Entities =
+            [
+                Entity("Level", "Level 1", L0),
+                Entity("WallInstance", "w1", """{"name":"w1","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":0,"y":0},"end":{"x":6,"y":0}}}""".Replace("@L", L0)),
+            ],
+        };
+
+        applier.OnModelChanged(design);
+        // Revit's idle turns while the reverse sweep's post is answered by the service.
+        long? id = null;
+        for (var turn = 0; turn < 50 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
+        {
+            HostGoesIdle();
+            Thread.Sleep(50);
+        }
+
+        Assert.True(id is not null, string.Join("\n", _session.LogLines.Lines.TakeLast(40)));
+        var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(id!.Value)));
+        Assert.Equal(6 / 0.3048, ((Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
+    }
+}
