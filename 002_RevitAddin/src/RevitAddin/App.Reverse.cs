@@ -72,7 +72,9 @@ public sealed partial class App
         if (CurrentSender is null)
         {
             var sender = new BackgroundSender(SenderCapacity,
-                message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message));
+                message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message),
+                humanEditDelivered: baseline.HumanEditDelivered, humanEditDidNotLand: ticket => baseline.HumanEditDidNotLand(ticket),
+                retainedEditsWaiting: count => RetainedEditsWaiting?.Invoke(count), humanDeliveryHeld: () => StoredProjectDeliveryHeld);
             sender.Start();
             CurrentSender = sender;
         }

@@ -62,6 +62,8 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         return document;
     }
 
+    private static string DiagState(Document d) { var k = RevitDocumentKeys.KeyFor(d, Serilog.Core.Logger.None); var b = App.ReadBaseline!; return $"undrained={b.Undrained(k)} sweepPending={b.SweepPending(k)} inflight={b.ProjectInformationPostInFlight(k)} completed={b.HasCompletedASweep(k)} captured={App.CurrentReverseListener!.HasCapturedHumanEdits} willSettle={App.CurrentReverseListener!.SweepWillSettle}\n"; }
+
     [Fact]
     public void A_design_handed_to_the_apps_applier_is_built_in_the_bound_document()
     {
@@ -78,6 +80,15 @@ public sealed class ForwardApplyFromAppTests : IDisposable
             ],
         };
 
+        // The reverse drain's first read of the document is posted and acknowledged by the service
+        // before the forward pass may write (its read-back could not be recorded otherwise).
+        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
+        for (var turn = 0; turn < 50 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
+        {
+            HostGoesIdle();
+            Thread.Sleep(50);
+        }
+
         applier.OnModelChanged(design);
         // Revit's idle turns while the reverse sweep's post is answered by the service.
         long? id = null;
@@ -87,7 +98,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
             Thread.Sleep(50);
         }
 
-        Assert.True(id is not null, string.Join("\n", _session.LogLines.Lines.TakeLast(40)));
+        Assert.True(id is not null, DiagState(document) + string.Join("\n", _session.LogLines.Lines.TakeLast(14)));
         var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(id!.Value)));
         Assert.Equal(6 / 0.3048, ((Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
     }
