@@ -16,7 +16,7 @@ namespace RevitAddin.Tests.Payload;
 [Collection(nameof(PayloadSession))]
 public sealed class ForwardApplyFromAppTests : IDisposable
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0}}""";
+    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
 
     private readonly PayloadSession _session = new();
     private readonly ServiceStandIn _service = new(projectId: "project-1");
@@ -62,8 +62,6 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         return document;
     }
 
-    private static string DiagState(Document d) { var k = RevitDocumentKeys.KeyFor(d, Serilog.Core.Logger.None); var b = App.ReadBaseline!; return $"undrained={b.Undrained(k)} sweepPending={b.SweepPending(k)} inflight={b.ProjectInformationPostInFlight(k)} completed={b.HasCompletedASweep(k)} captured={App.CurrentReverseListener!.HasCapturedHumanEdits} willSettle={App.CurrentReverseListener!.SweepWillSettle}\n"; }
-
     [Fact]
     public void A_design_handed_to_the_apps_applier_is_built_in_the_bound_document()
     {
@@ -90,7 +88,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         }
 
         applier.OnModelChanged(design);
-        // Revit's idle turns while the reverse sweep's post is answered by the service.
+        // Revit's idle turns: the applier's raised pass (and the one after a hosted write) run.
         long? id = null;
         for (var turn = 0; turn < 50 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
         {
@@ -98,7 +96,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
             Thread.Sleep(50);
         }
 
-        Assert.True(id is not null, DiagState(document) + string.Join("\n", _session.LogLines.Lines.TakeLast(14)));
+        Assert.True(id is not null, string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
         var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(id!.Value)));
         Assert.Equal(6 / 0.3048, ((Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
     }

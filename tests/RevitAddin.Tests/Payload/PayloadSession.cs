@@ -96,7 +96,7 @@ public sealed class BoundRibbon : IRibbonHost
 public sealed class LogLines : Serilog.Core.ILogEventSink
 {
     public List<string> Lines { get; } = [];
-    public void Emit(Serilog.Events.LogEvent logEvent) { lock (Lines) Lines.Add(logEvent.RenderMessage()); }
+    public void Emit(Serilog.Events.LogEvent logEvent) { lock (Lines) Lines.Add(logEvent.RenderMessage() + (logEvent.Exception is { } ex ? " !! " + ex : "")); }
 }
 
 /// <summary>
