@@ -72,7 +72,9 @@ public sealed partial class App
         if (CurrentSender is null)
         {
             var sender = new BackgroundSender(SenderCapacity,
-                message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message));
+                message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message),
+                humanEditDelivered: baseline.HumanEditDelivered, humanEditDidNotLand: ticket => baseline.HumanEditDidNotLand(ticket),
+                retainedEditsWaiting: count => RetainedEditsWaiting?.Invoke(count), humanDeliveryHeld: () => StoredProjectDeliveryHeld);
             sender.Start();
             CurrentSender = sender;
         }
@@ -83,10 +85,12 @@ public sealed partial class App
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
         CurrentReverseListener = listener;
+        StartApply();
     }
 
     static partial void StopReverse(IPayloadHost host)
     {
+        StopApply();
         if (CurrentReverseListener is { } listener)
         {
             // What a person changed and the drain has not posted yet goes out before the payload does.
