@@ -95,11 +95,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     }
 
     /// <summary>
-    /// Why the design may not be accepted as fully applied, or null: everything a settled pass
-    /// needs, and no write of the design still pending.
+    /// Why the design may not be accepted as fully applied, or null: the batch gap of the pass
+    /// writing it, and no write of the design still pending.
     /// </summary>
     public string? AcceptanceGap(ModelSnapshot snapshot)
-        => SettleGap(snapshot)
+        => BatchAcceptanceGap(snapshot)
             ?? (PendingCount() > 0 ? "Native writes of this design are still pending." : null);
 
     // ---- destructive holds ----
