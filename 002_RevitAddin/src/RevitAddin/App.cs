@@ -100,6 +100,7 @@ public sealed partial class App : IPayload
         Log.Logger = FeedbackLogSink.Wrap(host.Logger, FeedbackLog);
         StartSessionState();
         StartReverse(host);
+        StartLinkedContext(host);
 
         var commands = new Dictionary<RibbonButton, IExternalCommand>
         {
