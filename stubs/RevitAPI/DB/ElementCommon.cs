@@ -95,7 +95,7 @@ public partial class Element
     }
 
     // ---- dependents ----
-    /// <summary>This element and every element deleted with it.</summary>
+    /// <summary>This element and every element deleted with it, the view-owned ones included.</summary>
     public IList<ElementId> GetDependentElements(ElementFilter? filter)
     {
         var found = new List<ElementId>();
@@ -108,7 +108,8 @@ public partial class Element
             found.Add(current.Id);
             foreach (ElementId id in current.GetDependentIds())
                 if (Document.GetElement(id) is { } dependent) queue.Enqueue(dependent);
-            foreach (Element other in Document.AllElements.Where(e => e.DependsOn(current.Id))) queue.Enqueue(other);
+            // What is placed on it as a view (a sheet's titleblock and viewports, a view's tags) goes with it too.
+            foreach (Element other in Document.AllElements.Where(e => e.DependsOn(current.Id) || e.OwnerViewId == current.Id)) queue.Enqueue(other);
         }
         return filter is null ? found : found.Where(id => filter.PassesFilter(Document, id)).ToList();
     }

@@ -96,4 +96,24 @@ public sealed class DrawingRequestTests : IDisposable
         Assert.True(result.DefinitiveNoEffect);
         Assert.Equal(plansBefore, new FilteredElementCollector(document).OfClass(typeof(ViewPlan)).GetElementCount());
     }
+
+    [Fact]
+    public async Task ARequestedSheetIsMadeWithItsTitleblock()
+    {
+        var document = AcceptedProject();
+        var titleBlock = IfcDocuments.TitleBlockType(document);
+        using var drawings = new RevitDrawingProvisioner(document);
+
+        var result = await Request(drawings, new NativeDrawingSpec("sheet-1", "sheet", "sheet")
+        {
+            Name = "Plans", SheetNumber = "A101", TitleBlockTypeUniqueId = titleBlock.UniqueId,
+        });
+
+        Assert.True(result.Status == "created", result.Reason);
+        var sheet = Assert.IsType<ViewSheet>(document.GetElement(result.NativeUniqueId));
+        Assert.Equal("A101", sheet.SheetNumber);
+        var placed = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_TitleBlocks).WhereElementIsNotElementType().Single();
+        Assert.Equal(titleBlock.Id, placed.GetTypeId());
+        Assert.Equal(sheet.Id, placed.OwnerViewId);
+    }
 }
