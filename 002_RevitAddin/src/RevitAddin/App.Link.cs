@@ -1,4 +1,5 @@
-using RevitAddin.Core;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.UI.Events;
 using RevitAddin.Loader;
 using Serilog;
 
@@ -8,14 +9,61 @@ namespace RevitAddin;
 /// The linked-model refresh of the running payload: its two external events go into the
 /// long-lived resource set at Start (where an external event can be created), so the refresher
 /// is there when a project is bound (the attacher hands it the host document then). Let go with
-/// the payload's resources at Stop.
+/// the payload's resources at Stop, its document events with it.
 /// </summary>
 public sealed partial class App
 {
     private static void StartLinkedContext(IPayloadHost host)
     {
         var resources = Resources;
-        CurrentLinkedContext = RevitLinkedContextRefresher.Start(host.Events, resources, Log.Logger);
-        resources.Add(() => CurrentLinkedContext = null);
+        // The refresher subscribes for good; it gets the host's document events through a relay
+        // that Stop detaches, as the payload's other handlers are taken off at Stop.
+        var relay = new LinkedContextEvents(host.Events);
+        CurrentLinkedContext = RevitLinkedContextRefresher.Start(relay, resources, Log.Logger);
+        resources.Add(() =>
+        {
+            relay.Detach();
+            CurrentLinkedContext = null;
+        });
+    }
+
+    /// <summary>The three document events the refresher reads, passed on from the host until detached.</summary>
+    private sealed class LinkedContextEvents : IRevitEvents
+    {
+        private readonly IRevitEvents _host;
+
+        public LinkedContextEvents(IRevitEvents host)
+        {
+            _host = host;
+            host.DocumentChanged += OnChanged;
+            host.DocumentClosing += OnClosing;
+            host.DocumentClosed += OnClosed;
+        }
+
+        public void Detach()
+        {
+            _host.DocumentChanged -= OnChanged;
+            _host.DocumentClosing -= OnClosing;
+            _host.DocumentClosed -= OnClosed;
+        }
+
+        private void OnChanged(object? sender, DocumentChangedEventArgs e) => DocumentChanged?.Invoke(sender, e);
+        private void OnClosing(object? sender, DocumentClosingEventArgs e) => DocumentClosing?.Invoke(sender, e);
+        private void OnClosed(object? sender, DocumentClosedEventArgs e) => DocumentClosed?.Invoke(sender, e);
+
+        public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
+        public event EventHandler<DocumentClosingEventArgs>? DocumentClosing;
+        public event EventHandler<DocumentClosedEventArgs>? DocumentClosed;
+        // The refresher reads none of these.
+        public event EventHandler<IdlingEventArgs>? Idling { add { } remove { } }
+        public event EventHandler<SelectionChangedEventArgs>? SelectionChanged { add { } remove { } }
+        public event EventHandler<ViewActivatedEventArgs>? ViewActivated { add { } remove { } }
+        public event EventHandler<DialogBoxShowingEventArgs>? DialogBoxShowing { add { } remove { } }
+        public event EventHandler<DocumentOpenedEventArgs>? DocumentOpened { add { } remove { } }
+        public event EventHandler<DocumentCreatedEventArgs>? DocumentCreated { add { } remove { } }
+        public event EventHandler<DocumentSavedEventArgs>? DocumentSaved { add { } remove { } }
+        public event EventHandler<DocumentSavedAsEventArgs>? DocumentSavedAs { add { } remove { } }
+        public event EventHandler<DocumentWorksharingEnabledEventArgs>? DocumentWorksharingEnabled { add { } remove { } }
+        public event EventHandler<DocumentSynchronizingWithCentralEventArgs>? DocumentSynchronizingWithCentral { add { } remove { } }
     }
 }
