@@ -1,4 +1,5 @@
 using Autodesk.Revit.UI;
+using RevitAddin.Core;
 using Serilog;
 
 namespace RevitAddin;
@@ -24,6 +25,12 @@ public sealed partial class App
             sessionAccessor: () => CurrentReverseSession);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
+        // The apply loop loads the library families a design names from the family library index.
+        coordinator.UseFamilyLibraries(() => FamilyLibraryIndex?.Current,
+            new RevitLibraryFamilyLoader(() => CurrentDocument,
+                () => CurrentUiApp is { } ui ? new RevitDialogCancelGuard(ui, Log.Logger, RevitLibraryFamilyLoader.LogContext) : null,
+                Log.Logger, () => null),
+            new LibrarySubstitutes());
         _applyEvent = ExternalEvent.Create(applier);
         applier.Bind(_applyEvent);
         if (CurrentReverseListener is { } listener)
