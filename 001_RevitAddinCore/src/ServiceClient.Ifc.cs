@@ -102,13 +102,14 @@ public sealed partial class ServiceClient
         return new LinkedContextCalls(this, sessionId, sessionToken, uploader);
     }
 
-    /// <summary>A 2xx passes; anything else throws with its status and the service's detail.</summary>
+    /// <summary>A 2xx passes; anything else is the service's refusal, with its status, detail and Retry-After.</summary>
     private static async Task EnsureAnsweredAsync(HttpResponseMessage response, CancellationToken ct)
     {
         if (response.IsSuccessStatusCode) return;
         var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-        throw new HttpRequestException(
-            $"The service answered {(int)response.StatusCode}: {ProblemDetailsResponse.DetailOf(text)}", null, response.StatusCode);
+        throw new ServiceRefusalException(
+            $"The service answered {(int)response.StatusCode}: {ProblemDetailsResponse.DetailOf(text)}", response.StatusCode,
+            FamilyLibraryPublication.RetryAfter(response, DateTimeOffset.UtcNow));
     }
 
     /// <summary>

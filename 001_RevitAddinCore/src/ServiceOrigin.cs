@@ -203,5 +203,8 @@ public static class ServiceOrigin
 /// </summary>
 public sealed class ServiceRefusalException : HttpRequestException
 {
+    public ServiceRefusalException(string message, System.Net.HttpStatusCode status, TimeSpan? retryAfter)
+        : base(message, null, status) => RetryAfter = retryAfter;
+
     public TimeSpan? RetryAfter { get; }
 }

@@ -80,7 +80,7 @@ public sealed partial class App
         }
         var listener = new RevitReverseListener(
             () => CurrentReverseSession, reader, log, Ledger, coordinator, baseline,
-            ReadBaselineInbox, ForwardEchoes);
+            ReadBaselineInbox, ForwardEchoes, forwardApplyActive: () => ForwardApplier?.IsExecuting == true);
         _reverseEvent = ExternalEvent.Create(listener);
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
