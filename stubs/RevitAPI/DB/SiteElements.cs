@@ -56,8 +56,21 @@ public partial class SunAndShadowSettings : Element
 public partial class Path3d : Element
 {
     protected Path3d() { }
-    public int NumCurveLoops => AllCurveLoops.Count;
-    public IList<CurveLoop> AllCurveLoops => (Get<LoopValue[]>("Loops") ?? Array.Empty<LoopValue>()).Select(l => CurveLoop.Create(l.Curves.Select(c => c.Clone()).ToList())).ToList();
+    public int NumCurveLoops => AllCurveLoops.Size;
+    public CurveArrArray AllCurveLoops
+    {
+        get
+        {
+            var loops = new CurveArrArray();
+            foreach (var loop in Get<LoopValue[]>("Loops") ?? Array.Empty<LoopValue>())
+            {
+                var curves = new CurveArray();
+                foreach (var curve in loop.Curves) curves.Append(curve.Clone());
+                loops.Append(curves);
+            }
+            return loops;
+        }
+    }
 }
 
 public partial class TopographySurface : Element
