@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
 using Serilog;
@@ -69,10 +70,29 @@ public sealed partial class App
         InferredConnectionsApplier = new RevitInferredConnectionsApplier(InferredConnections, Ledger,
             new RevitGlobalIdIndex(Log.Logger), new RevitOverlay(Log.Logger), Log.Logger, Resources);
         PaneAttachHold = new PaneAttachHold();
+        // While a dialog holds Revit's thread only another thread can see it: the watch is polled here.
+        _dialogNoticePoll = new System.Threading.Timer(_ => DialogWatch.UpdateNotice(RevitDialogBlockWatch.NoticeThreshold,
+            Coordinator?.PendingCount() ?? 0, notice => ReportRevitDialogBlock?.Invoke(notice)), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+    }
+
+    private static System.Threading.Timer? _dialogNoticePoll;
+
+    /// <summary>Revit shows a dialog: the watch times it from here, with what is queued now.</summary>
+    static partial void OnSessionDialogBoxShowing(DialogBoxShowingEventArgs e) =>
+        DialogWatch.Shown(e.DialogId, Coordinator?.PendingCount() ?? 0, RevitDialogShown.Read(e).Message);
+
+    /// <summary>Revit is idle again: the dialog it waited on is closed, and a notice shown for it is cleared.</summary>
+    static partial void OnSessionIdling(UIApplication app)
+    {
+        var closed = DialogWatch.ApiThreadReturned();
+        if (closed is { NoticeRaised: true }) ReportRevitDialogBlock?.Invoke(null);
+        LogDialogClosed(closed, "the user's turn");
     }
 
     static partial void StopPaneSession()
     {
+        _dialogNoticePoll?.Dispose();
+        _dialogNoticePoll = null;
         InferredConnectionsApplier = null;
         InferredConnections = null;
         ForwardApplier = null;
