@@ -40,6 +40,7 @@ public sealed partial class App
             // dependency holds with nothing posted re-evaluates the pending work.
             listener.SweepSettled = applier.ResumeAfterSweepHold;
             listener.DependencyHoldsReleased = applier.RequestPassAfterReleasedHolds;
+            listener.FlushFindings = applier.FlushInapplicableIntents;
         }
         RequestForwardApplyIfPending = applier.RequestApplyIfPending;
         ForwardApplier = applier;
@@ -52,6 +53,7 @@ public sealed partial class App
         {
             listener.SweepSettled = null;
             listener.DependencyHoldsReleased = null;
+            listener.FlushFindings = null;
         }
         RequestForwardApplyIfPending = null;
         ForwardApplier = null;
