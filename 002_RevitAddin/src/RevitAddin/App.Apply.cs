@@ -22,7 +22,7 @@ public sealed partial class App
             || ReadBaselineInbox is not { } inbox || ForwardEchoes is not { } echoes || TrackedFieldReader is not { } reader)
             return;
         var applier = new RevitForwardApplier(coordinator, creator, Ledger, Log.Logger, baseline, inbox, echoes, reader,
-            sessionAccessor: () => CurrentReverseSession);
+            inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
         // The apply loop loads the library families a design names from the family library index.

@@ -48,6 +48,9 @@ public sealed partial class App
     /// <summary>Reads the tracked fields of bound elements; null while stopped.</summary>
     internal static RevitTrackedFieldReader? TrackedFieldReader { get; private set; }
 
+    /// <summary>What the coordinator, the field reader and the applier could not apply; the applier posts it to the service.</summary>
+    internal static ListInapplicableIntentSink? InapplicableIntents { get; private set; }
+
     private static EventHandler<DocumentChangedEventArgs>? _reverseSubscription;
     private static ExternalEvent? _reverseEvent;
 
@@ -55,20 +58,23 @@ public sealed partial class App
     {
         var log = Log.Logger;
         var creator = new RevitElementCreator(log);
-        var coordinator = new ForwardApplyCoordinator(creator, log: message => log.Information("{Message}", message));
+        var findings = new ListInapplicableIntentSink();
+        var coordinator = new ForwardApplyCoordinator(creator, findings, log: message => log.Information("{Message}", message));
         var baseline = new ReverseReadBaseline();
         var reader = new RevitTrackedFieldReader(
             () => CurrentDocument, Ledger, log,
             lastWritten: coordinator.LastWrittenCommand,
             boundKind: coordinator.BoundKind,
             readBaseline: baseline,
-            phaseSync: coordinator);
+            phaseSync: coordinator,
+            findings: findings);
         ElementCreator = creator;
         Coordinator = coordinator;
         ReadBaseline = baseline;
         ReadBaselineInbox = new ReverseReadBaselineInbox(baseline, Ledger);
         ForwardEchoes = new ForwardPassEchoes(baseline);
         TrackedFieldReader = reader;
+        InapplicableIntents = findings;
         if (CurrentSender is null)
         {
             var sender = new BackgroundSender(SenderCapacity,
@@ -105,6 +111,7 @@ public sealed partial class App
         CurrentSender = null;
         ReportAffectedNativeEdit = null;
         TrackedFieldReader = null;
+        InapplicableIntents = null;
         ForwardEchoes = null;
         ReadBaselineInbox = null;
         ReadBaseline = null;

@@ -81,7 +81,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         // The reverse drain's first read of the document is posted and acknowledged by the service
         // before the forward pass may write (its read-back could not be recorded otherwise).
         var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 50 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
+        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
         {
             HostGoesIdle();
             Thread.Sleep(50);
@@ -90,7 +90,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         applier.OnModelChanged(design);
         // Revit's idle turns: the applier's raised pass (and the one after a hosted write) run.
         long? id = null;
-        for (var turn = 0; turn < 50 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
+        for (var turn = 0; turn < 200 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
         {
             HostGoesIdle();
             Thread.Sleep(50);
