@@ -5,5 +5,6 @@ public enum DeleteStatus
     Applied,
     Deferred,
     Failed,
-    Deleted,
+    /// <summary>The creator's name for <see cref="Applied"/>: DeleteOutcome reports a landed delete as Applied.</summary>
+    Deleted = Applied,
 }
