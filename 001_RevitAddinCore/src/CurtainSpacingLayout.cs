@@ -5,6 +5,6 @@ public enum CurtainSpacingLayout
     FixedDistance,
     FixedNumber,
     MaximumSpacing,
-    Fixed,
-    FixedCount,
+    Fixed = FixedDistance,
+    FixedCount = FixedNumber,
 }
