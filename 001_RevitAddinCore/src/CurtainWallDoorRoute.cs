@@ -5,6 +5,6 @@ public enum CurtainWallDoorRoute
     PanelSwap,
     WallDoor,
     Hold,
-    PanelDoor,
-    Held,
+    PanelDoor = PanelSwap,
+    Held = Hold,
 }
