@@ -4,5 +4,5 @@ public enum ProjectInformationOrigin
 {
     Opened,
     TemplateDefault,
-    OpenedModel,
+    OpenedModel = Opened,
 }
