@@ -4,5 +4,5 @@ public enum ReplaceOrder
 {
     DeleteFirst,
     CreateFirst,
-    DeleteThenCreate,
+    DeleteThenCreate = DeleteFirst,
 }
