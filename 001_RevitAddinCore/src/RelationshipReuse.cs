@@ -5,6 +5,6 @@ public enum RelationshipReuse
     None,
     Whole,
     Patch,
-    Unchanged,
-    Patched,
+    Unchanged = Whole,
+    Patched = Patch,
 }
