@@ -4,6 +4,6 @@ public enum OpeningApplyState
 {
     RolledBackExhausted,
     Committed,
-    Succeeded,
-    Failed,
+    Succeeded = Committed,
+    Failed = RolledBackExhausted,
 }
