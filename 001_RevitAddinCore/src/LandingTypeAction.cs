@@ -7,7 +7,7 @@ public enum LandingTypeAction
     NoMonolithicType,
     Use,
     Copy,
-    Assembled,
-    NoMonolithicSource,
-    Duplicate,
+    Assembled = AssembledStair,
+    NoMonolithicSource = NoMonolithicType,
+    Duplicate = Copy,
 }
