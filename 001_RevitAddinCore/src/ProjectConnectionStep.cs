@@ -8,8 +8,8 @@ public enum ProjectConnectionStep
     RequeueAwaitingReport,
     ReportSession,
     WaitForAuthorization,
-    None,
-    RetryAfterDelay,
-    RetryAwaitingReport,
-    ServiceSessionReport,
+    None = Nothing,
+    RetryAfterDelay = QueueRetry,
+    RetryAwaitingReport = RequeueAwaitingReport,
+    ServiceSessionReport = ReportSession,
 }
