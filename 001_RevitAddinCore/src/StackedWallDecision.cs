@@ -4,6 +4,6 @@ public enum StackedWallDecision
 {
     Diverge,
     Place,
-    Refused,
-    Resolved,
+    Refused = Diverge,
+    Resolved = Place,
 }
