@@ -5,6 +5,6 @@ public enum ProjectContextReadinessAction
     PublishObservation,
     WaitForValidObservation,
     ActivateWithoutPublication,
-    Publish,
-    Block,
+    Publish = PublishObservation,
+    Block = WaitForValidObservation,
 }
