@@ -92,6 +92,9 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         long? id = null;
         for (var turn = 0; turn < 200 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
         {
+            // The service announces model_updated after each reverse post it takes, and the pane
+            // hands the design on again: a pass held for that post's acknowledgement runs then.
+            if (turn % 10 == 9) applier.OnModelChanged(design);
             HostGoesIdle();
             Thread.Sleep(50);
         }
