@@ -95,7 +95,6 @@ public sealed partial class App
         _dialogNoticePoll = null;
         InferredConnectionsApplier = null;
         InferredConnections = null;
-        ForwardApplier = null;
         ReportRevitDialogBlock = null;
         RetainedEditsWaiting = null;
         StoredProjectDeliveryHeld = false;
