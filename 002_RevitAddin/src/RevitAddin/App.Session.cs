@@ -54,15 +54,21 @@ public sealed partial class App
     public static Action<string, string>? PaneDocumentKeyRenamed { get; set; }
     public static Action<Document>? PaneStampUndoneOrRedone { get; set; }
 
+    /// <summary>How long the session stays busy after the last pending work an apply pass observed.</summary>
+    private static readonly TimeSpan BusyQuietPeriod = TimeSpan.FromSeconds(1);
+
     private static void StartSessionState()
     {
         ProjectMemory = new DocumentProjectMemory();
         DocumentSavedStates = new DocumentSavedStateCache();
+        CurrentBinding = null;
         CurrentNativeHold = NativeHoldState.None;
         Highlight = new HighlightController();
         Resources = new PayloadResources();
         Ledger = new BindingLedger();
         SelectByKeysApplier = new RevitSelectByKeysApplier(ResolveKey, Log.Logger, Resources);
+        HighlightApplier = new RevitHighlightApplier(Highlight, Ledger, Log.Logger, Resources);
+        Busy = new BusyLatch(new SystemClock(), BusyQuietPeriod);
         StartPaneSession();
     }
 
@@ -74,6 +80,8 @@ public sealed partial class App
     {
         StopPaneSession();
         Highlight = null;
+        HighlightApplier = null;
+        Busy = null;
         ImportDocAvailable = false;
         ImportDocTitle = null;
         ImportDocIsEmpty = false;

@@ -119,9 +119,10 @@ public sealed partial class App : IPayload
             host.Ribbon.Bind(button, new TrackedCommand(command));
             host.Ribbon.Update(button, ButtonText(button), ButtonToolTip(button), enabled: true, visible: true);
         }
+        // Disconnect follows the session's binding from the start (none yet): the loader builds it disabled.
+        RefreshDisconnectButton(CurrentBinding);
 
         BindUpdatePace(host);
-        FillPane(host.Pane);
 
         var events = host.Events;
         events.Idling += OnIdling;
@@ -137,6 +138,9 @@ public sealed partial class App : IPayload
         events.DialogBoxShowing += OnDialogBoxShowing;
         events.DocumentWorksharingEnabled += OnWorksharingEnabled;
         events.DocumentSynchronizingWithCentral += OnSynchronizingWithCentral;
+        StartPaneParts(host);
+        // The pane (WPF) is built last, over everything above: where WPF does not run, Start ends here.
+        FillPane(host.Pane);
         host.Logger.Information("[app] {Label} {Commit} started: {Count} ribbon commands bound", Label, SourceCommit, commands.Count);
     }
 
@@ -159,6 +163,7 @@ public sealed partial class App : IPayload
         events.DocumentSynchronizingWithCentral -= OnSynchronizingWithCentral;
 
         // The loader takes the pane's content back itself once Stop returns.
+        ReleasePane();
         StopReverse(host);
         ReleaseSession();
         StopSessionState();
@@ -191,7 +196,7 @@ public sealed partial class App : IPayload
     static partial void OnSessionDocumentChanged(DocumentChangedEventArgs e);
     static partial void OnSessionDialogBoxShowing(DialogBoxShowingEventArgs e);
 
-    /// <summary>The bound buttons are enabled; each keeps the text the loader gave it.</summary>
+    /// <summary>The bound buttons are enabled (Disconnect while a project is bound); each keeps the text the loader gave it.</summary>
     private static string ButtonText(RibbonButton button) => button switch
     {
         RibbonButton.Cowork => "Open\nLanlafen AI",
@@ -286,10 +291,17 @@ public sealed partial class App : IPayload
         }
     }
 
-    private static void OnDocumentOpened(object? sender, DocumentOpenedEventArgs e) => PaneDocumentOpened?.Invoke(sender, e);
+    private static void OnDocumentOpened(object? sender, DocumentOpenedEventArgs e)
+    {
+        RevitDocumentArrival.Opened(e.Document);
+        PaneDocumentOpened?.Invoke(sender, e);
+    }
 
-    private static void OnDocumentCreated(object? sender, DocumentCreatedEventArgs e) =>
+    private static void OnDocumentCreated(object? sender, DocumentCreatedEventArgs e)
+    {
+        RevitDocumentArrival.Created(e.Document);
         Log.Debug("[app] document created: {Title}", e.Document.Title);
+    }
 
     private static void OnDocumentClosing(object? sender, DocumentClosingEventArgs e)
     {

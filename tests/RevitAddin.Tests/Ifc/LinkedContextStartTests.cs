@@ -14,7 +14,7 @@ public sealed class LinkedContextStartTests
         var app = new App();
         try
         {
-            app.Start(session);
+            session.Start(app);
             Assert.NotNull(App.CurrentLinkedContext);
         }
         finally

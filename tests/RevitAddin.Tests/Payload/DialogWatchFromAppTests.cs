@@ -13,7 +13,7 @@ public sealed class DialogWatchFromAppTests : IDisposable
     private readonly PayloadSession _session = new();
     private readonly App _app = new();
 
-    public DialogWatchFromAppTests() => _app.Start(_session);
+    public DialogWatchFromAppTests() => _session.Start(_app);
 
     public void Dispose()
     {

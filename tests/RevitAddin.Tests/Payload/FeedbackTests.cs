@@ -16,7 +16,7 @@ public class FeedbackTests : IDisposable
     private readonly App _app = new();
     private readonly ServiceStandIn _service = new();
 
-    public FeedbackTests() => _app.Start(_session);
+    public FeedbackTests() => _session.Start(_app);
 
     public void Dispose()
     {

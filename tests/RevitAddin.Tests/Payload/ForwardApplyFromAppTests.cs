@@ -25,10 +25,10 @@ public sealed class ForwardApplyFromAppTests : IDisposable
 
     public ForwardApplyFromAppTests()
     {
-        _app.Start(_session);
-        var client = _service.Client();
-        _attacher = new RevitProjectAttacher(() => client, () => _service.BaseAddress.AbsoluteUri, App.Ledger, _session.Logger);
-        _attacher.Bind(ExternalEvent.Create(_attacher));
+        _session.Start(_app);
+        // The attacher App built for the pane, over the service client the pane signs in with.
+        App.CurrentServiceClient = _service.Client();
+        _attacher = App.ProjectAttacher!;
     }
 
     public void Dispose()
@@ -49,10 +49,6 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         var document = _session.NewDocument();
         App.PublishSessionDocument(document);
         _attacher.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        _attacher.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
-        HostGoesIdle();
-        _attacher.RetryReportAwaitingWriteAuthority(document);
         HostGoesIdle();
         // The pane's established session: the reverse drain reads the document once (the forward
         // pass holds every write until then), and the pane asks that reconcile at once.

@@ -46,6 +46,13 @@ public sealed class PayloadSession : IPayloadHost, IDisposable
     public string RunningPayloadSha256 => "";
     public void OfferPayload(PayloadOffer offer) { }
 
+    /// <summary>
+    /// Starts the payload on this session. Start fills the loader's pane last, and the pane cannot
+    /// come up here: Start ends there, with everything beneath the pane started (the loader would
+    /// log the failed start and stop the payload; the tests go on with what started).
+    /// </summary>
+    public void Start(IPayload payload) => Assert.Throws<PlatformNotSupportedException>(() => payload.Start(this));
+
     /// <summary>A new project document, made the active one as the host's "new" does.</summary>
     public Document NewDocument()
     {

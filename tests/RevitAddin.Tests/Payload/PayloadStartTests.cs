@@ -21,15 +21,15 @@ public class PayloadStartTests
         using var session = new PayloadSession();
         var payload = CreateAsTheLoaderDoes();
 
-        payload.Start(session);
+        session.Start(payload);
         Assert.Same(session, App.Host);
         Assert.Equal("2025", App.RevitVersion);
         Assert.Equal("Lanlafen AI", payload.Label);
         Assert.NotEmpty(payload.SourceCommit);
         // Every button the loader builds is bound to its command; each bound one is enabled (the
-        // loader builds them disabled).
+        // loader builds them disabled), but Disconnect, while no project is bound.
         Assert.Equal(Enum.GetValues<RibbonButton>().ToHashSet(), session.Ribbon.Bound.Keys.ToHashSet());
-        Assert.All(session.Ribbon.Bound.Keys, button => Assert.True(session.Ribbon.Enabled[button]));
+        Assert.All(session.Ribbon.Bound.Keys, button => Assert.Equal(button != RibbonButton.Disconnect, session.Ribbon.Enabled[button]));
         Assert.NotNull(session.Ribbon.Pace);
         Assert.True(payload.IsIdle);
 
@@ -52,11 +52,43 @@ public class PayloadStartTests
     }
 
     [Fact]
+    public void Start_builds_what_the_pane_is_handed_before_the_pane_and_the_attacher_takes_a_reopened_document()
+    {
+        using var session = new PayloadSession();
+        var payload = CreateAsTheLoaderDoes();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("payload-").FullName, "Reopened.rvt");
+        var made = session.NewDocument();
+        made.SaveAs(path);
+        made.Close(false);
+
+        session.Start(payload);
+        try
+        {
+            Assert.NotNull(App.HighlightApplier);
+            Assert.NotNull(App.Busy);
+            Assert.NotNull(App.ProjectAttacher);
+            Assert.NotNull(App.FamilyQueries?.DrawingActivity);
+
+            var reopened = session.Ui.OpenAndActivateDocument(path).Document;
+            ExternalEvent.RunPending(session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+
+            // The open is flagged as an arrival, and the attacher, subscribed at Start, makes it the session's document.
+            Assert.True(RevitDocumentWriteGuard.OpenWasObserved(reopened));
+            Assert.Same(reopened, App.CurrentDocument);
+        }
+        finally
+        {
+            payload.Stop();
+        }
+        Assert.Null(App.ProjectAttacher);
+    }
+
+    [Fact]
     public void The_session_document_closing_is_let_go_and_the_pane_hears_of_it()
     {
         using var session = new PayloadSession();
         var payload = CreateAsTheLoaderDoes();
-        payload.Start(session);
+        session.Start(payload);
         try
         {
             var document = session.NewDocument();
@@ -81,7 +113,7 @@ public class PayloadStartTests
     {
         using var session = new PayloadSession();
         var payload = CreateAsTheLoaderDoes();
-        payload.Start(session);
+        session.Start(payload);
         bool? idleDuringCommand = null;
         // The About dialog is shown from inside the command: the loader stops the payload then.
         using var dialogs = new DialogOutput(line =>

@@ -42,7 +42,7 @@ public class PayloadUnderLoaderTests
         // The entry is the payload's own copy, not the one this test assembly sees.
         Assert.NotSame(typeof(App).Assembly, entry.GetType().Assembly);
 
-        payload.Start(session);
+        session.Start(payload);
         var bound = session.Ribbon.Bound.Keys.ToArray();
         var message = "";
         var about = session.Ribbon.Bound[RibbonButton.About].Execute(new ExternalCommandData(session.Ui), ref message, new Autodesk.Revit.DB.ElementSet());

@@ -22,10 +22,10 @@ public sealed class ProjectAttachTests : IDisposable
 
     public ProjectAttachTests()
     {
-        _app.Start(_session);
-        var client = _service.Client();
-        _attacher = new RevitProjectAttacher(() => client, () => _service.BaseAddress.AbsoluteUri, App.Ledger, _session.Logger);
-        _attacher.Bind(ExternalEvent.Create(_attacher));
+        _session.Start(_app);
+        // The attacher App built for the pane, over the service client the pane signs in with.
+        App.CurrentServiceClient = _service.Client();
+        _attacher = App.ProjectAttacher!;
     }
 
     public void Dispose()
@@ -51,13 +51,6 @@ public sealed class ProjectAttachTests : IDisposable
     {
         var document = SessionDocument();
         _attacher.ReportWidgetSession(projectId, _service.SessionToken, document);
-        HostGoesIdle();
-        // A fresh document keeps Redo until the person allows new changes: the report waits for
-        // the page's authorization (its history token), and is then serviced again.
-        Assert.Null(ProjectBinding.Read(document));
-        _attacher.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
-        HostGoesIdle();
-        _attacher.RetryReportAwaitingWriteAuthority(document);
         HostGoesIdle();
         return document;
     }

@@ -14,7 +14,7 @@ public class RibbonCommandTests : IDisposable
     private readonly PayloadSession _session = new();
     private readonly App _app = new();
 
-    public RibbonCommandTests() => _app.Start(_session);
+    public RibbonCommandTests() => _session.Start(_app);
 
     public void Dispose()
     {

@@ -11,7 +11,7 @@ public class SelectByKeysTests : IDisposable
     private readonly PayloadSession _session = new();
     private readonly App _app = new();
 
-    public SelectByKeysTests() => _app.Start(_session);
+    public SelectByKeysTests() => _session.Start(_app);
 
     public void Dispose()
     {

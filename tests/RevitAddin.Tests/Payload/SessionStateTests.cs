@@ -15,7 +15,7 @@ public class SessionStateTests : IDisposable
     private readonly PayloadSession _session = new();
     private readonly App _app = new();
 
-    public SessionStateTests() => _app.Start(_session);
+    public SessionStateTests() => _session.Start(_app);
 
     public void Dispose()
     {
@@ -43,7 +43,7 @@ public class SessionStateTests : IDisposable
         Log.Information("after stop");
 
         Assert.Equal(before, FeedbackLogSink.RingOf(App.FeedbackLog).Snapshot().Count);
-        _app.Start(_session);
+        _session.Start(_app);
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public sealed class ReverseSyncTests
                 transaction.Commit();
             }
             Payload = new App();
-            Payload.Start(Session);
+            Session.Start(Payload);
             App.PublishSessionDocument(Document);
             App.CurrentBinding = ProjectBinding.Read(Document);
             ProjectBinding.Claims.Settle(RevitDocumentKeys.KeyFor(Document, Serilog.Log.Logger)!, ProjectId, HostDocumentClaimVerdict.Held);

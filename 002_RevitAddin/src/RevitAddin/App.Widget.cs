@@ -1,0 +1,141 @@
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+using RevitAddin.Loader;
+using Serilog;
+
+namespace RevitAddin;
+
+/// <summary>
+/// The pane's content: the widget and the parts it is handed (the bridge and its host-query
+/// handlers, the project attacher, the family, preview, import, library and units handlers), built
+/// at Start over the session's forward applier and coordinator. Everything but the widget is built,
+/// joined and subscribed first; the widget (WPF) is built last, with the busy indicator that renders
+/// on its dispatcher. Let go at Stop.
+/// </summary>
+public sealed partial class App
+{
+    /// <summary>Binds documents to their projects for the pane; null while the payload is stopped.</summary>
+    internal static RevitProjectAttacher? ProjectAttacher { get; private set; }
+
+    /// <summary>Answers the page's family, pick and drawing requests on Revit's turn; null while the payload is stopped.</summary>
+    internal static RevitFamilyQueryHandler? FamilyQueries { get; private set; }
+
+    private static HostBridge? _paneBridge;
+    private static RevitFamilyTypePreviewHandler? _familyTypePreviews;
+    private static RevitImportTrigger? _importTrigger;
+    private static RevitFamilyLibrarySweep? _familyLibrarySweep;
+    private static RevitProjectUnitsPublisher? _projectUnitsPublisher;
+
+    /// <summary>Lets the widget and the busy indicator go; set by <see cref="FillPane"/>.</summary>
+    private static Action? _releasePane;
+
+    /// <summary>Builds the parts the pane is handed; runs after StartReverse, which built the applier.</summary>
+    private static void StartPaneParts(IPayloadHost host)
+    {
+        var log = Log.Logger;
+        var coordinator = Coordinator!;
+        var applier = ForwardApplier!;
+
+        var attacher = new RevitProjectAttacher(() => CurrentServiceClient!,
+            () => CurrentServiceBaseUrl ?? CurrentServiceClient?.ServiceKey ?? "", Ledger, log, InapplicableIntents);
+        BindEvent(attacher, attacher.Bind);
+        // A pass held because the document is not yet connected to its project asks the attacher again.
+        applier.BindProjectConnectionRetry(attacher.ResumeProjectConnection);
+
+        var familyQueries = new RevitFamilyQueryHandler(log);
+        BindEvent(familyQueries, familyQueries.Bind);
+        Resources.Add(familyQueries);
+        // A drawing is created only over the design the session holds now, with the model settled,
+        // nothing held and every human edit read (no design yet: the request names none current).
+        familyQueries.DrawingActivity = () => new NativeDrawingActivity(
+            RevitDrawingProvisioner.PublicationOf(coordinator.LatestSnapshot)!,
+            Busy: Busy?.IsBusy == true,
+            Held: CurrentNativeHold.IsHeld,
+            HumanEditsUnread: CurrentDocument is { } document && ReadBaseline?.Undrained(RevitDocumentKeys.KeyFor(document, log)) == true
+                              || CurrentReverseListener is { HasCapturedHumanEdits: true });
+
+        var familyTypePreviews = new RevitFamilyTypePreviewHandler(log);
+        BindEvent(familyTypePreviews, familyTypePreviews.Bind);
+
+        var importTrigger = new RevitImportTrigger(() => CurrentServiceClient, () => CurrentDocument,
+            new RevitImportPreBinder(coordinator, new RevitGlobalIdIndex(log), Ledger, log, ReadBaseline, TrackedFieldReader),
+            log, coordinator);
+        BindEvent(importTrigger, importTrigger.Bind);
+
+        var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock());
+        BindEvent(familyLibrarySweep, familyLibrarySweep.Bind);
+        Resources.Add(familyLibrarySweep);
+
+        var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
+        BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);
+        Resources.Add(projectUnitsPublisher);
+
+        // They subscribe for good, through a relay that Stop detaches (as the linked-model refresher does).
+        var relay = new RelayedDocumentEvents(host.Events);
+        attacher.Subscribe(relay);
+        familyLibrarySweep.Subscribe(relay);
+        projectUnitsPublisher.Subscribe(relay);
+        Resources.Add(relay.Detach);
+
+        // The host queries the bridge answers at once; the family handler's five kinds fall through
+        // to its queue, every other host query gets the empty answer.
+        _paneBridge = new HostBridge()
+            .Register(new RevitHostInfoHandler(() => CurrentUiApp))
+            .Register(new LibraryFamiliesQueryHandler(FamilyLibraryIndex))
+            .Register(new LinkedContextRefreshQuery(() => CurrentReverseSession?.SessionId,
+                () => CurrentLinkedContext?.RequestRefresh(onRequest: true)))
+            .Register(new EmptyHostQueryFallback());
+        ProjectAttacher = attacher;
+        FamilyQueries = familyQueries;
+        _familyTypePreviews = familyTypePreviews;
+        _importTrigger = importTrigger;
+        _familyLibrarySweep = familyLibrarySweep;
+        _projectUnitsPublisher = projectUnitsPublisher;
+    }
+
+    private static void BindEvent(IExternalEventHandler handler, Action<ExternalEvent> bind)
+    {
+        var externalEvent = ExternalEvent.Create(handler);
+        Resources.Add(externalEvent);
+        bind(externalEvent);
+    }
+
+    /// <summary>
+    /// The widget goes into the loader's pane, and the busy indicator (with the Pause/Stop strip in
+    /// its progress window) starts on the widget's dispatcher.
+    /// </summary>
+    static partial void FillPane(IPaneHost pane)
+    {
+        var coordinator = Coordinator!;
+        var guard = CurrentGuard!;
+        var widget = new WidgetDockablePane(_paneBridge!, Log.Logger, ForwardApplier!, coordinator, FamilyQueries!,
+            _familyTypePreviews!, Ledger, _importTrigger!, ProjectAttacher!, _familyLibrarySweep!, _projectUnitsPublisher!);
+        pane.SetContent(widget.Root);
+        var window = new OperationProgressWindow(new OperationControlStrip(guard, coordinator.PendingCount, HardStop,
+            OperationConfirmationDialog.Confirm, () => Busy?.IsBusy == true));
+        var busy = new RevitBusyIndicator(Busy!, coordinator.PendingCount, Host!.Ribbon, () => guard.State,
+            pane.RegisteredTitle, Log.Logger, widget.Root.Dispatcher, window, halt: () => guard.Halt);
+        busy.Start();
+        _releasePane = () =>
+        {
+            busy.Dispose();
+            // Closing the window disposes the strip.
+            window.Close();
+            widget.Dispose();
+        };
+    }
+
+    /// <summary>The widget and the busy indicator go first; the parts they were handed go with the payload's resources.</summary>
+    private static void ReleasePane()
+    {
+        _releasePane?.Invoke();
+        _releasePane = null;
+        ProjectAttacher = null;
+        FamilyQueries = null;
+        _paneBridge = null;
+        _familyTypePreviews = null;
+        _importTrigger = null;
+        _familyLibrarySweep = null;
+        _projectUnitsPublisher = null;
+    }
+}
