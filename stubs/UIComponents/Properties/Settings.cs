@@ -12,7 +12,7 @@ public class Settings
     private static Settings? s_default;
     public static Settings Default => s_default ??= Load();
 
-    public int RevitPointCloudQueryApiSupport { get; set; } = 3;
+    public int RevitPointCloudQueryApiSupport { get; set; }
     public int RevitPointCloudQueryMaxLevel { get; set; } = 22;
     public float RevitPointCloudQuerySpacing { get; set; } = 0f;
     public double RevitPanoFarPlane { get; set; } = 100.0;

@@ -38,7 +38,7 @@ public class GarriVikLicenceTests
     }
 
     [Fact]
-    public void A_refused_licence_hands_Revit_no_points_where_the_engine_serves_no_iterator_of_its_own()
+    public void A_refused_licence_hands_Revit_no_points_under_a_new_users_settings()
     {
         var path = GarriVikFixture.WritePointFile((0, 0, 0), (1, 0, 0), (2, 0, 0));
         using var cache = new CLI.RenderCache();
@@ -54,7 +54,8 @@ public class GarriVikLicenceTests
         PointStreamApp.Instance = app;
         try
         {
-            PointStreamAccess.PointStreamAccessApiSupport = PointStreamAccessApiSupport.None;
+            // A new user's settings, as OnStartup's InitSettings copies them (InitSettings itself reads the WPF Globals).
+            PointStreamAccess.PointStreamAccessApiSupport = (PointStreamAccessApiSupport)new UIComponents.Properties.Settings().RevitPointCloudQueryApiSupport;
             var all = GarriVikPointFilterTests.KeepFromX(-100);
 
             // Before the check has answered, the points are streamed at the coarsest level.
