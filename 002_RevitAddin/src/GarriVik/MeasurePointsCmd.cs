@@ -10,8 +10,9 @@ using Logging;
 namespace GarriVik
 {
     /// <summary>
-    /// Places a point symbol (family Globals.PickPointFamilySymbolName) on each point the user
-    /// picks on the point cloud, until the pick is cancelled. Counts are reported at shutdown.
+    /// Places a point symbol (family Globals.PickPointFamilySymbolName, loaded from the add-in's
+    /// assets where the document lacks it) on each point the user picks on the point cloud, until
+    /// the pick is cancelled. Counts are reported at shutdown.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     public class MeasurePointsCmd : IExternalCommand
@@ -33,11 +34,6 @@ namespace GarriVik
 
                 var symbol = new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
                     .FirstOrDefault(s => s.FamilyName == Globals.PickPointFamilySymbolName);
-                if (symbol == null)
-                {
-                    message = $"The point symbol family \"{Globals.PickPointFamilySymbolName}\" is not loaded.";
-                    return Result.Failed;
-                }
 
                 while (true)
                 {
@@ -54,6 +50,9 @@ namespace GarriVik
                     using (var t = new Transaction(doc, "Measure point"))
                     {
                         t.Start();
+                        // The family ships with the add-in; a document that lacks it gets it loaded.
+                        if (symbol == null)
+                            symbol = new DocumentUtils(doc).LoadFamilySymbol(Globals.PickPointFamilySymbolName);
                         if (!symbol.IsActive)
                             symbol.Activate();
                         doc.Create.NewFamilyInstance(picked.Result, symbol, StructuralType.NonStructural);

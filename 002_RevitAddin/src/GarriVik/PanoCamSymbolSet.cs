@@ -43,14 +43,31 @@ namespace GarriVik
         public bool IsHighlighted(ElementId id) => id != null && m_highlighted.Contains(id);
 
         /// <summary>
-        /// The symbol family ships with the add-in; a document holds its current version once a
-        /// symbol of that name is loaded. Returns the symbol, or null when none is loaded.
+        /// The symbol family ships with the add-in (assets beside the assembly); a document that
+        /// lacks it gets it loaded from there. Runs in the caller's transaction, or in its own when
+        /// none is open (on document open).
         /// </summary>
         public FamilySymbol EnsureSymbolFamilyVersion()
         {
             var symbol = FindSymbol();
-            if (symbol != null && !symbol.IsActive)
-                symbol.Activate();
+            if (symbol != null && symbol.IsActive)
+                return symbol;
+            if (m_document.IsModifiable)
+                return LoadAndActivate(symbol);
+            using (var t = new Transaction(m_document, "Load pano symbol"))
+            {
+                t.Start();
+                symbol = LoadAndActivate(symbol);
+                t.Commit();
+            }
+            return symbol;
+        }
+
+        private FamilySymbol LoadAndActivate(FamilySymbol symbol)
+        {
+            if (symbol == null)
+                symbol = new DocumentUtils(m_document).LoadFamilySymbol(FamilySymbolName);
+            symbol.Activate();
             return symbol;
         }
 
@@ -59,14 +76,11 @@ namespace GarriVik
                 .FirstOrDefault(s => s.FamilyName == FamilySymbolName);
 
         /// <summary>
-        /// Places one symbol per image (positions in metres, in the cloud's coordinates). Without
-        /// the symbol family in the document nothing is placed.
+        /// Places one symbol per image (positions in metres, in the cloud's coordinates).
         /// </summary>
         public void CreateSymbols(ElementId pointCloudInstanceId, List<PanoramaImage> images, Transform transform)
         {
             var symbol = EnsureSymbolFamilyVersion();
-            if (symbol == null)
-                return;
 
             var storage = new PanoStorage();
             foreach (var image in images)
