@@ -24,11 +24,7 @@ namespace GarriVik
         /// </summary>
         public static PanoViewProperties CreateFromCurrentView(View3D view)
         {
-            var doc = view.Document;
-            var existing = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
-                .FirstOrDefault(v => v.IsTemplate && v.Name == PanoViewTemplateName);
-
-            View template = existing;
+            View template = FindTemplate(view.Document);
             if (template == null)
             {
                 template = view.CreateViewTemplate();
@@ -36,5 +32,22 @@ namespace GarriVik
             }
             return new PanoViewProperties { ViewTemplate = template };
         }
+
+        /// <summary>
+        /// Gives a new pano view the pano view template, once created, and the far clip distance.
+        /// Must run in a transaction.
+        /// </summary>
+        public static void ApplyToNewView(View3D view)
+        {
+            var template = FindTemplate(view.Document);
+            if (template != null)
+                view.ApplyViewTemplateParameters(template);
+            view.get_Parameter(BuiltInParameter.VIEWER_BOUND_ACTIVE_FAR).Set(1);
+            view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR).Set(DefaultFarPlaneInFeet);
+        }
+
+        private static View3D FindTemplate(Document doc) =>
+            new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
+                .FirstOrDefault(v => v.IsTemplate && v.Name == PanoViewTemplateName);
     }
 }

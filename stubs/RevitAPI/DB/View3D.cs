@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB): a 3D view (isometric or perspective) with its section box.
+// Stand-in for Revit's API (Autodesk.Revit.DB): a 3D view (isometric or perspective) with its section box and clipping.
 namespace Autodesk.Revit.DB;
 
 public partial class View3D : View
@@ -14,6 +14,11 @@ public partial class View3D : View
             throw new Autodesk.Revit.Exceptions.ArgumentException("The view family type is not a 3D type.");
         var view = Make<View3D>(document, viewFamilyTypeId, ViewType.ThreeD, "{3D}");
         view.Data["IsPerspective"] = perspective;
+        // Near and far clipping: off, at no offset, until set.
+        view.DeclareParameter(BuiltInParameter.VIEWER_NEAR_CLIP_ACTIVE, StorageType.Integer, 0);
+        view.DeclareParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_NEAR, StorageType.Double, 0.0);
+        view.DeclareParameter(BuiltInParameter.VIEWER_BOUND_ACTIVE_FAR, StorageType.Integer, 0);
+        view.DeclareParameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR, StorageType.Double, 0.0);
         view.SetOrientationData(new ViewOrientation3D(new XYZ(-100, -100, 100), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize()));
         return view;
     }
