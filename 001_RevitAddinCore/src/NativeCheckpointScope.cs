@@ -29,7 +29,7 @@ public static class NativeCheckpointScope
 public static class NativeDrawingPlacementState
 {
     /// <summary>
-    /// Drops live placement parameters, in both the identity and settings sections, whose ids are
+    /// Drops live placement parameters, in both the identity and state sections, whose ids are
     /// absent from the original identity. Placement parameters already present at capture stay.
     /// </summary>
     public static string ForComparison(string original, string current, IReadOnlySet<long> placementParameterIds)
@@ -40,8 +40,8 @@ public static class NativeDrawingPlacementState
         // Only the original identity section decides which ids are kept.
         var targetIdentity = JsonNode.Parse(targetDocument["identity"]!.GetValue<string>())!.AsObject();
         var targetParameters = targetIdentity["parameters"]!.AsArray();
-        var targetIds = targetParameters.Select(parameter => parameter!["id"]!.GetValue<long>()).ToHashSet();
-        foreach (var section in new[] { "identity", "settings" })
+        var targetIds = targetParameters.Select(parameter => parameter!["PathId"]!.GetValue<long>()).ToHashSet();
+        foreach (var section in new[] { "identity", "state" })
         {
             var live = JsonNode.Parse(liveDocument[section]!.GetValue<string>())!.AsObject();
             var liveParameters = live["parameters"]!.AsArray();
@@ -49,7 +49,7 @@ public static class NativeDrawingPlacementState
             // yet.
             for (var index = liveParameters.Count - 1; index >= 0; index--)
             {
-                var id = liveParameters[index]!["id"]!.GetValue<long>();
+                var id = liveParameters[index]!["PathId"]!.GetValue<long>();
                 if (placementParameterIds.Contains(id) && !targetIds.Contains(id))
                 {
                     liveParameters.RemoveAt(index);

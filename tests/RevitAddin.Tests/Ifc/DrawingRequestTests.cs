@@ -116,4 +116,26 @@ public sealed class DrawingRequestTests : IDisposable
         Assert.Equal(titleBlock.Id, placed.GetTypeId());
         Assert.Equal(sheet.Id, placed.OwnerViewId);
     }
+
+    [Fact]
+    public async Task ARequestedViewportPlacesThePlanOnTheSheet()
+    {
+        var document = AcceptedProject();
+        using var drawings = new RevitDrawingProvisioner(document);
+        var plan = await Request(drawings, Plan(document, IfcDocuments.FirstLevel(document).UniqueId));
+        var sheet = await Request(drawings, new NativeDrawingSpec("sheet-1", "sheet", "sheet")
+        {
+            Name = "Plans", SheetNumber = "A101", TitleBlockTypeUniqueId = IfcDocuments.TitleBlockType(document).UniqueId,
+        });
+
+        var result = await Request(drawings, new NativeDrawingSpec("viewport-1", "viewport", "viewport")
+        {
+            SheetUniqueId = sheet.NativeUniqueId, ViewUniqueId = plan.NativeUniqueId, Point = new DrawingPoint2(0.4, 0.3),
+        });
+
+        Assert.True(result.Status == "created", result.Reason);
+        var viewport = Assert.IsType<Viewport>(document.GetElement(result.NativeUniqueId));
+        Assert.Equal(document.GetElement(sheet.NativeUniqueId).Id, viewport.SheetId);
+        Assert.Equal(document.GetElement(plan.NativeUniqueId).Id, viewport.ViewId);
+    }
 }
