@@ -15,7 +15,10 @@ public partial class ViewSheet : View
         sheet.Data["SheetNumber"] = $"A{number:000}";
         if (titleBlockTypeId != ElementId.InvalidElementId)
         {
-            FamilyInstance titleBlock = FamilyInstance.Place(document, (FamilySymbol)document.GetElement(titleBlockTypeId)!,
+            // Revit places a loaded title block type on a new sheet whether or not it was activated.
+            var titleBlockType = (FamilySymbol)document.GetElement(titleBlockTypeId)!;
+            if (!titleBlockType.IsActive) titleBlockType.Activate();
+            FamilyInstance titleBlock = FamilyInstance.Place(document, titleBlockType,
                 Autodesk.Revit.DB.Structure.StructuralType.NonStructural, null, null);
             titleBlock.Set("OwnerViewId", sheet.Id);
             titleBlock.Set(LocationPoint.PointKey, XYZ.Zero);

@@ -32,12 +32,10 @@ internal static class IfcDocuments
         return sheet;
     });
 
-    /// <summary>A titleblock family with one type, loaded as a project template carries it.</summary>
+    /// <summary>A titleblock family with one type, loaded as a project template carries it, never placed (not active).</summary>
     internal static FamilySymbol TitleBlockType(Document document) => InTransaction(document, () =>
     {
         var family = Family.Make(document, "A1 metric", BuiltInCategory.OST_TitleBlocks, FamilyPlacementType.ViewBased);
-        var type = FamilySymbol.Make(document, family, "A1", 2.76, 0, 1.95);
-        type.Activate();
-        return type;
+        return FamilySymbol.Make(document, family, "A1", 2.76, 0, 1.95);
     });
 }
