@@ -15,7 +15,7 @@ public sealed class LibraryIndexBuilder
 
     /// <param name="folders">The library folders, read again on every build.</param>
     /// <param name="scan">Reads one folder (see <see cref="LibraryRootScan.Scan"/>).</param>
-    /// <param name="failed">Told about a build that failed.</param>
+    /// <param name="failed">Told about a build that failed, and about a folder that does not exist.</param>
     public LibraryIndexBuilder(
         Func<IReadOnlyList<string>> folders,
         Func<string, LibraryRootScanResult> scan,
@@ -66,7 +66,16 @@ public sealed class LibraryIndexBuilder
         foreach (string folder in _folders())
         {
             string root = LibraryFolderSettings.Normalize(folder);
-            LibraryRootScanResult result = _scan(root);
+            LibraryRootScanResult result;
+            // A folder that does not exist raises from the scan, which leaves naming why to its
+            // caller: it is told with its reason and kept as an offline library, the others read on.
+            try { result = _scan(root); }
+            catch (DirectoryNotFoundException missing)
+            {
+                _failed?.Invoke(root, missing);
+                result = new LibraryRootScanResult([], [], [], null, 0,
+                    LibraryRootStatus.OfflineLibrary(LibraryRoot.DisplayNameOf(root, null)), $"{root} does not exist");
+            }
             families.AddRange(result.Families);
             names[root] = LibraryRoot.DisplayNameOf(root, null);
             statuses.Add(result.Status);

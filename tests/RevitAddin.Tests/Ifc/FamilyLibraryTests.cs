@@ -48,6 +48,28 @@ public sealed class FamilyLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task AFolderThatDoesNotExistIsAnOfflineLibraryWithItsReasonAndTheOthersAreStillIndexed()
+    {
+        var project = IfcDocuments.Project();
+        string office = Path.Combine(_root, "Office Library");
+        LibraryFolders.SaveFamily(project, "M_Single-Flush", office);
+        LibraryFolders.SaveFamily(project, "M_Fixed", office);
+        string missing = Path.Combine(_root, "Gone Library");
+        var folders = new LibraryFolderSettings(Path.Combine(_root, "family-libraries.json"), _ => { });
+        var log = new Captured();
+        var index = App.NewFamilyLibraryIndex(folders.Load, Path.Combine(_root, "cache"), LibraryFolders.PartAtomOf,
+            new LoggerConfiguration().WriteTo.Sink(log).CreateLogger());
+        var posted = new List<LibraryFolderResult>();
+
+        await LibraryFolderRequest.Handle(index, folders, () => missing, _ => { }, (_, ex) => throw ex);
+        await LibraryFolderRequest.Handle(index, folders, () => office, posted.Add, (_, ex) => throw ex);
+
+        Assert.Equal(("added", (int?)2), (posted[^1].Status, posted[^1].Families));
+        Assert.Equal(LibraryRootStatus.Offline, index.Current.RootStatuses.Single(status => status.Library == "Gone Library").Status);
+        Assert.Contains(log.Lines, line => line.StartsWith("Error") && line.Contains(missing) && line.Contains("DirectoryNotFoundException"));
+    }
+
+    [Fact]
     public async Task AnUnreadableFamilyFileIsSkippedAndTheSkipIsLoggedWhileTheRestIsIndexed()
     {
         var project = IfcDocuments.Project();
