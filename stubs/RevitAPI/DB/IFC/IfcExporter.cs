@@ -1,7 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB): Document.Export to IFC. Revit's own exporter is far
 // richer; this one writes the plainest IFC the model gives: project, site, building, a storey per
 // level, each model element as its IFC class placed at its location with a box body (its extent),
-// openings voiding hosts and filled by doors and windows, and GlobalIds kept in IfcGUID.
+// openings voiding hosts and filled by doors and windows, GlobalIds kept in IfcGUID, and the user-defined
+// property sets of the file the options name, filled from the elements' (or their types') parameters.
 using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
@@ -35,12 +36,72 @@ internal sealed class IfcExporter
     private IFCAnyHandle _context = null!;
     private IFCAnyHandle _buildingPlacement = null!;
 
+    private readonly List<(string Name, bool TypeScope, string[] Entities, List<(string IfcName, string DataType, string Parameter)> Properties)> _userPsets = new();
+
     internal IfcExporter(Document document, string schema, IFCExportOptions options)
     {
         _document = document;
         _options = options;
         _file = IFCFile.Create(new IFCFileModelOptions { SchemaName = schema });
+        if (string.Equals(options.Option("ExportUserDefinedPsets"), "true", StringComparison.OrdinalIgnoreCase)
+            && options.Option("ExportUserDefinedPsetsFileName") is { } psetFile && File.Exists(psetFile))
+            ReadUserDefinedPsets(psetFile);
     }
+
+    /// <summary>
+    /// Revit's user-defined property set file: "PropertySet:" name, I (instance) or T (type) and the IFC
+    /// entities, then one tab-indented line per property (IFC name, data type, Revit parameter name); # comments.
+    /// </summary>
+    private void ReadUserDefinedPsets(string path)
+    {
+        foreach (string line in File.ReadLines(path))
+        {
+            if (line.Length == 0 || line.StartsWith('#')) continue;
+            string[] fields = line.Split('\t', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (fields.Length == 4 && fields[0] == "PropertySet:")
+                _userPsets.Add((fields[1], fields[2] == "T", fields[3].Split(',', StringSplitOptions.TrimEntries), new()));
+            else if (fields.Length >= 2 && _userPsets.Count > 0 && char.IsWhiteSpace(line[0]))
+                _userPsets[^1].Properties.Add((fields[0], fields[1], fields.Length > 2 ? fields[2] : fields[0]));
+        }
+    }
+
+    /// <summary>Each user-defined set for the product's entity, with the properties whose parameter holds a value; an empty set is not written.</summary>
+    private void UserDefinedPsets(Element element, string exportAs, IFCAnyHandle product)
+    {
+        foreach (var (name, typeScope, entities, properties) in _userPsets)
+        {
+            if (!entities.Any(entity => IfcSchema.IsSubTypeOf(exportAs, entity))) continue;
+            Element? source = typeScope ? element.Document.GetElement(element.GetTypeId()) : element;
+            var values = new HashSet<IFCAnyHandle>();
+            foreach (var (ifcName, dataType, parameterName) in properties)
+            {
+                if (source?.LookupParameter(parameterName) is not { HasValue: true } parameter || PropertyValue(parameter, dataType) is not { } value) continue;
+                IFCAnyHandle property = _file.CreateInstance("IfcPropertySingleValue");
+                property.SetAttribute("Name", ifcName);
+                property.SetAttribute("NominalValue", value);
+                values.Add(property);
+            }
+            if (values.Count == 0) continue;
+            IFCAnyHandle pset = Root("IfcPropertySet", Fresh());
+            pset.SetAttribute("Name", name);
+            pset.SetAttribute("HasProperties", values);
+            IFCAnyHandle relation = Root("IfcRelDefinesByProperties", Fresh());
+            relation.SetAttribute("RelatedObjects", new HashSet<IFCAnyHandle> { product });
+            relation.SetAttribute("RelatingPropertyDefinition", pset);
+        }
+    }
+
+    /// <summary>The parameter's value as the data type names it; lengths in millimetres, as the file's length unit.</summary>
+    private static IFCData? PropertyValue(Parameter parameter, string dataType) => (dataType, parameter.StorageType) switch
+    {
+        ("Boolean", StorageType.Integer) => IFCData.CreateBooleanOfType(parameter.AsInteger() != 0, "IfcBoolean"),
+        ("Integer", StorageType.Integer) => IFCData.CreateIntegerOfType(parameter.AsInteger(), "IfcInteger"),
+        ("Length", StorageType.Double) => IFCData.CreateDoubleOfType(parameter.AsDouble() * MmPerFoot, "IfcLengthMeasure"),
+        ("Real", StorageType.Double) => IFCData.CreateDoubleOfType(parameter.AsDouble(), "IfcReal"),
+        ("Real", StorageType.Integer) => IFCData.CreateDoubleOfType(parameter.AsInteger(), "IfcReal"),
+        ("Label" or "Text", StorageType.String) when parameter.AsString() is { } text => IFCData.CreateStringOfType(text, dataType == "Label" ? "IfcLabel" : "IfcText"),
+        _ => null,
+    };
 
     internal IFCFile Build()
     {
@@ -163,6 +224,7 @@ internal sealed class IfcExporter
             relation.SetAttribute("RelatedObjects", new HashSet<IFCAnyHandle> { product });
             relation.SetAttribute("RelatingPropertyDefinition", pset);
         }
+        UserDefinedPsets(element, exportAs, product);
         return product;
     }
 
