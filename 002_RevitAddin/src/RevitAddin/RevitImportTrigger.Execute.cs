@@ -44,8 +44,9 @@ public sealed partial class RevitImportTrigger
     var document = context.Document;
     RevitDocumentWriteGuard.Demand(document);
     var tempDir = ImportTempDirectory.CreateNew();
-    var exporter = new RevitIfcExporter(document, _log);
-    var ifcPath = exporter.ExportToIfc(tempDir);
+    var recovery = App.ReconnectRequested;
+    var ifcPath = RevitIfcExportPipeline.ExportWithFennoRaPsets(document, tempDir, _log,
+      out var exportedElementIds, out _, recovery: recovery);
     if (ifcPath is null)
     {
       DeleteImportTempDir(tempDir);
@@ -60,9 +61,9 @@ public sealed partial class RevitImportTrigger
     var intent = new ModelMutationIntent(Guid.NewGuid().ToString("N"), identity,
       $"sessions/{context.SessionId}/import", "POST", "{}");
     var upload = new DirectUpload(tempDir, new CancellationTokenSource());
-    var attempt = new ImportAttempt(intent, null, revision,
+    var attempt = new ImportAttempt(intent, exportedElementIds, revision,
       RevitDocumentWriteGuard.NativeEvidenceIncarnation(document), file.GzipSha256,
-      ObjectRef: false, rawSize, upload, App.ReconnectRequested);
+      ObjectRef: false, rawSize, upload, recovery);
 
     AcceptCurrent(context, attempt, upload.Cancellation.Token, () => context.Attempt = attempt);
     StartDirectUpload(context, attempt, upload, ImportUploadPlan.Inline, file);

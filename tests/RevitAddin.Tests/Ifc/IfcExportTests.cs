@@ -1,7 +1,9 @@
 using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.IFC;
+using Autodesk.Revit.UI;
 using RevitAddin.Core;
+using RevitAddin.Tests.Payload;
 using Serilog;
 using Xunit;
 
@@ -144,5 +146,69 @@ public sealed class IfcExportTests : IDisposable
         Autodesk.Revit.DB.Wall.Create(document, Line.CreateBound(new XYZ(0, 5, 0), new XYZ(10, 5, 0)), IfcDocuments.FirstLevel(document).Id, false);
         document.PostFailure(failure);
         return (transaction.Commit(), recorder);
+    }
+}
+
+/// <summary>
+/// The import's export, as the pane raises it on a session's document: the file handed to the upload is the
+/// add-in's export, stamped with the FennoRa property sets and holding the walls it exported.
+/// </summary>
+[Collection(nameof(PayloadSession))]
+public sealed class ImportExportTests : IDisposable
+{
+    private readonly PayloadSession _session = new();
+    private readonly ServiceStandIn _service = new();
+    private readonly App _app = new();
+
+    public ImportExportTests() => _app.Start(_session);
+
+    public void Dispose()
+    {
+        _app.Stop();
+        _session.Dispose();
+        _service.Dispose();
+    }
+
+    /// <summary>Sees the service calls go by and keeps the import's export from the upload's folder while it is there.</summary>
+    private sealed class ExportTap(string wallGlobalId) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        public string? Export { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "FennoRa", "import");
+            Export ??= Directory.Exists(folder)
+                ? Directory.EnumerateFiles(folder, "model.ifc", SearchOption.AllDirectories).Select(File.ReadAllText).FirstOrDefault(text => text.Contains(wallGlobalId))
+                : null;
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    [Fact]
+    public void TheImportExportsTheModelWithTheFennoRaPropertySets()
+    {
+        var document = _session.NewDocument();
+        var walls = new[] { IfcDocuments.Wall(document, 0, 20), IfcDocuments.Wall(document, 10, 20) };
+        IfcDocuments.InTransaction(document, () =>
+        {
+            var door = new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().First(symbol => symbol.Family.Name == "M_Single-Flush");
+            door.Activate();
+            return document.Create.NewFamilyInstance(new XYZ(5, 0, 0), door, walls[0], IfcDocuments.FirstLevel(document), Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+        });
+        var globalIds = walls.Select(wall => IfcGuidEncoder.ToIfcGuid(ExportUtils.GetExportId(document, wall.Id))).ToArray();
+        var tap = new ExportTap(globalIds[0]);
+        var client = ServiceClient.Create(new AddinConfig { BaseUrl = _service.BaseAddress.AbsoluteUri }, new HttpClient(tap), new PendingModelRequests());
+        var trigger = new RevitImportTrigger(() => client, () => _session.Ui.ActiveUIDocument?.Document,
+            new RevitImportPreBinder(App.Coordinator!, new RevitGlobalIdIndex(_session.Logger), App.Ledger, _session.Logger), _session.Logger);
+        trigger.Bind(ExternalEvent.Create(trigger));
+        trigger.SetSession(_service.SessionId, _service.SessionToken, document);
+
+        trigger.Raise();
+        ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+        for (var waited = 0; tap.Export is null && waited < 100; waited++) Thread.Sleep(50);
+
+        Assert.True(tap.Export is not null, string.Join("\n", _session.LogLines.Lines));
+        Assert.Contains("'FennoRa_Door'", tap.Export);
+        Assert.All(globalIds, globalId => Assert.Contains(globalId, tap.Export));
     }
 }
