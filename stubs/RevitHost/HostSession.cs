@@ -122,12 +122,15 @@ public sealed class HostSession
             case "idle":
                 Idle();
                 return true;
+            case "answer":
+                Answer(string.Join(' ', rest));
+                return true;
             case "buttons":
             case "ribbon":
                 ListRibbon();
                 return true;
             case "help":
-                _output.WriteLine("commands: new | open <path> | save [path] | list | press <button> | idle | ribbon | quit");
+                _output.WriteLine("commands: new | open <path> | save [path] | list | press <button> | answer <button> | idle | ribbon | quit");
                 return true;
         }
         if (!DocumentCommands.TryRun(UIApplication, verb, rest, _output))
@@ -180,6 +183,19 @@ public sealed class HostSession
         }
         _output.WriteLine(message.Length == 0 ? $"{push.Name}: {result}" : $"{push.Name}: {result} ({message})");
         return result;
+    }
+
+    /// <summary>Queues the button (Yes, No, Ok, Cancel, Retry, Close, CommandLink1…) the next task dialog is answered with.</summary>
+    public void Answer(string button)
+    {
+        if (!Enum.TryParse<TaskDialogResult>(button, ignoreCase: true, out var answer) || answer == TaskDialogResult.None
+            || !Enum.IsDefined(answer))
+        {
+            _output.WriteLine($"no dialog button '{button}' (one of: {string.Join(", ", Enum.GetNames<TaskDialogResult>().Skip(1))})");
+            return;
+        }
+        TaskDialog.QueueAnswer(answer);
+        _output.WriteLine($"the next dialog is answered {answer}");
     }
 
     /// <summary>The host going idle: the external events raised since the last idle run, then Idling.</summary>

@@ -10,7 +10,7 @@ var addinPath = args.Length > 0
 var session = new HostSession(Console.Out);
 Console.Out.WriteLine($"Revit {session.Application.VersionNumber} (host stand-in): reading {Path.GetFullPath(addinPath)}");
 session.Start(addinPath);
-Console.Out.WriteLine("ready: new | open <path> | save [path] | list | press <button> | idle | ribbon | quit");
+Console.Out.WriteLine("ready: new | open <path> | save [path] | list | press <button> | answer <button> | idle | ribbon | quit");
 
 string? line;
 while ((line = Console.In.ReadLine()) is not null)

@@ -122,6 +122,19 @@ public sealed class ProjectAttachTests : IDisposable
     }
 
     [Fact]
+    public void The_disconnect_button_answered_Yes_unbinds_the_document_and_the_button_follows()
+    {
+        var document = Attached();
+        TaskDialog.QueueAnswer(TaskDialogResult.Yes);
+
+        var (result, _) = _session.Press(RibbonButton.Disconnect);
+
+        Assert.Equal(Result.Succeeded, result);
+        Assert.Equal(ProjectBindingState.Unbound, ProjectBinding.Read(document)?.State);
+        Assert.False(_session.Ribbon.Enabled[RibbonButton.Disconnect]);
+    }
+
+    [Fact]
     public void A_document_bound_to_another_project_is_not_rebound_and_the_pane_is_asked_to_switch_to_its_own()
     {
         var document = Attached("project-1");

@@ -117,4 +117,20 @@ public class RibbonCommandTests : IDisposable
             Assert.Equal(RevitAddin.Core.AddinRunState.Running, guard.State);
         }
     }
+
+    [Fact]
+    public void Pause_asks_first_and_the_answer_Yes_pauses_the_running_guard()
+    {
+        TaskDialog.QueueAnswer(TaskDialogResult.Yes);
+        using var dialogs = new DialogOutput();
+
+        var (result, _) = _session.Press(RibbonButton.Pause);
+
+        Assert.Equal(Result.Succeeded, result);
+        Assert.Single(dialogs.Dialogs);
+        Assert.Contains("-> Yes", dialogs.Text);
+        Assert.True(App.CurrentGuard!.IsPaused);
+        // The guard outlives the payload: the next test meets it running again.
+        App.CurrentGuard.Resume();
+    }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Autodesk.Revit.UI): a task dialog built up and shown; the host stand-in prints it and
-// answers with its default button (or the first of its buttons).
+// answers with the button queued for it (the host's `answer`), else its default button (or the first of its buttons).
 namespace Autodesk.Revit.UI;
 
 public partial class TaskDialog
@@ -21,11 +21,21 @@ public partial class TaskDialog
     /// <summary>The dialogs shown so far in this session (title, instruction, answer).</summary>
     public static List<(string Title, string? MainInstruction, TaskDialogResult Result)> ShownDialogs { get; } = new();
 
+    private static readonly Queue<TaskDialogResult> QueuedAnswers = new();
+
+    /// <summary>The button the user clicks in the next dialog shown; dialogs with none queued answer their default.</summary>
+    public static void QueueAnswer(TaskDialogResult answer)
+    {
+        lock (QueuedAnswers) QueuedAnswers.Enqueue(answer);
+    }
+
     public void AddCommandLink(TaskDialogCommandLinkId id, string mainContent) => _commandLinks[id] = mainContent;
 
     public TaskDialogResult Show()
     {
-        var result = DefaultButton != TaskDialogResult.None ? DefaultButton : FirstButton();
+        TaskDialogResult queued;
+        lock (QueuedAnswers) queued = QueuedAnswers.TryDequeue(out var answer) ? answer : TaskDialogResult.None;
+        var result = queued != TaskDialogResult.None ? queued : DefaultButton != TaskDialogResult.None ? DefaultButton : FirstButton();
         Console.Out.WriteLine($"[TaskDialog] {Title}: {MainInstruction} {MainContent} -> {result}");
         lock (ShownDialogs) ShownDialogs.Add((Title, MainInstruction, result));
         return result;
