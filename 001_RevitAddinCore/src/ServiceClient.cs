@@ -115,6 +115,7 @@ public sealed partial class ServiceClient
             await uploader.UploadAsync(uploadUrl, file.GzipPath, null, plan.UploadHeaders, ct).ConfigureAwait(false);
 
         using var request = Request(new HttpMethod(intent.Method), intent.Route.TrimStart('/'), sessionToken);
+        request.Headers.TryAddWithoutValidation("Idempotency-Key", intent.OperationId);
         request.Content = new StringContent(intent.PayloadJson, Encoding.UTF8, "application/json");
         using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
         if ((int)response.StatusCode is >= 400 and < 500)

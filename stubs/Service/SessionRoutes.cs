@@ -111,6 +111,9 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
                     case ["feedback"] when method == "POST": Feedback(context, session); break;
                     case ["uploads"] when method == "POST": AnnounceUpload(context, session); break;
                     case [] when method == "GET": State(context, session); break;
+                    case ["model"] when method == "GET": GetModel(context, session); break;
+                    case ["model"] when method == "PUT": PutModel(context, session); break;
+                    case ["import"] when method == "POST": Import(context, session); break;
                     case ["project", "context"] when method == "GET": ProjectContext(context, session); break;
                     case ["operations", var operationId] when method == "GET": Operation(context, session, operationId); break;
                     case ["family-library"] when method == "POST": PostFamilyLibrary(context, session); break;

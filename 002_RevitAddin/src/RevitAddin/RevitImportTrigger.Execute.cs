@@ -55,8 +55,10 @@ public sealed partial class RevitImportTrigger
     var rawSize = new FileInfo(ifcPath).Length;
     var file = GzippedIfc.Create(ifcPath, ifcPath + ".gz");
     var revision = RevitDocumentWriteGuard.NativeRevision(document);
-    var identity = new ModelIdentity(context.Client.ServiceKey, string.Empty, string.Empty,
-      string.Empty, context.SessionId, string.Empty, revision);
+    using var preflight = new CancellationTokenSource(ImportPreflightTimeout);
+    var served = context.Client.GetModelAsync(context.SessionId, context.SessionToken, preflight.Token).GetAwaiter().GetResult();
+    var identity = new ModelIdentity(context.Client.ServiceKey, served.OrgId ?? string.Empty, served.ActorId ?? string.Empty,
+      served.ProjectId ?? string.Empty, context.SessionId, served.BranchId ?? string.Empty, served.ContentRevision ?? 0);
     var intent = new ModelMutationIntent(Guid.NewGuid().ToString("N"), identity,
       $"sessions/{context.SessionId}/import", "POST", "{}");
     var upload = new DirectUpload(tempDir, new CancellationTokenSource());

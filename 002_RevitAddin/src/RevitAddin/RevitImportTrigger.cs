@@ -196,7 +196,7 @@ public sealed partial class RevitImportTrigger : IExternalEventHandler
       // The evidence fence: SAME context and attempt, SAME requested reconnect, SAME valid active
       // document, SAME connection and the SAME native evidence incarnation.
       var activeDocument = !context.Document.IsValidObject ? null : _activeDocument();
-      if (!ReferenceEquals(_context, context) || !ReferenceEquals(context.Attempt, attempt)
+      if (!ReferenceEquals(_context, context) || !ReferenceEquals(context.Attempt ?? attempt, attempt)
         || (attempt.Recovery is { } baselineRequest && App.ReconnectRequested != baselineRequest)
         || activeDocument is null || !activeDocument.IsValidObject
         || !context.Document.Equals(activeDocument)

@@ -1,0 +1,74 @@
+using System.Net.Http.Headers;
+using System.Text;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+using Xunit;
+
+namespace RevitAddin.Tests.Payload;
+
+/// <summary>
+/// The import as the pane raises it: phase one exports and uploads the document, and once the
+/// upload ends phase two reads the session's model from the service and pre-binds it.
+/// </summary>
+[Collection(nameof(PayloadSession))]
+public sealed class ImportSecondPhaseTests : IDisposable
+{
+    private readonly PayloadSession _session = new();
+    private readonly ServiceStandIn _service = new(projectId: "project-1");
+    private readonly App _app = new();
+
+    public ImportSecondPhaseTests() => _app.Start(_session);
+
+    public void Dispose()
+    {
+        _app.Stop();
+        _session.Dispose();
+        _service.Dispose();
+    }
+
+    [Fact]
+    public void The_second_phase_pre_binds_the_model_the_service_serves()
+    {
+        var document = _session.NewDocument();
+        using (var transaction = new Transaction(document, "bound wall"))
+        {
+            transaction.Start();
+            ProjectBinding.Write(document, new ProjectBindingData
+            {
+                State = ProjectBindingState.Bound, OwnerType = "user", OwnerId = "user-1",
+                ProjectId = "project-1", ServiceBaseUrl = _service.BaseAddress.AbsoluteUri,
+            });
+            var level = new FilteredElementCollector(document).OfClass(typeof(Level)).First();
+            Wall.Create(document, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), level.Id, false);
+            transaction.Commit();
+        }
+        // A turn of the service puts its design as the session's model.
+        using (var http = new HttpClient { BaseAddress = _service.BaseAddress })
+        using (var put = new HttpRequestMessage(HttpMethod.Put, $"sessions/{_service.SessionId}/model"))
+        {
+            put.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _service.SessionToken);
+            put.Content = new StringContent("""{"base_hash":"design-1","project_id":"project-1","branch_id":"main","content_revision":1,"entities":[]}""",
+                Encoding.UTF8, "application/json");
+            http.Send(put).EnsureSuccessStatusCode();
+        }
+        var client = _service.Client();
+        var failures = new List<string>();
+        var trigger = new RevitImportTrigger(() => client, () => _session.Ui.ActiveUIDocument?.Document,
+            new RevitImportPreBinder(App.Coordinator!, new RevitGlobalIdIndex(_session.Logger), App.Ledger, _session.Logger),
+            _session.Logger, App.Coordinator, (_, message) => failures.Add(message));
+        trigger.Bind(ExternalEvent.Create(trigger));
+        trigger.SetSession(_service.SessionId, _service.SessionToken, document);
+
+        trigger.Raise();
+        // The host goes idle until the upload's end raises the import again and it is pre-bound.
+        for (var turn = 0; turn < 100 && failures.Count == 0 && !_session.LogLines.Lines.Any(l => l.Contains("pre-bound")); turn++)
+        {
+            ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+            Thread.Sleep(50);
+        }
+
+        Assert.Empty(failures);
+        Assert.Equal("design-1", App.Coordinator!.LatestSnapshot?.BaseHash);
+    }
+}
