@@ -20,9 +20,11 @@ public sealed partial class App
     /// <summary>Answers the page's family, pick and drawing requests on Revit's turn; null while the payload is stopped.</summary>
     internal static RevitFamilyQueryHandler? FamilyQueries { get; private set; }
 
+    /// <summary>Runs the pane's import on Revit's turn; null while the payload is stopped.</summary>
+    internal static RevitImportTrigger? ImportTrigger { get; private set; }
+
     private static HostBridge? _paneBridge;
     private static RevitFamilyTypePreviewHandler? _familyTypePreviews;
-    private static RevitImportTrigger? _importTrigger;
     private static RevitFamilyLibrarySweep? _familyLibrarySweep;
     private static RevitProjectUnitsPublisher? _projectUnitsPublisher;
 
@@ -88,7 +90,7 @@ public sealed partial class App
         ProjectAttacher = attacher;
         FamilyQueries = familyQueries;
         _familyTypePreviews = familyTypePreviews;
-        _importTrigger = importTrigger;
+        ImportTrigger = importTrigger;
         _familyLibrarySweep = familyLibrarySweep;
         _projectUnitsPublisher = projectUnitsPublisher;
     }
@@ -109,7 +111,7 @@ public sealed partial class App
         var coordinator = Coordinator!;
         var guard = CurrentGuard!;
         var widget = new WidgetDockablePane(_paneBridge!, Log.Logger, ForwardApplier!, coordinator, FamilyQueries!,
-            _familyTypePreviews!, Ledger, _importTrigger!, ProjectAttacher!, _familyLibrarySweep!, _projectUnitsPublisher!);
+            _familyTypePreviews!, Ledger, ImportTrigger!, ProjectAttacher!, _familyLibrarySweep!, _projectUnitsPublisher!);
         pane.SetContent(widget.Root);
         var window = new OperationProgressWindow(new OperationControlStrip(guard, coordinator.PendingCount, HardStop,
             OperationConfirmationDialog.Confirm, () => Busy?.IsBusy == true));
@@ -134,7 +136,7 @@ public sealed partial class App
         FamilyQueries = null;
         _paneBridge = null;
         _familyTypePreviews = null;
-        _importTrigger = null;
+        ImportTrigger = null;
         _familyLibrarySweep = null;
         _projectUnitsPublisher = null;
     }

@@ -160,7 +160,7 @@ public sealed class ImportExportTests : IDisposable
     private readonly ServiceStandIn _service = new();
     private readonly App _app = new();
 
-    public ImportExportTests() => _app.Start(_session);
+    public ImportExportTests() => _session.Start(_app);
 
     public void Dispose()
     {
@@ -197,10 +197,10 @@ public sealed class ImportExportTests : IDisposable
         });
         var globalIds = walls.Select(wall => IfcGuidEncoder.ToIfcGuid(ExportUtils.GetExportId(document, wall.Id))).ToArray();
         var tap = new ExportTap(globalIds[0]);
-        var client = ServiceClient.Create(new AddinConfig { BaseUrl = _service.BaseAddress.AbsoluteUri }, new HttpClient(tap), new PendingModelRequests());
-        var trigger = new RevitImportTrigger(() => client, () => _session.Ui.ActiveUIDocument?.Document,
-            new RevitImportPreBinder(App.Coordinator!, new RevitGlobalIdIndex(_session.Logger), App.Ledger, _session.Logger), _session.Logger);
-        trigger.Bind(ExternalEvent.Create(trigger));
+        // The session's client and document, as the pane's sign-in and the attacher publish them; the trigger is App's.
+        App.CurrentServiceClient = ServiceClient.Create(new AddinConfig { BaseUrl = _service.BaseAddress.AbsoluteUri }, new HttpClient(tap), new PendingModelRequests());
+        App.PublishSessionDocument(document);
+        var trigger = App.ImportTrigger!;
         trigger.SetSession(_service.SessionId, _service.SessionToken, document);
 
         trigger.Raise();

@@ -18,7 +18,7 @@ public sealed class ImportSecondPhaseTests : IDisposable
     private readonly ServiceStandIn _service = new(projectId: "project-1");
     private readonly App _app = new();
 
-    public ImportSecondPhaseTests() => _app.Start(_session);
+    public ImportSecondPhaseTests() => _session.Start(_app);
 
     public void Dispose()
     {
@@ -52,23 +52,21 @@ public sealed class ImportSecondPhaseTests : IDisposable
                 Encoding.UTF8, "application/json");
             http.Send(put).EnsureSuccessStatusCode();
         }
-        var client = _service.Client();
-        var failures = new List<string>();
-        var trigger = new RevitImportTrigger(() => client, () => _session.Ui.ActiveUIDocument?.Document,
-            new RevitImportPreBinder(App.Coordinator!, new RevitGlobalIdIndex(_session.Logger), App.Ledger, _session.Logger),
-            _session.Logger, App.Coordinator, (_, message) => failures.Add(message));
-        trigger.Bind(ExternalEvent.Create(trigger));
+        // The session's client and document, as the pane's sign-in and the attacher publish them; the trigger is App's.
+        App.CurrentServiceClient = _service.Client();
+        App.PublishSessionDocument(document);
+        var trigger = App.ImportTrigger!;
         trigger.SetSession(_service.SessionId, _service.SessionToken, document);
 
         trigger.Raise();
         // The host goes idle until the upload's end raises the import again and it is pre-bound.
-        for (var turn = 0; turn < 100 && failures.Count == 0 && !_session.LogLines.Lines.Any(l => l.Contains("pre-bound")); turn++)
+        for (var turn = 0; turn < 100 && !_session.LogLines.Lines.Any(l => l.Contains("pre-bound") || l.Contains("failed")); turn++)
         {
             ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
             Thread.Sleep(50);
         }
 
-        Assert.Empty(failures);
+        Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("[import]") && line.Contains("failed"));
         Assert.Equal("design-1", App.Coordinator!.LatestSnapshot?.BaseHash);
     }
 }
