@@ -434,8 +434,9 @@ internal static class RevitDocumentWriteGuard
     /// is open, or one on a family document the addin itself opened.
     /// </summary>
     internal static bool IsFennoRaChange(Document document, UndoOperation operation) =>
-        ChangeAttribution.ByFennoRa(
-            operation is UndoOperation.TransactionRolledBack or UndoOperation.TransactionGroupRolledBack,
+        operation is UndoOperation.TransactionRolledBack or UndoOperation.TransactionGroupRolledBack
+        || ChangeAttribution.ByFennoRa(
+            operation is UndoOperation.TransactionUndone or UndoOperation.TransactionRedone,
             OwnsProvisionalChange(document),
             IsAuthoredFamilyDocument(document));
 

@@ -143,6 +143,26 @@ public sealed class ReverseSyncTests
     }
 
     [Fact]
+    public void The_add_ins_own_write_rolled_back_is_not_read_back_as_a_persons_deletion()
+    {
+        using var bound = new BoundDocument();
+
+        // A terminate before the operation is kept: the wall the pass made (and bound) is rolled back.
+        using (new RevitAddin.Tests.Forward.ForwardOperation(bound.Document))
+        {
+            using var transaction = RevitDocumentWriteGuard.NewTransaction(bound.Document, FennoRaTransactionName.ForApplyPass(2));
+            transaction.Start();
+            var made = Wall.Create(bound.Document, Line.CreateBound(new XYZ(0, 10, 0), new XYZ(20, 10, 0)), bound.Wall.LevelId, false);
+            transaction.Commit();
+            App.Ledger.RecordCreated(made.Id.Value, ElementBindingIdentity.From("Wall-2"));
+        }
+        Assert.False(bound.Listener.HasCapturedHumanEdits);
+        bound.IdleUntilDrained();
+
+        Assert.Empty(bound.HumanEdits());
+    }
+
+    [Fact]
     public void A_person_s_edit_of_a_document_bound_to_no_project_is_held_not_posted()
     {
         using var bound = new BoundDocument();
