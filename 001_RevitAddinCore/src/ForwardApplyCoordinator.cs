@@ -238,7 +238,10 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     public const string SupersededField = "superseded";
     private ModelSnapshot? _deleteProofSnapshot;
     private IReadOnlyDictionary<string, IElementCommand>? _deleteProofCommands;
-    private static readonly IReadOnlySet<string> FieldsNoElementCommandCarries;
+    // The pin and the phases: the pass writes them in their own steps, from the design's pins and
+    // phases, never through an element command.
+    private static readonly IReadOnlySet<string> FieldsNoElementCommandCarries =
+        new HashSet<string>(PhasePlan.ReverseFieldNames.Append(ElementUpdatePlan.FieldName(ElementField.Pinned)), StringComparer.Ordinal);
     private IReadOnlyCollection<string>? _openDocumentKeys;
     private const string HumanDeletedField = "existence";
     private (ModelSnapshot Snapshot, IReadOnlyDictionary<string, IElementCommand> Commands, IReadOnlySet<string> PostParse)? _humanDeleteCommands;
