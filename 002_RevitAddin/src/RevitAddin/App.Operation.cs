@@ -16,8 +16,23 @@ public sealed partial class App
     static partial void BindOperationCommands(Dictionary<RibbonButton, IExternalCommand> commands)
     {
         CurrentGuard ??= new OperationGuard();
+        CurrentGuard.StateChanged -= OnGuardResumed;
+        CurrentGuard.StateChanged += OnGuardResumed;
         commands[RibbonButton.Pause] = new OperationPauseCommand();
         commands[RibbonButton.Terminate] = new OperationControlCommand();
+    }
+
+    /// <summary>
+    /// Resume (Apply Changes after a Stop) is the person's go-ahead for the latest design: it
+    /// authorizes new changes in the session's document, as a sent request does, so a design parked
+    /// under the authorization the stopped pass's rollback left applies again.
+    /// </summary>
+    private static void OnGuardResumed(OperationGuardTransition transition)
+    {
+        if (!transition.IsResume || CurrentDocument is not { IsValidObject: true } document) return;
+        RevitDocumentWriteGuard.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
+        RequestPaneWriteAuthority?.Invoke(document);
+        RequestForwardApplyIfPending?.Invoke();
     }
 
     /// <summary>The Stop button's confirmed stop: the guard stops every operation it runs.</summary>
