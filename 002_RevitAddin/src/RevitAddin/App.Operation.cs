@@ -24,15 +24,13 @@ public sealed partial class App
 
     /// <summary>
     /// Resume (Apply Changes after a Stop) is the person's go-ahead for the latest design: it
-    /// authorizes new changes in the session's document, as a sent request does, so a design parked
+    /// authorizes new changes in the session's document through the attacher, as a sent request does, so a design parked
     /// under the authorization the stopped pass's rollback left applies again.
     /// </summary>
     private static void OnGuardResumed(OperationGuardTransition transition)
     {
         if (!transition.IsResume || CurrentDocument is not { IsValidObject: true } document) return;
-        RevitDocumentWriteGuard.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
-        RequestPaneWriteAuthority?.Invoke(document);
-        RequestForwardApplyIfPending?.Invoke();
+        ProjectAttacher?.AuthorizeNewChanges(document, RevitDocumentWriteGuard.CaptureAuthorization(document));
     }
 
     /// <summary>The Stop button's confirmed stop: the guard stops every operation it runs.</summary>
