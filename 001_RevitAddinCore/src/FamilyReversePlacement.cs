@@ -61,7 +61,7 @@ public static class FamilyReversePlacement
 
             // Hosted openings carry no placement field.
             ReverseFamilyKind.Door or ReverseFamilyKind.Window => new FamilyReverseFieldPlan(null,
-                ReverseZFrame.Bespoke, NoLevels,
+                ReverseZFrame.Opening, NoLevels,
                 EmitRotation: false, EmitCoveringFields: false, EmitStructuralDimensions: false),
 
             _ => new FamilyReverseFieldPlan(isCovering ? "origin" : "location", ReverseZFrame.PointWorldRelative,

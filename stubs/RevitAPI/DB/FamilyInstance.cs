@@ -65,7 +65,8 @@ public partial class FamilyInstance : Instance
     }
 
     public Element? Host => Document.GetElement(Get<ElementId>("HostId") ?? ElementId.InvalidElementId);
-    public Reference? HostFace => Host is { } host ? new Reference(host.Id, host.UniqueId, ElementReferenceType.REFERENCE_TYPE_SURFACE) : null;
+    /// <summary>The host's face, for an instance placed on a face; a wall-hosted door or window has none.</summary>
+    public Reference? HostFace => Get<bool>("OnHostFace") && Host is { } host ? new Reference(host.Id, host.UniqueId, ElementReferenceType.REFERENCE_TYPE_SURFACE) : null;
     public StructuralType StructuralType => Get<StructuralType?>("StructuralType") ?? StructuralType.NonStructural;
 
     public StructuralInstanceUsage StructuralUsage

@@ -42,6 +42,7 @@ public partial class Document
     {
         Element host = Owner.GetElement(reference.ElementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference does not resolve.");
         FamilyInstance instance = PlaceAtPoint(location, symbol, host is Level ? null : host, host as Level, StructuralType.NonStructural);
+        instance.Set("OnHostFace", true);
         Orient(instance, referenceDirection);
         return instance;
     }
@@ -50,6 +51,7 @@ public partial class Document
     {
         Element host = Owner.GetElement(reference.ElementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference does not resolve.");
         FamilyInstance instance = FamilyInstance.Place(Owner, symbol, StructuralType.NonStructural, host is Level ? null : host, host as Level);
+        instance.Set("OnHostFace", true);
         instance.SetLocationCurve(position);
         return instance;
     }
