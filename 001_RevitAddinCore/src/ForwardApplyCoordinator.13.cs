@@ -58,6 +58,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     {
         public IReadOnlySet<string> WriteScope { get; } = writeScope;
         public bool YieldsBetweenWallCalls => !amortizePreparation;
+        /// <summary>Whether a receipt read so far changed something (or the guard state did).</summary>
+        public bool Changed => _changed;
         public bool YieldsToInput => yieldsToInput;
 
         public TimeSpan DeadlineNow(ForwardApplyCoordinator coordinator)

@@ -563,14 +563,15 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
 
     /// <summary>
     /// How a pass paces its run of creates: a scoped batch that yields between wall calls stops
-    /// before the next wall once its deadline (on the batch's own clock) has passed, so one long
-    /// wall run cannot hold the host; without a batch the pass's own interruption check governs.
+    /// before the next wall once its deadline (on the batch's own clock) has passed and the batch
+    /// has changed something, so one long wall run cannot hold the host; without a batch the
+    /// pass's own interruption check governs.
     /// </summary>
     private sealed class WallRunPacing(BatchBudget? batch, PassDeadline deadline)
     {
         public bool Yields(IElementCommand next, CancellationToken token, ForwardApplyCoordinator coordinator) =>
             token.IsCancellationRequested
-            || batch is { YieldsBetweenWallCalls: true } && next is CreateWallCommand
+            || batch is { YieldsBetweenWallCalls: true, Changed: true } && next is CreateWallCommand
                 && deadline.Expired(batch.DeadlineNow(coordinator));
     }
 
