@@ -25,6 +25,11 @@ public sealed partial class App
             inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
+        // What the coordinator owns (its bindings, their identity writes) and the destructive holds it
+        // requalifies are what the creator's guards judge a rebuild or a delete against.
+        creator.SetOwnershipCheck(coordinator.OwnsLiveElement, coordinator.CreateOwnershipSnapshot,
+            coordinator.ConfirmIdentityWrite, coordinator.OwnedLiveName);
+        creator.SetDestructiveHolds(coordinator.DestructiveHolds);
         // The apply loop loads the library families a design names from the family library index.
         coordinator.UseFamilyLibraries(() => FamilyLibraryIndex?.Current,
             new RevitLibraryFamilyLoader(() => CurrentDocument,

@@ -64,10 +64,14 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
             {
                 _inapplicableIntents?.ReportClean(command.SourceName, "join_held_square");
             }
-            // Only an applied result marks its element as written. Held-out, refused and failed
-            // results record nothing.
+            // Only an applied result is recorded as this pass's creation (the evidence its later
+            // delete is judged by) and marked as written. Held-out, refused and failed results
+            // record nothing.
             if (result.Status == CreateStatus.Applied)
+            {
+                _preservation?.RecordCreated(result.ElementId);
                 NoteWritten(result.ElementId);
+            }
             if (sw is { })
                 TraceApply(sw, "create", command, result.Status.ToString(), result.Status == CreateStatus.Applied);
             return result;

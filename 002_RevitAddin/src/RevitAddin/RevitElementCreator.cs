@@ -502,9 +502,9 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         var scope = RevitCreatorSupport.Rollbacks.Begin();
         try
         {
-            // Only Applied or Generated count as success for the scope. A refusal thrown inside
+            // Only Applied, Updated or Generated count as success for the scope. A refusal thrown inside
             // becomes Held, with the exception message as its reason.
-            UpdateResult updateResult = scope.Explained(Scoped(() => UpdateGuarded(elementId, target, context), (UpdateResult result) => result.Outcome is UpdateOutcome.Applied or UpdateOutcome.Generated, (Exception refusal) => new UpdateResult(Outcome: RefusedStep(target, false, refusal, UpdateOutcome.Held), Held: default, HostReason: refusal.Message), target.SourceName, StepOwnership(target)));
+            UpdateResult updateResult = scope.Explained(Scoped(() => UpdateGuarded(elementId, target, context), (UpdateResult result) => result.Outcome is UpdateOutcome.Applied or UpdateOutcome.Updated or UpdateOutcome.Generated, (Exception refusal) => new UpdateResult(Outcome: RefusedStep(target, false, refusal, UpdateOutcome.Held), Held: default, HostReason: refusal.Message), target.SourceName, StepOwnership(target)));
             // Held counts as written along with Applied. Generated and other outcomes do not mark
             // the element.
             if (updateResult.Outcome is UpdateOutcome.Applied or UpdateOutcome.Held)

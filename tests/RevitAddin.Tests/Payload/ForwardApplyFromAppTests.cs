@@ -4,6 +4,8 @@ using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using WireEntity = RevitAddin.Core.Wire.WireEntity;
+using DeclaredRemovals = RevitAddin.Core.Wire.DeclaredRemovals;
+using RemovedEntity = RevitAddin.Core.Wire.RemovedEntity;
 using Xunit;
 
 namespace RevitAddin.Tests.Payload;
@@ -62,11 +64,42 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         return document;
     }
 
+    private static WireEntity Wall(string name, double x0, double y0, double x1, double y1, string type = "Generic 200", double width = 0.2) =>
+        Entity("WallInstance", name, """{"name":"@n","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":@x0,"y":@y0},"end":{"x":@x1,"y":@y1}},"family_type":{"name":"@t","width":{"value":@w}}}"""
+            .Replace("@n", name).Replace("@L", L0).Replace("@x0", $"{x0}").Replace("@y0", $"{y0}").Replace("@x1", $"{x1}").Replace("@y1", $"{y1}").Replace("@t", type).Replace("@w", $"{width}"));
+
+    /// <summary>
+    /// Waits for the reverse drain's first read of the document (posted and acknowledged by the
+    /// service before the forward pass may write: its read-back could not be recorded otherwise),
+    /// hands the design to the app's applier and lets Revit idle until <paramref name="done"/>.
+    /// </summary>
+    private void Apply(Document document, ModelSnapshot design, Func<bool> done)
+    {
+        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
+        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
+        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
+        {
+            HostGoesIdle();
+            Thread.Sleep(50);
+        }
+
+        applier.OnModelChanged(design);
+        // Revit's idle turns: the applier's raised pass (and the one after a hosted write) run.
+        for (var turn = 0; turn < 200 && !done(); turn++)
+        {
+            // The service announces model_updated after each reverse post it takes, and the pane
+            // hands the design on again: a pass held for that post's acknowledgement runs then.
+            if (turn % 10 == 9) applier.OnModelChanged(design);
+            HostGoesIdle();
+            Thread.Sleep(50);
+        }
+        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
+    }
+
     [Fact]
     public void A_design_handed_to_the_apps_applier_is_built_in_the_bound_document()
     {
         var document = Attached();
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
         var design = new ModelSnapshot
         {
             ProjectId = "project-1",
@@ -78,29 +111,62 @@ public sealed class ForwardApplyFromAppTests : IDisposable
             ],
         };
 
-        // The reverse drain's first read of the document is posted and acknowledged by the service
-        // before the forward pass may write (its read-back could not be recorded otherwise).
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
-        {
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
+        Apply(document, design, () => App.Coordinator!.TryGetBoundElementId("w1") is not null);
 
-        applier.OnModelChanged(design);
-        // Revit's idle turns: the applier's raised pass (and the one after a hosted write) run.
-        long? id = null;
-        for (var turn = 0; turn < 200 && (id = App.Coordinator!.TryGetBoundElementId("w1")) is null; turn++)
-        {
-            // The service announces model_updated after each reverse post it takes, and the pane
-            // hands the design on again: a pass held for that post's acknowledgement runs then.
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-
-        Assert.True(id is not null, string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
-        var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(id!.Value)));
+        var wall = Assert.IsType<Wall>(document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("w1")!.Value)));
         Assert.Equal(6 / 0.3048, ((Line)((LocationCurve)wall.Location).Curve).GetEndPoint(1).X, 6);
+    }
+
+    [Fact]
+    public void A_design_with_a_door_and_a_window_in_its_walls_applies_whole()
+    {
+        var document = Attached();
+        var design = new ModelSnapshot
+        {
+            ProjectId = "project-1",
+            BaseHash = "h1",
+            Entities =
+            [
+                Entity("Level", "Level 1", L0), Wall("w1", 0, 0, 8, 0), Wall("w2", 8, 0, 8, 6),
+                Entity("DoorInstance", "d1", """{"name":"d1","host_id":"w1","level":@L,"origin":{"x":2,"y":0},"family_type":{"name":"D1","family":"Single","type_name":"0915 x 2134","width":{"value":0.915},"height":{"value":2.134}}}""".Replace("@L", L0)),
+                Entity("WindowInstance", "win1", """{"name":"win1","host_id":"w2","level":@L,"origin":{"x":8,"y":3},"sill_height":{"value":0.9},"family_type":{"name":"W1","family":"Fixed","type_name":"0915 x 1220","width":{"value":0.915},"height":{"value":1.22}}}""".Replace("@L", L0)),
+            ],
+        };
+
+        Apply(document, design, () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("win1") is not null);
+
+        long Bound(string name) => App.Coordinator!.TryGetBoundElementId(name)!.Value;
+        var door = Assert.IsType<FamilyInstance>(document.GetElement(new ElementId(Bound("d1"))));
+        var window = Assert.IsType<FamilyInstance>(document.GetElement(new ElementId(Bound("win1"))));
+        Assert.Equal(Bound("w1"), door.Host.Id.Value);
+        Assert.Equal(Bound("w2"), window.Host.Id.Value);
+        Assert.Equal(2, new FilteredElementCollector(document).OfClass(typeof(Wall)).GetElementCount());
+    }
+
+    [Fact]
+    public void A_second_design_moves_a_wall_retypes_another_and_removes_the_floor_it_declares_removed()
+    {
+        var document = Attached();
+        const string F1 = """{"name":"f1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":8,"y":0},{"x":8,"y":6},{"x":0,"y":6}]},"family_type":{"name":"Floor 150","thickness":{"value":0.15}}}""";
+        var first = new ModelSnapshot
+        {
+            ProjectId = "project-1", BranchId = "main", BaseHash = "h1", ContentRevision = 1,
+            Entities = [Entity("Level", "Level 1", L0), Wall("w2", 8, 0, 8, 6), Wall("w3", 8, 6, 0, 6), Entity("FloorInstance", "f1", F1.Replace("@L", L0))],
+        };
+        Apply(document, first, () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("f1") is not null);
+        long f1 = App.Coordinator!.TryGetBoundElementId("f1")!.Value;
+        var second = first with
+        {
+            BaseHash = "h2", ContentRevision = 2,
+            Entities = [Entity("Level", "Level 1", L0), Wall("w2", 8, 0, 8, 6, "Generic 300", 0.3), Wall("w3", 8, 7, 0, 7)],
+            DeclaredRemovals = new DeclaredRemovals { ProjectId = "project-1", BranchId = "main", ContentRevision = 2, Entities = [new RemovedEntity { Name = "f1", EntityType = "FloorInstance" }] },
+        };
+
+        Wall Bound(string name) => (Wall)document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId(name)!.Value))!;
+        Apply(document, second, () => document.GetElement(new ElementId(f1)) is null && App.Coordinator!.PendingCount() == 0);
+
+        Assert.Equal(7 / 0.3048, ((LocationCurve)Bound("w3").Location).Curve.GetEndPoint(0).Y, 6);
+        Assert.Equal("Generic 300", Bound("w2").WallType.Name);
+        Assert.Null(App.Coordinator!.TryGetBoundElementId("f1"));
     }
 }
