@@ -1,5 +1,6 @@
-// Stand-in for the product's web service: the session's model (the design a turn produced), served to the add-in and put in place of a turn; the import's receipt.
+// Stand-in for the product's web service: the session's model (the design a turn produced), served to the add-in and put in place of a turn; the import (its inline IFC checked and kept) and its receipt.
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Net;
 using System.Text.Json.Nodes;
 
@@ -12,9 +13,11 @@ namespace RevitAddin.Stubs.Service;
 /// <item><c>PUT /sessions/{id}/model</c>: puts a design (a model snapshot: its <c>base_hash</c> and
 /// <c>entities</c> at least) as the session's model, as a turn of the service does, and announces
 /// <c>model_updated</c> on the session's stream.</item>
-/// <item><c>POST /sessions/{id}/import</c>: takes an import named by its <c>Idempotency-Key</c>; the
-/// stand-in reads no IFC into the model, so it answers the receipt of the model unchanged, at its
-/// branch and content revision.</item>
+/// <item><c>POST /sessions/{id}/import</c>: takes an import named by its <c>Idempotency-Key</c>, its
+/// gzipped IFC inline as base64 (<c>gzip_base64</c>) with the <c>sha256</c> and <c>size</c> of those
+/// bytes and the IFC's <c>raw_size</c>; bytes that are not those declared are refused (422), the IFC
+/// is kept as <c>imports/{operation}.ifc</c>. The stand-in reads no IFC into the model, so it
+/// answers the receipt of the model unchanged, at its branch and content revision.</item>
 /// </list>
 /// </summary>
 public sealed partial class SessionRoutes
@@ -60,11 +63,41 @@ public sealed partial class SessionRoutes
     private void Import(HttpListenerContext context, Session session)
     {
         var operationId = context.Request.Headers["Idempotency-Key"];
-        if (ReadJson(context) is not JsonObject || string.IsNullOrWhiteSpace(operationId))
+        if (ReadJson(context) is not JsonObject body || string.IsNullOrWhiteSpace(operationId)
+            || Text(body, "transport") != "inline" || Text(body, "gzip_base64") is not { } base64
+            || Text(body, "sha256") is not { } sha256 || body["size"]?.GetValue<long>() is not { } size
+            || body["raw_size"]?.GetValue<long>() is not { } rawSize)
         {
-            Problem(context, HttpStatusCode.UnprocessableEntity, "An import is a JSON object named by its Idempotency-Key.");
+            Problem(context, HttpStatusCode.UnprocessableEntity,
+                "An import is a JSON object named by its Idempotency-Key that carries its gzipped IFC inline (gzip_base64) with its sha256, size and raw_size.");
             return;
         }
+        byte[] ifc;
+        try
+        {
+            var gzip = Convert.FromBase64String(base64);
+            if (Mismatch(gzip, sha256, size) is { } mismatch)
+            {
+                Problem(context, HttpStatusCode.UnprocessableEntity, $"The import's gzipped bytes {mismatch}.");
+                return;
+            }
+            using var unzipped = new MemoryStream();
+            using (var unzip = new GZipStream(new MemoryStream(gzip), CompressionMode.Decompress)) unzip.CopyTo(unzipped);
+            ifc = unzipped.ToArray();
+        }
+        catch (Exception ex) when (ex is FormatException or InvalidDataException)
+        {
+            Problem(context, HttpStatusCode.UnprocessableEntity, "The import's gzip_base64 is not base64 of a gzip: " + ex.Message);
+            return;
+        }
+        if (ifc.LongLength != rawSize)
+        {
+            Problem(context, HttpStatusCode.UnprocessableEntity, $"The import's IFC is {ifc.LongLength} bytes, not the {rawSize} declared.");
+            return;
+        }
+        var imports = Path.Combine(_folder, "imports");
+        Directory.CreateDirectory(imports);
+        File.WriteAllBytes(Path.Combine(imports, operationId + ".ifc"), ifc);
         var model = CurrentModel(session);
         Json(context, HttpStatusCode.OK, new JsonObject
         {

@@ -310,16 +310,24 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
         using var buffer = new MemoryStream();
         context.Request.InputStream.CopyTo(buffer);
         var bytes = buffer.ToArray();
-        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        if (bytes.LongLength != upload.Size || !string.Equals(sha, upload.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (Mismatch(bytes, upload.Sha256, upload.Size) is { } mismatch)
         {
-            Respond.Text(context, HttpStatusCode.BadRequest, $"The bytes put ({bytes.LongLength}, {sha}) are not the upload announced ({upload.Size}, {upload.Sha256}).");
+            Respond.Text(context, HttpStatusCode.BadRequest, $"The bytes put {mismatch}.");
             return;
         }
         var uploads = Path.Combine(_folder, "uploads");
         Directory.CreateDirectory(uploads);
         File.WriteAllBytes(Path.Combine(uploads, uploadId + ".gz"), bytes);
         Respond.Text(context, HttpStatusCode.OK, "stored");
+    }
+
+    /// <summary>Null when the bytes are the declared size and sha256; else how they differ.</summary>
+    private static string? Mismatch(byte[] bytes, string sha256, long size)
+    {
+        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        return bytes.LongLength == size && string.Equals(sha, sha256, StringComparison.OrdinalIgnoreCase)
+            ? null
+            : $"({bytes.LongLength}, {sha}) are not the ones declared ({size}, {sha256})";
     }
 
     private void ClaimHostDocument(HttpListenerContext context, string projectId)

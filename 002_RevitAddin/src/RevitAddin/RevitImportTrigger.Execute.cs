@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAddin.Core;
+using RevitAddin.Core.Wire;
 
 namespace RevitAddin;
 
@@ -60,8 +62,14 @@ public sealed partial class RevitImportTrigger
     var served = context.Client.GetModelAsync(context.SessionId, context.SessionToken, preflight.Token).GetAwaiter().GetResult();
     var identity = new ModelIdentity(context.Client.ServiceKey, served.OrgId ?? string.Empty, served.ActorId ?? string.Empty,
       served.ProjectId ?? string.Empty, context.SessionId, served.BranchId ?? string.Empty, served.ContentRevision ?? 0);
+    // The inline plan carries the gzipped export as base64 inside the request, declared as the
+    // artifact's upload registration declares it (sizes, sha256, crc32c).
+    var payload = JsonSerializer.SerializeToNode(new UploadIn
+      { Crc32c = file.GzipCrc32c, RawSize = rawSize, Sha256 = file.GzipSha256, Size = file.GzipSize })!.AsObject();
+    payload["transport"] = JsonSerializer.SerializeToNode(ImportUploadPlan.Inline.Transport);
+    payload["gzip_base64"] = Convert.ToBase64String(File.ReadAllBytes(file.GzipPath));
     var intent = new ModelMutationIntent(Guid.NewGuid().ToString("N"), identity,
-      $"sessions/{context.SessionId}/import", "POST", "{}");
+      $"sessions/{context.SessionId}/import", "POST", payload.ToJsonString());
     var upload = new DirectUpload(tempDir, new CancellationTokenSource());
     var attempt = new ImportAttempt(intent, exportedElementIds, revision,
       RevitDocumentWriteGuard.NativeEvidenceIncarnation(document), file.GzipSha256,

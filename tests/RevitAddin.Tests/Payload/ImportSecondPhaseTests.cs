@@ -67,6 +67,8 @@ public sealed class ImportSecondPhaseTests : IDisposable
         }
 
         Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("[import]") && line.Contains("failed"));
+        // The export reached the service, which kept the IFC it checked against the declared size and sha256.
+        Assert.Contains("IFCWALL", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_service.Folder, "imports")))));
         Assert.Equal("design-1", App.Coordinator!.LatestSnapshot?.BaseHash);
     }
 }
