@@ -61,7 +61,12 @@ public sealed partial class App
 
         var importTrigger = new RevitImportTrigger(() => CurrentServiceClient, () => CurrentDocument,
             new RevitImportPreBinder(coordinator, new RevitGlobalIdIndex(log), Ledger, log, ReadBaseline, TrackedFieldReader),
-            log, coordinator);
+            log, coordinator,
+            // A failed import is told to the pane as its native import issue, over the session's document.
+            (sessionId, message) =>
+            {
+                if (CurrentDocument is { } document) ReportNativeImportIssue?.Invoke(document, sessionId, message, false);
+            });
         BindEvent(importTrigger, importTrigger.Bind);
 
         var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock());

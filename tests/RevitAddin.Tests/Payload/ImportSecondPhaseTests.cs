@@ -71,4 +71,28 @@ public sealed class ImportSecondPhaseTests : IDisposable
         Assert.Contains("IFCWALL", File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(_service.Folder, "imports")))));
         Assert.Equal("design-1", App.Coordinator!.LatestSnapshot?.BaseHash);
     }
+
+    [Fact]
+    public void A_failed_import_is_reported_to_the_pane()
+    {
+        var document = _session.NewDocument();
+        var reported = new List<string>();
+        // The pane's report of a native import issue, as the pane sets it.
+        App.ReportNativeImportIssue = (_, sessionId, message, _) => reported.Add($"{sessionId}: {message}");
+        try
+        {
+            App.CurrentServiceClient = _service.Client();
+            App.PublishSessionDocument(document);
+            // A token the service never issued: phase one's read of the session's model is refused.
+            App.ImportTrigger!.SetSession(_service.SessionId, "not-the-session-token", document);
+            App.ImportTrigger.Raise();
+            ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+        }
+        finally
+        {
+            App.ReportNativeImportIssue = null;
+        }
+
+        Assert.StartsWith($"{_service.SessionId}: ", Assert.Single(reported));
+    }
 }
