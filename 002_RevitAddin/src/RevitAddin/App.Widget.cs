@@ -72,6 +72,8 @@ public sealed partial class App
         var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock());
         BindEvent(familyLibrarySweep, familyLibrarySweep.Bind);
         Resources.Add(familyLibrarySweep);
+        // A host read of the library (answered not_loaded when cut short) has the sweep post the complete one.
+        familyQueries.OnFamilyLibraryQueried = familyLibrarySweep.RequestSeed;
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);
