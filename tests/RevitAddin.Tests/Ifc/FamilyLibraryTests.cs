@@ -115,3 +115,31 @@ public sealed class FamilyLibraryTests : IDisposable
         Assert.Contains(entries, entry => entry!.ToJsonString().Contains("M_Fixed"));
     }
 }
+
+/// <summary>The page's host read of the family library, answered by App's family handler.</summary>
+[Collection(nameof(PayloadSession))]
+public sealed class FamilyLibraryQueryTests : IDisposable
+{
+    private readonly PayloadSession _session = new();
+    private readonly App _app = new();
+
+    public FamilyLibraryQueryTests() => _session.Start(_app);
+
+    public void Dispose()
+    {
+        _app.Stop();
+        _session.Dispose();
+    }
+
+    [Fact]
+    public void AHostReadOfTheLibrarySeedsTheLibrarySweep()
+    {
+        _session.NewDocument();
+        // The read the family handler's turn makes for a family_library host query (its turn as a whole
+        // does not load here: the same method opens the WPF family picker).
+        Assert.IsType<System.Text.Json.Nodes.JsonObject>(App.FamilyQueries!.ResolveHostFamilyLibrary(_session.Ui));
+
+        // The read kicked the sweep, which posts the complete library on Revit's next turn.
+        Assert.Contains("Lanlafen AI family-library sweep", ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}")));
+    }
+}
