@@ -61,12 +61,19 @@ public sealed partial class App
 
         var importTrigger = new RevitImportTrigger(() => CurrentServiceClient, () => CurrentDocument,
             new RevitImportPreBinder(coordinator, new RevitGlobalIdIndex(log), Ledger, log, ReadBaseline, TrackedFieldReader),
-            log, coordinator);
+            log, coordinator,
+            // A failed import is told to the pane as its native import issue, over the session's document.
+            (sessionId, message) =>
+            {
+                if (CurrentDocument is { } document) ReportNativeImportIssue?.Invoke(document, sessionId, message, false);
+            });
         BindEvent(importTrigger, importTrigger.Bind);
 
         var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock());
         BindEvent(familyLibrarySweep, familyLibrarySweep.Bind);
         Resources.Add(familyLibrarySweep);
+        // A host read of the library (answered not_loaded when cut short) has the sweep post the complete one.
+        familyQueries.OnFamilyLibraryQueried = familyLibrarySweep.RequestSeed;
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);
