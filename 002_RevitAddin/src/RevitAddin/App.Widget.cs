@@ -74,6 +74,9 @@ public sealed partial class App
         Resources.Add(familyLibrarySweep);
         // A host read of the library (answered not_loaded when cut short) has the sweep post the complete one.
         familyQueries.OnFamilyLibraryQueried = familyLibrarySweep.RequestSeed;
+        // A type measurement a write hold skipped is taken once writes are authorized again.
+        RevitDocumentWriteGuard.WritesAuthorized += familyLibrarySweep.OnWritesAuthorized;
+        Resources.Add(() => RevitDocumentWriteGuard.WritesAuthorized -= familyLibrarySweep.OnWritesAuthorized);
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);

@@ -142,4 +142,15 @@ public sealed class FamilyLibraryQueryTests : IDisposable
         // The read kicked the sweep, which posts the complete library on Revit's next turn.
         Assert.Contains("Lanlafen AI family-library sweep", ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}")));
     }
+
+    [Fact]
+    public void AMeasurementAWriteHoldSkippedIsTakenOnceWritesAreAuthorized()
+    {
+        var document = _session.NewDocument();
+        RevitDocumentWriteGuard.MeasuredTypeBoxesOf(document).OweMeasurement();
+
+        RevitDocumentWriteGuard.ObserveCreated(document);
+
+        Assert.Contains("Lanlafen AI family-library sweep", ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}")));
+    }
 }
