@@ -19,5 +19,15 @@ public sealed class OperationProgressWindow : Window
         Closed += (_, _) => _content.Dispose();
     }
 
-    public void Refresh() => _content.Refresh();
+    /// <summary>
+    /// The window comes up when its content asks to be shown; a request that ends is a completed
+    /// update, which the content acknowledges until the next request.
+    /// </summary>
+    public void Refresh()
+    {
+        var wasRequested = _content.Requested;
+        _content.Refresh();
+        if (_content.Requested && !IsVisible) Show();
+        else if (wasRequested && !_content.Requested) _content.ShowCompletion();
+    }
 }
