@@ -39,16 +39,20 @@ public sealed record AcceptedCheckpointPartition(
         // Prior entries from another project or branch are ignored, so every binding then finds no
         // prior entry.
         var priorEntries = new PriorEntries(prior, snapshot);
+        // The names the design answers for (as AcceptedCheckpoint.NamedByDesign reads them): a binding
+        // the design no longer names is verified against nothing, so its prior entry decides below.
+        var designNames = snapshot.Entities.Select(entity => entity.Name).OfType<string>()
+            .Concat(ForwardTranslator.CommandsBySourceName(snapshot).Keys).ToHashSet(StringComparer.Ordinal);
         foreach (var (name, recorded) in applied)
         {
             // A null pending set means nothing is pending.
             var isPending = pending?.Contains(name) is true;
-            if (!unverified.Contains(name) && !isPending)
+            if (!unverified.Contains(name) && !isPending && designNames.Contains(name))
             {
                 verified.Add(name, recorded);
                 continue;
             }
-            // Only bindings that are unverified or pending reach the native lookup.
+            // Only bindings that are unverified, pending or no longer named reach the native lookup.
             var nativeId = liveNativeUniqueId(name);
             if (nativeId is null)
             {

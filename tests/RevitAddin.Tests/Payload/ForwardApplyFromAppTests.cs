@@ -208,12 +208,13 @@ public sealed class ForwardApplyFromAppTests : IDisposable
     {
         var document = Attached();
         const string F1 = """{"name":"f1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":8,"y":0},{"x":8,"y":6},{"x":0,"y":6}]},"family_type":{"name":"Floor 150","thickness":{"value":0.15}}}""";
+        const string D1 = """{"name":"d1","host_id":"w2","level":@L,"origin":{"x":8,"y":3},"family_type":{"name":"D1","family":"Single","type_name":"0915 x 2134","width":{"value":0.915},"height":{"value":2.134}}}""";
         var first = new ModelSnapshot
         {
             ProjectId = "project-1", BranchId = "main", BaseHash = "h1", ContentRevision = 1,
-            Entities = [Entity("Level", "Level 1", L0), Wall("w2", 8, 0, 8, 6), Wall("w3", 8, 6, 0, 6), Entity("FloorInstance", "f1", F1.Replace("@L", L0))],
+            Entities = [Entity("Level", "Level 1", L0), Wall("w2", 8, 0, 8, 6), Wall("w3", 8, 6, 0, 6), Entity("FloorInstance", "f1", F1.Replace("@L", L0)), Entity("DoorInstance", "d1", D1.Replace("@L", L0))],
         };
-        Apply(document, first, () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("f1") is not null);
+        Apply(document, first, () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("d1") is not null);
         long f1 = App.Coordinator!.TryGetBoundElementId("f1")!.Value;
         var second = first with
         {
@@ -228,5 +229,8 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         Assert.Equal(7 / 0.3048, ((LocationCurve)Bound("w3").Location).Curve.GetEndPoint(0).Y, 6);
         Assert.Equal("Generic 300", Bound("w2").WallType.Name);
         Assert.Null(App.Coordinator!.TryGetBoundElementId("f1"));
+        // The door design 2 drops without declaring it removed stays, held as a pending deletion.
+        Assert.IsType<FamilyInstance>(document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("d1")!.Value)));
+        Assert.Contains(AcceptedCheckpointStorage.Read(document)!.PendingDeletions, entry => entry.SourceName == "d1");
     }
 }
