@@ -313,7 +313,11 @@ public sealed partial class App : IPayload
     private static void OnDocumentClosed(object? sender, DocumentClosedEventArgs e) =>
         Log.Debug("[app] document closed: {Id}", e.DocumentId);
 
-    private static void OnDocumentChanged(object? sender, DocumentChangedEventArgs e) => OnSessionDocumentChanged(e);
+    private static void OnDocumentChanged(object? sender, DocumentChangedEventArgs e)
+    {
+        RevitDocumentWriteGuard.Observe(e);
+        OnSessionDocumentChanged(e);
+    }
 
     private static void OnDocumentSaved(object? sender, DocumentSavedEventArgs e) =>
         CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: false);

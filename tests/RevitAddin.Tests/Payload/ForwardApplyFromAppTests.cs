@@ -138,6 +138,8 @@ public sealed class ForwardApplyFromAppTests : IDisposable
             ElementTransformUtils.MoveElement(document, wall.Id, new XYZ(0, 5, 0));
             transaction.Commit();
         }
+        // The document's write guard counts the person's commit as a change since the design's checkpoint.
+        Assert.Contains(wall.Id.Value, RevitDocumentWriteGuard.ChangedSinceCheckpoint(document)!);
         for (var turn = 0; turn < 20 && App.CurrentReverseListener!.HasCapturedHumanEdits; turn++) HostGoesIdle();
 
         // 5 feet across: the line the service is sent runs 1.524 m off where the design put it.
@@ -172,8 +174,14 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         for (var turn = 0; turn < 5; turn++) HostGoesIdle();
         Assert.Single(new FilteredElementCollector(document).OfClass(typeof(Wall)));
 
-        // Stop on a stopped guard resumes (Apply Changes): design 2 lands.
+        // Stop on a stopped guard resumes (Apply Changes). The stopped pass's rollback changed the
+        // document's history, so its reconcile holds on the saved checkpoint until the person accepts
+        // the model as it is now (what the pane's accept_saved_changes asks); then design 2 lands.
         _session.Press(RibbonButton.Terminate);
+        App.ForwardApplier!.OnModelChanged(design2);
+        for (var turn = 0; turn < 5; turn++) HostGoesIdle();
+        App.CurrentReverseListener!.RequestAcceptSavedChanges(document);
+        App.RequestForwardApplyIfPending?.Invoke();
         Apply(document, design2, () => App.Coordinator!.TryGetBoundElementId("w2") is long id && document.GetElement(new ElementId(id)) is Wall);
     }
 
