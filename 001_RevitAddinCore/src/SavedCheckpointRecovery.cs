@@ -134,11 +134,14 @@ public sealed class SavedCheckpointRecovery
             // Settle has already stored a gate without the held ids. The copy with
             // HoldNativeUniqueIds and PersonMayAccept replaces it as Final, so callers see the
             // full hold.
-            var blockedGate = Settle(SavedRecoveryStatus.Hold, refusal) with
+            // A refusal the person may accept is Delayed: it waits for their acceptance (or the next
+            // change), which the pane offers for it.
+            var personMayAccept = Delta.AcceptableByPerson && Checkpoint is not null;
+            var blockedGate = Settle(personMayAccept ? SavedRecoveryStatus.Delayed : SavedRecoveryStatus.Hold, refusal) with
             {
                 HoldNativeUniqueIds = Delta.HoldNativeUniqueIds
             };
-            blockedGate.PersonMayAccept = Delta.AcceptableByPerson && Checkpoint is not null;
+            blockedGate.PersonMayAccept = personMayAccept;
             Final = blockedGate;
             return Answer(blockedGate);
         }

@@ -93,7 +93,7 @@ public class CheckpointRecoveryTests
 
         var gate = recovery.Next(7, null).Gate!;
 
-        Assert.Equal(SavedRecoveryStatus.Hold, gate.Status);
+        Assert.Equal(SavedRecoveryStatus.Delayed, gate.Status);
         Assert.Equal("Protected native properties changed.", gate.Reason);
         Assert.Equal(["u-1", "u-2"], gate.HoldNativeUniqueIds);
         Assert.True(gate.PersonMayAccept);

@@ -176,13 +176,18 @@ public sealed class ForwardApplyFromAppTests : IDisposable
 
         // Stop on a stopped guard resumes (Apply Changes). The stopped pass's rollback changed the
         // document's history, so its reconcile holds on the saved checkpoint until the person accepts
-        // the model as it is now (what the pane's accept_saved_changes asks); then design 2 lands.
+        // the model as it is now: the pane is told it may (the hold it reports), the page's
+        // accept_saved_changes asks it, then design 2 lands.
+        NativeOperationHoldNotice? offered = null;
+        App.ReportNativeOperationHold = (_, notice) => offered = notice is { CanAcceptSavedChanges: true } ? notice : offered;
         _session.Press(RibbonButton.Terminate);
         App.ForwardApplier!.OnModelChanged(design2);
-        for (var turn = 0; turn < 5; turn++) HostGoesIdle();
+        for (var turn = 0; turn < 20 && offered is null; turn++) HostGoesIdle();
+        Assert.NotNull(offered);
         App.CurrentReverseListener!.RequestAcceptSavedChanges(document);
         App.RequestForwardApplyIfPending?.Invoke();
         Apply(document, design2, () => App.Coordinator!.TryGetBoundElementId("w2") is long id && document.GetElement(new ElementId(id)) is Wall);
+        App.ReportNativeOperationHold = null;
     }
 
     [Fact]
