@@ -133,6 +133,9 @@ internal static class Respond
 
     public static void Bytes(HttpListenerContext context, HttpStatusCode status, string contentType, byte[] body)
     {
+        // A request refused before its body was read (401, 413) is read to its end first: closing
+        // the connection under a client still sending would reach it as a reset, not as the answer.
+        if (context.Request.HasEntityBody) context.Request.InputStream.CopyTo(Stream.Null);
         var response = context.Response;
         response.StatusCode = (int)status;
         response.ContentType = contentType;
