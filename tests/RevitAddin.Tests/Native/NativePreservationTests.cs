@@ -102,7 +102,8 @@ public sealed class NativePreservationTests
         creator.SetActiveDocument(document);
         var before = Start(document, second);
 
-        Assert.Equal(UpdateOutcome.Delivered, creator.MoveElements([first, second], 1, 0));
+        // Applied is what the coordinator's rigid group move takes as landed.
+        Assert.Equal(UpdateOutcome.Applied, creator.MoveElements([first, second], 1, 0));
 
         Assert.True(Start(document, second).IsAlmostEqualTo(before + new XYZ(1 / 0.3048, 0, 0)));
     }
