@@ -10,12 +10,4 @@ public enum HealVerdict
     KeepKindMismatch,
     KeepOperationMismatch,
     Heal,
-    TypeLabelMissing,
-    DeclinedKindMismatch,
-    DeclinedOperationMismatch,
-    Retype,
-    StampStale,
-    AuthoredMissing,
-    AlreadyCorrect,
-    PlacedTagMissing,
 }

@@ -77,6 +77,17 @@ public sealed partial class App
         // A type measurement a write hold skipped is taken once writes are authorized again.
         RevitDocumentWriteGuard.WritesAuthorized += familyLibrarySweep.OnWritesAuthorized;
         Resources.Add(() => RevitDocumentWriteGuard.WritesAuthorized -= familyLibrarySweep.OnWritesAuthorized);
+        // A changed library may hold the authored type of a door or window placed with a substitute:
+        // the healer puts the owned ones back to it, and their re-typed fields are read back as own writes.
+        var openingHealer = new RevitOpeningIdentityHealer(log, InapplicableIntents)
+        {
+            MayWrite = applier.NativeMetadataOwnership,
+            DesignTypeAuthority = applier.DesignTypeAuthority,
+            TrackedFieldsWritten = (document, ids) => RevitReverseReadBaselines.DeferReads(document, ReadBaseline!, ids, log),
+            Healed = coordinator.ClearLibraryRowOfHealed,
+            OnActed = applier.InvalidateReconcile,
+        };
+        familyLibrarySweep.OnLibraryChangedForDocument = openingHealer.Sweep;
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);

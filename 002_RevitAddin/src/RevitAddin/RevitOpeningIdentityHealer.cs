@@ -169,12 +169,12 @@ public sealed class RevitOpeningIdentityHealer
         switch (verdict)
         {
             // No log and no transaction, so the stamp stays and the next sweep decides again.
-            case HealVerdict.TypeLabelMissing:
+            case HealVerdict.Keep:
                 return false;
 
             // Declines keep the stamp, so the same element is decided again and logged again on
             // every sweep.
-            case HealVerdict.DeclinedKindMismatch:
+            case HealVerdict.KeepKindMismatch:
                 _log.Information(
                     "[heal] declining to re-type {Name} to authored " +
                     "'{Family}:{Type}': the door reads as a '{Requested}' and that " +
@@ -189,7 +189,7 @@ public sealed class RevitOpeningIdentityHealer
                     record.PlacedType);
                 return false;
 
-            case HealVerdict.DeclinedOperationMismatch:
+            case HealVerdict.KeepOperationMismatch:
                 _log.Information(
                     "[heal] declining to re-type {Name} to authored " +
                     "'{Family}:{Type}': the DSL asks for a '{Requested}' door and that " +
@@ -206,7 +206,7 @@ public sealed class RevitOpeningIdentityHealer
 
             // When the lookup, the transaction or the guard fails, the host is not added to
             // `reTyped` and nothing counts as acted.
-            case HealVerdict.Retype:
+            case HealVerdict.Heal:
                 if (!ReType(
                         document,
                         preservation,
@@ -223,10 +223,10 @@ public sealed class RevitOpeningIdentityHealer
 
             // These verdicts only drop the stamp; the type is unchanged, so the host is not added
             // to `reTyped`.
-            case HealVerdict.StampStale:
-            case HealVerdict.AuthoredMissing:
-            case HealVerdict.AlreadyCorrect:
-            case HealVerdict.PlacedTagMissing:
+            case HealVerdict.RetireHumanEdited:
+            case HealVerdict.RetireInvalid:
+            case HealVerdict.RetireHealed:
+            case HealVerdict.RetireUnauthored:
                 _log.Information(
                     "[heal] retiring substitution stamp on {Name} ({Verdict}); element untouched",
                     record.SourceName,

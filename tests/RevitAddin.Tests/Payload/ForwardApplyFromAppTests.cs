@@ -217,6 +217,31 @@ public sealed class ForwardApplyFromAppTests : IDisposable
     }
 
     [Fact]
+    public void A_door_placed_with_a_substitute_takes_its_authored_type_once_a_person_loads_that_type()
+    {
+        var document = Attached();
+        var design = Design("h1", Wall("w1", 0, 0, 8, 0),
+            Entity("DoorInstance", "d1", """{"name":"d1","host_id":"w1","level":@L,"origin":{"x":2,"y":0},"family_type":{"name":"D1","family":"Single","type_name":"0915 x 2134","width":{"value":0.915},"height":{"value":2.134}}}""".Replace("@L", L0)));
+        Apply(document, design, () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("d1") is not null);
+        var door = (FamilyInstance)document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("d1")!.Value))!;
+        Assert.Equal("M_Single-Flush", door.Symbol.Family.Name);
+
+        // The pane's connect hands the library sweep the session; then a person loads the authored type.
+        var sweep = (RevitFamilyLibrarySweep)typeof(App).GetField("_familyLibrarySweep", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        sweep.SetSession(_service.SessionId, _service.SessionToken);
+        using (var transaction = new Transaction(document, "Load Family"))
+        {
+            transaction.Start();
+            FamilySymbol.Make(document, Family.Make(document, "Single", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted), "0915 x 2134", 3.0, 0.5, 7.0);
+            transaction.Commit();
+        }
+        for (var turn = 0; turn < 100 && door.Symbol.Family.Name != "Single"; turn++, Thread.Sleep(50)) HostGoesIdle();
+
+        Assert.True(door.Symbol.Family.Name == "Single", string.Join("\n", _session.LogLines.Lines.TakeLast(30)));
+        Assert.Equal("0915 x 2134", door.Symbol.Name);
+    }
+
+    [Fact]
     public void A_second_design_moves_a_wall_retypes_another_and_removes_the_floor_it_declares_removed()
     {
         var document = Attached();
