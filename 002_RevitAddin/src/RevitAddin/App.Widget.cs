@@ -96,7 +96,8 @@ public sealed partial class App
         // They subscribe for good, through a relay that Stop detaches (as the linked-model refresher does).
         var relay = new RelayedDocumentEvents(host.Events);
         attacher.Subscribe(relay);
-        familyLibrarySweep.Subscribe(relay);
+        // The library sweep does not hear the changes a type measurement makes and rolls back (it would capture again).
+        familyLibrarySweep.Subscribe(new RevitQuietMeasurementEvents(relay));
         projectUnitsPublisher.Subscribe(relay);
         Resources.Add(relay.Detach);
 
