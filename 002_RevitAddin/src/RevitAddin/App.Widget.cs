@@ -77,6 +77,17 @@ public sealed partial class App
         // A type measurement a write hold skipped is taken once writes are authorized again.
         RevitDocumentWriteGuard.WritesAuthorized += familyLibrarySweep.OnWritesAuthorized;
         Resources.Add(() => RevitDocumentWriteGuard.WritesAuthorized -= familyLibrarySweep.OnWritesAuthorized);
+        // A changed library may hold the authored type of a door or window placed with a substitute:
+        // the healer puts the owned ones back to it, and their re-typed fields are read back as own writes.
+        var openingHealer = new RevitOpeningIdentityHealer(log, InapplicableIntents)
+        {
+            MayWrite = applier.NativeMetadataOwnership,
+            DesignTypeAuthority = applier.DesignTypeAuthority,
+            TrackedFieldsWritten = (document, ids) => RevitReverseReadBaselines.DeferReads(document, ReadBaseline!, ids, log),
+            Healed = coordinator.ClearLibraryRowOfHealed,
+            OnActed = applier.InvalidateReconcile,
+        };
+        familyLibrarySweep.OnLibraryChangedForDocument = openingHealer.Sweep;
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);
@@ -85,7 +96,8 @@ public sealed partial class App
         // They subscribe for good, through a relay that Stop detaches (as the linked-model refresher does).
         var relay = new RelayedDocumentEvents(host.Events);
         attacher.Subscribe(relay);
-        familyLibrarySweep.Subscribe(relay);
+        // The library sweep does not hear the changes a type measurement makes and rolls back (it would capture again).
+        familyLibrarySweep.Subscribe(new RevitQuietMeasurementEvents(relay));
         projectUnitsPublisher.Subscribe(relay);
         Resources.Add(relay.Detach);
 
