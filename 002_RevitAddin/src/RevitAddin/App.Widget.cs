@@ -23,9 +23,11 @@ public sealed partial class App
     /// <summary>Runs the pane's import on Revit's turn; null while the payload is stopped.</summary>
     internal static RevitImportTrigger? ImportTrigger { get; private set; }
 
+    /// <summary>Posts the family library for the pane's session; null while the payload is stopped.</summary>
+    internal static RevitFamilyLibrarySweep? FamilyLibrarySweep { get; private set; }
+
     private static HostBridge? _paneBridge;
     private static RevitFamilyTypePreviewHandler? _familyTypePreviews;
-    private static RevitFamilyLibrarySweep? _familyLibrarySweep;
     private static RevitProjectUnitsPublisher? _projectUnitsPublisher;
 
     /// <summary>Lets the widget and the busy indicator go; set by <see cref="FillPane"/>.</summary>
@@ -88,6 +90,8 @@ public sealed partial class App
             OnActed = applier.InvalidateReconcile,
         };
         familyLibrarySweep.OnLibraryChangedForDocument = openingHealer.Sweep;
+        // Creates suspended for a family the library lacked are attempted again once it has changed.
+        familyLibrarySweep.OnLibraryChanged = applier.RequestReattempt;
 
         var projectUnitsPublisher = new RevitProjectUnitsPublisher(() => CurrentServiceClient, () => CurrentDocument, log);
         BindEvent(projectUnitsPublisher, projectUnitsPublisher.Bind);
@@ -113,7 +117,7 @@ public sealed partial class App
         FamilyQueries = familyQueries;
         _familyTypePreviews = familyTypePreviews;
         ImportTrigger = importTrigger;
-        _familyLibrarySweep = familyLibrarySweep;
+        FamilyLibrarySweep = familyLibrarySweep;
         _projectUnitsPublisher = projectUnitsPublisher;
     }
 
@@ -133,7 +137,7 @@ public sealed partial class App
         var coordinator = Coordinator!;
         var guard = CurrentGuard!;
         var widget = new WidgetDockablePane(_paneBridge!, Log.Logger, ForwardApplier!, coordinator, FamilyQueries!,
-            _familyTypePreviews!, Ledger, ImportTrigger!, ProjectAttacher!, _familyLibrarySweep!, _projectUnitsPublisher!);
+            _familyTypePreviews!, Ledger, ImportTrigger!, ProjectAttacher!, FamilyLibrarySweep!, _projectUnitsPublisher!);
         pane.SetContent(widget.Root);
         var window = new OperationProgressWindow(new OperationControlStrip(guard, coordinator.PendingCount, HardStop,
             OperationConfirmationDialog.Confirm, () => Busy?.IsBusy == true));
@@ -159,7 +163,7 @@ public sealed partial class App
         _paneBridge = null;
         _familyTypePreviews = null;
         ImportTrigger = null;
-        _familyLibrarySweep = null;
+        FamilyLibrarySweep = null;
         _projectUnitsPublisher = null;
     }
 }

@@ -227,8 +227,7 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         Assert.Equal("M_Single-Flush", door.Symbol.Family.Name);
 
         // The pane's connect hands the library sweep the session; then a person loads the authored type.
-        var sweep = (RevitFamilyLibrarySweep)typeof(App).GetField("_familyLibrarySweep", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
-        sweep.SetSession(_service.SessionId, _service.SessionToken);
+        App.FamilyLibrarySweep!.SetSession(_service.SessionId, _service.SessionToken);
         using (var transaction = new Transaction(document, "Load Family"))
         {
             transaction.Start();
@@ -239,6 +238,29 @@ public sealed class ForwardApplyFromAppTests : IDisposable
 
         Assert.True(door.Symbol.Family.Name == "Single", string.Join("\n", _session.LogLines.Lines.TakeLast(30)));
         Assert.Equal("0915 x 2134", door.Symbol.Name);
+    }
+
+    [Fact]
+    public void A_column_deferred_for_want_of_a_family_is_placed_once_a_person_loads_one()
+    {
+        var document = Attached();
+        const string L1 = """{"name":"Level 2","elevation":{"value":3.2},"fennora_element_uid":"level-2"}""";
+        var design = Design("h1", Entity("Level", "Level 2", L1),
+            Entity("ColumnInstance", "c1", """{"name":"c1","base_level":@L,"top_level":@T,"location":{"x":4,"y":3},"cross_section_width":0.3,"cross_section_depth":0.3}""".Replace("@L", L0).Replace("@T", L1)));
+        Apply(document, design, () => _session.LogLines.Lines.Any(line => line.Contains("no column family")));
+        Assert.Null(App.Coordinator!.TryGetBoundElementId("c1"));
+
+        // The pane's connect hands the library sweep the session; then a person loads a column family.
+        App.FamilyLibrarySweep!.SetSession(_service.SessionId, _service.SessionToken);
+        using (var transaction = new Transaction(document, "Load Family"))
+        {
+            transaction.Start();
+            FamilySymbol.Make(document, Family.Make(document, "M_Concrete-Rectangular-Column", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.OneLevelBased), "300 x 300mm", 1.0, 1.0, 10.0);
+            transaction.Commit();
+        }
+        for (var turn = 0; turn < 100 && App.Coordinator.TryGetBoundElementId("c1") is null; turn++, Thread.Sleep(50)) HostGoesIdle();
+
+        Assert.True(App.Coordinator.TryGetBoundElementId("c1") is not null, string.Join("\n", _session.LogLines.Lines.TakeLast(30)));
     }
 
     [Fact]
