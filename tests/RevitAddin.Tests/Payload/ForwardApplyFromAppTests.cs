@@ -217,6 +217,18 @@ public sealed class ForwardApplyFromAppTests : IDisposable
     }
 
     [Fact]
+    public void A_door_the_next_design_moves_along_its_wall_moves_in_the_document()
+    {
+        var document = Attached();
+        WireEntity Door(double x) => Entity("DoorInstance", "d1", """{"name":"d1","host_id":"w1","level":@L,"origin":{"x":@x,"y":0},"family_type":{"name":"D1","family":"Single","type_name":"0915 x 2134","width":{"value":0.915},"height":{"value":2.134}}}""".Replace("@L", L0).Replace("@x", $"{x}"));
+        Apply(document, Design("h1", Wall("w1", 0, 0, 8, 0), Door(2)), () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("d1") is not null);
+        var door = (FamilyInstance)document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("d1")!.Value))!;
+        Assert.Equal(2 / 0.3048, ((LocationPoint)door.Location).Point.X, 6);
+
+        Apply(document, Design("h2", Wall("w1", 0, 0, 8, 0), Door(5)), () => Math.Abs(((LocationPoint)door.Location).Point.X - 5 / 0.3048) < 1e-6);
+    }
+
+    [Fact]
     public void A_door_placed_with_a_substitute_takes_its_authored_type_once_a_person_loads_that_type()
     {
         var document = Attached();
