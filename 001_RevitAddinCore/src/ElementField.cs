@@ -112,12 +112,7 @@ public enum ElementField
     GridExtents,
     Attributes,
     Domain,
-    Symbol,
-    SillHeight,
-    World,
     DoorCapabilities,
-    HandFlipped,
-    FacingFlipped,
     StableIdentity,
     LocationLine,
     Joints,
@@ -126,4 +121,10 @@ public enum ElementField
     LocationPoint,
     GridViewScopes,
     MepJoin,
+    // The opening writer's names for the fields the update plan decides: one field each.
+    Symbol = Type,
+    SillHeight = Sill,
+    World = Position,
+    HandFlipped = HandFlip,
+    FacingFlipped = FacingFlip,
 }

@@ -694,7 +694,7 @@ public sealed class RevitOpeningCreator
             && (!fields.Contains(ElementField.SillHeight) || RevitInPlaceWrite.SetLength(
                 opening, BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM, WallHostedPlacement.OpeningSillHeightMeters(target, LevelElevationFeetOf(doc, opening)), Noun, target.SourceName))
 
-            && (!fields.Contains(ElementField.Position) || MoveOntoTheDesign(doc, opening, target))
+            && (!fields.Contains(ElementField.World) || MoveOntoTheDesign(doc, opening, target))
 
             && WriteFacts(doc, opening, target, fields, retype, carryKind, sizeBefore, retypeMinted, typeEdits);
 
