@@ -129,7 +129,7 @@ internal sealed partial class RevitNativePreservation
         writableSchemas.Add(FennoRaReverseReadBaselineStamp.SchemaGuid);
         // The original's state is read now, before it is replaced. The returned predicate compares
         // it with each candidate later.
-        var before = Read(original, fields, writableSchemas);
+        var before = Read(original, fields, writableSchemas, rebindNativeIdentity: true);
         var runPartsBefore = ReplacementRunCenterLineStates(original, fields);
         return replacement =>
         {
@@ -138,7 +138,7 @@ internal sealed partial class RevitNativePreservation
             // The hold moves to the replacement only after the identity carrier and the run center
             // lines match.
             CarryDestructiveHold(originalUid, replacement);
-            var after = Read(replacement, fields, writableSchemas);
+            var after = Read(replacement, fields, writableSchemas, rebindNativeIdentity: true);
             var (expected, actual) = OnStandingViews(before, after, replacement);
             // Only parameter rows whose id appears on both sides are compared, so parameters that
             // the replacement adds or drops are not counted as differences.

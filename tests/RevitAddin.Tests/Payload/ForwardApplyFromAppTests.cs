@@ -293,4 +293,17 @@ public sealed class ForwardApplyFromAppTests : IDisposable
         Assert.IsType<FamilyInstance>(document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("d1")!.Value)));
         Assert.Contains(AcceptedCheckpointStorage.Read(document)!.PendingDeletions, entry => entry.SourceName == "d1");
     }
+
+    [Fact]
+    public void A_second_design_retypes_a_floor_it_built_and_moves_its_boundary()
+    {
+        var document = Attached();
+        const string F1 = """{"name":"f1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":@X,"y":0},{"x":@X,"y":6},{"x":0,"y":6}]},"family_type":{"name":"@T","thickness":{"value":@W}}}""";
+        WireEntity F(double x, string type, double thickness) => Entity("FloorInstance", "f1", F1.Replace("@L", L0).Replace("@X", $"{x}").Replace("@T", type).Replace("@W", $"{thickness}"));
+        Apply(document, Design("h1", F(8, "Floor 150", 0.15)), () => App.Coordinator!.PendingCount() == 0 && App.Coordinator.TryGetBoundElementId("f1") is not null);
+
+        Floor? Bound() => App.Coordinator!.TryGetBoundElementId("f1") is long id ? document.GetElement(new ElementId(id)) as Floor : null;
+        Apply(document, Design("h2", F(10, "Floor 250", 0.25)), () => App.Coordinator!.PendingCount() == 0 && Bound()?.FloorType.Name.Contains("250") == true
+            && Bound()!.get_BoundingBox(null).Max.X > 9.5 / 0.3048);
+    }
 }
