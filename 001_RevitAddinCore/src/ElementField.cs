@@ -71,11 +71,7 @@ public enum ElementField
     Name,
     DatumPoints,
     DatumExtents,
-    LocationLevel,
-    WallTopOffset,
     Number,
-    LevelId,
-    TypeId,
     HeightBehavior,
     VerticalOffset,
     Category,
@@ -127,4 +123,9 @@ public enum ElementField
     World = Position,
     HandFlipped = HandFlip,
     FacingFlipped = FacingFlip,
+    // Native preservation's names for the fields whose change releases a written stamp.
+    TypeId = Type,
+    LevelId = Level,
+    LocationLevel = BaseLevel,
+    WallTopOffset = TopOffset,
 }

@@ -240,7 +240,7 @@ internal sealed partial class RevitNativePreservation
         if (element is Architecture.Room && fields.Contains(ElementField.Number)) values.Add(RevitGeneratedRoomNumber.SchemaGuid);
         if (element is Floor && fields.Contains(ElementField.LevelId)) values.Add(FennoRaWrittenLevel.FloorLevel.SchemaGuid);
         if (fields.Contains(ElementField.Phases)) values.Add(FennoRaWrittenPhases.SchemaGuid);
-        if (element is HostObject && fields.Contains(ElementField.Type)) values.Add(RevitHostTypeProvenance.AssignmentSchemaGuid);
+        if (element is HostObject && fields.Contains(ElementField.TypeId)) values.Add(RevitHostTypeProvenance.AssignmentSchemaGuid);
         if (element is FamilyInstance && fields.Contains(ElementField.TypeId)) values.Add(RevitOpeningSubstitutionStamp.SchemaGuid);
         if (element is FamilyInstance && fields.Contains(ElementField.Geometry)) values.Add(RevitCurtainCellPanelStamp.SchemaGuid);
         // Family instances always allow the placed-type stamp. Railings allow it only when their
