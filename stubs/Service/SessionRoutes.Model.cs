@@ -45,14 +45,8 @@ public sealed partial class SessionRoutes
         }
         var announced = new JsonObject { ["type"] = "model_updated", ["base_hash"] = design["base_hash"]!.DeepClone() };
         if (design["operation_id"] is { } operationId) announced["operation_id"] = operationId.DeepClone();
-        long id;
-        lock (session.Sync)
-        {
-            _models[session.Id] = design;
-            id = session.Events.Count + 1;
-            session.Events.Add((id, announced.ToJsonString()));
-            Monitor.PulseAll(session.Sync);
-        }
+        _models[session.Id] = design;
+        var id = AddEvent(session, announced);
         Json(context, HttpStatusCode.OK, new JsonObject
         {
             ["event_id"] = id.ToString(System.Globalization.CultureInfo.InvariantCulture),

@@ -151,18 +151,24 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
             Problem(context, HttpStatusCode.UnprocessableEntity, "An event needs {\"event\": {\"type\": …}}.");
             return;
         }
-        long id;
-        lock (session.Sync)
-        {
-            id = session.Events.Count + 1;
-            session.Events.Add((id, sessionEvent.ToJsonString()));
-            Monitor.PulseAll(session.Sync);
-        }
+        var id = AddEvent(session, sessionEvent);
         Json(context, HttpStatusCode.Accepted, new JsonObject
         {
             ["event_id"] = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["message"] = $"event {sessionEvent["type"]} accepted",
         });
+    }
+
+    /// <summary>Stores one event of the session and wakes its streams; answers the event's id.</summary>
+    private static long AddEvent(Session session, JsonObject sessionEvent)
+    {
+        lock (session.Sync)
+        {
+            long id = session.Events.Count + 1;
+            session.Events.Add((id, sessionEvent.ToJsonString()));
+            Monitor.PulseAll(session.Sync);
+            return id;
+        }
     }
 
     /// <summary>
