@@ -76,19 +76,29 @@ internal sealed class IfcExporter
             foreach (var (ifcName, dataType, parameterName) in properties)
             {
                 if (source?.LookupParameter(parameterName) is not { HasValue: true } parameter || PropertyValue(parameter, dataType) is not { } value) continue;
-                IFCAnyHandle property = _file.CreateInstance("IfcPropertySingleValue");
-                property.SetAttribute("Name", ifcName);
-                property.SetAttribute("NominalValue", value);
-                values.Add(property);
+                values.Add(SingleValue(ifcName, value));
             }
-            if (values.Count == 0) continue;
-            IFCAnyHandle pset = Root("IfcPropertySet", Fresh());
-            pset.SetAttribute("Name", name);
-            pset.SetAttribute("HasProperties", values);
-            IFCAnyHandle relation = Root("IfcRelDefinesByProperties", Fresh());
-            relation.SetAttribute("RelatedObjects", new HashSet<IFCAnyHandle> { product });
-            relation.SetAttribute("RelatingPropertyDefinition", pset);
+            if (values.Count > 0) PropertySet(product, name, values);
         }
+    }
+
+    private IFCAnyHandle SingleValue(string name, IFCData value)
+    {
+        IFCAnyHandle property = _file.CreateInstance("IfcPropertySingleValue");
+        property.SetAttribute("Name", name);
+        property.SetAttribute("NominalValue", value);
+        return property;
+    }
+
+    /// <summary>A property set of these properties, related to the product.</summary>
+    private void PropertySet(IFCAnyHandle product, string name, HashSet<IFCAnyHandle> properties)
+    {
+        IFCAnyHandle pset = Root("IfcPropertySet", Fresh());
+        pset.SetAttribute("Name", name);
+        pset.SetAttribute("HasProperties", properties);
+        IFCAnyHandle relation = Root("IfcRelDefinesByProperties", Fresh());
+        relation.SetAttribute("RelatedObjects", new HashSet<IFCAnyHandle> { product });
+        relation.SetAttribute("RelatingPropertyDefinition", pset);
     }
 
     /// <summary>The parameter's value as the data type names it; lengths in millimetres, as the file's length unit.</summary>
@@ -213,17 +223,7 @@ internal sealed class IfcExporter
             if (max.X - min.X > 1e-9 && max.Y - min.Y > 1e-9 && max.Z - min.Z > 1e-9) product.SetAttribute("Representation", BoxBody(min - at, max - at));
         }
         if (element.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() is { Length: > 0 } mark)
-        {
-            IFCAnyHandle property = _file.CreateInstance("IfcPropertySingleValue");
-            property.SetAttribute("Name", "Mark");
-            property.SetAttribute("NominalValue", IFCData.CreateStringOfType(mark, "IfcIdentifier"));
-            IFCAnyHandle pset = Root("IfcPropertySet", Fresh());
-            pset.SetAttribute("Name", "Identity Data");
-            pset.SetAttribute("HasProperties", new HashSet<IFCAnyHandle> { property });
-            IFCAnyHandle relation = Root("IfcRelDefinesByProperties", Fresh());
-            relation.SetAttribute("RelatedObjects", new HashSet<IFCAnyHandle> { product });
-            relation.SetAttribute("RelatingPropertyDefinition", pset);
-        }
+            PropertySet(product, "Identity Data", [SingleValue("Mark", IFCData.CreateStringOfType(mark, "IfcIdentifier"))]);
         UserDefinedPsets(element, exportAs, product);
         return product;
     }
