@@ -340,14 +340,21 @@ public sealed class AcceptedCheckpoint
     /// match applies. The single definition both removal paths judge against.</summary>
     internal static Func<NativeCheckpointEntry, bool> NamedByDesign(ModelSnapshot model)
     {
-        var names = new HashSet<string>(
-            model.Entities.Where(entity => entity.Name is not null).Select(entity => entity.Name!),
-            StringComparer.Ordinal);
-        names.UnionWith(ForwardTranslator.CommandsBySourceName(model).Keys);
+        var names = DesignNames(model);
         // A name match alone is not enough. The entry's ServerKey must equal the one the design
         // derives for that name.
         return entry => names.Contains(entry.SourceName) &&
                         ElementBindingIdentity.ForSnapshot(model, entry.SourceName).ServerKey == entry.ServerKey;
+    }
+
+    /// <summary>The names a design answers for: its entities' and its commands' source names.</summary>
+    internal static HashSet<string> DesignNames(ModelSnapshot model)
+    {
+        var names = new HashSet<string>(
+            model.Entities.Where(entity => entity.Name is not null).Select(entity => entity.Name!),
+            StringComparer.Ordinal);
+        names.UnionWith(ForwardTranslator.CommandsBySourceName(model).Keys);
+        return names;
     }
 
     internal static void ValidateEntries(

@@ -41,8 +41,7 @@ public sealed record AcceptedCheckpointPartition(
         var priorEntries = new PriorEntries(prior, snapshot);
         // The names the design answers for (as AcceptedCheckpoint.NamedByDesign reads them): a binding
         // the design no longer names is verified against nothing, so its prior entry decides below.
-        var designNames = snapshot.Entities.Select(entity => entity.Name).OfType<string>()
-            .Concat(ForwardTranslator.CommandsBySourceName(snapshot).Keys).ToHashSet(StringComparer.Ordinal);
+        var designNames = AcceptedCheckpoint.DesignNames(snapshot);
         foreach (var (name, recorded) in applied)
         {
             // A null pending set means nothing is pending.
