@@ -5,7 +5,7 @@ public enum CurtainPanelSwapChange
     None,
     DoorRemoved,
     DoorAdded,
-    Revert,
-    NativeMoves,
-    Retirement,
+    Revert = DoorRemoved,
+    Retirement = DoorRemoved,
+    NativeMoves = DoorAdded,
 }

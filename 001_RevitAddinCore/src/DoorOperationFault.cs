@@ -5,5 +5,5 @@ public enum DoorOperationFault
     None,
     Undecodable,
     Unrecognised,
-    Unmodeled,
+    Unmodeled = Undecodable,
 }

@@ -6,5 +6,5 @@ public enum LastWriteVerdict
     RevitShowsLastWrite,
     ChangedSinceLastWrite,
     Authored,
-    Verified,
+    Verified = RevitShowsLastWrite,
 }

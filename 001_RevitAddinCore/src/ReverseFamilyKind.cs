@@ -10,7 +10,7 @@ public enum ReverseFamilyKind
     Window,
     Floor,
     MassInPlace,
-    Foundation,
     SpecialtyEquipment,
     Other,
+    Foundation = Footing,
 }

@@ -7,7 +7,7 @@ public enum ReverseZFrame
     LineWorldRelative,
     Bespoke,
     Opening,
-    Verbatim,
-    LevelRelativeLine,
-    LevelRelativePoint,
+    Verbatim = PointVerbatim,
+    LevelRelativeLine = LineWorldRelative,
+    LevelRelativePoint = PointWorldRelative,
 }

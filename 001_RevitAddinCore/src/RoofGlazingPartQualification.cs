@@ -5,7 +5,7 @@ public enum RoofGlazingPartQualification
     Unavailable,
     Changed,
     Matches,
-    None,
-    Qualified,
-    Unqualified,
+    None = Matches,
+    Qualified = Matches,
+    Unqualified = Unavailable,
 }

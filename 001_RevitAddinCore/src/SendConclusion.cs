@@ -8,7 +8,7 @@ public enum SendConclusion
     Refused,
     Lost,
     Delivered,
-    Discarded,
-    Abandoned,
     Cancelled,
+    Discarded = Cancelled,
+    Abandoned = Cancelled,
 }

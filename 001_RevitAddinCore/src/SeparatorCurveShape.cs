@@ -3,7 +3,7 @@ namespace RevitAddin.Core;
 public enum SeparatorCurveShape
 {
     Other,
-    Unsupported,
     Line,
     Arc,
+    Unsupported = Other,
 }

@@ -5,6 +5,6 @@ public enum SeparatorProjectionScope
     OutsideExport,
     UnstatableCurve,
     Projected,
-    Unprojected,
-    Unstatable,
+    Unprojected = OutsideExport,
+    Unstatable = UnstatableCurve,
 }
