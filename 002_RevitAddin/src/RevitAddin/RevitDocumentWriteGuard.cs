@@ -584,7 +584,7 @@ internal static class RevitDocumentWriteGuard
         {
             if (document is not null && document.IsValidObject)
                 ReportNativeOperationHold(document, new NativeOperationHoldNotice(
-                    NativeOperationHoldReason.CaptureFailure, "A native change could not be captured.", null));
+                    NativeOperationHoldReason.ChangeCaptureFailed, "A native change could not be captured.", null));
         }
         catch (Exception ex)
         {

@@ -310,7 +310,7 @@ internal static class RevitElementIdentityStamp
             log.Warning("[reverse] clearing {Count} copied identity stamps was refused: {Reason}. The copies retain their identity claims.",
                 copies.Count, frozen);
             RevitDocumentWriteGuard.ReportNativeOperationHold(document,
-                new NativeOperationHoldNotice(NativeOperationHoldReason.IntegrityObservationFailed,
+                new NativeOperationHoldNotice(NativeOperationHoldReason.CopiedElementsUnmarked,
                     frozen));
             // A refused clear reports 0 even though copies were found, and raises a native
             // operation hold.

@@ -710,7 +710,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
                     incomplete.Gap);
                 ReportFailedPass(
                     document,
-                    new NativeOperationHoldNotice(NativeOperationHoldReason.IncompleteOperation, incomplete.Gap, null),
+                    new NativeOperationHoldNotice(NativeOperationHoldReason.ChangeIncomplete, incomplete.Gap, null),
                     attemptedProposal);
                 return;
             }
@@ -745,7 +745,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
         {
             ReportFailedPass(
                 document,
-                NativeOperationHoldNotice.ForFailure(NativeOperationHoldReason.OperationFailed, ex),
+                NativeOperationHoldNotice.ForFailure(NativeOperationHoldReason.ChangeFailed, ex),
                 attemptedProposal);
         }
         if (_coordinator.MassDeleteQuestionPending)
@@ -800,7 +800,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
         App.ReportNativeOperationHold?.Invoke(
             document,
             new NativeOperationHoldNotice(
-                NativeOperationHoldReason.OperationFailed,
+                NativeOperationHoldReason.ChangeFailed,
                 "The model as it is now could not be recorded as Lanlafen AI's starting point: "
                     + refusal.Message,
                 null));
@@ -2400,7 +2400,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
                 App.ReportNativeOperationHold?.Invoke(
                     document,
                     new NativeOperationHoldNotice(
-                        NativeOperationHoldReason.ProjectConnectionRequired,
+                        NativeOperationHoldReason.ProjectConnectionPending,
                         "The document has no project binding or reverse listener yet.",
                         null));
                 recoveryAwaitingEvidence = true;
