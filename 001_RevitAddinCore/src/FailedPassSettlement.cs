@@ -6,7 +6,7 @@ public enum FailedPassSettlement
     StepHeld,
     NothingToPark,
     Parked,
-    NotCurrent,
-    HeldOutElements,
-    HeldOutStep,
+    NotCurrent = NothingToPark,
+    HeldOutElements = ElementRefused,
+    HeldOutStep = StepHeld,
 }

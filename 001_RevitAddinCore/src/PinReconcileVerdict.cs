@@ -5,5 +5,5 @@ public enum PinReconcileVerdict
     Skip,
     Contradiction,
     Target,
-    Unproven,
+    Unproven = Contradiction,
 }

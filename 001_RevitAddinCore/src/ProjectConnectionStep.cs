@@ -7,9 +7,9 @@ public enum ProjectConnectionStep
     StopRetrying,
     RequeueAwaitingReport,
     ReportSession,
-    WaitForAuthorization,
     None = Nothing,
     RetryAfterDelay = QueueRetry,
     RetryAwaitingReport = RequeueAwaitingReport,
     ServiceSessionReport = ReportSession,
+    WaitForAuthorization = StopRetrying,
 }

@@ -5,5 +5,5 @@ public enum ReconcileSweepHoldState
     None,
     On,
     OnWaitingForDrain,
-    Stalled,
+    Stalled = OnWaitingForDrain,
 }
