@@ -5,5 +5,5 @@ public enum CoreBoundaryDecline
     StatedCountsDoNotFit,
     NoCoreLayer,
     ShellPrioritiesDescend,
-    CoreFreeBeneficial,
+    CoreFreeBeneficial = NoCoreLayer,
 }

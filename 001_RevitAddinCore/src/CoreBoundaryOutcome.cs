@@ -6,6 +6,6 @@ public enum CoreBoundaryOutcome
     Apply,
     SkippedNoReason,
     SkippedNoCore,
-    Keep,
-    Decline,
+    Keep = SkippedNoCore,
+    Decline = DeclinedWithFinding,
 }

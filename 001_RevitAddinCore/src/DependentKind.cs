@@ -5,7 +5,7 @@ public enum DependentKind
     Tag,
     Dimension,
     ModelElement,
-    NestedComponent,
     Unreadable,
     SelfOwned,
+    NestedComponent = SelfOwned,
 }

@@ -6,6 +6,6 @@ public enum GridAxisUpdateDecision
     Unchanged,
     HostOwnsIt,
     Write,
-    NoEdit,
-    Frozen,
+    NoEdit = Unchanged,
+    Frozen = NotComparable,
 }

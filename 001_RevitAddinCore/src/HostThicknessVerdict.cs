@@ -4,5 +4,5 @@ public enum HostThicknessVerdict
 {
     Match,
     Fallback,
-    Honored,
+    Honored = Match,
 }

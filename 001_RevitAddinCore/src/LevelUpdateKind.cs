@@ -7,7 +7,7 @@ public enum LevelUpdateKind
     SetBuildingStory,
     SingleElevation,
     Elevation,
-    Shift,
-    SetName,
-    SetIsBuildingStory,
+    Shift = Elevation,
+    SetName = Rename,
+    SetIsBuildingStory = SetBuildingStory,
 }

@@ -4,6 +4,6 @@ public enum ModelGroupHoldOutReason
 {
     UncoveredCategory,
     NoWritableCarrier,
-    UnwritableCarrier,
-    MissingMember,
+    UnwritableCarrier = NoWritableCarrier,
+    MissingMember = UncoveredCategory,
 }

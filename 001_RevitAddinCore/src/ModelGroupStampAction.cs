@@ -6,5 +6,5 @@ public enum ModelGroupStampAction
     Clear,
     PreserveHumanValue,
     Write,
-    LeaveHumanEdit,
+    LeaveHumanEdit = PreserveHumanValue,
 }

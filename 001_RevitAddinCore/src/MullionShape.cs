@@ -9,8 +9,8 @@ public enum MullionShape
     QuadCorner,
     LCorner,
     VCorner,
-    L,
-    V,
-    Rectangle,
-    Outline,
+    L = LCorner,
+    V = VCorner,
+    Rectangle = Rectangular,
+    Outline = Profile,
 }

@@ -5,7 +5,7 @@ public enum PileCapReading
     NotBound,
     NotAFamilyInstance,
     Placed,
-    Unresolved,
-    Bound,
-    NotAFamily,
+    Unresolved = NotBound,
+    Bound = Placed,
+    NotAFamily = NotAFamilyInstance,
 }

@@ -4,7 +4,7 @@ public enum PlanRangeAwaits
 {
     None,
     LevelAbove,
-    Above,
     Below,
-    Concrete,
+    Above = LevelAbove,
+    Concrete = None,
 }

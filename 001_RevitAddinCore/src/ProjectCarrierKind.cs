@@ -7,7 +7,7 @@ public enum ProjectCarrierKind
     SurveyFrame,
     YesNo,
     Integer,
-    SiteAngle,
-    Bool,
-    Int,
+    SiteAngle = Angle,
+    Bool = YesNo,
+    Int = Integer,
 }

@@ -8,5 +8,5 @@ public enum SymbolSizeSubstitutionCause
     NoMatchingType,
     NotWritable,
     SmallestGreaterFamily,
-    HumanCorrected,
+    HumanCorrected = HumanEditWins,
 }
