@@ -5,8 +5,9 @@ public enum IfcGlobalIdSource
     IfcGuidParameter,
     IdentityCarrier,
     ExportId,
-    Computed,
-    Native,
-    AdoptedUid,
-    ElementParameter,
+    // The exporter's and the GUID index's names for the same three sources.
+    Native = IfcGuidParameter,
+    ElementParameter = IfcGuidParameter,
+    AdoptedUid = IdentityCarrier,
+    Computed = ExportId,
 }
