@@ -5,6 +5,7 @@ public enum NativeEffectChange
     Added,
     Deleted,
     Modified,
-    Removed,
-    Changed,
+    // The level provisioner's names: a dependent the deletion would remove, one it changed.
+    Removed = Deleted,
+    Changed = Modified,
 }

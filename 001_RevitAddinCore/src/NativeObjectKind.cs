@@ -2,6 +2,8 @@ namespace RevitAddin.Core;
 
 public enum NativeObjectKind
 {
+    // The default kind: what the facts do not name (HasNoAuthorableSurface reads it as default).
+    Unknown,
     UnlistedFamilyType,
     AutomaticSketchDimension,
     SketchPlane,
@@ -12,13 +14,14 @@ public enum NativeObjectKind
     ScheduleField,
     SheetTitle,
     WallOpening,
-    Element,
-    Sheet,
     SharedParameter,
     Material,
     DisplayBandDefinition,
     HostGraphics,
-    NestedFamilyType,
     TopLevelFamilyType,
-    Unknown,
+    // The element reader's names: a plain Element (no kind of its own), a non-template view of the
+    // system-browser type, and a family type its family does not list among its types.
+    Element = Unknown,
+    Sheet = SystemBrowser,
+    NestedFamilyType = UnlistedFamilyType,
 }

@@ -6,6 +6,7 @@ public enum NativeReferenceHold
     Identity,
     Geometry,
     TargetPlacement,
-    None,
-    File,
+    // The reference resolver's names: a verdict that holds nothing, one held by its target's placement.
+    None = Refused,
+    File = TargetPlacement,
 }

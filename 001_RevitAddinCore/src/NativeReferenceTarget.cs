@@ -7,5 +7,6 @@ public enum NativeReferenceTarget
     ReferencePlane,
     Wall,
     Instance,
-    Qualified,
+    // The target reader's name for any target other than a grid, reference plane, wall or instance.
+    Qualified = ModelSurface,
 }

@@ -5,6 +5,8 @@ public enum ReadReach
     ItselfAndItsSketchOwner,
     Every,
     Itself,
-    Unknown,
-    Host,
+    // The audit's names: a reach it cannot confine (the whole read cache goes), and a sketch
+    // host's reach to its owner.
+    Unknown = Every,
+    Host = ItselfAndItsSketchOwner,
 }
