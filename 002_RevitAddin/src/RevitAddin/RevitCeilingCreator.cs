@@ -161,8 +161,8 @@ public sealed class RevitCeilingCreator
                 || RevitInPlaceWrite.SetLevel(ceiling, BuiltInParameter.LEVEL_PARAM,
                     RevitCreatorSupport.ResolveNearestLevel(doc, target.LevelElevationMeters, target.LevelName),
                     Noun, target.SourceName))
-            && (!fields.Contains(ElementField.Geometry) || RewriteBoundary(doc, ceiling, target))
-            && (!fields.Contains(ElementField.Thickness)
+            && (!fields.Contains(ElementField.Sketch) || RewriteBoundary(doc, ceiling, target))
+            && (!fields.Contains(ElementField.HeightOffset)
                 || RevitInPlaceWrite.SetLength(ceiling, BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM,
                     target.HeightOffsetMeters, Noun, target.SourceName))
             && (!fields.Contains(ElementField.Type) || Retype(doc, ceiling, target, context))

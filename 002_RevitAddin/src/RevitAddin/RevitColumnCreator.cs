@@ -356,7 +356,7 @@ public sealed class RevitColumnCreator
         Document doc, FamilyInstance column, CreateColumnCommand target, IReadOnlyList<ElementField> fields)
     {
         double? baseOffset = fields.Contains(ElementField.BaseOffset) ? target.BaseOffsetMeters : null;
-        double? topOffset = fields.Contains(ElementField.TopElevation) ? target.TopOffsetMeters : null;
+        double? topOffset = fields.Contains(ElementField.TopOffset) ? target.TopOffsetMeters : null;
         // When neither offset is requested, no transaction is opened at all.
         if (baseOffset is null && topOffset is null) return true;
         var transaction = RevitDocumentWriteGuard.NewTransaction(doc, RevitAddin.Core.FennoRaTransactionName.For(RevitAddin.Core.TransactionOp.ReconcileColumn, Noun, target.SourceName));

@@ -316,7 +316,7 @@ public sealed class RevitCurtainWallCreator
             && (!fields.Contains(ElementField.LocationLine) || WriteLine(doc, wall, target))
             && (!fields.Contains(ElementField.BaseOffset)
                 || RevitInPlaceWrite.SetLength(wall, BuiltInParameter.WALL_BASE_OFFSET, target.BaseOffsetMeters, Noun, name))
-            && (!fields.Contains(ElementField.Height)
+            && (!fields.Contains(ElementField.UnconnectedHeight)
                 || RevitInPlaceWrite.SetLength(wall, BuiltInParameter.WALL_USER_HEIGHT_PARAM, target.HeightMeters, Noun, name))
             && (!fields.Contains(ElementField.FamilyType) || Retype(doc, wall, target))
             && (!fields.Contains(ElementField.PanelOverrides) || WritePanelOverridesInPlace(doc, wall, target))

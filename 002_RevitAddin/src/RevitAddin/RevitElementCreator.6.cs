@@ -221,7 +221,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         // Only a curtain wall relays its layout parts, and only when height, type, location or
         // length changes.
         if (element is Wall { WallType: { Kind: WallKind.Curtain } } wall
-            && fields.Any(field => field is ElementField.Height or ElementField.Type or ElementField.Location or ElementField.Length))
+            && fields.Any(field => field is ElementField.UnconnectedHeight or ElementField.Type or ElementField.Location or ElementField.Length))
         {
             return RevitReplacementProtection.CurtainLayoutPartIds(wall);
         }

@@ -500,7 +500,7 @@ public sealed class RevitWallHostedCoveringCreator
     {
         // A hosted element cannot be relocated to a different host in place, so the host field is
         // decided by the apply gate (a changed host is replaced) and never reaches here.
-        bool ok = (!fields.Contains(ElementField.Location)
+        bool ok = (!fields.Contains(ElementField.Position)
             || RevitInPlaceWrite.MoveOnto(
                 doc,
                 instance,

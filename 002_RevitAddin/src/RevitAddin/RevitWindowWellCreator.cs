@@ -112,7 +112,7 @@ public sealed class RevitWindowWellCreator : IWindowWellCreator
     /// requested field could not be written.
     public bool WriteInPlace(Document doc, Floor pad, CreateWindowWellCommand target, IReadOnlyList<ElementField> fields)
     {
-        // Level is written first, and if it is refused, Footprint and Length are not attempted. A
+        // Level is written first, and if it is refused, Footprint and HeightOffset are not attempted. A
         // field not listed counts as written, so an empty list returns true.
         var written = fields.Contains(ElementField.Level)
                       && !RevitInPlaceWrite.SetLevel(pad, BuiltInParameter.LEVEL_PARAM,
@@ -120,7 +120,7 @@ public sealed class RevitWindowWellCreator : IWindowWellCreator
                           Noun, target.SourceName)
             ? false
             : (!fields.Contains(ElementField.Footprint) || RewritePad(doc, pad, target))
-              && (!fields.Contains(ElementField.Length)
+              && (!fields.Contains(ElementField.HeightOffset)
                   || RevitInPlaceWrite.SetLength(pad, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM,
                       target.FloorTopOffsetMeters, Noun, target.SourceName));
         _log.Debug(
