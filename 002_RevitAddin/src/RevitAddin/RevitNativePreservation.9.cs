@@ -49,13 +49,14 @@ internal sealed partial class RevitNativePreservation
         var uid = level.UniqueId;
         // One snapshot taken before the write serves both the unchanged check and the protected
         // states, so both compare against the same values.
-        var before = Levels(level);
+        Func<Element, string> levels = current => Levels(current, elevation);
+        var before = levels(level);
         var first = new Observation(
             new HashSet<long> { id },
-            () => Levels(level) == before,
-            () => [new ProtectedState(id, uid, Levels, before,
+            () => levels(level) == before,
+            () => [new ProtectedState(id, uid, levels, before,
                 SectionWitnesses: sectionWitnesses)],
-            [new ProtectedState(id, uid, Levels, before,
+            [new ProtectedState(id, uid, levels, before,
                 SectionWitnesses: sectionWitnesses)]);
 
         // A rename adds the renamed-association check and an elevation edit adds the

@@ -120,8 +120,13 @@ internal sealed partial class RevitNativePreservation
 
 internal sealed partial class RevitNativePreservation
 {
-    /// <summary>A level's protected state: its elevation and how each overridable view draws it.</summary>
-    private string Levels(Element level) => System.Text.Json.JsonSerializer.Serialize(LevelState((Level)level, false));
+    /// <summary>
+    /// A level's protected state under "level", as the section readback and the re-elevated
+    /// comparison read it: its elevation and how each overridable view draws it. An elevation
+    /// edit's state drops the absolute elevation and draws the datum from it.
+    /// </summary>
+    private string Levels(Element level, bool normalizeElevation = false) =>
+        System.Text.Json.JsonSerializer.Serialize(new { level = LevelState((Level)level, normalizeElevation) });
 }
 
 internal sealed partial class RevitNativePreservation

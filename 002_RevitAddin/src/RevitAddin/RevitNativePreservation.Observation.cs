@@ -209,7 +209,7 @@ internal sealed partial class RevitNativePreservation
         Read(dimension, [ElementField.RouteReferences], schemas, null);
 
     internal static bool HasElementMetadataProfile(Element element) =>
-        element is Level || KnownProfile(element);
+        element is Level or ViewPlan || KnownProfile(element);
 
     /// <summary>
     /// This applies only under WallCoverings, to integration parameters named after a duct-system

@@ -23,13 +23,12 @@ public partial class ViewPlan : View
         plan.Data["ViewDirection"] = viewType == ViewType.CeilingPlan ? -XYZ.BasisZ : XYZ.BasisZ;
         plan.Data["Origin"] = new XYZ(0, 0, level.Elevation);
         plan.Data["ViewRange"] = new PlanViewRange(levelId, level.Elevation);
-        plan.Data["LevelId"] = levelId;
         return plan;
     }
 
-    public PlanViewRange GetViewRange() => (Get<PlanViewRange>("ViewRange") ?? new PlanViewRange(LevelId, 0)).Copy();
+    public PlanViewRange GetViewRange() => (Get<PlanViewRange>("ViewRange") ?? new PlanViewRange(Get<ElementId>("GenLevel") ?? ElementId.InvalidElementId, 0)).Copy();
 
     public void SetViewRange(PlanViewRange newViewRange) => Set("ViewRange", newViewRange.Copy());
 
-    internal override bool DependsOn(ElementId id) => id == LevelId;
+    internal override bool DependsOn(ElementId id) => id == Get<ElementId>("GenLevel");
 }
