@@ -6,6 +6,8 @@ public enum PersistedBaselineLoad
     Loaded,
     NothingToLoad,
     Unreadable,
-    HadNothingToLoad,
-    RejectedAsStale,
+    /// <summary>The reopen log's name for <see cref="NothingToLoad"/>.</summary>
+    HadNothingToLoad = NothingToLoad,
+    /// <summary>The reopen log's name for <see cref="StaleOnDisk"/>.</summary>
+    RejectedAsStale = StaleOnDisk,
 }

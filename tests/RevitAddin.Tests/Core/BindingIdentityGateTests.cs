@@ -1,3 +1,4 @@
+using System.Text.Json;
 using RevitAddin.Core;
 using Xunit;
 
@@ -64,5 +65,31 @@ public class BindingIdentityGateTests
         Assert.Equal(ReverseChannelGate.AnotherDocument, ReverseChannelGates.Decide(bound, false, true, "p-1", "p-1", true));
         Assert.Equal(ReverseChannelGate.Disconnected, ReverseChannelGates.Decide(DocumentBinding.Unbound, false, true, "p-1", "p-1", false));
         Assert.Throws<ArgumentOutOfRangeException>(() => ReverseChannelGates.Reason(ReverseChannelGate.Open));
+    }
+
+    [Fact]
+    public void A_uid_refresh_the_Revit_writers_refuse_is_reported_as_a_finding_by_the_state_the_refusal_names()
+    {
+        // The payload's writers name a wall gone from its bound id Gone and one not proven the add-in's
+        // own Refused; the refresh reports each as a finding instead of stopping the pass.
+        var document = new Autodesk.Revit.ApplicationServices.Application().NewProjectDocument(Autodesk.Revit.DB.UnitSystem.Metric);
+        long? Bound(string name) => name == "gone" ? 900_001 : 900_002;
+        var writer = RevitNativeAuxiliarySteps.PreservedUidWriter(document, new RevitElementCreator(Serilog.Core.Logger.None),
+            RevitElementIdentityStamp.UidWriter(document, Serilog.Core.Logger.None), id => id == 900_001, Bound, (_, _) => null);
+        var design = new RevitAddin.Core.Wire.ModelSnapshot
+        {
+            BaseHash = "h1",
+            Entities = [.. new[] { "gone", "foreign" }.Select(name => new RevitAddin.Core.Wire.WireEntity
+            {
+                Type = "WallInstance", Name = name,
+                Data = JsonDocument.Parse($$"""{"name":"{{name}}","fennora_element_uid":"u-{{name}}"}""").RootElement.Clone(),
+            })],
+        };
+
+        var outcome = new ElementUidRefresh(new ListInapplicableIntentSink()).Apply(design, Bound, writer, () => false);
+
+        Assert.True(outcome.Finished);
+        Assert.Contains("no element stands at its bound Revit id 900001", outcome.Surfaced.Single(f => f.Element == "gone").Reason);
+        Assert.Contains("could not confirm the element is its own to write now", outcome.Surfaced.Single(f => f.Element == "foreign").Reason);
     }
 }
