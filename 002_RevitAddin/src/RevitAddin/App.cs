@@ -308,10 +308,16 @@ public sealed partial class App : IPayload
         PaneDocumentClosing?.Invoke(e.Document);
         // The session's document is gone once it closes; nothing may read through it afterwards.
         if (ReferenceEquals(e.Document, CurrentDocument)) CurrentDocument = null;
+        // What was read back or written in it is dropped when the close succeeds, so a reopened
+        // copy loads the last-write records saved in its elements.
+        ReadBaseline?.BeginClose(e.DocumentId, RevitDocumentKeys.KeyFor(e.Document, Log.Logger));
     }
 
-    private static void OnDocumentClosed(object? sender, DocumentClosedEventArgs e) =>
+    private static void OnDocumentClosed(object? sender, DocumentClosedEventArgs e)
+    {
         Log.Debug("[app] document closed: {Id}", e.DocumentId);
+        ReadBaseline?.CompleteClose(e.DocumentId, e.Status == RevitAPIEventStatus.Succeeded);
+    }
 
     private static void OnDocumentChanged(object? sender, DocumentChangedEventArgs e)
     {
