@@ -10,7 +10,7 @@ public abstract partial class Curve : GeometryObject, IStoredValue
     public bool IsBound { get; protected set; } = true;
     public virtual bool IsCyclic => false;
     public virtual double Period => 0;
-    public Reference? Reference => null;
+    public Reference? Reference { get; internal set; }
 
     /// <summary>The point at a raw parameter.</summary>
     internal abstract XYZ PointAt(double parameter);

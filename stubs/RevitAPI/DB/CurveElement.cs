@@ -7,7 +7,13 @@ public partial class CurveElement : Element
 
     public Curve GeometryCurve
     {
-        get => Get<Curve>(LocationCurve.CurveKey)!.Clone();
+        get
+        {
+            // As in Revit, the element's curve refers back to the element.
+            Curve curve = Get<Curve>(LocationCurve.CurveKey)!.Clone();
+            curve.Reference = new Reference(this);
+            return curve;
+        }
         set => SetGeometryCurve(value, true);
     }
 

@@ -23,7 +23,7 @@ public abstract partial class EditScope : IDisposable
         _group.Start();
     }
 
-    public TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor) => CommitScope();
+    public virtual TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor) => CommitScope();
 
     private protected TransactionStatus CommitScope()
     {

@@ -30,10 +30,12 @@ public partial class Sketch : Element
         get
         {
             var profile = new CurveArrArray();
+            // While the sketch is edited, its curves are its sketch lines' (each referring to its line), in the order Start drew them.
+            using var lines = Document.AllElements.OfType<ModelCurve>().Where(c => c.Get<ElementId>("SketchId") == Id).OrderBy(c => c.Id.Value).GetEnumerator();
             foreach (CurveLoop loop in Loops)
             {
                 var array = new CurveArray();
-                foreach (Curve curve in loop) array.Append(curve);
+                foreach (Curve curve in loop) array.Append(lines.MoveNext() ? lines.Current.GeometryCurve : curve);
                 profile.Append(array);
             }
             return profile;

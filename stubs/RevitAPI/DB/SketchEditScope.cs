@@ -29,7 +29,7 @@ public partial class SketchEditScope : EditScope
         transaction.Commit();
     }
 
-    public new TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor)
+    public override TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor)
     {
         if (!IsActive) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The edit scope is not active.");
         var sketch = (Sketch)Document.GetElement(_sketchId)!;

@@ -10,7 +10,8 @@ namespace RevitAddin.Tests.Payload;
 
 /// <summary>
 /// A5 in place: the fields the update plan decides for a built element are the ones its in-place
-/// writer writes, so a ceiling the next design lowers keeps its id and takes its new height offset.
+/// writer writes, so a ceiling the next design lowers, then reshapes, keeps its id and takes its new
+/// height offset and boundary.
 /// </summary>
 [Collection(nameof(PayloadSession))]
 public sealed class InPlaceUpdateFromAppTests : IDisposable
@@ -36,7 +37,7 @@ public sealed class InPlaceUpdateFromAppTests : IDisposable
 
     private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
 
-    private static ModelSnapshot Design(string hash, double offset) => new()
+    private static ModelSnapshot Design(string hash, double offset, double width = 8) => new()
     {
         ProjectId = "project-1",
         BaseHash = hash,
@@ -44,8 +45,8 @@ public sealed class InPlaceUpdateFromAppTests : IDisposable
         [
             new WireEntity { Type = "Level", Name = "Level 1", Data = JsonDocument.Parse(L0).RootElement.Clone() },
             new WireEntity { Type = "CeilingInstance", Name = "c1", Data = JsonDocument.Parse(
-                """{"name":"c1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":8,"y":0},{"x":8,"y":6},{"x":0,"y":6}]},"height_offset":{"value":@H},"family_type":{"name":"Ceiling 20","thickness":{"value":0.02}}}"""
-                    .Replace("@L", L0).Replace("@H", $"{offset}")).RootElement.Clone() },
+                """{"name":"c1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":@W,"y":0},{"x":@W,"y":6},{"x":0,"y":6}]},"height_offset":{"value":@H},"family_type":{"name":"Ceiling 20","thickness":{"value":0.02}}}"""
+                    .Replace("@L", L0).Replace("@H", $"{offset}").Replace("@W", $"{width}")).RootElement.Clone() },
         ],
     };
 
@@ -70,7 +71,7 @@ public sealed class InPlaceUpdateFromAppTests : IDisposable
     }
 
     [Fact]
-    public void A_ceiling_the_next_design_lowers_is_written_in_place()
+    public void A_ceiling_the_next_design_lowers_and_reshapes_is_written_in_place()
     {
         var document = _session.NewDocument();
         App.PublishSessionDocument(document);
@@ -86,6 +87,9 @@ public sealed class InPlaceUpdateFromAppTests : IDisposable
         Apply(document, Design("h2", 2.4), () => App.Coordinator!.PendingCount() == 0
             && Bound()?.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)!.AsDouble() is { } offset
             && Math.Abs(offset - 2.4 / 0.3048) < 1e-6);
+        // The next design moves the boundary's far edge out: the same ceiling's sketch is reshaped.
+        Apply(document, Design("h3", 2.4, width: 10), () => App.Coordinator!.PendingCount() == 0
+            && Math.Abs(Bound()!.get_BoundingBox(null).Max.X - 10 / 0.3048) < 1e-6);
 
         Assert.Equal(built, Bound()!.Id);
     }
