@@ -265,7 +265,8 @@ internal sealed partial class RevitNativePreservation
             if (bwc.GetElement(new ElementId(id)) is not { } element || element.UniqueId != expected.Uid)
                 return $"Protected native element {id} is missing or has a different identity.";
             var currentState = expected.Read(element);
-            if (!SameOnStandingViews(expected.State, currentState, element))
+            if (!SameOnStandingViews(expected.State, currentState, element) && (expected.SectionWitnesses is null
+                || !NativeStateComparison.SameReElevatedLevel(expected.State, currentState, expected.SectionWitnesses)))
                 return "Protected native state changed for " + ChangeOf(expected, currentState).Description + ".";
         }
         // An id required to be deleted fails if it still resolves.

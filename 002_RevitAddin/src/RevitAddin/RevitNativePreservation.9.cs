@@ -53,7 +53,7 @@ internal sealed partial class RevitNativePreservation
         var before = levels(level);
         var first = new Observation(
             new HashSet<long> { id },
-            () => levels(level) == before,
+            () => NativeStateComparison.SameReElevatedLevel(before, levels(level), sectionWitnesses),
             () => [new ProtectedState(id, uid, levels, before,
                 SectionWitnesses: sectionWitnesses)],
             [new ProtectedState(id, uid, levels, before,

@@ -316,15 +316,15 @@ internal sealed partial class RevitNativePreservation
         if (crop is null) return baseline;
         // Bound the physical datum element's crop.
         Transform transform = crop.Transform;
-        // containsOwner compares the elevation with the crop's transformed minimum and maximum Z.
+        // inside compares the elevation with the crop's transformed minimum and maximum Z.
         // For example, a crop spanning Z 0 to 30 with an elevation of 12 gives true.
         return new
         {
             view = view.UniqueId,
-            placement = new
+            crop = new
             {
-                sectionMinZ = transform.OfPoint(crop.Min).Z,
-                sectionMaxZ = transform.OfPoint(crop.Max).Z,
+                bottom = transform.OfPoint(crop.Min).Z,
+                top = transform.OfPoint(crop.Max).Z,
                 min = Point(crop.Min),
                 max = Point(crop.Max),
                 transformOrigin = Point(transform.Origin),
@@ -332,9 +332,9 @@ internal sealed partial class RevitNativePreservation
                 transformY = Point(transform.BasisY),
                 transformZ = Point(transform.BasisZ)
             },
-            containsOwner = elevation >= transform.OfPoint(crop.Min).Z &&
+            inside = elevation >= transform.OfPoint(crop.Min).Z &&
                 elevation <= transform.OfPoint(crop.Max).Z,
-            baseline
+            datum = baseline
         };
     }
 
@@ -346,7 +346,7 @@ internal sealed partial class RevitNativePreservation
             !basis.IsAlmostEqualTo(XYZ.BasisZ)) return null;
         using ViewCropRegionShapeManager shape = view.GetCropRegionShapeManager();
         // A non-rectangular (shape set) or split crop returns null, so the level view is not given
-        // a placement for it.
+        // a crop for it.
         return shape.ShapeSet || shape.Split ? null : crop;
     }
 }

@@ -11,7 +11,7 @@ namespace RevitAddin.Tests.Forward;
 
 /// <summary>
 /// A5 levels in place: a level the next design renames and raises keeps its element and takes the
-/// new name and elevation.
+/// new name and elevation, also where the raise takes it past the top of a person's cropped section.
 /// </summary>
 [Collection(nameof(PayloadSession))]
 public sealed class LevelUpdateFromAppTests : IDisposable
@@ -72,7 +72,7 @@ public sealed class LevelUpdateFromAppTests : IDisposable
     }
 
     [Fact]
-    public void A_level_the_next_design_renames_and_raises_is_written_in_place()
+    public void A_level_the_next_design_renames_and_raises_is_written_in_place_past_a_section_crop()
     {
         var document = _session.NewDocument();
         App.PublishSessionDocument(document);
@@ -84,6 +84,15 @@ public sealed class LevelUpdateFromAppTests : IDisposable
         Level? Named(string name) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
         Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named("Level 2") is not null);
         var built = Named("Level 2")!.Id;
+        // A person's section, its crop 0 to 11 ft high: Level 2 at 3.2 m (10.5 ft) stands inside it, at 3.6 m above it.
+        using (var transaction = new Transaction(document, "Section"))
+        {
+            transaction.Start();
+            var type = new FilteredElementCollector(document).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().First(t => t.ViewFamily == ViewFamily.Section);
+            var upright = new Transform(Transform.Identity) { BasisY = XYZ.BasisZ, BasisZ = -XYZ.BasisY };
+            ViewSection.CreateSection(document, type.Id, new BoundingBoxXYZ { Min = new XYZ(-50, 0, 0), Max = new XYZ(50, 11, 10), Transform = upright });
+            transaction.Commit();
+        }
 
         Apply(document, Design("h2", "Level 2b", 3.6), () => App.Coordinator!.PendingCount() == 0
             && Named("Level 2b") is { } level && Math.Abs(level.Elevation - 3.6 / 0.3048) < 1e-6);
