@@ -12,9 +12,9 @@ public sealed record CurtainMullionSlots(
     MullionSlotStatement? HorizontalBorder1 = null,
     MullionSlotStatement? HorizontalBorder2 = null)
 {
-    /// <summary>Every slot, in DSL field order.</summary>
+    /// <summary>Every slot once (the enum's other names are aliases), in DSL field order.</summary>
     public static readonly IReadOnlyList<MullionSlot> All =
-        [.. System.Enum.GetValues<MullionSlot>()];
+        [.. System.Enum.GetValues<MullionSlot>().Distinct()];
 
     /// <summary>
     /// Any value not listed, including an undefined cast integer, falls to HorizontalBorder2, so a

@@ -14,17 +14,17 @@ internal static class RevitMullionTypes
 {
     /// <summary>
     /// The six wall-type parameters naming the mullion type held at each slot:
-    /// interior, border 1 and border 2 for grid 1, then the same for grid 2.
+    /// interior, border 1 and border 2 for grid 1 (the vertical mullions), then the same for grid 2.
     /// </summary>
     internal static readonly IReadOnlyDictionary<MullionSlot, BuiltInParameter> SlotParameters =
         new Dictionary<MullionSlot, BuiltInParameter>
         {
-            [MullionSlot.Vertical] = (BuiltInParameter)(-1007389),
-            [MullionSlot.Horizontal] = (BuiltInParameter)(-1007391),
-            [MullionSlot.VerticalEnd] = (BuiltInParameter)(-1007392),
-            [MullionSlot.HorizontalEnd] = (BuiltInParameter)(-1007390),
-            [MullionSlot.VerticalJunction] = (BuiltInParameter)(-1007393),
-            [MullionSlot.HorizontalJunction] = (BuiltInParameter)(-1007394),
+            [MullionSlot.VerticalInterior] = (BuiltInParameter)(-1007389),
+            [MullionSlot.VerticalBorder1] = (BuiltInParameter)(-1007391),
+            [MullionSlot.VerticalBorder2] = (BuiltInParameter)(-1007392),
+            [MullionSlot.HorizontalInterior] = (BuiltInParameter)(-1007390),
+            [MullionSlot.HorizontalBorder1] = (BuiltInParameter)(-1007393),
+            [MullionSlot.HorizontalBorder2] = (BuiltInParameter)(-1007394),
         };
 
     /// <summary>

@@ -169,4 +169,11 @@ public enum BuiltInParameter
     // The sloped glazing's four mullion slots are consecutive, U1, U2, V1, V2, as in Revit.
     ROOF_SLOPED_GLAZING_UGRID_MULLION_2 = -1009003,
     ROOF_SLOPED_GLAZING_VGRID_MULLION_1 = -1009002,
+    // A curtain wall type's six mullion slots, at the ids the project reads them by.
+    AUTO_MULLION_INTERIOR_GRID1 = -1007389,
+    AUTO_MULLION_INTERIOR_GRID2 = -1007390,
+    AUTO_MULLION_BORDER1_GRID1 = -1007391,
+    AUTO_MULLION_BORDER2_GRID1 = -1007392,
+    AUTO_MULLION_BORDER1_GRID2 = -1007393,
+    AUTO_MULLION_BORDER2_GRID2 = -1007394,
 }

@@ -47,7 +47,7 @@ public partial class CurtainGrid
 
     // ---- the layout (the type's spacing rules) ----
 
-    /// <summary>The grid parameters a curtain wall type carries: per grid, its layout, spacing and adjust-for-mullion-size.</summary>
+    /// <summary>The grid parameters a curtain wall type carries: per grid, its layout, spacing, adjust-for-mullion-size and mullion types.</summary>
     internal static void DeclareTypeParameters(WallType type)
     {
         type.DeclareParameter(BuiltInParameter.SPACING_LAYOUT_1, StorageType.Integer, (int)SpacingRuleLayout.None);
@@ -56,6 +56,9 @@ public partial class CurtainGrid
         type.DeclareParameter(BuiltInParameter.SPACING_LENGTH_2, StorageType.Double, 0.0);
         type.DeclareParameter(BuiltInParameter.CURTAINGRID_ADJUST_BORDER_1, StorageType.Integer, 0);
         type.DeclareParameter(BuiltInParameter.CURTAINGRID_ADJUST_BORDER_2, StorageType.Integer, 0);
+        foreach (var slot in new[] { BuiltInParameter.AUTO_MULLION_INTERIOR_GRID1, BuiltInParameter.AUTO_MULLION_BORDER1_GRID1, BuiltInParameter.AUTO_MULLION_BORDER2_GRID1,
+                     BuiltInParameter.AUTO_MULLION_INTERIOR_GRID2, BuiltInParameter.AUTO_MULLION_BORDER1_GRID2, BuiltInParameter.AUTO_MULLION_BORDER2_GRID2 })
+            type.DeclareParameter(slot, StorageType.ElementId, ElementId.InvalidElementId);
     }
 
     /// <summary>The grid parameters a curtain wall carries: per grid, its justification, number of divisions and angle.</summary>

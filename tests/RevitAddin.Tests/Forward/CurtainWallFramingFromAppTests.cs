@@ -1,0 +1,83 @@
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitAddin.Core;
+using RevitAddin.Tests.Payload;
+using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
+using WireEntity = RevitAddin.Core.Wire.WireEntity;
+using Xunit;
+
+namespace RevitAddin.Tests.Forward;
+
+/// <summary>A5 through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds.</summary>
+[Collection(nameof(PayloadSession))]
+public sealed class CurtainWallFramingFromAppTests : IDisposable
+{
+    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
+
+    private readonly PayloadSession _session = new();
+    private readonly ServiceStandIn _service = new(projectId: "project-1");
+    private readonly App _app = new();
+
+    public CurtainWallFramingFromAppTests()
+    {
+        _session.Start(_app);
+        App.CurrentServiceClient = _service.Client();
+    }
+
+    public void Dispose()
+    {
+        _app.Stop();
+        _session.Dispose();
+        _service.Dispose();
+    }
+
+    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+
+    private static WireEntity Entity(string type, string name, string json) =>
+        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
+
+    /// <summary>
+    /// The design states every interior and border slot (as no mullion: a named mullion type needs a
+    /// rectangular mullion type to copy, which neither the stand-in's template nor the type reader
+    /// gives yet); each is written on the curtain type the wall is built with, none refused.
+    /// </summary>
+    [Fact]
+    public void A_curtain_walls_interior_and_border_mullions_are_written_on_the_type_it_builds()
+    {
+        var document = _session.NewDocument();
+        App.PublishSessionDocument(document);
+        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
+        HostGoesIdle();
+        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken, string.Empty, null, "project-1", document);
+        App.CurrentReverseListener!.RequestReconcile();
+        const string NoMullion = """{"kind":"none"}""";
+        var design = new ModelSnapshot
+        {
+            ProjectId = "project-1", BaseHash = "h1",
+            Entities =
+            [
+                Entity("Level", "Level 1", L0),
+                Entity("CurtainWallInstance", "cw1", ("""{"name":"cw1","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":0,"y":0},"end":{"x":6,"y":0}},"family_type":{"name":"Glazed","u_layout":"fixed_distance","u_value":1.5"""
+                    + ""","vertical_interior_mullion":@M,"vertical_border_1_mullion":@M,"vertical_border_2_mullion":@M,"horizontal_interior_mullion":@M,"horizontal_border_1_mullion":@M,"horizontal_border_2_mullion":@M}}""").Replace("@L", L0).Replace("@M", NoMullion)),
+            ],
+        };
+
+        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
+        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
+        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++, Thread.Sleep(50)) HostGoesIdle();
+        applier.OnModelChanged(design);
+        for (var turn = 0; turn < 200 && App.Coordinator!.TryGetBoundElementId("cw1") is null; turn++, Thread.Sleep(50))
+        {
+            if (turn % 10 == 9) applier.OnModelChanged(design);
+            HostGoesIdle();
+        }
+
+        var log = string.Join("\n", _session.LogLines.Lines.TakeLast(40));
+        Assert.True(App.Coordinator!.TryGetBoundElementId("cw1") is not null, log);
+        var wall = (Wall)document.GetElement(new ElementId(App.Coordinator.TryGetBoundElementId("cw1")!.Value))!;
+        Assert.StartsWith("Glazed", wall.WallType.Name);
+        Assert.All(RevitMullionTypes.SlotParameters.Values, slot => Assert.Equal(ElementId.InvalidElementId, wall.WallType.get_Parameter(slot)!.AsElementId()));
+        Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("_mullion\" not built"));
+    }
+}
