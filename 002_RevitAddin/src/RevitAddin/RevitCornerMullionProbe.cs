@@ -36,9 +36,9 @@ internal static class RevitCornerMullionProbe
         // failed probe is retried on the next call, while a cache hit skips the parameter and
         // read-only checks.
         if (table.TryGetValue(type.Id.Value, out var cached)) return cached;
-        if (!values.TryGetValue(MullionParameter.InnerWidth, out var extrusion)
-            || !values.TryGetValue(MullionParameter.CornerRotationAngle, out var window)
-            || !values.TryGetValue(MullionParameter.CornerRotationDirection, out var rotationDirection)
+        if (!values.TryGetValue(MullionParameter.Leg1, out var extrusion)
+            || !values.TryGetValue(MullionParameter.Leg2, out var window)
+            || !values.TryGetValue(MullionParameter.CornerThickness, out var rotationDirection)
             || document.IsReadOnly) return null;
         var footprint = RolledBack(document, () => Footprint(document, type));
         var measured = footprint is null ? null

@@ -34,18 +34,18 @@ internal static class RevitMullionTypes
     private static readonly IReadOnlyDictionary<MullionParameter, BuiltInParameter> Builtins =
         new Dictionary<MullionParameter, BuiltInParameter>
         {
-            [MullionParameter.DefaultThickness] = (BuiltInParameter)(-1007300),
-            [MullionParameter.SquaredWidth] = (BuiltInParameter)(-1007301),
-            [MullionParameter.SquaredDepth] = (BuiltInParameter)(-1007304),
-            [MullionParameter.LeggedOutside] = (BuiltInParameter)(-1007350),
-            [MullionParameter.LeggedInside] = (BuiltInParameter)(-1007354),
-            [MullionParameter.LeggedThickness] = (BuiltInParameter)(-1007355),
-            [MullionParameter.RoundRadius] = (BuiltInParameter)(-1007304),
-            [MullionParameter.AdjoiningWidth] = (BuiltInParameter)(-1007351),
-            [MullionParameter.AdjoiningThickness] = (BuiltInParameter)(-1007359),
-            [MullionParameter.AdjoiningDepth] = (BuiltInParameter)(-1007356),
-            [MullionParameter.AdjoiningOffset] = (BuiltInParameter)(-1007357),
-            [MullionParameter.AdjoiningInterference] = (BuiltInParameter)(-1007358),
+            [MullionParameter.Thickness] = (BuiltInParameter)(-1007300),
+            [MullionParameter.WidthSide1] = (BuiltInParameter)(-1007301),
+            [MullionParameter.WidthSide2] = (BuiltInParameter)(-1007302),
+            [MullionParameter.Leg1] = (BuiltInParameter)(-1007350),
+            [MullionParameter.Leg2] = (BuiltInParameter)(-1007354),
+            [MullionParameter.CornerThickness] = (BuiltInParameter)(-1007355),
+            [MullionParameter.Radius] = (BuiltInParameter)(-1007304),
+            [MullionParameter.CenterWidth] = (BuiltInParameter)(-1007351),
+            [MullionParameter.Depth1] = (BuiltInParameter)(-1007359),
+            [MullionParameter.Depth] = (BuiltInParameter)(-1007356),
+            [MullionParameter.Offset] = (BuiltInParameter)(-1007357),
+            [MullionParameter.Depth2] = (BuiltInParameter)(-1007358),
         };
 
     /// <summary>

@@ -597,10 +597,10 @@ internal static class RevitRoofGlazing
         if (mullions.Length != MullionSlots.Length || mullions.Any(mullion => mullion.Shape != MullionShape.Rectangle))
             return null;
         MullionTypeRecord first = mullions[0];
-        // For example, Sb 0.03 and St 0.03 give a width of 0.06 m, which is rebuilt as 0.03 on
+        // For example, sides of 0.03 and 0.03 give a width of 0.06 m, which is rebuilt as 0.03 on
         // each side. Every other slot must hold that same spec.
-        double width = first.Values[MullionParameter.Sb] + first.Values[MullionParameter.St];
-        double depth = first.Values[MullionParameter.D];
+        double width = first.Values[MullionParameter.WidthSide1] + first.Values[MullionParameter.WidthSide2];
+        double depth = first.Values[MullionParameter.Thickness];
         MullionTypeSpec spec = MullionTypeSpecs.Rectangle(width / 2.0, width / 2.0, depth);
         if (mullions.Any(mullion => !MullionTypeSpecs.Holds(mullion, spec))) return null;
         if (roof.Document.GetElement(type.get_Parameter(BuiltInParameter.ROOF_SLOPED_GLAZING_PANEL)

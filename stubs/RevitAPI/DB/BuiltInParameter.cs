@@ -176,4 +176,8 @@ public enum BuiltInParameter
     AUTO_MULLION_BORDER2_GRID1 = -1007392,
     AUTO_MULLION_BORDER1_GRID2 = -1007393,
     AUTO_MULLION_BORDER2_GRID2 = -1007394,
+    // A rectangular mullion type's sizes, at the ids the project reads them by.
+    RECT_MULLION_THICK = -1007300,
+    RECT_MULLION_WIDTH1 = -1007301,
+    RECT_MULLION_WIDTH2 = -1007302,
 }

@@ -27,6 +27,11 @@ internal static class ProjectSeed
         var curtain = ElementType.Make<WallType>(document, "Curtain Wall", "Curtain Wall", BuiltInCategory.OST_Walls);
         curtain.Data["Kind"] = WallKind.Curtain;
         CurtainGrid.DeclareTypeParameters(curtain);
+        // Revit's template's rectangular mullion type, its sizes at the ids the project reads them by.
+        var mullion = ElementType.Make<MullionType>(document, "Rectangular Mullion", "50 x 150mm", BuiltInCategory.OST_CurtainWallMullions);
+        mullion.DeclareParameter(BuiltInParameter.RECT_MULLION_THICK, StorageType.Double, 150 * Mm, name: "Thickness");
+        mullion.DeclareParameter(BuiltInParameter.RECT_MULLION_WIDTH1, StorageType.Double, 25 * Mm, name: "Width on Side 1");
+        mullion.DeclareParameter(BuiltInParameter.RECT_MULLION_WIDTH2, StorageType.Double, 25 * Mm, name: "Width on Side 2");
         var floor = ElementType.Make<FloorType>(document, "Floor", "Generic 150mm", BuiltInCategory.OST_Floors);
         floor.Data[HostObjAttributes.StructureKey] = Layers(150 * Mm, concrete);
         var ceiling = ElementType.Make<CeilingType>(document, "Compound Ceiling", "Generic", BuiltInCategory.OST_Ceilings);

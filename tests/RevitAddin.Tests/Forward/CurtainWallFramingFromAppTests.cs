@@ -38,9 +38,9 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
         new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
 
     /// <summary>
-    /// The design states every interior and border slot (as no mullion: a named mullion type needs a
-    /// rectangular mullion type to copy, which neither the stand-in's template nor the type reader
-    /// gives yet); each is written on the curtain type the wall is built with, none refused.
+    /// The design states every interior and border slot: a named rectangular type inside, another on
+    /// the vertical borders, none on the horizontal ones; each is written on the curtain type the wall
+    /// is built with (the named ones copied from the template's rectangular mullion), none refused.
     /// </summary>
     [Fact]
     public void A_curtain_walls_interior_and_border_mullions_are_written_on_the_type_it_builds()
@@ -52,6 +52,8 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
         App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken, string.Empty, null, "project-1", document);
         App.CurrentReverseListener!.RequestReconcile();
         const string NoMullion = """{"kind":"none"}""";
+        const string Inner = """{"kind":"mullion","name":"Inner 50x100","profile":{"kind":"rectangular","width":0.05,"depth":0.1}}""";
+        const string Border = """{"kind":"mullion","name":"Border 80x120","profile":{"kind":"rectangular","width":0.08,"depth":0.12}}""";
         var design = new ModelSnapshot
         {
             ProjectId = "project-1", BaseHash = "h1",
@@ -59,7 +61,7 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
             [
                 Entity("Level", "Level 1", L0),
                 Entity("CurtainWallInstance", "cw1", ("""{"name":"cw1","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":0,"y":0},"end":{"x":6,"y":0}},"family_type":{"name":"Glazed","u_layout":"fixed_distance","u_value":1.5"""
-                    + ""","vertical_interior_mullion":@M,"vertical_border_1_mullion":@M,"vertical_border_2_mullion":@M,"horizontal_interior_mullion":@M,"horizontal_border_1_mullion":@M,"horizontal_border_2_mullion":@M}}""").Replace("@L", L0).Replace("@M", NoMullion)),
+                    + ""","vertical_interior_mullion":@I,"vertical_border_1_mullion":@B,"vertical_border_2_mullion":@B,"horizontal_interior_mullion":@I,"horizontal_border_1_mullion":@M,"horizontal_border_2_mullion":@M}}""").Replace("@L", L0).Replace("@M", NoMullion).Replace("@I", Inner).Replace("@B", Border)),
             ],
         };
 
@@ -77,7 +79,8 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
         Assert.True(App.Coordinator!.TryGetBoundElementId("cw1") is not null, log);
         var wall = (Wall)document.GetElement(new ElementId(App.Coordinator.TryGetBoundElementId("cw1")!.Value))!;
         Assert.StartsWith("Glazed", wall.WallType.Name);
-        Assert.All(RevitMullionTypes.SlotParameters.Values, slot => Assert.Equal(ElementId.InvalidElementId, wall.WallType.get_Parameter(slot)!.AsElementId()));
+        string? Held(MullionSlot slot) => (document.GetElement(wall.WallType.get_Parameter(RevitMullionTypes.SlotParameters[slot])!.AsElementId()) as MullionType)?.Name;
+        Assert.Equal(["Inner 50x100", "Border 80x120", "Border 80x120", "Inner 50x100", null, null], CurtainMullionSlots.All.Select(Held));
         Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("_mullion\" not built"));
     }
 }
