@@ -1,7 +1,9 @@
-// Stand-in for the product's web service: the session's model (the design a turn produced), served to the add-in and put in place of a turn; the import (its inline IFC checked and kept) and its receipt.
+// Stand-in for the product's web service: the session's model (the design a turn produced), served to the add-in, put in place of a turn and changed by a person's edits; the import (its inline IFC checked and kept) and its receipt.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace RevitAddin.Stubs.Service;
@@ -12,7 +14,8 @@ namespace RevitAddin.Stubs.Service;
 /// empty one (no entities, no base hash, branch <c>main</c> at revision 0).</item>
 /// <item><c>PUT /sessions/{id}/model</c>: puts a design (a model snapshot: its <c>base_hash</c> and
 /// <c>entities</c> at least) as the session's model, as a turn of the service does, and announces
-/// <c>model_updated</c> on the session's stream.</item>
+/// <c>model_updated</c> on the session's stream; a person's edit batch posted as an event changes the design put
+/// the same way (see <see cref="TakeHumanEdits"/>).</item>
 /// <item><c>POST /sessions/{id}/import</c>: takes an import named by its <c>Idempotency-Key</c>, its
 /// gzipped IFC inline as base64 (<c>gzip_base64</c>) with the <c>sha256</c> and <c>size</c> of those
 /// bytes and the IFC's <c>raw_size</c>; bytes that are not those declared are refused (422), the IFC
@@ -53,6 +56,55 @@ public sealed partial class SessionRoutes
             ["entities"] = ((JsonArray)design["entities"]!).Count,
         });
     }
+
+    /// <summary>
+    /// Takes a person's edit batch into the session's model as a turn does: each field override is set on the entity
+    /// the item names (inside the lone <c>value</c> wrapper where the model holds one), each deleted element is
+    /// removed. The new revision (numbered as the <c>model_updated</c> event that announces it, its base hash over its
+    /// entities) is the receipt answered to the batch's post, or the model unchanged at its revision when the batch
+    /// changed none of its entities; null while no design was put.
+    /// </summary>
+    private JsonObject? TakeHumanEdits(Session session, JsonObject batch, string? operationId)
+    {
+        if (!_models.TryGetValue(session.Id, out var current)) return null;
+        var model = (JsonObject)current.DeepClone();
+        var entities = (JsonArray)model["entities"]!;
+        foreach (var item in (batch["payload"]?["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+        {
+            if (entities.OfType<JsonObject>().FirstOrDefault(e => Text(e, "name") == Text(item, "element_guid")) is not { } entity) continue;
+            if (Text(item, "type") == "element_deleted") entities.Remove(entity);
+            foreach (var change in (item["overrides"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                if (Text(change, "field") is not { } field || entity["data"] is not JsonObject data) continue;
+                var value = change["value"]?.DeepClone();
+                data[field] = data[field] is JsonObject { Count: 1 } wrapper && wrapper.ContainsKey("value") && value is not JsonObject
+                    ? new JsonObject { ["value"] = value }
+                    : value;
+            }
+        }
+        operationId ??= NewId("op");
+        if (JsonNode.DeepEquals(entities, current["entities"]))
+            return Receipt("unchanged", operationId, current);
+        lock (session.Sync)
+        {
+            long revision = session.Events.Count + 1;
+            model["base_hash"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(entities.ToJsonString()))).ToLowerInvariant();
+            model["branch_id"] ??= "main";
+            model["content_revision"] = revision;
+            model["operation_id"] = operationId;
+            _models[session.Id] = model;
+            AddEvent(session, new JsonObject { ["type"] = "model_updated", ["base_hash"] = model["base_hash"]!.DeepClone(), ["operation_id"] = operationId });
+            return Receipt("committed", operationId, model);
+        }
+    }
+
+    private static JsonObject Receipt(string status, string operationId, JsonObject model) => new()
+    {
+        ["status"] = status,
+        ["operation_id"] = operationId,
+        ["content_revision"] = model["content_revision"]?.DeepClone(),
+        ["branch_id"] = model["branch_id"]?.DeepClone(),
+    };
 
     private void Import(HttpListenerContext context, Session session)
     {

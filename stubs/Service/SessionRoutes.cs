@@ -14,7 +14,8 @@ namespace RevitAddin.Stubs.Service;
 /// <c>/sessions/{id}/</c> needs that token.
 /// <list type="bullet">
 /// <item><c>POST /sessions/{id}/events</c>: stores the event (<c>{"event":{…}}</c>), answers its id,
-/// and announces <c>model_updated</c> on the session's stream.</item>
+/// and announces <c>model_updated</c> on the session's stream; a person's edit batch is taken into the
+/// session's model and answered with its receipt.</item>
 /// <item><c>GET /sessions/{id}/events/stream</c>: server-sent events. Each connection opens with the
 /// <c>grants</c> frame (the payload the service serves now among them), then every stored event after
 /// <c>Last-Event-ID</c>, then new ones as they arrive; a comment line keeps an idle stream alive.</item>
@@ -152,11 +153,14 @@ public sealed partial class SessionRoutes : IServiceRoutes, IDisposable
             return;
         }
         var id = AddEvent(session, sessionEvent);
-        Json(context, HttpStatusCode.Accepted, new JsonObject
+        var answer = new JsonObject
         {
             ["event_id"] = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["message"] = $"event {sessionEvent["type"]} accepted",
-        });
+        };
+        if (Text(sessionEvent, "type") == "HumanEditBatch" && TakeHumanEdits(session, sessionEvent, context.Request.Headers["Idempotency-Key"]) is { } receipt)
+            answer["receipt"] = receipt;
+        Json(context, HttpStatusCode.Accepted, answer);
     }
 
     /// <summary>Stores one event of the session and wakes its streams; answers the event's id.</summary>

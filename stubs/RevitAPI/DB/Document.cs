@@ -177,6 +177,7 @@ public partial class Document
         if (_frames.Count == 0 || !ReferenceEquals(_frames[^1].Owner, transaction))
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has open sub-transactions.");
         RegenerateCurtainGrids();
+        RegenerateSpatialElements();
         if (!ProcessFailures(transaction))
         {
             RollBackFrame(transaction, raiseChanged: false);

@@ -85,6 +85,7 @@ internal static class DocumentFile
             }
             if (root.TryGetProperty("nextElementId", out JsonElement next) && next.GetInt64() > document.NextElementId)
                 document.NextElementId = next.GetInt64();
+            document.RegenerateSpatialElements();
             return document;
         }
     }

@@ -42,6 +42,7 @@ public partial class Document
         if (!IsModifiable)
             throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException("Regenerate needs an open transaction.");
         RegenerateCurtainGrids();
+        RegenerateSpatialElements();
     }
 
     public bool AutoJoinElements() => true;

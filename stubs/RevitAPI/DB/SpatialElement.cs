@@ -17,6 +17,14 @@ public partial class SpatialElement : Element
         return new List<IList<BoundarySegment>> { segments };
     }
 
+    /// <summary>Regenerates the boundary: kept as it was last regenerated, the element is modified when the walls around it moved it.</summary>
+    internal void RegenerateBoundary()
+    {
+        string now = Boundary() is { } loop ? string.Join(" ", loop.Select(curve => curve.GetEndPoint(0))) : "";
+        if (Get<string>("RegeneratedBoundary") is not { } was) Data["RegeneratedBoundary"] = now;
+        else if (was != now) Set("RegeneratedBoundary", now);
+    }
+
     private Wall? BoundingWallAt(Curve edge)
     {
         XYZ mid = edge.Evaluate(0.5, true);
