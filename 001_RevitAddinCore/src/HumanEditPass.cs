@@ -220,10 +220,13 @@ public sealed class HumanEditPass
         Add(item, item, $"released {plan.Kind}[{string.Join(",", plan.Members)}]", HumanEditKeys.ForRevoke());
     }
 
-    // Composes the batch event from the items, carrying Origin when one is set.
+    // Composes the batch event from the items, carrying Origin when one is set. A host
+    // observation goes as the add-in's own (automation), not as a person's edit.
     public HumanEditBatchEvent? BuildEvent()
     {
         var built = ReverseTranslator.BuildHumanEditBatchEvent(_items);
+        if (built is not null && _items.TrueForAll(IsPhaseListAlone))
+            built = built with { Actor = Actor.Automation };
         // With no items to build, the result stays null even when Origin is set.
         return built is not null && Origin is { } origin
             ? built with { Payload = built.Payload with { Origin = origin } }
