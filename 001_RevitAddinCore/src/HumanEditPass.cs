@@ -226,7 +226,7 @@ public sealed class HumanEditPass
     {
         var built = ReverseTranslator.BuildHumanEditBatchEvent(_items);
         if (built is not null && _items.TrueForAll(IsPhaseListAlone))
-            built = built with { Actor = Actor.Automation };
+            built = built with { Actor = Actor.Automation, Reason = "revit host observation: the document's project_phases on Model[root]" };
         // With no items to build, the result stays null even when Origin is set.
         return built is not null && Origin is { } origin
             ? built with { Payload = built.Payload with { Origin = origin } }
