@@ -1,6 +1,4 @@
-using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
@@ -14,65 +12,10 @@ namespace RevitAddin.Tests.Forward;
 /// decisions: a grid axis moved, the site's latitude and longitude and a yes/no project value.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class CreatorOutcomeJoinTests : IDisposable
+public sealed class CreatorOutcomeJoinTests : AppWithServiceTests
 {
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public CreatorOutcomeJoinTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
-    private static WireEntity Entity(string type, string name, string json) =>
-        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
-
     private static ModelSnapshot Design(string hash, params WireEntity[] entities) =>
-        new() { ProjectId = "project-1", BaseHash = hash, Entities = [Entity("Level", "Level 1", """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}"""), .. entities] };
-
-    /// <summary>The session's document bound to project-1 with its reverse session, as the pane binds it.</summary>
-    private Document Attached()
-    {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
-        return document;
-    }
-
-    /// <summary>Hands the design to the app's applier once the reverse drain has read the document, and lets Revit idle until <paramref name="done"/>.</summary>
-    private void Apply(Document document, ModelSnapshot design, Func<bool> done)
-    {
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
-        {
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        applier.OnModelChanged(design);
-        for (var turn = 0; turn < 200 && !done(); turn++)
-        {
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(30)));
-    }
+        new() { ProjectId = "project-1", BaseHash = hash, Entities = [Entity("Level", "Level 1", L0), .. entities] };
 
     [Fact]
     public void A_grid_axis_the_next_design_moves_is_moved_in_place()

@@ -1,42 +1,15 @@
-using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
-using WireEntity = RevitAddin.Core.Wire.WireEntity;
 using Xunit;
 
 namespace RevitAddin.Tests.Forward;
 
 /// <summary>A5 through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds.</summary>
 [Collection(nameof(PayloadSession))]
-public sealed class CurtainWallFramingFromAppTests : IDisposable
+public sealed class CurtainWallFramingFromAppTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public CurtainWallFramingFromAppTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
-    private static WireEntity Entity(string type, string name, string json) =>
-        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
-
     /// <summary>
     /// The design states every interior and border slot: a named rectangular type inside, another on
     /// the vertical borders, none on the horizontal ones; each is written on the curtain type the wall
@@ -45,12 +18,7 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
     [Fact]
     public void A_curtain_walls_interior_and_border_mullions_are_written_on_the_type_it_builds()
     {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken, string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
+        var document = Attached();
         const string NoMullion = """{"kind":"none"}""";
         const string Inner = """{"kind":"mullion","name":"Inner 50x100","profile":{"kind":"rectangular","width":0.05,"depth":0.1}}""";
         const string Border = """{"kind":"mullion","name":"Border 80x120","profile":{"kind":"rectangular","width":0.08,"depth":0.12}}""";
@@ -65,19 +33,9 @@ public sealed class CurtainWallFramingFromAppTests : IDisposable
             ],
         };
 
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++, Thread.Sleep(50)) HostGoesIdle();
-        applier.OnModelChanged(design);
-        for (var turn = 0; turn < 200 && App.Coordinator!.TryGetBoundElementId("cw1") is null; turn++, Thread.Sleep(50))
-        {
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-        }
+        Apply(document, design, () => App.Coordinator!.TryGetBoundElementId("cw1") is not null);
 
-        var log = string.Join("\n", _session.LogLines.Lines.TakeLast(40));
-        Assert.True(App.Coordinator!.TryGetBoundElementId("cw1") is not null, log);
-        var wall = (Wall)document.GetElement(new ElementId(App.Coordinator.TryGetBoundElementId("cw1")!.Value))!;
+        var wall = (Wall)document.GetElement(new ElementId(App.Coordinator!.TryGetBoundElementId("cw1")!.Value))!;
         Assert.StartsWith("Glazed", wall.WallType.Name);
         string? Held(MullionSlot slot) => (document.GetElement(wall.WallType.get_Parameter(RevitMullionTypes.SlotParameters[slot])!.AsElementId()) as MullionType)?.Name;
         Assert.Equal(["Inner 50x100", "Border 80x120", "Border 80x120", "Inner 50x100", null, null], CurtainMullionSlots.All.Select(Held));

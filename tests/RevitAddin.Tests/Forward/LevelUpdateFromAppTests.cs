@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using WireEntity = RevitAddin.Core.Wire.WireEntity;
@@ -14,29 +12,8 @@ namespace RevitAddin.Tests.Forward;
 /// new name and elevation, also where the raise takes it past the top of a person's cropped section.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class LevelUpdateFromAppTests : IDisposable
+public sealed class LevelUpdateFromAppTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public LevelUpdateFromAppTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
     private static WireEntity Level(string name, string json) =>
         new() { Type = "Level", Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
 
@@ -51,36 +28,10 @@ public sealed class LevelUpdateFromAppTests : IDisposable
         ],
     };
 
-    /// <summary>Hands the design to the app's applier (after the reverse drain's first read) and idles until done.</summary>
-    private void Apply(Document document, ModelSnapshot design, Func<bool> done)
-    {
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
-        {
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        applier.OnModelChanged(design);
-        for (var turn = 0; turn < 200 && !done(); turn++)
-        {
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
-    }
-
     [Fact]
     public void A_level_the_next_design_renames_and_raises_is_written_in_place_past_a_section_crop()
     {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
+        var document = Attached();
         Level? Named(string name) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
         Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named("Level 2") is not null);
         var built = Named("Level 2")!.Id;

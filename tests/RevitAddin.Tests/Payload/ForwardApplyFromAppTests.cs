@@ -1,7 +1,5 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using RevitAddin.Loader;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
@@ -19,81 +17,11 @@ namespace RevitAddin.Tests.Payload;
 /// resume leave it applying.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class ForwardApplyFromAppTests : IDisposable
+public sealed class ForwardApplyFromAppTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-    private readonly RevitProjectAttacher _attacher;
-
-    public ForwardApplyFromAppTests()
-    {
-        _session.Start(_app);
-        // The attacher App built for the pane, over the service client the pane signs in with.
-        App.CurrentServiceClient = _service.Client();
-        _attacher = App.ProjectAttacher!;
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
-    private static WireEntity Entity(string type, string name, string json) =>
-        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
-
-    /// <summary>The session's document bound to project-1 as the widget's session report binds it.</summary>
-    private Document Attached()
-    {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        _attacher.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        // The pane's established session: the reverse drain reads the document once (the forward
-        // pass holds every write until then), and the pane asks that reconcile at once.
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
-        return document;
-    }
-
     private static WireEntity Wall(string name, double x0, double y0, double x1, double y1, string type = "Generic 200", double width = 0.2) =>
         Entity("WallInstance", name, """{"name":"@n","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":@x0,"y":@y0},"end":{"x":@x1,"y":@y1}},"family_type":{"name":"@t","width":{"value":@w}}}"""
             .Replace("@n", name).Replace("@L", L0).Replace("@x0", $"{x0}").Replace("@y0", $"{y0}").Replace("@x1", $"{x1}").Replace("@y1", $"{y1}").Replace("@t", type).Replace("@w", $"{width}"));
-
-    /// <summary>
-    /// Waits for the reverse drain's first read of the document (posted and acknowledged by the
-    /// service before the forward pass may write: its read-back could not be recorded otherwise),
-    /// hands the design to the app's applier and lets Revit idle until <paramref name="done"/>.
-    /// </summary>
-    private void Apply(Document document, ModelSnapshot design, Func<bool> done)
-    {
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
-        {
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-
-        applier.OnModelChanged(design);
-        // Revit's idle turns: the applier's raised pass (and the one after a hosted write) run.
-        for (var turn = 0; turn < 200 && !done(); turn++)
-        {
-            // The service announces model_updated after each reverse post it takes, and the pane
-            // hands the design on again: a pass held for that post's acknowledgement runs then.
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
-    }
 
     [Fact]
     public void A_design_handed_to_the_apps_applier_is_built_in_the_bound_document()

@@ -1,9 +1,6 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
-using WireEntity = RevitAddin.Core.Wire.WireEntity;
 using Xunit;
 
 namespace RevitAddin.Tests.Payload;
@@ -13,33 +10,14 @@ namespace RevitAddin.Tests.Payload;
 /// sentence is read by, so the sentence the service is sent after a Stop says what happened.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class HoldReasonTests : IDisposable
+public sealed class HoldReasonTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public HoldReasonTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         // The guard outlives the payload: the Stop below is not left standing for the next test.
         App.CurrentGuard?.Resume();
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
+        base.Dispose();
     }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
-    private static WireEntity Entity(string type, string name, string json) =>
-        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
 
     private static ModelSnapshot Design(string hash, params string[] walls) => new()
     {
@@ -54,30 +32,10 @@ public sealed class HoldReasonTests : IDisposable
         ],
     };
 
-    /// <summary>Lets Revit idle, handing the design on now and then as the pane does, until <paramref name="done"/>.</summary>
-    private void Apply(ModelSnapshot design, Func<bool> done)
-    {
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        applier.OnModelChanged(design);
-        for (var turn = 0; turn < 200 && !done(); turn++)
-        {
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
-    }
-
     [Fact]
     public void A_hold_reaches_the_pane_and_the_service_with_the_sentence_its_reason_is_read_by()
     {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
+        var document = Attached();
 
         // A design that names no project: the pass holds for the project connection, and the pane is told so.
         NativeOperationHoldNotice? held = null;

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using RevitAddin.Core;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using WireEntity = RevitAddin.Core.Wire.WireEntity;
 using Xunit;
@@ -14,29 +12,8 @@ namespace RevitAddin.Tests.Payload;
 /// height offset and boundary.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class InPlaceUpdateFromAppTests : IDisposable
+public sealed class InPlaceUpdateFromAppTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public InPlaceUpdateFromAppTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
     private static ModelSnapshot Design(string hash, double offset, double width = 8) => new()
     {
         ProjectId = "project-1",
@@ -50,36 +27,10 @@ public sealed class InPlaceUpdateFromAppTests : IDisposable
         ],
     };
 
-    /// <summary>Hands the design to the app's applier (after the reverse drain's first read) and idles until done.</summary>
-    private void Apply(Document document, ModelSnapshot design, Func<bool> done)
-    {
-        var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++)
-        {
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        applier.OnModelChanged(design);
-        for (var turn = 0; turn < 200 && !done(); turn++)
-        {
-            if (turn % 10 == 9) applier.OnModelChanged(design);
-            HostGoesIdle();
-            Thread.Sleep(50);
-        }
-        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(20)));
-    }
-
     [Fact]
     public void A_ceiling_the_next_design_lowers_and_reshapes_is_written_in_place()
     {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
+        var document = Attached();
         Ceiling? Bound() => App.Coordinator!.TryGetBoundElementId("c1") is long id ? document.GetElement(new ElementId(id)) as Ceiling : null;
         Apply(document, Design("h1", 2.7), () => App.Coordinator!.PendingCount() == 0 && Bound() is not null);
         var built = Bound()!.Id;

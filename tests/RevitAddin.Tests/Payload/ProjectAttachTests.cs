@@ -12,33 +12,21 @@ namespace RevitAddin.Tests.Payload;
 /// bridge requests (unbind, open project) run through the same attacher on Revit's turn.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class ProjectAttachTests : IDisposable
+public sealed class ProjectAttachTests : AppWithServiceTests
 {
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
     private readonly RevitProjectAttacher _attacher;
     private readonly string _folder = Directory.CreateTempSubdirectory("attach-").FullName;
 
-    public ProjectAttachTests()
-    {
-        _session.Start(_app);
-        // The attacher App built for the pane, over the service client the pane signs in with.
-        App.CurrentServiceClient = _service.Client();
-        _attacher = App.ProjectAttacher!;
-    }
+    // The attacher App built for the pane, over the service client the pane signs in with.
+    public ProjectAttachTests() => _attacher = App.ProjectAttacher!;
 
-    public void Dispose()
+    public override void Dispose()
     {
         App.RequestPaneSwitchProject = null;
         App.ReconnectRequested = null;
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
+        base.Dispose();
         Directory.Delete(_folder, true);
     }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
 
     private Document SessionDocument()
     {

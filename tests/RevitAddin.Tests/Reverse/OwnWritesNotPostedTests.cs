@@ -1,11 +1,6 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.UI;
-using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
-using WireEntity = RevitAddin.Core.Wire.WireEntity;
 using Xunit;
 
 namespace RevitAddin.Tests.Reverse;
@@ -15,45 +10,13 @@ namespace RevitAddin.Tests.Reverse;
 /// touched is not sent to the service as a person's edit.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class OwnWritesNotPostedTests : IDisposable
+public sealed class OwnWritesNotPostedTests : AppWithServiceTests
 {
-    private const string L0 = """{"name":"Level 1","elevation":{"value":0},"fennora_element_uid":"level-1"}""";
-
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new(projectId: "project-1");
-    private readonly App _app = new();
-
-    public OwnWritesNotPostedTests()
-    {
-        _session.Start(_app);
-        App.CurrentServiceClient = _service.Client();
-    }
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
-
-    private void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
-
-    private static WireEntity Entity(string type, string name, string json) =>
-        new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
-
     [Fact]
     public void A_design_applied_to_an_untouched_document_posts_no_persons_edit()
     {
-        var document = _session.NewDocument();
-        App.PublishSessionDocument(document);
-        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
-        HostGoesIdle();
-        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
-            string.Empty, null, "project-1", document);
-        App.CurrentReverseListener!.RequestReconcile();
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-        for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++, Thread.Sleep(50))
-            HostGoesIdle();
+        var document = Attached();
+        AwaitFirstRead(document, HostGoesIdle);
 
         var design = new ModelSnapshot
         {

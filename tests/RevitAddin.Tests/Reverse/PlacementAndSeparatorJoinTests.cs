@@ -122,8 +122,7 @@ public sealed class PlacementAndSeparatorJoinTests
                 new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
             void Apply(string hash, double x, Func<bool> done)
             {
-                var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None);
-                for (var turn = 0; turn < 200 && (App.ReadBaseline!.Undrained(key) || App.ReadBaseline.ProjectInformationPostInFlight(key)); turn++, Thread.Sleep(50)) Idle();
+                AppWithServiceTests.AwaitFirstRead(document, Idle);
                 var design = new ModelSnapshot
                 {
                     ProjectId = ProjectId, BaseHash = hash,
