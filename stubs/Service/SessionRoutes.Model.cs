@@ -46,15 +46,21 @@ public sealed partial class SessionRoutes
             Problem(context, HttpStatusCode.UnprocessableEntity, "A design is a model snapshot: its base_hash and a list of entities.");
             return;
         }
-        var announced = new JsonObject { ["type"] = "model_updated", ["base_hash"] = design["base_hash"]!.DeepClone() };
-        if (design["operation_id"] is { } operationId) announced["operation_id"] = operationId.DeepClone();
-        _models[session.Id] = design;
-        var id = AddEvent(session, announced);
+        var id = PutDesign(session, design);
         Json(context, HttpStatusCode.OK, new JsonObject
         {
             ["event_id"] = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["entities"] = ((JsonArray)design["entities"]!).Count,
         });
+    }
+
+    /// <summary>Puts a design as the session's model and announces it as <c>model_updated</c>; answers the announcement's id.</summary>
+    private long PutDesign(Session session, JsonObject design)
+    {
+        var announced = new JsonObject { ["type"] = "model_updated", ["base_hash"] = design["base_hash"]!.DeepClone() };
+        if (design["operation_id"] is { } operationId) announced["operation_id"] = operationId.DeepClone();
+        _models[session.Id] = design;
+        return AddEvent(session, announced);
     }
 
     /// <summary>
@@ -92,8 +98,7 @@ public sealed partial class SessionRoutes
             model["branch_id"] ??= "main";
             model["content_revision"] = revision;
             model["operation_id"] = operationId;
-            _models[session.Id] = model;
-            AddEvent(session, new JsonObject { ["type"] = "model_updated", ["base_hash"] = model["base_hash"]!.DeepClone(), ["operation_id"] = operationId });
+            PutDesign(session, model);
             return Receipt("committed", operationId, model);
         }
     }

@@ -1534,16 +1534,20 @@ public sealed class RevitReverseListener : IExternalEventHandler
         // as a delivered post of them would, so the reconcile sweep does not post them a second time.
         IReadOnlyDictionary<string, AppliedBaselineRecord> persisted =
             AppliedBaselineStorage.Read(document, reason => throw new InvalidOperationException(reason));
+        var reflected = new List<IHumanEdit>();
         foreach (SavedCheckpointChange change in recovery.Delta.Changes)
-            if (document.GetElement(change.Entry.NativeUniqueId) is { } element)
-                RevitAcceptedCheckpointCoordinator.LoadLastWriteRecord(document, documentKey, _baseline, persisted, change.Entry, element.Id.Value);
-        IHumanEdit[] reflected = [.. recovery.Delta.Changes.Select(change => new FieldOverridesHumanEdit
         {
-            ElementGuid = change.Entry.ServerKey,
-            ElementId = document.GetElement(change.Entry.NativeUniqueId)?.Id.Value,
-            Overrides = [.. change.PostedFields.Select(field => new FieldOverrideItem { Field = field.Key, Value = field.Value })],
-        })];
-        if (reflected.Length > 0) _baseline.HumanEditDelivered(_baseline.HumanEditEnqueued(documentKey, reflected));
+            long? elementId = document.GetElement(change.Entry.NativeUniqueId)?.Id.Value;
+            if (elementId is { } id)
+                RevitAcceptedCheckpointCoordinator.LoadLastWriteRecord(document, documentKey, _baseline, persisted, change.Entry, id);
+            reflected.Add(new FieldOverridesHumanEdit
+            {
+                ElementGuid = change.Entry.ServerKey,
+                ElementId = elementId,
+                Overrides = [.. change.PostedFields.Select(field => new FieldOverrideItem { Field = field.Key, Value = field.Value })],
+            });
+        }
+        if (reflected.Count > 0) _baseline.HumanEditDelivered(_baseline.HumanEditEnqueued(documentKey, reflected));
         RegisterRecoveredAdditions(document, recovery.Delta);
         return recovery.SettleReflected();
     }
