@@ -100,7 +100,9 @@ public sealed class HumanEditPass
     }
 
     // This pass's own noun, one place, so the producer's report and the outbox poll cannot split.
-    public string Kind => _items.Count > 0 && _items.TrueForAll(IsPhaseListAlone) ? "host observation batch" : "human edit batch";
+    public string Kind => IsHostObservation ? "host observation batch" : "human edit batch";
+
+    private bool IsHostObservation => _items.Count > 0 && _items.TrueForAll(IsPhaseListAlone);
 
     // An item that only sets the project root's phase list is a host observation, not a human edit.
     private static bool IsPhaseListAlone(IHumanEdit item) =>
@@ -225,7 +227,7 @@ public sealed class HumanEditPass
     public HumanEditBatchEvent? BuildEvent()
     {
         var built = ReverseTranslator.BuildHumanEditBatchEvent(_items);
-        if (built is not null && _items.TrueForAll(IsPhaseListAlone))
+        if (built is not null && IsHostObservation)
             built = built with { Actor = Actor.Automation, Reason = "revit host observation: the document's project_phases on Model[root]" };
         // With no items to build, the result stays null even when Origin is set.
         return built is not null && Origin is { } origin
