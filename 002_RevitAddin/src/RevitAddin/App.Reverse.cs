@@ -51,6 +51,12 @@ public sealed partial class App
     /// <summary>What the coordinator, the field reader and the applier could not apply; the applier posts it to the service.</summary>
     internal static ListInapplicableIntentSink? InapplicableIntents { get; private set; }
 
+    /// <summary>
+    /// The gap the applier, the listener and the family library sweep wait before their next pass
+    /// (and a refused raise's retry), the ribbon's Pace choice's; null while stopped.
+    /// </summary>
+    internal static PacedPumpWaker? ContinuationWaker { get; private set; }
+
     private static EventHandler<DocumentChangedEventArgs>? _reverseSubscription;
     private static ExternalEvent? _reverseEvent;
 
@@ -59,7 +65,8 @@ public sealed partial class App
         var log = Log.Logger;
         var creator = new RevitElementCreator(log);
         var findings = new ListInapplicableIntentSink();
-        var coordinator = new ForwardApplyCoordinator(creator, findings, log: message => log.Information("{Message}", message));
+        var coordinator = new ForwardApplyCoordinator(creator, findings, log: message => log.Information("{Message}", message),
+            inputPending: new RevitInputPending());
         var baseline = new ReverseReadBaseline();
         var reader = new RevitTrackedFieldReader(
             () => CurrentDocument, Ledger, log,
@@ -75,6 +82,8 @@ public sealed partial class App
         ForwardEchoes = new ForwardPassEchoes(baseline);
         TrackedFieldReader = reader;
         InapplicableIntents = findings;
+        ContinuationWaker = new PacedPumpWaker(new RevitPumpWaker(), CurrentUpdatePaceProfile.ContinuationGap,
+            ex => log.Warning(ex, "[pace] a paced continuation failed"));
         if (CurrentSender is null)
         {
             var sender = new BackgroundSender(SenderCapacity,
@@ -86,7 +95,8 @@ public sealed partial class App
         }
         var listener = new RevitReverseListener(
             () => CurrentReverseSession, reader, log, Ledger, coordinator, baseline,
-            ReadBaselineInbox, ForwardEchoes, forwardApplyActive: () => ForwardApplier?.IsExecuting == true);
+            ReadBaselineInbox, ForwardEchoes, forwardApplyActive: () => ForwardApplier?.IsExecuting == true,
+            continuationWaker: ContinuationWaker);
         _reverseEvent = ExternalEvent.Create(listener);
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
@@ -112,6 +122,8 @@ public sealed partial class App
         ReportAffectedNativeEdit = null;
         TrackedFieldReader = null;
         InapplicableIntents = null;
+        ContinuationWaker?.Dispose();
+        ContinuationWaker = null;
         ForwardEchoes = null;
         ReadBaselineInbox = null;
         ReadBaseline = null;

@@ -71,7 +71,8 @@ public sealed partial class App
             });
         BindEvent(importTrigger, importTrigger.Bind);
 
-        var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock());
+        var familyLibrarySweep = new RevitFamilyLibrarySweep(() => CurrentServiceClient!, () => CurrentDocument, log, new SystemClock(),
+            continuationWaker: ContinuationWaker);
         BindEvent(familyLibrarySweep, familyLibrarySweep.Bind);
         Resources.Add(familyLibrarySweep);
         // A host read of the library (answered not_loaded when cut short) has the sweep post the complete one.

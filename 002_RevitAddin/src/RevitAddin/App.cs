@@ -238,9 +238,11 @@ public sealed partial class App : IPayload
         {
             if (!UpdatePacePreference.TryParse(name, UpdatePaceOptions.ChatOnlyOffered(), out var chosen)) return false;
             pace.Select(chosen);
+            if (ContinuationWaker is { } waker) waker.Gap = CurrentUpdatePaceProfile.ContinuationGap;
             return true;
         });
         pace.Bound(starting);
+        if (ContinuationWaker is { } started) started.Gap = CurrentUpdatePaceProfile.ContinuationGap;
     }
 
     /// <summary>The informational version of the assembly that defines <paramref name="type"/>.</summary>

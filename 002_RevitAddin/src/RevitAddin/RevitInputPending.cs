@@ -11,7 +11,8 @@ internal sealed class RevitInputPending : IInputPending
     private static extern bool GetInputState();
 
     /// <summary>
-    /// GetInputState only checks the calling thread's queue, so call it on that thread.
+    /// GetInputState only checks the calling thread's queue, so call it on that thread. Where there
+    /// is no user32 (not Windows) no input is ever waiting.
     /// </summary>
-    public bool UserInputWaiting() => GetInputState();
+    public bool UserInputWaiting() => OperatingSystem.IsWindows() && GetInputState();
 }
