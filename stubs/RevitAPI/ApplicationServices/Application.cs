@@ -73,7 +73,7 @@ public partial class Application
     }
 
     /// <summary>What a new project holds, as Revit's default template: one level with its plan, phases,
-    /// project information and site, a few materials, basic host types, view types and a door and window family.</summary>
+    /// project information and site, a few materials, basic host types, view types, a door and window family and a linear dimension type.</summary>
     private static void SeedProject(Document document) => ProjectSeed.Fill(document);
 
     private readonly List<Autodesk.Revit.UI.UIApplication> _sessions = new();

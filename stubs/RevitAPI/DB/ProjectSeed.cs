@@ -74,6 +74,7 @@ internal static class ProjectSeed
         FamilySymbol.Make(document, door, "0915 x 2134mm", 915 * Mm, 150 * Mm, 2134 * Mm);
         Family window = Family.Make(document, "M_Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted);
         FamilySymbol.Make(document, window, "0915 x 1220mm", 915 * Mm, 150 * Mm, 1220 * Mm);
+        ElementType.Make<DimensionType>(document, "Linear Dimension Style", "Linear - 2.5mm Arial", BuiltInCategory.OST_WeakDims);
     }
 
     private static CompoundStructure Layers(double width, ElementId material)

@@ -190,7 +190,10 @@ public partial class Document
 
 public partial class Document
 {
-    public Dimension NewDimension(View view, Line line, ReferenceArray references) => Dimension.Make(Owner, view, line, references);
+    /// <summary>A dimension made without a type takes the project's first linear dimension type, as Revit's default.</summary>
+    public Dimension NewDimension(View view, Line line, ReferenceArray references) =>
+        NewDimension(view, line, references, Owner.AllElements.OfType<DimensionType>()
+            .Where(type => type.StyleType == DimensionStyleType.Linear).OrderBy(type => type.Id.Value).First());
 
     public Dimension NewDimension(View view, Line line, ReferenceArray references, DimensionType dimensionType)
     {
