@@ -22,7 +22,9 @@ public sealed partial class App
             || ReadBaselineInbox is not { } inbox || ForwardEchoes is not { } echoes || TrackedFieldReader is not { } reader)
             return;
         var applier = new RevitForwardApplier(coordinator, creator, Ledger, Log.Logger, baseline, inbox, echoes, reader,
-            inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession);
+            inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession,
+            constraintLedger: Constraints,
+            levelIdentities: LevelIdentities);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
         // What the coordinator owns (its bindings, their identity writes) and the destructive holds it

@@ -51,6 +51,12 @@ public sealed partial class App
     /// <summary>What the coordinator, the field reader and the applier could not apply; the applier posts it to the service.</summary>
     internal static ListInapplicableIntentSink? InapplicableIntents { get; private set; }
 
+    /// <summary>The native relations (constraints) the session owns per document, shared by both directions; null while stopped.</summary>
+    internal static ConstraintLedger? Constraints { get; private set; }
+
+    /// <summary>The design's level identities, recorded at the write path and consulted on the edit event; null while stopped.</summary>
+    internal static LevelIdentityLedger? LevelIdentities { get; private set; }
+
     private static EventHandler<DocumentChangedEventArgs>? _reverseSubscription;
     private static ExternalEvent? _reverseEvent;
 
@@ -61,17 +67,21 @@ public sealed partial class App
         var findings = new ListInapplicableIntentSink();
         var coordinator = new ForwardApplyCoordinator(creator, findings, log: message => log.Information("{Message}", message));
         var baseline = new ReverseReadBaseline();
+        var levels = new LevelIdentityLedger();
         var reader = new RevitTrackedFieldReader(
             () => CurrentDocument, Ledger, log,
             lastWritten: coordinator.LastWrittenCommand,
             boundKind: coordinator.BoundKind,
             readBaseline: baseline,
             phaseSync: coordinator,
-            findings: findings);
+            findings: findings,
+            levelIdentities: levels);
         ElementCreator = creator;
         Coordinator = coordinator;
         ReadBaseline = baseline;
-        ReadBaselineInbox = new ReverseReadBaselineInbox(baseline, Ledger);
+        Constraints = new ConstraintLedger();
+        LevelIdentities = levels;
+        ReadBaselineInbox = new ReverseReadBaselineInbox(baseline, Ledger, levels);
         ForwardEchoes = new ForwardPassEchoes(baseline);
         TrackedFieldReader = reader;
         InapplicableIntents = findings;
@@ -86,7 +96,9 @@ public sealed partial class App
         }
         var listener = new RevitReverseListener(
             () => CurrentReverseSession, reader, log, Ledger, coordinator, baseline,
-            ReadBaselineInbox, ForwardEchoes, forwardApplyActive: () => ForwardApplier?.IsExecuting == true);
+            ReadBaselineInbox, ForwardEchoes, forwardApplyActive: () => ForwardApplier?.IsExecuting == true,
+            constraintLedger: Constraints,
+            levelIdentities: levels);
         _reverseEvent = ExternalEvent.Create(listener);
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
@@ -112,6 +124,8 @@ public sealed partial class App
         ReportAffectedNativeEdit = null;
         TrackedFieldReader = null;
         InapplicableIntents = null;
+        Constraints = null;
+        LevelIdentities = null;
         ForwardEchoes = null;
         ReadBaselineInbox = null;
         ReadBaseline = null;

@@ -141,6 +141,7 @@ public sealed partial class App
     public static void RenameDocumentKey(string oldKey, string newKey)
     {
         ProjectMemory.Rename(oldKey, newKey);
+        Constraints?.RenameDocument(oldKey, newKey);
         PaneDocumentKeyRenamed?.Invoke(oldKey, newKey);
     }
 }

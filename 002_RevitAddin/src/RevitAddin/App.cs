@@ -247,8 +247,12 @@ public sealed partial class App : IPayload
     public static string? InformationalVersion(Type type) =>
         type.Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
-    /// <summary>Publishes the document the pane's session now reads from (null: none).</summary>
-    public static void PublishSessionDocument(Document? document) => CurrentDocument = document;
+    /// <summary>Publishes the document the pane's session now reads from (null: none), and selects its key in the constraint ledger.</summary>
+    public static void PublishSessionDocument(Document? document)
+    {
+        CurrentDocument = document;
+        Constraints?.SelectDocument(RevitDocumentKeys.ConstraintKeyFor(document, Log.Logger));
+    }
 
     /// <summary>
     /// Asks for the product tour: the page shows it at once when it listens, otherwise when it next
@@ -311,12 +315,14 @@ public sealed partial class App : IPayload
         // What was read back or written in it is dropped when the close succeeds, so a reopened
         // copy loads the last-write records saved in its elements.
         ReadBaseline?.BeginClose(e.DocumentId, RevitDocumentKeys.KeyFor(e.Document, Log.Logger));
+        Constraints?.BeginClose(e.DocumentId, RevitDocumentKeys.ConstraintKeyFor(e.Document, Log.Logger));
     }
 
     private static void OnDocumentClosed(object? sender, DocumentClosedEventArgs e)
     {
         Log.Debug("[app] document closed: {Id}", e.DocumentId);
         ReadBaseline?.CompleteClose(e.DocumentId, e.Status == RevitAPIEventStatus.Succeeded);
+        Constraints?.CompleteClose(e.DocumentId, e.Status == RevitAPIEventStatus.Succeeded);
     }
 
     private static void OnDocumentChanged(object? sender, DocumentChangedEventArgs e)
