@@ -23,7 +23,9 @@ public sealed partial class App
             return;
         var applier = new RevitForwardApplier(coordinator, creator, Ledger, Log.Logger, baseline, inbox, echoes, reader,
             inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession,
-            continuationWaker: ContinuationWaker);
+            continuationWaker: ContinuationWaker,
+            constraintLedger: Constraints,
+            levelIdentities: LevelIdentities);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
         // What the coordinator owns (its bindings, their identity writes) and the destructive holds it
