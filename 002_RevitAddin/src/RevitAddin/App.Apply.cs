@@ -16,13 +16,14 @@ public sealed partial class App
     private static ExternalEvent? _applyEvent;
 
     /// <summary>Builds the session's forward applier; runs at the end of StartReverse.</summary>
-    private static void StartApply()
+    private static void StartApply(LibrarySubstitutes substitutes, HostTypePicks picks)
     {
         if (Coordinator is not { } coordinator || ElementCreator is not { } creator || ReadBaseline is not { } baseline
             || ReadBaselineInbox is not { } inbox || ForwardEchoes is not { } echoes || TrackedFieldReader is not { } reader)
             return;
         var applier = new RevitForwardApplier(coordinator, creator, Ledger, Log.Logger, baseline, inbox, echoes, reader,
-            inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession);
+            inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession,
+            hostTypePicks: picks);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
         // What the coordinator owns (its bindings, their identity writes) and the destructive holds it
@@ -35,7 +36,7 @@ public sealed partial class App
             new RevitLibraryFamilyLoader(() => CurrentDocument,
                 () => CurrentUiApp is { } ui ? new RevitDialogCancelGuard(ui, Log.Logger, RevitLibraryFamilyLoader.LogContext) : null,
                 Log.Logger, () => null),
-            new LibrarySubstitutes());
+            substitutes);
         _applyEvent = ExternalEvent.Create(applier);
         applier.Bind(_applyEvent);
         if (CurrentReverseListener is { } listener)

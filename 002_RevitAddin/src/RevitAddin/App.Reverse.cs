@@ -57,8 +57,24 @@ public sealed partial class App
     static partial void StartReverse(IPayloadHost host)
     {
         var log = Log.Logger;
-        var creator = new RevitElementCreator(log);
         var findings = new ListInapplicableIntentSink();
+        // The creators report into the session's findings; the family and opening creators record the
+        // library substitutes the coordinator reads and, with the footing creator, the type picks the applier posts.
+        var substitutes = new LibrarySubstitutes();
+        var picks = new HostTypePicks();
+        var openings = new RevitOpeningCreator(log, findings, substitutes, picks);
+        var grids = new RevitGridCreator(log);
+        var creator = new RevitElementCreator(new RevitWallCreator(log, findings), new RevitFloorCreator(log, findings), openings,
+            new RevitCeilingCreator(log, findings), new RevitWallHostedCoveringCreator(log, findings), new RevitStairCreator(log, findings),
+            new RevitRampCreator(log, findings), new RevitColumnCreator(log, findings), new RevitBeamCreator(log, findings),
+            new RevitMemberCreator(log, findings), new RevitRailingCreator(log, findings), new RevitFamilyCreator(log, findings, substitutes, picks),
+            new RevitFootingCreator(log, findings, picks), new RevitWindowWellCreator(log), new RevitElevatorCreator(log, findings),
+            new RevitSlabOpeningCreator(log, findings), grids, new RevitCurtainWallCreator(log, findings), new RevitRoomSeparatorCreator(log),
+            new RevitRoofCreator(log, findings), new RevitRoomCreator(log), new RevitToposolidCreator(log, findings), log, findings);
+        // A grid and an opening are judged against the forward apply's last write to them.
+        grids.LastWriteEvidenceOf = id => ForwardApplier?.JudgeAgainstLastWrite(id);
+        grids.WriteDidNotLand = write => ForwardApplier?.WriteDidNotLand(write);
+        openings.LastWriteEvidenceOf = id => ForwardApplier?.JudgeAgainstLastWrite(id) ?? LastWriteEvidence.NoLastWrite;
         var coordinator = new ForwardApplyCoordinator(creator, findings, log: message => log.Information("{Message}", message));
         var baseline = new ReverseReadBaseline();
         var reader = new RevitTrackedFieldReader(
@@ -91,7 +107,7 @@ public sealed partial class App
         listener.Bind(_reverseEvent);
         _reverseSubscription = listener.Subscribe(host.Events);
         CurrentReverseListener = listener;
-        StartApply();
+        StartApply(substitutes, picks);
     }
 
     static partial void StopReverse(IPayloadHost host)

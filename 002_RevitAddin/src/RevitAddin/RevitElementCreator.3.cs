@@ -367,6 +367,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         _roofs = roofs ?? throw new ArgumentNullException(nameof(roofs));
         _rooms = rooms ?? throw new ArgumentNullException(nameof(rooms));
         _log = log ?? throw new ArgumentNullException(nameof(log));
+        _importedMeshes = new(log);
         _inapplicableIntents = inapplicableIntents;
         _framing = new RevitFramingUpdate(log, inapplicableIntents);
         IdentityRepairs = new IdentityStampRepairs(inapplicableIntents);

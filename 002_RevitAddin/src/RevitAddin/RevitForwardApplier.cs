@@ -267,6 +267,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
         _coordinator.RequestReverseReconcile = _reverseReconcileRequests.Request;
         _coordinator.WriteDidNotLand = _reverseReconcileRequests.WriteDidNotLand;
         _coordinator.UpdateBegins = _forwardEchoes.WriteBegins;
+        _coordinator.LastWriteEvidenceOf = JudgeAgainstLastWrite;
     }
 
     public void WriteDidNotLand(UnlandedWrite write)
