@@ -16,7 +16,7 @@ public sealed partial class App
     private static ExternalEvent? _applyEvent;
 
     /// <summary>Builds the session's forward applier; runs at the end of StartReverse.</summary>
-    private static void StartApply()
+    private static void StartApply(LibrarySubstitutes substitutes, HostTypePicks picks)
     {
         if (Coordinator is not { } coordinator || ElementCreator is not { } creator || ReadBaseline is not { } baseline
             || ReadBaselineInbox is not { } inbox || ForwardEchoes is not { } echoes || TrackedFieldReader is not { } reader)
@@ -25,7 +25,8 @@ public sealed partial class App
             inapplicableIntents: InapplicableIntents, sessionAccessor: () => CurrentReverseSession,
             continuationWaker: ContinuationWaker,
             constraintLedger: Constraints,
-            levelIdentities: LevelIdentities);
+            levelIdentities: LevelIdentities,
+            hostTypePicks: picks);
         // A hosted element (a door, an opening) finds its host among the coordinator's bindings.
         creator.SetHostResolver(coordinator.TryGetBoundElementId);
         // What the coordinator owns (its bindings, their identity writes) and the destructive holds it
@@ -38,7 +39,7 @@ public sealed partial class App
             new RevitLibraryFamilyLoader(() => CurrentDocument,
                 () => CurrentUiApp is { } ui ? new RevitDialogCancelGuard(ui, Log.Logger, RevitLibraryFamilyLoader.LogContext) : null,
                 Log.Logger, () => null),
-            new LibrarySubstitutes());
+            substitutes);
         _applyEvent = ExternalEvent.Create(applier);
         applier.Bind(_applyEvent);
         if (CurrentReverseListener is { } listener)
