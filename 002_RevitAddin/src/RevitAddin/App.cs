@@ -32,6 +32,9 @@ public sealed partial class App : IPayload
 
     private static ILogger? _hostLog;
 
+    /// <summary>Removes the written-level updater registered at the first idle; null until then and after Stop.</summary>
+    private static Action? _unregisterWrittenLevel;
+
     /// <summary>The recent log events of this session, which a feedback report carries.</summary>
     internal static RecentItems<Serilog.Events.LogEvent> FeedbackLog { get; } = new(500);
 
@@ -174,6 +177,8 @@ public sealed partial class App : IPayload
         PaneViewActivated = null;
         CurrentDocument = null;
         CurrentUiApp = null;
+        _unregisterWrittenLevel?.Invoke();
+        _unregisterWrittenLevel = null;
         _pace = null;
         host.Logger.Information("[app] {Label} stopped; {Running} command(s) still running", Label, Volatile.Read(ref _runningCommands));
         (Log.Logger as IDisposable)?.Dispose();
@@ -287,6 +292,8 @@ public sealed partial class App : IPayload
         if (sender is UIApplication app)
         {
             CurrentUiApp = app;
+            // The loader's IPayloadHost names no add-in; Revit's application names it at idling.
+            _unregisterWrittenLevel ??= new FennoRaWrittenLevelUpdater(app.ActiveAddInId, Log.Logger).Register();
             OnSessionIdling(app);
         }
     }

@@ -40,8 +40,26 @@ public partial class UIApplication
     internal IdlingEventArgs RaiseIdling()
     {
         var args = new IdlingEventArgs();
-        Idling?.Invoke(this, args);
+        // Each add-in's handler runs as that add-in: ActiveAddInId names it while it runs.
+        foreach (EventHandler<IdlingEventArgs> handler in Idling?.GetInvocationList() ?? [])
+        {
+            ActiveAddInId = _idlingOwners.GetValueOrDefault(handler);
+            try { handler(this, args); }
+            finally { ActiveAddInId = null; }
+        }
         return args;
+    }
+
+    private readonly Dictionary<Delegate, AddInId> _idlingOwners = [];
+
+    /// <summary>The add-in whose callback Revit runs now; null outside one.</summary>
+    public AddInId? ActiveAddInId { get; private set; }
+
+    /// <summary>An add-in's UIControlledApplication subscribes its Idling handler as that add-in's.</summary>
+    internal void AddIdling(EventHandler<IdlingEventArgs> handler, AddInId owner)
+    {
+        Idling += handler;
+        _idlingOwners[handler] = owner;
     }
 
     internal void RaiseViewActivated(ViewActivatedEventArgs args) => ViewActivated?.Invoke(this, args);

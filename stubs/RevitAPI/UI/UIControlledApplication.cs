@@ -30,7 +30,7 @@ public partial class UIControlledApplication
     // The UI events are the session's own: a handler added here is the same one UIApplication raises.
     public event EventHandler<IdlingEventArgs>? Idling
     {
-        add => _application.Idling += value;
+        add { if (value is not null) _application.AddIdling(value, ActiveAddInId); }
         remove => _application.Idling -= value;
     }
 
