@@ -72,7 +72,7 @@ public sealed partial class App
         PaneAttachHold = new PaneAttachHold();
         // While a dialog holds Revit's thread only another thread can see it: the watch is polled here.
         _dialogNoticePoll = new System.Threading.Timer(_ => DialogWatch.UpdateNotice(RevitDialogBlockWatch.NoticeThreshold,
-            Coordinator?.PendingCount() ?? 0, notice => ReportRevitDialogBlock?.Invoke(notice)), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+            Coordinator?.PendingCount() ?? 0, PublishRevitDialog), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
 
     private static System.Threading.Timer? _dialogNoticePoll;
@@ -85,8 +85,17 @@ public sealed partial class App
     static partial void OnSessionIdling(UIApplication app)
     {
         var closed = DialogWatch.ApiThreadReturned();
-        if (closed is { NoticeRaised: true }) ReportRevitDialogBlock?.Invoke(null);
+        if (closed is { NoticeRaised: true }) PublishRevitDialog(null);
         LogDialogClosed(closed, "the user's turn");
+    }
+
+    /// <summary>A dialog's notice raised or cleared: the pane shows it, and the open dialog stands in the native hold and its report to the service.</summary>
+    private static void PublishRevitDialog(RevitDialogBlockNotice? notice)
+    {
+        ReportRevitDialogBlock?.Invoke(notice);
+        var state = CurrentNativeHold with { RevitDialog = notice };
+        PublishNativeHold(state);
+        ReportNativeHoldToService(state);
     }
 
     static partial void StopPaneSession()

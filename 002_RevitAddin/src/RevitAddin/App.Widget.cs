@@ -140,9 +140,12 @@ public sealed partial class App
             _familyTypePreviews!, Ledger, ImportTrigger!, ProjectAttacher!, FamilyLibrarySweep!, _projectUnitsPublisher!);
         pane.SetContent(widget.Root);
         var window = new OperationProgressWindow(new OperationControlStrip(guard, coordinator.PendingCount, HardStop,
-            OperationConfirmationDialog.Confirm, () => Busy?.IsBusy == true));
+            OperationConfirmationDialog.Confirm, () => Busy?.IsBusy == true,
+            attention: PaneAttention));
         var busy = new RevitBusyIndicator(Busy!, coordinator.PendingCount, Host!.Ribbon, () => guard.State,
-            pane.RegisteredTitle, Log.Logger, widget.Root.Dispatcher, window, halt: () => guard.Halt);
+            pane.RegisteredTitle, Log.Logger, widget.Root.Dispatcher, window, halt: () => guard.Halt,
+            updateInProgress: HeldUpdateWaits,
+            needsAttention: () => PaneAttention() is not null);
         busy.Start();
         _releasePane = () =>
         {
@@ -152,6 +155,12 @@ public sealed partial class App
             widget.Dispose();
         };
     }
+
+    /// <summary>The attention banner's sentence: what holds the model now (null while nothing does); Pause/Stop are not live for it.</summary>
+    internal static string? PaneAttention() => CurrentNativeHold.AttentionText(false);
+
+    /// <summary>A design waits on a hold: the busy indicator shows it as an update in progress that needs attention.</summary>
+    internal static bool HeldUpdateWaits() => CurrentNativeHold.IsHeld && Coordinator?.PendingCount() > 0;
 
     /// <summary>The widget and the busy indicator go first; the parts they were handed go with the payload's resources.</summary>
     private static void ReleasePane()

@@ -47,8 +47,11 @@ public sealed partial class RevitImportTrigger
     RevitDocumentWriteGuard.Demand(document);
     var tempDir = ImportTempDirectory.CreateNew();
     var recovery = App.ReconnectRequested;
+    var documentKey = RevitDocumentKeys.KeyFor(document, _log);
     var ifcPath = RevitIfcExportPipeline.ExportWithFennoRaPsets(document, tempDir, _log,
-      out var exportedElementIds, out _, recovery: recovery);
+      out var exportedElementIds, out _,
+      ownsElement: id => _coordinator?.OwnsLiveElement(documentKey, id) == true,
+      recovery: recovery);
     if (ifcPath is null)
     {
       DeleteImportTempDir(tempDir);
