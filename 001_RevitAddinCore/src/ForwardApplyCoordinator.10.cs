@@ -412,7 +412,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             : (_requiredPassSnapshot ?? _latest)?.ProjectId;
         return _homeDocumentKey is not null
             && string.Equals(_homeDocumentKey, _activeDocumentKey, StringComparison.Ordinal)
-            && _activeBinding.State == DocumentBindingState.Unbound
+            && _activeBinding.State == DocumentBindingState.Unstamped
             && !string.IsNullOrWhiteSpace(expectedProject);
     }
 

@@ -248,7 +248,15 @@ public sealed partial class App : IPayload
         type.Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
     /// <summary>Publishes the document the pane's session now reads from (null: none).</summary>
-    public static void PublishSessionDocument(Document? document) => CurrentDocument = document;
+    public static void PublishSessionDocument(Document? document)
+    {
+        var switched = !Equals(document, CurrentDocument);
+        CurrentDocument = document;
+        // Captures another document reported cannot be read in this one.
+        if (switched) CurrentReverseListener?.DiscardPendingIds("the session switched document");
+        // Creates are kept to the session's document, and wait there for its project stamp.
+        if (document is not null) Coordinator?.SetHomeDocumentKey(RevitDocumentKeys.KeyFor(document, Log.Logger));
+    }
 
     /// <summary>
     /// Asks for the product tour: the page shows it at once when it listens, otherwise when it next
@@ -305,6 +313,8 @@ public sealed partial class App : IPayload
 
     private static void OnDocumentClosing(object? sender, DocumentClosingEventArgs e)
     {
+        // What a person changed in it and the drain has not posted yet goes out while it can still be read.
+        CurrentReverseListener?.DrainBeforeTheDocumentCloses(e.Document);
         PaneDocumentClosing?.Invoke(e.Document);
         // The session's document is gone once it closes; nothing may read through it afterwards.
         if (ReferenceEquals(e.Document, CurrentDocument)) CurrentDocument = null;
@@ -326,10 +336,10 @@ public sealed partial class App : IPayload
     }
 
     private static void OnDocumentSaved(object? sender, DocumentSavedEventArgs e) =>
-        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: false);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: e.Status == RevitAPIEventStatus.Succeeded && ForwardApplier?.SettleOwedCheckpointAfterSave(e.Document, CurrentUpdatePaceProfile.Unverified) == true);
 
     private static void OnDocumentSavedAs(object? sender, DocumentSavedAsEventArgs e) =>
-        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: false);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: e.Status == RevitAPIEventStatus.Succeeded && ForwardApplier?.SettleOwedCheckpointAfterSave(e.Document, CurrentUpdatePaceProfile.Unverified) == true);
 
     private static void OnViewActivated(object? sender, ViewActivatedEventArgs e) => PaneViewActivated?.Invoke(sender, e);
 
