@@ -141,6 +141,8 @@ public sealed partial class App
     public static void RenameDocumentKey(string oldKey, string newKey)
     {
         ProjectMemory.Rename(oldKey, newKey);
+        Coordinator?.RenameDocumentKey(oldKey, newKey);
+        ReadBaseline?.RenameIdentity(oldKey, newKey);
         PaneDocumentKeyRenamed?.Invoke(oldKey, newKey);
     }
 }

@@ -230,7 +230,8 @@ public partial class Document
     {
         if (string.IsNullOrWhiteSpace(filepath)) throw new Autodesk.Revit.Exceptions.ArgumentException("A file path is needed.");
         EnsureNoOpenTransaction();
-        string full = Path.GetFullPath(filepath);
+        // A UNC path stays one, as Revit's PathName keeps it (GetFullPath would fold its leading "//").
+        string full = filepath.StartsWith("//", StringComparison.Ordinal) ? filepath : Path.GetFullPath(filepath);
         if (File.Exists(full) && options?.OverwriteExistingFile != true && !string.Equals(full, PathName, StringComparison.Ordinal))
             throw new Autodesk.Revit.Exceptions.FileAccessException($"The file '{full}' already exists.");
         string original = PathName;
