@@ -142,6 +142,8 @@ public sealed partial class App
     {
         ProjectMemory.Rename(oldKey, newKey);
         Constraints?.RenameDocument(oldKey, newKey);
+        Coordinator?.RenameDocumentKey(oldKey, newKey);
+        ReadBaseline?.RenameIdentity(oldKey, newKey);
         PaneDocumentKeyRenamed?.Invoke(oldKey, newKey);
     }
 }
