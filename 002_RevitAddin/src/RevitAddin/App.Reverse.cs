@@ -80,7 +80,10 @@ public sealed partial class App
             var sender = new BackgroundSender(SenderCapacity,
                 message => log.Debug("{Message}", message), warn: message => log.Warning("{Message}", message),
                 humanEditDelivered: baseline.HumanEditDelivered, humanEditDidNotLand: ticket => baseline.HumanEditDidNotLand(ticket),
-                retainedEditsWaiting: count => RetainedEditsWaiting?.Invoke(count), humanDeliveryHeld: () => StoredProjectDeliveryHeld);
+                retainedEditsWaiting: count => RetainedEditsWaiting?.Invoke(count), humanDeliveryHeld: () => StoredProjectDeliveryHeld,
+                humanChannelHalt: () => CurrentGuard?.Halt ?? SyncHalt.None,
+                wireSchemaMismatched: () => CurrentGuard?.IsHeldForWireSchema == true);
+            sender.UnsentHumanChanged = ReportUnsentHumanEditsToService;
             sender.Start();
             CurrentSender = sender;
         }
