@@ -89,7 +89,10 @@ public sealed partial class RevitImportTrigger
 
     _preBinder.PreBind(context.Document, model, BuildTagMap(null), attempt.ExportedElementIds,
       acceptCurrent: accept => AcceptCurrent(context, attempt, timeout.Token, accept),
-      cancellationToken: timeout.Token, recovery: attempt.Recovery);
+      cancellationToken: timeout.Token, recovery: attempt.Recovery,
+      recoveryBinding: App.CurrentBinding);
+    // The pre-bound import carries the person's edits still unsent: sent now they would re-apply values read before it.
+    App.CurrentSender?.DiscardHumanEditsAnImportCarries();
 
     lock (_contextGate)
     {

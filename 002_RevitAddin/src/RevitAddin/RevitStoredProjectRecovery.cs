@@ -45,7 +45,8 @@ internal static class RevitStoredProjectRecovery
     {
         RequireRequest(document, request, binding.ProjectId);
         ProjectBinding.WritePreserved(document, binding,
-            FennoRaTransactionName.For(TransactionOp.Recovery, "Connect the imported Lanlafen AI project"), preservation);
+            FennoRaTransactionName.For(TransactionOp.Recovery, "Connect the imported Lanlafen AI project"), preservation,
+            freshImportRecovery: true);
     }
 
     /// <summary>
