@@ -1,0 +1,124 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json.Nodes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
+using RevitAddin.Core;
+using RevitAddin.Tests.Payload;
+using Xunit;
+
+namespace RevitAddin.Tests.Reverse;
+
+/// <summary>
+/// A person's edits the sender keeps unsent: not resent while the session is Paused, resent once it
+/// resumes, told to the service as they come and go; and dropped once a fresh import that carries
+/// them is pre-bound (the stored-state recovery that import completes).
+/// </summary>
+[Collection(nameof(PayloadSession))]
+public sealed class SenderHaltTests : AppWithServiceTests
+{
+    public override void Dispose()
+    {
+        App.CurrentGuard?.Resume();
+        App.ReconnectRequested = null;
+        base.Dispose();
+    }
+
+    private List<JsonObject> Events(string type) => _service.Sessions.EventsOf(_service.SessionId)
+        .Select(stored => JsonNode.Parse(stored.Json)!.AsObject()).Where(stored => (string?)stored["type"] == type).ToList();
+
+    private void Until(Func<bool> done)
+    {
+        for (var turn = 0; turn < 200 && !done(); turn++)
+        {
+            HostGoesIdle();
+            Thread.Sleep(50);
+        }
+        Assert.True(done(), string.Join("\n", _session.LogLines.Lines.TakeLast(40)));
+    }
+
+    /// <summary>A person draws a wall in their own transaction.</summary>
+    private static void Draw(Document document, double y)
+    {
+        using var transaction = new Transaction(document, "Wall");
+        transaction.Start();
+        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).First();
+        Wall.Create(document, Line.CreateBound(new XYZ(0, y, 0), new XYZ(20, y, 0)), level.Id, false);
+        transaction.Commit();
+    }
+
+    [Fact]
+    public void While_paused_a_retained_edit_is_not_resent_and_is_after_resuming()
+    {
+        var document = Attached();
+        AwaitFirstRead(document, HostGoesIdle);
+        var sender = App.CurrentSender!;
+        var posted = Events("HumanEditBatch").Count;
+        // The pane's stored-state hold: the person's edit is retained unsent.
+        App.RefreshStoredProjectDeliveryHold(document, new StoredProjectProblem("checkpoint", "unreadable"));
+        Draw(document, 0);
+        Until(() => sender.RetainedCount > 0);
+        var retained = sender.RetainedCount;
+
+        App.CurrentGuard!.Pause();
+        // The hold lifts while paused: what it retained stays.
+        App.RefreshStoredProjectDeliveryHold(document, null);
+        Thread.Sleep(500);
+        Assert.Equal(retained, sender.RetainedCount);
+        Assert.Equal(posted, Events("HumanEditBatch").Count);
+
+        App.CurrentGuard.Resume();
+        // The person's next edit is delivered, and what was retained is resent behind it.
+        Draw(document, 10);
+        Until(() => sender.RetainedCount == 0 && Events("HumanEditBatch").Count == posted + retained + 1);
+        // The service was told edits were unsent here, and again once none were.
+        Until(() => Events("host_unsent_human_edits").Select(e => (bool)e["payload"]!["unsent"]!).Distinct().Count() == 2);
+    }
+
+    [Fact]
+    public void A_fresh_import_completes_the_stored_state_recovery_and_drops_the_edits_it_carries()
+    {
+        var document = _session.NewDocument();
+        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None)!;
+        // A checkpoint that cannot be read, and the person's request to recover into a new project.
+        using (var transaction = new Transaction(document, "stamp"))
+        {
+            transaction.Start();
+            ProjectBinding.Write(document, new ProjectBindingData { OwnerType = "user", OwnerId = "user-1", ProjectId = "project-0", ServiceBaseUrl = "" });
+            var builder = new SchemaBuilder(AcceptedCheckpointStorage.SchemaGuid);
+            builder.SetSchemaName("FennoRaAcceptedCheckpoint");
+            builder.AddSimpleField(AcceptedCheckpointStorage.DataFieldName, typeof(string));
+            var entity = new Entity(Schema.Lookup(AcceptedCheckpointStorage.SchemaGuid) ?? builder.Finish());
+            entity.Set(AcceptedCheckpointStorage.DataFieldName, "{");
+            document.ProjectInformation.SetEntity(entity);
+            transaction.Commit();
+        }
+        App.ReconnectRequested = new ReconnectRequest(key, "project-0", ReconnectTarget.New) { RecoversStoredState = true };
+        using (var http = new HttpClient { BaseAddress = _service.BaseAddress })
+        using (var put = new HttpRequestMessage(HttpMethod.Put, $"sessions/{_service.SessionId}/model"))
+        {
+            put.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _service.SessionToken);
+            put.Content = new StringContent("""{"base_hash":"design-1","project_id":"project-1","branch_id":"main","content_revision":1,"entities":[]}""",
+                Encoding.UTF8, "application/json");
+            http.Send(put).EnsureSuccessStatusCode();
+        }
+        // The session on project-1 claims the document for the recovery and holds its binding; the person's edit is held.
+        App.PublishSessionDocument(document);
+        App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
+        HostGoesIdle();
+        App.CurrentReverseSession = new ReverseSession(_service.Client(), _service.SessionId, _service.SessionToken,
+            string.Empty, null, "project-1", document);
+        App.RefreshStoredProjectDeliveryHold(document, RevitStoredProjectRecovery.ReadProblem(document));
+        Draw(document, 0);
+        Until(() => App.CurrentSender!.RetainedCount > 0);
+
+        App.ImportTrigger!.SetSession(_service.SessionId, _service.SessionToken, document);
+        App.ImportTrigger.Raise();
+        Until(() => _session.LogLines.Lines.Any(l => l.Contains("pre-bound") || (l.Contains("[import]") && l.Contains("failed"))));
+
+        Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("[import]") && line.Contains("failed"));
+        Assert.Equal("project-1", ProjectBinding.Read(document)?.BoundProjectId);
+        Assert.Null(RevitStoredProjectRecovery.ReadProblem(document));
+        Assert.Equal(0, App.CurrentSender!.RetainedCount);
+    }
+}
