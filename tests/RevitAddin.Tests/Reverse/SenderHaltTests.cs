@@ -85,10 +85,15 @@ public sealed class SenderHaltTests : AppWithServiceTests
         {
             transaction.Start();
             ProjectBinding.Write(document, new ProjectBindingData { OwnerType = "user", OwnerId = "user-1", ProjectId = "project-0", ServiceBaseUrl = "" });
-            var builder = new SchemaBuilder(AcceptedCheckpointStorage.SchemaGuid);
-            builder.SetSchemaName("FennoRaAcceptedCheckpoint");
-            builder.AddSimpleField(AcceptedCheckpointStorage.DataFieldName, typeof(string));
-            var entity = new Entity(Schema.Lookup(AcceptedCheckpointStorage.SchemaGuid) ?? builder.Finish());
+            var schema = Schema.Lookup(AcceptedCheckpointStorage.SchemaGuid);
+            if (schema is null)
+            {
+                var builder = new SchemaBuilder(AcceptedCheckpointStorage.SchemaGuid);
+                builder.SetSchemaName("FennoRaAcceptedCheckpoint");
+                builder.AddSimpleField(AcceptedCheckpointStorage.DataFieldName, typeof(string));
+                schema = builder.Finish();
+            }
+            var entity = new Entity(schema);
             entity.Set(AcceptedCheckpointStorage.DataFieldName, "{");
             document.ProjectInformation.SetEntity(entity);
             transaction.Commit();
