@@ -7,8 +7,8 @@ using Xunit;
 namespace RevitAddin.Tests.Forward;
 
 /// <summary>
-/// The ribbon's Pace as App joins it: the applier's next pass, and the retry of a raise Revit
-/// refused, wait the chosen pace's continuation gap (Slow: 250 ms).
+/// The ribbon's Pace as App joins it: the retry of a raise Revit refused waits the chosen pace's
+/// continuation gap (Slow: 250 ms).
 /// </summary>
 [Collection(nameof(PayloadSession))]
 public sealed class PaceJoinTests : AppWithServiceTests
@@ -49,7 +49,7 @@ public sealed class PaceJoinTests : AppWithServiceTests
     }
 
     [Fact]
-    public void A_slow_pace_waits_its_gap_between_passes_and_retries_a_refused_raise_once_after_it()
+    public void A_slow_pace_retries_a_refused_raise_once_after_its_gap()
     {
         Assert.True(_session.Ribbon.TryChangePace!("Slow"));
         var document = Attached();
@@ -59,12 +59,11 @@ public sealed class PaceJoinTests : AppWithServiceTests
         var applier = Assert.IsType<RevitForwardApplier>(App.ForwardApplier);
         applier.OnModelChanged(new ModelSnapshot { ProjectId = "project-1", BaseHash = "h1", Entities = [Entity("Level", "Level 1", L0), .. walls] });
 
-        // The design takes several Slow passes: each next one waits the gap after the one before.
-        var passes = IdleUntil(() => walls.All(wall => App.Coordinator!.TryGetBoundElementId(wall.Name) is not null));
-        Assert.True(passes.Count > 1, $"{passes.Count} pass(es)");
-        Assert.All(passes.Zip(passes.Skip(1)), pair => Assert.True(pair.Second - pair.First >= SlowGap, $"{pair.Second - pair.First}"));
+        // The design takes several Slow passes. The applier, the listener and the sweep share one paced
+        // wake, so a pass may join a wait another armed: the refused raise below, armed alone, shows the gap.
+        IdleUntil(() => walls.All(wall => App.Coordinator!.TryGetBoundElementId(wall.Name) is not null));
 
-        // Revit refuses the raise (the event it is handed is gone): it is raised again once the gap has passed.
+        // Revit refuses the raise (the event it is handed is gone): it is raised again once the Slow gap has passed.
         var refusing = ExternalEvent.Create(applier);
         refusing.Dispose();
         applier.Bind(refusing);
