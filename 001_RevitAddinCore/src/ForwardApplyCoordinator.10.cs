@@ -143,7 +143,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     /// refused and not stamp pending, with the same fingerprint in a known or previous-checkpoint
     /// format. The element id must be positive and equal the baseline's, the live evidence string
     /// must equal the checkpoint's exactly, and the id must resolve back to the same native unique
-    /// id. The name must not be applied yet and the element must not be bound in this document. A
+    /// id. The name must not be applied yet and the element must not be bound in this document, unless
+    /// the binding is the one an earlier restore made (a reconcile run again after a failed pass). A
     /// null baseline fails.
     /// </summary>
     private bool HasExactPendingRootProof(
@@ -164,8 +165,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             && destructiveEvidence.TryGetValue(entry.NativeUniqueId, out var evidence)
             && evidence == entry.DestructiveEvidenceJson
             && _creator.TryGetUniqueId(elementId) == entry.NativeUniqueId
-            && !_applied.ContainsKey(entry.SourceName)
-            && !_boundNamesByElement.ContainsKey((elementId, documentKey));
+            && (_applied.TryGetValue(entry.SourceName, out var bound)
+                ? bound is { Command: AcceptedPendingDeletionCommand own } && own.NativeUniqueId == entry.NativeUniqueId
+                    && bound.ElementId == elementId && bound.DocumentKey == documentKey
+                    && _boundNamesByElement[(elementId, documentKey)].Count == 1
+                : !_boundNamesByElement.ContainsKey((elementId, documentKey)));
 
     /// <summary>
     /// A hold counts only for the active document and while its snapshot is still the latest

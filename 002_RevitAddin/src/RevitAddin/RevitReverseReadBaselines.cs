@@ -207,9 +207,6 @@ internal static class RevitReverseReadBaselines
         if (deadline.Expired(clock.Now)
             && (mandatoryElementIds is null || mandatoryElementIds.Count == 0))
             return Array.Empty<ReverseReadStampWrite>();
-        // Passing any mandatory set, even an empty one, makes this true and turns off the optional
-        // stamps below, so only the mandatory elements are ever planned.
-        var mandatoryOnly = mandatoryElementIds is not null;
         // Filled in so the refusal handler further down can read Count without a null check.
         mandatoryElementIds ??= new HashSet<long>();
         // The required walk is given a deadline that never expires, so time alone never drops a
@@ -223,9 +220,9 @@ internal static class RevitReverseReadBaselines
         if (required.Held.Count > 0)
             throw new InvalidOperationException(
                 "Required native evidence cannot be written for this change. The change must roll back.");
-        var plannedCandidates = mandatoryOnly
-            ? Array.Empty<ReverseReadStampWrite>()
-            : baseline.PendingStampWrites(documentIdentity);
+        // The other owed stamps follow, the mandatory ones left to the required walk above.
+        var plannedCandidates = baseline.PendingStampWrites(documentIdentity)
+            .Where(stamp => !mandatoryElementIds.Contains(stamp.ElementId));
         var optional = ReverseReadStampPlan.Walk(
             plannedCandidates,
             () => deadline.Expired(clock.Now),
