@@ -65,7 +65,8 @@ public sealed partial class SessionRoutes
 
     /// <summary>
     /// Takes a person's edit batch into the session's model as a turn does: each field override is set on the entity
-    /// the item names (inside the lone <c>value</c> wrapper where the model holds one), each deleted element is
+    /// the item names (inside the lone <c>value</c> wrapper where the model holds one on an entity of its type, as the wire
+    /// schema does for a field the entity itself does not hold yet), each deleted element is
     /// removed. The new revision (numbered as the <c>model_updated</c> event that announces it, its base hash over its
     /// entities) is the receipt answered to the batch's post, or the model unchanged at its revision when the batch
     /// changed none of its entities; null while no design was put.
@@ -83,7 +84,8 @@ public sealed partial class SessionRoutes
             {
                 if (Text(change, "field") is not { } field || entity["data"] is not JsonObject data) continue;
                 var value = change["value"]?.DeepClone();
-                data[field] = data[field] is JsonObject { Count: 1 } wrapper && wrapper.ContainsKey("value") && value is not JsonObject
+                data[field] = entities.OfType<JsonObject>().Any(e => Text(e, "type") == Text(entity, "type") && e["data"] is JsonObject other
+                        && other[field] is JsonObject { Count: 1 } wrapper && wrapper.ContainsKey("value")) && value is not JsonObject
                     ? new JsonObject { ["value"] = value }
                     : value;
             }

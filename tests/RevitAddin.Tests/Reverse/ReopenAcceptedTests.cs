@@ -49,6 +49,10 @@ public sealed partial class ReopenTests
         // Reopened, its recovery holds and the offered acceptance is taken; the next design is stopped
         // (confirmed) after its first write and resumed, and lands.
         var reopened = Reopen(document, file, d => W1(d) is not null);
+        // Its checkpoint takes the service's design that holds the person's height of w6; saved and opened again, w6 binds again.
+        Apply(reopened, () => AcceptedCheckpointStorage.Read(reopened)?.Snapshot.BaseHash is not (null or "h2"));
+        reopened.SaveAs(file = Path.Combine(_folder, "model-accepted.rvt"));
+        reopened = Reopen(reopened, file, d => Bound(d, "w6") is not null);
         Put(With(Design("h3", 3, 3.5, 5)));
         var stopped = false;
         EventHandler<DocumentChangedEventArgs> stopMidPass = (_, e) =>
