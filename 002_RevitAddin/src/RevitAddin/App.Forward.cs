@@ -46,10 +46,11 @@ public sealed partial class App
     /// <summary>Sends a published native hold to the service: through the session's reporter when one is wired, else to the live session once per distinct state.</summary>
     internal static void ReportNativeHoldToService(NativeHoldState state) => (NativeHoldServiceReport ?? SendNativeHold)(state);
 
-    /// <summary>Logs a Revit dialog that held the interactive thread, when one did.</summary>
+    /// <summary>Logs a Revit dialog that held the interactive thread, when one did, and clears the notice shown for it.</summary>
     internal static void LogDialogClosed(RevitDialogBlock? closed, string during)
     {
         if (closed is null) return;
+        if (closed.NoticeRaised) PublishRevitDialog(null);
         Serilog.Log.Information(
             "[dialog] {Dialog} held Revit for {Blocked} during {During} ({Pending} pending at show)",
             closed.DialogId, closed.Blocked, during, closed.PendingAtShow);

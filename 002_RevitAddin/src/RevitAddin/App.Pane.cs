@@ -84,9 +84,7 @@ public sealed partial class App
     /// <summary>Revit is idle again: the dialog it waited on is closed, and a notice shown for it is cleared.</summary>
     static partial void OnSessionIdling(UIApplication app)
     {
-        var closed = DialogWatch.ApiThreadReturned();
-        if (closed is { NoticeRaised: true }) PublishRevitDialog(null);
-        LogDialogClosed(closed, "the user's turn");
+        LogDialogClosed(DialogWatch.ApiThreadReturned(), "the user's turn");
     }
 
     /// <summary>A dialog's notice raised or cleared: the pane shows it, and the open dialog stands in the native hold and its report to the service.</summary>

@@ -62,10 +62,10 @@ public sealed class AttentionAndOwnershipTests : AppWithServiceTests
                 .Select(stored => JsonNode.Parse(stored.Json)!)
                 .Where(found => (string?)found["reason"] == "native_hold")
                 .Select(found => found["payload"]?["dialog"]).FirstOrDefault(found => found is not null);
-        _session.Ui.RaiseIdling();
+        // The queued pass runs once the dialog is closed: the dialog no longer holds.
+        HostGoesIdle();
 
         Assert.Equal("TaskDialog_Save_File", (string?)dialog?["dialog_id"]);
-        // Revit idle again: the dialog no longer holds.
         Assert.False(App.CurrentNativeHold.IsHeld);
     }
 
