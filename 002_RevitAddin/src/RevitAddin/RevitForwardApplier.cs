@@ -2383,8 +2383,9 @@ public sealed class RevitForwardApplier : IExternalEventHandler
             ResetGuidIndexSweep();
         }
 
-        // With no design yet, the pass is not ready and defers instead of creating duplicates.
-        if (snapshot is null)
+        // With no design yet (none read, or the service's model with no base hash), the pass is not
+        // ready and defers instead of creating duplicates or writing what no checkpoint can accept.
+        if (snapshot is null || string.IsNullOrEmpty(snapshot.BaseHash))
         {
             _reconcileWait = "no design yet";
             return false;
