@@ -254,7 +254,10 @@ public sealed partial class App : IPayload
     public static string? InformationalVersion(Type type) =>
         type.Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
-    /// <summary>Publishes the document the pane's session now reads from (null: none), and selects its key in the constraint ledger.</summary>
+    /// <summary>
+    /// Publishes the document the pane's session now reads from (null: none): the constraint ledger selects its key,
+    /// a switch drops what another document reported, and creates are kept to it.
+    /// </summary>
     public static void PublishSessionDocument(Document? document)
     {
         var switched = !Equals(document, CurrentDocument);
@@ -348,10 +351,14 @@ public sealed partial class App : IPayload
     }
 
     private static void OnDocumentSaved(object? sender, DocumentSavedEventArgs e) =>
-        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: e.Status == RevitAPIEventStatus.Succeeded && ForwardApplier?.SettleOwedCheckpointAfterSave(e.Document, CurrentUpdatePaceProfile.Unverified) == true);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: SettledAfterSave(e.Document, e.Status));
 
     private static void OnDocumentSavedAs(object? sender, DocumentSavedAsEventArgs e) =>
-        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: e.Status == RevitAPIEventStatus.Succeeded && ForwardApplier?.SettleOwedCheckpointAfterSave(e.Document, CurrentUpdatePaceProfile.Unverified) == true);
+        CaptureDocumentSavedState(e.Document, e.Status == RevitAPIEventStatus.Succeeded, fennoRaApplied: false, settledAfterSave: SettledAfterSave(e.Document, e.Status));
+
+    /// <summary>After this file's own save lands, the forward applier settles the checkpoint it still owes.</summary>
+    private static bool SettledAfterSave(Document document, RevitAPIEventStatus status) =>
+        status == RevitAPIEventStatus.Succeeded && ForwardApplier?.SettleOwedCheckpointAfterSave(document, CurrentUpdatePaceProfile.Unverified) == true;
 
     private static void OnViewActivated(object? sender, ViewActivatedEventArgs e) => PaneViewActivated?.Invoke(sender, e);
 
