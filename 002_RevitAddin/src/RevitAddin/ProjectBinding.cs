@@ -228,6 +228,10 @@ public sealed class ProjectBinding
         ArgumentNullException.ThrowIfNull(document);
         var current = document.IsFamilyDocument ? null : Read(document);
         var documentKey = RevitDocumentKeys.KeyFor(document, log);
+        // A stamped document whose checkpoint cannot be read (the pane shows its Reconnect card)
+        // reconnects by recovering its stored state: a fresh-project import replaces it.
+        if (current is not null && documentKey is not null && RevitStoredProjectRecovery.ReadProblem(document) is not null)
+            return ReconnectRequest.For(documentKey, current, target) with { RecoversStoredState = true };
         // Only a Disconnected stamp with a derivable document key can reconnect. A family
         // document, a missing stamp or a missing key all throw.
         if (current?.State != ProjectBindingState.Unbound || documentKey is null)

@@ -79,12 +79,11 @@ public sealed class SenderHaltTests : AppWithServiceTests
     public void A_fresh_import_completes_the_stored_state_recovery_and_drops_the_edits_it_carries()
     {
         var document = _session.NewDocument();
-        var key = RevitDocumentKeys.KeyFor(document, Serilog.Core.Logger.None)!;
         // A checkpoint that cannot be read, and the person's request to recover into a new project.
         using (var transaction = new Transaction(document, "stamp"))
         {
             transaction.Start();
-            ProjectBinding.Write(document, new ProjectBindingData { OwnerType = "user", OwnerId = "user-1", ProjectId = "project-0", ServiceBaseUrl = "" });
+            ProjectBinding.Write(document, new ProjectBindingData { OwnerType = "user", OwnerId = "user-1", ProjectId = "project-0", ServiceBaseUrl = _service.BaseAddress.AbsoluteUri });
             var schema = Schema.Lookup(AcceptedCheckpointStorage.SchemaGuid);
             if (schema is null)
             {
@@ -98,7 +97,8 @@ public sealed class SenderHaltTests : AppWithServiceTests
             document.ProjectInformation.SetEntity(entity);
             transaction.Commit();
         }
-        App.ReconnectRequested = new ReconnectRequest(key, "project-0", ReconnectTarget.New) { RecoversStoredState = true };
+        App.ProjectAttacher!.RequestReconnect("new");
+        HostGoesIdle();
         using (var http = new HttpClient { BaseAddress = _service.BaseAddress })
         using (var put = new HttpRequestMessage(HttpMethod.Put, $"sessions/{_service.SessionId}/model"))
         {
