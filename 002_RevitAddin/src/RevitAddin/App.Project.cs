@@ -47,9 +47,10 @@ public sealed partial class App
     }
 
     /// <summary>
-    /// Asks to reconnect the active, disconnected document to <paramref name="target"/>: the
+    /// Asks to reconnect the active, disconnected document (or one whose stored state cannot be read,
+    /// by recovering it) to <paramref name="target"/>: the
     /// request stands until a session it admits binds the document, and the pane asks the page
-    /// for that project. A document that is not disconnected throws with the user's sentence.
+    /// for that project. Any other document throws with the user's sentence.
     /// </summary>
     public static void ReconnectActiveDocument(UIApplication app, ReconnectTarget target)
     {
