@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using RevitAddin.Tests.Payload;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
@@ -20,9 +19,6 @@ public sealed class CreatorWiringTests : AppWithServiceTests
 
     private static ModelSnapshot Design(string hash, long revision, params WireEntity[] entities) =>
         new() { ProjectId = "project-1", BaseHash = hash, BranchId = "main", ContentRevision = revision, Entities = [Entity("Level", "Level 1", L0), .. entities] };
-
-    private List<JsonNode> Events(string type) => [.. _service.Sessions.EventsOf(_service.SessionId)
-        .Select(stored => JsonNode.Parse(stored.Json)!).Where(stored => (string?)stored["type"] == type)];
 
     [Fact]
     public void A_creators_finding_and_the_type_a_door_was_placed_with_reach_the_service()

@@ -63,9 +63,7 @@ public sealed class LedgerJoinTests : AppWithServiceTests
         for (var wait = 0; wait < 100 && renamed is null; wait++, Thread.Sleep(50))
         {
             HostGoesIdle();
-            renamed = _service.Sessions.EventsOf(_service.SessionId)
-                .Select(stored => JsonNode.Parse(stored.Json)!)
-                .Where(stored => (string?)stored["type"] == "HumanEditBatch" && (string?)stored["actor"] == "user")
+            renamed = Events("HumanEditBatch").Where(stored => (string?)stored["actor"] == "user")
                 .SelectMany(batch => batch["payload"]!["items"]!.AsArray())
                 .SelectMany(item => item!["overrides"]?.AsArray() ?? [])
                 .FirstOrDefault(value => (string?)value!["field"] == "name" && (string?)value["value"] == "Mezzanine");

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAddin.Core;
@@ -34,6 +35,10 @@ public abstract class AppWithServiceTests : IDisposable
     }
 
     protected void HostGoesIdle() => ExternalEvent.RunPending(_session.Ui, (name, ex) => throw new Xunit.Sdk.XunitException($"{name}: {ex}"));
+
+    /// <summary>The events of <paramref name="type"/> the service has stored for the session, oldest first.</summary>
+    protected List<JsonNode> Events(string type) => [.. _service.Sessions.EventsOf(_service.SessionId)
+        .Select(stored => JsonNode.Parse(stored.Json)!).Where(stored => (string?)stored["type"] == type)];
 
     protected static WireEntity Entity(string type, string name, string json) =>
         new() { Type = type, Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };

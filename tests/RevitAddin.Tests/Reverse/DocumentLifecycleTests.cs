@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
@@ -37,9 +36,7 @@ public sealed class DocumentLifecycleTests : AppWithServiceTests
     private static bool Settled(Document document, double height) => App.Coordinator!.PendingCount() == 0
         && Bound(document, "w1")?.LookupParameter("Unconnected Height")!.AsDouble() is { } feet && Math.Abs(feet * 0.3048 - height) < 1e-6;
 
-    private List<string> Deleted() => _service.Sessions.EventsOf(_service.SessionId)
-        .Select(stored => JsonNode.Parse(stored.Json)!)
-        .Where(stored => (string?)stored["type"] == "HumanEditBatch")
+    private List<string> Deleted() => Events("HumanEditBatch")
         .SelectMany(batch => batch["payload"]!["items"]!.AsArray())
         .Where(item => (string?)item!["type"] == "element_deleted")
         .Select(item => (string)item!["element_guid"]!).ToList();
@@ -93,9 +90,7 @@ public sealed class DocumentLifecycleTests : AppWithServiceTests
         Assert.Empty(Posted().Skip(posted).Where(item => !item.StartsWith("Model[root]")));
     }
 
-    private List<string> Posted() => _service.Sessions.EventsOf(_service.SessionId)
-        .Select(stored => JsonNode.Parse(stored.Json)!)
-        .Where(stored => (string?)stored["type"] == "HumanEditBatch")
+    private List<string> Posted() => Events("HumanEditBatch")
         .SelectMany(batch => batch["payload"]!["items"]!.AsArray())
         .Select(item => (string)item!["element_guid"]!).ToList();
 

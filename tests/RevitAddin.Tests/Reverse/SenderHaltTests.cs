@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using RevitAddin.Core;
@@ -23,9 +22,6 @@ public sealed class SenderHaltTests : AppWithServiceTests
         App.ReconnectRequested = null;
         base.Dispose();
     }
-
-    private List<JsonObject> Events(string type) => _service.Sessions.EventsOf(_service.SessionId)
-        .Select(stored => JsonNode.Parse(stored.Json)!.AsObject()).Where(stored => (string?)stored["type"] == type).ToList();
 
     private void Until(Func<bool> done)
     {
