@@ -142,6 +142,8 @@ public sealed partial class App
         {
             // What a person changed and the drain has not posted yet goes out before the payload does.
             listener.DrainBeforeQuit();
+            // The drain only queues its batch and Dispose cancels a send, so it is sent here; a halted channel keeps it.
+            if (CurrentSender is { HumanChannelHalt: SyncHalt.None } sender) sender.FlushHuman(TimeSpan.FromSeconds(1));
             if (_reverseSubscription is { } handler) host.Events.DocumentChanged -= handler;
         }
         _reverseSubscription = null;

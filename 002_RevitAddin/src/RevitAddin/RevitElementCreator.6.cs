@@ -320,7 +320,10 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         CreateBeamCommand or CreateMemberCommand => element is FamilyInstance framingInstance
             ? () => _framing.WriteInPlace(doc, framingInstance, target, context, fields)
             : null,
-        CreateCurtainWallCommand createWall => element is Wall wall ? () => _curtainWalls.WriteInPlace(doc, wall, createWall, fields) : null,
+        CreateCurtainWallCommand createWall => element is Wall wall
+            ? () => _curtainWalls.WriteInPlace(doc, wall, createWall, fields,
+                facetId => _preservation?.RecordCreated(facetId), deleted => _preservation?.RecordDeleted(deleted))
+            : null,
         CreateRoomSeparatorCommand createSeparator => element is CurveElement curve
             ? () => RevitRoomSeparatorCreator.WriteInPlace(doc, curve, createSeparator, fields)
             : null,

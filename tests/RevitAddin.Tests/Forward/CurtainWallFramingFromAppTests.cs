@@ -6,7 +6,10 @@ using Xunit;
 
 namespace RevitAddin.Tests.Forward;
 
-/// <summary>A5 through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds.</summary>
+/// <summary>
+/// A5 through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds; a
+/// curtain wall with panel facets moved by the next design.
+/// </summary>
 [Collection(nameof(PayloadSession))]
 public sealed class CurtainWallFramingFromAppTests : AppWithServiceTests
 {
@@ -40,5 +43,42 @@ public sealed class CurtainWallFramingFromAppTests : AppWithServiceTests
         string? Held(MullionSlot slot) => (document.GetElement(wall.WallType.get_Parameter(RevitMullionTypes.SlotParameters[slot])!.AsElementId()) as MullionType)?.Name;
         Assert.Equal(["Inner 50x100", "Border 80x120", "Border 80x120", "Inner 50x100", null, null], CurtainMullionSlots.All.Select(Held));
         Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("_mullion\" not built"));
+    }
+
+    private static ModelSnapshot Design(string hash, double y) => new()
+    {
+        ProjectId = "project-1", BaseHash = hash,
+        Entities =
+        [
+            Entity("Level", "Level 1", L0),
+            Entity("CurtainWallInstance", "cw", """{"name":"cw","base_level":@L,"unconnected_height":{"value":3},"location_line":{"start":{"x":0,"y":@y},"end":{"x":6,"y":@y}},"family_type":{"name":"Glazed"},"panel_facets":[@F0,@F1]}"""
+                .Replace("@L", L0).Replace("@y", $"{y}").Replace("@F0", Facet(0, 3)).Replace("@F1", Facet(3, 6))),
+        ],
+    };
+
+    private static string Facet(double from, double to) =>
+        """{"boundary":{"vertices":[{"x":@a,"y":0},{"x":@b,"y":0},{"x":@b,"y":3},{"x":@a,"y":3}]},"thickness":{"value":0.05}}"""
+            .Replace("@a", $"{from}").Replace("@b", $"{to}");
+
+    private static List<long> Facets(Document document) => [.. new FilteredElementCollector(document).OfClass(typeof(DirectShape))
+        .Cast<DirectShape>().Where(shape => shape.ApplicationId == CurtainPanelFacetGeometry.DirectShapeApplicationId).Select(shape => shape.Id.Value)];
+
+    private static double LineY(Document document, long id) =>
+        ((LocationCurve)document.GetElement(new ElementId(id))!.Location).Curve.GetEndPoint(0).Y * 0.3048;
+
+    [Fact]
+    public void A_moved_curtain_wall_is_written_in_place_with_new_facets()
+    {
+        var document = Attached();
+        Apply(document, Design("h1", 0), () => App.Coordinator!.TryGetBoundElementId("cw") is not null && Facets(document).Count == 2);
+        var wall = App.Coordinator!.TryGetBoundElementId("cw")!.Value;
+        var before = Facets(document);
+
+        Apply(Design("h2", 0.5), () => App.Coordinator!.PendingCount() == 0 && Math.Abs(LineY(document, wall) - 0.5) < 1e-6);
+
+        Assert.Equal(wall, App.Coordinator!.TryGetBoundElementId("cw"));
+        Assert.Equal(2, Facets(document).Count);
+        Assert.Empty(Facets(document).Intersect(before));
+        Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("Native writer refused"));
     }
 }

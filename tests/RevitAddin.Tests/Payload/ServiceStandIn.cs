@@ -18,7 +18,7 @@ public sealed class ServiceStandIn : IDisposable
         Folder = Directory.CreateTempSubdirectory("service-").FullName;
         Payload = new PayloadRoutes(payloadFolder ?? Path.Combine(Folder, "payload"));
         Sessions = new SessionRoutes(Folder, Payload.ServedPayloadSha256);
-        _host = new ServiceHost(FreePort(), [Payload, Sessions]);
+        _host = new ServiceHost(FreePort(), [new Slow(this), Payload, Sessions]);
         Sessions.BaseAddress = _host.BaseAddress;
         _host.Start();
         (SessionId, SessionToken) = Sessions.OpenSession(projectId);
@@ -31,6 +31,9 @@ public sealed class ServiceStandIn : IDisposable
     public string SessionId { get; }
     public string SessionToken { get; }
 
+    /// <summary>How long each request waits before it is answered.</summary>
+    public TimeSpan Latency { get; set; }
+
     /// <summary>The add-in's client of this service, made as the pane makes it from its config.</summary>
     public ServiceClient Client() =>
         ServiceClient.Create(new AddinConfig { BaseUrl = BaseAddress.AbsoluteUri }, RequestTimeouts.CreateClient(), new PendingModelRequests());
@@ -39,6 +42,15 @@ public sealed class ServiceStandIn : IDisposable
     {
         Sessions.Dispose();
         _host.Dispose();
+    }
+
+    private sealed class Slow(ServiceStandIn service) : IServiceRoutes
+    {
+        public bool TryHandle(HttpListenerContext context, string path)
+        {
+            Thread.Sleep(service.Latency);
+            return false;
+        }
     }
 
     private static int FreePort()

@@ -71,6 +71,36 @@ public sealed class SenderHaltTests : AppWithServiceTests
         Until(() => Events("host_unsent_human_edits").Select(e => (bool)e["payload"]!["unsent"]!).Distinct().Count() == 2);
     }
 
+    /// <summary>
+    /// Reload or quit right after a person's edit: the drained batch is sent before the payload goes. While paused, an
+    /// edit the sender retained is not sent at the quit either.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_persons_edit_just_before_Stop_reaches_the_service_unless_paused(bool paused)
+    {
+        var document = Attached();
+        AwaitFirstRead(document, HostGoesIdle);
+        var posted = Events("HumanEditBatch").Count;
+        if (paused) App.RefreshStoredProjectDeliveryHold(document, new StoredProjectProblem("checkpoint", "unreadable"));
+        // The service answers slowly: the sender's send of the drained batch is still out when the payload stops.
+        _service.Latency = TimeSpan.FromMilliseconds(300);
+        Draw(document, 0);
+        if (paused)
+        {
+            Until(() => App.CurrentSender!.RetainedCount > 0);
+            App.CurrentGuard!.Pause();
+            App.RefreshStoredProjectDeliveryHold(document, null);
+        }
+
+        _app.Stop();
+
+        Assert.Equal(paused ? posted : posted + 1, Events("HumanEditBatch").Count);
+        // Paused, the retained edit is left to the next session's reconcile.
+        Assert.Equal(paused, _session.LogLines.Lines.Any(line => line.Contains("shutdown abandoned unsent Human send")));
+    }
+
     [Fact]
     public void A_fresh_import_completes_the_stored_state_recovery_and_drops_the_edits_it_carries()
     {
