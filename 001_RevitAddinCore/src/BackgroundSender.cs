@@ -1147,9 +1147,9 @@ namespace RevitAddin.Core
             {
                 discarded = _retained.TakeAll();
                 discarded.AddRange(TakeQueuedHumans());
-                // The generation is bumped only when an edit is waiting out a backoff, so that the
-                // worker's pending retry is dropped.
-                if (_heldHumanAwaitingRetry != null)
+                // The generation is bumped when an edit is waiting out a backoff or its send is
+                // still in flight, so that the worker's pending retry is dropped.
+                if (_heldHumanAwaitingRetry != null || _humanSendInFlight)
                 {
                     _heldHumanAwaitingRetry = null;
                     _discardGeneration++;
