@@ -278,7 +278,7 @@ public static class CladdingPatchMeasurement
 
     /// Whether the curved measurement applies: Revit's body kept the finish side the face asks for, its host stands, and its stated patch survived.
     public static bool CanMeasureCircular(WallPatchHostFrame? frame, WallCladdingPatchSpec? retained, bool hostExists, bool actualFlipped, string face)
-        => actualFlipped == CladdingSurfacePlan.FinishFlipped(frame!, face) && hostExists && retained is not null;
+        => hostExists && frame is not null && actualFlipped == CladdingSurfacePlan.FinishFlipped(frame, face) && retained is not null;
 
     /// The face a straight reading uses: a column's outline belongs to its centerline-box face, a wall's to the face named
     /// by explicit covering data or recovered from the stored shell.
