@@ -90,6 +90,15 @@ public sealed class CoalescingBackgroundWorker : IDisposable
             {
                 return;
             }
+            catch
+            {
+                lock (_gate)
+                {
+                    _worker = null;
+                }
+
+                throw;
+            }
         }
     }
 }
