@@ -127,6 +127,13 @@ public sealed class ConstraintLedger
         var active = RequireDocument();
         // Recording a plan whose key another element owns moves the key to this element. The other
         // element stays in ByElementId, which is why Forget checks the owner.
+        if (active.ByElementId.TryGetValue(elementId, out var previous) &&
+            active.ByRelationKey.TryGetValue(previous.Key, out var previousOwner) &&
+            previousOwner == elementId)
+        {
+            active.ByRelationKey.Remove(previous.Key);
+        }
+
         active.ByElementId[elementId] = plan;
         active.ByRelationKey[plan.Key] = elementId;
         // Recording again brings the element back into write scope.
