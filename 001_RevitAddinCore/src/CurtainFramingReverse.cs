@@ -169,9 +169,10 @@ public static class CurtainFramingReverse
 
     private static ReverseSlot Mullion(string field, MullionTypeRecord held, Dictionary<string, object?> profile)
     {
-        // Get marks an unread size as NaN, and a NaN among the profile's own numeric values
-        // refuses the slot instead of stating a size.
-        if (profile.Values.OfType<double>().Any(double.IsNaN))
+        // Get marks an unread size as NaN, and a NaN among the profile's own numeric values or
+        // point coordinates refuses the slot instead of stating a size.
+        if (profile.Values.OfType<double>().Any(double.IsNaN)
+            || profile.Values.OfType<double[][]>().Any(points => points.Any(point => point.Any(double.IsNaN))))
         {
             return Refuse(field + " holds '" + held.Name + "', whose size could not be read");
         }
