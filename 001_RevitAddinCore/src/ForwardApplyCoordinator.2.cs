@@ -336,11 +336,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 existing.Add(entry.BindingIdentity.IfcGlobalId, elementId);
                 var persisted = AppliedBaselineWrite.RecordOf(persistedBaselines, entry.SourceName, elementId);
                 // A persisted record is reused only when its fingerprint matches the checkpoint's.
-                // Otherwise a fresh baseline is built from the checkpoint.
+                // Otherwise a fresh baseline is built from the checkpoint, keeping a standing refusal.
                 var fingerprintMatches = persisted?.Fingerprint == entry.AppliedFingerprint;
                 var baseline = fingerprintMatches
                     ? persisted!
-                    : new AppliedBaselineRecord(elementId, entry.AppliedFingerprint, false, false, null, false, null);
+                    : new AppliedBaselineRecord(elementId, entry.AppliedFingerprint, false, false, persisted?.Refused, false, null);
                 // Only previous-checkpoint fingerprints can mark divergence, and then only on a
                 // fingerprint mismatch, pending changes, a held record or a pending stamp. It is
                 // OR-ed into the existing flag, so seeding never clears divergence.
@@ -349,11 +349,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                         || checkpoint.Outcome.PendingChangeCount > 0
                         || baseline.Held is not null
                         || baseline.StampPending);
-                baselines.Add(entry.SourceName, baseline with
+                baselines[entry.SourceName] = baseline with
                 {
                     Adopted = baseline.Adopted || !entry.Owned,
                     Diverged = baseline.Diverged | diverged,
-                });
+                };
                 // Entries the design does not own are treated as adopted native elements.
                 if (!entry.Owned)
                 {
