@@ -417,7 +417,7 @@ public static class LastWriteRecord
       {
         (CreateWallCommand t, CreateWallCommand wr) => CarryWall(t, wr, held),
         (CreateRoomCommand t, _) when held == HeldFields.RoomNumber =>
-          t with { Number = (lastWritten as CreateRoomCommand)?.Number ?? string.Empty },
+          t with { Number = (lastWritten as CreateRoomCommand)?.Number ?? t.Number },
         (CreateFloorCommand t, CreateFloorCommand wr) => CarryFloor(t, wr, held),
         (CreateWallHostedCoveringCommand t, CreateWallHostedCoveringCommand wr) => CarryCovering(t, wr, held),
         _ => CarryCovered(Checked(target, held), lastWritten, held) ?? target,
