@@ -49,7 +49,8 @@ public sealed class LevelUpdateBudget
         // The revive is spent once, so a second settle while re-parked grants nothing.
         if (!_parked || !_settledReviveAvailable)
             return false;
-        _consecutiveRollbacks = 0;
+        // The streak is kept at the limit, so the granted attempt's rollback re-parks at once.
+        _consecutiveRollbacks = MaxConsecutiveFailures;
         _parked = false;
         _settledReviveAvailable = false;
         return true;
@@ -74,8 +75,8 @@ public sealed class LevelUpdateBudget
         if (_parked || _consecutiveRollbacks < MaxConsecutiveFailures)
             return false;
         _parked = true;
-        // Arms the single revive that NoteDrainSettled may grant for this parking.
-        _settledReviveAvailable = true;
+        // Arms the single revive that NoteDrainSettled may grant, only for the streak's first parking.
+        _settledReviveAvailable = _consecutiveRollbacks == MaxConsecutiveFailures;
         return true;
     }
 }
