@@ -46,7 +46,7 @@ public static class NativeUpdateFields
             return RebuiltWhole(previous, target);
         return previous is null || previous.GetType() != target.GetType()
             ? []
-            : Fields(previous, target);
+            : Fields(previous, target) ?? Requested(target);
     }
 
     /// The Clear and Human-origin scopes: the element's own data supplies
