@@ -165,7 +165,17 @@ public static class ProblemDetailsResponse
     /// </summary>
     public static string? ClaimedPathOf(string responseBody)
     {
-        using var document = JsonDocument.Parse(responseBody);
+        JsonDocument parsed;
+        try
+        {
+            parsed = JsonDocument.Parse(responseBody);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+
+        using var document = parsed;
         if (document.RootElement.ValueKind != JsonValueKind.Object)
         {
             return null;
