@@ -15,7 +15,7 @@ public readonly record struct ReconcileSweepHoldStep(
     /// revised host remains open. Newly captured or post-capture-undrained edits
     /// remain above and drive continuation themselves.
     /// </summary>
-    public bool NeedsDrainContinuation => Holds && !HeldForRootPostOnly;
+    public bool NeedsDrainContinuation => Holds && HeldForRootPostOnly;
 }
 
 /// <summary>
