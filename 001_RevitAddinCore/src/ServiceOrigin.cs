@@ -129,7 +129,8 @@ public static class ServiceOrigin
     }
 
     static bool IsSiblingOrSelf(Uri target, Uri configured) =>
-        string.Equals(target.IdnHost, configured.IdnHost, StringComparison.OrdinalIgnoreCase)
+        (string.Equals(target.IdnHost, configured.IdnHost, StringComparison.OrdinalIgnoreCase)
+         && target.Port == configured.Port)
         || IsSibling(target, configured);
 
     static bool IsSibling(Uri target, Uri configured)
