@@ -107,11 +107,19 @@ public static class StairTypeParamPlan
             }
             // Values are compared by exact equality, with no tolerance, so 0.02 and 0.0200001
             // produce a note.
-            if (flight.NosingProjectionMeters is not null && nosing != flight.NosingProjectionMeters)
+            if (nosing is null)
+            {
+                nosing = flight.NosingProjectionMeters;
+            }
+            else if (flight.NosingProjectionMeters is not null && nosing != flight.NosingProjectionMeters)
             {
                 notes.Add($"nosing_projection: kept {nosing}m, " + $"dropped {flight.NosingProjectionMeters}m from later flight");
             }
-            if (flight.RiserKind is not null && riserKind != flight.RiserKind)
+            if (riserKind is null)
+            {
+                riserKind = flight.RiserKind;
+            }
+            else if (flight.RiserKind is not null && riserKind != flight.RiserKind)
             {
                 notes.Add($"riser_kind: kept {riserKind}, " + $"dropped {flight.RiserKind} from later flight");
             }
