@@ -39,6 +39,9 @@ public sealed class UpdateNoticeVisibility {
             return UpdateNoticePresentation.Updating;
         }
 
+        if (_requestedSince.HasValue && _shownSince.HasValue) {
+            _shownSince = now;
+        }
         _requestedSince = null;
         if (_shownSince is { } shownSince && now - shownSince < UpdatedHold) {
             return UpdateNoticePresentation.Updated;
