@@ -10,9 +10,7 @@ public static class WallHostedPlacement
         command.OriginXMeters,
         command.OriginYMeters,
         command.OriginZMeters + (command.IsWindow ? command.SillHeightMeters : 0),
-        command.LevelElevationMeters is { } levelElevationMeters
-            ? levelElevationFeet
-            : 0);
+        levelElevationFeet);
 
     /// <summary>The opening's sill height — its world origin/sill lift above its resolved host level's elevation.</summary>
     /// <param name="levelElevationFeet">From the resolved Revit level, exactly as <see cref="OpeningWorldPoint"/> takes it.</param>
