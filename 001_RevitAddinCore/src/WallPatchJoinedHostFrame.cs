@@ -38,10 +38,10 @@ public static class WallPatchJoinedHostFrame
         bool parallel = Math.Abs(gAcross) <= ToleranceMeters &&
                         Math.Abs(hAcross) <= ToleranceMeters &&
                         hAlong - gAlong > ToleranceMeters;
-        // An end counts when it meets the written end within 1e-6 m, or when it is joined, however
-        // far it lies.
-        bool startInside = Math.Abs(gAlong) <= ToleranceMeters || startJoined;
-        bool endInside = Math.Abs(hAlong - length) <= ToleranceMeters || endJoined;
+        // An end counts when it meets the written end within 1e-6 m, or when it is joined and lies
+        // at or beyond that end, however far.
+        bool startInside = Math.Abs(gAlong) <= ToleranceMeters || (startJoined && gAlong <= ToleranceMeters);
+        bool endInside = Math.Abs(hAlong - length) <= ToleranceMeters || (endJoined && hAlong >= length - ToleranceMeters);
 
         // Only the four endpoints come from the written frame; every other native field stays.
         return parallel && startInside && endInside
