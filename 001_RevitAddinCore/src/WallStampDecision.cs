@@ -97,16 +97,17 @@ public static class WallIfcStampPlan
     /// </summary>
     private static List<StampWrite> ChangedValues(WallStampFacts facts)
     {
-        // A null fidelity issue is compared and written as empty text.
+        // A null fidelity issue or profile is compared and written as empty text.
         var fidelityIssue = facts.Projection.FidelityIssue ?? string.Empty;
+        var encodedProfile = facts.Projection.EncodedProfile ?? string.Empty;
         // With no encoded profile the run length is stamped as 0.
-        var runLengthFeet = facts.Projection.EncodedProfile.Length > 0 ? facts.RunLengthMeters : 0.0;
+        var runLengthFeet = encodedProfile.Length > 0 ? facts.RunLengthMeters : 0.0;
         var writes = new List<StampWrite>();
 
         // Null parameter text counts as empty, so null against an empty profile is not a change.
-        if ((facts.Profile.Text ?? string.Empty) != facts.Projection.EncodedProfile)
+        if ((facts.Profile.Text ?? string.Empty) != encodedProfile)
         {
-            writes.Add(new StampWrite(ProfileParameter, facts.Projection.EncodedProfile, 0.0));
+            writes.Add(new StampWrite(ProfileParameter, encodedProfile, 0.0));
         }
 
         if ((facts.ProfileStatus.Text ?? string.Empty) != fidelityIssue)
