@@ -205,7 +205,7 @@ public sealed record WindowWell : WireEntityData, IHasIfcGlobalId, IHasPhaseCrea
     /// </summary>
     public bool Equals(WindowWell? other)
     {
-        return (this == other || (base.Equals(other: (WireEntityData?)other)
+        return ((object)this == other || (base.Equals(other: (WireEntityData?)other)
             && global::System.Collections.Generic.EqualityComparer<RevitAddin.Core.Wire.Length>.Default.Equals(DepthBelowSill, other.DepthBelowSill)
             && global::System.Collections.Generic.EqualityComparer<RevitAddin.Core.Wire.FamilyType?>.Default.Equals(FamilyType, other.FamilyType)
             && global::System.Collections.Generic.EqualityComparer<RevitAddin.Core.Wire.TypeProvenance?>.Default.Equals(FamilyTypeProvenance, other.FamilyTypeProvenance)
