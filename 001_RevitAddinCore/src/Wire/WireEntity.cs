@@ -61,7 +61,7 @@ public sealed record WireEntity
     }
     public bool Equals(WireEntity? other)
     {
-        return (this == other || (other != null
+        return ((object)this == other || (other is not null
             && EqualityContract == other.EqualityContract
             && global::System.Collections.Generic.EqualityComparer<global::System.Text.Json.JsonElement>.Default.Equals(Data, other.Data)
             && global::System.Collections.Generic.EqualityComparer<string?>.Default.Equals(Name, other.Name)
