@@ -77,8 +77,8 @@ public class PanoStorage
         var schema_v1 = Schema.Lookup(schemaGuid_v1);
         var schema_v2 = Schema.Lookup(schemaGuid_v2);
 
-        // When v2 is registered, v1 is never consulted, even for an element that only has v1 data.
-        if (schema_v2 != null)
+        // v1 is consulted when the element holds no v2 data.
+        if (schema_v2 != null && element.GetEntity(schema_v2)?.IsValid() == true)
         {
             var entity = element.GetEntity(schema_v2);
             if (entity == null)
