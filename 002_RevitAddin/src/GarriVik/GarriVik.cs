@@ -250,8 +250,8 @@ namespace GarriVik
             // point-cloud checks run.
             return
                 selectedCategories != null && selectedCategories.Size > 0 &&
-                PointStreamApp.Instance.m_renderSettingsViewModel.HasRenderModeOverride &&
-                PointStreamApp.Instance.m_renderSettingsViewModel.RenderModeOverride == RenderMode.NormalsColor &&
+                PointStreamApp.Instance.m_renderSettingsViewModel?.HasRenderModeOverride == true &&
+                PointStreamApp.Instance.m_renderSettingsViewModel?.RenderModeOverride == RenderMode.NormalsColor &&
                 AvailabilityPredicates.IsPointCloudEnvironment(applicationData);
         }
     }
@@ -260,8 +260,8 @@ namespace GarriVik
         public bool IsCommandAvailable(Autodesk.Revit.UI.UIApplication applicationData, CategorySet selectedCategories)
         {
             return
-                PointStreamApp.Instance.m_renderSettingsViewModel.HasRenderModeOverride &&
-                PointStreamApp.Instance.m_renderSettingsViewModel.RenderModeOverride == RenderMode.NormalsColor &&
+                PointStreamApp.Instance.m_renderSettingsViewModel?.HasRenderModeOverride == true &&
+                PointStreamApp.Instance.m_renderSettingsViewModel?.RenderModeOverride == RenderMode.NormalsColor &&
                 AvailabilityPredicates.IsPointCloudEnvironment(applicationData);
         }
     }
