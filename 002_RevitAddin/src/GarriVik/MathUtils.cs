@@ -81,15 +81,22 @@ namespace GarriVik
             double trace = m[0, 0] + m[1, 1] + m[2, 2];
             // Axis-angle from a rotation matrix: trace = 1 + 2cos(angle); for a 90 degree turn
             // about Z the trace is 1 and the angle is pi/2.
-            double angle = Math.Acos((trace - 1) / 2);
+            double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0, (trace - 1) / 2)));
             double sin_theta = Math.Sin(angle);
 
             // Near 0 or pi the axis formula divides by a tiny sine, so this branch returns angle 0
-            // about X for both cases.
+            // about X near 0, and reads the axis from the symmetric part near pi.
             if (Math.Abs(sin_theta) < 1e-6)
             {
-                // No rotation (or very small angle), return identity orientation
-                decomposed.Rotation = (XYZ.BasisX, 0);
+                if (angle < Math.PI / 2)
+                {
+                    // No rotation (or very small angle), return identity orientation
+                    decomposed.Rotation = (XYZ.BasisX, 0);
+                }
+                else
+                {
+                    decomposed.Rotation = (HalfTurnAxis(m), angle);
+                }
             } else
             {
                 // Calculate axis of rotation
@@ -103,6 +110,17 @@ namespace GarriVik
             }
 
             return decomposed;
+        }
+
+        private static XYZ HalfTurnAxis(double[,] m)
+        {
+            // For a half turn m = 2*n*n^T - I; read n from the row with the largest diagonal.
+            int i = m[0, 0] >= m[1, 1] && m[0, 0] >= m[2, 2] ? 0 : (m[1, 1] >= m[2, 2] ? 1 : 2);
+            double[] n = new double[3];
+            n[i] = Math.Sqrt(Math.Max(0, (m[i, i] + 1) / 2));
+            for (int j = 0; j < 3; j++)
+                if (j != i) n[j] = (m[i, j] + m[j, i]) / (4 * n[i]);
+            return new XYZ(n[0], n[1], n[2]).Normalize();
         }
 
         // Struct to hold the decomposed transformation components
