@@ -14,7 +14,7 @@ namespace GarriVik;
 /// Moves the project survey point so it lines up with the reference frame of a point cloud the user
 /// picks.
 /// </summary>
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 public class SetSurveyPointCmd: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
@@ -65,7 +65,7 @@ public class SetSurveyPointCmd: IExternalCommand
                 message = "No project Location available";
                 return Result.Failed;
             }
-            // The command is declared read-only, so this manual transaction is what lets the
+            // The command is declared manual, so this transaction is what lets the
             // project location be changed.
             using (Transaction tx = new Transaction(uiDoc.Document, "Move survey point"))
             {

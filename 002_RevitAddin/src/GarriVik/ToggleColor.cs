@@ -24,28 +24,28 @@ public static class ToggleColorCmdHelper
     }
 }
 
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 public class ToggleColorRgb: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) =>
         ToggleColorCmdHelper.SetRenderMode(commandData, RenderMode.RGB);
 }
 
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 public class ToggleColorNormal: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) =>
         ToggleColorCmdHelper.SetRenderMode(commandData, RenderMode.Normal);
 }
 
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 public class ToggleColorCloud: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) =>
         ToggleColorCmdHelper.SetRenderMode(commandData, RenderMode.Cloud);
 }
 
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 public class ToggleColorXray: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) =>

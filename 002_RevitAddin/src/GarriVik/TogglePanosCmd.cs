@@ -12,7 +12,7 @@ namespace GarriVik;
 /// <summary>
 /// Flips panorama visibility and saves the render settings so the new state is stored.
 /// </summary>
-[Transaction(TransactionMode.ReadOnly)]
+[Transaction(TransactionMode.Manual)]
 class TogglePanosCmd: IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
