@@ -391,7 +391,7 @@ internal static class RevitCreatorSupport
 
     /// <summary>Whether the view's phase parameter is the phase — "invalid" is not a phase.</summary>
     internal static bool IsViewOnPhase(View view, ElementId phaseId) =>
-        phaseId != ElementId.InvalidElementId && view.get_Parameter(BuiltInParameter.VIEW_PHASE_FILTER)?.AsElementId() == phaseId;
+        phaseId != ElementId.InvalidElementId && view.get_Parameter(BuiltInParameter.VIEW_PHASE)?.AsElementId() == phaseId;
 
     /// <summary>WallTypes are collected once per pass; a re-add path must
     /// <see cref="RegisterWallType"/> what it creates or stays stale.</summary>
