@@ -174,7 +174,12 @@ internal static class RevitDrawingCreatorAnnotations
             return new Reference(plane);
         if (element is FamilyInstance fi)
         {
-            var familyReference = ResolveFamilyReference(fi);
+            // A line closer to the facing direction than to the hand direction measures across the
+            // front/back reference, any other across the left/right one; a missing one falls to the
+            // geometry search.
+            var familyReference = Math.Abs(fi.HandOrientation.DotProduct(lineDir)) < Math.Abs(fi.FacingOrientation.DotProduct(lineDir))
+                ? CenterReference(fi, FamilyInstanceReferenceType.CenterFrontBack)
+                : CenterReference(fi, FamilyInstanceReferenceType.CenterLeftRight);
             if (familyReference is not null) return familyReference;
         }
         // Non-visible objects are included so hidden reference geometry can also be dimensioned.
@@ -183,14 +188,10 @@ internal static class RevitDrawingCreatorAnnotations
         return geom is null ? null : ResolveGeometryReference(geom, lineDir);
     }
 
-    private static Reference? ResolveFamilyReference(FamilyInstance fi)
+    private static Reference? CenterReference(FamilyInstance fi, FamilyInstanceReferenceType type)
     {
-        // The center left/right reference is preferred, then center front/back. If neither exists,
-        // null falls through to the geometry search.
-        var centerLeftRight = fi.GetReferences(FamilyInstanceReferenceType.CenterLeftRight);
-        if (centerLeftRight.Count > 0) return centerLeftRight[0];
-        var centerFrontBack = fi.GetReferences(FamilyInstanceReferenceType.CenterFrontBack);
-        return centerFrontBack.Count > 0 ? centerFrontBack[0] : null;
+        var references = fi.GetReferences(type);
+        return references.Count > 0 ? references[0] : null;
     }
 
     private static Reference? ResolveGeometryReference(GeometryElement geom, XYZ lineDir)
