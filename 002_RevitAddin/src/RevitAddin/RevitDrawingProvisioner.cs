@@ -311,7 +311,10 @@ internal sealed class RevitDrawingProvisioner : IDisposable
         DataStorage? writtenStorage = null;
         NativeDrawingReceipt? writtenReceipt = null;
         var entered = false;
-        var result = preservation.ExecuteDrawing(request, () =>
+        NativeDrawingResult result;
+        try
+        {
+        result = preservation.ExecuteDrawing(request, () =>
         {
             // Set first, so any exception from here on is reported as possibly effective.
             entered = true;
@@ -341,7 +344,11 @@ internal sealed class RevitDrawingProvisioner : IDisposable
                 primary, placements, writtenStorage, writtenReceipt);
             return ResultWithBounds("created", null, writtenReceipt, primary);
         });
-        writeEntered = entered;
+        }
+        finally
+        {
+            writeEntered = entered;
+        }
         storage = writtenStorage;
         receipt = writtenReceipt;
         return result;
