@@ -41,10 +41,10 @@ internal static partial class RevitFamilyParams
     /// <summary>Measures a batch of inactive family types in ONE rolled-back edit. A type
     /// Revit cannot activate keeps <c>null</c> (a genuine miss). A type Revit refuses
     /// yields <c>allMeasured = false</c> so the caller stops instead of advancing past a
-    /// type that has not been measured. <c>allMeasured = false</c> also when the document
-    /// could not be measured at all – an open edit, a read-only document, or a refusal of
-    /// the write guard: everything <paramref name="symbolIds"/> names that is not already
-    /// remembered is then owed.</summary>
+    /// type that has not been measured. A document that cannot be measured at all – an open
+    /// edit, a read-only document, or a refusal of the write guard – answers the remembered
+    /// readings with <c>allMeasured</c> true: the rest is owed, and measured once writes are
+    /// authorized.</summary>
     internal static IReadOnlyDictionary<long, double[]> MeasureInactivePlanBounds(
         Document document, IEnumerable<long> symbolIds, int maxTypesToMeasure, out bool allMeasured)
     {
@@ -484,7 +484,7 @@ internal static partial class RevitFamilyParams
                 || OpeningSymbolSelection.FitDoor(catalogued.Mechanism, catalogued.PanelCount.Value,
                     native.Mechanism, native.PanelCount) == OperationFit.None))
             return catalogued;
-        return DoorOperationToken.Unfuse(null);
+        return native;
     }
 
     private static DoorOperationFacts ReadNativeOperation(FamilySymbol symbol)
