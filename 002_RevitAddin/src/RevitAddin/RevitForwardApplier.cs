@@ -3424,7 +3424,6 @@ public sealed class RevitForwardApplier : IExternalEventHandler
         string? documentKey = pass.DocumentKey;
         IReadOnlyList<AppliedElement> applied = written.Applied;
         ModelSnapshot? passSnapshot = written.PassSnapshot;
-        ObserveTheDesignThatWaited();
         if (document is not null
             && documentKey is not null
             && applyGroup is not null
