@@ -74,9 +74,9 @@ internal static class RevitIfcOpeningIdentityProjection
             var types = new List<string>();
             types.AddRange(byTag[Tag(identity)].Select(product => product.TypeName));
             var match = ExportedProductRule.Match(types, null);
-            // Only identities whose tagged products yield no match are stamped; the others are
-            // reported as misses.
-            if (match == ExportedProductMatch.None) generalOpenings.Add(identity);
+            // Only identities whose tag resolves to exactly one exported opening are stamped; the
+            // others are reported as misses.
+            if (types.Count == 1) generalOpenings.Add(identity);
             else misses.Add(new(identity.NativeId, match));
         }
         if (generalOpenings.Count == 0)
