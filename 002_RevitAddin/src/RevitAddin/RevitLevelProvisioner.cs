@@ -189,8 +189,10 @@ internal sealed class RevitLevelProvisioner
             _log.Warning(
                 "forward apply: DSL story '{Name}' gets its own level '{Derived}' at {Elevation}m: the level '{Holder}' at {HolderElevation}m holds its name and FennoRa does not own it",
                 held.Spec.Name.Value, derived, held.Spec.ElevationMeters, held.Holder.Name, held.Holder.ElevationMeters);
-            Report(intents, LevelUpdateFindings.NameDerived(
-                held.Spec.DslName, held.Spec.ElevationMeters, derived, held.Holder.ElevationMeters));
+            var derivedFinding = LevelUpdateFindings.NameDerived(
+                held.Spec.DslName, held.Spec.ElevationMeters, derived, held.Holder.ElevationMeters);
+            Report(intents, derivedFinding);
+            standingNow.Add(derivedFinding.Key);
         }
 
         // While levels are held out, the conflicts already standing are kept
