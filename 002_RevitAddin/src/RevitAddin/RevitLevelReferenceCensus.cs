@@ -245,7 +245,7 @@ internal sealed class RevitLevelReferenceCensus
         // A kept plan is refused with its own reason instead of
         // dissolving into the count.
         var referencing = _index.Referencing(level.Id.Value)
-            .Where(id => !movesInPlace || (!_plansKeptForPersonsWork.ContainsKey(id) && (owned == null || !_index.Rides(id, owned)))).ToArray();
+            .Where(id => !movesInPlace || _plansKeptForPersonsWork.ContainsKey(id) || owned == null || !_index.Rides(id, owned)).ToArray();
         if (referencing.Length == 0) return null;
         // Reasons for kept plans come first, in plan id order, followed by one line for everything
         // else.
