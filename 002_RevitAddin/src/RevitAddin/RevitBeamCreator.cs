@@ -120,6 +120,7 @@ public sealed class RevitBeamCreator
                 {
                     _inapplicableIntents?.Report(FramingSectionAxis.PlacementFailedFinding(command.SourceName, sectionAxisRefusal));
                     _log.Warning("forward apply: beam {Beam} not placed: {Reason}", command.SourceName, sectionAxisRefusal);
+                    RevitCreatorSupport.InvalidateTypes();
                     return CreateResult.Failed;
                 }
                 RevitFireRating.ApplyRequired(instance, command, _inapplicableIntents);
@@ -129,7 +130,7 @@ public sealed class RevitBeamCreator
                 // Any status other than Committed means nothing from this transaction stays in the
                 // document.
                 var status = trans.Commit();
-                if (status != TransactionStatus.Committed) { ReportCurveInapplicable(command, axisKind, RevitCreatorSupport.DescribeRollback(trans, status)); _log.Warning("forward apply: beam {Beam} not committed (status={Status})", command.SourceName, status); return CreateResult.Failed; }
+                if (status != TransactionStatus.Committed) { ReportCurveInapplicable(command, axisKind, RevitCreatorSupport.DescribeRollback(trans, status)); _log.Warning("forward apply: beam {Beam} not committed (status={Status})", command.SourceName, status); RevitCreatorSupport.InvalidateTypes(); return CreateResult.Failed; }
             }
             // Clean reports are filed only after a successful commit, so a rolled-back beam never
             // clears earlier findings.
@@ -144,6 +145,7 @@ public sealed class RevitBeamCreator
             // curve-inapplicable record.
             ReportCurveInapplicable(command, axisKind, ex.Message);
             _log.Error(ex, "forward apply: beam creation failed for {Beam}", command.SourceName);
+            RevitCreatorSupport.InvalidateTypes();
             return CreateResult.Failed;
         }
     }

@@ -221,6 +221,7 @@ public sealed class RevitColumnCreator
                     var familyName = placedSymbol.Family.Name;
                     var typeName = placedSymbol.Name;
                     columnTransaction.RollBack();
+                    RevitCreatorSupport.InvalidateTypes();
                     _log.Warning("forward apply: column {Column} refused: '{Family} : {Type}' measured {Actual}, not {Requested}",
                         command.SourceName, familyName, typeName, sectionRefusal.Actual, sectionRefusal.Requested);
                     return CreateResult.HeldOutWith(sectionRefusal);
@@ -234,6 +235,7 @@ public sealed class RevitColumnCreator
                     _log.Warning("forward apply: column {Column} not committed (status={Status}; unowned elements at the join: {Unowned})",
                         command.SourceName, placementStatus,
                         string.Join(",", joinSuppressor.LastUnownedJoinElementIds));
+                    RevitCreatorSupport.InvalidateTypes();
                     return CreateResult.Failed;
                 }
             }
@@ -248,6 +250,7 @@ public sealed class RevitColumnCreator
             // Any exception maps to Failed. The using block has already disposed the transaction,
             // which rolls back an uncommitted one.
             _log.Error(failureReport, "forward apply: column creation failed for {Column}", command.SourceName);
+            RevitCreatorSupport.InvalidateTypes();
             return CreateResult.Failed;
         }
     }

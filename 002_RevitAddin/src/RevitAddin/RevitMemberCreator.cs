@@ -203,6 +203,7 @@ public sealed class RevitMemberCreator
                         "forward apply: member {Member} not placed: {Reason}",
                         command.SourceName,
                         placementFailure);
+                    RevitCreatorSupport.InvalidateTypes();
                     return CreateResult.Failed;
                 }
                 RevitFireRating.ApplyRequired(
@@ -232,6 +233,7 @@ public sealed class RevitMemberCreator
                     _log.Warning(
                         "forward apply: member {Member} not committed (status={Status})",
                         command.SourceName, status);
+                    RevitCreatorSupport.InvalidateTypes();
                     return CreateResult.Failed;
                 }
             }
@@ -259,6 +261,7 @@ public sealed class RevitMemberCreator
             // with the host message as the curve reason.
             ReportCurveInapplicable(command, requestedKind, ex.Message);
             _log.Error(ex, "forward apply: member creation failed for {Member}", command.SourceName);
+            RevitCreatorSupport.InvalidateTypes();
             return CreateResult.Failed;
         }
     }
