@@ -133,9 +133,9 @@ internal sealed partial class RevitNativePreservation
             ?? throw new InvalidOperationException("Earlier creations require complete native effect evidence.");
         var result = new HashSet<long>();
         foreach (long id in modified) result.Add(id);
-        // The existence lookup runs only for ids the predicate does not already accept.
+        // The existence lookup runs only for ids the predicate accepts.
         foreach (long id in audit.ModifiedIds.Where(id => addedOrFrozenBeforeThisStep(id)
-            || EarlierCreationStillExists(id))) result.Add(id);
+            && EarlierCreationStillExists(id))) result.Add(id);
         return result;
     }
 
