@@ -380,7 +380,7 @@ internal sealed partial class RevitNativePreservation
         tree.Elements.Where(row => !Removed(row.Id, deletable))
             .Select(row => FreezeObservedElement(bwc.GetElement(new ElementId(row.Id))!,
                 row.Fields, row.RailPath, tree.RegeneratedNeighbor))
-            .Concat(tree.Types.Keys.Select(id =>
+            .Concat(tree.Types.Keys.Where(id => !Removed(id, deletable)).Select(id =>
                 Freeze(bwc.GetElement(new ElementId(id))!, ReadFullCached)))
             .ToArray();
 }
