@@ -685,7 +685,7 @@ internal static class RevitRectangularFramingFamily
             // This is written only when the template carries it and it is writable; otherwise the
             // step goes on without it.
             var diameterParameter = manager.get_Parameter(
-                global::Autodesk.Revit.DB.BuiltInParameter.STRUCTURAL_SECTION_SHAPE);
+                global::Autodesk.Revit.DB.BuiltInParameter.STRUCTURAL_SECTION_COMMON_DIAMETER);
             if (diameterParameter is not null
                 && !diameterParameter.IsReadOnly)
             {
