@@ -420,8 +420,8 @@ internal sealed class RevitReplacementProtection
         // This is overridable only for the two mirrorable ids, and only when they hold non-empty
         // text.
         var overridable = p.Id.Value is (-1001203L or -1010106L) && !string.IsNullOrEmpty(p.AsString());
-        // The cast reads APIObject's IsReadOnly rather than Parameter's member of the same name.
-        return new(p.HasValue, source, ((APIObject)p).IsReadOnly,
+        // This reads Parameter's own IsReadOnly, not APIObject's member of the same name.
+        return new(p.HasValue, source, p.IsReadOnly,
             RevitIfcPsetParameters.IsIntegrationParameter(p), associatedGlobal, overridable);
     }
 
