@@ -93,7 +93,7 @@ internal static class RevitSavedCheckpointAdditions
         && wall.DesignOption is null
         && wall.GetEntitySchemaGuids().Count == 0
         && wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.AsDouble() == 0d
-        && wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsInteger() == 0
+        && wall.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() == 0d
         && wall.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM)?.AsInteger() == 0
         && WallUtils.IsWallJoinAllowedAtEnd(wall, 0)
         && WallUtils.IsWallJoinAllowedAtEnd(wall, 1);
