@@ -285,10 +285,13 @@ public sealed class RevitStairCreator
             options.SetClearAfterRollback(true);
             tx.SetFailureHandlingOptions(options);
 
-            // The stairs type's ownership flag is not used here. Whether parameters are written
-            // depends only on the run type's ownership.
-            var (stairsType, _) = ResolveStairsType(doc, baseType, stairName);
-            var (runType, runTypeOwned) = ResolveRunType(doc, stairsType, stairName);
+            // A shared stairs type is never repointed, so its run type is used as it stands and
+            // counts as not owned. Whether parameters are written depends on the run type's
+            // ownership.
+            var (stairsType, stairsTypeOwned) = ResolveStairsType(doc, baseType, stairName);
+            var (runType, runTypeOwned) = stairsTypeOwned
+                ? ResolveRunType(doc, stairsType, stairName)
+                : (doc.GetElement(stairsType.RunType) as StairsRunType, false);
             if (runType is null)
             {
                 _log.Warning(
@@ -1839,8 +1842,10 @@ public sealed class RevitStairCreator
         double stairRiseFeet,
         string stairName)
     {
-        // The authored origin Z is added to the flight's base level elevation.
-        var baseFeet = Feet(flight.BaseLevelElevationMeters + flight.OriginZMeters);
+        // The authored origin Z is added to the flight's base level elevation, and the result is
+        // made relative to the stair's base, as the run's top is.
+        var stairBaseFeet = doc.GetElement(stairsId) is Stairs owner ? owner.BaseElevation : 0;
+        var baseFeet = Feet(flight.BaseLevelElevationMeters + flight.OriginZMeters) - stairBaseFeet;
         var center = new XYZ(Feet(flight.CenterXMeters), Feet(flight.CenterYMeters), baseFeet);
         // The radius reaches the middle of the run width: a 0.5 m inner radius and a 1.0 m width
         // give 1.0 m.
