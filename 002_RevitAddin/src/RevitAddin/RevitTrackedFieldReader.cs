@@ -346,7 +346,7 @@ public sealed class RevitTrackedFieldReader : ITrackedFieldReader
             }
             // Hole loops are skipped entirely; only the outer loop becomes the polygon.
             var ring = loops[outer.Value].Cast<Edge>()
-                .Select(edge => BoundaryPointValue(edge.AsCurve().GetEndPoint(0), coveringFrame))
+                .Select(edge => BoundaryPointValue(edge.AsCurveFollowingFace(face).GetEndPoint(0), coveringFrame))
                 .ToList<object>();
             sink.Add(new(key, field, new Dictionary<string, object?> { ["vertices"] = ring }));
             return true;
