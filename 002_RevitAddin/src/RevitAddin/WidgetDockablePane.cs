@@ -837,7 +837,7 @@ public sealed partial class WidgetDockablePane : IDisposable
             // after another document's hold logs it again.
             _lastLoggedOperationHold = notice;
             var incarnation = _attachedDocument is not null && _attachedDocument.IsValidObject &&
-                ReferenceEquals(document, _attachedDocument)
+                document.Equals(_attachedDocument)
                 ? _projectContextActivation.DocumentIncarnation
                 : null;
             if (incarnation is null) return;
