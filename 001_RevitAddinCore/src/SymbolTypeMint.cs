@@ -1,155 +1,192 @@
+using System.Text.RegularExpressions;
+
 namespace RevitAddin.Core;
 
 /// <summary>
-/// What <see cref="SymbolMintDecision.Decide"/> decided to do about one placement request against
-/// one inventoried catalog. The caller owns every impure step and carries out the decision.
-/// </summary>
-/// <param name="Action">
-/// The decision itself. The options are: reuse an existing sufficient type, mint a new one, or
-/// substitute the chosen closest type without touching its name.
-/// </param>
-/// <param name="Base">
-/// The inventory row the decision acts on. For <see cref="SymbolAction.PlaceExisting"/> and
-/// <see cref="SymbolAction.Substitute"/>, this is the type to use. For
-/// <see cref="SymbolAction.Mint"/>, this is the type the new one is duplicated from.
-/// </param>
-/// <param name="MintedName">
-/// For <see cref="SymbolAction.Mint"/>, the display name of the new type. For every other action,
-/// this is <c>Base.Name</c>.
-/// </param>
-/// <param name="Writes">The parameter writes the new type needs. Empty for every action except Mint.</param>
-/// <param name="ISection">The requested I/C-section for a mint; otherwise <see langword="null"/>.</param>
-public sealed record SymbolPlan(
-    SymbolAction Action,
-    OpeningSymbolInfo Base,
-    string MintedName,
-    IReadOnlyList<SymbolParamWrite> Writes,
-    ISectionDimensions? ISection = null);
-
-/// <summary>
-/// The pure decision between reusing, substituting and minting a type. Nothing here touches the
-/// Revit API. The input is an already-ranked candidate list (<see cref="OpeningSymbolInspector.Rank"/>).
-/// </summary>
-public static class SymbolMintDecision
+/// The derivative type's name — one naming law, three readers.
+///
+/// An answer MINTS a type for a size its family has no type of. The name carries
+/// the size it was minted at, so the builder, the name minter and the incumbent
+/// chooser must form the same name for the same family: every disagreement among
+/// them makes a request pass mint the same type again.
+///
+/// The name is BUILT. A size-only derivative is named "Type (size)". A mint that
+/// carries BOTH size drivers is named "Type (size1 x size2)": the first size is
+/// the width driver, the next is the height, and a third size may follow them.
+///
+/// A MECHANISM and an I-section override ride after the size.
+///</summary>
+public static partial class SymbolTypeMint
 {
     /// <summary>
-    /// Walks <paramref name="ranked"/> in its given order. It returns
-    /// <see cref="SymbolAction.PlaceExisting"/> for the first candidate that needs no parameter
-    /// writes to satisfy every requested dimension.
-    /// <para>
-    /// If no candidate qualifies, the result is <see cref="SymbolAction.Mint"/> based on the first
-    /// ranked candidate. It is <see cref="SymbolAction.Substitute"/> instead when
-    /// <paramref name="mintAllowed"/> is <see langword="false"/>, or when the minted name would
-    /// merely spell the base name again.
-    /// </para>
-    /// <para>
-    /// An empty ranking returns <see langword="null"/>, never a <see cref="SymbolPlan"/>.
-    /// </para>
+    /// Names a type for the loaded symbol. The size payload carries the width, the
+    /// height or both, in inches or millimetres, and a third size where both drivers
+    /// and a third dimension are given. A non-default OPERATION and an explicit
+    /// I-SECTION override ride after the size. Pass no size and the base name comes
+    /// back with no size suffix.
+    ///
+    /// A width-only request names its type at the width, and a height-only request
+    /// at the height; a request naming BOTH drivers names ONE type at both, so a
+    /// name says the whole size of the slot the model then builds.
     /// </summary>
-    /// <param name="requestedWidthM">The caller's requested width, in meters.</param>
-    /// <param name="requestedHeightM">The caller's requested height, in meters.</param>
-    /// <param name="ranked">The ranked candidates for the target category.</param>
-    /// <param name="mintAllowed">Whether the caller allows a new type to be duplicated.</param>
-    /// <param name="requestedOperation">
-    /// Optional operation that goes into the minted name. When blank, that part of the name is left off.
-    /// </param>
-    /// <param name="requestedISection">
-    /// Optional I/C-section request. It is compared against each candidate's section and is used in
-    /// the minted name.
-    /// </param>
-    public static SymbolPlan? Decide(
-        double requestedWidthM,
-        double requestedHeightM,
-        IReadOnlyList<OpeningSymbolInfo> ranked,
-        bool mintAllowed,
-        string requestedOperation = "",
-        ISectionDimensions? requestedISection = null,
-        bool inches = false,
-        double? requestedDepthM = null)
+    public static string MintTypeName(string baseTypeName, double widthMeters, double heightMeters, string operation = "",
+        ISectionDimensions? iSection = null, bool inches = false, double thirdMeters = 0.0)
     {
-        // A null ranking throws; only an empty ranking yields null.
-        ArgumentNullException.ThrowIfNull(ranked);
-
-        double secondSuffix = SymbolTypeMint.SecondSuffixMeters(requestedHeightM, requestedDepthM);
-        double thirdSuffix = SymbolTypeMint.ThirdSuffixMeters(
-            requestedHeightM,
-            requestedDepthM);
-
-        if (ranked.Count == 0)
+        // A width or height of zero or less counts as not given. With neither given the payload is
+        // empty, and the operation and I-section below are then skipped too, leaving the base name
+        // unsuffixed.
+        var size = SizePayload(widthMeters > 0 ? widthMeters : null, heightMeters > 0 ? heightMeters : null, inches);
+        // A third size is written only when width, height and third are all positive. A width-only
+        // or height-only mint never carries one.
+        if (widthMeters > 0 && heightMeters > 0 && thirdMeters > 0)
         {
-            return null;  // Empty catalog — never a SymbolPlan.
+            // The millimetre payload ends in a single "mm", so it is cut off, the third size is
+            // joined with "x", and the unit is put back once at the end. That is the shape the
+            // suffix pattern reads.
+            size = inches
+                ? $"{size} x {MintedTypeName.Inches(thirdMeters)}"
+                : $"{size[..^2]}x{MintedTypeName.Millimeters(thirdMeters)}mm";
         }
-
-        // Check every candidate in order before substituting or minting. A later candidate may
-        // already carry the requested size even when the first one doesn't.
-        foreach (OpeningSymbolInfo candidate in ranked)
+        // The operation rides only on a sized name. Any word NamesAMechanism accepts must also be
+        // in the operation list of both patterns below, or a minted name stops being recognised
+        // and the type is minted again.
+        if (size.Length > 0 && DoorPanelOperations.NamesAMechanism(operation))
         {
-            // Zero writes means no requested dimension or section differs from this candidate. The
-            // earliest such candidate wins, so the ranking order breaks ties.
-            if (SatisfiedWrites(candidate).Count == 0)
-            {
-                return new SymbolPlan(
-                    SymbolAction.PlaceExisting,
-                    candidate,
-                    candidate.Name,
-                    Array.Empty<SymbolParamWrite>());
-            }
+            size = $"{size}, {operation}";
         }
-
-        // Past the loop every candidate needs at least one write, and the top-ranked one becomes
-        // the base.
-        OpeningSymbolInfo base_ = ranked[0];
-        // Substitute plans no writes, so the placed type keeps its own size even though it differs
-        // from the request.
-        if (!mintAllowed)
+        if (size.Length > 0 && iSection is not null)
         {
-            return new SymbolPlan(
-                SymbolAction.Substitute,
-                base_,
-                base_.Name, // Substitute keeps the chosen type name.
-                Array.Empty<SymbolParamWrite>());
+            size = $"{size}, {iSection.MintSuffixIn(inches)}";
         }
-
-        // The name is built before the spelling check, but it is only used when a Mint is
-        // returned.
-        var mintedName = SymbolTypeMint.MintTypeName(
-            base_.Name,
-            requestedWidthM,
-            secondSuffix,
-            requestedOperation,
-            requestedISection,
-            inches,
-            thirdSuffix);
-        // When this check holds, no new type is minted. The base is used as-is with no writes, the
-        // same as the no-mint path.
-        if (SymbolTypeMint.IsEitherSpelling(base_.Name, base_.Name, requestedWidthM, secondSuffix, requestedOperation, requestedISection, thirdSuffix))
-        {
-            return new SymbolPlan(
-                SymbolAction.Substitute,
-                base_,
-                base_.Name,
-                Array.Empty<SymbolParamWrite>());
-        }
-
-        // Writes is never empty here: base_ failed the zero-write check in the loop, and Plan is
-        // pure for the same inputs. Only a Mint carries the requested section.
-        return new SymbolPlan(
-            SymbolAction.Mint,
-            base_,
-            mintedName,
-            SatisfiedWrites(base_),
-            requestedISection);
-
-        // The writes needed to bring a candidate up to the requested width, height, depth and section.
-        IReadOnlyList<SymbolParamWrite> SatisfiedWrites(OpeningSymbolInfo candidate) =>
-            SymbolParamPlan.Plan(
-                requestedWidthM: requestedWidthM,
-                requestedHeightM: requestedHeightM,
-                currentWidthM: candidate.WidthMeters,
-                currentHeightM: candidate.HeightMeters,
-                requestedISection: requestedISection,
-                currentISection: candidate.ISection,
-                requestedDepthM: requestedDepthM,
-                currentDepthM: candidate.DepthMeters);
+        return MintedTypeName.WithSuffix(baseTypeName, MintedSuffix(), size);
     }
+
+    /// <summary>
+    /// A height-only payload starts with "x" so a reader can tell it from a width-only one. Inch
+    /// sizes are joined by " x ", and millimetre sizes by a bare "x" with one trailing "mm".
+    /// </summary>
+    private static string SizePayload(double? width, double? height, bool inches) => (width, height, inches) switch
+    {
+        ({ } w, { } h, true) => $"{MintedTypeName.Inches(w)} x {MintedTypeName.Inches(h)}",
+        ({ } w, null, true) => MintedTypeName.Inches(w),
+        (null, { } h, true) => $"x {MintedTypeName.Inches(h)}",
+        ({ } w, { } h, false) => $"{MintedTypeName.Millimeters(w)}x{MintedTypeName.Millimeters(h)}mm",
+        ({ } w, null, false) => $"{MintedTypeName.Millimeters(w)}mm",
+        (null, { } h, false) => $"x{MintedTypeName.Millimeters(h)}mm",
+        _ => string.Empty,
+    };
+
+    /// <summary>
+    /// The second size a mint encodes — the height when an answer asks for it, else
+    /// the depth. A request naming neither hands back the height as given.
+    /// </summary>
+    public static double SecondSuffixMeters(double requestedHeightMeters, double? requestedDepthMeters) =>
+        !(requestedHeightMeters > 0) && requestedDepthMeters is { } depth ? depth : requestedHeightMeters;
+
+    /// <summary>
+    /// The third size a mint encodes — the depth, but ONLY where a height is named
+    /// as well and the depth is positive; otherwise zero, and the suffix names a
+    /// width and a height alone.
+    /// </summary>
+    public static double ThirdSuffixMeters(double requestedHeightMeters, double? requestedDepthMeters) =>
+        requestedHeightMeters > 0 && requestedDepthMeters is { } depth && depth > 0 ? depth : 0.0;
+
+    /// <summary>
+    /// A null or empty name is never minted. The match is case-insensitive and anchored to the end
+    /// of the name.
+    /// </summary>
+    public static bool IsMintedName(string typeName) =>
+        !string.IsNullOrEmpty(typeName) && MintedSuffix().IsMatch(typeName);
+
+    /// <summary>
+    /// The derivative's very name — the name a write gives the type it loads.
+    /// Exposed so a caller choosing a symbol can recognise a derivative that an
+    /// EARLIER pass minted for THIS size and hand it back. Declining to would mint
+    /// THE SAME NAME AGAIN, and a name can be given to one type only.
+    ///
+    /// A PANEL operation riding after the size (", folding") names the derivative an
+    /// operation mint wrote — swinging writes none.
+    /// </summary>
+    public static string MintedDerivativeName(string baseTypeName, double widthMeters, double heightMeters,
+        string operation = "", ISectionDimensions? iSection = null, bool inches = false, double thirdMeters = 0.0)
+    {
+        // Compared in its RevitName form, so the name matched is the one a write gives the type,
+        // not the raw minted string.
+        return RevitName.FromDsl(MintTypeName(baseTypeName, widthMeters, heightMeters, operation, iSection, inches, thirdMeters)).Value;
+    }
+
+    /// <summary>Whether the type name is this derivative's name in either spelling — inches or millimetres.</summary>
+    public static bool IsEitherSpelling(string? typeName, string baseTypeName, double widthMeters, double heightMeters, string operation = "", ISectionDimensions? iSection = null, double thirdMeters = 0.0)
+        => typeName is not null
+            && (typeName == MintedDerivativeName(baseTypeName, widthMeters, heightMeters, operation, iSection, inches: true, thirdMeters)
+                || typeName == MintedDerivativeName(baseTypeName, widthMeters, heightMeters, operation, iSection, inches: false, thirdMeters));
+
+    /// <summary>
+    /// Whether a type is the derivative that minting THIS base at this size
+    /// produced: minted by the add-in, family-equal, and naming the same size in
+    /// either spelling.
+    ///</summary>
+    public static bool IsMintedDerivativeOf(IFamilyIdentity candidate, bool candidateMintedByFennoRa, IFamilyIdentity mintBase, double requestedWidthMeters, double requestedHeightMeters, string requestedOperation = "", ISectionDimensions? requestedISection = null, double requestedThirdMeters = 0.0)
+    {
+        // Both identities are required. A null one throws rather than reading as "not a
+        // derivative".
+        ArgumentNullException.ThrowIfNull(candidate);
+        ArgumentNullException.ThrowIfNull(mintBase);
+
+        // Minted-by-the-add-in comes first, so a user's own type whose name happens to spell the
+        // same size is never claimed as a derivative.
+        return candidateMintedByFennoRa
+            && candidate.FamilyName == mintBase.FamilyName
+            && IsEitherSpelling(candidate.Name, mintBase.Name, requestedWidthMeters, requestedHeightMeters, requestedOperation, requestedISection, requestedThirdMeters);
+    }
+
+    /// <summary>
+    /// The live-symbol spelling of the overload above — minted-by-Lanlafen AI
+    /// is the symbol's own attribute.
+    /// </summary>
+    public static bool IsMintedDerivativeOf(OpeningSymbolInfo candidate, IFamilyIdentity mintBase, double requestedWidthMeters, double requestedHeightMeters, string requestedOperation = "", ISectionDimensions? requestedISection = null)
+    {
+        ArgumentNullException.ThrowIfNull(candidate);
+
+        // No third size is passed, so this overload matches only derivatives whose suffix names no
+        // depth.
+        return IsMintedDerivativeOf(candidate, candidate.MintedByFennoRa, mintBase, requestedWidthMeters, requestedHeightMeters, requestedOperation, requestedISection);
+    }
+
+    /// <summary>The type name with its minted size suffix stripped.</summary>
+    public static string BaseTypeName(string typeName) => MintedTypeName.Strip(typeName, MintedSuffix());
+
+    /// <summary>A live type's name as the AUTHORED design names it — a Lanlafen AI derivative sheds its size suffix. Every surface that compares a live type to an authored name derives it here.</summary>
+    public static string AuthoredTypeName(string typeName, bool mintedByFennoRa) => mintedByFennoRa ? BaseTypeName(typeName) : typeName ?? string.Empty;
+
+    /// <summary>
+    /// Which drivers a type's name ENCODES — whether its minted suffix carries a
+    /// width and a height. A name without a minted suffix encodes neither.
+    /// </summary>
+    public static MintedDimensions EncodedDimensions(string typeName)
+    {
+        // A null name is read as empty and encodes neither driver.
+        var match = EncodedSuffix().Match(typeName ?? string.Empty);
+        return match.Success
+            ? new MintedDimensions(match.Groups["w"].Success, match.Groups["h"].Success)
+            : new MintedDimensions(false, false);
+    }
+
+    /// <summary>Whether the name encodes the mint's I-SECTION overrides.</summary>
+    public static bool HasISection(string typeName) => EncodedSuffix().Match(typeName ?? string.Empty).Groups["i"].Success;
+
+    /// <summary>
+    /// The leading whitespace belongs to the match so that stripping the suffix also removes the
+    /// space before the parenthesis. EncodedSuffix has no such prefix because it is only read,
+    /// never stripped.
+    /// </summary>
+    [GeneratedRegex(@"\s*\((?:(?:\d+(?:\.\d+)?(?:x\d+(?:\.\d+)?(?:x\d+(?:\.\d+)?)?)?|x\d+(?:\.\d+)?)mm|(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""(?: x (?:\d+(?: \d+/\d+)?|\d+/\d+)""(?: x (?:\d+(?: \d+/\d+)?|\d+/\d+)"")?)?|x (?:\d+(?: \d+/\d+)?|\d+/\d+)""))(?:,\s*(?:swinging|double_acting|sliding|folding|revolving|rollingup|fixedpanel))?(?:,\s*I tw(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?) tf(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?) r(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?))?\)$", RegexOptions.IgnoreCase)]
+    private static partial Regex MintedSuffix();
+
+    // Reads every suffix the writer produces: a millimetre size, an inch size, or a
+    // height-only name, then an optional operation and an optional I-section. The
+    // named groups say which drivers the name encodes and whether it carries an
+    // I-section.
+    [GeneratedRegex(@"\((?:(?<w>\d+(?:\.\d+)?)?(?:x(?<h>\d+(?:\.\d+)?)(?:x\d+(?:\.\d+)?)?)?mm|(?<w>(?:\d+(?: \d+/\d+)?|\d+/\d+)"")(?: x (?<h>(?:\d+(?: \d+/\d+)?|\d+/\d+)"")(?: x (?:\d+(?: \d+/\d+)?|\d+/\d+)"")?)?|x (?<h>(?:\d+(?: \d+/\d+)?|\d+/\d+)""))(?:,\s*(?:swinging|double_acting|sliding|folding|revolving|rollingup|fixedpanel))?(?:,\s*(?<i>I tw(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?) tf(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?) r(?:(?:\d+(?: \d+/\d+)?|\d+/\d+)""|\d+(?:\.\d+)?)))?\)$", RegexOptions.IgnoreCase)]
+    private static partial Regex EncodedSuffix();
 }

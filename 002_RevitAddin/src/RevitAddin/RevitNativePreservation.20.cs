@@ -1,5 +1,0 @@
-namespace RevitAddin;
-
-internal sealed partial class RevitNativePreservation
-{
-}
