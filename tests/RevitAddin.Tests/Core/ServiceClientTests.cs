@@ -61,6 +61,14 @@ public class ServiceClientTests
         Assert.Equal(HttpStatusCode.BadGateway, fault.StatusCode);
     }
 
+    [Fact]
+    public void A_reported_service_on_another_port_of_the_configured_host_does_not_move_the_pin()
+    {
+        var configured = new Uri("http://127.0.0.1:8765/");
+
+        Assert.Null(ServiceOrigin.TryRepoint(configured.AbsoluteUri, configured, "http://127.0.0.1:9000/"));
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.InternalServerError, true)]
     [InlineData(HttpStatusCode.TooManyRequests, true)]

@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using RevitAddin.Tests.Payload;
+using LevelUpdateBudget = RevitAddin.Core.LevelUpdateBudget;
+using LevelUpdateStatus = RevitAddin.Core.LevelUpdateStatus;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using WireEntity = RevitAddin.Core.Wire.WireEntity;
 using Xunit;
@@ -49,5 +51,20 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
             && Named("Level 2b") is { } level && Math.Abs(level.Elevation - 3.6 / 0.3048) < 1e-6);
 
         Assert.Equal(built, Named("Level 2b")!.Id);
+    }
+
+    [Fact]
+    public void A_settled_drain_revives_parked_level_updates_once_and_the_revived_rollback_parks_them_again()
+    {
+        var budget = new LevelUpdateBudget();
+        // Three rollbacks of the same work park it.
+        Assert.Equal([false, false, true], Enumerable.Range(0, 3).Select(_ => budget.ShouldAttempt("k") && budget.RecordOutcome("k", LevelUpdateStatus.RolledBack)).ToArray());
+        Assert.False(budget.ShouldAttempt("k"));
+
+        Assert.True(budget.NoteDrainSettled());
+        Assert.True(budget.ShouldAttempt("k"));
+        Assert.True(budget.RecordOutcome("k", LevelUpdateStatus.RolledBack));
+        Assert.False(budget.ShouldAttempt("k"));
+        Assert.False(budget.NoteDrainSettled());
     }
 }

@@ -120,6 +120,7 @@ public class WireCodecTests
                     Flights = [new WinderStairFlight { BaseLevel = Ground, TopLevel = Upper, Width = M(1.0), TurnAngle = Rad(Math.PI / 2) }],
                 },
             }),
+            Entity("well", new WindowWell { Name = "well", DepthBelowSill = M(0.3), Projection = M(0.9), Width = M(1.2) }),
         };
         var design = new ModelSnapshot { BaseHash = "h1", Entities = entities };
 
@@ -158,6 +159,12 @@ public class WireCodecTests
             ((Stair)parsed["stair"]).Flights!.Select(f => f.GetType()));
         Assert.Equal([typeof(StraightStairFlight), typeof(SpiralStairFlight), typeof(WinderStairFlight)],
             ((ScissorStair)parsed["scissor"]).StairA.Flights!.Concat(((ScissorStair)parsed["scissor"]).StairB.Flights!).Select(f => f.GetType()));
+        // Records compare by value: an entity equals its copy, a member read twice from the same JSON
+        // equals itself, and neither equals null.
+        var wellEntity = read.Entities[^1];
+        var well = (WindowWell)parsed["well"];
+        Assert.True(wellEntity == wellEntity with { } && wellEntity != null);
+        Assert.True(well == WireEntityData.Parse(wellEntity.Type, wellEntity.Data) as WindowWell && well != null);
     }
 
     [Fact]
