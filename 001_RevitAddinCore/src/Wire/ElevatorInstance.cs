@@ -12,26 +12,26 @@ namespace RevitAddin.Core.Wire
     /// The backing fields are read directly by the copy constructor, Equals and GetHashCode,
     /// bypassing the properties.
     /// </summary>
-    private readonly Level gfa;
-    private readonly Length gfb;
-    private readonly Length gfc;
-    private readonly long? gfd;
-    private readonly ElevatorInstanceElevatorKind? gfe;
-    private readonly ElevatorType gff;
-    private readonly TypeProvenance? gfg;
-    private readonly string gfh;
-    private readonly string gfi;
-    private readonly Lod? gfj;
-    private readonly Mesh gfk;
-    private readonly string gfl;
-    private readonly string gfm;
-    private readonly PlacementPoint gfn;
-    private readonly string gfo;
-    private readonly string gfp;
-    private readonly bool? gfq;
-    private readonly global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>> gfr;
-    private readonly Level gfs;
-    private readonly global::System.Collections.Generic.IReadOnlyList<ValidationSuppression> gft;
+    private readonly Level _baseLevel;
+    private readonly Length _cabDepth;
+    private readonly Length _cabWidth;
+    private readonly long? _capacityKg;
+    private readonly ElevatorInstanceElevatorKind? _elevatorKind;
+    private readonly ElevatorType _familyType;
+    private readonly TypeProvenance? _familyTypeProvenance;
+    private readonly string _familyTypeSource;
+    private readonly string _ifcGlobalId;
+    private readonly Lod? _lod;
+    private readonly Mesh _mesh;
+    private readonly string _fennoRaElementUid;
+    private readonly string _name;
+    private readonly PlacementPoint _origin;
+    private readonly string _phaseCreated;
+    private readonly string _phaseDemolished;
+    private readonly bool? _pinned;
+    private readonly global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>> _propertySets;
+    private readonly Level _topLevel;
+    private readonly global::System.Collections.Generic.IReadOnlyList<ValidationSuppression> _validationSuppressions;
 
     /// <summary>
     /// Used by `with` expressions. It copies every field as is, so collections and nested objects
@@ -42,26 +42,26 @@ namespace RevitAddin.Core.Wire
     [global::System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
     private ElevatorInstance (ElevatorInstance original) : base (original)
     {
-      gfa = original.gfa;
-      gfb = original.gfb;
-      gfc = original.gfc;
-      gfd = original.gfd;
-      gfe = original.gfe;
-      gff = original.gff;
-      gfg = original.gfg;
-      gfh = original.gfh;
-      gfi = original.gfi;
-      gfj = original.gfj;
-      gfk = original.gfk;
-      gfl = original.gfl;
-      gfm = original.gfm;
-      gfn = original.gfn;
-      gfo = original.gfo;
-      gfp = original.gfp;
-      gfq = original.gfq;
-      gfr = original.gfr;
-      gfs = original.gfs;
-      gft = original.gft;
+      _baseLevel = original._baseLevel;
+      _cabDepth = original._cabDepth;
+      _cabWidth = original._cabWidth;
+      _capacityKg = original._capacityKg;
+      _elevatorKind = original._elevatorKind;
+      _familyType = original._familyType;
+      _familyTypeProvenance = original._familyTypeProvenance;
+      _familyTypeSource = original._familyTypeSource;
+      _ifcGlobalId = original._ifcGlobalId;
+      _lod = original._lod;
+      _mesh = original._mesh;
+      _fennoRaElementUid = original._fennoRaElementUid;
+      _name = original._name;
+      _origin = original._origin;
+      _phaseCreated = original._phaseCreated;
+      _phaseDemolished = original._phaseDemolished;
+      _pinned = original._pinned;
+      _propertySets = original._propertySets;
+      _topLevel = original._topLevel;
+      _validationSuppressions = original._validationSuppressions;
     }
 
     /// <summary>
@@ -76,135 +76,135 @@ namespace RevitAddin.Core.Wire
     [JsonPropertyName ("base_level")]
     public required Level BaseLevel
     {
-      get => gfa;
-      init => gfa = value;
+      get => _baseLevel;
+      init => _baseLevel = value;
     }
 
     [JsonPropertyName ("cab_depth")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Length CabDepth
     {
-      get => gfb;
-      init => gfb = value;
+      get => _cabDepth;
+      init => _cabDepth = value;
     }
 
     [JsonPropertyName ("cab_width")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Length CabWidth
     {
-      get => gfc;
-      init => gfc = value;
+      get => _cabWidth;
+      init => _cabWidth = value;
     }
 
     [JsonPropertyName ("capacity_kg")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public long? CapacityKg
     {
-      get => gfd;
-      init => gfd = value;
+      get => _capacityKg;
+      init => _capacityKg = value;
     }
 
     [JsonPropertyName ("elevator_kind")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ElevatorInstanceElevatorKind? ElevatorKind
     {
-      get => gfe;
-      init => gfe = value;
+      get => _elevatorKind;
+      init => _elevatorKind = value;
     }
 
     [JsonPropertyName ("family_type")]
     public required ElevatorType FamilyType
     {
-      get => gff;
-      init => gff = value;
+      get => _familyType;
+      init => _familyType = value;
     }
 
     [JsonPropertyName ("family_type_provenance")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public TypeProvenance? FamilyTypeProvenance
     {
-      get => gfg;
-      init => gfg = value;
+      get => _familyTypeProvenance;
+      init => _familyTypeProvenance = value;
     }
 
     [JsonPropertyName ("family_type_source")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string FamilyTypeSource
     {
-      get => gfh;
-      init => gfh = value;
+      get => _familyTypeSource;
+      init => _familyTypeSource = value;
     }
 
     [JsonPropertyName ("ifc_global_id")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string IfcGlobalId
     {
-      get => gfi;
-      init => gfi = value;
+      get => _ifcGlobalId;
+      init => _ifcGlobalId = value;
     }
 
     [JsonPropertyName ("lod")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Lod? Lod
     {
-      get => gfj;
-      init => gfj = value;
+      get => _lod;
+      init => _lod = value;
     }
 
     [JsonPropertyName ("mesh")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Mesh Mesh
     {
-      get => gfk;
-      init => gfk = value;
+      get => _mesh;
+      init => _mesh = value;
     }
 
     [JsonPropertyName ("fennora_element_uid")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string FennoRaElementUid
     {
-      get => gfl;
-      init => gfl = value;
+      get => _fennoRaElementUid;
+      init => _fennoRaElementUid = value;
     }
 
     [JsonPropertyName ("name")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string Name
     {
-      get => gfm;
-      init => gfm = value;
+      get => _name;
+      init => _name = value;
     }
 
     [JsonPropertyName ("origin")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public PlacementPoint Origin
     {
-      get => gfn;
-      init => gfn = value;
+      get => _origin;
+      init => _origin = value;
     }
 
     [JsonPropertyName ("phase_created")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string PhaseCreated
     {
-      get => gfo;
-      init => gfo = value;
+      get => _phaseCreated;
+      init => _phaseCreated = value;
     }
 
     [JsonPropertyName ("phase_demolished")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string PhaseDemolished
     {
-      get => gfp;
-      init => gfp = value;
+      get => _phaseDemolished;
+      init => _phaseDemolished = value;
     }
 
     [JsonPropertyName ("pinned")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? Pinned
     {
-      get => gfq;
-      init => gfq = value;
+      get => _pinned;
+      init => _pinned = value;
     }
 
     /// <summary>
@@ -215,23 +215,23 @@ namespace RevitAddin.Core.Wire
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>> PropertySets
     {
-      get => gfr;
-      init => gfr = value;
+      get => _propertySets;
+      init => _propertySets = value;
     }
 
     [JsonPropertyName ("top_level")]
     public required Level TopLevel
     {
-      get => gfs;
-      init => gfs = value;
+      get => _topLevel;
+      init => _topLevel = value;
     }
 
     [JsonPropertyName ("validation_suppressions")]
     [JsonIgnore (Condition = JsonIgnoreCondition.WhenWritingNull)]
     public global::System.Collections.Generic.IReadOnlyList<ValidationSuppression> ValidationSuppressions
     {
-      get => gft;
-      init => gft = value;
+      get => _validationSuppressions;
+      init => _validationSuppressions = value;
     }
 
     /// <inheritdoc/>
@@ -313,7 +313,7 @@ namespace RevitAddin.Core.Wire
       // Fields are folded in the same order as Equals: hash = hash * -1521134295 + fieldHash.
       // Overflow wraps silently in the default unchecked context. A null field contributes 0.
       // Records that are equal must hash equal, so this list must stay in step with Equals.
-      return (((((((((((((((((((base.GetHashCode () * -1521134295 + EqualityComparer<Level>.Default.GetHashCode (gfa)) * -1521134295 + EqualityComparer<Length>.Default.GetHashCode (gfb)) * -1521134295 + EqualityComparer<Length>.Default.GetHashCode (gfc)) * -1521134295 + EqualityComparer<long?>.Default.GetHashCode (gfd)) * -1521134295 + EqualityComparer<ElevatorInstanceElevatorKind?>.Default.GetHashCode (gfe)) * -1521134295 + EqualityComparer<ElevatorType>.Default.GetHashCode (gff)) * -1521134295 + EqualityComparer<TypeProvenance?>.Default.GetHashCode (gfg)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfh)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfi)) * -1521134295 + EqualityComparer<Lod?>.Default.GetHashCode (gfj)) * -1521134295 + EqualityComparer<Mesh>.Default.GetHashCode (gfk)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfl)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfm)) * -1521134295 + EqualityComparer<PlacementPoint>.Default.GetHashCode (gfn)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfo)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (gfp)) * -1521134295 + EqualityComparer<bool?>.Default.GetHashCode (gfq)) * -1521134295 + EqualityComparer<global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>>>.Default.GetHashCode (gfr)) * -1521134295 + EqualityComparer<Level>.Default.GetHashCode (gfs)) * -1521134295 + EqualityComparer<global::System.Collections.Generic.IReadOnlyList<ValidationSuppression>>.Default.GetHashCode (gft);
+      return (((((((((((((((((((base.GetHashCode () * -1521134295 + EqualityComparer<Level>.Default.GetHashCode (_baseLevel)) * -1521134295 + EqualityComparer<Length>.Default.GetHashCode (_cabDepth)) * -1521134295 + EqualityComparer<Length>.Default.GetHashCode (_cabWidth)) * -1521134295 + EqualityComparer<long?>.Default.GetHashCode (_capacityKg)) * -1521134295 + EqualityComparer<ElevatorInstanceElevatorKind?>.Default.GetHashCode (_elevatorKind)) * -1521134295 + EqualityComparer<ElevatorType>.Default.GetHashCode (_familyType)) * -1521134295 + EqualityComparer<TypeProvenance?>.Default.GetHashCode (_familyTypeProvenance)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_familyTypeSource)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_ifcGlobalId)) * -1521134295 + EqualityComparer<Lod?>.Default.GetHashCode (_lod)) * -1521134295 + EqualityComparer<Mesh>.Default.GetHashCode (_mesh)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_fennoRaElementUid)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_name)) * -1521134295 + EqualityComparer<PlacementPoint>.Default.GetHashCode (_origin)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_phaseCreated)) * -1521134295 + EqualityComparer<string>.Default.GetHashCode (_phaseDemolished)) * -1521134295 + EqualityComparer<bool?>.Default.GetHashCode (_pinned)) * -1521134295 + EqualityComparer<global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>>>.Default.GetHashCode (_propertySets)) * -1521134295 + EqualityComparer<Level>.Default.GetHashCode (_topLevel)) * -1521134295 + EqualityComparer<global::System.Collections.Generic.IReadOnlyList<ValidationSuppression>>.Default.GetHashCode (_validationSuppressions);
     }
 
     /// <inheritdoc/>
@@ -323,7 +323,7 @@ namespace RevitAddin.Core.Wire
       // EqualityContract, so `other!` is only dereferenced for a non-null ElevatorInstance.
       // PropertySets and ValidationSuppressions are compared through their own Equals. A plain
       // Dictionary or List therefore matches only the same instance, not one with equal contents.
-      return (object)this == other || (base.Equals (other) && EqualityComparer<Level>.Default.Equals (gfa, other!.gfa) && EqualityComparer<Length>.Default.Equals (gfb, other.gfb) && EqualityComparer<Length>.Default.Equals (gfc, other.gfc) && EqualityComparer<long?>.Default.Equals (gfd, other.gfd) && EqualityComparer<ElevatorInstanceElevatorKind?>.Default.Equals (gfe, other.gfe) && EqualityComparer<ElevatorType>.Default.Equals (gff, other.gff) && EqualityComparer<TypeProvenance?>.Default.Equals (gfg, other.gfg) && EqualityComparer<string>.Default.Equals (gfh, other.gfh) && EqualityComparer<string>.Default.Equals (gfi, other.gfi) && EqualityComparer<Lod?>.Default.Equals (gfj, other.gfj) && EqualityComparer<Mesh>.Default.Equals (gfk, other.gfk) && EqualityComparer<string>.Default.Equals (gfl, other.gfl) && EqualityComparer<string>.Default.Equals (gfm, other.gfm) && EqualityComparer<PlacementPoint>.Default.Equals (gfn, other.gfn) && EqualityComparer<string>.Default.Equals (gfo, other.gfo) && EqualityComparer<string>.Default.Equals (gfp, other.gfp) && EqualityComparer<bool?>.Default.Equals (gfq, other.gfq) && EqualityComparer<global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>>>.Default.Equals (gfr, other.gfr) && EqualityComparer<Level>.Default.Equals (gfs, other.gfs) && EqualityComparer<global::System.Collections.Generic.IReadOnlyList<ValidationSuppression>>.Default.Equals (gft, other.gft));
+      return (object)this == other || (base.Equals (other) && EqualityComparer<Level>.Default.Equals (_baseLevel, other!._baseLevel) && EqualityComparer<Length>.Default.Equals (_cabDepth, other._cabDepth) && EqualityComparer<Length>.Default.Equals (_cabWidth, other._cabWidth) && EqualityComparer<long?>.Default.Equals (_capacityKg, other._capacityKg) && EqualityComparer<ElevatorInstanceElevatorKind?>.Default.Equals (_elevatorKind, other._elevatorKind) && EqualityComparer<ElevatorType>.Default.Equals (_familyType, other._familyType) && EqualityComparer<TypeProvenance?>.Default.Equals (_familyTypeProvenance, other._familyTypeProvenance) && EqualityComparer<string>.Default.Equals (_familyTypeSource, other._familyTypeSource) && EqualityComparer<string>.Default.Equals (_ifcGlobalId, other._ifcGlobalId) && EqualityComparer<Lod?>.Default.Equals (_lod, other._lod) && EqualityComparer<Mesh>.Default.Equals (_mesh, other._mesh) && EqualityComparer<string>.Default.Equals (_fennoRaElementUid, other._fennoRaElementUid) && EqualityComparer<string>.Default.Equals (_name, other._name) && EqualityComparer<PlacementPoint>.Default.Equals (_origin, other._origin) && EqualityComparer<string>.Default.Equals (_phaseCreated, other._phaseCreated) && EqualityComparer<string>.Default.Equals (_phaseDemolished, other._phaseDemolished) && EqualityComparer<bool?>.Default.Equals (_pinned, other._pinned) && EqualityComparer<global::System.Collections.Generic.IReadOnlyDictionary<string, global::System.Collections.Generic.IReadOnlyDictionary<string, JsonElement>>>.Default.Equals (_propertySets, other._propertySets) && EqualityComparer<Level>.Default.Equals (_topLevel, other._topLevel) && EqualityComparer<global::System.Collections.Generic.IReadOnlyList<ValidationSuppression>>.Default.Equals (_validationSuppressions, other._validationSuppressions));
     }
 
     /// <summary>Initializes a new instance of <see cref="ElevatorInstance"/>.</summary>
