@@ -51,7 +51,7 @@ internal sealed partial class RevitNativePreservation
         foreach (var dependent in type.GetDependentElements(null).Select(dependent => dependent.Value))
             hosted.Add(dependent);
         var reviewed = hosted;
-        foreach (var instance in new FilteredElementCollector(bwc)
+        foreach (var instance in new FilteredElementCollector(_document)
             .OfCategoryId(category).WhereElementIsNotElementType()
             .Where(instance => instance.GetTypeId() == type.Id))
         {
@@ -190,11 +190,11 @@ internal sealed partial class RevitNativePreservation
                 && fields.Any(field => field is ElementField.LocationPoint or ElementField.Pinned)
                 ? (root.Id.Value, root.UniqueId) : null,
             WallProfileElements = root is Wall { SketchId: { } sketchId }
-                && bwc.GetElement(sketchId) is Sketch sketch
+                && _document.GetElement(sketchId) is Sketch sketch
                     ? sketch.GetAllElements().Select(id => id.Value).ToHashSet()
                     : null
         };
-        foreach (var element in Reach(bwc, root, besideTheRootsInserts))
+        foreach (var element in Reach(_document, root, besideTheRootsInserts))
         {
             tree.Visited.Add(element.Id.Value);
             var isRoot = element.Id == root.Id;
@@ -204,7 +204,7 @@ internal sealed partial class RevitNativePreservation
             // not observed, even when it is the root.
             if (metadataRoots?.Contains(element.Id.Value) == true)
             {
-                if (bwc.GetElement(element.GetTypeId()) is ElementType revealedType)
+                if (_document.GetElement(element.GetTypeId()) is ElementType revealedType)
                     tree.Types.TryAdd(revealedType.Id.Value,
                         (revealedType.UniqueId, TypeStateCached(revealedType)));
                 continue;
@@ -260,7 +260,7 @@ internal sealed partial class RevitNativePreservation
         tree.Elements.Add((element.Id.Value, element.UniqueId, locals,
             ReadObserved(tree, element, locals, null), null));
 
-        if (bwc.GetElement(element.GetTypeId()) is ElementType revealed
+        if (_document.GetElement(element.GetTypeId()) is ElementType revealed
             && !tree.Types.ContainsKey(revealed.Id.Value))
             tree.Types.Add(revealed.Id.Value, (revealed.UniqueId, TypeStateCached(revealed)));
     }
@@ -284,7 +284,7 @@ internal sealed partial class RevitNativePreservation
         // A curtain grid line is read against its host wall's bottom datum.
         double? hostBottom = element is CurtainGridLine &&
             tree.CurtainGridDatumHost is (var hostId, var hostUid)
-                ? (bwc.GetElement(new ElementId(hostId)) is Wall host && host.UniqueId == hostUid
+                ? (_document.GetElement(new ElementId(hostId)) is Wall host && host.UniqueId == hostUid
                     ? RevitCurtainGridStations.BottomFeet(host)
                         ?? throw new InvalidOperationException(
                             "The curtain grid's host datum is unreadable.")
@@ -328,7 +328,7 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     private bool Removed(long id, IReadOnlySet<long>? deletable) =>
         deletable?.Contains(id) == true
-        && bwc.GetElement(new ElementId(id)) is null;
+        && _document.GetElement(new ElementId(id)) is null;
 
     private bool Matches(long id, string uid, string expected, Func<Element, string> read,
         IReadOnlySet<long>? deletable, Action<string>? reportFailure,
@@ -337,7 +337,7 @@ internal sealed partial class RevitNativePreservation
         if (Removed(id, deletable))
             return true;
         // Comparing UniqueId catches an id that now belongs to a different element.
-        if (bwc.GetElement(new ElementId(id)) is not Element element || element.UniqueId != uid)
+        if (_document.GetElement(new ElementId(id)) is not Element element || element.UniqueId != uid)
         {
             reportFailure?.Invoke(
                 $"Protected native identity changed for element {id} ({ObservedKind(expected)}).");
@@ -378,9 +378,9 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     private ProtectedState[] FreezeObserved(ObservedTree tree, IReadOnlySet<long>? deletable = null) =>
         tree.Elements.Where(row => !Removed(row.Id, deletable))
-            .Select(row => FreezeObservedElement(bwc.GetElement(new ElementId(row.Id))!,
+            .Select(row => FreezeObservedElement(_document.GetElement(new ElementId(row.Id))!,
                 row.Fields, row.RailPath, tree.RegeneratedNeighbor))
             .Concat(tree.Types.Keys.Where(id => !Removed(id, deletable)).Select(id =>
-                Freeze(bwc.GetElement(new ElementId(id))!, ReadFullCached)))
+                Freeze(_document.GetElement(new ElementId(id))!, ReadFullCached)))
             .ToArray();
 }

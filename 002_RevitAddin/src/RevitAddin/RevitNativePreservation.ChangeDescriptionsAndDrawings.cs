@@ -79,7 +79,7 @@ internal sealed partial class RevitNativePreservation
         // An id that now resolves to an element with another UniqueId counts as gone, the same as
         // a missing element. Its hold element then carries an empty uid, since there is no current
         // identity to give.
-        Element? current = bwc!.GetElement(new ElementId(state.Id));
+        Element? current = _document!.GetElement(new ElementId(state.Id));
         if (current is null || current.UniqueId != state.Uid)
         {
             (string kind, string category) = NativeStateDifference.KindBefore(state.State);
@@ -183,7 +183,7 @@ internal sealed partial class RevitNativePreservation
         {
             curve = ReadCurveProperties((basis.Location as LocationCurve
                 ?? throw new InvalidOperationException("A referenced wall has no location line.")).Curve),
-            typeNative = bwc!.GetElement(basis.GetTypeId())?.UniqueId,
+            typeNative = _document!.GetElement(basis.GetTypeId())?.UniqueId,
             flipped = basis.Flipped,
             width = basis.Width,
             locationLine = basis.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM)?.AsInteger(),
@@ -237,7 +237,7 @@ internal sealed partial class RevitNativePreservation
             && dimension.NumberOfSegments == 0)
         {
             IEnumerable<Reference> ends = dimension.References.Cast<Reference>()
-                .OrderBy(reference => reference.ConvertToStableRepresentation(bwc!), System.StringComparer.Ordinal);
+                .OrderBy(reference => reference.ConvertToStableRepresentation(_document!), System.StringComparer.Ordinal);
             return ends;
         }
         return dimension.References.Cast<Reference>();
@@ -264,7 +264,7 @@ internal sealed partial class RevitNativePreservation
         // For a schedule placement, the schedule's full state is read before the write. Later
         // reads can then be compared against this baseline.
         if (request.Drawing.Kind == "schedule_placement"
-            && bwc!.GetElement(request.Drawing.ViewUniqueId)
+            && _document!.GetElement(request.Drawing.ViewUniqueId)
                 is ViewSchedule circuitedViewSchedule)
         {
             listingViews[circuitedViewSchedule.Id.Value] =
@@ -336,7 +336,7 @@ internal sealed partial class RevitNativePreservation
                 slot,
                 available = marker.IsAvailableIndex(slot),
                 viewId = marker.GetViewId(slot).Value,
-                viewUid = bwc!.GetElement(marker.GetViewId(slot))?.UniqueId,
+                viewUid = _document!.GetElement(marker.GetViewId(slot))?.UniqueId,
             }).ToArray(),
             location = MarkerLocationState(marker.Location),
             bounds = MarkerBoundsState(marker),
@@ -346,7 +346,7 @@ internal sealed partial class RevitNativePreservation
                 marker, new HashSet<Guid>(), false),
             occupiedSiblings = slots.Select(marker.GetViewId)
                     .Where(id => id != ElementId.InvalidElementId && id != placedElevationId)
-                    .Select(id => bwc!.GetElement(id) is ViewSection sibling
+                    .Select(id => _document!.GetElement(id) is ViewSection sibling
                         ? ReadFullDrawingView(sibling)
                         : throw new InvalidOperationException(
                             "An occupied sibling marker slot has no readable elevation view."))

@@ -18,12 +18,12 @@ internal sealed partial class RevitNativePreservation
         _acceptedDestructiveEntries = new(StringComparer.Ordinal);
         try
         {
-            var accepted = AcceptedCheckpointStorage.Read(bwc);
+            var accepted = AcceptedCheckpointStorage.Read(_document);
             if (accepted is null) return;
             // This is set before the document-key check, so a checkpoint from another document
             // still counts as present. The exception it raises marks all evidence unavailable.
             _hasAcceptedDestructiveCheckpoint = true;
-            if (accepted.DocumentKey != RevitAcceptedCheckpointCoordinator.RequiredNativeDocumentKey(bwc))
+            if (accepted.DocumentKey != RevitAcceptedCheckpointCoordinator.RequiredNativeDocumentKey(_document))
                 throw new InvalidOperationException("The accepted destructive evidence belongs to another native document.");
             _acceptedCheckpoint = accepted;
             _acceptedDestructiveProject = accepted.Snapshot.ProjectId;
@@ -160,7 +160,7 @@ internal sealed partial class RevitNativePreservation
         {
             // Only elements that still exist and were recorded as fresh get a settled state. A
             // later settle overwrites an earlier one.
-            if (bwc.GetElement(new ElementId(id)) is { } element && _destructiveFreshness.TryGetValue(element.UniqueId, out bool fresh) && fresh
+            if (_document.GetElement(new ElementId(id)) is { } element && _destructiveFreshness.TryGetValue(element.UniqueId, out bool fresh) && fresh
                 && ReadDestructiveEvidence(element, out _, ReadFullCached) is { } current)
                 _destructiveSettled[element.UniqueId] = current;
         }
@@ -176,9 +176,9 @@ internal sealed partial class RevitNativePreservation
             // Parts are sorted so that the same set always serializes in the same order, because
             // the evidence is compared as a plain string. A duplicate part UniqueId makes Add
             // throw, which yields no profile.
-            foreach (long id in RevitReplacementProtection.DestructiveParts(bwc, element).Order())
+            foreach (long id in RevitReplacementProtection.DestructiveParts(_document, element).Order())
             {
-                var part = bwc.GetElement(new ElementId(id)) ?? throw new InvalidOperationException($"its part {id} is unavailable");
+                var part = _document.GetElement(new ElementId(id)) ?? throw new InvalidOperationException($"its part {id} is unavailable");
                 state.Add(part.UniqueId, Core.AcceptedCheckpoint.SourceHash(DestructivePartState(part, read)));
             }
             reason = null;
@@ -211,11 +211,11 @@ internal sealed partial class RevitNativePreservation
         if (element is not (Wall { CurtainGrid: not null } or RoofBase) || _acceptedCheckpoint is null || expectedJson is null)
             return false;
         if (!TryReadRootOnlyMatch(element.UniqueId, expectedJson, actualJson)) return false;
-        var parts = RevitReplacementProtection.CurtainGridPartIds(element).Select(id => bwc.GetElement(new ElementId(id)))
+        var parts = RevitReplacementProtection.CurtainGridPartIds(element).Select(id => _document.GetElement(new ElementId(id)))
             .OfType<Element>().ToArray();
         // A curtain root with no grid parts cannot match on its root alone.
         if (parts.Length == 0) return false;
-        _replacementProtection ??= new RevitReplacementProtection(bwc);
+        _replacementProtection ??= new RevitReplacementProtection(_document);
         foreach (var part in parts)
         {
             // Only an exact unchanged native version, without any object-local override or human data,
@@ -251,7 +251,7 @@ internal sealed partial class RevitNativePreservation
             foreach (ElementId cellId in grid.GetPanelIds())
             {
                 // A missing cell element is neither a panel nor a door, so it fails.
-                var cell = bwc.GetElement(cellId);
+                var cell = _document.GetElement(cellId);
                 if (cell is Panel)
                 {
                     if (partIds.Contains(cell.Id.Value)) continue;
@@ -272,7 +272,7 @@ internal sealed partial class RevitNativePreservation
     // single grid must carry exactly the mullions its type's slots place on its grid lines.
     private bool AllExpectedMullionsPresent(Element element, CurtainGrid[] grids)
     {
-        if (bwc.GetElement(element.GetTypeId()) is not ElementType hostType) return false;
+        if (_document.GetElement(element.GetTypeId()) is not ElementType hostType) return false;
         bool north = HasMullionSlot(hostType, MullionSlot.North), south = HasMullionSlot(hostType, MullionSlot.South);
         bool east = HasMullionSlot(hostType, MullionSlot.East), west = HasMullionSlot(hostType, MullionSlot.West);
         bool bottom = HasMullionSlot(hostType, MullionSlot.Bottom), top = HasMullionSlot(hostType, MullionSlot.Top);
@@ -284,8 +284,8 @@ internal sealed partial class RevitNativePreservation
         {
             if (grids.Length != 1) return false;
             var grid = grids[0];
-            var reverts = grid.GetUGridLineIds().Select(bwc.GetElement).OfType<CurtainGridLine>().ToArray();
-            var segments = grid.GetVGridLineIds().Select(bwc.GetElement).OfType<CurtainGridLine>().ToArray();
+            var reverts = grid.GetUGridLineIds().Select(_document.GetElement).OfType<CurtainGridLine>().ToArray();
+            var segments = grid.GetVGridLineIds().Select(_document.GetElement).OfType<CurtainGridLine>().ToArray();
             if (reverts.Any(RevitReplacementProtection.HasRemovedSegment)
                 || segments.Any(RevitReplacementProtection.HasRemovedSegment)) return false;
             // Example: two U lines of two segments each and one V line of three segments. All six

@@ -94,7 +94,7 @@ internal sealed partial class RevitNativePreservation
             ForgetDeletedViews();
             return _views;
         }
-        _views = new FilteredElementCollector(bwc).OfClass(typeof(View)).Cast<View>()
+        _views = new FilteredElementCollector(_document).OfClass(typeof(View)).Cast<View>()
             .Where(view => !view.IsTemplate && view.AreGraphicsOverridesAllowed()).ToArray();
         _viewUids = [.. _views.Select(view => view.UniqueId)];
         return _views;
@@ -147,9 +147,9 @@ internal sealed partial class RevitNativePreservation
     {
         // Any failed precondition returns false. These are: same document, linear, no segment
         // array, a Line curve, a plan owner view, and exactly two references.
-        if (!dimension.Document.Equals(bwc) || dimension.DimensionShape != DimensionShape.Linear ||
+        if (!dimension.Document.Equals(_document) || dimension.DimensionShape != DimensionShape.Linear ||
             dimension.NumberOfSegments != 0 || dimension.Curve is not Line basis ||
-            bwc.GetElement(dimension.OwnerViewId) is not ViewPlan || dimension.References.Size != 2)
+            _document.GetElement(dimension.OwnerViewId) is not ViewPlan || dimension.References.Size != 2)
             return false;
         var value = dimension.Value;
         // A null, NaN, infinite, zero or negative measured value returns false.
@@ -182,11 +182,11 @@ internal sealed partial class RevitNativePreservation
     {
         var linked = reference.LinkedElementId != ElementId.InvalidElementId;
         var stable = linked ? $"link {reference.ElementId.Value}, element {reference.LinkedElementId.Value}" :
-            reference.ConvertToStableRepresentation(bwc);
+            reference.ConvertToStableRepresentation(_document);
         // Round-trips through the stable string, so the returned reference is exactly the one that
         // string names.
-        Reference parsed = linked ? null : Reference.ParseFromStableRepresentation(bwc, stable);
-        var target = parsed is null ? null : bwc.GetElement(parsed);
+        Reference parsed = linked ? null : Reference.ParseFromStableRepresentation(_document, stable);
+        var target = parsed is null ? null : _document.GetElement(parsed);
         var known = target is not null && KnownProfile(target);
         // Geometry is fetched only for known profiles, unless compareOnly is set. A
         // REFERENCE_TYPE_NONE reference names the whole element and yields no geometry object.
@@ -277,14 +277,14 @@ internal sealed partial class RevitNativePreservation
 
     private View[] DimensionViews(Dimension dimension)
     {
-        var owner = bwc.GetElement(dimension.OwnerViewId) as View ?? throw new InvalidOperationException("The dimension has no qualified owner view.");
+        var owner = _document.GetElement(dimension.OwnerViewId) as View ?? throw new InvalidOperationException("The dimension has no qualified owner view.");
         var primaryId = owner.GetPrimaryViewId();
         // A dependent owner is replaced by its primary view, so every dependent shares one view
         // set.
-        var primary = primaryId == ElementId.InvalidElementId ? owner : bwc.GetElement(primaryId) as View ?? throw new InvalidOperationException("The dimension's primary view is missing.");
+        var primary = primaryId == ElementId.InvalidElementId ? owner : _document.GetElement(primaryId) as View ?? throw new InvalidOperationException("The dimension's primary view is missing.");
         // Sorting by id value keeps the order stable across calls.
         var views = primary.GetDependentViewIds().Append(primary.Id).OrderBy(id => id.Value)
-            .Select(id => bwc.GetElement(id) as View ?? throw new InvalidOperationException("A dependent annotation view is missing.")).ToArray();
+            .Select(id => _document.GetElement(id) as View ?? throw new InvalidOperationException("A dependent annotation view is missing.")).ToArray();
         // Throws unless the owner is in the set and every view in it allows graphics overrides.
         if (!views.Any(view => view.Id == owner.Id) || views.Any(view => !view.AreGraphicsOverridesAllowed()))
             throw new InvalidOperationException("The dimension's annotation view context is not qualified.");

@@ -13,7 +13,7 @@ internal sealed partial class RevitNativePreservation
 {
     internal void RecordCreatedLevel(Level level)
     {
-        var audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+        var audit = RevitDocumentWriteGuard.CurrentAudit(_document);
         // A null audit also fails this test, so a level is recorded only inside a step whose write
         // audit saw it added.
         if (_step == null || audit?.WasAdded(level.Id.Value) != true)
@@ -104,13 +104,13 @@ internal sealed partial class RevitNativePreservation
 
     private HashSet<long> IdsOf(Type revitClass)
     {
-        using var collector = new FilteredElementCollector(bwc);
+        using var collector = new FilteredElementCollector(_document);
         return new HashSet<long>(collector.OfClass(revitClass).ToElementIds().Select(id => id.Value));
     }
 
     private PanelScheduleTemplate[] PanelTemplates()
     {
-        using var collector = new FilteredElementCollector(bwc);
+        using var collector = new FilteredElementCollector(_document);
         return collector.OfClass(typeof(PanelScheduleTemplate))
             .Cast<PanelScheduleTemplate>()
             .ToArray();
@@ -129,7 +129,7 @@ internal sealed partial class RevitNativePreservation
             {
                 FamilyInstance => HostOf(element) is { } ? ("insert-placement-masked-v1",
                     (Element part) => Read(part, InsertPlacement, null, null, null)) : null,
-                Wall when RevitReplacementProtection.DestructiveParts(bwc, element).Any() =>
+                Wall when RevitReplacementProtection.DestructiveParts(_document, element).Any() =>
                     ("host-insert-cuts-masked-v1", WithoutCutGeometry),
                 _ => null,
             };
@@ -142,9 +142,9 @@ internal sealed partial class RevitNativePreservation
             };
             // Parts are ordered by id so the serialized member order, and the JSON, stay the same
             // from run to run.
-            foreach (var id in RevitReplacementProtection.DestructiveParts(bwc, element).Order())
+            foreach (var id in RevitReplacementProtection.DestructiveParts(_document, element).Order())
             {
-                var part = bwc.GetElement(new ElementId(id))
+                var part = _document.GetElement(new ElementId(id))
                     ?? throw new InvalidOperationException($"its part {id} is unavailable");
                 members.Add(part.UniqueId, AcceptedCheckpoint.SourceHash(DestructivePartState(part, read)));
             }
@@ -331,7 +331,7 @@ internal sealed partial class RevitNativePreservation
             var relation = level == PlanViewRange.LevelAbove ? PlanRangeAwaits.Above
                 : level == PlanViewRange.LevelBelow ? PlanRangeAwaits.Below : PlanRangeAwaits.Concrete;
             return new RevitAddin.Core.PlanRangePlane(plane.ToString(), level.Value, offset, relation,
-                bwc.GetElement(level) is Level concrete ? concrete.Elevation + offset : null);
+                _document.GetElement(level) is Level concrete ? concrete.Elevation + offset : null);
         }).ToArray();
     }
 
@@ -346,11 +346,11 @@ internal sealed partial class RevitNativePreservation
         var before = RangePlanes(plan);
         var state = Freeze(plan, current => PlanViewState((ViewPlan)current, RangePlanes((ViewPlan)current)));
         return new RevitNativePreservation.Observation(new HashSet<long> { state.Id },
-            () => bwc.GetElement(new ElementId(state.Id)) is ViewPlan again && again.UniqueId == state.Uid
+            () => _document.GetElement(new ElementId(state.Id)) is ViewPlan again && again.UniqueId == state.Uid
                 && PlanViewRangeFollow.Kept(before, RangePlanes(again), again.GenLevel?.Id.Value ?? ElementId.InvalidElementId.Value,
-                    id => bwc.GetElement(new ElementId(id)) is Level level ? level.Elevation : null)
+                    id => _document.GetElement(new ElementId(id)) is Level level ? level.Elevation : null)
                 && SameOnStandingViews(state.State, PlanViewState(again, before), again, false),
-            () => [Freeze(bwc.GetElement(new ElementId(state.Id)), state.Read)],
+            () => [Freeze(_document.GetElement(new ElementId(state.Id)), state.Read)],
             [state], null, null);
     }
 

@@ -172,8 +172,8 @@ internal sealed partial class RevitNativePreservation
         // instances are.
         var ids = new HashSet<long> { family.Id.Value };
         var symbols = family.GetFamilySymbolIds()
-            .Select(bwc.GetElement).OfType<FamilySymbol>();
-        var instances = new FilteredElementCollector(bwc)
+            .Select(_document.GetElement).OfType<FamilySymbol>();
+        var instances = new FilteredElementCollector(_document)
             .OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
             .Where(instance =>
                 instance.Symbol?.Family?.Id == family.Id);
@@ -262,7 +262,7 @@ internal sealed partial class RevitNativePreservation
                 (row, index) => (row.Uid, index))
             .ToDictionary(row => row.Uid, row => row.index,
                 StringComparer.Ordinal);
-        var rails = tree.Elements.Select(row => bwc.GetElement(row.Uid))
+        var rails = tree.Elements.Select(row => _document.GetElement(row.Uid))
             .OfType<ContinuousRail>()
             .ToArray();
         // Set before the index is read, because the index is built from these rail ids.
@@ -280,7 +280,7 @@ internal sealed partial class RevitNativePreservation
                 // full observation.
                 if (paths.IsUnique(rail.UniqueId, pathId)
                     && rows.ContainsKey(pathId)
-                    && bwc.GetElement(pathId) is Path3d path)
+                    && _document.GetElement(pathId) is Path3d path)
                 {
                     QualifyObservation(rail, path);
                 }
@@ -289,7 +289,7 @@ internal sealed partial class RevitNativePreservation
                 .Where(id => paths.IsUnique(rail.UniqueId, id)))
             {
                 if (rows.ContainsKey(planeId)
-                    && bwc.GetElement(planeId) is SketchPlane plane
+                    && _document.GetElement(planeId) is SketchPlane plane
                     && HasNoOtherPlaneDependents(plane)
                     && RailPlaneFrameOf(paths, rail, plane) is { } anchor
                     && HostOffsetOf(host, rail) is { } planeHostOffset)
@@ -304,7 +304,7 @@ internal sealed partial class RevitNativePreservation
                 .Where(id => paths.IsUnique(rail.UniqueId, id)))
             {
                 if (rows.ContainsKey(curveId)
-                    && bwc.GetElement(curveId) is ModelCurve curve
+                    && _document.GetElement(curveId) is ModelCurve curve
                     && HostOffsetOf(host, rail) is { } curveHostOffset)
                 {
                     QualifyPathObservation(curve,
@@ -317,7 +317,7 @@ internal sealed partial class RevitNativePreservation
                 .Where(id => paths.IsUnique(rail.UniqueId, id)))
             {
                 if (rows.ContainsKey(datumId)
-                    && bwc.GetElement(datumId) is DatumPlane datum
+                    && _document.GetElement(datumId) is DatumPlane datum
                     && CaptureRailDatum(rail, datum) is { } datumObservation
                     && HostOffsetOf(host, rail) is { } datumHostOffset)
                 {
@@ -435,8 +435,8 @@ internal sealed partial class RevitNativePreservation
         }
         // The rail must still be hosted by the observed railing, and the current offset must match
         // the recorded one.
-        return bwc.GetElement(observation.HostUid) is Railing host
-            && bwc.GetElement(observation.RailUid) is ContinuousRail rail
+        return _document.GetElement(observation.HostUid) is Railing host
+            && _document.GetElement(observation.RailUid) is ContinuousRail rail
             && rail.HostRailingId == host.Id
             && HostOffsetOf(host, element) is { } offset
             && observation.Offset.Matches(offset);
@@ -522,12 +522,12 @@ internal sealed partial class RevitNativePreservation
         Document document,
         bool allowMutation = false)
     {
-        bwc = document;
+        _document = document;
         _cellSwaps = [];
         // The entry census is read only at construction. When it is not requested, TypesAtEntry is
         // null.
         _creationAtEntry = allowMutation
-            ? ReadCreationEntry(bwc)
+            ? ReadCreationEntry(_document)
             : null;
         _latest = new();
         _scope = new();

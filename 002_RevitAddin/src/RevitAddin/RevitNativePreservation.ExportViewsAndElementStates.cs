@@ -19,7 +19,7 @@ internal sealed partial class RevitNativePreservation
     {
         NativeDrawingRequest request = _drawingRequest
             ?? throw new InvalidOperationException("No drawing operation owns this creation.");
-        RevitNativeEffectAudit audit = RevitDocumentWriteGuard.CurrentAudit(bwc)
+        RevitNativeEffectAudit audit = RevitDocumentWriteGuard.CurrentAudit(_document)
             ?? throw new InvalidOperationException("Drawing creation requires a native effect audit.");
         bool receiptMatches = _step is not null
             && RevitDrawingReceipts.TargetKind(target, request.Drawing.Kind)
@@ -89,7 +89,7 @@ internal sealed partial class RevitNativePreservation
     internal void RecordCreatedExportMarker(ElevationMarker marker)
     {
         RequireExportSetup();
-        RevitNativeEffectAudit? audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+        RevitNativeEffectAudit? audit = RevitDocumentWriteGuard.CurrentAudit(_document);
         // With no active audit the null-conditional yields null, which is "not true", so the
         // marker is refused rather than admitted unchecked. The marker's own id is excluded from
         // its dependents, and every other dependent must also be new.
@@ -199,7 +199,7 @@ internal sealed partial class RevitNativePreservation
                 category = RevitAddin.Core.NativeStateReleases.Category(fields, element is Wall) ? null : element.Category?.Id.Value,
                 groupId = element.GroupId.Value,
                 designOption = element.DesignOption?.UniqueId,
-                type = RevitAddin.Core.NativeStateReleases.Type(fields) ? null : bwc.GetElement(element.GetTypeId())?.UniqueId,
+                type = RevitAddin.Core.NativeStateReleases.Type(fields) ? null : _document.GetElement(element.GetTypeId())?.UniqueId,
                 host = HostState(element, fields),
                 wallOrientation = WallOrientationState(element, fields),
                 placement = PlacementState(element, fields),
@@ -212,7 +212,7 @@ internal sealed partial class RevitNativePreservation
                 path3d = Path3dState(element, fields, railPath, railPaths),
                 stairSupports = !rebindNativeIdentity && !RevitAddin.Core.NativeStateReleases.Geometry(fields)
                                   && element is Stairs supported
-                    ? supported.GetStairsSupports().Select(id => bwc.GetElement(id)?.UniqueId
+                    ? supported.GetStairsSupports().Select(id => _document.GetElement(id)?.UniqueId
                         ?? throw new InvalidOperationException("A stair support is unavailable."))
                         .Order().ToArray()
                     : null,
@@ -310,7 +310,7 @@ internal sealed partial class RevitNativePreservation
         element is FamilyInstance instance && !RevitAddin.Core.NativeStateReleases.NativeClass(fields) ? new
         {
             placement = instance.Symbol.Family.FamilyPlacementType.ToString(),
-            hostFace = instance.HostFace?.ConvertToStableRepresentation(bwc),
+            hostFace = instance.HostFace?.ConvertToStableRepresentation(_document),
             superComponent = instance.SuperComponent?.UniqueId,
             handFlip = RevitAddin.Core.NativeStateReleases.HandFlip(fields) ? null : (bool?)instance.HandFlipped,
             facingFlip = RevitAddin.Core.NativeStateReleases.FacingFlip(fields) ? null : (bool?)instance.FacingFlipped,

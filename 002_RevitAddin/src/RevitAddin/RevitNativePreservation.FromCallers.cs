@@ -114,7 +114,7 @@ internal sealed partial class RevitNativePreservation
     {
         if (paths.MainPaths.GetValueOrDefault(rail.UniqueId) is not { Count: > 0 } mains) return false;
         var dependents = DependentsOf(rail).ToHashSet();
-        return mains.All(uid => bwc.GetElement(uid) is { } path && dependents.Contains(path.Id));
+        return mains.All(uid => _document.GetElement(uid) is { } path && dependents.Contains(path.Id));
     }
 }
 
@@ -171,7 +171,7 @@ internal sealed partial class RevitNativePreservation
     {
         foreach (var receipt in receipts)
         {
-            if (bwc.GetElement(new ElementId(receipt.ElementId)) is not Wall wall
+            if (_document.GetElement(new ElementId(receipt.ElementId)) is not Wall wall
                 || receipt.UniqueId is { } uid && wall.UniqueId != uid)
                 throw new InvalidOperationException($"The committed wall batch has no wall {receipt.ElementId} under its receipt.");
             if (!KnownProfile(wall))

@@ -53,7 +53,7 @@ internal sealed partial class RevitNativePreservation
         if (element is not Architecture.ContinuousRail rail) return null;
         // The host railing must resolve, because its UniqueId is the stable binding compared
         // across edits.
-        string railing = bwc.GetElement(rail.HostRailingId)?.UniqueId
+        string railing = _document.GetElement(rail.HostRailingId)?.UniqueId
             ?? throw new InvalidOperationException("The continuous rail's host railing is unavailable.");
         return new
         {
@@ -63,7 +63,7 @@ internal sealed partial class RevitNativePreservation
             EndExtension = RailPathState(rail.GetEndExtensionPath()),
             // Native equality does not fix enumeration order; the observed
             // support set is a set. Stable binding identities are authored data.
-            Supports = rail.GetSupports().Select(id => bwc.GetElement(id)?.UniqueId
+            Supports = rail.GetSupports().Select(id => _document.GetElement(id)?.UniqueId
                 ?? throw new InvalidOperationException("A continuous rail support is unavailable.")).Order().ToArray()
         };
     }

@@ -8,7 +8,7 @@ using RevitAddin.Core;
 namespace RevitAddin;
 
 /// <summary>
-/// Reads an element from <c>bwc</c> rather than from any cached handle: the identifier is
+/// Reads an element from <c>_document</c> rather than from any cached handle: the identifier is
 /// looked up again at every use site.  The requirement is that the object is locatable
 /// there, not that it still be the same managed instance.
 /// </summary>
@@ -69,7 +69,7 @@ internal sealed partial class RevitNativePreservation
         // resolves.
         IReadOnlySet<long>? surrender = null;
         if (written is not null &&
-            bwc.GetElement(new ElementId(written.Value)) is { } inserted)
+            _document.GetElement(new ElementId(written.Value)) is { } inserted)
             surrender = CarriedByInsert(inserted);
         return Observe(
             host, [], reportFailure,
@@ -90,8 +90,8 @@ internal sealed partial class RevitNativePreservation
     {
         // A set, because an id can come back from both funnels; it is kept once.
         var carried = new HashSet<long>();
-        foreach (var id in RevitReplacementProtection.InternalDeletionIds(bwc, insert)) carried.Add(id);
-        foreach (var id in RevitReplacementProtection.NestedComponentIds(bwc, insert)) carried.Add(id);
+        foreach (var id in RevitReplacementProtection.InternalDeletionIds(_document, insert)) carried.Add(id);
+        foreach (var id in RevitReplacementProtection.NestedComponentIds(_document, insert)) carried.Add(id);
         return carried;
     }
 
@@ -140,7 +140,7 @@ internal sealed partial class RevitNativePreservation
         {
             // The scope contains elements whose displayed facts are re-read by the verifier.
             // A live one is frozen again from the document; a deleted one is dropped from the cache.
-            if (bwc.GetElement(new ElementId(id)) is { } current)
+            if (_document.GetElement(new ElementId(id)) is { } current)
                 _latest[id] = Freeze(current, ReadFullCached);
             else _latest.Remove(id);
         }
@@ -153,7 +153,7 @@ internal sealed partial class RevitNativePreservation
         // Bookkeeping is recorded after the freeze because its condition is "absent
         // now", and the freeze is the read that has just decided the fact.
         if (observation.Bookkeeping is { } deleting)
-            RecordDeleted(deleting.Where(id => bwc.GetElement(new ElementId(id)) is null));
+            RecordDeleted(deleting.Where(id => _document.GetElement(new ElementId(id)) is null));
         // Regeneration is recorded for every observation that carries it.
         if (observation.Regenerating is { } regenerating)
             RecordRegenerated(regenerating);

@@ -91,20 +91,20 @@ internal sealed partial class RevitNativePreservation
         // level: scope it explicitly or its cascaded claim is compared
         // against nothing.
         var viewName = new HashSet<long> { -1005112L };
-        var plans = new FilteredElementCollector(bwc!).OfClass(typeof(ViewPlan))
+        var plans = new FilteredElementCollector(_document!).OfClass(typeof(ViewPlan))
             .Cast<ViewPlan>().Where(plan => plan.GenLevel?.Id == level.Id).ToArray();
         // A template plan's payload is a fingerprint of the elements bound to its view template,
         // or "none" when it has no template.
         var before = plans.Where(plan => plan.IsTemplate)
             .Select(plan => Freeze(plan, element =>
                 (element as ViewPlan)!.ViewTemplateId == ElementId.InvalidElementId
-                    ? "none" : FingerprintCache.For(bwc!, bwc!.GetElement((element as ViewPlan)!.ViewTemplateId)!
+                    ? "none" : FingerprintCache.For(_document!, _document!.GetElement((element as ViewPlan)!.ViewTemplateId)!
                         .GetDependentElements(new BindingAssociationFilter(
                             ElementIntegrityCapture.ViewBound, element.Id)))))
             .ToArray();
         // Views and element types are not treated as named references.
         var named = referencing
-            .Select(value => bwc!.GetElement(new ElementId(value))).OfType<Element>()
+            .Select(value => _document!.GetElement(new ElementId(value))).OfType<Element>()
             .Where(element => element is not View and not ElementType).ToArray();
         // A guarded foreign host named in the level claim was never projected
         // to this read, so the encoded claim is already the new name and the
@@ -120,17 +120,17 @@ internal sealed partial class RevitNativePreservation
             // A rename changes the associations' Level parameter value but not id/Uid.
             .Concat(RailingsRenamedWith(named)
                 .Where(id => !frozenReferences.Contains(id))
-                .Select(id => bwc!.GetElement(new ElementId(id))).OfType<Element>()
+                .Select(id => _document!.GetElement(new ElementId(id))).OfType<Element>()
                 .Select(part => Freeze(part,
                     element => RevitAuthoredStateReadings.RequiredElement(element).Association(ownerHostedViews: true) ?? "none")))
             .ToArray();
         return Combine([
             new Observation(before.Select(state => state.Id).ToHashSet(),
-                () => before.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } plan
+                () => before.All(state => _document!.GetElement(new ElementId(state.Id)) is { } plan
                     && state.Read(plan) == state.State),
                 () => [.. before], before),
             new Observation(unchanged.Select(state => state.Id).ToHashSet(),
-                () => unchanged.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } element
+                () => unchanged.All(state => _document!.GetElement(new ElementId(state.Id)) is { } element
                     && state.Read(element) == state.State),
                 () => [.. unchanged], unchanged)]);
     }
@@ -149,7 +149,7 @@ internal sealed partial class RevitNativePreservation
             // it are skipped.
             var railings = element.GetDependentElements(
                     new ElementClassFilter(typeof(Railing)))
-                .Select(bwc!.GetElement).OfType<Railing>()
+                .Select(_document!.GetElement).OfType<Railing>()
                 .Where(railing => railing.HostId == element.Id);
             // A reference that is itself a Railing is added ahead of the railings it hosts,
             // because it never passes the HostId test against itself.
@@ -182,7 +182,7 @@ internal sealed partial class RevitNativePreservation
         var ownedJoins = new Dictionary<long, HashSet<long>>();
         foreach (var value in riders)
         {
-            var rider = bwc!.GetElement(new ElementId(value));
+            var rider = _document!.GetElement(new ElementId(value));
             // Riders that no longer resolve are skipped without error.
             if (rider is null)
                 continue;
@@ -190,11 +190,11 @@ internal sealed partial class RevitNativePreservation
             syncedPoints.UnionWith(OwnedWallJoinRecords(rider, carried, owned, ownedJoins));
             foreach (var id in carried)
             {
-                var carriedElement = bwc!.GetElement(new ElementId(id));
+                var carriedElement = _document!.GetElement(new ElementId(id));
                 if (carriedElement is not null)
                     riding.TryAdd(id, carriedElement);
             }
-            var carriedRailings = carried.Select(id => bwc!.GetElement(new ElementId(id)))
+            var carriedRailings = carried.Select(id => _document!.GetElement(new ElementId(id)))
                 .OfType<Railing>().ToArray();
             // A reshaped rider marks its whole carried set as reshapes. This is what keeps its
             // railing parts frozen in the pass that follows the loop.
@@ -219,7 +219,7 @@ internal sealed partial class RevitNativePreservation
         foreach (var point in syncedPoints)
             riding.Remove(point);
 
-        foreach (var plan in new FilteredElementCollector(bwc!)
+        foreach (var plan in new FilteredElementCollector(_document!)
             .OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
             .Where(plan => !plan.IsTemplate && plan.GenLevel?.Id == level.Id))
         {
@@ -230,7 +230,7 @@ internal sealed partial class RevitNativePreservation
             if (mark is not null)
                 riding.TryAdd(mark.Id.Value, mark);
             using var onPlan = new ElementOwnerViewFilter(plan.Id);
-            foreach (var element in new FilteredElementCollector(bwc!).WherePasses(onPlan))
+            foreach (var element in new FilteredElementCollector(_document!).WherePasses(onPlan))
                 riding.TryAdd(element.Id.Value, element);
         }
 
@@ -243,7 +243,7 @@ internal sealed partial class RevitNativePreservation
         // points are also passed on as their own set, separate from the frozen states.
         var scope = riding.Keys.Concat(members).Concat(syncedPoints).ToArray();
         var first = new Observation(new HashSet<long>(scope),
-            () => before.All(state => bwc!.GetElement(new ElementId(state.Id)) is { } element
+            () => before.All(state => _document!.GetElement(new ElementId(state.Id)) is { } element
                 && Freeze(element, ReadFullCached).State == state.State),
             () => [.. before], before,
             new HashSet<long>(members.Concat(syncedPoints)), societies);
@@ -260,9 +260,9 @@ internal sealed partial class RevitNativePreservation
         { rider.Id.Value };
         // The deletion closure comes first. Railings and openings hosted by the rider are then
         // expanded recursively with the same rules.
-        foreach (var id in RevitReplacementProtection.DeletionClosure(bwc!, rider))
+        foreach (var id in RevitReplacementProtection.DeletionClosure(_document!, rider))
             carried.Add(id);
-        if (bwc!.GetElement(rider.GetTypeId()) is ElementType riderType)
+        if (_document!.GetElement(rider.GetTypeId()) is ElementType riderType)
             carried.Add(riderType.Id.Value);
         carried.UnionWith(rider.GetDependentElements(new ElementIsElementTypeFilter())
             .Select(id => id.Value));
@@ -273,11 +273,11 @@ internal sealed partial class RevitNativePreservation
                 .Concat(sketch.GetAllElements().Select(id => id.Value)));
         }
         foreach (var railing in rider.GetDependentElements(new ElementClassFilter(typeof(Railing)))
-            .Select(bwc!.GetElement).OfType<Railing>().Where(railing => railing.HostId == rider.Id))
+            .Select(_document!.GetElement).OfType<Railing>().Where(railing => railing.HostId == rider.Id))
             carried.UnionWith(CarriedBy(railing));
         // Openings are included only when the rider is their Host.
         foreach (var opening in rider.GetDependentElements(new ElementClassFilter(typeof(Opening)))
-            .Select(bwc!.GetElement).OfType<Opening>().Where(opening => opening.Host?.Id == rider.Id))
+            .Select(_document!.GetElement).OfType<Opening>().Where(opening => opening.Host?.Id == rider.Id))
             carried.UnionWith(CarriedBy(opening));
         return carried;
     }
@@ -290,12 +290,12 @@ internal sealed partial class RevitNativePreservation
     private IEnumerable<long> RailPartsOf(Railing railing) =>
         railing.GetHandRails().Append(railing.TopRail)
             .Where(id => id != ElementId.InvalidElementId)
-            .SelectMany(rail => bwc!.GetElement(rail)?.GetDependentElements(null)
+            .SelectMany(rail => _document!.GetElement(rail)?.GetDependentElements(null)
                 ?? new List<ElementId>())
             .Concat(railing.GetDependentElements(null))
             // A railing's view-owned annotation does not ride the level.
             .Where(id => id != railing.Id &&
-                (bwc!.GetElement(id) is not { } part
+                (_document!.GetElement(id) is not { } part
                     || part.OwnerViewId == ElementId.InvalidElementId
                         && part is not Dimension and not IndependentTag))
             .Select(id => id.Value);
@@ -304,13 +304,13 @@ internal sealed partial class RevitNativePreservation
     /// and marks those of a glazing footprint roof as modified as well.</summary>
     private void RecordRegenerated(IReadOnlySet<long> parents)
     {
-        var audit = RevitDocumentWriteGuard.CurrentAudit(bwc!);
+        var audit = RevitDocumentWriteGuard.CurrentAudit(_document!);
         // Nothing is recorded outside a step or when the document has no current audit.
         if (_step is null || audit is null)
             return;
         foreach (var parent in parents)
         {
-            var creator = bwc!.GetElement(new ElementId(parent));
+            var creator = _document!.GetElement(new ElementId(parent));
             if (creator is null)
                 continue;
             // Only dependents the audit reports as added are recorded, and never the creator
@@ -321,7 +321,7 @@ internal sealed partial class RevitNativePreservation
                 // The added element is frozen now and becomes the latest state for later
                 // comparison.
                 _latest[dependent.Value] = Freeze(
-                    bwc!.GetElement(dependent)!, ReadFullCached);
+                    _document!.GetElement(dependent)!, ReadFullCached);
                 _scope.Add(dependent.Value);
                 _added.Add(dependent.Value);
                 _step.Added.Add(dependent.Value);

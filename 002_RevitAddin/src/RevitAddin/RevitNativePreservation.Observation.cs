@@ -18,18 +18,18 @@ internal sealed partial class RevitNativePreservation
         // original[4] by position, and the last three entries exist only when writesSurveyFrame is
         // true.
         Element[] roots = writesSurveyFrame
-            ? [bwc.ProjectInformation, bwc.SiteLocation, bwc.ActiveProjectLocation,
-               BasePoint.GetProjectBasePoint(bwc), BasePoint.GetSurveyPoint(bwc)]
-            : [bwc.ProjectInformation, bwc.SiteLocation];
+            ? [_document.ProjectInformation, _document.SiteLocation, _document.ActiveProjectLocation,
+               BasePoint.GetProjectBasePoint(_document), BasePoint.GetSurveyPoint(_document)]
+            : [_document.ProjectInformation, _document.SiteLocation];
         // These are the root IFC shared parameters already present on ProjectInformation before
         // the write. The writable snapshot keeps only these, so a root parameter the write adds is
         // not counted against the original.
-        HashSet<Guid> existingParameters = bwc.ProjectInformation.Parameters.Cast<Parameter>()
+        HashSet<Guid> existingParameters = _document.ProjectInformation.Parameters.Cast<Parameter>()
             .Where(parameter => parameter.IsShared && RevitIfcPsetParameters.IsRootParameter(
                 parameter.Definition.Name)).Select(parameter => parameter.GUID).ToHashSet();
         // Place name and time zone are left out of the writable snapshot only when the survey
         // frame is written and the document has a geo coordinate system.
-        bool allowGisSiteDerived = writesSurveyFrame && RevitSurveyFrame.HasGeoCoordinateSystem(bwc);
+        bool allowGisSiteDerived = writesSurveyFrame && RevitSurveyFrame.HasGeoCoordinateSystem(_document);
         // The stamp schema is the only extensible-storage schema that root facts may change.
         HashSet<Guid> writableSchemas = new() { RevitProjectInformation.StampSchemaGuid };
         ProtectedState[] original = roots.Select(
@@ -41,12 +41,12 @@ internal sealed partial class RevitNativePreservation
 
         // Identity is compared by element id in array position. Survey-frame roots are checked
         // only when they were captured.
-        bool OwnerIdentityCurrent() => bwc.ProjectInformation.Id.Value == original[0].Id &&
-            original[1].Id == bwc.SiteLocation.Id.Value &&
+        bool OwnerIdentityCurrent() => _document.ProjectInformation.Id.Value == original[0].Id &&
+            original[1].Id == _document.SiteLocation.Id.Value &&
             (!writesSurveyFrame || (original[2].Id ==
-                bwc.ActiveProjectLocation.Id.Value && original[3].Id ==
-                BasePoint.GetProjectBasePoint(bwc).Id.Value && original[4].Id ==
-                BasePoint.GetSurveyPoint(bwc).Id.Value));
+                _document.ActiveProjectLocation.Id.Value && original[3].Id ==
+                BasePoint.GetProjectBasePoint(_document).Id.Value && original[4].Id ==
+                BasePoint.GetSurveyPoint(_document).Id.Value));
 
         IReadOnlyList<ProtectedState> GetProtected() => roots.Select(
             element => Freeze(element, element => RootFactState(element,
@@ -123,13 +123,13 @@ internal sealed partial class RevitNativePreservation
             {
                 // A deleted element returns null and fails the check. A UniqueId mismatch catches
                 // an id that now belongs to a different element.
-                Element current = bwc.GetElement(new ElementId(row.Id));
+                Element current = _document.GetElement(new ElementId(row.Id));
                 return current is not null && current.UniqueId == row.UniqueId &&
                     ReadMetadata(current, writableSchemas, writableParameters,
                         writableBuiltins) == row.State;
             }),
             () => rows.Select(row => Freeze(
-                    bwc.GetElement(new ElementId(row.Id)), ReadFullCached)).ToArray(),
+                    _document.GetElement(new ElementId(row.Id)), ReadFullCached)).ToArray(),
             rows.Select(row => new ProtectedState(
                 row.Id, row.UniqueId, element => ReadMetadata(element, writableSchemas,
                     writableParameters, writableBuiltins), row.State)).ToArray());
@@ -164,7 +164,7 @@ internal sealed partial class RevitNativePreservation
             observations.Select(row => row.Id).ToHashSet(), new HashSet<long>(),
             () => observations.Select(row =>
             {
-                Element? current = bwc.GetElement(new ElementId(row.Id));
+                Element? current = _document.GetElement(new ElementId(row.Id));
                 return (row, current);
             }).FirstOrDefault(result => result.current is null ||
                 result.current.UniqueId != result.row.UniqueId ||

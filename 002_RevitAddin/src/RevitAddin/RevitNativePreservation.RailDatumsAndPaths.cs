@@ -15,14 +15,14 @@ internal sealed partial class RevitNativePreservation
             return new HashSet<long>();
 
         var rails = DependentsOf(host)
-            .Select(bwc.GetElement)
+            .Select(_document.GetElement)
             .OfType<Autodesk.Revit.DB.Architecture.ContinuousRail>()
             .Where(rail => rail.HostRailingId == host.Id)
             .ToArray();
         var paths = ReadRailPathIndex(rails.Select(rail => rail.UniqueId).ToArray());
         return rails
             .SelectMany(rail => paths.CurvePaths.Keys.Where(curve => paths.IsUniqueCurve(rail.UniqueId, curve)))
-            .Select(bwc.GetElement)
+            .Select(_document.GetElement)
             .OfType<Autodesk.Revit.DB.ModelCurve>()
             .Where(curve => HasDefaultRailCurveStyle(curve) && paths.CurvePaths.ContainsKey(curve.UniqueId))
             .Select(curve => curve.Id.Value)
@@ -56,7 +56,7 @@ internal sealed partial class RevitNativePreservation
         return element is not Autodesk.Revit.DB.ModelCurve
             || observation is null
             || paths?.IsUniqueCurve(observation.RailUid, element.UniqueId) == true
-            && bwc.GetElement(observation.RailUid) is Autodesk.Revit.DB.Architecture.ContinuousRail rail
+            && _document.GetElement(observation.RailUid) is Autodesk.Revit.DB.Architecture.ContinuousRail rail
             && HasOriginalHostOffset(rail, observation with { ElementUid = rail.UniqueId })
                 ? fields
                 : [];
@@ -126,7 +126,7 @@ internal sealed partial class RevitNativePreservation
         if (observation?.Datum is not { } saved
             || datum.UniqueId != observation.ElementUid
             || paths?.IsUniqueDatum(observation.RailUid, datum.UniqueId) != true
-            || bwc.GetElement(observation.RailUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail
+            || _document.GetElement(observation.RailUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail
             || !HasOriginalHostOffset(rail, observation with { ElementUid = rail.UniqueId })
             || RailFrameOf(rail, midpoint: true) is not { } frame)
             return RailDatumState(datum, relevantViews, requiredViews);
@@ -142,7 +142,7 @@ internal sealed partial class RevitNativePreservation
         Autodesk.Revit.DB.DatumPlane datum, RailDatumView saved, Autodesk.Revit.DB.Transform frame)
     {
         // A captured view that no longer resolves throws rather than silently dropping that view.
-        var view = bwc.GetElement(saved.Uid) as Autodesk.Revit.DB.View
+        var view = _document.GetElement(saved.Uid) as Autodesk.Revit.DB.View
             ?? throw new InvalidOperationException($"Captured rail datum view {saved.Uid} is unavailable.");
         try
         {
@@ -226,7 +226,7 @@ internal sealed partial class RevitNativePreservation
     private Autodesk.Revit.DB.Transform? RailFrameOf(
         Autodesk.Revit.DB.Architecture.ContinuousRail rail, bool end = false, bool midpoint = false)
     {
-        if (bwc.GetElement(rail.HostRailingId) is not Autodesk.Revit.DB.Architecture.Railing wall
+        if (_document.GetElement(rail.HostRailingId) is not Autodesk.Revit.DB.Architecture.Railing wall
             || HostOffsetOf(wall, rail) is not { } measured)
             return null;
         var path = wall.GetPath().ToArray();
@@ -262,24 +262,24 @@ internal sealed partial class RevitNativePreservation
         var index = new RailPathIndex();
         foreach (var railUid in railUids)
         {
-            if (bwc.GetElement(railUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail) continue;
+            if (_document.GetElement(railUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail) continue;
             var main = RevitRailingCreator.PathSegmentsOf(rail.GetPath());
             var start = RevitRailingCreator.PathSegmentsOf(rail.GetStartExtensionPath());
             var end = RevitRailingCreator.PathSegmentsOf(rail.GetEndExtensionPath());
             foreach (var path in DependentsOf(rail)
-                .Select(bwc.GetElement).OfType<Autodesk.Revit.DB.Path3d>())
+                .Select(_document.GetElement).OfType<Autodesk.Revit.DB.Path3d>())
             {
                 if (!index.Owners.TryGetValue(path.UniqueId, out var owners))
                     index.Owners[path.UniqueId] = owners = new(StringComparer.Ordinal);
                 owners.Add(railUid);
                 foreach (var plane in DependentsOf(path)
-                    .Select(bwc.GetElement).Where(IsRailDatum))
+                    .Select(_document.GetElement).Where(IsRailDatum))
                 {
                     AddRelationship(index.DatumPaths, plane.UniqueId, path.UniqueId);
                     AddRelationship(index.PathDatums, path.UniqueId, plane.UniqueId);
                 }
                 foreach (var plane in DependentsOf(path)
-                    .Select(bwc.GetElement).OfType<Autodesk.Revit.DB.SketchPlane>())
+                    .Select(_document.GetElement).OfType<Autodesk.Revit.DB.SketchPlane>())
                 {
                     AddRelationship(index.PlanePaths, plane.UniqueId, path.UniqueId);
                     AddRelationship(index.PathPlanes, path.UniqueId, plane.UniqueId);
@@ -317,7 +317,7 @@ internal sealed partial class RevitNativePreservation
             // has no sketch plane, it is an unlocked non-reference extension curve, and its
             // geometry coincides with the path curve.
             if (pathCurve.Reference is not { } reference
-                || bwc.GetElement(reference) is not Autodesk.Revit.DB.ModelCurve curve
+                || _document.GetElement(reference) is not Autodesk.Revit.DB.ModelCurve curve
                 || !dependents.Contains(curve.Id)
                 || curve.SketchPlane is not null
                 || !IsRailPathExtension(curve)
@@ -362,7 +362,7 @@ internal sealed partial class RevitNativePreservation
             || plane.UniqueId != observation.ElementUid
             || paths?.IsUniquePlane(observation.RailUid, plane.UniqueId) != true
             || !HasNoOtherPlaneDependents(plane)
-            || bwc.GetElement(observation.RailUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail
+            || _document.GetElement(observation.RailUid) is not Autodesk.Revit.DB.Architecture.ContinuousRail rail
             || !HasOriginalHostOffset(rail, observation with { ElementUid = rail.UniqueId })
             || RailPlaneFrameOf(paths, rail, plane, saved.End) is not { } captured
             || !saved.Matches(captured))

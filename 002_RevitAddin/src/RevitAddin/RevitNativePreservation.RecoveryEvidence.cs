@@ -53,10 +53,10 @@ sealed partial class RevitNativePreservation
                             topAttached = straight.get_Parameter(BuiltInParameter.WALL_TOP_IS_ATTACHED)?.AsInteger(),
                             inserts = straight.FindInserts(true, true, true, true).Count,
                             materials = straight.GetMaterialIds(true).Count,
-                            parts = PartUtils.HasAssociatedParts(bwc, straight.Id),
+                            parts = PartUtils.HasAssociatedParts(_document, straight.Id),
                             voids = InstanceVoidCutUtils.GetCuttingVoidInstances(straight).Count,
                             solids = SolidSolidCutUtils.GetCuttingSolids(straight).Count,
-                            joined = JoinGeometryUtils.GetJoinedElements(bwc, straight).Count,
+                            joined = JoinGeometryUtils.GetJoinedElements(_document, straight).Count,
                             beginJoins = (straight.Location as LocationCurve)?.get_ElementsAtJoin(0).Size,
                             endJoins = (straight.Location as LocationCurve)?.get_ElementsAtJoin(1).Size
                         })
@@ -80,7 +80,7 @@ sealed partial class RevitNativePreservation
             var states = ReadRecoveryClosure(observation.Original, readWhole);
             // Phase unique ids are collected on first use in document order and reused for every
             // later read by this instance.
-            _recoveryPhases ??= bwc.Phases.Cast<Phase>().Select(phase => phase.UniqueId).ToArray();
+            _recoveryPhases ??= _document.Phases.Cast<Phase>().Select(phase => phase.UniqueId).ToArray();
             // The join-allowed flags are read at end 0 and end 1, in that order.
             return JsonSerializer.Serialize(new RecoveryObservation("basic-wall-height-pin-flip-v2",
                 AcceptedCheckpointEvidence.ProtectedStates(states), _recoveryPhases,
@@ -156,7 +156,7 @@ sealed partial class RevitNativePreservation
                     ?? throw new InvalidOperationException("A material asset or pattern is missing.")).ToArray()
         });
 
-    Document RecoveryDocument => bwc;
+    Document RecoveryDocument => _document;
 
     /// <summary>Starts closing and reading declared cold-recovery context without completing the read.</summary>
     internal RecoveryContextRead BeginRecoveryContext(IEnumerable<Element> elements, IReadOnlySet<string> managed, ISet<string> readWhole = null)
@@ -228,7 +228,7 @@ sealed partial class RevitNativePreservation
         // Part ids that no longer resolve are dropped here, so only parts still in the document
         // become witnesses.
         var parts = RevitReplacementProtection.CurtainGridPartIds(roof)
-            .Select(id => bwc.GetElement(new ElementId(id))).OfType<Element>()
+            .Select(id => _document.GetElement(new ElementId(id))).OfType<Element>()
             .Select(part => new RoofGlazingPartWitness(part.UniqueId, part is Mullion))
             .ToArray();
         // Current evidence is read from the roof unless the caller already supplies it.
@@ -270,7 +270,7 @@ sealed partial class RevitNativePreservation
     IList<Element> SketchedHosts()
     {
         using var sketched = new ElementMulticlassFilter(SketchedHostClasses);
-        return new FilteredElementCollector(bwc).WherePasses(sketched).ToElements();
+        return new FilteredElementCollector(_document).WherePasses(sketched).ToElements();
     }
 
     /// <summary>Captures the candidate hosts that did not move but whose sketch carries a dimension referencing a moved element, scoped to their automatic sketch dimensions and their sketch.</summary>
@@ -279,7 +279,7 @@ sealed partial class RevitNativePreservation
         => candidates.Where(host =>
             !moved(host.Id.Value) && RevitSketchRewrite.SketchOf(host) is { } sketch
             && sketch.GetDependentElements(new ElementClassFilter(typeof(Dimension)))
-                .Select(bwc.GetElement).OfType<Dimension>()
+                .Select(_document.GetElement).OfType<Dimension>()
                 .Any(dimension => dimension.References.Cast<Reference>().Any(reference => moved(reference.ElementId.Value))))
         .Select(host => Capture(host, releases?.Invoke(host) ?? [], reportFailure,
             derived: new HashSet<long>([.. RevitReplacementProtection.AutomaticSketchDimensionIds(host),
@@ -299,16 +299,16 @@ sealed partial class RevitNativePreservation
                 : NativeStateComparison.Same(judged, against));
     }
 
-    private bool ViewStands(string uid) => bwc.GetElement(uid) is not null;
+    private bool ViewStands(string uid) => _document.GetElement(uid) is not null;
 
     /// <summary>
     /// This holds only when the uid still resolves to a view and the datum can be visible in that
     /// view.
     /// </summary>
-    private bool ShowsRailDatumRow(DatumPlane datum, string uid) => bwc.GetElement(uid) is View view && datum.CanBeVisibleInView(view);
+    private bool ShowsRailDatumRow(DatumPlane datum, string uid) => _document.GetElement(uid) is View view && datum.CanBeVisibleInView(view);
 
     private View[] StandingViews(IEnumerable<string> uids)
-        => uids.Select(bwc.GetElement).OfType<View>().ToArray();
+        => uids.Select(_document.GetElement).OfType<View>().ToArray();
 
     /// <summary>Runs the atomic correction for an already-issued write and preserves its original error when no declared unbounded neighbor is implicated.</summary>
     internal T ExecuteKeepingRefusal<T>(

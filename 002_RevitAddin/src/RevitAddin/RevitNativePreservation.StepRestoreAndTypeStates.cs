@@ -22,9 +22,9 @@ internal sealed partial class RevitNativePreservation
         // Steps can nest: the outer step's effects are kept and restored in the finally block.
         StepEffects? outerStep = _step;
         StepEffects stepEffects = _step = new StepEffects();
-        using var audit = new RevitNativeEffectAudit(bwc, this);
-        using var group = RevitDocumentWriteGuard.NewTransactionGroup(bwc, transactionName);
-        using var identity = RevitOperationCommit.Watch(bwc, group);
+        using var audit = new RevitNativeEffectAudit(_document, this);
+        using var group = RevitDocumentWriteGuard.NewTransactionGroup(_document, transactionName);
+        using var identity = RevitOperationCommit.Watch(_document, group);
         using WarningCaptureScope warnings = RevitCreatorSupport.Warnings.BeginScope();
         bool committed = false;
         try
@@ -46,7 +46,7 @@ internal sealed partial class RevitNativePreservation
             // deletion is explained: declared by the retry, recorded by earlier bookkeeping, or
             // Revit's own deletion when both entry censuses exist.
             RecordDeleted(audit.DeletedPreexisting.Where(id =>
-                bwc.GetElement(new ElementId(id)) is null
+                _document.GetElement(new ElementId(id)) is null
                 && (retry?.BookkeepingDeleted.Contains(id) == true
                     || NativeEffectDisposition.IsRecordedBookkeepingDeletion(_added.Contains(id), _created.ContainsKey(id),
                         _latest.GetValueOrDefault(id)?.NativeFacts)
@@ -59,7 +59,7 @@ internal sealed partial class RevitNativePreservation
                 stepEffects.Added, ModifiedWithEarlierSteps(stepEffects.Modified,
                     id => saved.Added.Contains(id) || saved.Latest.ContainsKey(id)), stepEffects.Deleted,
                 () => VerifyChanged(out string failure) ? null : failure);
-            RevitOperationCommit.Complete(bwc, group, () => { }, () =>
+            RevitOperationCommit.Complete(_document, group, () => { }, () =>
             {
                 if (audit.Validate([contract], out string failure)) return null;
                 // Unexplained effects are measured only on a first attempt, and against this
@@ -102,7 +102,7 @@ internal sealed partial class RevitNativePreservation
                     // The group may already have ended inside Complete, so it is rolled back only
                     // while it is still started.
                     if (group.GetStatus() == TransactionStatus.Started)
-                        RevitOperationCommit.RollBack(bwc, group);
+                        RevitOperationCommit.RollBack(_document, group);
                     Restore(saved, audit.ObservedIds);
                     RevitCreatorSupport.BeginPass();
                 }
@@ -111,7 +111,7 @@ internal sealed partial class RevitNativePreservation
             {
                 // If rollback or restore fails, the bookkeeping no longer matches the document, so
                 // the guard refuses further evidence before the exception continues.
-                RevitDocumentWriteGuard.RefuseUncertainEvidence(bwc);
+                RevitDocumentWriteGuard.RefuseUncertainEvidence(_document);
                 throw;
             }
             finally
@@ -129,7 +129,7 @@ internal sealed partial class RevitNativePreservation
     {
         // Without a current audit the earlier steps' modifications cannot be known, so this throws
         // instead of returning a partial set.
-        var audit = RevitDocumentWriteGuard.CurrentAudit(bwc)
+        var audit = RevitDocumentWriteGuard.CurrentAudit(_document)
             ?? throw new InvalidOperationException("Earlier creations require complete native effect evidence.");
         var result = new HashSet<long>();
         foreach (long id in modified) result.Add(id);
@@ -142,7 +142,7 @@ internal sealed partial class RevitNativePreservation
     private bool EarlierCreationStillExists(long id)
     {
         EarlierCreationLookupCount++;
-        return bwc.GetElement(new ElementId(id)) is not null;
+        return _document.GetElement(new ElementId(id)) is not null;
     }
 
     private void Restore(Savepoint saved, IReadOnlyCollection<long> stepChanges)
@@ -152,7 +152,7 @@ internal sealed partial class RevitNativePreservation
         // Restoring throws if any saved view no longer resolves. A null saved list leaves _views
         // null.
         _viewUids = saved.Views;
-        _views = saved.Views?.Select(uid => bwc.GetElement(uid) as View
+        _views = saved.Views?.Select(uid => _document.GetElement(uid) as View
             ?? throw new InvalidOperationException("A protected view could not be recovered after native rollback.")).ToArray();
         _latest.Restore(saved.Latest);
         _created.Restore(saved.Created);
@@ -174,7 +174,7 @@ internal sealed partial class RevitNativePreservation
     {
         SunGroundPlaneCensusCount++;
         var deletedLevels = levels.Select(level => level.Id.Value).ToHashSet();
-        var suns = new FilteredElementCollector(bwc).OfClass(typeof(SunAndShadowSettings))
+        var suns = new FilteredElementCollector(_document).OfClass(typeof(SunAndShadowSettings))
             .Cast<SunAndShadowSettings>()
             .Where(sun => !going.Contains(sun.OwnerViewId.Value)
                 && SunGroundPlaneRelease.StandsOnADeletedLevel(sun.GroundPlaneLevelId.Value, deletedLevels)).ToArray();
@@ -190,7 +190,7 @@ internal sealed partial class RevitNativePreservation
         protectedBefore.AddRange(suns.Select(sun => Freeze(sun, current => SunState(current, false))));
         // Owner views that are not found are skipped, so the view count logged below is the frozen
         // states minus the suns.
-        protectedBefore.AddRange(suns.Select(sun => bwc.GetElement(sun.OwnerViewId)).OfType<View>()
+        protectedBefore.AddRange(suns.Select(sun => _document.GetElement(sun.OwnerViewId)).OfType<View>()
             .Select(view => Freeze(view, ViewState)));
         var before = protectedBefore.ToArray();
         Serilog.Log.Information("[level-delete] {Suns} sun setting(s) stand their ground plane on the deleted level(s); "
@@ -199,7 +199,7 @@ internal sealed partial class RevitNativePreservation
         return new Observation(before.Select(state => state.Id).ToHashSet(), () =>
             before.All(state =>
             {
-                var current = bwc.GetElement(new ElementId(state.Id));
+                var current = _document.GetElement(new ElementId(state.Id));
                 // The element must still exist under the same UniqueId, because an id reused by
                 // another element would otherwise pass.
                 bool verified = current is not null && current.UniqueId == state.Uid
@@ -210,9 +210,9 @@ internal sealed partial class RevitNativePreservation
                     + $"{(current is null ? "" : " '" + current.Name + "'")} beyond its sun's ground plane.");
                 return verified;
             }), () => protectedBefore.Select(state =>
-                bwc.GetElement(new ElementId(state.Id)) is SunAndShadowSettings sun
+                _document.GetElement(new ElementId(state.Id)) is SunAndShadowSettings sun
                     ? Freeze(sun, current => SunState(current, true))
-                    : Freeze(bwc.GetElement(new ElementId(state.Id)), state.Read)).ToArray(), before);
+                    : Freeze(_document.GetElement(new ElementId(state.Id)), state.Read)).ToArray(), before);
     }
 
     private string SettingsState(Element element)
@@ -220,7 +220,7 @@ internal sealed partial class RevitNativePreservation
         SunGroundPlaneReadCount++;
         return JsonSerializer.Serialize(new
         {
-            pinned = element.Pinned, type = bwc.GetElement(element.GetTypeId())?.UniqueId,
+            pinned = element.Pinned, type = _document.GetElement(element.GetTypeId())?.UniqueId,
             parameters = ParameterStates(element, Array.Empty<ElementField>(), null, null, false),
             storage = RevitNativeMetadataState.ReadStorage(element,
                 WritableIntegrationSchemas(element, Array.Empty<ElementField>()), false),
@@ -282,10 +282,10 @@ internal sealed partial class RevitNativePreservation
     /// stays live so the restore reads the bytes the step actually landed.</summary>
     private string CachedRead(long id, bool fresh, Func<string> read, string signature = "full")
     {
-        NativeStateReadCache? cache = RevitDocumentWriteGuard.CurrentAudit(bwc)?.ReadCache;
+        NativeStateReadCache? cache = RevitDocumentWriteGuard.CurrentAudit(_document)?.ReadCache;
         // Reads are cached only while an audit is active. Otherwise each call reads live.
         return cache is null ? read()
-            : cache.Read(id, signature, read, !bwc.IsModifiable, fresh);
+            : cache.Read(id, signature, read, !_document.IsModifiable, fresh);
     }
 
     private static object? CompoundState(HostObjAttributes type)
@@ -358,7 +358,7 @@ internal sealed partial class RevitNativePreservation
         var references = tag.GetTaggedReferences()
             .Select(reference => new
             {
-                stable = reference.ConvertToStableRepresentation(bwc),
+                stable = reference.ConvertToStableRepresentation(_document),
                 value = follows ? ReferenceIdentity(reference) : ReferenceState(reference),
                 elbow = !follows && tag.HasLeader && tag.HasLeaderElbow(reference) ? Point(tag.GetLeaderElbow(reference)) : null,
                 end = !follows && tag.HasLeader && tag.LeaderEndCondition == LeaderEndCondition.Free

@@ -25,7 +25,7 @@ internal sealed partial class RevitNativePreservation
             // no retry.
             var bookkeepingDeleted = effects.Deleted.Where(id =>
             {
-                var neighbor = bwc.GetElement(new ElementId(id));
+                var neighbor = _document.GetElement(new ElementId(id));
                 // An element that can no longer be read counts as not bookkeeping, so its deletion
                 // also refuses.
                 return neighbor is null || !RevitNativeObjectFacts.IsRevitsBookkeeping(neighbor);
@@ -35,12 +35,12 @@ internal sealed partial class RevitNativePreservation
                     $"Native element {bookkeepingDeleted[0]} was deleted and is not Revit's bookkeeping.");
             // Undeclared modified neighbours join the declared ids as moving, so relations between
             // two regenerated neighbours are recognised too.
-            var moving = new MovedInStep(bwc,
+            var moving = new MovedInStep(_document,
                 new HashSet<long>(declared.Concat(effects.Modified)));
             // Every modified id must still resolve; one unreadable neighbour throws and the
             // refusal stands.
             var neighbors = effects.Modified.Select(id =>
-                bwc.GetElement(new ElementId(id)) ?? throw new InvalidOperationException(
+                _document.GetElement(new ElementId(id)) ?? throw new InvalidOperationException(
                     $"Native element {id} is not available to observe.")).ToArray();
             var modifiedIds = new HashSet<long>(effects.Modified);
             // Sketch parts of a moving owner are skipped here. Types other than PanelType and
@@ -86,10 +86,10 @@ internal sealed partial class RevitNativePreservation
             (ElementType)current));
         return new Observation(
             new HashSet<long> { state.Id },
-            () => bwc.GetElement(new ElementId(state.Id)) is ElementType current &&
+            () => _document.GetElement(new ElementId(state.Id)) is ElementType current &&
                 current.UniqueId == state.Uid &&
                 SameOnStandingViews(state.State, state.Read(current), current),
-            () => [Freeze(bwc.GetElement(new ElementId(state.Id))!, state.Read)],
+            () => [Freeze(_document.GetElement(new ElementId(state.Id))!, state.Read)],
             [state]);
     }
     internal static ElementField[] RegeneratedNeighborReleases(
@@ -175,7 +175,7 @@ internal sealed partial class RevitNativePreservation
     {
         try
         {
-            var audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+            var audit = RevitDocumentWriteGuard.CurrentAudit(_document);
             if (audit is null)
             {
                 // Evidence is only reported lost if an observation was still open when the audit
@@ -248,21 +248,21 @@ internal sealed partial class RevitNativePreservation
         if (_layerWrites.TryGetValue(id, out var written))
         {
             ProtectedVerificationReadCount += 1;
-            if (bwc.GetElement(new ElementId(id)) is not ElementType current || current.UniqueId != written.Uid ||
+            if (_document.GetElement(new ElementId(id)) is not ElementType current || current.UniqueId != written.Uid ||
                 written.Read(current) != written.State)
                 return $"An in-place type write changed more than it was permitted to change on type {id}.";
         }
         if (_activated.TryGetValue(id, out var activated))
         {
             ProtectedVerificationReadCount += 1;
-            if (bwc.GetElement(new ElementId(id)) is not ElementType current || current.UniqueId != activated.Uid ||
+            if (_document.GetElement(new ElementId(id)) is not ElementType current || current.UniqueId != activated.Uid ||
                 TypeStateCached(current) != activated.State)
                 return $"The definition of type {id}, which the step may only activate or reference, changed.";
         }
         if (_latest.TryGetValue(id, out var expected))
         {
             ProtectedVerificationReadCount += 1;
-            if (bwc.GetElement(new ElementId(id)) is not { } element || element.UniqueId != expected.Uid)
+            if (_document.GetElement(new ElementId(id)) is not { } element || element.UniqueId != expected.Uid)
                 return $"Protected native element {id} is missing or has a different identity.";
             var currentState = expected.Read(element);
             if (!SameOnStandingViews(expected.State, currentState, element) && (expected.SectionWitnesses is null
@@ -270,13 +270,13 @@ internal sealed partial class RevitNativePreservation
                 return "Protected native state changed for " + ChangeOf(expected, currentState).Description + ".";
         }
         // An id required to be deleted fails if it still resolves.
-        return _deleted.Contains(id) && bwc.GetElement(new ElementId(id)) is not null
+        return _deleted.Contains(id) && _document.GetElement(new ElementId(id)) is not null
             ? $"A native element required to be deleted is still present." : null;
     }
 
     private bool SharedContextChanged(long id)
     {
-        var element = bwc.GetElement(new ElementId(id));
+        var element = _document.GetElement(new ElementId(id));
         // Types, views, materials, levels and project info always count as shared context. Any
         // other id counts only if no map tracks it and it is not bookkeeping; a missing element
         // counts.
@@ -311,7 +311,7 @@ internal sealed partial class RevitNativePreservation
     /// order stable, so two captures compare equal.
     /// </summary>
     private Category[] GraphicsCategories() =>
-        _graphicsCategories ??= ((Category[])[.. bwc.Settings.Categories.Cast<Category>()
+        _graphicsCategories ??= ((Category[])[.. _document.Settings.Categories.Cast<Category>()
                 .Where(category => category.CategoryType is CategoryType.Model
                     or CategoryType.Annotation)
                 .SelectMany(category => category.SubCategories.Cast<Category>()
@@ -345,7 +345,7 @@ internal sealed partial class RevitNativePreservation
     {
         using var overrides = view.GetFilterOverrides(filter);
         // An applied filter that no longer resolves throws rather than being silently dropped.
-        var uid = bwc.GetElement(filter)?.UniqueId ?? throw new InvalidOperationException(
+        var uid = _document.GetElement(filter)?.UniqueId ?? throw new InvalidOperationException(
             "An applied view filter is missing.");
         return new
         {

@@ -18,7 +18,7 @@ internal sealed partial class RevitNativePreservation
             || wall.get_BoundingBox(null) is not { } bounds)
             return [];
         var candidates = carried
-            .Where(id => bwc.GetElement(new ElementId(id)) is { } element
+            .Where(id => _document.GetElement(new ElementId(id)) is { } element
                 && RevitNativeObjectFacts.CollectableBookkeepingFacts(element) is not null)
             .ToArray();
         // Skips the model-wide neighbor scan when no record can qualify.
@@ -28,7 +28,7 @@ internal sealed partial class RevitNativePreservation
         // still count.
         using var near = new BoundingBoxIntersectsFilter(
             new Outline(bounds.Min, bounds.Max), BesideToleranceFeet);
-        var neighbors = new FilteredElementCollector(bwc)
+        var neighbors = new FilteredElementCollector(_document)
             .WhereElementIsNotElementType()
             .WherePasses(near)
             .Where(other => other.Id != wall.Id)
@@ -58,7 +58,7 @@ internal sealed partial class RevitNativePreservation
     }
     private string StableRepresentation(Reference reference)
     {
-        return reference.ConvertToStableRepresentation(bwc);
+        return reference.ConvertToStableRepresentation(_document);
     }
     /// <summary>Accepts only the declared exchange parameters, never a hostile same-name one.</summary>
     internal static bool IsDeclaredExchangeParameter(Parameter parameter)

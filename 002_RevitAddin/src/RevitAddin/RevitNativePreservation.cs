@@ -18,7 +18,7 @@ internal sealed partial class RevitNativePreservation
     private static readonly IReadOnlySet<long> NoRailingParts = new HashSet<long>();
     private readonly Dictionary<long, long> _cellSwaps = [];
     private long _observations;
-    private Document bwc;
+    private Document _document;
     private readonly CreationEntryCensus? _creationAtEntry;
     private readonly PersistentDictionary<long, ProtectedState> _latest;
     private StepEffects? _step;
@@ -158,10 +158,10 @@ internal sealed partial class RevitNativePreservation
         // The id enters scope even when the element no longer resolves, and in that case nothing
         // else is recorded.
         _scope.Add(id);
-        if (bwc.GetElement(new ElementId(id)) is not null and var created)
+        if (_document.GetElement(new ElementId(id)) is not null and var created)
         {
             _created[id] = created.UniqueId;
-            var internalIds = RevitReplacementProtection.InternalDeletionIds(bwc, created);
+            var internalIds = RevitReplacementProtection.InternalDeletionIds(_document, created);
             var descendants = OperationCreatedDescendants(created);
             // Internal deletion ids are excluded here, so Observe receives only the dependents
             // that this operation created.
@@ -175,17 +175,17 @@ internal sealed partial class RevitNativePreservation
                 if (TypesAtEntry is null) throw new InvalidOperationException("Creation requires a pass-entry type census.");
                 var observation = Observe(created, [], null, descendants);
                 Enlist(observation);
-                var audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+                var audit = RevitDocumentWriteGuard.CurrentAudit(_document);
                 // Elements reached by the observation join the derived set only when the audit
                 // marks them as added.
                 derived.UnionWith(observation.Scope.Where(dependent => audit?.WasAdded(dependent) == true));
                 foreach (var childId in internalIds)
                 {
-                    var child = bwc.GetElement(new ElementId(childId));
+                    var child = _document.GetElement(new ElementId(childId));
                     if (!KnownProfile(child)) throw new InvalidOperationException($"The new native child {child.Id.Value} ({child.GetType().Name}; category={child.Category?.Name ?? "none"}) has no qualified profile.");
                     _latest[childId] = Freeze(child, ReadFullCached);
                 }
-                var derivedElements = derived.Select(createdId => bwc.GetElement(new ElementId(createdId))).ToArray();
+                var derivedElements = derived.Select(createdId => _document.GetElement(new ElementId(createdId))).ToArray();
                 // A new child without a qualified profile is accepted only when it is classified
                 // as replaced.
                 foreach (var part in derivedElements.Where(part => !KnownProfile(part)
@@ -196,7 +196,7 @@ internal sealed partial class RevitNativePreservation
                 if (created is MEPCurve wire && wire.MEPSystem is { } owned && (audit?.WasAdded(((Element)owned).Id.Value) ?? false))
                     audit.ObserveCreatedMepSystem(owned, this);
                 foreach (var type in derivedElements
-                    .Select(part => part as ElementType ?? bwc.GetElement(part.GetTypeId()) as ElementType).OfType<ElementType>()
+                    .Select(part => part as ElementType ?? _document.GetElement(part.GetTypeId()) as ElementType).OfType<ElementType>()
                     .Where(type => !TypesAtEntry.Contains(type.Id.Value)).DistinctBy(type => type.Id.Value))
                 {
                     // Types outside the qualified definition classes are allowed only when they
@@ -207,7 +207,7 @@ internal sealed partial class RevitNativePreservation
                     // earlier snapshot.
                     _latest.Remove(type.Id.Value); _added.Add(type.Id.Value); _step?.Added.Add(type.Id.Value); _scope.Add(type.Id.Value);
                     // A family added in this operation is marked both added and modified.
-                    if (type is FamilySymbol symbol && symbol.Family is { } family && (RevitDocumentWriteGuard.CurrentAudit(bwc)?.WasAdded(((Element)family).Id.Value) ?? false))
+                    if (type is FamilySymbol symbol && symbol.Family is { } family && (RevitDocumentWriteGuard.CurrentAudit(_document)?.WasAdded(((Element)family).Id.Value) ?? false))
                     { _added.Add(((Element)family).Id.Value); _modified.Add(((Element)family).Id.Value); _step?.Added.Add(((Element)family).Id.Value); _step?.Modified.Add(((Element)family).Id.Value); _scope.Add(((Element)family).Id.Value); }
                 }
             }
@@ -228,7 +228,7 @@ internal sealed partial class RevitNativePreservation
     /// </summary>
     private HashSet<long> OperationCreatedDescendants(Element root)
     {
-        var audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+        var audit = RevitDocumentWriteGuard.CurrentAudit(_document);
         var result = new HashSet<long>();
         if (audit is null) return result;
         var pending = new Queue<ElementId>(DependentsOf(root));
@@ -237,7 +237,7 @@ internal sealed partial class RevitNativePreservation
             // An element that already exists stops the walk, so its dependents are never reached
             // even when they are new.
             if (identifier == root.Id || !audit.WasAdded(identifier.Value) || !result.Add(identifier.Value)) continue;
-            if (bwc.GetElement(identifier) is { } dependent) foreach (var nested in DependentsOf(dependent)) pending.Enqueue(nested);
+            if (_document.GetElement(identifier) is { } dependent) foreach (var nested in DependentsOf(dependent)) pending.Enqueue(nested);
         }
         return result;
     }
@@ -247,7 +247,7 @@ internal sealed partial class RevitNativePreservation
         if (TypesAtEntry is null) throw new InvalidOperationException("A retype requires a pass-entry type census.");
         // Returns without recording when the type existed at pass entry or when the element has no
         // ElementType.
-        if (bwc.GetElement(element.GetTypeId()) is not ElementType type || TypesAtEntry.Contains(type.Id.Value)) return;
+        if (_document.GetElement(element.GetTypeId()) is not ElementType type || TypesAtEntry.Contains(type.Id.Value)) return;
         // This allows fewer type classes than RecordCreated, so retyping to a new stair, landing
         // or MEP system type fails.
         if (type is not (HostObjAttributes or FamilySymbol or DirectShapeType or RailingType)) throw new InvalidOperationException("The new supporting type has no qualified definition profile.");
@@ -258,7 +258,7 @@ internal sealed partial class RevitNativePreservation
     /// Comparing UniqueId keeps a reused or replaced element id from counting as owned.
     /// </summary>
     internal bool OwnsCreated(long id)
-        => _created.TryGetValue(id, out var uniqueId) && bwc.GetElement(new ElementId(id))?.UniqueId == uniqueId;
+        => _created.TryGetValue(id, out var uniqueId) && _document.GetElement(new ElementId(id))?.UniqueId == uniqueId;
 
     internal void RecordCreatedViewPlan(ViewPlan view) => RecordCreatedView(view, view.ViewType == ViewType.FloorPlan);
 
@@ -267,14 +267,14 @@ internal sealed partial class RevitNativePreservation
 
     private void RecordCreatedView(View view, bool qualifiedKind)
     {
-        var audit = RevitDocumentWriteGuard.CurrentAudit(bwc);
+        var audit = RevitDocumentWriteGuard.CurrentAudit(_document);
         if (_step is null || !qualifiedKind
             || view.IsTemplate || audit?.WasAdded(view.Id.Value) != true) throw new InvalidOperationException($"A new {view.ViewType} view requires an observed creation in the current preservation step.");
         var elements = new Dictionary<long, Element> { [view.Id.Value] = view };
         foreach (var id in view.GetDependentElements(null))
         {
             if (id == view.Id) continue;
-            var dependent = bwc.GetElement(id);
+            var dependent = _document.GetElement(id);
             // Every dependent of the view must be new in this operation. A missing or older one
             // fails the whole view.
             if (dependent is null || !audit.WasAdded(id.Value)) throw new InvalidOperationException($"The new view {view.Id.Value} has an unqualified supporting native object: {id.Value}; class={dependent?.GetType().Name}; ownerView={dependent?.OwnerViewId.Value}; category={dependent?.Category?.Id.Value}.");
@@ -322,7 +322,7 @@ internal sealed partial class RevitNativePreservation
     internal void RecordDerivedDependents(Element root, IReadOnlySet<long> deletable)
     {
         // Only ids that no longer resolve in the document are recorded as deleted.
-        RecordDeleted(deletable.Where(id => bwc.GetElement(new ElementId(id)) is null));
+        RecordDeleted(deletable.Where(id => _document.GetElement(new ElementId(id)) is null));
         foreach (var created in OperationCreatedDescendants(root)) RecordCreated(created);
     }
 
