@@ -583,7 +583,7 @@ public sealed class RevitFamilyCreator
     )
     {
         // Anything that is not a family instance cannot be managed by this creator.
-        if (element is not FamilyInstance desk)
+        if (element is not FamilyInstance instance)
         {
             return LiveReadResult.Unread(UpdateOutcome.Unmanageable);
         }
@@ -604,7 +604,7 @@ public sealed class RevitFamilyCreator
         }
         // The cast to a nullable UpdateContext selects the static overload below; without it this
         // call would bind to this same instance method and recurse.
-        return LiveReadResult.Read(ReadLive(doc, desk, target, (UpdateContext?)context, hostResolver));
+        return LiveReadResult.Read(ReadLive(doc, instance, target, (UpdateContext?)context, hostResolver));
     }
 
     /// <summary>
@@ -613,22 +613,22 @@ public sealed class RevitFamilyCreator
     /// </summary>
     public static FamilyLive ReadLive(
         Document doc,
-        FamilyInstance desk,
+        FamilyInstance instance,
         CreateFamilyCommand target,
         UpdateContext? context = default,
         Func<string, long?>? hostResolver = null
     )
     {
-        LiveSymbol? symbol = RevitFamilyParams.ToLiveSymbol(desk.Symbol);
-        int liveFamilyTypeCount = DesignTypeCountOf(doc, desk.Symbol!.Family!);
-        bool pinned = desk.Pinned;
-        PointPlacementLive? location = RevitPointPlacement.Read(desk);
-        ReverseFamilyKind category = RevitPointPlacement.CategoryKindOf(desk);
-        long? levelId = RevitCreatorSupport.LevelIdOrNull(RevitPointPlacement.LevelOf(desk)?.Id);
+        LiveSymbol? symbol = RevitFamilyParams.ToLiveSymbol(instance.Symbol);
+        int liveFamilyTypeCount = DesignTypeCountOf(doc, instance.Symbol!.Family!);
+        bool pinned = instance.Pinned;
+        PointPlacementLive? location = RevitPointPlacement.Read(instance);
+        ReverseFamilyKind category = RevitPointPlacement.CategoryKindOf(instance);
+        long? levelId = RevitCreatorSupport.LevelIdOrNull(RevitPointPlacement.LevelOf(instance)?.Id);
         IReadOnlyList<LevelCandidate> levelCandidates = RevitCreatorSupport.LevelCandidatesOf(doc);
         LiveSymbol? typeSource = symbol;
         bool? typeInPlace = DesignTypeInPlace(
-            desk,
+            instance,
             ComponentSymbolResolution.HoldsSized(
                 typeSource,
                 target.Family,
@@ -641,12 +641,12 @@ public sealed class RevitFamilyCreator
             ),
             () => SymbolOf(doc, Choose(doc, target))
         );
-        bool mirrored = desk.Mirrored;
+        bool mirrored = instance.Mirrored;
         int liveMintedDuplicateCount = liveFamilyTypeCount;
-        EquatableArray<EvidenceStamp>? stamps = RevitEvidenceStamps.Read(desk, target.EvidenceStamps);
+        EquatableArray<EvidenceStamp>? stamps = RevitEvidenceStamps.Read(instance, target.EvidenceStamps);
         // Only wall and ceiling hosts are reported. Any other host reads as no host.
-        long? liveHostId = desk.Host is Wall or Ceiling
-            ? desk.Host.Id.Value
+        long? liveHostId = instance.Host is Wall or Ceiling
+            ? instance.Host.Id.Value
             : null;
         long? wantedHostId = string.IsNullOrEmpty(target.HostId)
             ? null
@@ -672,11 +672,11 @@ public sealed class RevitFamilyCreator
             wantedHostId,
             writtenHostId,
             RevitFamilyInstanceParams.ReadLive(
-                desk,
+                instance,
                 target.InstanceParameters,
                 (context?.LastWritten as CreateFamilyCommand)?.InstanceParameters
             ),
-            RevitLocationLine.Read(desk)
+            RevitLocationLine.Read(instance)
         );
     }
 
@@ -686,7 +686,7 @@ public sealed class RevitFamilyCreator
     /// </summary>
     public bool WriteInPlace(
         Document doc,
-        FamilyInstance? desk,
+        FamilyInstance? instance,
         CreateFamilyCommand target,
         IReadOnlyList<ElementField> fields
     )
@@ -694,8 +694,8 @@ public sealed class RevitFamilyCreator
         // A work-plane-based family hosted on a wall or ceiling keeps its level in the
         // schedule level parameter; every other family in the family level parameter.
         BuiltInParameter levelParameter =
-            desk!.Symbol!.Family!.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased
-            && (desk.Host is Wall or Ceiling)
+            instance!.Symbol!.Family!.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased
+            && (instance.Host is Wall or Ceiling)
                 ? BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM
                 : BuiltInParameter.FAMILY_LEVEL_PARAM;
         RevitFamilyInstanceParams.ApplyOutcome? lastApply = null;
@@ -705,7 +705,7 @@ public sealed class RevitFamilyCreator
         bool written =
             (!fields.Contains(ElementField.Level)
                 || RevitInPlaceWrite.SetLevel(
-                    desk!,
+                    instance!,
                     levelParameter,
                     RevitCreatorSupport.ResolveNearestLevel(
                         doc,
@@ -715,31 +715,31 @@ public sealed class RevitFamilyCreator
                     "Family",
                     target.SourceName
                 ))
-            && (!fields.Contains(ElementField.Type) || Retype(doc, desk!, target))
+            && (!fields.Contains(ElementField.Type) || Retype(doc, instance!, target))
             && (
                 !fields.Contains(ElementField.InstanceParameters)
-                || WriteInstanceParameters(doc, desk!, target, out lastApply)
+                || WriteInstanceParameters(doc, instance!, target, out lastApply)
             )
             && (
                 target.HasPath
                 || target.PhysicalBounds is null
-                || ExistingBodyRefusal(desk!, target) is null
+                || ExistingBodyRefusal(instance!, target) is null
             )
             && (
                 !fields.Contains(ElementField.Mirror)
-                || SetMirrored(doc, desk!, target.Mirrored, target.SourceName)
+                || SetMirrored(doc, instance!, target.Mirrored, target.SourceName)
             )
             && (
                 !fields.Contains(ElementField.EvidenceStamps)
-                || WriteEvidence(doc, desk!, target)
+                || WriteEvidence(doc, instance!, target)
             )
             && (
                 !fields.Contains(ElementField.Path)
-                || WriteLine(doc, desk!, target)
+                || WriteLine(doc, instance!, target)
             )
             && RevitPointPlacement.MoveTo(
                 doc,
-                desk!,
+                instance!,
                 DesignPlacement.Of(target),
                 fields,
                 "Family",
@@ -747,7 +747,7 @@ public sealed class RevitFamilyCreator
             );
         _log.Debug(
             "forward apply: family ElementId={Id} ({Name}) {Fields} in place: {Outcome}",
-            desk!.Id.Value,
+            instance!.Id.Value,
             target.SourceName,
             string.Join(", ", fields.Select(ElementUpdatePlan.FieldName)),
             written ? "written" : "refused"
@@ -759,11 +759,11 @@ public sealed class RevitFamilyCreator
         }
         if (written && fields.Contains(ElementField.Type))
         {
-            ReportSize(target, desk.Symbol!);
+            ReportSize(target, instance.Symbol!);
             // The return value is ignored. This runs only for its reporting, and it does anything
             // only when drawing plan bounds were declared, since both bounds being null returns
             // early.
-            if (target is { HasPath: false, PhysicalBounds: null }) ExistingBodyRefusal(desk!, target);
+            if (target is { HasPath: false, PhysicalBounds: null }) ExistingBodyRefusal(instance!, target);
         }
         return written;
     }
@@ -771,7 +771,7 @@ public sealed class RevitFamilyCreator
     // The declared parameter write in its own transaction; the outcome is reported by the caller.
     private static bool WriteInstanceParameters(
         Document doc,
-        FamilyInstance desk,
+        FamilyInstance instance,
         CreateFamilyCommand target,
         out RevitFamilyInstanceParams.ApplyOutcome? outcome
     )
@@ -783,7 +783,7 @@ public sealed class RevitFamilyCreator
         transaction.Start();
         RevitInPlaceWrite.Suppress(transaction);
         outcome = RevitFamilyInstanceParams.Apply(
-            desk,
+            instance,
             target.InstanceParameters,
             target.SourceName
         );
@@ -886,7 +886,7 @@ public sealed class RevitFamilyCreator
         return symbol is not null && instance.IsValidType(symbol.Id);
     }
 
-    private bool Retype(Document doc, FamilyInstance desk, CreateFamilyCommand target)
+    private bool Retype(Document doc, FamilyInstance instance, CreateFamilyCommand target)
     {
         FamilySymbol? symbol = SymbolOf(doc, Choose(doc, target));
         if (symbol is null)
@@ -899,7 +899,7 @@ public sealed class RevitFamilyCreator
         // not during size resolution.
         return RevitInPlaceWrite.ChangeType(
             doc,
-            desk,
+            instance,
             () => RevitCreatorSupport.MintAndActivate(
                 doc, sizedBase, pendingMint,
                 SizeReportedAfterCommit(target), _log, context),
@@ -1058,7 +1058,7 @@ public sealed class RevitFamilyCreator
     /// Evidence stamps on the family instance, written in one transaction. No plan clears them;
     /// a refused plan is written without a transaction of its own.
     /// </summary>
-    private bool WriteEvidence(Document doc, FamilyInstance desk, CreateFamilyCommand target)
+    private bool WriteEvidence(Document doc, FamilyInstance instance, CreateFamilyCommand target)
     {
         EvidenceStampPlan? plan = target.EvidenceStamps;
         if (plan is null)
@@ -1068,7 +1068,7 @@ public sealed class RevitFamilyCreator
         }
         if (plan.Refusal is not null)
         {
-            RevitEvidenceStamps.Write(desk, plan, target.SourceName, _inapplicableIntents);
+            RevitEvidenceStamps.Write(instance, plan, target.SourceName, _inapplicableIntents);
             return true;
         }
         using Transaction transaction = RevitDocumentWriteGuard.NewTransaction(
@@ -1080,7 +1080,7 @@ public sealed class RevitFamilyCreator
         // Commit is attempted only when the stamp write succeeded. A failed write leaves the
         // transaction to roll back on disposal.
         return (
-                RevitEvidenceStamps.Write(desk, plan, target.SourceName, _inapplicableIntents)
+                RevitEvidenceStamps.Write(instance, plan, target.SourceName, _inapplicableIntents)
                 && transaction.Commit() == TransactionStatus.Committed
             );
     }
@@ -1215,7 +1215,7 @@ public sealed class RevitFamilyCreator
     /// <summary>
     /// Writes the declared path (<see cref="ElementField.Path"/>) as the instance's location line.
     /// </summary>
-    private static bool WriteLine(Document doc, FamilyInstance desk, CreateFamilyCommand target)
+    private static bool WriteLine(Document doc, FamilyInstance instance, CreateFamilyCommand target)
     {
         // An instance without both declared path endpoints refuses the path write.
         if (target.PathStart is not { } start || target.PathEnd is not { } end)
@@ -1242,7 +1242,7 @@ public sealed class RevitFamilyCreator
         return axis is { } built
             && RevitLocationLine.Write(
                 doc,
-                desk,
+                instance,
                 built,
                 LocationLineRule.Exact,
                 "Family",
