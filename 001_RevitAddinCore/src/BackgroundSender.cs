@@ -417,15 +417,15 @@ namespace RevitAddin.Core
                     leftover.Add(item);
                 }
             }
-            var retained2 = leftover.TakeAll();
-            if (retained2.Count > 0)
+            var unsent = leftover.TakeAll();
+            if (unsent.Count > 0)
             {
                 // Leftovers go in ahead of anything retained while the flush ran, because they are
                 // older.
-                lock (_gate) { _retained.InsertOldest(retained2); }
-                WarnRetained(retained2, firstFailure + ", and every later edit it holds back");
+                lock (_gate) { _retained.InsertOldest(unsent); }
+                WarnRetained(unsent, firstFailure + ", and every later edit it holds back");
             }
-            return retained2;
+            return unsent;
         }
 
         /// <summary>

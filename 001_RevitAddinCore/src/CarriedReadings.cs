@@ -65,20 +65,20 @@ public sealed class CarriedReadings<TReadings>
         ArgumentNullException.ThrowIfNull(retake);
         // With nothing carried, or with a verified caller facing readings kept unverified, the
         // rule is never consulted.
-        var retake_ = _carried is null || (!unverified && _keptUnverified)
+        var ruleRetake = _carried is null || (!unverified && _keptUnverified)
             ? null
             : CarriedReadingsRule.RetakeFor(changedSinceAcceptance, addedSinceAcceptance,
                 byAPerson, factsOf, unverified, removedWithoutPriorState);
         // Readings come back only when the rule named ids; an empty id set returns them
         // unrefreshed.
-        var carried = retake_?.Ids is { } ids ? RetakenIfAny(_carried, ids, retake) : null;
+        var carried = ruleRetake?.Ids is { } ids ? RetakenIfAny(_carried, ids, retake) : null;
         // The reason is picked in order: adopted, nothing carried (earlier reason kept), refused
         // on trust, then the rule's own reason.
         WhyTakenWhole = carried is not null ? null
             : _carried is null ? _whyNotCarried
-            : retake_ is null
+            : ruleRetake is null
                 ? "the carried readings were kept under Chat only, which a verified batch never trusts"
-                : retake_.WhyWhole;
+                : ruleRetake.WhyWhole;
         // The unverified mark persists once set, and an unverified adoption gains it when a
         // verified check of the same change would refuse; it is cleared whenever nothing is
         // adopted.
@@ -122,11 +122,11 @@ public sealed class CarriedReadings<TReadings>
         {
             return;
         }
-        var ideas = workRemains && readings is not null
+        var ruleRetake = workRemains && readings is not null
             ? CarriedReadingsRule.RetakeFor(changedByTheBatch, addedByTheBatch, byAPerson: false, factsOf,
                 unverified, removedWithoutPriorState)
             : null;
-        var ids = ideas?.Ids;
+        var ids = ruleRetake?.Ids;
         // The carry takes a batch only when its own accounting names what it changed -
         // see CarriedReadingsRule.
         if (ids is null)
@@ -134,7 +134,7 @@ public sealed class CarriedReadings<TReadings>
             _whyNotCarried =
                 !workRemains ? "the batch before had no work left after it"
                 : readings is null ? "the batch before took no readings"
-                : $"the batch before: {ideas!.WhyWhole}";
+                : $"the batch before: {ruleRetake!.WhyWhole}";
             return;
         }
         // Unlike Adopt, retake runs here even on an empty id set.

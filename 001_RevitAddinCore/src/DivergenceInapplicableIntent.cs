@@ -27,11 +27,11 @@ public static class DivergenceInapplicableIntent
         // pendingCount is the whole backlog; neverAttemptedCount is the part the loop
         // stopped before reaching, which has no finding of its own. The two are different
         // numbers, and the sentence has to keep them that way.
-        var relaying = pendingCount > 0 ? $", {pendingCount} change(s) waiting" : string.Empty;
+        var waitingPhrase = pendingCount > 0 ? $", {pendingCount} change(s) waiting" : string.Empty;
         // Both phrases are empty when their count is 0. For example, pendingCount 5 and
         // neverAttemptedCount 2 give ", 5 change(s) waiting" followed by the plural sentence. A
         // count of 1 switches to the singular wording.
-        var had = neverAttemptedCount > 0
+        var neverAttemptedPhrase = neverAttemptedCount > 0
             ? $" {CountPhrase.Of(neverAttemptedCount, "waiting change")} "
               + (neverAttemptedCount == 1
                   ? "was never attempted — the loop stopped before reaching it, "
@@ -45,9 +45,9 @@ public static class DivergenceInapplicableIntent
             Field,
             "keep Revit in step with the design",
             $"Revit has stopped keeping up with the design — nothing landed in "
-                + $"3 passes in a row{relaying}.",
+                + $"3 passes in a row{waitingPhrase}.",
             "Lanlafen AI ran with a document open and committed nothing to Revit for "
-                + "that many passes." + had
+                + "that many passes." + neverAttemptedPhrase
                 + " A further design edit, a document switch, a loaded family, or an "
                 + "edit taken back from Revit starts a fresh attempt; the add-in log's "
                 + "[apply] lines show what each pass is doing.",

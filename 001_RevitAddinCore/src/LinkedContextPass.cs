@@ -47,15 +47,15 @@ public static class LinkedContextPass
         // Each changed link's export and upload, first to last, one service call at a time; the registry goes out once, last.
         foreach (var step in plan.Steps.Where(static step => step.Action == LinkedContextAction.Export))
         {
-            var step1 = await ExportAndUploadAsync(
+            var passStep = await ExportAndUploadAsync(
                 step.Entry, service, exporter, durations, refusals, log, cancellationToken).ConfigureAwait(false);
             // A stop from any link ends the pass here: later links are not exported, the outcomes
             // gathered so far are dropped, and no registry is sent.
-            if (step1.Stop is { } closed) return closed;
+            if (passStep.Stop is { } closed) return closed;
             // Every PassStep built without a Stop carries an outcome, so this is never null. A
             // later step with the same LinkDocumentId replaces the earlier outcome.
-            outcomes[step.Entry.LinkDocumentId] = step1.Outcome!;
-            transientLinks += step1.Transient ? 1 : 0;
+            outcomes[step.Entry.LinkDocumentId] = passStep.Outcome!;
+            transientLinks += passStep.Transient ? 1 : 0;
         }
 
         var written = await service.PutRegistryAsync(
