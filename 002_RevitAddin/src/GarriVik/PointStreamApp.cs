@@ -549,8 +549,8 @@ namespace GarriVik
 
                 m_panoCamUpdater.RegisterUpdater(e.Document);
 
-                var popanoSymbols = new PanoCamSymbolSet(e.Document);
-                m_docData[e.Document].m_panoSymbols = popanoSymbols;
+                var panoSymbols = new PanoCamSymbolSet(e.Document);
+                m_docData[e.Document].m_panoSymbols = panoSymbols;
             }
             catch (Exception exception)
             {
@@ -599,10 +599,10 @@ namespace GarriVik
                 docData.Deserialize(doc);
                 m_panoCamUpdater.RegisterUpdater(doc);
 
-                var popanoSymbols = new PanoCamSymbolSet(doc);
-                popanoSymbols.EnsureSymbolFamilyVersion();
+                var panoSymbols = new PanoCamSymbolSet(doc);
+                panoSymbols.EnsureSymbolFamilyVersion();
                 
-                docData.m_panoSymbols = popanoSymbols;
+                docData.m_panoSymbols = panoSymbols;
 
                 HandleFailedPointClouds(failedPointClouds, doc);
 
@@ -1089,8 +1089,8 @@ namespace GarriVik
                 if (!pointCloud.PanoramaImages.Any())
                     return;
 
-                var popanoSymbols = m_docData[document].m_panoSymbols;
-                popanoSymbols.CreateSymbols(pointCloudInstanceId, pointCloud.PanoramaImages, transform);
+                var panoSymbols = m_docData[document].m_panoSymbols;
+                panoSymbols.CreateSymbols(pointCloudInstanceId, pointCloud.PanoramaImages, transform);
             }
             catch (Exception exception)
             {
