@@ -1862,10 +1862,10 @@ internal sealed class RevitLevelProvisioner
                 {
                     return "Revit refused the level update.";
                 }
-                var precondition1 = precondition();
-                if (precondition1 is not null)
+                var refusal = precondition();
+                if (refusal is not null)
                 {
-                    return precondition1;
+                    return refusal;
                 }
                 preservation.Enlist(changes);
                 return null;

@@ -86,12 +86,12 @@ internal sealed class RevitLibraryFamilyLoader : ILibraryFamilyLoader
             using Transaction transaction = RevitDocumentWriteGuard.NewTransaction(doc,
                 FennoRaTransactionName.For(TransactionOp.AddElement, "Library Families", $"{loads.Count}"));
             transaction.Start();
-            FailureHandlingOptions failures2 = transaction.GetFailureHandlingOptions();
+            FailureHandlingOptions failureOptions = transaction.GetFailureHandlingOptions();
             // Failures posted during the load go through the preprocessor, and any left after a
             // rollback are cleared.
-            failures2.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(null));
-            failures2.SetClearAfterRollback(true);
-            transaction.SetFailureHandlingOptions(failures2);
+            failureOptions.SetFailuresPreprocessor(new RevitCreatorSupport.SuppressApplyFailures(null));
+            failureOptions.SetClearAfterRollback(true);
+            transaction.SetFailureHandlingOptions(failureOptions);
             // Family ids present before anything is loaded; RemoveOwnLoad asks this set before
             // deleting a family.
             var atStart = new LoadStartFamilies(new FilteredElementCollector(doc).OfClass(typeof(Family))

@@ -80,7 +80,7 @@ internal sealed class RevitManagedDependencyGuard
         var everyElement = new Dictionary<long, (DependencyNode Node, IReadOnlyCollection<string> Opaque)>();
         // Ids the reach walk touched. A read failure on one of these propagates, because it would
         // bear on the census.
-        var machinery = new HashSet<long>(census.Nodes.Select(node => node.ElementId));
+        var reachedIds = new HashSet<long>(census.Nodes.Select(node => node.ElementId));
         foreach (var element in elements)
         {
             try
@@ -90,13 +90,13 @@ internal sealed class RevitManagedDependencyGuard
             }
             // An element the walk did not reach may fail to read without bearing on the census.
             catch (Exception ex) when ((ex is InvalidOperationException or Autodesk.Revit.Exceptions.ApplicationException)
-                && !machinery.Contains(element.Id.Value))
+                && !reachedIds.Contains(element.Id.Value))
             { }
         }
         // Materialized once because the roots are used twice, in the comparison and in the
         // fallback walk.
-        var roots1 = roots.ToArray();
-        LastCrossCheckDifference = DependencyCensusCrossCheck.FirstDifference(roots1,
+        var rootIds = roots.ToArray();
+        LastCrossCheckDifference = DependencyCensusCrossCheck.FirstDifference(rootIds,
             census.Nodes.ToDictionary(node => node.ElementId,
                 node => (node, (IReadOnlyCollection<string>)census.OpaqueById.GetValueOrDefault(
                     node.ElementId, Array.Empty<string>()))),
@@ -105,7 +105,7 @@ internal sealed class RevitManagedDependencyGuard
         // under-catalogues, and the only complete answer available is reading every element.
         return LastCrossCheckDifference is null
             ? census
-            : FromFullRead(document, elements, roots1, census.Generation, everyElement);
+            : FromFullRead(document, elements, rootIds, census.Generation, everyElement);
     }
 
     /// <summary>Reads every element once; the relationship snapshot the census is derived from.</summary>
@@ -323,9 +323,9 @@ internal sealed class RevitManagedDependencyGuard
         var census = new ReachCensus(document, identities, elements, reusable, stale);
         IReadOnlyList<DependencyNode> nodes = DependencyReach.Walk(roots, census.NodeOf);
         LastRelationshipReadCount += census.Reads;
-        var nodes2 = nodes.ToArray();
+        var walkedNodes = nodes.ToArray();
         var opaque = census.OpaqueById.Values.SelectMany(values => values).ToArray();
-        return new RelationshipSnapshot(document, generation, IdsOf(elements), nodes2, opaque,
+        return new RelationshipSnapshot(document, generation, IdsOf(elements), walkedNodes, opaque,
             census.OpaqueById);
     }
 

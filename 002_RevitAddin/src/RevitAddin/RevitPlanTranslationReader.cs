@@ -50,12 +50,12 @@ internal static class RevitPlanTranslationReader
         // Room separators take their geometry curve, the listed linear kinds their location curve;
         // every other kind has no anchor.
         var curveElement = element as CurveElement;
-        var curve2 = curveElement != null && prior is CreateRoomSeparatorCommand
+        var anchorCurve = curveElement != null && prior is CreateRoomSeparatorCommand
             ? curveElement.GeometryCurve
             : prior is CreateWallCommand or CreateBeamCommand or CreateMemberCommand or CreateCurtainWallCommand
                 ? (element.Location as LocationCurve)?.Curve
                 : null;
-        return curve2 == null || !curve2.IsBound ? null : Meters(curve2.GetEndPoint(0));
+        return anchorCurve == null || !anchorCurve.IsBound ? null : Meters(anchorCurve.GetEndPoint(0));
     }
 
     /// <summary>

@@ -139,11 +139,11 @@ public sealed class RevitRampCreator
 
             // The placed thickness of every slab, read back after commit and checked against its
             // declaration.
-            var eras = new RevitPlacedHostTypeReader(doc);
+            var reader = new RevitPlacedHostTypeReader(doc);
             foreach (var (slab, finishedMeters, path) in typedSlabs)
             {
                 HostThicknessReport.Report(_inapplicableIntents, command.SourceName,
-                    "floor", finishedMeters, eras.TryGetCompoundWidthMeters(slab.Id.Value), FarEdgeTolFeet, path);
+                    "floor", finishedMeters, reader.TryGetCompoundWidthMeters(slab.Id.Value), FarEdgeTolFeet, path);
             }
 
             _log.Debug("forward apply: created ramp ElementId={Id} for entity={Name}", firstId.Value, command.SourceName);

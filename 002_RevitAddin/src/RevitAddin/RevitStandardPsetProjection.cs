@@ -106,7 +106,7 @@ internal static class RevitStandardPsetProjection
         foreach (var (objectId, sets) in index.ByObject)
         {
             var projected = sets.Keys.Where(definitions.ContainsKey).ToHashSet(StringComparer.Ordinal);
-            var currentfire = currentFireRatings.TryGetValue(objectId, out var fire);
+            var hasFireRating = currentFireRatings.TryGetValue(objectId, out var fire);
             if (!objects.TryGetValue(objectId, out var item))
             {
                 // A related object that is not an IfcObject cannot be re-pointed, so any projected
@@ -118,7 +118,7 @@ internal static class RevitStandardPsetProjection
             // An owned rating adds each standard set whose carrier type the occurrence derives
             // from, even when the export has no such set. DistinctBy keeps the first carrier
             // listed for each set name.
-            if (currentfire)
+            if (hasFireRating)
                 foreach (var (pset, carrier) in FireRatingCarrier.StandardPsets
                     .DistinctBy(pair => pair.Item1, StringComparer.Ordinal))
                     if (item.IsSubTypeOf(carrier)) projected.Add(IfcUserDefinedPsets.ExportName(pset));

@@ -198,9 +198,9 @@ public sealed partial class RevitWallCreator
                     // A stacked design names a stacked wall type; honour it before the basic resolver can
                     // replace it with an attribute-matching basic type.
                     IReadOnlyList<WallTypeInfo> typeInfos = QueryWallTypeInfos(doc);
-                    StackedWallDecision residency = StackedWallTypeResolution.Decide(
+                    StackedWallDecision stackedDecision = StackedWallTypeResolution.Decide(
                         command.WallKindName, command.TypeName.Value, typeInfos);
-                    if (residency == StackedWallDecision.Refused)
+                    if (stackedDecision == StackedWallDecision.Refused)
                     {
                         _inapplicableIntents?.Report(new InapplicableIntent(
                             command.SourceName, "family_type", command.TypeName.Value,
