@@ -5,6 +5,7 @@ using Autodesk.Revit.UI;
 using RevitAddin.Core;
 using RevitAddin.Tests.Payload;
 using Serilog;
+using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using Xunit;
 
 namespace RevitAddin.Tests.Ifc;
@@ -154,20 +155,8 @@ public sealed class IfcExportTests : IDisposable
 /// add-in's export, stamped with the FennoRa property sets and holding the walls it exported.
 /// </summary>
 [Collection(nameof(PayloadSession))]
-public sealed class ImportExportTests : IDisposable
+public sealed class ImportExportTests : AppWithServiceTests
 {
-    private readonly PayloadSession _session = new();
-    private readonly ServiceStandIn _service = new();
-    private readonly App _app = new();
-
-    public ImportExportTests() => _session.Start(_app);
-
-    public void Dispose()
-    {
-        _app.Stop();
-        _session.Dispose();
-        _service.Dispose();
-    }
 
     /// <summary>Sees the service calls go by and keeps the import's export from the upload's folder while it is there.</summary>
     private sealed class ExportTap(string wallGlobalId) : DelegatingHandler(new SocketsHttpHandler())
@@ -210,5 +199,31 @@ public sealed class ImportExportTests : IDisposable
         Assert.True(tap.Export is not null, string.Join("\n", _session.LogLines.Lines));
         Assert.Contains("'FennoRa_Door'", tap.Export);
         Assert.All(globalIds, globalId => Assert.Contains(globalId, tap.Export));
+    }
+
+    [Fact]
+    public void An_accepted_floor_opening_the_export_writes_no_tagged_opening_for_is_reported_and_the_export_goes_on()
+    {
+        var document = Attached();
+        var design = new ModelSnapshot
+        {
+            ProjectId = "project-1",
+            BaseHash = "h1",
+            Entities =
+            [
+                Entity("Level", "Level 1", L0),
+                Entity("FloorInstance", "f1", """{"name":"f1","level":@L,"boundary":{"vertices":[{"x":0,"y":0},{"x":8,"y":0},{"x":8,"y":6},{"x":0,"y":6}]},"family_type":{"name":"Floor 150","thickness":{"value":0.15}}}""".Replace("@L", L0)),
+                Entity("OpeningElement", "o1", """{"name":"o1","host_id":"f1","level":@L,"origin":{"x":2,"y":2},"width":{"value":1},"height":{"value":0.15},"depth":{"value":1}}""".Replace("@L", L0)),
+            ],
+        };
+        Apply(document, design, () => AcceptedCheckpointStorage.Read(document)?.Inventory.Any(entry => entry.SourceName == "o1") == true);
+        string folder = Path.Combine(_service.Folder, "export");
+
+        // The stand-in exporter writes the opening untagged: no exported opening carries its identity.
+        string path = RevitIfcExportPipeline.ExportWithFennoRaPsets(document, folder, Log.Logger, out _, out var failures, _ => true);
+
+        Assert.True(File.Exists(path));
+        var failure = Assert.Single(failures, failure => failure.Description.Contains("opening identity"));
+        Assert.Equal("1 element Lanlafen AI created lacks its opening identity in the IFC: no exported product carries the identity of 1.", failure.Description);
     }
 }
