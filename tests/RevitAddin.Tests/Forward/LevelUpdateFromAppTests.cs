@@ -67,4 +67,26 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
         Assert.False(budget.ShouldAttempt("k"));
         Assert.False(budget.NoteDrainSettled());
     }
+
+    [Fact]
+    public void A_level_whose_plan_a_person_cropped_is_not_raised_and_the_finding_names_the_persons_work()
+    {
+        var document = Attached();
+        Level? Named(string name) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
+        Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named("Level 2") is not null);
+        // A person turns on the crop of the plan Lanlafen AI made for Level 2: the plan is kept for their work.
+        using (var transaction = new Transaction(document, "Crop view"))
+        {
+            transaction.Start();
+            new FilteredElementCollector(document).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+                .First(plan => plan.ViewType == ViewType.FloorPlan && plan.GenLevel?.Name == "Level 2").CropBoxActive = true;
+            transaction.Commit();
+        }
+
+        bool Held() => Events("inapplicable_intent").SelectMany(e => e["payload"]!["inapplicable_intents"]!.AsArray())
+            .Any(item => (string?)item!["element"] == "Level 2" && ((string?)item["reason"])?.Contains("A person's work is in Lanlafen AI's plan") == true);
+        Apply(document, Design("h2", "Level 2", 3.6), Held);
+
+        Assert.Equal(3.2 / 0.3048, Named("Level 2")!.Elevation, 6);
+    }
 }

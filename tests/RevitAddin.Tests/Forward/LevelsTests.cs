@@ -51,4 +51,34 @@ public sealed class LevelsTests
         Assert.Null(document.GetElement(new ElementId(first)));
         Assert.NotNull(LevelAt(document, 0));
     }
+
+    /// <summary>The findings a pass raises and clears, in order.</summary>
+    private sealed class Findings : IInapplicableIntentSink
+    {
+        public List<string> Events { get; } = [];
+        public void Report(InapplicableIntent finding) => Events.Add("report " + finding.Key);
+        public void ReportClean(string element, string field) => Events.Add($"clean {element}.{field}");
+    }
+
+    [Fact]
+    public void A_story_whose_name_a_persons_level_holds_at_another_height_gets_a_derived_level_and_its_finding_stands()
+    {
+        var document = new Application().NewProjectDocument(UnitSystem.Metric);
+        using (var transaction = new Transaction(document, "Level"))
+        {
+            transaction.Start();
+            Level.Create(document, 5 / 0.3048).Name = "First";
+            transaction.Commit();
+        }
+        var findings = new Findings();
+
+        using (var operation = new ForwardOperation(document))
+        {
+            new RevitLevelProvisioner(Log).EnsureLevels(document, [Story("First", 3.2)], findings);
+            operation.Keep(document, [LevelAt(document, 3.2)!.Id.Value]);
+        }
+
+        Assert.NotEqual("First", LevelAt(document, 3.2)!.Name);
+        Assert.Equal("report First.name", findings.Events.Last(e => e.EndsWith(" First.name", StringComparison.Ordinal)));
+    }
 }
