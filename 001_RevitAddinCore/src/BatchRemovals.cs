@@ -1,7 +1,7 @@
 namespace RevitAddin.Core;
 
 /// <summary>Pure arithmetic across the two ids <c>DeleteElementsAsync</c> reports: Revit's dependent-element cascade
-/// and the batch's own just-created rollback (tasks/plan/desktop_0.11.43.md §5(b)). Uses the standard tracked-id
+/// and the batch's own just-created rollback. Uses the standard tracked-id
 /// join, with the time proof supplying the boundary: a batch only ever allocates forward, so every id it added lies
 /// at or past the first it did; an id below that was live before the batch ran (ADR-1100 §4c-BATCH).</summary>
 public static class BatchRemovals

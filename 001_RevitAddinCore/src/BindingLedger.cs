@@ -20,8 +20,7 @@ public sealed class BindingLedger
 
     /// <summary>
     /// Bumped on every change to the recorded element set, including a rollback restore and <see cref="Reset"/>.
-    /// Versions are compared for equality only: equal versions mean the captured undo is still a truthful inverse
-    /// (tasks/plan/desktop_0.13.9.md).
+    /// Versions are compared for equality only: equal versions mean the captured undo is still a truthful inverse.
     /// </summary>
     public long OwnedSetVersion { get; private set; }
 
@@ -187,7 +186,7 @@ public sealed class BindingLedger
 
     /// <summary>
     /// Every element id the ledger still records. Read-only enumeration for cross-component accounting that must
-    /// reach the bindings the ledger owns (`atomic_0.13.3.md` WS-DU currency reconciliation). It promises no
+    /// reach the bindings the ledger owns. It promises no
     /// identity: a catalog key recorded under a legacy naming convention stays stale by prefix, and a
     /// `ForgetSourceName` delete resolves against source names, so reconciliation needs the right key and cannot
     /// reuse that inverse path.

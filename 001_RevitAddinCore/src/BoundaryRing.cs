@@ -1,7 +1,7 @@
 namespace RevitAddin.Core;
 
 /// <summary>
-/// A boundary ring after the wire contract's cleaning rules were applied (`tasks/plan/spatial_0.14.0.md` §4.7):
+/// A boundary ring after the wire contract's cleaning rules were applied:
 /// the surviving vertices, which source vertices each one came from, and whether a near-duplicate collapse fired.
 /// </summary>
 /// <param name="Vertices">The cleaned ring, in the original vertex order.</param>
@@ -78,7 +78,7 @@ public static class BoundaryRing
             }
             else if (gap > coincident)
             {
-                // Near-duplicate. Collapse it and say so — never silent (spatial_0.14.0.md §4.7).
+                // Near-duplicate. Collapse it and say so — never silent.
                 collapsed = true;
             }
         }

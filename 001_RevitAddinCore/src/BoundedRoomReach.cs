@@ -20,14 +20,14 @@ public readonly record struct MeterBox(PointXYZ Min, PointXYZ Max)
             Math.Max(Max.Y, other.Max.Y),
             Math.Max(Max.Z, other.Max.Z)));
 
-    /// <summary>Margin on every side, for and only for the reach query (desktop_0.15.5.md §2.2).</summary>
+    /// <summary>Margin on every side, for and only for the reach query.</summary>
     public MeterBox Widened(double meters) => new(
         new PointXYZ(Min.X - meters, Min.Y - meters, Min.Z - meters),
         new PointXYZ(Max.X + meters, Max.Y + meters, Max.Z + meters));
 }
 
 /// <summary>
-/// Bounded reach for element assignment (desktop_0.15.5.md §2.2): what an LLM-invented room number was matched
+/// Bounded reach for element assignment: what an LLM-invented room number was matched
 /// against major 0.0.6's 15cm name match without ever leaving the level the floor or ceiling sits on.
 /// </summary>
 public static class BoundedRoomReach
@@ -65,7 +65,7 @@ public static class BoundedRoomReach
     /// A floor ring is at the level. A ceiling ring is offset from the level a room's level is read at, and its
     /// ring is at table height to an eye — using its raw elevation as the reach's ceiling is what left major
     /// 0.4.6's ceiling assign with no room to find. A roof ring carries the same fixed authored offset from the
-    /// level it inherits (`tasks/plan/desktop_0.18.3.md` §6.2), so it is scoped with the same reach as the
+    /// level it inherits, so it is scoped with the same reach as the
     /// ceilings it must adopt and never guesses a neighbouring room by proximity.
     /// </summary>
     public static (IReadOnlyList<PointXY> Boundary, double Elevation)? OutlineOf(IElementCommand command) => command switch

@@ -22,7 +22,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
 
     /// <summary>An uncommanded Revit DELETE the driver wrote under <c>Refused</c> and the next
     /// document signature attests discarded, plus what Revit reported at that time. Held rather
-    /// than forgotten: handoff #18059 watched Revit RESTORE the deleted element when the
+    /// than forgotten: Revit was seen to RESTORE the deleted element when the
     /// transaction rolled back, and forgetting the finding at rollback left a receipt that
     /// claimed a binding the document had already un-deleted. A black-highlight finding cited by
     /// the standalone summary only, with no durable marker on the element and nothing re-finding
@@ -31,7 +31,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
 
     /// <summary>What the import gate rejected: its descriptor reason and severity. The module
     /// receives the descriptor tree, never A1's observations, so its rejection rides to the gate
-    /// through the coordinator (the milestone-3 handoff named exactly this seam: the module does
+    /// through the coordinator (the module does
     /// not publish A1's ImportObservations). Bounded by the distinct finding pairs the gate can
     /// raise — a handful.</summary>
     private sealed record ImportObservation(string Reason, string Severity);

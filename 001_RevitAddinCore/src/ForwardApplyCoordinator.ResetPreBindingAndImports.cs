@@ -61,7 +61,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             // The per-pass memo keyed by doc/frontier can map to a DIFFERENT
             // model after regeneration (the key is otherwise unchanged when the
             // document reverted to the run's clean frontier); nothing computed
-            // so far may be served across this boundary (issue #152 follow-up).
+            // so far may be served across this boundary.
             _snapshotGeneration++;
             // The memos are dropped together with the generation bump, so no create, update or
             // delete result from before the reset is reused.
@@ -175,9 +175,9 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     }
 
     // Hold an independently refused step out until EITHER its inputs change
-    // OR a new model revision arrives (#531): the revision condition is
+    // OR a new model revision arrives: the revision condition is
     // required — a step may legitimately start failing with the same inputs
-    // later, and that must be re-proposed and reported (#536). Reported once
+    // later, and that must be re-proposed and reported. Reported once
     // per hold.
     private bool HoldFailedStep(
         ModelSnapshot attempted,
@@ -279,12 +279,12 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             return cached.Commands;
         // One translation per snapshot shared with the whole apply pass: a
         // second per-candidate build made a large bulk deletion's sync
-        // quadratic (issue #366). Parse failures only restrict availability,
+        // quadratic. Parse failures only restrict availability,
         // which _provenDeletablePredecessors check C then vetoes.
         var commands = ForwardTranslator.CommandsBySourceName(snapshot);
-        // Same outer gate as the translation index (issue #446): a resolving
+        // Same outer gate as the translation index: a resolving
         // grid's authored axes are keyed below, and the names must cover the
-        // grids the gate's resolution check evaluates (issue #277).
+        // grids the gate's resolution check evaluates.
         var known = ForwardTranslator.NamedEntitiesDroppedAtParse(snapshot)
             .Where(entity => entity.TypeSupported)
             .Select(entity => entity.Name)
@@ -292,7 +292,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // Multi-point axes author under a LOGICAL identity (FanOutKey.Parsed)
         // distinct from the entity name, so an entity-wide membership test let
         // deleting ONE axis's object squat the NAME — the guard never granted
-        // deletion (the stuck-create half of #84, issues #277/#284). Key each
+        // deletion. Key each
         // unparsed axis by its logical tag (or entity name when tag-less),
         // matching the declaring command's parsed identity.
         foreach (var entity in snapshot.Entities)
@@ -303,7 +303,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             {
                 // Any entity carrying line+start+end is extracted as an ordinary
                 // wall/curve by the provider and matches the grid arm's own
-                // predicate (issue #85; #277) — only incomplete-line and tagless
+                // predicate — only incomplete-line and tagless
                 // axes the grid arm drops are excluded here.
                 if (axis?.Line is { Start: not null, End: not null }) continue;
                 var tag = RevitName.FromDsl(axis?.Tag);
@@ -423,7 +423,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
                 // a publish won the race, restoring prior would silently erase
                 // a NEWER observation set (a foreign delivery's reserved
                 // identities, or worse a replaced reason's
-                // hold state — #227), so stand down instead.
+                // hold state), so stand down instead.
                 lock (_gate)
                     if (ReferenceEquals(_importObservationsByGuid, held))
                         ReplaceImportedObservationsLocked(priorKey, prior);
@@ -438,7 +438,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // once built, is reproduced UNCHANGED while its own inputs validate:
         // resigning a changed observation set under the old model revision must
         // NOT keep serving the superseded verdict. A lingering member hold for
-        // the removed-now-reserved element (#215) is missing, which correctly
+        // the removed-now-reserved element is missing, which correctly
         // makes the cached plan stale and rebuilds it without the withdrawal.
         _coordinatedPlan = null;
         _importObservationDocumentKey = documentKey;
@@ -474,11 +474,11 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         // returns the cached map without rediscovering the family scope. Genuine
         // model changes call SnapshotChanged, which bumps _snapshotGeneration.
         if (model is null) return NoObservedNames;
-        // Active-document identity belongs to the CACHE KEY TOO (W2 review #3):
+        // Active-document identity belongs to the CACHE KEY TOO:
         // after closing doc A (retaining the snapshot) and switching to doc B
         // without a new analysis snapshot, B must rebuild the observations
         // keyed to B's identities rather than reuse A's map — an empty A map
-        // otherwise served for B hours (the state-leak seal, issue #157 / #147).
+        // otherwise served for B hours (the state-leak seal).
         if (ReferenceEquals(model, _importObservationSnapshot)
             && string.Equals(_activeDocumentKey, _importObservationActiveDocumentKey, StringComparison.Ordinal))
             return _importObservationNames;
@@ -529,7 +529,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     {
         // By ENTITY NAME (NOT by the adopt-coupled IfcGlobalId match): a
         // declared sync action builds its adopters and rules from
-        // ExpandEntity child names and the name DSLs (issue #157).
+        // ExpandEntity child names and the name DSLs.
         if (includeEntityName && !string.IsNullOrWhiteSpace(entity.Name))
             names[entity.Name] = observation;
         foreach (var command in ForwardTranslator.ExpandEntity(entity))
@@ -703,8 +703,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     }
 
     // A grid whose Revit line / heights Lanlafen AI did not write, that it cannot
-    // prove it wrote, or that it cannot write at all. #296 derives the axis
-    // line from the collection-pin NativeGridLocation, so the keep is no
+    // prove it wrote, or that it cannot write at all. The axis
+    // line is derived from the collection-pin NativeGridLocation, so the keep is no
     // longer decided by raw Location.Curve storage alone — but Location.Curve
     // cannot transport an arc, so a curved axis is kept as read.
     public static InapplicableIntent GridHumanOwnedInapplicableIntent(string name) => new(
@@ -768,7 +768,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     // Host kept a human edit, not a ghost: a cladding (or missing-replica) write
     // saw the pinned element no longer on its claimed face. Nothing is sent to the design
     // (parameters and all), and the design is not written over Revit — the human's
-    // placement is the parent geometry Patch materializes from (#102 review). The
+    // placement is the parent geometry Patch materializes from. The
     // visible-parameter case keeps its verbose finding above
     // (KeptPersonsValueInapplicableIntent) because Revit shows WHICH values were person's.
     public static InapplicableIntent FieldsNoLongerReadInapplicableIntent(

@@ -120,7 +120,7 @@ public static partial class ForwardTranslator
     }
 
     /// <summary>
-    /// Reads a family instance's Revit type name pair (issue #264): the snapshot's
+    /// Reads a family instance's Revit type name pair: the snapshot's
     /// <c>FamilyName</c> is the exporter's Revit Family Name, the native family
     /// NAME (<c>Family.Name</c>); the old <c>Family</c> slot carried the type
     /// name and repairs read it as such. Both route through <see cref="RevitName"/>
@@ -130,7 +130,7 @@ public static partial class ForwardTranslator
     internal static (RevitName Family, RevitName TypeName) ReadFamilyIdentity(string? family, string? typeName) =>
         (NonEmptyRevitName(family), NonEmptyRevitName(typeName));
 
-    /// <summary>The Revit type NAME (issue #264 — <c>FamilySymbol.Name</c> /
+    /// <summary>The Revit type NAME (<c>FamilySymbol.Name</c> /
     /// <c>WallType.Name</c>), sanitized through <see cref="RevitName"/> to the
     /// export-side counterpart of the creator's
     /// <c>RevitNameSanitizer.SanitizeTypeName</c>. The exporter always stamps
@@ -243,7 +243,7 @@ public static partial class ForwardTranslator
             .Where(name =>
                 declared.Contains(name) &&
                 !design.Present.Contains(name) &&
-                !IsFanOutPartOf(name, design.FanOutsYieldingNothing)) // issue #151: emptied, not gone
+                !IsFanOutPartOf(name, design.FanOutsYieldingNothing)) // emptied, not gone
             .ToList();
     }
 
@@ -290,7 +290,7 @@ public static partial class ForwardTranslator
     /// A fan-out part — a stair conductor or rail, grid line or sub-grid — of a
     /// comprehension parent whose parser emitted NOTHING this read: the whole
     /// fan-out is absent, not gone vertex by vertex, so deleting it here is what
-    /// "imports fail fast into a safe retry state" quietly became (issue #151).
+    /// "imports fail fast into a safe retry state" quietly became.
     /// </summary>
     private static bool IsFanOutPartOf(string bindingKey, IReadOnlySet<string> fanOutNames)
     {

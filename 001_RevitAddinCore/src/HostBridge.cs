@@ -7,7 +7,7 @@ namespace RevitAddin.Core;
 /// Host-agnostic message bridge between the WebView2 frame and host-specific
 /// query handlers (Resolves design spec §6, §9.1).
 ///
-/// SECURITY PRECONDITION (spec §9.1, #1221): the caller must verify that the
+/// SECURITY PRECONDITION (spec §9.1): the caller must verify that the
 /// message source origin equals the configured service origin BEFORE delivering
 /// the message to <see cref="HandleMessage"/>. This class does not re-check origin.
 ///

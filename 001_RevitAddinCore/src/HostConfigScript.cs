@@ -21,7 +21,7 @@ namespace RevitAddin.Core;
 ///    the widget's waiters via its public methods <c>resolveHostQuery</c> /
 ///    <c>resolvePick</c>. No postMessage wire-shape change.
 ///
-/// SECURITY (spec §9.1, #1221): the message relay here is the REQUEST-KIND
+/// SECURITY (spec §9.1): the message relay here is the REQUEST-KIND
 /// ingress only — it forwards host-originated kinds from C# to the widget.
 /// Origin validation for incoming FRAME messages lives in the host.
 /// </summary>

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace RevitAddin.Core;
 
 /// <summary>
-/// The host-document claim releases this addin owes the host (§ 17.17, issue 411): the up-edge of a release — an in-progress claim the addin withdrew, or one it refused — persisted on this side until the host acknowledges the release, so a release lost in transit or by a host restart is redone by the next probe instead of leaving the claim in force.
+/// The host-document claim releases this addin owes the host (§ 17.17): the up-edge of a release — an in-progress claim the addin withdrew, or one it refused — persisted on this side until the host acknowledges the release, so a release lost in transit or by a host restart is redone by the next probe instead of leaving the claim in force.
 /// </summary>
 public sealed partial class HostDocumentReleases
 {

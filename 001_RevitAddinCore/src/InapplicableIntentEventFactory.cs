@@ -9,8 +9,7 @@ namespace RevitAddin.Core;
 /// promoted to its snake-case <see cref="InapplicableIntentItem.Cause"/>
 /// (the [wire schema](../../../docs/inapplicable_intents.md#wire-schema)
 /// and ADR 0005), and the <see cref="ListInapplicableIntentSink"/>'s own drain
-/// cursor rides the payload so the listener can advance it truthfully
-/// (#125).
+/// cursor rides the payload so the listener can advance it truthfully.
 /// </summary>
 public static class InapplicableIntentEventFactory
 {

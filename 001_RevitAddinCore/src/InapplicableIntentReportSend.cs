@@ -3,7 +3,7 @@ using RevitAddin.Core;
 namespace RevitAddin.Core;
 
 /// <summary>
-/// The in-apply no-clobber send (#125 F1-V1): reads the <i>current</i> batch from
+/// The in-apply no-clobber send: reads the <i>current</i> batch from
 /// the per-portal <see cref="ListInapplicableIntentSink"/> (the caller's transport
 /// batch may have coalesced/cleared while the request queues), ships it, and
 /// restores it onto the sink on <b>any</b> outcome other than delivered

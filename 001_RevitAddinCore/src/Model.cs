@@ -10,7 +10,7 @@ namespace RevitAddin.Core;
 public sealed record PointPlacementLive(double XMeters, double YMeters, double ZMeters, double? PlanAngleRadians);
 
 /// <summary>
-/// An <see cref="OpeningLive"/>'s stack of marker facts, one level on: the five Step 12 stamps the writer's
+/// An <see cref="OpeningLive"/>'s stack of marker facts, one level on: the five stamps the writer's
 /// <c>OpeningStampStamper</c> putting onto the opening's type comments.
 /// </summary>
 /// <param name="Operation">
@@ -179,7 +179,7 @@ public sealed record OpeningStampedFacts(
 /// guard ever compares it.
 /// </param>
 /// <param name="Stamps">
-/// The opening's <see cref="OpeningStampedFacts"/> — its five Step 12 marker stamps. Read by the adapter's
+/// The opening's <see cref="OpeningStampedFacts"/> — its five marker stamps. Read by the adapter's
 /// <c>OpeningSilentWriter</c> beside the discovery: the opening's persisted <em>Largeur</em>/<em>Hauteur</em>
 /// are the size fields above and the legacy flush source is already applied there, and <c>IFCExportType</c>
 /// is the Fire ladder's own, so neither is part of the stack.
@@ -193,7 +193,7 @@ public sealed record OpeningStampedFacts(
 /// <c>true</c> when the type's OWN <em>Type Mark</em>/<em>Description</em> equals the stamp tuple this flow's
 /// writer last wrote to it — the opening is still showing its last write. The witness that the witness clause
 /// checks before dirtying: a status-only or size-restricted writer that shares this one's type must skip
-/// balancing rather than paint the shared byte image (composition marker amendment v3, Step 12; the clause's
+/// balancing rather than paint the shared byte image (composition marker amendment v3; the clause's
 /// instrument tolerance — another opening's later written size — is in the adapter's witness probe). Read by
 /// the adapter's <c>OpeningSilentWriter.TypeShowsLastWrite</c>; no precision guard compares it.
 /// </param>

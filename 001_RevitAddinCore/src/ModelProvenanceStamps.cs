@@ -5,7 +5,7 @@ namespace RevitAddin.Core;
 
 /// <summary>
 /// The two assembly-metadata stamps the build emits from its git provenance, keys
-/// <c>FennoRaGitDirty</c> and <c>FennoRaSourceTreeSha</c> (<c>Create-Bundle.ps1</c>, plan §5.5). A
+/// <c>FennoRaGitDirty</c> and <c>FennoRaSourceTreeSha</c> (<c>Create-Bundle.ps1</c>). A
 /// <see langword="null"/> member is an overlay assembly that emits no metadata over the base assembly's
 /// own <c>"+" + GitCommit</c> informational version. This reads what an assembly declares; it never
 /// decides validity, which belongs to the gates (<c>Validate-Bundle.ps1</c>, <c>FennoRaPlanCommitGate</c>).
@@ -13,12 +13,11 @@ namespace RevitAddin.Core;
 public sealed record ProvenanceStamps(string? InformationalVersion, string? GitDirty, string? SourceTreeSha);
 
 /// <summary>
-/// Read-only metadata provenance evidence for an authored Revit model element (plan §11.4, §16.4, and
-/// §12.1's vocabulary). The evidence is a property of the model alone, never of the running installation:
+/// Read-only metadata provenance evidence for an authored Revit model element. The evidence is a property of the model alone, never of the running installation:
 /// <c>Drawable</c> and the element's built-in category depend only on the model, while
 /// <c>OwnedByFennoRa</c> records only whether the element carries the reserved ownership parameter
 /// with the required value. Whether that ownership story is coherent with the registry and
-/// installed content is the gates' judgement (§12.1), not this record's.
+/// installed content is the gates' judgement, not this record's.
 /// </summary>
 public sealed record PlanContent(
     string Category,

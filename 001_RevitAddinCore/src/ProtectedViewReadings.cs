@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace RevitAddin.Core;
 
 /// <summary>
-/// A checked Revit view's protective readback (plan §11.3, §3.2), compared across a write by the
+/// A checked Revit view's protective readback, compared across a write by the
 /// authority rather than by the author: the same checked view read before and after the write must
 /// return the same readback. A view that only one of the two readings names is removed from that
 /// reading and reported before the two readings are compared.

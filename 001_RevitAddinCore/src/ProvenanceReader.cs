@@ -4,8 +4,8 @@ using System.Reflection.PortableExecutable;
 namespace RevitAddin.Core;
 
 /// <summary>
-/// Reads a built assembly's own provenance stamps and declared type names from its on-disk metadata
-/// (plan §5.5), without loading, executing, or otherwise modifying the assembly: read-only
+/// Reads a built assembly's own provenance stamps and declared type names from its on-disk metadata,
+/// without loading, executing, or otherwise modifying the assembly: read-only
 /// CLR-metadata introspection, not image text matching.
 /// </summary>
 public static class ProvenanceReader

@@ -1,6 +1,6 @@
 namespace RevitAddin.Core;
 
-/// <summary>Condition of a plan Lanlafen AI owns the name of, read without editing anything (CLAUDE.md #40).</summary>
+/// <summary>Condition of a plan Lanlafen AI owns the name of, read without editing anything.</summary>
 public sealed record ProvisionedPlanState(
     string Name,
     long ViewTemplateId,
@@ -10,7 +10,7 @@ public sealed record ProvisionedPlanState(
 
 /// <summary>
 /// Everything the plan's state needs from Revit. <paramref name="Contents"/> are the plan's own
-/// drawn categories, each already resolved against the category table (CLAUDE.md #54) — never an
+/// drawn categories, each already resolved against the category table — never an
 /// id. <paramref name="Sheets"/> and <paramref name="Views"/> are the sheets the plan is <i>placed
 /// on</i> and the views that <i>reference</i> it.
 /// </summary>
@@ -21,7 +21,7 @@ public sealed record ProvisionedPlanFacts(
     IReadOnlyList<string> Views);
 
 /// <summary>
-/// Whether a Lanlafen AI plan may be rebuilt from the snapshot (SPEC §12 Gap 1, CLAUDE.md #40).
+/// Whether a Lanlafen AI plan may be rebuilt from the snapshot (SPEC §12 Gap 1).
 /// A plan a person has since drawn in, placed on a sheet, made other views depend on, or edited
 /// produces a reason. Facts in, reason out, pure.
 /// </summary>

@@ -3,12 +3,12 @@ using RevitAddin.Core.Wire;
 namespace RevitAddin.Core;
 
 /// <summary>
-/// Whether a railing's path can reach the design as its own (SPEC §12 Gap 2, CLAUDE.md #57). The
+/// Whether a railing's path can reach the design as its own (SPEC §12 Gap 2). The
 /// body's profiles are drawn from the tubes' sketches, the axis from the tubes' chained curves —
 /// two reads of one stated sketch — and this judges the product the IFC export <i>actually
 /// wrote</i>, matched back to the railing by its identity: which exported products carry
 /// IfcRailing, whether a class was set not to export, and whether the railing's identity is
-/// shared with another element (CLAUDE.md #44). The body's matching stays per railing
+/// shared with another element. The body's matching stays per railing
 /// (<see cref="RailingProfileProjectionRules"/>): there one element leaves the export as every
 /// tube's body, here it stays one thing with one path.
 ///
@@ -127,11 +127,11 @@ public static class RailingAxisProjectionRules
 }
 
 /// <summary>
-/// Everything the projection's reasons need from Revit (CLAUDE.md #57: resolved names, never ids).
+/// Everything the projection's reasons need from Revit (resolved names, never ids).
 /// </summary>
 /// <param name="IdentityShared">
 /// Whether the railing's IfcGUID is also some other element's parameter — the point where
-/// CLAUDE.md #44 says the tally's two reads can no longer be told apart: a product pair for this one
+/// the tally's two reads can no longer be told apart: a product pair for this one
 /// railing, or the identity's only reader is some other element's product.
 /// </param>
 public sealed record RailingExportFacts(

@@ -12,7 +12,7 @@ namespace RevitAddin.Core.Wire;
 /// <c>MisleadingPublishSuccess</c> pattern: a diagnostic-only signal
 /// that does NOT alter the Pending success envelope and does NOT change
 /// the file-writing decision graph. Telemetry / CI grep surface only
-/// (per <c>FORGE_V0161_PLAN.md</c> §5.1 + DA V0161-DA-001 CCR-002).
+/// (per DA V0161-DA-001 CCR-002).
 /// <para>
 /// Outside the v0.16.1 window (no active <c>TransactionGroup</c>) the
 /// same dialog event still emits <c>ModelNotSavedActive</c> per the
@@ -63,7 +63,7 @@ public sealed record RevitDialogAnsweredEvent : IEvent
     /// <c>RemediationClassifier.cs:775</c> the classifier already emits
     /// the <c>ModelNotSavedActive</c> Diagnostics entry with
     /// <c>reason="software_block"</c>, so the additive event reuses the
-    /// same value (FORGE_V0161_PLAN.md §5.1; PA-3 satisfied per
+    /// same value (PA-3 satisfied per
     /// approval record).
     /// </summary>
     [JsonPropertyName("reason")]

@@ -25,7 +25,7 @@ public sealed record ToposolidType: WireEntityData {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Family { get; init; }
 
-    /// <summary>Populated by the add-in on every type extraction (Task 3 #9). Rust: Option<FamilyKind>.</summary>
+    /// <summary>Populated by the add-in on every type extraction. Rust: Option<FamilyKind>.</summary>
     [JsonPropertyName("family_kind")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? FamilyKind { get; init; }
