@@ -17,7 +17,7 @@ namespace RevitAddin;
 /// concurrent user), and the element fell back to the bare base type — NOT a template
 /// match. A failed mint is never reported
 /// <see cref="RevitAddin.Core.HostTypeToken.Minted"/>: "Created (uncertain)" and
-/// "Not minting (names cleared)" must agree on what landed (2026-11 review).
+/// "Not minting (names cleared)" must agree on what landed.
 /// </summary>
 internal readonly record struct HostTypeChoice(ElementId TypeId, bool StructureRebuilt, bool IsAdopted, bool MintFailed = false)
 {
@@ -31,6 +31,6 @@ internal readonly record struct HostTypeChoice(ElementId TypeId, bool StructureR
     /// <summary>A deliberate fallback: a design refused to name or reshape a type and the
     /// element kept the bare base type — reported as the base type, HonoredLayers,
     /// carrying the reason. Distinct from <c>Created (uncertain)</c>, which reports a successful
-    /// mint to the user (2026-11 review).</summary>
+    /// mint to the user.</summary>
     public static HostTypeChoice FellBack(ElementId baseTypeId) => new(baseTypeId, StructureRebuilt: false, IsAdopted: false, MintFailed: true);
 }

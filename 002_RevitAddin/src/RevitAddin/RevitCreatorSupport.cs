@@ -18,7 +18,7 @@ internal static class RevitCreatorSupport
     /// The document the two caches above were read from — a cache is valid
     /// only for the document handed in. Switching projects inside one live
     /// session kept the previous document's levels and answered a new
-    /// document's loops with handles the new document had not issued (#600).
+    /// document's loops with handles the new document had not issued.
     /// Both caches clear with the level set together.
     /// </summary>
     private static Document? _levelDocument;
@@ -213,7 +213,7 @@ internal static class RevitCreatorSupport
     /// pass for the whole de-duplicated wall operation list: a type created
     /// mid-batch stayed in the stale list and the next missed-cache wall
     /// creation re-added it with <c>Document.Create.NewWallType</c> and ran
-    /// into Revit's "type with that name already exists" (#62).
+    /// into Revit's "type with that name already exists".
     /// </summary>
     internal static void BeginPass()
     {
@@ -412,7 +412,7 @@ internal static class RevitCreatorSupport
 
     /// <summary>Keeps the cached list (and the per-pass host-type index) in sync with a
     /// wall type this pass creates, so the very next creation sees it instead of
-    /// re-adding the same name (#62).</summary>
+    /// re-adding the same name.</summary>
     internal static void RegisterWallType(Document document, WallType type)
     {
         // Added only when the cached list belongs to this document. A null list is re-read later
@@ -430,7 +430,7 @@ internal static class RevitCreatorSupport
 
     internal static void InvalidateHostTypes() => _hostTypes = null;
 
-    /// <summary>FamilySymbols are collected once per pass, like WallTypes (#68) —
+    /// <summary>FamilySymbols are collected once per pass, like WallTypes —
     /// the per-item collector scan was the dominant ForwardApply cost on MEP and
     /// opening batches. Invalidated with the rest whenever a type is minted.</summary>
     internal static int FamilySymbolCollections { get; private set; }
@@ -914,7 +914,7 @@ internal static class RevitCreatorSupport
     /// cleaning it first with <see cref="FloorBoundary.BuildRing"/> so the host
     /// sketch is drawable: exact duplicates and near-duplicates closer than
     /// <paramref name="shortCurveToleranceFeet"/> would otherwise fail the whole
-    /// floor create (#588).
+    /// floor create.
     /// </summary>
     internal static CurveLoop? BuildCleanedLoop(IReadOnlyList<PointXY> boundaryMeters, double levelElevationFeet,
         double shortCurveToleranceFeet, out bool collapsedNearDuplicate)
@@ -939,7 +939,7 @@ internal static class RevitCreatorSupport
 
     /// <summary>
     /// The in-model attention when a created floor dropped a near-duplicate
-    /// boundary vertex to stay drawable (#588).
+    /// boundary vertex to stay drawable.
     /// </summary>
     internal static void ReportRingCleanup(RevitAddin.Core.IInapplicableIntentSink? sink, string sourceName, string element)
     {

@@ -14,7 +14,7 @@ namespace RevitAddin;
 
 /// <summary>
 /// Bind the entities an IFC import produced before ordinary forward
-/// processing begins (plan §8 step 2). A pre-bound entity is not
+/// processing begins. A pre-bound entity is not
 /// re-created: it is recorded with its identity carrier, baseline and
 /// reverse-read stamp, so the first regeneration does not mirror the
 /// import back into the client.
@@ -59,7 +59,7 @@ public sealed class RevitImportPreBinder
 
     /// <summary>
     /// Hold the delayed update of an IFC copy until it has been imported by this
-    /// native model (plan §8). The returned action releases only this hold.
+    /// native model. The returned action releases only this hold.
     /// </summary>
     public Action HoldUntilAdopted(
         Document document,
@@ -111,8 +111,7 @@ public sealed class RevitImportPreBinder
         using var effectAudit = new RevitNativeEffectAudit(document);
         // One operation commit covers identity carriers, source assemblies,
         // binding records and the checkpoint: a failure must leave no entity
-        // that a later file import could match by a partially written identity
-        // (plan §8).
+        // that a later file import could match by a partially written identity.
         var adoption = RevitDocumentWriteGuard.NewTransactionGroup(
             document,
             FennoRaTransactionName.For(
@@ -153,7 +152,7 @@ public sealed class RevitImportPreBinder
                     var commands = ForwardTranslator.CommandsBySourceName(model);
                     var commandsByName = new Dictionary<string, IElementCommand>(StringComparer.Ordinal);
 
-                    // The one adoption plan (plan §8): a command without a native
+                    // The one adoption plan: a command without a native
                     // id is accounted for rather than silently dropped.
                     var candidates = new List<ImportAdoptionCandidate>();
                     // An id the export map already names belongs to that entry;
@@ -248,7 +247,7 @@ public sealed class RevitImportPreBinder
 
                     // Each native write is staged as one step of the multi-step
                     // operation commit so none can strand or interleave with the
-                    // rest of the work (plan §10, §15).
+                    // rest of the work.
                     bool Stage(string name, Action write) => preservation.Execute(
                         FennoRaTransactionName.For(TransactionOp.ImportAdoption, name),
                         () =>
@@ -307,7 +306,7 @@ public sealed class RevitImportPreBinder
                     });
 
                     // A wall with a source assembly has its source layers stamped
-                    // on the adopted element (plan §8 step 4, §17).
+                    // on the adopted element.
                     var assemblies = plan
                         .Where(decision => decision.ElementId is not null)
                         .Select(decision => (
@@ -322,7 +321,7 @@ public sealed class RevitImportPreBinder
                     if (assemblies.Length > 0)
                     {
                         // Stage owns its write's transaction and throws with the real
-                        // cause when the native change is refused (plan §9).
+                        // cause when the native change is refused.
                         Stage("Bind imported source metadata",
                             () => RevitIfcPsetParameters.EnsureBoundBeforeWriting(document, _log, null!));
                         Stage("Record imported source assemblies", () =>
@@ -332,7 +331,7 @@ public sealed class RevitImportPreBinder
                     }
 
                     // The records and baselines describe the binding state minted in
-                    // the steps above (plan §16).
+                    // the steps above.
                     var records = plan
                         .Select(decision =>
                         {
@@ -404,7 +403,7 @@ public sealed class RevitImportPreBinder
                     });
 
                     // The accepted exchange version is stored in the SAME operation
-                    // commit as the bindings it accepts (plan §11), so a file import
+                    // commit as the bindings it accepts, so a file import
                     // followed by sync resumption does not replay that version's
                     // changes to Revit.
                     var outcomeId = Guid.NewGuid().ToString("N");
@@ -635,7 +634,7 @@ public sealed class RevitImportPreBinder
 
     /// <summary>
     /// Read every adopted element once and turn its changes into a writable
-    /// reverse-read baseline stamp (plan §16). A throwaway ledger holds the
+    /// reverse-read baseline stamp. A throwaway ledger holds the
     /// planned bindings, so the stamps can travel with the checkpoint in one
     /// operation commit before the real ledger records anything.
     /// </summary>
@@ -701,7 +700,7 @@ public sealed class RevitImportPreBinder
         try
         {
             // Only checks that the element's metadata can be observed; the
-            // observation itself is taken again by the adoption step (plan §12).
+            // observation itself is taken again by the adoption step.
             preservation.CaptureMetadataObservation(
                 new[] { element },
                 new HashSet<Guid>(),
@@ -771,7 +770,7 @@ public sealed class RevitImportPreBinder
                 }
                 break;
             default:
-                // The export path's own ownership check (plan §17): kind
+                // The export path's own ownership check: kind
                 // identity, not equality to the current command. A native of a
                 // foreign category still refuses.
                 compatible = ReconcileCoverage.Coverage.TryGetValue(entity.Type, out var coverage) &&

@@ -14,14 +14,14 @@ using WallKind = Autodesk.Revit.DB.WallKind;
 namespace RevitAddin;
 
 /// <summary>Reads one OBSERVED model element as a <see cref="ElementSpec"/>
-/// (<c>#411</c>) — the reverse of one record in <c>#423</c>. Pure: no
+/// — the reverse of one record. Pure: no
 /// transaction, no writes. A shape the reader cannot yet carry returns
 /// <c>null</c>, so the operator renders the element natively instead.</summary>
 internal static class RevitReverseAddReader
 {
     /// <summary>The storey fields a reading resolves from a LIVE Revit level
     /// NAME to the level's UID + AUTHORED name pair. Live UIDs are not
-    /// round-trip stable (<c>#984/#1003</c>), so every live path carries the
+    /// round-trip stable, so every live path carries the
     /// stamp.</summary>
     private static readonly string[] LevelFields = ["level", "base_level", "top_level"];
 
@@ -34,7 +34,7 @@ internal static class RevitReverseAddReader
         IInapplicableIntentSink? findings = null,
         ElevatorDesignFacts? elevators = null)
     {
-        // #319: the group gate lives inside the reader, so every caller gets it.
+        // The group gate lives inside the reader, so every caller gets it.
         if (IsInsideARevitGroup(element))
         {
             // Grouped elements are declined before any dispatch, so no reader below ever sees a
@@ -50,8 +50,8 @@ internal static class RevitReverseAddReader
             Level level => ReadLevel(level, ifcGlobalId),
             Wall wall => ReadWall(document, wall, ifcGlobalId),
             Room room => ReadRoom(document, room, ifcGlobalId),
-            // #591 first slice: FLOORING covering = the authored SOURCE (the
-            // floor's compound structure — reverse of #585) over its BOUNDARY.
+            // FLOORING covering = the authored SOURCE (the
+            // floor's compound structure) over its BOUNDARY.
             Floor floor when RevitFlooringCovering.IsCarrier(floor) => ReadFlooringCovering(document, floor, ifcGlobalId, findings),
             Floor floor => ReadSketchHost(document, floor, "FloorInstance", "Floor", BuiltInParameter.LEVEL_PARAM, FloorThicknessMeters(floor), ifcGlobalId),
             Ceiling ceiling => ReadSketchHost(document, ceiling, "CeilingInstance", "Ceiling", BuiltInParameter.LEVEL_PARAM, null, ifcGlobalId),
@@ -129,7 +129,7 @@ internal static class RevitReverseAddReader
     /// <summary>
     /// True when the element sits inside a Revit group (model or detail). A group member inherits
     /// its group's transform, so a member adopted back would land DISPLACED from the location
-    /// recorded from its LocationCurve. The reader declines the reading (#319).
+    /// recorded from its LocationCurve. The reader declines the reading.
     /// </summary>
     private static bool IsInsideARevitGroup(Element element) =>
         element.GroupId is { } id && id != ElementId.InvalidElementId;
@@ -178,7 +178,7 @@ internal static class RevitReverseAddReader
             return null;
         }
 
-        // #1018: a grid-placed opening's LocationPoint is (0,0,0) — the cell record holds where it is.
+        // A grid-placed opening's LocationPoint is (0,0,0) — the cell record holds where it is.
         PointXYZ? placement = RevitCurtainGridCells.FillsACell(opening)
             ? RevitCurtainGridCells.DoorPointOf(document, opening, wall)
             : opening.Location is LocationPoint { Point: var point } ? new PointXYZ(point.X, point.Y, point.Z) : null;
@@ -193,7 +193,7 @@ internal static class RevitReverseAddReader
         // The origin is given against the level elevation and the sill, so it holds its place
         // relative to the storey rather than the project datum.
         var origin = ReverseTranslator.OpeningOriginValue(RevitCreatorSupport.Meters(p.X), RevitCreatorSupport.Meters(p.Y), RevitCreatorSupport.Meters(p.Z), RevitCreatorSupport.Meters(RevitLevelElevation.ProjectFeet(level)), sill);
-        // #849: the opening's type rides as the DSL's `family_type` head
+        // The opening's type rides as the DSL's `family_type` head
         // {name, width, height}; it carries no identifier.
         var familyType = OpeningTypeAssociation.Build(
             opening.Symbol is { } symbol ? RevitMintedTypeStamp.AuthoredTypeName(symbol) : defaultTypeName,
@@ -231,8 +231,8 @@ internal static class RevitReverseAddReader
             return null;
         }
 
-        // #1152 (measured): the placement's HandOrientation IS the flip measurement
-        // (unflipped ≈ +X); family_type is the #849 typed-tail reference.
+        // Measured: the placement's HandOrientation IS the flip measurement
+        // (unflipped ≈ +X); family_type is the typed-tail reference.
         var fields = RoofHostedWindowPlacement.ReverseFields(
             RevitCreatorSupport.Meters(point.X),
             RevitCreatorSupport.Meters(point.Y),
@@ -262,7 +262,7 @@ internal static class RevitReverseAddReader
         return new ElementSpec(kind, window.Name, ifcGlobalId, fields, window.Id.Value);
     }
 
-    /// <summary>#684: a column reads back as column_add, carrying its levels,
+    /// <summary>A column reads back as column_add, carrying its levels,
     /// plan rotation and kind.</summary>
     private static ElementSpec? ReadColumn(Document document, FamilyInstance column, string ifcGlobalId)
     {
@@ -301,7 +301,7 @@ internal static class RevitReverseAddReader
         return new ElementSpec("ColumnInstance", column.Name, ifcGlobalId, fields, column.Id.Value);
     }
 
-    /// <summary>Round-trip judgment §6 (#1226) on the native Columns category —
+    /// <summary>Round-trip judgment §6 on the native Columns category —
     /// <see cref="ColumnKindResolution"/> names the judged verdict. Category_Id is the
     /// stable API for the two native categories.</summary>
     private static ColumnKind ColumnKindOf(FamilyInstance column) =>
@@ -324,7 +324,7 @@ internal static class RevitReverseAddReader
             // CurtainFramingReverse decides whether that refuses.
             var held = live.Slots.GetValueOrDefault(slot);
             // Only a Profile mullion has a profile loop to read; a border role
-            // never sends one (#832).
+            // never sends one.
             var loop = held?.Shape == MullionShape.Profile ? ProfileLoopOf(document, held) : null;
             var reversed = CurtainFramingReverse.Slot(slot, held, loop);
             if (reversed.Refusal is { } refusal)
@@ -356,7 +356,7 @@ internal static class RevitReverseAddReader
     }
 
     /// <summary>The OUTER profile loop of the profile family the mullion type
-    /// references (#733). NULL when the family is not loaded or cannot be read.</summary>
+    /// references. NULL when the family is not loaded or cannot be read.</summary>
     private static IReadOnlyList<PointXY>? ProfileLoopOf(Document document, MullionTypeRecord held)
     {
         if (RevitMullionProfileFamily.Loaded(document, held.ProfileFamilyName) is not { } profile)
@@ -378,7 +378,7 @@ internal static class RevitReverseAddReader
         }
     }
 
-    /// <summary>#591: a FLOORING covering reads back as ONE spec the target
+    /// <summary>A FLOORING covering reads back as ONE spec the target
     /// recreates in a single native call with its semantics intact. The SOURCE
     /// is read from the floor's own metadata, never invented; the BOUNDARY is
     /// the carrier floor's sketch; the origin z is derived from the carrier's
@@ -413,7 +413,7 @@ internal static class RevitReverseAddReader
         var fields = new Dictionary<string, object?>(carrier.Fields)
         {
             ["covering_type"] = "FLOORING",
-            // The origin is the CARRIER VECTOR (#864): a flooring carries NO
+            // The origin is the CARRIER VECTOR: a flooring carries NO
             // intent-offset param, so the reverse emits the parameter-free
             // origin derived from the carrier offset and source thickness.
             ["origin"] = new Dictionary<string, object?> { ["x"] = 0.0, ["y"] = 0.0, ["z"] = FlooringCoveringFrame.SourceBase(RevitCreatorSupport.Meters(offsetParam.AsDouble()), source_thickness) },
@@ -479,7 +479,7 @@ internal static class RevitReverseAddReader
     };
 
     /// <summary>A floor, roof or ceiling: ONE spec the target recreates in a single
-    /// native call (<c>#399</c>). The sketch carries the boundary.</summary>
+    /// native call. The sketch carries the boundary.</summary>
     private static ElementSpec? ReadSketchHost(Document document, Element host, string kind, string defaultTypeName, BuiltInParameter levelParam, double? thicknessMeters, string ifcGlobalId)
     {
         if (LevelNameFromParam(document, host, levelParam) is not { } levelName
@@ -521,7 +521,7 @@ internal static class RevitReverseAddReader
             fields["height_offset"] = offset;
         }
 
-        // #834: the family type's compound structure, drawn; none when the
+        // The family type's compound structure, drawn; none when the
         // type has no structure.
         if (document.GetElement(host.GetTypeId()) is HostObjAttributes typeAttrs
             && RevitHostTypeStructureReader.ReadDrawn(typeAttrs) is { } structure)
@@ -589,7 +589,7 @@ internal static class RevitReverseAddReader
         LevelName(document, element.get_Parameter(param)?.AsElementId() ?? ElementId.InvalidElementId);
 
     /// <summary>The Level ELEMENT the param names — the per-host level HANDLE the
-    /// #677 beam reader needs to measure its vertical offset above the datum.</summary>
+    /// beam reader needs to measure its vertical offset above the datum.</summary>
     private static Level? LevelElement(Document document, ElementId levelId) =>
         levelId == ElementId.InvalidElementId ? null : document.GetElement(levelId) as Level;
 
@@ -611,7 +611,7 @@ internal static class RevitReverseAddReader
             return null;
         }
 
-        // #792: the design axis is read off the framing's location curve,
+        // The design axis is read off the framing's location curve,
         // with the centroid correction reported below.
         var design = RevitFramingAxis.DesignCurveOf(beam, curve, out var correction);
         // The design curve is read against the level elevation in meters, so location_line is
@@ -619,7 +619,7 @@ internal static class RevitReverseAddReader
         var read = RevitLocationCurveReader.Read(design, RevitLengthUnits.ToMeters(RevitLevelElevation.ProjectFeet(level)));
         if (read.Value is not { } locationLine)
         {
-            // Observed and PRESERVED (#1020): the reverse report names the decline.
+            // Observed and PRESERVED: the reverse report names the decline.
             Serilog.Log.Logger.Information(
                 "[reverse] beam {Name} ({Id}) NOT adopted: its location curve is a {Kind} — {Reason}",
                 beam.Name,
@@ -678,7 +678,7 @@ internal static class RevitReverseAddReader
         var locationLine = curveRead.Value;
         if (locationLine is null)
         {
-            // Observed and PRESERVED (#1020): the reverse report names the decline.
+            // Observed and PRESERVED: the reverse report names the decline.
             Serilog.Log.Logger.Information(
                 "[reverse] wall {Name} ({Id}) NOT adopted: its location curve is a {Kind} — {Reason}",
                 wall.Name,
@@ -692,7 +692,7 @@ internal static class RevitReverseAddReader
         // read at all is declined by the generic message above.
         if (wallType.Kind == WallKind.Curtain)
         {
-            // #1058: Revit steps a curtain grid along the chord of an arc, so
+            // Revit steps a curtain grid along the chord of an arc, so
             // only an exactly read curve is adopted.
             if (curveRead.Outcome != CurveReadOutcome.Exact)
             {

@@ -55,7 +55,7 @@ public sealed partial class WidgetDockablePane
                     FeedbackForm.PrefillFrom(envelope.Payload));
                 return;
             }
-            // P4.4 `unbind_request` (Logic v25 A4/A5) — unstamped CLIENT-side, no relaunch. The handler owns the
+            // `unbind_request` (Logic v25 A4/A5) — unstamped CLIENT-side, no relaunch. The handler owns the
             // dirty guard (saved/discard-standing, snapshot taken only on a genuine save path) and the four-step
             // teardown order (clear → standing event → stop SSE → post ProjectUnbound).
             if (envelope.Kind == "unbind_request")
@@ -99,7 +99,7 @@ public sealed partial class WidgetDockablePane
                     _log.Warning("highlight_request with unknown mode {Mode} ignored", mode);
                 return;
             }
-            // Model groups — the second invariant-1 material (P7 step 1 § addendum 1). Same edge-
+            // Model groups — the second invariant-1 material. Same edge-
             // gated confirmation shape as highlight_request; an absent payload means "on".
             if (envelope.Kind == "model_groups_request")
             {
@@ -110,7 +110,7 @@ public sealed partial class WidgetDockablePane
                 App.HighlightApplier?.RequestModelGroups(on);
                 return;
             }
-            // Import findings — the third guided-Revit overlay (P11.5): coordinate-keyed, the
+            // Import findings — the third guided-Revit overlay: coordinate-keyed, the
             // applier resolves id-backed keys at draw time. The parser owns the contract —
             // an oversized or unkeyed finding is a visible refusal, never a silent truncation.
             if (envelope.Kind == "import_findings_request")
@@ -143,7 +143,7 @@ public sealed partial class WidgetDockablePane
                 }
                 return;
             }
-            // Inferred overlay refresh (P8).
+            // Inferred overlay refresh.
             if (envelope.Kind == "inferred_connections_request")
             {
                 string? overlayDirection = null;
@@ -204,7 +204,7 @@ public sealed partial class WidgetDockablePane
                 return;
             }
             // Stage-2 pick: the user finished interacting (or cancelled) with the Select tool, whose
-            // pick_closed has NO result — dequeue its ticket so the queue can advance (v28 c1z-p11pick-144 Gap 6).
+            // pick_closed has NO result — dequeue its ticket so the queue can advance.
             if (envelope.Kind == "pick_closed")
             {
                 // Keyed by the envelope id, which names the pick's ticket.

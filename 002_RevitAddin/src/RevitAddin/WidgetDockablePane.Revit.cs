@@ -191,7 +191,7 @@ public sealed partial class WidgetDockablePane
         SessionCreated session,
         CancellationToken ct)
     {
-        // P8 shape-unknown: a Halt does not cancel this stream, so every apply path checks the guard first
+        // Shape-unknown: a Halt does not cancel this stream, so every apply path checks the guard first
         // (ADR-088). A stream whose own grants never arrived leaves the guard awaiting grants and owns the
         // legacy posture — never a grantless apply.
         var guard = App.CurrentGuard;

@@ -115,7 +115,7 @@ public sealed partial class WidgetDockablePane : IDisposable
     private string? _currentProjectId;
     private string? _attachedDocKey;
     // True while the pane shows its disconnected/reconnect banner (no published session) instead of the chat
-    // input. A substantive stamp edit (ADR-090, P3.7 f31) flips the banner; the Manage Project Settings forms
+    // input. A substantive stamp edit (ADR-090) flips the banner; the Manage Project Settings forms
     // re-attach only when this flips, not per PropertyChanged.
     private bool _postedReconnectCard;
     /// <summary>
@@ -692,9 +692,9 @@ public sealed partial class WidgetDockablePane : IDisposable
             .ConfigureAwait(true);
         await _webView.EnsureCoreWebView2Async(environment).ConfigureAwait(true);
         var core = _webView.CoreWebView2!;
-        // P5.2 ADR-125 data point: disable right-click context menus
-        // in the hosted interface BY OPERATOR INSTRUCTION (2026-08-19,
-        // panel-3 review) despite the documented text-input cargo
+        // ADR-125 data point: disable right-click context menus
+        // in the hosted interface BY OPERATOR INSTRUCTION (2026-08-19)
+        // despite the documented text-input cargo
         // (cut/copy/paste/undo/select-all). ACCEPTED RISK: the operator
         // chose full disable after reviewing the cargo; supersede this note if
         // a future reviewer needs text-field editing.
@@ -726,7 +726,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         core.NavigationStarting += OnWidgetNavigationStarting;
         core.NavigationCompleted += OnWidgetNavigationCompleted;
         // Highlight: the one-way push + the user's in-widget clicks are the
-        // Revit-side half (plan §9 D.27 — the panel mocks were driving-only).
+        // Revit-side half (the panel mocks were driving-only).
         if (App.HighlightApplier is { } highlight)
         {
             // Each overlay reports its own state after it draws. Each report becomes one message,
@@ -744,7 +744,7 @@ public sealed partial class WidgetDockablePane : IDisposable
                 _root.Dispatcher.InvokeAsync(() =>
                     PostToTrustedWidget(core, SourceFidelityOverlayDirectiveMessage.StateJson(on, missing, extra)));
         }
-        // Inferred connections (P7.1 addendum 2). The late-load push mirrors the Highlight block.
+        // Inferred connections. The late-load push mirrors the Highlight block.
         if (App.InferredConnectionsApplier is { } connections)
             connections.StatePushed = (precedents, dependents) => _ = _root.Dispatcher.InvokeAsync(() =>
                 PostToTrustedWidget(core, InferredConnectionsStateMessage.Build(precedents, dependents, null)));
@@ -758,7 +758,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         App.PaneSelectionChanged = OnSelectionChanged;
 
         App.PaneViewActivated = OnViewActivated;
-        // ADR-091 (P3.6 f22): the Revit _twin_ of the service's one project-session sweep — a failed save
+        // ADR-091: the Revit _twin_ of the service's one project-session sweep — a failed save
         // closes this document, and without this handler the pane sat dead while forward-sync spun until the
         // idle sweep fired at 30 minutes.
         App.PaneDocumentOpened = OnDocumentOpened;
@@ -796,7 +796,7 @@ public sealed partial class WidgetDockablePane : IDisposable
                 });
             });
 
-        // Import flows (P3.5 B2/B3 step 5): the Import... button + its post-import offer. Button-triggered
+        // Import flows: the Import... button + its post-import offer. Button-triggered
         // and explicit by design — no file watcher/scan per room invariant. ADR-121: the refresh is dispatched
         // OFF the notification — a teardown inside the original Unbind callback is the faulting re-entrant
         // shape; a deferred one is the ordinary path.
@@ -1216,7 +1216,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         foreach (var product in _http.DefaultRequestHeaders.UserAgent)
             http.DefaultRequestHeaders.UserAgent.Add(product);
         _http = http;
-        // THE CHAIN'S MCP HALF (ADR-091): the service answers P3.5 B4's verification probe against the repointed
+        // THE CHAIN'S MCP HALF (ADR-091): the service answers the verification probe against the repointed
         // host, or not at all.
         _serviceClient = new ServiceClient(http, App.ModelIntents);
         App.CurrentServiceClient = _serviceClient;
@@ -1942,7 +1942,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         else if (target.ShowsReconnectCard)
             App.StopSyncingProject(docKey);
         // The manage-project-settings shell's Disconnect commands follow the pane's edge-gated disconnected state
-        // (P4.4) — Enabled only on a normal managed document. Posted unconditionally on every resolve so the
+        // — Enabled only on a normal managed document. Posted unconditionally on every resolve so the
         // shell heals after a reattach even when the rendered state is unchanged (v28 c3s1 n2).
         App.RefreshDisconnectButton(target.ConnectedToCentral ? null : stamp);
         return target;
