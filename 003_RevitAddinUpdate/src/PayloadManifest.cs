@@ -85,8 +85,8 @@ public sealed record PayloadAssemblyFile(string Name, string Path, string Sha256
 /// imports anything.
 /// </param>
 /// <param name="SecurityFloor">
-/// The loader security floor this payload carries — the agent bundle's activation floor as
-/// milestone D shaped it, or 0 if the payload declares none. What an everyday payload's
+/// The loader security floor this payload carries — the agent bundle's activation floor,
+/// or 0 if the payload declares none. What an everyday payload's
 /// manifest attestation compares against its own <c>SecurityFloor</c>, so a payload that
 /// raised the floor and never reached the update writers still announces itself.
 /// </param>
