@@ -13,7 +13,7 @@ using WireEntity = RevitAddin.Core.Wire.WireEntity;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// One state held under two names, joined (issue 23), seen where the job's answer lands: the
+/// One state held under two names, joined, seen where the job's answer lands: the
 /// reverse read of a person's edit reaching the service and a design applied, through the running
 /// payload, and the IFC export of the model.
 /// </summary>

@@ -36,7 +36,7 @@ public class ReloadTests
     }
 
     [Fact]
-    public async Task L2_reload_now_swaps_the_payload_on_idle_proves_the_old_one_unloaded_and_starts_the_new_one()
+    public async Task Reload_now_swaps_the_payload_on_idle_proves_the_old_one_unloaded_and_starts_the_new_one()
     {
         using var install = new UpdateInstall();
         var runtime = new AssemblyPayloadRuntime(Clock);
