@@ -16,7 +16,7 @@ namespace RevitAddin.Core.Wire;
 /// + level-2 floor plates in a single concept. The probe enumerates the whole
 /// project once and parcels beams + columns into the right <c>Level.BuildingElements</c>
 /// at serialise time (or holds them here as <c>BuildingElements</c>-shaped lists in a
-/// future C8c-2 follow-up that adds Level.BuildingElements). For v0.22.0 they ride at
+/// future follow-up that adds Level.BuildingElements). For v0.22.0 they ride at
 /// the project root.
 /// </remarks>
 public sealed record StructuralSystem : WireEntityData
