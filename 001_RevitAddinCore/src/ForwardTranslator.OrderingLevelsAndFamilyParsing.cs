@@ -243,7 +243,7 @@ public static partial class ForwardTranslator
             .Where(name =>
                 declared.Contains(name) &&
                 !design.Present.Contains(name) &&
-                !IsFanOutPartOf(name, design.FanOutsYieldingNothing)) // issue #151: emptied, not gone
+                !IsFanOutPartOf(name, design.FanOutsYieldingNothing)) // emptied, not gone
             .ToList();
     }
 

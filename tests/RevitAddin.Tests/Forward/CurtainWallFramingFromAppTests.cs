@@ -7,7 +7,7 @@ using Xunit;
 namespace RevitAddin.Tests.Forward;
 
 /// <summary>
-/// A5 through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds; a
+/// Through the running payload: a curtain wall's mullion slots as the design states them, on the type it builds; a
 /// curtain wall with panel facets moved by the next design.
 /// </summary>
 [Collection(nameof(PayloadSession))]

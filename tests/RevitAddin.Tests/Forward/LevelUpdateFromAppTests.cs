@@ -10,7 +10,7 @@ using Xunit;
 namespace RevitAddin.Tests.Forward;
 
 /// <summary>
-/// A5 levels in place: a level the next design renames and raises keeps its element and takes the
+/// Levels in place: a level the next design renames and raises keeps its element and takes the
 /// new name and elevation, also where the raise takes it past the top of a person's cropped section.
 /// </summary>
 [Collection(nameof(PayloadSession))]

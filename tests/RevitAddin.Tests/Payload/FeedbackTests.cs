@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RevitAddin.Tests.Payload;
 
-/// <summary>A8: a feedback report captured from the running session is filed with the service.</summary>
+/// <summary>A feedback report captured from the running session is filed with the service.</summary>
 [Collection(nameof(PayloadSession))]
 public class FeedbackTests : IDisposable
 {

@@ -11,7 +11,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A5 from the running payload: the applier App builds at Start takes a design as the pane hands it
+/// From the running payload: the applier App builds at Start takes a design as the pane hands it
 /// one (OnModelChanged, after the event stream's model read) and writes it into the bound document on
 /// Revit's turn; a person's edit of what it built reaches the service, and a Stop mid-pass and a
 /// resume leave it applying.

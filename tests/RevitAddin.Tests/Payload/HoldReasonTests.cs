@@ -6,7 +6,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A5 from the running payload: the reason a forward pass hands out for a hold is the one the
+/// From the running payload: the reason a forward pass hands out for a hold is the one the
 /// sentence is read by, so the sentence the service is sent after a Stop says what happened.
 /// </summary>
 [Collection(nameof(PayloadSession))]

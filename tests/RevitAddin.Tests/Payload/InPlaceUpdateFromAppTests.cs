@@ -7,7 +7,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A5 in place: the fields the update plan decides for a built element are the ones its in-place
+/// In place: the fields the update plan decides for a built element are the ones its in-place
 /// writer writes, so a ceiling the next design lowers, then reshapes, keeps its id and takes its new
 /// height offset and boundary.
 /// </summary>

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace RevitAddin.Tests.Payload;
 
-/// <summary>A3 beneath the pane: which project the page opens for a document, and when the Reconnect card stands.</summary>
+/// <summary>Beneath the pane: which project the page opens for a document, and when the Reconnect card stands.</summary>
 public class PaneProjectBindingTests
 {
     private static ProjectBindingData Stamp(string projectId, bool bound) => new ProjectBindingData

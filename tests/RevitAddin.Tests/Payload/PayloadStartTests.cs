@@ -6,7 +6,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A1: the payload's entry as the loader runs it: created by its name from the payload assembly,
+/// The payload's entry as the loader runs it: created by its name from the payload assembly,
 /// started with the loader's surface, stopped again.
 /// </summary>
 [Collection(nameof(PayloadSession))]

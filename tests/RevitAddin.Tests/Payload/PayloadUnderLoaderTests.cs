@@ -8,7 +8,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A1 as the loader runs the installed payload: its assemblies go into a collectible context of
+/// As the loader runs the installed payload: its assemblies go into a collectible context of
 /// their own (the loader's PayloadLoadPlan and PayloadLoadContext), RevitAddin.App is created by
 /// name there and is the loader's IPayload, it starts on the loader's surface and binds the ribbon,
 /// stops, and its context then unloads (nothing of the session keeps the payload alive).

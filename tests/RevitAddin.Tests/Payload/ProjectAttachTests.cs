@@ -7,7 +7,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A4: the widget's session report binds the session's document to the service project; the
+/// The widget's session report binds the session's document to the service project; the
 /// stamp lives in the document's storage and reads back after a save and reopen. The pane's
 /// bridge requests (unbind, open project) run through the same attacher on Revit's turn.
 /// </summary>

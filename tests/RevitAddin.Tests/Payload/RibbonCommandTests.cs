@@ -6,7 +6,7 @@ using Xunit;
 namespace RevitAddin.Tests.Payload;
 
 /// <summary>
-/// A2: the payload's commands as the loader's ribbon presses them, on stand-in documents.
+/// The payload's commands as the loader's ribbon presses them, on stand-in documents.
 /// </summary>
 [Collection(nameof(PayloadSession))]
 public class RibbonCommandTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RevitAddin.Tests.Payload;
 
-/// <summary>A10: the page's select request marks the elements its keys name in the session's document.</summary>
+/// <summary>The page's select request marks the elements its keys name in the session's document.</summary>
 [Collection(nameof(PayloadSession))]
 public class SelectByKeysTests : IDisposable
 {

@@ -7,7 +7,7 @@ namespace RevitAddin.Tests.Payload;
 
 /// <summary>
 /// What the running payload keeps of the session beneath the pane: the recent log a feedback
-/// report carries (A8) and whether each document differs from its saved file.
+/// report carries and whether each document differs from its saved file.
 /// </summary>
 [Collection(nameof(PayloadSession))]
 public class SessionStateTests : IDisposable

@@ -8,7 +8,7 @@ using Xunit;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// A6 across a document's life in the running payload: what a person did and the drain had not posted
+/// Across a document's life in the running payload: what a person did and the drain had not posted
 /// when the document closes still reaches the service; what the session holds of a document follows it
 /// through Save As; the design waits for an unstamped session document's project stamp.
 /// </summary>

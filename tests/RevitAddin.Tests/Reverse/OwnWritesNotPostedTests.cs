@@ -6,7 +6,7 @@ using Xunit;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// A6 from the running payload: what the add-in itself writes or finds in a document no person has
+/// From the running payload: what the add-in itself writes or finds in a document no person has
 /// touched is not sent to the service as a person's edit.
 /// </summary>
 [Collection(nameof(PayloadSession))]

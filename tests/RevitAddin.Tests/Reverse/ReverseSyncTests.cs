@@ -8,7 +8,7 @@ using Xunit;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// A6 on the stand-in host: the payload's reverse listener, made at Start, reads a person's own
+/// On the stand-in host: the payload's reverse listener, made at Start, reads a person's own
 /// transaction on a bound document back from DocumentChanged and posts it to the service as a
 /// human edit; the add-in's own writes are not read back as a person's.
 /// </summary>
