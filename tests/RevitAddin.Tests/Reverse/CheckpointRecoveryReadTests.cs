@@ -5,6 +5,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using RevitAddin.Core;
 using RevitAddin.Core.Wire;
+using Level = Autodesk.Revit.DB.Level;
+using Line = Autodesk.Revit.DB.Line;
 using Xunit;
 
 namespace RevitAddin.Tests.Reverse;
@@ -24,10 +26,10 @@ public sealed class CheckpointRecoveryReadTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
     }
 
-    private static AcceptedCheckpoint Checkpoint(Document document) =>
+    private static AcceptedCheckpoint Checkpoint(Document document, params WireEntity[] entities) =>
         AcceptedCheckpoint.Create(
             RevitAcceptedCheckpointCoordinator.RequiredNativeDocumentKey(document),
-            new ModelSnapshot { BaseHash = "base-1", ProjectId = ProjectId, BranchId = "main", ContentRevision = 1, Entities = [] },
+            new ModelSnapshot { BaseHash = "base-1", ProjectId = ProjectId, BranchId = "main", ContentRevision = 1, Entities = [.. entities] },
             [],
             new Dictionary<string, Guid?>(),
             new AcceptedCheckpointOutcome("native-1", "operation-1", "intent-1", "base-1"));
@@ -60,6 +62,44 @@ public sealed class CheckpointRecoveryReadTests : IDisposable
         Assert.Equal(accepted.ToJson(), read.Checkpoint?.ToJson());
         Assert.True(read.Plan.State == CheckpointRecoveryState.Unchanged, read.Plan.State + ": " + read.Plan.Reason);
         Assert.True(read.Plan.MaySeedForward);
+    }
+
+    [Fact]
+    public void A_wall_a_person_added_with_a_base_offset_is_not_recovered_but_a_plain_one_is()
+    {
+        var document = new Application().NewProjectDocument(UnitSystem.Metric);
+        var level = new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().Single();
+        using (var transaction = new Transaction(document, "Lanlafen AI: stamp the story"))
+        {
+            transaction.Start();
+            FennoRaLevelIdentity.Write(level, "level-1", writtenIsBuildingStory: true);
+            transaction.Commit();
+        }
+        var story = new WireEntity { Type = "Level", Name = level.Name, Data = JsonDocument.Parse(
+            $$"""{"name":"{{level.Name}}","elevation":{"value":{{level.Elevation * 0.3048}}},"fennora_element_uid":"level-1"}""").RootElement.Clone() };
+        var accepted = RevitAcceptedCheckpointCoordinator.AcceptCurrentState(document, Checkpoint(document, story), Reader(document));
+        using (var transaction = new Transaction(document, "Lanlafen AI: record the accepted model"))
+        {
+            transaction.Start();
+            AcceptedCheckpointStorage.Write(document, accepted);
+            transaction.Commit();
+        }
+        // The person's own walls, added after the checkpoint: one keeps its base on the level, one is raised 0.5 ft.
+        Wall plain, offset;
+        using (var transaction = new Transaction(document, "Person adds walls"))
+        {
+            transaction.Start();
+            plain = Wall.Create(document, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(20, 0, 0)), level.Id, false);
+            offset = Wall.Create(document, Line.CreateBound(new XYZ(0, 30, 0), new XYZ(20, 30, 0)), level.Id, false);
+            offset.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)!.Set(0.5);
+            // Revit's workset slot, which the stand-in leaves undeclared.
+            foreach (var wall in new[] { plain, offset }) wall.DeclareParameter(BuiltInParameter.ELEM_PARTITION_PARAM, StorageType.Integer, 0);
+            transaction.Commit();
+        }
+
+        var read = RevitAcceptedCheckpointCoordinator.ReadForRecovery(document, ProjectId, Reader(document));
+
+        Assert.Equal([plain.UniqueId], read.Additions.Select(addition => addition.NativeUniqueId));
     }
 
     [Fact]
