@@ -91,6 +91,37 @@ public sealed class NativePreservationTests
         Assert.Equal([standing, 987654L], preservation.RecordRevitsOwnDeletions([], [987654L, standing]));
     }
 
+    [Fact]
+    public void A_part_whose_only_extra_value_is_a_read_only_computed_one_does_not_block_replacement()
+    {
+        var document = new Application().NewProjectDocument(UnitSystem.Metric);
+        var floors = new RevitFloorCreator(Log);
+        floors.SetActiveDocument(document);
+        long id;
+        using (var operation = new ForwardOperation(document))
+        {
+            id = floors.CreateFloor(new CreateFloorCommand("floor-1",
+                [new PointXY(0, 0), new PointXY(6, 0), new PointXY(6, 4), new PointXY(0, 4)],
+                levelElevationMeters: 0, thicknessMeters: 0.15))!.Value;
+            Assert.Equal(TransactionStatus.Committed, operation.Keep(document, [id]));
+        }
+        var floor = document.GetElement(new ElementId(id))!;
+        // The floor's parts as a replacement takes them; its sketch carries a value a formula computes.
+        var closure = RevitReplacementProtection.DeletionClosure(document, floor);
+        var sketch = document.GetElement(((Floor)floor).SketchId)!;
+        Assert.Contains(sketch.Id.Value, closure);
+        using (var transaction = new Transaction(document, "Family formula"))
+        {
+            transaction.Start();
+            sketch.DeclareParameter("Computed area", StorageType.Double, 24.0, readOnly: true);
+            transaction.Commit();
+        }
+
+        var state = new RevitReplacementProtection(document).StateOf(floor, closure, owned: true, replaced: true);
+
+        Assert.Equal(ReplacementRefusal.None, NativePreservationPlan.Refusal(state));
+    }
+
     private static XYZ Start(Document document, long id) =>
         ((LocationCurve)document.GetElement(new ElementId(id))!.Location).Curve.GetEndPoint(0);
 
