@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
+using RevitAddin.Core;
 using RevitAddin.Loader;
 using ModelSnapshot = RevitAddin.Core.Wire.ModelSnapshot;
 using WireEntity = RevitAddin.Core.Wire.WireEntity;
@@ -13,6 +14,32 @@ namespace RevitAddin.Tests.Reverse;
 /// </summary>
 public sealed partial class ReopenTests
 {
+    [Fact]
+    public void A_reopened_document_binds_from_its_checkpoint_and_keeps_a_refusal_stored_for_one_of_its_elements()
+    {
+        var document = _session.NewDocument();
+        Attach(document);
+        Put(Design("h1", 1, 3, 4));
+        Apply(document, () => W1(document) is not null && App.Coordinator!.PendingCount() == 0
+            && AcceptedCheckpointStorage.Read(document)?.Inventory.Any(entry => entry.SourceName == "w1") == true);
+        // The host refused w1 once: its stored baseline carries the refusal, under a fingerprint the checkpoint no longer holds.
+        var baselines = new Dictionary<string, AppliedBaselineRecord>(AppliedBaselineStorage.Read(document));
+        baselines["w1"] = baselines["w1"] with { Fingerprint = "fp:refused", Refused = new RefusedRecord("the host refused w1") };
+        using (var transaction = new Transaction(document, "Lanlafen AI: record the applied baselines"))
+        {
+            transaction.Start();
+            AppliedBaselineStorage.Write(document, baselines);
+            transaction.Commit();
+        }
+        var file = Path.Combine(_folder, "model-refused.rvt");
+        document.SaveAs(file);
+
+        // Opened again, its checkpoint binds every wall, and w1 stays refused: the next design's w2, joined to it, waits for it.
+        var reopened = Reopen(document, file, d => W1(d) is not null && Bound(d, "w4") is not null);
+        Put(Design("h2", 2, 3, 5));
+        Apply(reopened, () => _session.LogLines.Lines.Any(line => line.Contains("entity=\"w2\": \"it waits for wall 'w1'")));
+    }
+
     [Fact]
     public void A_reopened_document_whose_saved_changes_were_accepted_takes_the_next_design()
     {

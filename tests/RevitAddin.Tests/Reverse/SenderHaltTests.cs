@@ -43,6 +43,17 @@ public sealed class SenderHaltTests : AppWithServiceTests
         transaction.Commit();
     }
 
+    /// <summary>A turn of the service puts its design as the session's model, as an import needs.</summary>
+    private void PutDesign()
+    {
+        using var http = new HttpClient { BaseAddress = _service.BaseAddress };
+        using var put = new HttpRequestMessage(HttpMethod.Put, $"sessions/{_service.SessionId}/model");
+        put.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _service.SessionToken);
+        put.Content = new StringContent("""{"base_hash":"design-1","project_id":"project-1","branch_id":"main","content_revision":1,"entities":[]}""",
+            Encoding.UTF8, "application/json");
+        http.Send(put).EnsureSuccessStatusCode();
+    }
+
     [Fact]
     public void While_paused_a_retained_edit_is_not_resent_and_is_after_resuming()
     {
@@ -102,6 +113,36 @@ public sealed class SenderHaltTests : AppWithServiceTests
     }
 
     [Fact]
+    public void An_import_drops_the_edit_whose_send_was_out_and_is_not_resent_when_that_send_fails()
+    {
+        var document = Attached();
+        AwaitFirstRead(document, HostGoesIdle);
+        // The person's edit is out when the import starts; its answer comes after and asks for a retry.
+        using var answer = new ManualResetEventSlim();
+        var sends = 0;
+        SendConclusion? concluded = null;
+        App.CurrentSender!.Enqueue(new SendItem(SendPriority.Human, "a person's edit", async token =>
+        {
+            Interlocked.Increment(ref sends);
+            await Task.Run(() => answer.Wait(token), token);
+            return SendResult.Retry("503 Service Unavailable");
+        }, Concluded: conclusion => concluded = conclusion));
+        Until(() => sends == 1);
+
+        PutDesign();
+        App.ImportTrigger!.SetSession(_service.SessionId, _service.SessionToken, document);
+        App.ImportTrigger.Raise();
+        Until(() => _session.LogLines.Lines.Any(l => l.Contains("pre-bound") || (l.Contains("[import]") && l.Contains("failed"))));
+        Assert.DoesNotContain(_session.LogLines.Lines, line => line.Contains("[import]") && line.Contains("failed"));
+        answer.Set();
+        Until(() => concluded is not null || sends > 1);
+
+        // The import carries it: sent again it would re-apply the values read before the import.
+        Assert.Equal(1, sends);
+        Assert.Equal(SendConclusion.Discarded, concluded);
+    }
+
+    [Fact]
     public void A_fresh_import_completes_the_stored_state_recovery_and_drops_the_edits_it_carries()
     {
         var document = _session.NewDocument();
@@ -125,14 +166,7 @@ public sealed class SenderHaltTests : AppWithServiceTests
         }
         App.ProjectAttacher!.RequestReconnect("new");
         HostGoesIdle();
-        using (var http = new HttpClient { BaseAddress = _service.BaseAddress })
-        using (var put = new HttpRequestMessage(HttpMethod.Put, $"sessions/{_service.SessionId}/model"))
-        {
-            put.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _service.SessionToken);
-            put.Content = new StringContent("""{"base_hash":"design-1","project_id":"project-1","branch_id":"main","content_revision":1,"entities":[]}""",
-                Encoding.UTF8, "application/json");
-            http.Send(put).EnsureSuccessStatusCode();
-        }
+        PutDesign();
         // The session on project-1 claims the document for the recovery and holds its binding; the person's edit is held.
         App.PublishSessionDocument(document);
         App.ProjectAttacher!.ReportWidgetSession("project-1", _service.SessionToken, document);
