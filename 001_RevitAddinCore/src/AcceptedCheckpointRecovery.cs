@@ -301,11 +301,10 @@ public sealed record AcceptedCheckpointRecovery(
             census.RecoveryContextJson);
         // View differences are attached in both branches. When the context differs, elements are
         // not compared, so that hold lists no deleted, changed or added entries.
-        var result = context.Equal ? CompareElements(checkpoint, census) with {
+        return context.Equal ? CompareElements(checkpoint, census) with {
                 AddedViews = context.AddedViews, RemovedViews = context.RemovedViews }
             : Hold(ContextChanged(context), [], [], []) with {
                 AddedViews = context.AddedViews, RemovedViews = context.RemovedViews };
-        return result;
     }
 
     private static AcceptedCheckpointRecovery CompareElements(AcceptedCheckpoint checkpoint,

@@ -21,8 +21,7 @@ public static class ComponentPlanSize
         ArgumentNullException.ThrowIfNull(live);
         // Height goes in as null, so no height write is ever planned here; height is only
         // reported.
-        var plan = SymbolParamPlan.Plan(widthMeters, 0, live.WidthMeters, currentHeightM: null, null, null, depthMeters, live.DepthMeters);
-        return plan;
+        return SymbolParamPlan.Plan(widthMeters, 0, live.WidthMeters, currentHeightM: null, null, null, depthMeters, live.DepthMeters);
     }
 
     /// <summary>True when every write names a width or depth the live symbol can write.</summary>

@@ -53,7 +53,7 @@ public sealed record CreateWallCommand(
         // Only plan coordinates move: the arc point keeps its Z, while levels, elevations,
         // offsets, profile and openings carry over unchanged, so vertical placement is kept. A
         // null arc point stays null.
-        var moved = this with
+        return this with
         {
             StartXMeters = StartXMeters + dxMeters,
             StartYMeters = StartYMeters + dyMeters,
@@ -62,6 +62,5 @@ public sealed record CreateWallCommand(
             PointOnArcMeters = PointOnArcMeters is { } p ? new PointXYZ(p.X + dxMeters, p.Y + dyMeters, p.Z) : null,
             EllipseMeters = CreateMemberCommand.TranslateEllipse(EllipseMeters, dxMeters, dyMeters),
         };
-        return moved;
     }
 }

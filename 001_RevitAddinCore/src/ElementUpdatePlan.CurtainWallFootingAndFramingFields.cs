@@ -20,9 +20,8 @@ public static partial class ElementUpdatePlan
 
     private static FieldDecision InstanceFireRatingField(IFireRatedInstanceCommand target, UpdateContext context, double? live)
     {
-        FieldDecision field = Compare(ElementField.FireRating, target, context,
+        return Compare(ElementField.FireRating, target, context,
             liveDefined: true, live, command => command.FireRatingHours, (a, b) => Nullable.Equals(a, b), replaceable: true, keepAllowed: true);
-        return field;
     }
 
     /// <summary>

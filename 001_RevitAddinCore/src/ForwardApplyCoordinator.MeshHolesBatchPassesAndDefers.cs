@@ -11,8 +11,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     private HashSet<LibraryRowKey> RowKeysOf(ModelSnapshot model)
     {
         // OfType drops commands that carry no row key.
-        HashSet<LibraryRowKey> keys = [.. DesignCommandsFor(model).All.Select(LibraryFamilyLoading.RowKey).OfType<LibraryRowKey>()];
-        return keys;
+        return [.. DesignCommandsFor(model).All.Select(LibraryFamilyLoading.RowKey).OfType<LibraryRowKey>()];
     }
 
     /// <summary>Clears the library row of each key.</summary>

@@ -38,8 +38,7 @@ public sealed class LibraryFamilyIndex
     /// </summary>
     public LibraryFamily? Find(string familyName, Func<LibraryFamily, bool> fits)
     {
-        LibraryFamily? match = _byName[familyName].FirstOrDefault(fits);
-        return match;
+        return _byName[familyName].FirstOrDefault(fits);
     }
 
     /// <summary>True when another family of the same name and category is found ahead of this one.</summary>

@@ -42,14 +42,13 @@ public sealed class RequestTimeouts : DelegatingHandler
     /// and whose long-work requests are bounded by <see cref="LongWork"/>.</summary>
     public static HttpClient CreateClient(Uri? baseAddress = null)
     {
-        var client = new HttpClient(new RequestTimeouts(new HttpClientHandler()))
+        return new HttpClient(new RequestTimeouts(new HttpClientHandler()))
         {
             // The client timeout must cover long work, so it is set to LongWork. Ordinary requests
             // are cut sooner by the handler's own bound.
             Timeout = LongWork,
             BaseAddress = baseAddress,
         };
-        return client;
     }
 
     /// <summary>

@@ -98,8 +98,7 @@ public static class StairRailingPlanner
             .ToArray();
         // No grip or baluster spacing is passed, so the open-railing preference never applies to
         // this pick.
-        var pick = Nearest(entries, 0.914, "handrail");
-        return pick;
+        return Nearest(entries, 0.914, "handrail");
     }
 
     /// <summary>The /plan/check finding for a railing the document cannot honour: no type at

@@ -23,8 +23,7 @@ public static class UnreadableEvidenceCarriers {
         ArgumentNullException.ThrowIfNull(plan);
 
         // The copy gets a new Stamps array, so the caller's plan keeps its texts.
-        var emptied = plan with { Stamps = new(plan.Stamps.Select(stamp => stamp with { Text = string.Empty }).ToArray()) };
-        return emptied;
+        return plan with { Stamps = new(plan.Stamps.Select(stamp => stamp with { Text = string.Empty }).ToArray()) };
     }
 
     /// <summary>The write whose stand-down names the unreadable parameters: the plan's own field with ".carriers",

@@ -1226,8 +1226,7 @@ namespace GarriVik
 
             var storage = new PointCloudPathStorage();
             var pointCloudType = doc.GetElement(pointCloudInstance.GetTypeId()) as PointCloudType;
-            var pcData = storage.RetrievePointCloudData(pointCloudType);
-            return pcData;
+            return storage.RetrievePointCloudData(pointCloudType);
         }
 
         public (PointCloudModel model, ProjectSource src)? GetPointCloudModel(ElementId pointCloudInstanceId, Document doc, bool quiet)

@@ -547,8 +547,7 @@ public sealed partial class RevitElementCreator : IElementCreator, IIdentityStam
         {
             // A held-out replacement is tagged with the "create" field, and its reason is copied
             // to HostReason.
-            var replacementResult = ReplacementResult.CreateDidNotLand(CreateResult.HeldOutWith(inapplicableIntent with { Field = "create" })) with { HostReason = inapplicableIntent.Reason };
-            return replacementResult;
+            return ReplacementResult.CreateDidNotLand(CreateResult.HeldOutWith(inapplicableIntent with { Field = "create" })) with { HostReason = inapplicableIntent.Reason };
         }
 
         var scope = RevitCreatorSupport.Rollbacks.Begin();

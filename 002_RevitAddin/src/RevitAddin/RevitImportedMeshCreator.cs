@@ -34,10 +34,9 @@ internal sealed class RevitImportedMeshCreator
         // regenerated shape.
         document.Regenerate();
         Retain(shape, command);
-        var result = transaction.Commit() == TransactionStatus.Committed
+        return transaction.Commit() == TransactionStatus.Committed
             ? CreateResult.Ok(shape.Id.Value)
             : CreateResult.Failed;
-        return result;
     }
 
     internal UpdateOutcome Update(long elementId, CreateImportedMeshCommand command, UpdateContext context)
@@ -105,10 +104,9 @@ internal sealed class RevitImportedMeshCreator
                 document.Regenerate();
             }
             Retain(shape, command);
-            var result = tx.Commit() == TransactionStatus.Committed
+            return tx.Commit() == TransactionStatus.Committed
                 ? UpdateOutcome.Applied
                 : UpdateOutcome.Conflict;
-            return result;
         }
         finally { tx?.Dispose(); }
     }

@@ -1181,10 +1181,9 @@ public sealed class RevitWallHostedCoveringCreator
 
         // The order of preference is one-level hosted, then work-plane based, then any Generic
         // Model symbol. When several share a placement type, the collector order decides.
-        var symbol = symbols.FirstOrDefault(s => s.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
-                     ?? symbols.FirstOrDefault(s => s.Family.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased)
-                     ?? symbols[0];
-        return symbol;
+        return symbols.FirstOrDefault(s => s.Family.FamilyPlacementType == FamilyPlacementType.OneLevelBasedHosted)
+               ?? symbols.FirstOrDefault(s => s.Family.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased)
+               ?? symbols[0];
     }
 
     private static void SetBuiltInString(Element element, BuiltInParameter parameter, string value)

@@ -63,8 +63,7 @@ public partial class DirectShapeType : ElementType
 
     public static DirectShapeType Create(Document document, string name, ElementId categoryId)
     {
-        var type = Make<DirectShapeType>(document, "DirectShape", name, (BuiltInCategory)(int)categoryId.Value);
-        return type;
+        return Make<DirectShapeType>(document, "DirectShape", name, (BuiltInCategory)(int)categoryId.Value);
     }
 
     public void SetShape(IList<GeometryObject> shape) => Set("Shape", ShapeValue.Of(shape));

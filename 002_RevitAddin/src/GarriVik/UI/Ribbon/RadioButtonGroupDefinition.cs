@@ -34,8 +34,7 @@ namespace GarriVik.UI.Ribbon
 
         public RibbonItemData CreateItemData(string assemblyPath)
         {
-            var result = new RadioButtonGroupData(Name);
-            return result;
+            return new RadioButtonGroupData(Name);
         }
 
         public void Initialize(RibbonItem ribbonItem, string assemblyPath)
