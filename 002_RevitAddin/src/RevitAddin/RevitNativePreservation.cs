@@ -310,10 +310,10 @@ internal sealed partial class RevitNativePreservation
 
     private static string ReadNewViewIdentity(Element element) => JsonSerializer.Serialize(new
     {
-        type = (string)element.GetType().FullName!,
+        type = element.GetType().FullName!,
         name = element.Name,
         owner = element.OwnerViewId.Value,
-        viewType = (long)element.GetTypeId().Value,
+        viewType = element.GetTypeId().Value,
         level = (element as ViewPlan)?.GenLevel?.UniqueId,
         parameters = element.Parameters.Cast<Parameter>().OrderBy(parameter => parameter.Id.Value).Select(parameter => ParameterState(parameter)).ToArray(),
         storage = RevitNativeMetadataState.ReadStorage(element, new HashSet<Guid>())

@@ -39,7 +39,7 @@ internal static class RevitSavedCheckpointScope
 
         // The reached elements and the state-compared ones are judged.
         var judged = reach.UniqueIds
-            .Concat((IEnumerable<string>)stateCompared)
+            .Concat(stateCompared)
             .ToHashSet(StringComparer.Ordinal);
 
         var designEdits = DesignEdits(document, checkpoint, census, elementIds, judged);

@@ -62,7 +62,7 @@ public partial class ParameterElement : Element
     internal ElementBinding ToBinding()
     {
         var set = new CategorySet();
-        foreach (long c in BoundCategories) set.Insert(Document.CategoryFor((BuiltInCategory)(int)c));
+        foreach (long c in BoundCategories) set.Insert(Document.CategoryFor((BuiltInCategory)c));
         return IsInstanceBinding ? new InstanceBinding(set) : new TypeBinding(set);
     }
 }

@@ -54,7 +54,7 @@ public partial class Category
     public static Category? GetCategory(Document document, ElementId categoryId)
         => categoryId is null || categoryId == ElementId.InvalidElementId || !Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value)
             ? null
-            : document.CategoryFor((BuiltInCategory)(int)categoryId.Value);
+            : document.CategoryFor((BuiltInCategory)categoryId.Value);
 
     internal static string NameOf(BuiltInCategory builtIn)
     {

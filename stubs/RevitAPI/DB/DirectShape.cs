@@ -12,7 +12,7 @@ public partial class DirectShape : Element
     {
         if (!Enum.IsDefined(typeof(BuiltInCategory), (int)categoryId.Value))
             throw new Autodesk.Revit.Exceptions.ArgumentException("The category is not one a direct shape can have.");
-        var shape = document.AddElement(new DirectShape(), (BuiltInCategory)(int)categoryId.Value);
+        var shape = document.AddElement(new DirectShape(), (BuiltInCategory)categoryId.Value);
         shape.Data["Name"] = string.Empty;
         HostObject.DeclareModelInstanceBasics(shape);
         return shape;
@@ -63,7 +63,7 @@ public partial class DirectShapeType : ElementType
 
     public static DirectShapeType Create(Document document, string name, ElementId categoryId)
     {
-        return Make<DirectShapeType>(document, "DirectShape", name, (BuiltInCategory)(int)categoryId.Value);
+        return Make<DirectShapeType>(document, "DirectShape", name, (BuiltInCategory)categoryId.Value);
     }
 
     public void SetShape(IList<GeometryObject> shape) => Set("Shape", ShapeValue.Of(shape));

@@ -17,7 +17,7 @@ public partial class FamilyInstance : Instance
     internal static FamilyInstance Place(Document document, FamilySymbol symbol, StructuralType structuralType, Element? host, Level? level)
     {
         if (!symbol.IsActive) throw new Autodesk.Revit.Exceptions.ArgumentException("The symbol is not active.", "symbol");
-        BuiltInCategory category = (BuiltInCategory)(int)symbol.Family.FamilyCategoryId.Value;
+        BuiltInCategory category = (BuiltInCategory)symbol.Family.FamilyCategoryId.Value;
         var instance = document.AddElement(new FamilyInstance(), category);
         instance.Data["TypeId"] = symbol.Id;
         instance.Data["Name"] = symbol.Name;

@@ -7,7 +7,7 @@ public partial class FamilySymbol : InsertableObject
 
     internal static FamilySymbol Make(Document document, Family family, string name, double width, double depth, double height)
     {
-        BuiltInCategory category = (BuiltInCategory)(int)family.FamilyCategoryId.Value;
+        BuiltInCategory category = (BuiltInCategory)family.FamilyCategoryId.Value;
         var symbol = Make<FamilySymbol>(document, family.Name, name, category);
         symbol.Data["FamilyId"] = family.Id;
         if (category is BuiltInCategory.OST_StructuralColumns or BuiltInCategory.OST_StructuralFraming)

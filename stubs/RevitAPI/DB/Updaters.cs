@@ -39,7 +39,7 @@ public partial class Element
 
     /// <summary>A change of one parameter: a built-in one (negative id) or that of a parameter element.</summary>
     public static ChangeType GetChangeTypeParameter(ElementId parameterId)
-        => new("parameter", parameterId.Value < 0 ? "p:" + ParameterSlot.KeyOf((BuiltInParameter)(int)parameterId.Value) : "pe:" + parameterId.Value);
+        => new("parameter", parameterId.Value < 0 ? "p:" + ParameterSlot.KeyOf((BuiltInParameter)parameterId.Value) : "pe:" + parameterId.Value);
 
     public static ChangeType GetChangeTypeParameter(Parameter parameter) => GetChangeTypeParameter(parameter.Id);
 }

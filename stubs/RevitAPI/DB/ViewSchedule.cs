@@ -32,7 +32,7 @@ public partial class ScheduleDefinition
     /// <summary>Adds a field for a parameter (a built-in one by its negative id).</summary>
     public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
     {
-        string name = parameterId.Value < 0 ? ParameterNames.Of((BuiltInParameter)(int)parameterId.Value) : _schedule.Document.GetElement(parameterId)?.Name ?? parameterId.ToString();
+        string name = parameterId.Value < 0 ? ParameterNames.Of((BuiltInParameter)parameterId.Value) : _schedule.Document.GetElement(parameterId)?.Name ?? parameterId.ToString();
         _schedule.Set("Fields", FieldRows.Append($"{(int)fieldType}|{parameterId.Value}|{name}|0").ToArray());
         return GetField(new ScheduleFieldId(FieldRows.Length - 1));
     }
