@@ -16,7 +16,7 @@ public static partial class ElementUpdatePlan
     /// not even to another missing ring.
     /// </summary>
     private static bool SamePlanRing(IReadOnlyList<PointXYZ>? a, IReadOnlyList<PointXYZ>? b) =>
-        a is not null && b is not null && FloorBoundaryIdempotency.PlanRingsMatch(a, b, 0.003280839895013123);
+        a is not null && b is not null && FloorBoundaryIdempotency.PlanRingsMatch(a, b, RevitLengthUnits.NoOpToleranceFeet);
 
     private static FieldDecision InstanceFireRatingField(IFireRatedInstanceCommand target, UpdateContext context, double? live)
     {

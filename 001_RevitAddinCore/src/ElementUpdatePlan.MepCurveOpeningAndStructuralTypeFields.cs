@@ -270,14 +270,14 @@ public static partial class ElementUpdatePlan
     /// </summary>
     private static bool SamePoint(PointXYZ? a, PointXYZ? b) =>
         a is { } left && b is { } right
-        && RevitLengthUnits.CoincidentFeet(left.X, left.Y, left.Z, right.X, right.Y, right.Z, 0.003280839895013123);
+        && RevitLengthUnits.CoincidentFeet(left.X, left.Y, left.Z, right.X, right.Y, right.Z, RevitLengthUnits.NoOpToleranceFeet);
 
     /// <summary>
     /// Z is ignored, so points at different heights still match.
     /// </summary>
     private static bool SamePlanPoint(PointXYZ? a, PointXYZ? b) =>
         a is { } left && b is { } right
-        && RevitLengthUnits.CoincidentFeet(left.X, left.Y, 0, right.X, right.Y, 0, 0.003280839895013123);
+        && RevitLengthUnits.CoincidentFeet(left.X, left.Y, 0, right.X, right.Y, 0, RevitLengthUnits.NoOpToleranceFeet);
 
     private static FamilyReverseFieldPlan ReversePlanOf(ReverseFamilyKind category) =>
         FamilyReversePlacement.Plan(category, isCovering: false);

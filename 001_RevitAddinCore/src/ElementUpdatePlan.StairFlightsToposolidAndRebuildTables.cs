@@ -393,7 +393,7 @@ public static partial class ElementUpdatePlan
         double liveLevelElevationFeet) =>
         Compare(ElementField.Sketch, target, context, true, liveReliefFeet,
                 command => ToposolidRelief.ToFeetPoints(command, liveLevelElevationFeet),
-                (live, built) => ToposolidUpdate.VertexSetMatches(live, built, 0.003280839895013123), true, true)
+                (live, built) => ToposolidUpdate.VertexSetMatches(live, built, RevitLengthUnits.NoOpToleranceFeet), true, true)
             .Verdict;
 
     /// <summary>The pad ring in world feet.</summary>

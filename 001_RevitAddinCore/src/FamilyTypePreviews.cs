@@ -109,7 +109,7 @@ public sealed class FamilyTypePreviews
         _warn = warn ?? throw new ArgumentNullException(nameof(warn));
     }
 
-    public FamilyTypePreviewCache Cache { get; } = new(128);
+    public FamilyTypePreviewCache Cache { get; } = new(FamilyTypePreviewCache.DefaultCapacity);
     public Action<string>? PostToWidget { get; set; }
     public Action<ProjectPreviewJob>? RenderOnApiContext { get; set; }
 

@@ -296,7 +296,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             // Three passes in a row with no net change report no work, even with creates, updates
             // or deletes outstanding. The checks above this point still report work regardless of
             // the streak.
-            noNetChangeStreak = _noNetChangePasses >= 3;
+            noNetChangeStreak = _noNetChangePasses >= NoNetChangePassLimit;
             key = CurrentWalkKeyLocked(DocumentMismatch(_homeDocumentKey, _activeDocumentKey));
         }
 

@@ -468,7 +468,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         if (delete is not null)
         {
             var (aged, standing) = AgeDefer(delete, generation);
-            if (!aged || standing.Passes < 3)
+            if (!aged || standing.Passes < AgedDeferPassThreshold)
             {
                 return;
             }

@@ -359,7 +359,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
             if (newContent) CleanCanceledHeldDoorRecreatesLocked(model);
             // Pending work counts only for the first three passes without a net change. New
             // content resets the count to 0.
-            sinceLastPass = _noNetChangePasses < 3;
+            sinceLastPass = _noNetChangePasses < NoNetChangePassLimit;
             parked = CurrentProposalParkedLocked;
             importNeedsReport = _importObservationNeedsReport;
             // New content has already cleared the seeding hold inside ObserveNewDesignLocked, so

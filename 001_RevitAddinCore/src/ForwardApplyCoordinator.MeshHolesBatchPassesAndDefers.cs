@@ -194,8 +194,8 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
         ArgumentNullException.ThrowIfNull(absent);
         // Zero names throws, so call this only with at least one absent import.
         ArgumentOutOfRangeException.ThrowIfZero(absent.Count);
-        string names = string.Join(", ", absent.Take(3).Select(static name => $"'{name}'")) +
-            (absent.Count > 3 ? ", ..." : string.Empty);
+        string names = string.Join(", ", absent.Take(ObservedImportExamples).Select(static name => $"'{name}'")) +
+            (absent.Count > ObservedImportExamples ? ", ..." : string.Empty);
         string count = absent.Count == 1 ? "1 imported family" : $"{absent.Count} imported families";
         return new InapplicableIntent("Model[root]", ObservedImportsField,
             "show the imported families in Revit",
@@ -526,7 +526,7 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     /// 24, and so on. The backlog has 3 passes of grace before anything is said.
     /// </summary>
     internal static bool IsAgedDeferCheckpoint(int passes)
-        => passes >= 3 && passes % 3 == 0 && BitOperations.IsPow2(passes / 3);
+        => passes >= AgedDeferPassThreshold && passes % AgedDeferPassThreshold == 0 && BitOperations.IsPow2(passes / AgedDeferPassThreshold);
 
     /// <summary>
     /// Ages one deferral: while the pass is current and the element still actionable, its pass count

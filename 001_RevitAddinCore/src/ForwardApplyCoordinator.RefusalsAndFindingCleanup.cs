@@ -258,12 +258,12 @@ public sealed partial class ForwardApplyCoordinator : IPhaseSyncState
     {
         // The stall finding is reported only when strikes cross from below 3 to 3 or more, for
         // example 2 to 3 but not 3 to 4. Any count below 3 cleans it.
-        if (previousStrikes < 3
-            && newStrikes >= 3)
+        if (previousStrikes < NoNetChangePassLimit
+            && newStrikes >= NoNetChangePassLimit)
         {
             _inapplicableIntents?.Report(DivergenceInapplicableIntent.Stalled(PendingCount(), NeverAttemptedCount()));
         }
-        else if (newStrikes < 3)
+        else if (newStrikes < NoNetChangePassLimit)
         {
             _inapplicableIntents?.ReportClean("forward-sync", "divergence");
         }

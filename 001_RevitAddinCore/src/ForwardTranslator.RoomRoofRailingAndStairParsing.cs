@@ -378,7 +378,7 @@ public static partial class ForwardTranslator
         // Uses 24 segments per full turn, with a floor of 8. For example, a sweep of 3π is 1.5
         // turns, which gives 36 segments and 37 points. A zero sweep yields 9 points at one plan
         // position, which the plan de-duplication reduces to one, so the railing is rejected.
-        var segments = Math.Max((int)(turns * 24), 8);
+        var segments = Math.Max((int)(turns * RailingHelixSegmentsPerTurn), RailingHelixMinSegments);
         for (var i = 0; i <= segments; i++)
         {
             var t = (double)i / segments;

@@ -83,6 +83,6 @@ public sealed class LibraryFamiliesQueryHandler : IHostQueryHandler
         {
             return max;
         }
-        return 5000;
+        return LibraryFamiliesResponse.DefaultMaxEntries;
     }
 }

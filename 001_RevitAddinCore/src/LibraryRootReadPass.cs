@@ -143,7 +143,7 @@ internal sealed class LibraryRootReadPass(
             return (null!, null);
         }
         // The cap is 16 MiB, or 16,777,216 bytes, checked from the listed length before any read.
-        string? problem = LibraryFileLimits.OverLimit(catalog.Length, 16L * 1024 * 1024);
+        string? problem = LibraryFileLimits.OverLimit(catalog.Length, LibraryFileLimits.CatalogMaxBytes);
         return problem is null
             ? (File.ReadAllText(catalog.Path), null)
             : (null!, "the type catalog " + problem);

@@ -46,7 +46,7 @@ public static class RevitPreviewPng
 
             // The 262144-byte (256 KiB) cap counts from the signature. For example, an IHDR of
             // length 13 ends at 8 + 12 + 13 = 33.
-            if (next > png.Length || next > 262144)
+            if (next > png.Length || next > LibraryFileLimits.PreviewPngMaxBytes)
             {
                 return null;
             }

@@ -43,7 +43,7 @@ public static class StairLandingTypeMint
             return new LandingTypeChoice(LandingTypeAction.AssembledStair, 0, "", 0);
 
         // Within 1 mm of the current thickness the landing keeps its type.
-        if (Math.Abs(current.ThicknessMeters - requested) <= 0.001)
+        if (Math.Abs(current.ThicknessMeters - requested) <= RevitLengthUnits.NoOpToleranceMeters)
             return new LandingTypeChoice(LandingTypeAction.Keep, 0, "", 0);
 
         // The base is the lowest-id monolithic type not minted here, so the same base is picked on

@@ -98,7 +98,7 @@ public static class StairRailingPlanner
             .ToArray();
         // No grip or baluster spacing is passed, so the open-railing preference never applies to
         // this pick.
-        return Nearest(entries, 0.914, "handrail");
+        return Nearest(entries, RailSidePlan.HandrailTargetHeightMeters, "handrail");
     }
 
     /// <summary>The /plan/check finding for a railing the document cannot honour: no type at

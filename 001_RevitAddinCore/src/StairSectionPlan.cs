@@ -54,7 +54,7 @@ public static class StairSectionPlan
         {
             var onLength = p.X * along.X + p.Y * along.Y;
             var onWidth = p.X * across.X + p.Y * across.Y;
-            var aboveFloor = p.Z - 1.6; // the floor the walker stands on
+            var aboveFloor = p.Z - StairWalkPlan.EyeHeightMeters; // the floor the walker stands on
             lengthLo = Math.Min(lengthLo, onLength); lengthHi = Math.Max(lengthHi, onLength);
             widthLo = Math.Min(widthLo, onWidth); widthHi = Math.Max(widthHi, onWidth);
             heightLo = Math.Min(heightLo, aboveFloor); heightHi = Math.Max(heightHi, aboveFloor);

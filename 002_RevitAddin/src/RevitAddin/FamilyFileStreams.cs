@@ -66,11 +66,11 @@ internal static class FamilyFileStreams
     /// The family's own metadata: the <c>PartAtom</c> stream decoded as UTF-8 text.
     /// </summary>
     public static string ReadPartAtom(string path) =>
-        Decode(ReadStream(path, PartAtomStream, 1_048_576L, required: true)!);
+        Decode(ReadStream(path, PartAtomStream, LibraryFileLimits.PartAtomMaxBytes, required: true)!);
 
     /// <summary>The preview thumbnail's PNG bytes, or null when the family has none.</summary>
     public static byte[]? ReadPreview(string path) =>
-        ReadStream(path, PreviewStream, 1_048_576L, required: false);
+        ReadStream(path, PreviewStream, LibraryFileLimits.PreviewStreamMaxBytes, required: false);
 
     /// <summary>
     /// Both callers cap the stream at 1,048,576 bytes. A missing stream is tolerated only when it

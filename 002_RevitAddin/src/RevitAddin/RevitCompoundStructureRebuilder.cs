@@ -15,7 +15,7 @@ namespace RevitAddin;
 internal static class RevitCompoundStructureRebuilder
 {
     // Revit's internal length unit is the foot.
-    private const double FeetPerMeter = 3.280839895013123;
+    private const double FeetPerMeter = RevitLengthUnits.FeetPerMeter;
 
     /// <summary>
     /// Forward-apply a DSL layer stack onto a Revit host type.

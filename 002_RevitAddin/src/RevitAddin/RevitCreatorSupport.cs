@@ -92,7 +92,7 @@ internal static class RevitCreatorSupport
     /// <summary>
     /// Feet to meters by the exact factor, e.g. 10 ft gives 3.048 m.
     /// </summary>
-    internal static double Meters(double feet) => feet * 0.3048;
+    internal static double Meters(double feet) => feet * RevitLengthUnits.MetersPerFoot;
 
     /// <summary>
     /// The writable height-above-level parameter of a floor or toposolid, or

@@ -26,7 +26,7 @@ internal static class RevitDrawingProjectionStorage
             var receipt = RevitDrawingReceipts.Read(storage);
             if (receipt is null || receipt.ProjectId != projectId) continue;
             // Receipts skipped further down still count toward this limit.
-            if (++receiptCount > 4096)
+            if (++receiptCount > RevitDrawingReceipts.MaximumReceipts)
                 throw new InvalidOperationException(
                     "The drawing receipt census exceeds its limit.");
             // Each branch, source and purpose may have only one receipt, and each UID, native or

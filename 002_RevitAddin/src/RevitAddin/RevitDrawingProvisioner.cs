@@ -157,7 +157,7 @@ internal sealed class RevitDrawingReceiptIndex
 
     private void DemandNewReceiptCapacity()
     {
-        if (_byElement.Count >= 4096)
+        if (_byElement.Count >= RevitDrawingReceipts.MaximumReceipts)
             throw new InvalidOperationException(
                 "The document reached its native drawing receipt limit.");
     }

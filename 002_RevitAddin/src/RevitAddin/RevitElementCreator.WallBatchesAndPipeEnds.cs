@@ -209,7 +209,7 @@ namespace RevitAddin
         /// <summary>
         /// 1 foot is exactly 0.3048 m, so 10 ft becomes 3.048 m.
         /// </summary>
-        internal static double FeetToMeters(double feet) => feet * 0.3048;
+        internal static double FeetToMeters(double feet) => feet * RevitLengthUnits.MetersPerFoot;
 
         private sealed class WallIdentityAttempt
         {

@@ -975,7 +975,7 @@ public sealed class RevitFloorCreator
 
     private static double Feet(double meters) => UnitUtils.ConvertToInternalUnits(meters, UnitTypeId.Meters);
 
-    private static double Meters(double feet) => feet * 0.3048;
+    private static double Meters(double feet) => feet * RevitLengthUnits.MetersPerFoot;
 
     /// <summary>The app's default floor type, else the first FloorType; Invalid if the model has none.</summary>
     private static ElementId ResolveFloorType(Document doc)

@@ -2602,7 +2602,7 @@ public sealed class RevitForwardApplier : IExternalEventHandler
         NativeHoldElement[] nativeElements = recovery.HoldNativeUniqueIds
             .Select(uniqueId => RevitNativeHoldElement.Of(document, uniqueId))
             .OfType<NativeHoldElement>()
-            .Take(5)
+            .Take(NativeHoldElement.DetailNamed)
             .ToArray();
         NativeOperationHoldReason reason =
             recovery.Status == SavedRecoveryStatus.Delayed && recovery.Settled

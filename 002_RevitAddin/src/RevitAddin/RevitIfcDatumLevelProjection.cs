@@ -105,7 +105,7 @@ internal sealed class RevitIfcDatumLevelProjection
         // The export is only replaced when at least one storey is added.
         if (plan.DatumStories.Count == 0) return;
         // This converts feet to file units. For a millimetre file, 0.3048 / 0.001 = 304.8.
-        var unitsPerFoot = 0.3048 / RevitIfcFileProjection.MetersPerLengthUnit(file);
+        var unitsPerFoot = RevitLengthUnits.MetersPerFoot / RevitIfcFileProjection.MetersPerLengthUnit(file);
         using (var transaction = new IFCTransaction(file)) {
             // Storeys are created first so that every move can find its target handle.
             var datumHandles = plan.DatumStories.ToDictionary(datum => datum.GlobalId,

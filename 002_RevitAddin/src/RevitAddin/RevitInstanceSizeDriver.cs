@@ -105,7 +105,7 @@ internal static class RevitInstanceSizeDriver
             .OrderBy(parameter => parameter.Definition.Name, StringComparer.Ordinal)
             .ToArray();
         var trials = new List<SizeDriverTrial>();
-        foreach (var parameter in owned.Take(12))
+        foreach (var parameter in owned.Take(InstanceSizeDriver.MaxTrials))
         {
             // One failed nudge abandons the whole probe rather than deciding from partial trials.
             if (Shift(instance, before, [parameter]) is not { } moved)
@@ -118,7 +118,7 @@ internal static class RevitInstanceSizeDriver
 
         var found = InstanceSizeDriver.Decide(builtin, trials);
         // The conclusive flag records whether every own length got a trial.
-        return (found, InstanceSizeDriver.Conclusive(found, builtin, owned.Length <= 12));
+        return (found, InstanceSizeDriver.Conclusive(found, builtin, owned.Length <= InstanceSizeDriver.MaxTrials));
     }
 
     /// Writes each named driver's size, returning the names whose write did not take.
@@ -222,7 +222,7 @@ internal static class RevitInstanceSizeDriver
             {
                 var previous = parameter.AsDouble();
                 // The nudge is 0.0508 m, about 0.1667 ft, added to the current value.
-                if (!parameter.Set(previous + RevitLengthUnits.ToFeet(0.0508)))
+                if (!parameter.Set(previous + RevitLengthUnits.ToFeet(InstanceSizeDriver.NudgeMeters)))
                 {
                     return null;
                 }

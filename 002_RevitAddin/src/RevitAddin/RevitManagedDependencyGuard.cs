@@ -19,7 +19,7 @@ internal sealed class RevitManagedDependencyGuard
     internal const string ReachFlagVariable = "FENNORA_DEPENDENCY_REACH_CENSUS";
 
     internal bool CrossCheck { get; init; } = DependencyCensusCrossCheck.Enabled(Environment
-        .GetEnvironmentVariable("FENNORA_DEPENDENCY_CENSUS_CROSS_CHECK"), App.VerifierModeEnabled);
+        .GetEnvironmentVariable(DependencyCensusCrossCheck.FlagVariable), App.VerifierModeEnabled);
 
     private readonly DependencyImpactHolds _holds = new();
     private CompletedCensus? _completedCensus;

@@ -156,7 +156,7 @@ internal sealed class RevitRoomSeparatorIfcProjection
                 StringComparer.Ordinal);
         // File length units per foot. A millimetre file (0.001 m per unit) gives 0.3048 / 0.001 =
         // 304.8.
-        double unitsPerFoot = 0.3048
+        double unitsPerFoot = RevitLengthUnits.MetersPerFoot
             / RevitIfcFileProjection.MetersPerLengthUnit(file);
         // Single throws unless exactly one 3D context exists.
         IFCAnyHandle context = file.GetInstances(

@@ -43,5 +43,5 @@ internal static class RevitSelectionContextReader
             box is null ? null : Meters(box.Max.Z - box.Min.Z));
     }
 
-    private static double Meters(double feet) => feet * 0.3048;
+    private static double Meters(double feet) => feet * RevitLengthUnits.MetersPerFoot;
 }

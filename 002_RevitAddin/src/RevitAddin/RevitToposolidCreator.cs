@@ -20,7 +20,7 @@ public sealed class RevitToposolidCreator
     /// <summary>
     /// How far two coordinates may differ and still count as the same vertex: one millimetre, in feet.
     /// </summary>
-    private const double NoOpToleranceFeet = 0.003280839895013123;
+    private const double NoOpToleranceFeet = RevitLengthUnits.NoOpToleranceFeet;
 
     /// <summary>
     /// Looked up by name on the element. Where it is absent or read-only, stamping and updating

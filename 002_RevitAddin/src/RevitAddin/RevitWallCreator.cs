@@ -27,7 +27,7 @@ public sealed partial class RevitWallCreator
     /// One millimetre expressed in feet (0.001 / 0.3048). It is the no-op tolerance for height, top
     /// offset, curve position and profile comparisons: a difference within it is never written.
     /// </summary>
-    private const double NoOpToleranceFeet = 0.003280839895013123;
+    private const double NoOpToleranceFeet = RevitLengthUnits.NoOpToleranceFeet;
 
     private readonly ILogger _log;
 
@@ -491,7 +491,7 @@ public sealed partial class RevitWallCreator
     /// <summary>
     /// 0.3048 is the exact metres-per-foot definition.
     /// </summary>
-    private static double MetersFromFeet(double feet) => feet * 0.3048;
+    private static double MetersFromFeet(double feet) => feet * RevitLengthUnits.MetersPerFoot;
 
     private static bool FlippedMatches(Wall wall, bool sourceFlipped, ElementAxis sourceAxis) =>
         TryMapFlipped(wall, sourceFlipped, sourceAxis, out bool expected) && wall.Flipped == expected;

@@ -685,7 +685,7 @@ public sealed partial class WidgetDockablePane : IDisposable
         // application data path. CreateDirectory does nothing when the folder already exists.
         var browserFolder = PaneBrowserProfile.UserDataFolder(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"));
+            Environment.GetEnvironmentVariable(PaneBrowserProfile.AdditionalArgumentsVariable));
         Directory.CreateDirectory(browserFolder);
 
         var environment = await CoreWebView2Environment.CreateAsync(userDataFolder: browserFolder)
