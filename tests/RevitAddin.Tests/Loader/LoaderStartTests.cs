@@ -5,7 +5,7 @@ using Xunit;
 namespace RevitAddin.Tests.Loader;
 
 /// <summary>
-/// The start (L1) as the host stand-in drives it: the shipped registration, LoaderApp, OnStartup,
+/// The start as the host stand-in drives it: the shipped registration, LoaderApp, OnStartup,
 /// quit. The log goes under a local application data folder of the test's own.
 /// </summary>
 [Collection(nameof(LoaderEnvironment))]

@@ -12,7 +12,7 @@ using Xunit;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// A6's checkpoint half: what a saved and reopened document's accepted checkpoint recovers into,
+/// The checkpoint half of reopening: what a saved and reopened document's accepted checkpoint recovers into,
 /// an accepted element a person deleted meanwhile, and a stored checkpoint that fails its digest.
 /// </summary>
 public sealed class CheckpointRecoveryReadTests : IDisposable

@@ -9,7 +9,7 @@ using Xunit;
 namespace RevitAddin.Tests.Reverse;
 
 /// <summary>
-/// A6.2 from the running payload (model.rvt): a document saved after a person's posted edits, reopened
+/// From the running payload (model.rvt): a document saved after a person's posted edits, reopened
 /// and its saved changes accepted, takes the next design, also when a Stop midway has its reconcile run again.
 /// </summary>
 public sealed partial class ReopenTests

@@ -13,7 +13,7 @@ public class UpdateJobTests
     };
 
     [Fact]
-    public async Task U1_a_newer_signed_payload_is_fetched_verified_stored_and_offered()
+    public async Task A_newer_signed_payload_is_fetched_verified_stored_and_offered()
     {
         using var install = new UpdateInstall();
         var sha = install.Publish("1.4.0", NewBuild);
@@ -42,7 +42,7 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public async Task U2_a_stored_payload_is_verified_again_at_start_and_a_refused_one_falls_back()
+    public async Task A_stored_payload_is_verified_again_at_start_and_a_refused_one_falls_back()
     {
         using var install = new UpdateInstall();
         var sha = install.Publish("1.4.0", NewBuild);
@@ -67,7 +67,7 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public async Task U3_an_unreachable_server_link_falls_back_to_the_editions_installer()
+    public async Task An_unreachable_server_link_falls_back_to_the_editions_installer()
     {
         using var install = new UpdateInstall();
         var pro = Path.Combine(install.ServiceFolder, "installers", "pro");
@@ -82,7 +82,7 @@ public class UpdateJobTests
     }
 
     [Fact]
-    public async Task U3_a_server_link_redirecting_to_the_newest_installer_is_taken_and_none_is_found_without_one()
+    public async Task A_server_link_redirecting_to_the_newest_installer_is_taken_and_none_is_found_without_one()
     {
         using var install = new UpdateInstall();
         var pro = Path.Combine(install.ServiceFolder, "installers", "pro");
