@@ -78,14 +78,9 @@ public class PanoStorage
         var schema_v2 = Schema.Lookup(schemaGuid_v2);
 
         // v1 is consulted when the element holds no v2 data.
-        if (schema_v2 != null && element.GetEntity(schema_v2)?.IsValid() == true)
+        if (schema_v2 != null && element.GetEntity(schema_v2) is { } entity_v2 && entity_v2.IsValid())
         {
-            var entity = element.GetEntity(schema_v2);
-            if (entity == null)
-                return false;
-            if (!entity.IsValid())
-                return false;
-            var data = entity.Get<String>(keyPanoDataJson);
+            var data = entity_v2.Get<String>(keyPanoDataJson);
             panoCamData = JsonConvert.DeserializeObject<PanoCamData>(data);
             return panoCamData != null;
         }
