@@ -314,36 +314,36 @@ internal sealed class RevitDrawingProvisioner : IDisposable
         NativeDrawingResult result;
         try
         {
-        result = preservation.ExecuteDrawing(request, () =>
-        {
-            // Set first, so any exception from here on is reported as possibly effective.
-            entered = true;
-            Element primary; Element[] placements;
-            using (var tx = RevitDocumentWriteGuard.NewTransaction(
-                    _document, FennoRaTransactionName.For(
-                        TransactionOp.Draw, "Create Drawing")))
+            result = preservation.ExecuteDrawing(request, () =>
             {
-                if (tx.Start() != TransactionStatus.Started)
-                    throw new InvalidOperationException(
-                        "The native drawing transaction did not start.");
-                (primary, placements) = RevitDrawingCreator.Create(
-                    _document, request.Drawing!);
-                writtenReceipt = RevitDrawingReceipts.Write(
-                    _document, request, primary, placements, out writtenStorage);
-                // Verify runs after commit. A verification failure is therefore a refusal that
-                // does not claim no effect.
-                if (tx.Commit() != TransactionStatus.Committed)
-                    throw new InvalidOperationException(
-                        "The native drawing transaction did not commit.");
-            }
-            RevitDrawingCreator.Verify(primary, request.Drawing!);
-            // Held references are enlisted only once the drawing exists, so re-verification covers
-            // the committed state.
-            foreach (var observation in held) preservation.Enlist(observation);
-            preservation.RecordCreatedDrawing(
-                primary, placements, writtenStorage, writtenReceipt);
-            return ResultWithBounds("created", null, writtenReceipt, primary);
-        });
+                // Set first, so any exception from here on is reported as possibly effective.
+                entered = true;
+                Element primary; Element[] placements;
+                using (var tx = RevitDocumentWriteGuard.NewTransaction(
+                        _document, FennoRaTransactionName.For(
+                            TransactionOp.Draw, "Create Drawing")))
+                {
+                    if (tx.Start() != TransactionStatus.Started)
+                        throw new InvalidOperationException(
+                            "The native drawing transaction did not start.");
+                    (primary, placements) = RevitDrawingCreator.Create(
+                        _document, request.Drawing!);
+                    writtenReceipt = RevitDrawingReceipts.Write(
+                        _document, request, primary, placements, out writtenStorage);
+                    // Verify runs after commit. A verification failure is therefore a refusal that
+                    // does not claim no effect.
+                    if (tx.Commit() != TransactionStatus.Committed)
+                        throw new InvalidOperationException(
+                            "The native drawing transaction did not commit.");
+                }
+                RevitDrawingCreator.Verify(primary, request.Drawing!);
+                // Held references are enlisted only once the drawing exists, so re-verification covers
+                // the committed state.
+                foreach (var observation in held) preservation.Enlist(observation);
+                preservation.RecordCreatedDrawing(
+                    primary, placements, writtenStorage, writtenReceipt);
+                return ResultWithBounds("created", null, writtenReceipt, primary);
+            });
         }
         finally
         {
