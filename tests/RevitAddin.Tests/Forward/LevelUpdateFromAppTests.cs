@@ -16,6 +16,9 @@ namespace RevitAddin.Tests.Forward;
 [Collection(nameof(PayloadSession))]
 public sealed class LevelUpdateFromAppTests : AppWithServiceTests
 {
+    private static Level? Named(Document document, string name) =>
+        new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
+
     private static WireEntity Level(string name, string json) =>
         new() { Type = "Level", Name = name, Data = JsonDocument.Parse(json).RootElement.Clone() };
 
@@ -34,9 +37,8 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
     public void A_level_the_next_design_renames_and_raises_is_written_in_place_past_a_section_crop()
     {
         var document = Attached();
-        Level? Named(string name) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
-        Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named("Level 2") is not null);
-        var built = Named("Level 2")!.Id;
+        Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named(document, "Level 2") is not null);
+        var built = Named(document, "Level 2")!.Id;
         // A person's section, its crop 0 to 11 ft high: Level 2 at 3.2 m (10.5 ft) stands inside it, at 3.6 m above it.
         using (var transaction = new Transaction(document, "Section"))
         {
@@ -48,9 +50,9 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
         }
 
         Apply(document, Design("h2", "Level 2b", 3.6), () => App.Coordinator!.PendingCount() == 0
-            && Named("Level 2b") is { } level && Math.Abs(level.Elevation - 3.6 / 0.3048) < 1e-6);
+            && Named(document, "Level 2b") is { } level && Math.Abs(level.Elevation - 3.6 / 0.3048) < 1e-6);
 
-        Assert.Equal(built, Named("Level 2b")!.Id);
+        Assert.Equal(built, Named(document, "Level 2b")!.Id);
     }
 
     [Fact]
@@ -72,8 +74,7 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
     public void A_level_whose_plan_a_person_cropped_is_not_raised_and_the_finding_names_the_persons_work()
     {
         var document = Attached();
-        Level? Named(string name) => new FilteredElementCollector(document).OfClass(typeof(Level)).Cast<Level>().SingleOrDefault(level => level.Name == name);
-        Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named("Level 2") is not null);
+        Apply(document, Design("h1", "Level 2", 3.2), () => App.Coordinator!.PendingCount() == 0 && Named(document, "Level 2") is not null);
         // A person turns on the crop of the plan Lanlafen AI made for Level 2: the plan is kept for their work.
         using (var transaction = new Transaction(document, "Crop view"))
         {
@@ -87,6 +88,6 @@ public sealed class LevelUpdateFromAppTests : AppWithServiceTests
             .Any(item => (string?)item!["element"] == "Level 2" && ((string?)item["reason"])?.Contains("A person's work is in Lanlafen AI's plan") == true);
         Apply(document, Design("h2", "Level 2", 3.6), Held);
 
-        Assert.Equal(3.2 / 0.3048, Named("Level 2")!.Elevation, 6);
+        Assert.Equal(3.2 / 0.3048, Named(document, "Level 2")!.Elevation, 6);
     }
 }
