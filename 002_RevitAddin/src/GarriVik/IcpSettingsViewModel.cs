@@ -292,8 +292,7 @@ namespace GarriVik
 
         /// <summary>
         /// Puts the shared static settings back to their reset values and raises a change event for
-        /// each. MeshSamplingVoxelGridSize is assigned twice, and the second value, 1.00, is the
-        /// one that holds. SaveDebugMesh and UseNormals are left unchanged.
+        /// each. SaveDebugMesh and UseNormals are left unchanged.
         /// </summary>
         public void Reset()
         {
@@ -306,7 +305,7 @@ namespace GarriVik
             MeshSamplingMethod = MeshSamplingMethod.Uniform;
             MeshSamplingVoxelGridSize = 0.15f;
             NumUniformMeshSamplingPoints = 2000;
-            MeshSamplingVoxelGridSize = 1.00f;
+            MeshSamplingVoxelGridSize = 0.15f;
             MinPointSpacing = 0.15f;
             MaxSearchDistance = 2.0f;
             RestrictSearchDistance = true;
