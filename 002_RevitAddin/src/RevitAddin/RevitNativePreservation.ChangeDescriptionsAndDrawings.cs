@@ -259,7 +259,6 @@ internal sealed partial class RevitNativePreservation
 
         // The request and the schedule baseline are set before the write runs, and both are
         // cleared in the finally block even if Execute throws.
-        _drawingRequest = request;
         Dictionary<long, string> listingViews = new();
         // For a schedule placement, the schedule's full state is read before the write. Later
         // reads can then be compared against this baseline.
@@ -271,6 +270,7 @@ internal sealed partial class RevitNativePreservation
                 RevitScheduleState.Read(circuitedViewSchedule);
         }
         DrawingListingViews = listingViews;
+        _drawingRequest = request;
         try
         {
             // Only a "created" status counts as success. A refusal is marked DefinitiveNoEffect.

@@ -92,6 +92,31 @@ public sealed class NativePreservationTests
     }
 
     [Fact]
+    public void A_schedule_placement_whose_schedule_will_not_read_leaves_the_next_drawing_free_to_run()
+    {
+        var (document, _, _) = TwoWalls();
+        ViewSchedule schedule;
+        using (var transaction = new Transaction(document, "User schedule"))
+        {
+            transaction.Start();
+            schedule = ViewSchedule.CreateSchedule(document, new ElementId(BuiltInCategory.OST_Walls));
+            schedule.Set("Fields", new[] { "unreadable" });
+            transaction.Commit();
+        }
+        var preservation = new RevitNativePreservation(document, false);
+        var publication = new NativeDrawingPublication("project-1", "main", "base-1", "operation-1", 3);
+        NativeDrawingRequest Placement(string kind) => new(publication, new NativeDrawingSpec("schedule-1", "listing", kind)
+        {
+            ViewUniqueId = schedule.UniqueId, SheetUniqueId = "sheet-1", Point = new DrawingPoint2(0.1, 0.1),
+        });
+        NativeDrawingResult Refuse() => NativeDrawingResult.Refused("nothing drawn", Placement("viewport").Drawing);
+
+        Assert.Throws<FormatException>(() => preservation.ExecuteDrawing(Placement("schedule_placement"), Refuse));
+
+        Assert.NotEqual("created", preservation.ExecuteDrawing(Placement("viewport"), Refuse).Status);
+    }
+
+    [Fact]
     public void A_part_whose_only_extra_value_is_a_read_only_computed_one_does_not_block_replacement()
     {
         var document = new Application().NewProjectDocument(UnitSystem.Metric);
