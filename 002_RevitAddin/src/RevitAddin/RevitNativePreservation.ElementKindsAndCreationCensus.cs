@@ -381,6 +381,12 @@ internal sealed partial class RevitNativePreservation
                     return;
                 }
                 tree.PathTypedObservations.TryAdd(row, allowed);
+                // The row is read and later verified under the observation, so its offset is checked.
+                tree.Elements[row] = tree.Elements[row] with
+                {
+                    State = ReadObserved(tree, element, tree.Elements[row].Fields, observation, paths),
+                    RailPath = observation,
+                };
             }
         }
     }
