@@ -171,13 +171,14 @@ public static class InventedDatumDemand
 
     /// <summary>
     /// For a collection this returns the element type of its first IEnumerable&lt;T&gt; interface,
-    /// so List&lt;T&gt; gives T. Any other type comes back unchanged.
+    /// the type itself included, so List&lt;T&gt; and IEnumerable&lt;T&gt; give T. Any other type comes
+    /// back unchanged.
     /// </summary>
     private static Type ElementTypeOf(Type type)
     {
         if (type != typeof(string))
         {
-            Type generic = type.GetInterfaces()
+            Type generic = type.GetInterfaces().Prepend(type)
                 .FirstOrDefault(face => face.IsGenericType && face.GetGenericTypeDefinition() == typeof(IEnumerable<>));
             if (generic is not null)
             {

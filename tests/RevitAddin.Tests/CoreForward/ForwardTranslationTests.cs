@@ -125,4 +125,18 @@ public class ForwardTranslationTests
         Assert.Equal("r2", finding.Element);
         Assert.Contains("unplaced", finding.Actual);
     }
+
+    private sealed record StatedLevels(string SourceName, IEnumerable<LevelStatement> Statements) : IElementCommand
+    {
+        public string Kind => "stated_levels";
+        public TypeAuthority Authority => TypeAuthority.Stated;
+    }
+
+    [Fact]
+    public void A_level_in_parts_held_as_a_bare_enumerable_is_a_use_that_provisions_its_level()
+    {
+        var command = new StatedLevels("s1", [new LevelStatement(new LevelRef(RevitName.FromDsl("L2")), 6)]);
+
+        Assert.Contains(InventedDatumDemand.UsesOf(command), use => use.Reference == new LevelRef(RevitName.FromDsl("L2")));
+    }
 }
