@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -124,9 +123,9 @@ public sealed class LinkedContextExportQueue
 
     private void EndPending(Func<Request, bool> closing)
     {
-        // Requests that do not end are queued again, in their order.
-        var kept = new List<Request>();
-        while (_pending.TryDequeue(out var request))
+        // Requests are ended where they stand, so a Drain running meanwhile still sees every
+        // kept request; it skips the ended ones because their tasks are complete.
+        foreach (var request in _pending)
         {
             if (closing(request))
             {
@@ -134,15 +133,6 @@ public sealed class LinkedContextExportQueue
                 // refused hand-off.
                 request.Completion.TrySetResult(LinkExport.NotRun);
             }
-            else
-            {
-                kept.Add(request);
-            }
-        }
-
-        foreach (var request in kept)
-        {
-            _pending.Enqueue(request);
         }
     }
 

@@ -43,4 +43,23 @@ public sealed class LinkedExportTests
         using var gz = new GZipStream(File.OpenRead(export.File!.GzipPath), CompressionMode.Decompress);
         Assert.Contains("IFCWALL", new StreamReader(gz).ReadToEnd());
     }
+
+    [Fact]
+    public void EndingOneHostsQueuedExportsWhileTheQueueDrainsLeavesNoOtherHostsExportWaiting()
+    {
+        for (int round = 0; round < 200; round++)
+        {
+            var queue = new LinkedContextExportQueue(TimeProvider.System);
+            for (int index = 0; index < 50; index++)
+                queue.Enqueue("gone", () => LinkExport.NoFile, () => true, CancellationToken.None);
+            var kept = queue.Enqueue("kept", () => LinkExport.NoFile, () => true, CancellationToken.None);
+            using var start = new Barrier(2);
+            var ending = Task.Run(() => { start.SignalAndWait(); queue.FailPending("gone"); });
+            start.SignalAndWait();
+            queue.Drain();
+            ending.Wait();
+
+            Assert.True(kept.IsCompleted, $"round {round}");
+        }
+    }
 }
