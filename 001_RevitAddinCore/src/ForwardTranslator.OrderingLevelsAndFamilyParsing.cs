@@ -373,10 +373,10 @@ public static partial class ForwardTranslator
             WidthMeters: symbol.Width?.Value ?? 0,
             DepthMeters: symbol.Depth?.Value ?? 0,
             HeightMeters: symbol.Height?.Value ?? 0,
-            DslCategory: symbol.Category.Name ?? "",
+            DslCategory: symbol.Category?.Name ?? "",
             Authority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),
             LibraryPlacementBounds: LibraryPlacementBoundsOf(data, symbol, hasPath),
-            EvidenceStamps: EvidencePsetStamps.For(symbol.Category.Name ?? "", data.PropertySets),
+            EvidenceStamps: EvidencePsetStamps.For(symbol.Category?.Name ?? "", data.PropertySets),
             PhysicalBounds: hasPath ? null : symbol.BodyBounds,
             DrawingPlanBounds: hasPath ? null : DrawingBoundsOf(data, symbol),
             HostId: string.IsNullOrEmpty(data.HostId) ? null : data.HostId,
@@ -595,7 +595,7 @@ public static partial class ForwardTranslator
             LevelName: LevelRefOf(data.Level),
             CapSourceName: data.CapId ?? string.Empty,
             DslTypeName: data.FamilyType?.Name ?? "",
-            DslCategory: data.FamilyType?.Category.Name ?? "",
+            DslCategory: data.FamilyType?.Category?.Name ?? "",
             Authority: HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance));
     }
 

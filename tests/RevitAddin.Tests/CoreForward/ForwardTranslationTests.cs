@@ -139,4 +139,14 @@ public class ForwardTranslationTests
 
         Assert.Contains(InventedDatumDemand.UsesOf(command), use => use.Reference == new LevelRef(RevitName.FromDsl("L2")));
     }
+
+    [Fact]
+    public void A_family_instance_and_a_pile_whose_type_category_is_null_parse_with_an_empty_category()
+    {
+        var family = Entity("FamilyInstance", "f1", """{"name":"f1","level":@L,"location":{"x":1,"y":2},"family_type":{"name":"Chair","category":null,"family":"M_Chair","type_name":"Standard"}}""".Replace("@L", L0));
+        var pile = Entity("PileInstance", "p1", """{"name":"p1","level":@L,"location":{"x":1,"y":2},"profile":{"kind":"rectangular","width":0.3,"depth":0.3},"family_type":{"name":"P1","category":null,"family":"M_Pile","type_name":"300"}}""".Replace("@L", L0));
+
+        Assert.Equal("", Assert.IsType<CreateFamilyCommand>(ForwardTranslator.TryParse(family)).DslCategory);
+        Assert.Equal("", Assert.IsType<CreatePileCommand>(ForwardTranslator.TryParse(pile)).DslCategory);
+    }
 }
