@@ -268,7 +268,7 @@ public static partial class ForwardTranslator
             data.FireRatingHours,
             FramingMaterial.From(data.MaterialRef),
             data.FamilyType?.Name ?? "",
-            data.FamilyType?.Category.Name ?? "",
+            data.FamilyType?.Category?.Name ?? "",
             HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance));
     }
 
@@ -298,7 +298,7 @@ public static partial class ForwardTranslator
             member.Ellipse,
             ISectionDimensions.FromProfile(data.Profile),
             data.FireRatingHours, FramingMaterial.From(data.MaterialRef), FramingEnds.None,
-            data.FamilyType?.Name ?? "", data.FamilyType?.Category.Name ?? "",
+            data.FamilyType?.Name ?? "", data.FamilyType?.Category?.Name ?? "",
             HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance),
             data.StructuralUsage);
     }

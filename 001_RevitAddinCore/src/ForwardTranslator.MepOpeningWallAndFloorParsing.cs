@@ -90,7 +90,7 @@ public static partial class ForwardTranslator
             data.WallId ?? "",
             line,
             data.FamilyType?.Name ?? "",
-            data.FamilyType?.Category.Name ?? "",
+            data.FamilyType?.Category?.Name ?? "",
             HostTypeResolution.AuthorityOf(data.FamilyTypeProvenance));
     }
 
