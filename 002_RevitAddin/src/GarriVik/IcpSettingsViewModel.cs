@@ -305,7 +305,6 @@ namespace GarriVik
             MeshSamplingMethod = MeshSamplingMethod.Uniform;
             MeshSamplingVoxelGridSize = 0.15f;
             NumUniformMeshSamplingPoints = 2000;
-            MeshSamplingVoxelGridSize = 0.15f;
             MinPointSpacing = 0.15f;
             MaxSearchDistance = 2.0f;
             RestrictSearchDistance = true;
