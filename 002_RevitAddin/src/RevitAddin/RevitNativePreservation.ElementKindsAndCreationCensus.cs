@@ -382,9 +382,10 @@ internal sealed partial class RevitNativePreservation
                 }
                 tree.PathTypedObservations.TryAdd(row, allowed);
                 // The row is read and later verified under the observation, so its offset is checked.
-                tree.Elements[row] = tree.Elements[row] with
+                var observed = tree.Elements[row];
+                tree.Elements[row] = observed with
                 {
-                    State = ReadObserved(tree, element, tree.Elements[row].Fields, observation, paths),
+                    State = ReadObserved(tree, element, observed.Fields, observation, paths),
                     RailPath = observation,
                 };
             }
